@@ -1,0 +1,131 @@
+namespace Obnevio.RepositoryAccess
+{
+    using System;
+    using System.Diagnostics.CodeAnalysis;
+    using System.IO;
+    using System.Security.Cryptography;
+
+    /// <summary>
+    /// Implement the derive bytes(keys) with SHA256 hash function for AES encryption/decryption. 
+    /// </summary>
+    internal class AESPasswordDeriveBytes : DeriveBytes
+    {
+        private byte[] pwd;
+        private byte[] salt;
+
+        /// <summary>
+        /// Initializes a new instance of the AESPasswordDeriveBytes class.
+        /// </summary>
+        /// <param name="password">The password must not be empty/// </param>
+        /// <param name="salt">The input salt, can be null/// </param>
+        public AESPasswordDeriveBytes(byte[] password, byte[] salt)
+        {
+            this.pwd = password;
+            this.salt = salt;
+        }
+
+        /// <summary>
+        /// Create the derive bytes with given hash algorithm and length the size of derived key.
+        /// </summary>
+        /// <param name="alghashId">The id of hash algorithm to use.</param>
+        /// <param name="keySize">The derived key size.</param>
+        /// <returns>The derived key with given size in byte array.</returns>
+        public byte[] CryptDeriveKey(int alghashId, int keySize)
+        {
+            MemoryStream totalBytes = new MemoryStream();
+
+            // Follow the .net framework approach to concat bytes
+            if (this.pwd != null)
+            {
+                totalBytes.Write(this.pwd, 0, this.pwd.Length);
+            }
+
+            if (this.salt != null)
+            {
+                totalBytes.Write(this.salt, 0, this.salt.Length);
+            }
+
+            // Reset back to the beginning.
+            totalBytes.Seek(0, SeekOrigin.Begin);
+
+            byte[] hBytes = null;
+
+            using (HashHelper helper = new HashHelper())
+            {
+                helper.Initialize(alghashId);
+                hBytes = helper.HashStream(totalBytes);
+
+                byte[] result = new byte[keySize];
+                byte[] buffer1 = GetArrayWithValue(0x36, 64);
+                byte[] buffer2 = GetArrayWithValue(0x5c, 64);
+                int i;
+
+                for (i = 0; i < hBytes.Length; i++)
+                {
+                    buffer1[i] = (byte)(buffer1[i] ^ hBytes[i]);
+                    buffer2[i] = (byte)(buffer2[i] ^ hBytes[i]);
+                }
+
+                helper.Initialize(alghashId);
+                totalBytes = new MemoryStream(buffer1);
+                byte[] currentArray = helper.HashStream(totalBytes);
+
+                helper.Initialize(alghashId);
+                totalBytes = new MemoryStream(buffer2);
+                byte[] currentArray2 = helper.HashStream(totalBytes);
+
+                Array.Copy(currentArray, result, Math.Min(currentArray.Length, result.Length));
+
+                if (currentArray.Length < result.Length)
+                {
+                    Array.Copy(
+                        currentArray2, 
+                        0, 
+                        result, 
+                        currentArray.Length, 
+                        Math.Min(result.Length - currentArray.Length, currentArray2.Length - currentArray.Length));
+                }
+
+                return result;
+            }
+        }
+
+        /// <summary>
+        /// Not Supported in this implementation.
+        /// </summary>
+        /// <param name="cb">Ignored</param>
+        /// <returns>Ignored</returns>
+        [SuppressMessage("Microsoft.Maintainability", "CA1502:AvoidExcessiveComplexity", Justification = "Not supported")]
+        public override byte[] GetBytes(int cb)
+        {
+            throw new NotSupportedException();
+        }
+
+        /// <summary>
+        /// Not supported in this implementation.
+        /// </summary>
+        [SuppressMessage("Microsoft.Maintainability", "CA1502:AvoidExcessiveComplexity", Justification = "Not supported")]
+        public override void Reset()
+        {
+            throw new NotSupportedException();
+        }
+
+        /// <summary>
+        /// Create a array with all its member with specified value.
+        /// </summary>
+        /// <param name="b">The byte value of all elements in the array.</param>
+        /// <param name="size">The size of the array.</param>
+        /// <returns>The array with all members initialized.</returns>
+        private static byte[] GetArrayWithValue(byte b, int size)
+        {
+            byte[] res = new byte[size];
+            for (int i = 0; i < res.Length; i++)
+            {
+                res[i] = b;
+            }
+
+            return res;
+        }
+
+    }
+}

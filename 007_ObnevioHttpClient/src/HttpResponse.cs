@@ -1,0 +1,211 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Runtime.InteropServices;
+
+namespace Obnevio.HttpClient
+{
+	public sealed class HttpResponse : MarshalByRefObject, IDisposable
+	{
+		private long contentLength;
+
+		private Dictionary<string, string> headers;
+
+		private string contentEncoding;
+
+		private DateTime lastModified;
+
+		private string server;
+
+		private HttpStatusCode statusCode;
+
+		private string statusDescription;
+
+		private HttpAuthenticationScheme supportedAuthSchemes;
+
+		private HttpAuthenticationScheme preferredAuthScheme;
+
+		private Stream responseStream;
+
+		private unsafe void* hRequest;
+
+		public string ContentEncoding
+		{
+			get
+			{
+				return this.contentEncoding;
+			}
+		}
+
+		public long ContentLength
+		{
+			get
+			{
+				return this.contentLength;
+			}
+		}
+
+		public IDictionary<string, string> Headers
+		{
+			get
+			{
+				return this.headers;
+			}
+		}
+
+		public DateTime LastModified
+		{
+			get
+			{
+				return this.lastModified;
+			}
+		}
+
+		public string Server
+		{
+			get
+			{
+				return this.server;
+			}
+		}
+
+		public HttpStatusCode StatusCode
+		{
+			get
+			{
+				return this.statusCode;
+			}
+		}
+
+		public string StatusDescription
+		{
+			get
+			{
+				return this.statusDescription;
+			}
+		}
+
+		public HttpAuthenticationScheme SupportedAuthSchemes
+		{
+			get
+			{
+				return this.supportedAuthSchemes;
+			}
+		}
+
+		public HttpAuthenticationScheme PreferredAuthScheme
+		{
+			get
+			{
+				return this.preferredAuthScheme;
+			}
+		}
+
+		public unsafe bool IsCompressed
+		{
+			[return: MarshalAs(UnmanagedType.U1)]
+			get
+			{
+				if (this.hRequest == null)
+				{
+					throw new ObjectDisposedException("HttpResponse");
+				}
+				// Only "deflate", compared case-insensitively, counts as compressed; gzip bodies
+				// are returned undecoded.
+				return this.contentEncoding != null && string.Compare(this.contentEncoding, "deflate", true) == 0;
+			}
+		}
+
+		private unsafe void ReleaseResponse()
+		{
+			Stream stream = this.responseStream;
+			if (stream != null)
+			{
+				stream.Dispose();
+			}
+			else
+			{
+				// With no stream ever opened, the remaining body is drained so the handle is left
+				// in a finished state.
+				WinHttpResponseStream.DrainResponse(this.hRequest);
+			}
+			// Nulling the handle makes later stream and IsCompressed calls throw
+			// ObjectDisposedException and makes Close a no-op.
+			this.hRequest = null;
+		}
+
+		public unsafe void Close()
+		{
+			if (this.hRequest != null && this != null)
+			{
+				this.Dispose();
+			}
+		}
+
+		public string GetResponseHeader(string headerName)
+		{
+			string result = null;
+			if (headerName == null)
+			{
+				throw new ArgumentNullException("headerName");
+			}
+			string result2;
+			// Returns null both for a missing header and when no header dictionary was filled in,
+			// as TryGetValue is then never reached only if headers exist.
+			if (this.headers.TryGetValue(headerName, out result))
+			{
+				result2 = result;
+			}
+			else
+			{
+				result2 = null;
+			}
+			return result2;
+		}
+
+		public unsafe Stream GetResponseStream()
+		{
+			void* ptr = this.hRequest;
+			if (ptr == null)
+			{
+				throw new ObjectDisposedException("HttpResponse");
+			}
+			Stream stream = this.responseStream;
+			if (stream != null)
+			{
+				return stream;
+			}
+			WinHttpResponseStream winHttpResponseStream = new WinHttpResponseStream(ptr, this.contentLength);
+			if (this.IsCompressed)
+			{
+				// The two leading bytes are skipped because DeflateStream reads raw deflate data,
+				// not the two-byte zlib header ahead of it.
+				if (winHttpResponseStream.ReadByte() != -1)
+				{
+					winHttpResponseStream.ReadByte();
+				}
+				this.responseStream = new DeflateStream(winHttpResponseStream, CompressionMode.Decompress, false);
+			}
+			else
+			{
+				this.responseStream = winHttpResponseStream;
+			}
+			return this.responseStream;
+		}
+
+		protected void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+		{
+			if (disposing)
+			{
+				this.ReleaseResponse();
+			}
+		}
+
+		public void Dispose()
+		{
+			this.Dispose(true);
+			GC.SuppressFinalize(this);
+		}
+	}
+}

@@ -1,0 +1,472 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using iTextSharp.text.pdf;
+using System.IO;
+using System.Globalization;
+using iTextSharp.text.pdf.codec;
+using PdfExporter92.Util;
+using iTextSharp.text;
+
+namespace PdfExporter92.Importing
+{
+    /// <summary>
+    /// This class takes an array of bytes which are a pdf page's content stream as input, processes it
+    /// and produces a list of words.  Each word will know its looks like it would
+    /// have been rendered to a user, including its display size.  It does not care 
+    /// about non-textual information, only text.
+    /// </summary>
+    class ContentParser
+    {
+        
+        #region State variables
+        // Constants list the operators used in pdf data streams
+        const string SHOW_IMAGE = "Do";
+        const string MODIFY_MATRIX = "cm";
+
+        const string SHOW_TEXT = "Tj";
+        const string SET_FONT = "Tf";
+        const string SET_SCALING = "Tz";
+        const string SET_TEXT_MATRIX = "Tm";
+        #endregion
+
+        public static List<ShownText> ExtractText(PdfReader reader, PdfDictionary pageDict)
+        {
+            var contents = (PdfIndirectReference)pageDict.Get(PdfName.CONTENTS);
+            var stream = (PRStream)reader.GetPdfObject(contents.Number);
+            byte[] streamBytes = PdfReader.GetStreamBytes(stream);
+            ContentParser parser = new ContentParser();
+            
+            return parser.FindWords(streamBytes, GetFonts(pageDict, reader));
+        }
+
+        public static List<MemoryStream> ExtractBitmapStreams(PdfDictionary pageDict)
+        {
+            var prstream = (PRStream)PdfReader.GetPdfObject(pageDict.Get(PdfName.CONTENTS));
+            byte[] streamBytes = PdfReader.GetStreamBytes(prstream);
+            var resources = (PdfDictionary)PdfReader.GetPdfObject(pageDict.Get(PdfName.RESOURCES));
+            var xobj = (PdfDictionary)PdfReader.GetPdfObject(resources.Get(PdfName.XOBJECT));
+            return ExtractBitmapStreams(xobj, streamBytes);
+
+        }
+
+        public static List<MemoryStream> ExtractBitmapStreams(PdfDictionary xobj, byte[] contentstream)
+        {
+            var retval = new List<MemoryStream>();
+            ContentParser parser = new ContentParser();
+
+            var map = new Dictionary<PdfName, Rectangle>();
+            foreach (var img in parser.FindImages(contentstream))
+            {
+                map.Add(new PdfName(img.ImageName), new Rectangle(img.Width, img.Height));
+            }
+
+            if (xobj != null)
+            {
+                foreach (PdfName key in xobj.Keys)
+                {
+                    PdfObject obj = xobj.Get(key);
+                    Rectangle r;
+                    if (map.TryGetValue(key, out r))
+                    {
+                        var dict = (PdfDictionary)PdfReader.GetPdfObject(obj);
+                        var subtype = (PdfName)PdfReader.GetPdfObject(dict.Get(PdfName.SUBTYPE));
+                        if (PdfName.IMAGE.Equals(subtype))
+                        {
+                            var filter = (PdfName)dict.Get(PdfName.FILTER);
+                            int height = Int32.Parse(dict.Get(PdfName.HEIGHT).ToString());
+                            int width = Int32.Parse(dict.Get(PdfName.WIDTH).ToString());
+                            MemoryStream stream = new MemoryStream();
+                            int type;
+
+                            if (PdfName.CCITTFAXDECODE.Equals(filter))
+                            {
+                                // Handling the TIFF files is as complicated as you would imagine.
+                                byte[] inbytes = PdfReader.GetStreamBytesRaw((PRStream)dict);
+                                byte[] bytes = new byte[FaxBufferLength(width, height)];
+                                TIFFFaxDecoder dec = new TIFFFaxDecoder(1, width, height);
+                                dec.DecodeT6(bytes, inbytes, 0, height, 0);
+                                type = 1;
+
+                                new Bitmap(width, height, type, bytes).WriteBitmap(r, stream);
+                            }
+                            else if (PdfName.DCTDECODE.Equals(filter))
+                            {
+                                // DCTDecode is a filter for JPEG.  If you try to extract the stream
+                                // data bytes like normal, you just get the JPEG image data with
+                                // no CMYK conversion or indexed colorspace.  As in, the output
+                                // is totally wrong.
+                                byte[] inbytes = PdfReader.GetStreamBytesRaw((PRStream)dict);
+                                type = 8;
+
+                                Tiff.MakeTiffJpeg(dict, inbytes, stream);
+                            }
+                            else
+                            {
+                                byte[] bytes = PdfReader.GetStreamBytes((PRStream)dict);
+                                int depth = Int32.Parse(dict.Get(PdfName.BITSPERCOMPONENT).ToString());
+                                type = depth * 3;
+
+                                new Bitmap(width, height, type, bytes).WriteBitmap(r, stream);
+                            }
+                            stream.Seek(0, SeekOrigin.Begin);
+                            retval.Add(stream);
+                        }
+                    }
+                }
+            }
+
+            return retval;
+        }
+
+        public static List<Bitmap> ExtractBitmaps(PdfDictionary xobj, byte[] contentstream)
+        {
+            var bitmaps = new List<Bitmap>();
+            ContentParser parser = new ContentParser();
+
+            var map = new Dictionary<PdfName, Rectangle>();
+            foreach (var img in parser.FindImages(contentstream))
+            {
+                map.Add(new PdfName(img.ImageName), new Rectangle(img.Width, img.Height));
+            }
+
+            if (xobj != null)
+            {
+                foreach (PdfName key in xobj.Keys)
+                {
+                    PdfObject obj = xobj.Get(key);
+                    Rectangle r;
+                    if (map.TryGetValue(key, out r))
+                    {
+                        var dict = (PdfDictionary)PdfReader.GetPdfObject(obj);
+                        var subtype = (PdfName)PdfReader.GetPdfObject(dict.Get(PdfName.SUBTYPE));
+                        if (PdfName.IMAGE.Equals(subtype))
+                        {
+                            var filter = (PdfName)dict.Get(PdfName.FILTER);
+                            int height = Int32.Parse(dict.Get(PdfName.HEIGHT).ToString());
+                            int width = Int32.Parse(dict.Get(PdfName.WIDTH).ToString());
+                            int type;
+
+                            if (PdfName.CCITTFAXDECODE.Equals(filter))
+                            {
+                                // Handling the TIFF files is as complicated as you would imagine.
+                                byte[] inbytes = PdfReader.GetStreamBytesRaw((PRStream)dict);
+                                byte[] bytes = new byte[FaxBufferLength(width, height)];
+                                TIFFFaxDecoder dec = new TIFFFaxDecoder(1, width, height);
+                                dec.DecodeT6(bytes, inbytes, 0, height, 0);
+                                type = 1;
+
+                                bitmaps.Add(new Bitmap(width, height, type, bytes));
+                            }
+                            else
+                            {
+                                byte[] bytes = PdfReader.GetStreamBytes((PRStream)dict);
+                                int depth = Int32.Parse(dict.Get(PdfName.BITSPERCOMPONENT).ToString());
+                                type = depth * 3;   // three color components per pixel
+                                
+                                bitmaps.Add(new Bitmap(width, height, type, bytes));
+                            }
+                        }
+                    }
+                }
+            }
+
+            return bitmaps;
+        }
+
+        // Number of bytes needed for a one-bit-per-pixel image of the given dimensions
+        private static int FaxBufferLength(int width, int height)
+        {
+            if (width <= 0 || height <= 0)
+                throw new Exception("Error: invalid image dimensions");
+            long length = ((width + 7L) / 8) * height;
+            if (length > int.MaxValue)
+                throw new Exception("Error: invalid image dimensions");
+            return (int)length;
+        }
+
+        // Finds images drawn in the pdf content stream
+        public List<DrawnImage> FindImages(byte[] contentstream)
+        {
+            var retval = new List<DrawnImage>();
+
+            byte[] content = contentstream;
+            var tok = new PRTokeniser(content);
+            var operands = new List<string>();
+            var opbuf = new float[6];
+            var matrixOp = MODIFY_MATRIX;
+            var imageShowOp = SHOW_IMAGE;
+
+            while (tok.NextToken())
+            {
+                if (PRTokeniser.TK_OTHER == tok.TokenType)
+                {
+                    string op = tok.StringValue;
+                    if (op == matrixOp)
+                    {
+                        for (int i = 0; i < operands.Count && i < opbuf.Length; i++)
+                        {
+                            opbuf[i] = float.Parse(operands[i]);
+                        }
+                    }
+                    else if (op == imageShowOp)
+                    {
+                        string name = operands[0];
+                        var image = new DrawnImage(name, opbuf[0], opbuf[3]);
+                        retval.Add(image);
+                    }
+                    operands.Clear();
+                }
+                else
+                {
+                    operands.Add(tok.StringValue);
+                }
+
+            }
+
+            return retval;
+        }
+
+        // Retrieves embedded fonts.  For each font resource, gets the font name (dictionary key)
+        // and a LfPdfFont object which can decode the obscured pdf text bytes into useful content.
+        private static Dictionary<PdfName, LfPdfFont> GetFonts(PdfDictionary kid, PdfReader reader)
+        {
+            var map = new Dictionary<PdfName, LfPdfFont>();
+            var resources = (PdfDictionary)kid.Get(PdfName.RESOURCES);
+            var fonts = (PdfDictionary)PdfReader.GetPdfObject(resources.Get(PdfName.FONT));
+            if (fonts != null)
+            {
+                foreach (System.Collections.DictionaryEntry fontEntry in fonts)
+                {
+                    var fontName = (PdfName)fontEntry.Key;
+                    if (!map.ContainsKey(fontName))
+                    {
+                        var fontobj = (PdfIndirectReference)fontEntry.Value;
+                        var fontDict = (PdfDictionary)reader.GetPdfObject(fontobj.Number);
+
+                        var encoding = (PdfName)fontDict.Get(PdfName.ENCODING);
+                        var toUnicode = (PdfIndirectReference)fontDict.Get(PdfName.TOUNICODE);
+
+                        CMap map2 = null;
+                        if (toUnicode != null)
+                        {
+                            var streamObj = (PdfStream)reader.GetPdfObject(toUnicode.Number);
+                            byte[] streamBytes = PdfReader.GetStreamBytes((PRStream)streamObj);
+                            map2 = new CMap(streamBytes);
+                        }
+
+                        map[fontName] = new LfPdfFont(encoding, map2);
+                    }
+                }
+            }
+
+            return map;
+        }
+
+        // This function does most of the work in this class.  It processes the pdf data stream
+        // and keeps track of the encountered words and their rendered sizes.
+        public List<ShownText> FindWords(byte[] contentstream, 
+            Dictionary<PdfName, LfPdfFont> fontMaps)
+        {
+            var retval = new List<ShownText>();            
+            byte[] content = contentstream;
+            var tok = new PRTokeniser(content);
+            var stack = new Stack<string>();
+
+            float size = 0;
+            float y = 0;
+            float x = 0;
+            PdfName fontName = null;
+
+            while (tok.NextToken())
+            {
+                // Parse a command and its operands; add words when text is encountered
+                if (PRTokeniser.TK_OTHER == tok.TokenType)
+                {
+                    string op = tok.StringValue;
+                    if (op == SHOW_TEXT)
+                    {
+                        if (stack.Count == 0)
+                            throw new Exception("Error: invalid text stream");
+
+                        string decoded = stack.Pop();
+                        LfPdfFont map;
+                        if (fontMaps.TryGetValue(fontName, out map))
+                        {
+                            // decode the pdf bytes into something more useful
+                            decoded = map.Decode(decoded);
+                        }
+
+                        retval.Add(new ShownText(decoded, size, x, y));
+                    }
+                    else if (op == SET_TEXT_MATRIX)
+                    {
+                        // The operands come off the stack in reverse order
+                        y = float.Parse(stack.Pop());
+                        x = float.Parse(stack.Pop());
+                    }
+                    else if (op == SET_FONT)
+                    {
+                        // Get the font size    
+                        size = float.Parse(stack.Pop());
+
+                        // Get the font name
+                        var fontNameStr = stack.Pop();   
+                        fontName = new PdfName(fontNameStr);
+                    }
+                    else if (op == SET_SCALING)
+                    {
+                        float.Parse(stack.Pop());
+                    }
+                    stack.Clear();
+                }
+                else
+                {
+                    stack.Push(tok.StringValue);
+                }
+            }
+            return retval;
+        }
+
+        private static string DecodePdfString(string s)
+        {
+            if (string.IsNullOrEmpty(s))
+                return "";
+
+            if (s[0] == '<')
+            {
+                // hex string
+                var retval = new StringBuilder();
+                for (int i = 1; i < s.Length - 1; i += 2)
+                {
+                    retval.Append((char)int.Parse(s.Substring(i, 2), System.Globalization.NumberStyles.HexNumber));
+                }
+                return retval.ToString();
+            }
+            else if (s[0] == '(')
+            {
+                // regular string
+                var retval = new StringBuilder();
+                for (int i = 1; i < s.Length - 1; i++)
+                {
+                    var c = s[i];
+
+                    if (c == '\\')
+                    {
+                        c = s[++i];
+                        switch (c)
+                        {
+                            case '\\':
+                                retval.Append('\\');
+                                break;
+                            
+                            case 'b':
+                                retval.Append('\b');
+                                break;
+
+                            case 'f':
+                                retval.Append('\f');
+                                break;
+
+                            case '(':
+                                retval.Append('(');
+                                break;
+
+                            case ')':
+                                retval.Append(')');
+                                break;
+
+                            case '0':
+                            case '1':
+                            case '2':
+                            case '3':
+                            case '4':
+                            case '5':
+                            case '6':
+                            case '7':
+                                // octal character code
+                                int value = Int32.Parse(new String(c, 1));
+                                int k = 1;
+                                while (k < 3 && char.IsDigit(s[i + 1]))
+                                {
+                                    value = (value * 8) + Int32.Parse(new String(s[++i], 1));
+                                    k++;
+                                }
+                                retval.Append((char)value);
+                                break;
+
+                            case 'n':
+                                retval.Append('\n');
+                                break;
+
+                            case 'r':
+                                retval.Append('\r');
+                                break;
+
+                            case 's':
+                                // apparently, this isn't supposed to occur inside parens strings
+                                break;
+
+                            case 't':
+                                retval.Append('\t');
+                                break;
+                            
+                            case '\n':
+                            case '\r':
+                                // ignore linebreaks
+                                break;
+                        }
+                    }
+                    else
+                    {
+                        retval.Append(c);
+                    }
+                }
+                return retval.ToString();
+            }
+            throw new ArgumentException("Invalid pdf string");
+        }
+    }
+
+    // Convenience class to show how big text appeared in the original pdf document
+    class ShownText
+    {
+        // The font size
+        public float FontSize;
+
+        // The x and y values in the text matrix
+        public float X;
+        public float Y;
+
+        // The string itself
+        public string Text;
+
+        // The constructor takes the decoded string, the font size, and the x and y values
+        // from the text matrix.
+        public ShownText(string text, float size, float x, float y)
+        {
+            Text = text;
+            X = x;
+            Y = y;
+            FontSize = size;
+        }
+    }
+
+    // Convenience class to show how big an image is in the original pdf document
+    class DrawnImage
+    {
+        // Image dimensions
+        public float Width;
+        public float Height;
+        public string ImageName;
+
+        // The constructor takes the image width and heights
+        public DrawnImage(string name, float w, float h)
+        {
+            ImageName = name;
+            Width = w;
+            Height = h;
+        }
+    }
+}

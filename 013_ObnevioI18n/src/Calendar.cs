@@ -1,0 +1,267 @@
+using System;
+
+namespace Obnevio.I18n
+{
+  public partial class Calendar : System.ICloneable, System.IDisposable
+  {
+    /// <summary>
+    /// Reads the calendar type from the locale's "calendar" keyword, so the locale must be non-null
+    /// before that lookup.
+    /// </summary>
+    public static unsafe Obnevio.I18n.Calendar CreateInstance(Obnevio.I18n.TimeZone zone, Obnevio.I18n.Locale locale)
+    {
+      if (locale == null)
+      {
+        throw new System.ArgumentNullException("locale");
+      }
+
+      return Calendar.CreateInstance(locale.GetKeywordValue("calendar"), zone, locale);
+    }
+
+    /// <summary>
+    /// Uses the default time zone; the zone is created before the null check, so a null locale
+    /// still allocates one first.
+    /// </summary>
+    public static unsafe Obnevio.I18n.Calendar CreateInstance(Obnevio.I18n.Locale locale)
+    {
+      Obnevio.I18n.TimeZone zone = Obnevio.I18n.TimeZone.CreateDefault();
+
+      if (locale == null)
+      {
+        throw new System.ArgumentNullException("locale");
+      }
+
+      return Calendar.CreateInstance(locale.GetKeywordValue("calendar"), zone, locale);
+    }
+
+    /// <summary>
+    /// Builds a locale with the parameterless constructor, so the calendar type follows that
+    /// locale's keywords.
+    /// </summary>
+    public static unsafe Obnevio.I18n.Calendar CreateInstance(Obnevio.I18n.TimeZone zone)
+    {
+      Obnevio.I18n.Locale locale = new Obnevio.I18n.Locale();
+
+      if (locale == null)
+      {
+        throw new System.ArgumentNullException("locale");
+      }
+
+      return Calendar.CreateInstance(locale.GetKeywordValue("calendar"), zone, locale);
+    }
+
+    public static unsafe Obnevio.I18n.Calendar CreateInstance()
+    {
+      Obnevio.I18n.Locale locale = new Obnevio.I18n.Locale();
+      Obnevio.I18n.TimeZone zone = Obnevio.I18n.TimeZone.CreateDefault();
+
+      if (locale == null)
+      {
+        throw new System.ArgumentNullException("locale");
+      }
+
+      return Calendar.CreateInstance(locale.GetKeywordValue("calendar"), zone, locale);
+    }
+
+    /// <summary>
+    /// The native call returns a byte-sized flag; any nonzero value means the field is set.
+    /// </summary>
+    public unsafe bool IsFieldSet(Obnevio.I18n.CalendarDateField field)
+    {
+      return (Module1.Calendar_IsSet(m_pCal, (UCalendarDateFields)field) != 0);
+    }
+
+    /// <summary>
+    /// The enum value is cast straight to the native field enum, so both enums must keep the same
+    /// numbering.
+    /// </summary>
+    public unsafe void SetField(Obnevio.I18n.CalendarDateField field, int value)
+    {
+      Module1.Calendar_Set(m_pCal, (UCalendarDateFields)field, (System.Int32)value);
+    }
+
+    /// <summary>
+    /// Month is passed through unchanged, so it uses the native numbering, not .NET's 1-based
+    /// month.
+    /// </summary>
+    public unsafe void Set(int year, int month, int date, int hour, int minute, int second)
+    {
+      Module1.Calendar_Set(m_pCal, (System.Int32)year, (System.Int32)month, (System.Int32)date, (System.Int32)hour, (System.Int32)minute, (System.Int32)second);
+    }
+
+    public unsafe void Set(int year, int month, int date, int hour, int minute)
+    {
+      Module1.Calendar_Set(m_pCal, (System.Int32)year, (System.Int32)month, (System.Int32)date, (System.Int32)hour, (System.Int32)minute);
+    }
+
+    public unsafe void Set(int year, int month, int date)
+    {
+      Module1.Calendar_Set(m_pCal, (System.Int32)year, (System.Int32)month, (System.Int32)date);
+    }
+
+    public unsafe void Clear()
+    {
+      Module1.Calendar_Clear(m_pCal);
+    }
+
+    public unsafe void ClearField(Obnevio.I18n.CalendarDateField field)
+    {
+      Module1.Calendar_Clear(m_pCal, (UCalendarDateFields)field);
+    }
+
+    /// <summary>
+    /// Every calendar hashes to zero, which is valid but puts all instances in one hash bucket.
+    /// </summary>
+    public override int GetHashCode()
+    {
+      return 0;
+    }
+
+    public unsafe Obnevio.I18n.TimeZone TimeZone
+    {
+      set
+      {
+        if (value == null)
+        {
+          throw new System.ArgumentNullException("zone");
+        }
+
+        // Only the native pointer is handed over, so the zone wrapper must stay alive while this
+        // call runs.
+        Module1.Calendar_SetTimeZone(m_pCal, value.Ptr());
+      }
+    }
+
+    public unsafe System.Boolean IsLenient
+    {
+      get
+      {
+        return (Module1.Calendar_IsLenient(m_pCal) != 0);
+      }
+      set
+      {
+        // Booleans cross to native code as a signed byte, 1 or 0.
+        Module1.Calendar_SetLenient(m_pCal, (System.SByte)((value) ? 1 : 0));
+      }
+    }
+
+    public unsafe Obnevio.I18n.CalendarDayOfWeek FirstDayOfWeek
+    {
+      set
+      {
+        Module1.Calendar_SetFirstDayOfWeek(m_pCal, (UCalendarDaysOfWeek)value);
+      }
+    }
+
+    public unsafe System.Int32 MinimalDaysInFirstWeek
+    {
+      get
+      {
+        return (System.Int32)Module1.Calendar_GetMinimalDaysInFirstWeek(m_pCal);
+      }
+
+      set
+      {
+        // A week holds seven days, so only 1 to 7 is accepted; the byte cast below cannot
+        // overflow.
+        if (value < 1 || value > 7)
+        {
+          throw new System.ArgumentOutOfRangeException("value");
+        }
+
+        Module1.Calendar_SetMinimalDaysInFirstWeek(m_pCal, (System.Byte)value);
+      }
+    }
+
+    public unsafe System.Int32 Era
+    {
+      set
+      {
+        Module1.Calendar_Set(m_pCal, UCalendarDateFields.UCAL_ERA, (System.Int32)value);
+      }
+    }
+
+    public unsafe System.Int32 Year
+    {
+      set
+      {
+        Module1.Calendar_Set(m_pCal, UCalendarDateFields.UCAL_YEAR, (System.Int32)value);
+      }
+    }
+
+    public unsafe Obnevio.I18n.CalendarMonth Month
+    {
+      set
+      {
+        // The enum value goes through unchanged, so CalendarMonth must match the native month
+        // numbering.
+        Module1.Calendar_Set(m_pCal, UCalendarDateFields.UCAL_MONTH, (System.Int32)value);
+      }
+    }
+
+    public unsafe System.Int32 Date
+    {
+      set
+      {
+        Module1.Calendar_Set(m_pCal, UCalendarDateFields.UCAL_DATE, (System.Int32)value);
+      }
+    }
+
+    public unsafe System.Int32 HourOfDay
+    {
+      set
+      {
+        Module1.Calendar_Set(m_pCal, UCalendarDateFields.UCAL_HOUR_OF_DAY, (System.Int32)value);
+      }
+    }
+
+    public unsafe System.Int32 Minute
+    {
+      set
+      {
+        Module1.Calendar_Set(m_pCal, UCalendarDateFields.UCAL_MINUTE, (System.Int32)value);
+      }
+    }
+
+    public unsafe System.Int32 Second
+    {
+      set
+      {
+        Module1.Calendar_Set(m_pCal, UCalendarDateFields.UCAL_SECOND, (System.Int32)value);
+      }
+    }
+
+    /// <summary>
+    /// Ptr and Ref both return the same raw pointer; neither transfers ownership.
+    /// </summary>
+    internal unsafe icu_44.Calendar* Ptr()
+    {
+      return m_pCal;
+    }
+
+    internal unsafe icu_44.Calendar* Ref()
+    {
+      return m_pCal;
+    }
+
+    /// <summary>
+    /// Takes the native pointer as given; subclasses supply an already created calendar.
+    /// </summary>
+    protected unsafe Calendar(icu_44.Calendar* pCal)
+    {
+      m_pCal = pCal;
+    }
+
+    /// <summary>
+    /// Standard dispose pattern; once native state is released, the finalizer has nothing left to
+    /// do.
+    /// </summary>
+    public void Dispose()
+    {
+      Dispose(true);
+      System.GC.SuppressFinalize(this);
+    }
+
+    protected unsafe icu_44.Calendar* m_pCal;
+  }
+}

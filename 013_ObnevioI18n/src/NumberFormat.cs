@@ -1,0 +1,93 @@
+using System;
+
+namespace Obnevio.I18n
+{
+  public partial class NumberFormat : System.ICloneable, System.IDisposable
+  {
+    /// <summary>
+    /// A constant hash is valid, but every NumberFormat lands in the same hash bucket.
+    /// </summary>
+    public override int GetHashCode()
+    {
+      return 0;
+    }
+
+    public unsafe System.Boolean ParseIntegerOnly
+    {
+      get
+      {
+        return (Module1.NumberFormat_IsParseIntegerOnly(m_pNF) != 0);
+      }
+    }
+
+    public unsafe System.Boolean IsGroupingUsed
+    {
+      get
+      {
+        return (Module1.NumberFormat_IsGroupingUsed(m_pNF) != 0);
+      }
+    }
+
+    /// <summary>
+    /// Values come straight from native code with no clamping.
+    /// </summary>
+    public unsafe System.Int32 MaximumIntegerDigits
+    {
+      get
+      {
+        return (Module1.NumberFormat_GetMaximumIntegerDigits(m_pNF));
+      }
+    }
+
+    public unsafe System.Int32 MinimumIntegerDigits
+    {
+      get
+      {
+        return (Module1.NumberFormat_GetMinimumIntegerDigits(m_pNF));
+      }
+    }
+
+    public unsafe System.Int32 MaximumFractionDigits
+    {
+      get
+      {
+        return (Module1.NumberFormat_GetMaximumFractionDigits(m_pNF));
+      }
+    }
+
+    public unsafe System.Int32 MinimumFractionDigits
+    {
+      get
+      {
+        return (Module1.NumberFormat_GetMinimumFractionDigits(m_pNF));
+      }
+    }
+
+    public unsafe System.String Currency
+    {
+      get
+      {
+        // The currency code is converted from a native null-terminated string; unlike Locale, no
+        // null check is made here.
+        return new System.String(Module1.NumberFormat_GetCurrency(m_pNF));
+      }
+    }
+
+    /// <summary>
+    /// Subclasses pass their own native pointer; this base class keeps it for the shared getters.
+    /// </summary>
+    protected unsafe NumberFormat(
+      icu_44.NumberFormat* pNF)
+    {
+      m_pNF = pNF;
+    }
+
+    public void Dispose()
+    {
+      Dispose(true);
+      System.GC.SuppressFinalize(this);
+    }
+
+    protected unsafe icu_44.NumberFormat* m_pNF;
+  }
+}
