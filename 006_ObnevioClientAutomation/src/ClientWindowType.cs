@@ -245,6 +245,7 @@ namespace Obnevio.ClientAutomation
     Edoc,
     Images,
     ImagesAndText,
+    All,
   };
 
   public enum ScanMode
