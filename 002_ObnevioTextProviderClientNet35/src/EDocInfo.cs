@@ -128,19 +128,17 @@ namespace Obnevio.TextProviderClient.Net35
 
                 if (is64)
                 {
-                    // The arguments are passed in the order (desc, mime), but the constructor's
-                    // parameters are (mime, desc), so the values are stored in swapped fields.
-                    extInfos[outext] = new ExtensionValue(true, desc, mime, EDocInfo.EDocSupportedType.OnlySupport64Bit);
+                    extInfos[outext] = new ExtensionValue(true, mime, desc, EDocInfo.EDocSupportedType.OnlySupport64Bit);
                 }
                 else
                 {
                     if (extInfos.ContainsKey(outext))
                     {
-                        extInfos[outext].Merge32Info(desc, mime);
+                        extInfos[outext].Merge32Info(mime, desc);
                     }
                     else
                     {
-                        extInfos.Add(outext, new ExtensionValue(false, desc, mime, EDocInfo.EDocSupportedType.OnlySupport32Bit));
+                        extInfos.Add(outext, new ExtensionValue(false, mime, desc, EDocInfo.EDocSupportedType.OnlySupport32Bit));
                     }
                 }
 

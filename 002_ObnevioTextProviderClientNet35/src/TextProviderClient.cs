@@ -66,10 +66,7 @@ namespace Obnevio.TextProviderClient.Net35
 
         public IAsyncResult BeginExtractTextFromFile(String srcFile, String destFile)
         {
-            // The flag passed here is true, while the synchronous ExtractTextFromFile passes
-            // false, so the async text and pages methods use the opposite flag from their
-            // synchronous counterparts.
-            var task = tpcImpl.BeginExtractFromFile(srcFile, destFile, true);
+            var task = tpcImpl.BeginExtractFromFile(srcFile, destFile, false);
             return task.Result;
         }
 
@@ -80,7 +77,7 @@ namespace Obnevio.TextProviderClient.Net35
 
         public IAsyncResult BeginExtractPagesFromFile(String srcFile, String destFile)
         {
-            var task = tpcImpl.BeginExtractFromFile(srcFile, destFile, false);
+            var task = tpcImpl.BeginExtractFromFile(srcFile, destFile, true);
             return task.Result;
         }
 
