@@ -1,4 +1,7 @@
 using System;
+using System.ComponentModel;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography.X509Certificates;
 
 namespace Obnevio.HttpClient
 {
@@ -25,6 +28,48 @@ namespace Obnevio.HttpClient
 		private string thumbprint;
 
 		private int keySize;
+
+		/// <summary>
+		/// Reads the certificate of a secure request through WINHTTP_OPTION_SECURITY_CERTIFICATE_STRUCT,
+		/// and its thumbprint from WINHTTP_OPTION_SERVER_CERT_CONTEXT.
+		/// </summary>
+		internal unsafe HttpCertificateInfo(void* hRequest)
+		{
+			WINHTTP_CERTIFICATE_INFO info;
+			uint num = (uint)sizeof(WINHTTP_CERTIFICATE_INFO);
+			if (Module1.WinHttpQueryOption(hRequest, 32u, &info, &num) == 0)
+			{
+				throw new HttpException("Reading the server certificate failed.", new Win32Exception());
+			}
+			this.expiry = DateTime.FromFileTime(info.ftExpiry);
+			this.validFrom = DateTime.FromFileTime(info.ftStart);
+			this.subject = HttpCertificateInfo.TakeString(info.lpszSubjectInfo);
+			this.issuer = HttpCertificateInfo.TakeString(info.lpszIssuerInfo);
+			this.protocolName = HttpCertificateInfo.TakeString(info.lpszProtocolName);
+			this.sigAlgName = HttpCertificateInfo.TakeString(info.lpszSignatureAlgName);
+			this.cryptAlgName = HttpCertificateInfo.TakeString(info.lpszEncryptionAlgName);
+			this.keySize = (int)info.dwKeySize;
+			void* ptr = null;
+			num = (uint)sizeof(void*);
+			if (Module1.WinHttpQueryOption(hRequest, 78u, &ptr, &num) != 0)
+			{
+				using (X509Certificate2 x509Certificate = new X509Certificate2((IntPtr)ptr))
+				{
+					this.thumbprint = x509Certificate.Thumbprint;
+				}
+				Module1.CertFreeCertificateContext(ptr);
+			}
+		}
+
+		/// <summary>
+		/// Copies a string WinHTTP allocated, then frees it (FreeHGlobal is LocalFree).
+		/// </summary>
+		private static string TakeString(IntPtr value)
+		{
+			string result = Marshal.PtrToStringUni(value);
+			Marshal.FreeHGlobal(value);
+			return result;
+		}
 
 		public DateTime ValidFrom
 		{

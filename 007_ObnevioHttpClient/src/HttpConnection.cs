@@ -57,6 +57,10 @@ namespace Obnevio.HttpClient
 			{
 				return this.userAgent;
 			}
+			set
+			{
+				this.userAgent = value;
+			}
 		}
 
 		public string Server
@@ -138,11 +142,18 @@ namespace Obnevio.HttpClient
 			}
 		}
 
+		/// <summary>
+		/// Bounds connecting, sending and receiving of each request; zero keeps the defaults.
+		/// </summary>
 		public TimeSpan Timeout
 		{
 			get
 			{
 				return this.timeout;
+			}
+			set
+			{
+				this.timeout = value;
 			}
 		}
 

@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
+using System.Net;
 using System.Runtime.InteropServices;
 
 namespace Obnevio.HttpClient
@@ -29,6 +32,73 @@ namespace Obnevio.HttpClient
 		private Stream responseStream;
 
 		private unsafe void* hRequest;
+
+		/// <summary>
+		/// Reads the status line and headers of the response that arrived on the request handle.
+		/// Repeated headers are joined with ", ", and missing Content-Length gives -1.
+		/// </summary>
+		internal unsafe HttpResponse(void* hRequest)
+		{
+			this.hRequest = hRequest;
+			uint num = 0u;
+			Module1.WinHttpQueryHeaders(hRequest, 22u, null, null, &num, null);
+			char[] array = new char[num / 2u];
+			fixed (char* ptr = array)
+			{
+				if (Module1.WinHttpQueryHeaders(hRequest, 22u, null, ptr, &num, null) == 0)
+				{
+					throw new HttpException("HTTP receive failed.", new Win32Exception());
+				}
+			}
+			string[] array2 = new string(array, 0, (int)(num / 2u)).Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+			// The status line: "HTTP/1.1 200 OK".
+			string[] array3 = array2[0].Split(new char[] { ' ' }, 3);
+			this.statusCode = (HttpStatusCode)int.Parse(array3[1], CultureInfo.InvariantCulture);
+			this.statusDescription = (array3.Length > 2) ? array3[2] : string.Empty;
+			this.headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+			for (int i = 1; i < array2.Length; i++)
+			{
+				int num2 = array2[i].IndexOf(':');
+				if (num2 <= 0)
+				{
+					continue;
+				}
+				string text = array2[i].Substring(0, num2).Trim();
+				string text2 = array2[i].Substring(num2 + 1).Trim();
+				string text3;
+				this.headers[text] = this.headers.TryGetValue(text, out text3) ? (text3 + ", " + text2) : text2;
+				if (string.Compare(text, "WWW-Authenticate", true) == 0)
+				{
+					// The first scheme the server offers is the preferred one.
+					HttpAuthenticationScheme scheme = HttpAuthenticationScheme.None;
+					if (text2.StartsWith("Basic", StringComparison.OrdinalIgnoreCase))
+					{
+						scheme = HttpAuthenticationScheme.Basic;
+					}
+					else if (text2.StartsWith("Negotiate", StringComparison.OrdinalIgnoreCase))
+					{
+						scheme = HttpAuthenticationScheme.Negotiate;
+					}
+					if (this.preferredAuthScheme == HttpAuthenticationScheme.None)
+					{
+						this.preferredAuthScheme = scheme;
+					}
+					this.supportedAuthSchemes |= scheme;
+				}
+			}
+			string s;
+			this.contentLength = -1L;
+			if (this.headers.TryGetValue("Content-Length", out s))
+			{
+				this.contentLength = long.Parse(s, CultureInfo.InvariantCulture);
+			}
+			this.headers.TryGetValue("Content-Encoding", out this.contentEncoding);
+			this.headers.TryGetValue("Server", out this.server);
+			if (this.headers.TryGetValue("Last-Modified", out s))
+			{
+				DateTime.TryParseExact(s, "r", CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out this.lastModified);
+			}
+		}
 
 		public string ContentEncoding
 		{
