@@ -426,8 +426,8 @@ namespace Obnevio.RepositoryAccess
                                 return parsed.Double;
                             case I18nType.Int64:
                                 return parsed.Int64;
-                            // I18nType.Long maps to a 32-bit int result, and Int64 maps to long.
-                            case I18nType.Long:
+                            // I18nType.Int32 maps to a 32-bit int result, and Int64 maps to long.
+                            case I18nType.Int32:
                                 return parsed.Int32;
                             default:
                                 throw new NotSupportedException("strVal");

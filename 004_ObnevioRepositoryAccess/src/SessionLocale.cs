@@ -464,7 +464,7 @@ namespace Obnevio.RepositoryAccess
         request.Method = "GET";
         using (HttpResponse response = this.Session.SendRequest(request))
         {
-          if (response.StatusCode != HttpStatus.HTTP_OK)
+          if (response.StatusCode != System.Net.HttpStatusCode.OK)
           {
             throw ProtocolUtil.DecodeError(response);
           }
@@ -523,7 +523,7 @@ namespace Obnevio.RepositoryAccess
         writer.Close();
         using (HttpResponse response = this.Session.SendRequest(request))
         {
-          if (response.StatusCode != HttpStatus.HTTP_OK)
+          if (response.StatusCode != System.Net.HttpStatusCode.OK)
           {
             throw ProtocolUtil.DecodeError(response);
           }
@@ -711,11 +711,11 @@ namespace Obnevio.RepositoryAccess
               throw new NotSupportedException("strVal");
             switch (numericValue.Type)
             {
-              case ICU.I18nType.DOUBLE:
+              case ICU.I18nType.Double:
                 return numericValue.Double;
-              case ICU.I18nType.INT64:
+              case ICU.I18nType.Int64:
                 return numericValue.Int64;
-              case ICU.I18nType.INT32:
+              case ICU.I18nType.Int32:
                 return numericValue.Int32;
               default:
                 throw new NotSupportedException("strVal");
@@ -968,7 +968,7 @@ namespace Obnevio.RepositoryAccess
           numberFormat = ICU.NumberFormat.CreateInstance(this.ObnevioLocale);
           decimalFormat = numberFormat as ICU.DecimalFormat;
           if (decimalFormat != null)
-            decimalFormat.RoundingMode = ICU.RoundingMode.ROUND_HALF_UP;
+            decimalFormat.RoundingMode = ICU.RoundingMode.HalfUp;
           break;
         case LocaleFormat.Scientific:
           numberFormat = ICU.NumberFormat.CreateScientificInstance(this.ObnevioLocale);
@@ -977,7 +977,7 @@ namespace Obnevio.RepositoryAccess
           numberFormat = ICU.NumberFormat.CreatePercentInstance(this.ObnevioLocale);
           decimalFormat = numberFormat as ICU.DecimalFormat;
           if (decimalFormat != null)
-            decimalFormat.RoundingMode = ICU.RoundingMode.ROUND_HALF_UP;
+            decimalFormat.RoundingMode = ICU.RoundingMode.HalfUp;
           break;
         case LocaleFormat.Currency:
           numberFormat = ICU.NumberFormat.CreateCurrencyInstance(this.ObnevioLocale);
@@ -1001,7 +1001,7 @@ namespace Obnevio.RepositoryAccess
       // none, but the setter and FromXml can store null.
       if (currency.Length != 0)
         format.Currency = currency;
-      format.RoundingMode = ICU.RoundingMode.ROUND_HALF_UP;
+      format.RoundingMode = ICU.RoundingMode.HalfUp;
       return format;
     }
 

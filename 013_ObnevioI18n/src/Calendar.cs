@@ -209,6 +209,10 @@ namespace Obnevio.I18n
 
     public unsafe System.Int32 HourOfDay
     {
+      get
+      {
+        return Get(UCalendarDateFields.UCAL_HOUR_OF_DAY);
+      }
       set
       {
         Module1.Calendar_Set(m_pCal, UCalendarDateFields.UCAL_HOUR_OF_DAY, (System.Int32)value);
@@ -217,6 +221,10 @@ namespace Obnevio.I18n
 
     public unsafe System.Int32 Minute
     {
+      get
+      {
+        return Get(UCalendarDateFields.UCAL_MINUTE);
+      }
       set
       {
         Module1.Calendar_Set(m_pCal, UCalendarDateFields.UCAL_MINUTE, (System.Int32)value);
@@ -225,6 +233,10 @@ namespace Obnevio.I18n
 
     public unsafe System.Int32 Second
     {
+      get
+      {
+        return Get(UCalendarDateFields.UCAL_SECOND);
+      }
       set
       {
         Module1.Calendar_Set(m_pCal, UCalendarDateFields.UCAL_SECOND, (System.Int32)value);

@@ -53,6 +53,10 @@ namespace Obnevio.I18n
       {
         return (Module1.NumberFormat_GetMaximumFractionDigits(m_pNF));
       }
+      set
+      {
+        Module1.NumberFormat_SetMaximumFractionDigits(m_pNF, value);
+      }
     }
 
     public unsafe System.Int32 MinimumFractionDigits
@@ -70,6 +74,16 @@ namespace Obnevio.I18n
         // The currency code is converted from a native null-terminated string; unlike Locale, no
         // null check is made here.
         return new System.String(Module1.NumberFormat_GetCurrency(m_pNF));
+      }
+      set
+      {
+        // An ISO 4217 code such as "EUR".
+        UErrorCode ec;
+        Module1.NumberFormat_SetCurrency(m_pNF, value, out ec);
+        if (ec > UErrorCode.U_ZERO_ERROR)
+        {
+          Module1.ThrowForErrorCode(ec);
+        }
       }
     }
 

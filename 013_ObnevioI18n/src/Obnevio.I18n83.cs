@@ -223,6 +223,24 @@ namespace Obnevio.I18n
     }
     public class SimpleDateFormat : DateFormat
     {
+        /// <summary>
+        /// A format for a pattern such as "yyyy-MM-dd HH:mm" with the locale's names and symbols.
+        /// </summary>
+        public unsafe SimpleDateFormat(string pattern, Locale locale)
+        {
+            if (locale == null)
+            {
+                throw new System.ArgumentNullException("locale");
+            }
+
+            UErrorCode ec;
+            m_pSDF = Module1.SimpleDateFormat_Create(pattern, locale.Ref(), out ec);
+            if (ec > UErrorCode.U_ZERO_ERROR)
+            {
+                Module1.ThrowForErrorCode(ec);
+            }
+            m_pDF = Module1.SimpleDateFormat_AsDateFormat(m_pSDF);
+        }
         unsafe icu_44.SimpleDateFormat* m_pSDF;
     }
 }
