@@ -31,7 +31,16 @@ namespace Obnevio.Imaging
         TiffLzw = 3, 
         FaxGroup4 = 2, 
         FaxGroup3 = 1, 
-        Unknown = 0
+        Unknown = 0,
+        // The names ObnevioDocumentServices gives the same codecs: Tiff4 and Tiff5 are the bitonal
+        // and the JPEG pages the server takes in TIFF.
+        Tiff = FaxGroup4,
+        Tiff4 = FaxGroup4,
+        Tiff5 = Jpeg,
+        CciTtFax4 = FaxGroup4,
+        CcittT32d = FaxGroup3,
+        LzwTt = TiffLzw,
+        Flate = TiffFlate
     }
     
     public enum LfiContainerFormat
@@ -45,7 +54,12 @@ namespace Obnevio.Imaging
         Bmp = 3, 
         Jpeg = 2, 
         Tiff = 1, 
-        Unknown = 0
+        Unknown = 0,
+        // The names ObnevioDocumentServices gives the same containers; no decoder here reads PDF.
+        FileFormat = Tiff,
+        Jpeg2000 = Jpx,
+        Wdp = JpegXR,
+        Pdf = 10
     }
     
     /// <summary>
@@ -74,6 +88,10 @@ namespace Obnevio.Imaging
     {
         AllowInterpolation = 2, 
         AllowResize = 1, 
-        None = 0
+        None = 0,
+        // The names ObnevioDocumentServices gives the same options.
+        ExpandCanvas = AllowResize,
+        Resize = AllowResize,
+        DoNotExpandCanvas = None
     }
 }

@@ -9,6 +9,8 @@ using System.Runtime.Serialization;
 using System.Security;
 using System.Threading;
 using System.Windows;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
 
 namespace Obnevio.Imaging
 {
@@ -55,6 +57,16 @@ namespace Obnevio.Imaging
         }
 
         #endregion Private methods
+
+        /// <summary>
+        /// Copies sourceRect of source, which must lie within the source.
+        /// </summary>
+        public LfiCroppedBitmap(LfiBitmapSource source, Int32Rect sourceRect)
+        {
+            if (null == source) { throw new ArgumentNullException("source"); }
+
+            SetSource(Snapshot(new CroppedBitmap(source.m_source, sourceRect), source.DpiX, source.DpiY));
+        }
     }
 
     public partial class LfiFlippedBitmap : LfiBitmapSource
@@ -129,6 +141,35 @@ namespace Obnevio.Imaging
         }
 
         #endregion Private methods
+
+        /// <summary>
+        /// Converts source to destinationFormat; an indexed format gets a palette made from the
+        /// source's colours, or the source's own palette when the format does not change.
+        /// </summary>
+        public LfiFormatConvertedBitmap(LfiBitmapSource source, PixelFormat destinationFormat)
+        {
+            if (null == source) { throw new ArgumentNullException("source"); }
+
+            SetSource(Snapshot(ConvertFormat(source.m_source, destinationFormat, null), source.DpiX, source.DpiY));
+        }
+
+        /// <summary>
+        /// Converts as above, with the pixels of transparentColor made fully transparent first.
+        /// </summary>
+        public LfiFormatConvertedBitmap(LfiBitmapSource source, PixelFormat destinationFormat, Color transparentColor)
+        {
+            if (null == source) { throw new ArgumentNullException("source"); }
+
+            int stride;
+            byte[] pixels = GetPixels(ConvertFormat(source.m_source, PixelFormats.Bgra32, null), out stride);
+            for (int i = 0; i < pixels.Length; i += 4)
+            {
+                if (pixels[i] == transparentColor.B && pixels[i + 1] == transparentColor.G && pixels[i + 2] == transparentColor.R)
+                    pixels[i + 3] = 0;
+            }
+            BitmapSource keyed = BitmapSource.Create(source.PixelWidth, source.PixelHeight, source.DpiX, source.DpiY, PixelFormats.Bgra32, null, pixels, stride);
+            SetSource(Snapshot(ConvertFormat(keyed, destinationFormat, null), source.DpiX, source.DpiY));
+        }
     }
 
     public class LfiGrayscaleThresholdBitmap : LfiBitmapSource
@@ -206,6 +247,33 @@ namespace Obnevio.Imaging
                 {
                     throw new ArgumentOutOfRangeException("value", "Quality must be in the range 0-100.");
                 }
+            }
+        }
+
+        /// <summary>
+        /// Converts frame frameIndex of the image in source into the given format and codec and
+        /// writes it to destination. With Append set, a TIFF page is added to the TIFF file that
+        /// destination already holds.
+        /// </summary>
+        public void ConvertFile(Stream source, Int32 frameIndex, Stream destination, LfiContainerFormat format, LfiBitmapCodec codec)
+        {
+            LfWicFileFormat fileFormat = TranslateFileFormat(format, codec);
+            using (LfiWriteableBitmap bitmap = new LfiWriteableBitmap(source, frameIndex))
+            {
+                LfiBitmapEncoder.Write(destination, new LfWicFileFormat[] { fileFormat }, new LfiBitmapSource[] { bitmap }, m_quality, m_append);
+            }
+        }
+
+        /// <summary>
+        /// Converts as above from one file to another. An existing destination is replaced only when
+        /// Overwrite is set, and added to when Append is set.
+        /// </summary>
+        public void ConvertFile(String source, Int32 frameIndex, String destination, LfiContainerFormat format, LfiBitmapCodec codec)
+        {
+            using (FileStream input = File.OpenRead(source))
+            using (FileStream output = LfiBitmapEncoder.OpenFile(destination, m_overwrite, m_append))
+            {
+                ConvertFile(input, frameIndex, output, format, codec);
             }
         }
 
@@ -365,6 +433,18 @@ namespace Obnevio.Imaging
         }
 
         #endregion Private methods
+
+        /// <summary>
+        /// Turns source by angle degrees clockwise about its centre. AllowResize grows the canvas to
+        /// hold the whole turned image; without it the canvas keeps the source's size and the
+        /// corners are cut off.
+        /// </summary>
+        public LfiRotatedBitmap(LfiBitmapSource source, double angle, LfiRotationOptions options)
+        {
+            if (null == source) { throw new ArgumentNullException("source"); }
+
+            Turn(source, 1, 1, angle, (options & LfiRotationOptions.AllowResize) != 0, (options & LfiRotationOptions.AllowInterpolation) != 0);
+        }
     }
 }
 

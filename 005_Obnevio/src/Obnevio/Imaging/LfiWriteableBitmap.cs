@@ -58,6 +58,7 @@ namespace Obnevio.Imaging
         public new BitmapPalette Palette
         {
             get { return base.Palette; }
+            set { SetPalette(value); }
         }
 
         /// <summary>
@@ -193,6 +194,8 @@ namespace Obnevio.Imaging
             m_locks = --locks;
             if (locks == 0)
             {
+                m_writeable.AddDirtyRect(new Int32Rect(0, 0, m_width, m_height));
+                m_writeable.Unlock();
                 m_pBMLock.Release();
                 m_buffer = IntPtr.Zero;
                 m_cbBuffer = 0;
