@@ -5,7 +5,6 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Drawing;
 using LFSO92Lib;
-using DocProc92;
 using PdfExporter92.Util;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
@@ -56,7 +55,7 @@ namespace PdfExporter92
         /// <param name="end"></param>
         static private void DrawEnd(PdfContentByte cb, Line_Ending style, float thickness, Point from, Point end)
         {
-            if (style == Line_Ending.LE_NONE)
+            if (style == Line_Ending.LFSO_LEND_NONE)
             {
                 return;
             }
@@ -76,7 +75,7 @@ namespace PdfExporter92
 
             switch (style)
             {
-                case Line_Ending.LE_DIAMOND:
+                case Line_Ending.LFSO_LEND_DIAMOND:
                     {
                         points = new PointF[]{
 							new PointF( end.X + pw + ph,   end.Y + (ph - pw)           ),
@@ -89,7 +88,7 @@ namespace PdfExporter92
                         break;
                     }
 
-                case Line_Ending.LE_SQUARE:
+                case Line_Ending.LFSO_LEND_SQUARE:
                     {
                         points = new PointF[]{
 							new PointF( end.X + ph, end.Y - pw ),
@@ -101,7 +100,7 @@ namespace PdfExporter92
                         break;
                     }
 
-                case Line_Ending.LE_CIRCLE:
+                case Line_Ending.LFSO_LEND_ROUND:
                     {
                         // r is computed but not used; the circle is sized by perpLen directly.
                         float r = ((float)Math.Sqrt(pw * pw + ph * ph));
@@ -118,7 +117,7 @@ namespace PdfExporter92
                         break;
                     }
 
-                case Line_Ending.LE_CLOSED_ARROW:
+                case Line_Ending.LFSO_LEND_CLOSED_ARROW:
                     {
                         // 1.732 is about sqrt(3), which sets the arrow spread. Offsets are
                         // truncated to int, so the tips snap to whole units.
@@ -140,7 +139,7 @@ namespace PdfExporter92
 
                         break;
                     }
-                case Line_Ending.LE_CLOSED_ARROW_180:
+                case Line_Ending.LFSO_LEND_REVERSED_CLOSED_ARROW:
                     {
                         float aWidth = (float)1.732;
 
@@ -160,7 +159,7 @@ namespace PdfExporter92
                         DrawAndFillPolygon(cb, points);
                         break;
                     }
-                case Line_Ending.LE_BUTT:
+                case Line_Ending.LFSO_LEND_BUTT:
                     {
                         DrawLine(cb,
                             new PointF(end.X + pw, end.Y - ph),
@@ -168,7 +167,7 @@ namespace PdfExporter92
 
                         break;
                     }
-                case Line_Ending.LE_OPEN_ARROW_180:
+                case Line_Ending.LFSO_LEND_REVERSED_CIRCLE:
                     {
                         float aWidth = 1.732F;
 
@@ -189,7 +188,7 @@ namespace PdfExporter92
 
                         break;
                     }
-                case Line_Ending.LE_SLASH:
+                case Line_Ending.LFSO_LEND_SLASH:
                     {
                         // 0.866 and 0.5 are cos and sin of 30 degrees, which tilts the slash. The
                         // second point mirrors e1 through end, so the slash is centred on the
@@ -203,7 +202,7 @@ namespace PdfExporter92
                             new PointF(2 * end.X - e1x, 2 * end.Y - e1y));
                         break;
                     }
-                case Line_Ending.LE_OPEN_ARROW:
+                case Line_Ending.LFSO_LEND_OPEN_ARROW:
                     {
                         float aWidth = 1.732F;
 
@@ -552,9 +551,8 @@ namespace PdfExporter92
 
             PdfContentByte cb = new PdfContentByte(this.writer);
             // The color is packed with red in the low byte. Example: 0x0000FF is pure red.
-            cb.SetRGBColorFill(color & 0xFF, (color>>8) & 0xFF, (color >> 16) & 0xFF);
+            cb.SetRgbColorFill(color & 0xFF, (color>>8) & 0xFF, (color >> 16) & 0xFF);
             cb.SetFontAndSize(font, textsize);
-            cb.FormatText(text);
 
             // The content-byte text becomes the DA string; the caller treats null as no usable
             // font.
@@ -591,7 +589,7 @@ namespace PdfExporter92
 
 				PdfAnnotation result = new PdfAnnotation(writer, rect);
 				result.Flags = PdfAnnotation.FLAGS_PRINT;
-				result.Put(PdfName.SUBTYPE, new PdfName("FreeText"));
+				result.Put(PdfName.Subtype, new PdfName("FreeText"));
 
 				LfAnnotationPropertyMap map = new LfAnnotationPropertyMap(
 					result, annot, PDFAConformance);
@@ -605,10 +603,10 @@ namespace PdfExporter92
                     if (settings != null)
                     {
                         // DefaultAppearance
-                        result.Put(PdfName.DA, new PdfString(settings));
+                        result.Put(PdfName.Da, new PdfString(settings));
 
                         // Contents
-                        result.Put(PdfName.CONTENTS, new PdfString(annot.Text, PdfObject.TEXT_UNICODE));
+                        result.Put(PdfName.Contents, new PdfString(annot.Text, PdfObject.TEXT_UNICODE));
                     }
                 }
 				
@@ -634,7 +632,7 @@ namespace PdfExporter92
 
 				PdfAnnotation result = new PdfAnnotation(writer, rect);
 				result.Flags = PdfAnnotation.FLAGS_PRINT;
-				result.Put(PdfName.SUBTYPE, new PdfName("FreeText"));
+				result.Put(PdfName.Subtype, new PdfName("FreeText"));
 
                 LfAnnotationPropertyMap map = new LfAnnotationPropertyMap(
                     result, annot, PDFAConformance);
@@ -648,10 +646,10 @@ namespace PdfExporter92
                     if (settings != null)
                     {
                         // DefaultAppearance
-                        result.Put(PdfName.DA, new PdfString(settings));
+                        result.Put(PdfName.Da, new PdfString(settings));
 
                         // Contents
-                        result.Put(PdfName.CONTENTS, new PdfString(annot.Text, PdfObject.TEXT_UNICODE));
+                        result.Put(PdfName.Contents, new PdfString(annot.Text, PdfObject.TEXT_UNICODE));
                     }
                 }
 				
@@ -679,7 +677,7 @@ namespace PdfExporter92
                 PdfAnnotation result = null;
                 switch (annot.BoxStyle)
                 {
-                    case Box_Style.BS_ELLIPSE:
+                    case Box_Style.LFSO_BSTYLE_ELLIPSE:
                         result = PdfAnnotation.CreateSquareCircle(writer, rect, annot.Comment, false);
                         break;
                     default:
@@ -911,7 +909,7 @@ namespace PdfExporter92
                     }
 
                     // For filled polygons, make sure that the final point equals the start
-                    if (annot.FillStyle != Fill_Style.FS_NO_FILL && pointCount != 0 &&
+                    if (annot.FillStyle != Fill_Style.LFSO_FSTYLE_NONE && pointCount != 0 &&
                         !points[0].Equals(points[points.Count - 1]))
                     {
                         points.Add(points[0]);
@@ -956,7 +954,7 @@ namespace PdfExporter92
 
                     PdfName polyname = new PdfName(bb.ToByteArray());
 
-                    result.Put(PdfName.SUBTYPE, polyname);
+                    result.Put(PdfName.Subtype, polyname);
 					result.Put(new PdfName("Vertices"), vector);
 
                     LfAnnotationPropertyMap map = new LfAnnotationPropertyMap(
@@ -1014,8 +1012,8 @@ namespace PdfExporter92
                     PdfAnnotation result = new PdfAnnotation(writer, rect);
                     result.Flags = PdfAnnotation.FLAGS_PRINT;
 
-                    result.Put(PdfName.SUBTYPE, PdfName.INK);
-                    result.Put(PdfName.INKLIST, vector);
+                    result.Put(PdfName.Subtype, PdfName.Ink);
+                    result.Put(PdfName.Inklist, vector);
 
                     LfAnnotationPropertyMap map = new LfAnnotationPropertyMap(
                         result, annot, PDFAConformance);
@@ -1239,16 +1237,16 @@ namespace PdfExporter92
             {
                 // Unknown directions fall through to left-to-right ordering.
                 default:
-                case Direction.WDIRECTION_LEFT_TO_RIGHT:
+                case Direction.LFSO_DIRECTION_0:
                     rot += 0;
                     break;
-                case Direction.WDIRECTION_RIGHT_TO_LEFT:
+                case Direction.LFSO_DIRECTION_180:
                     rot += 180;
                     break;
-                case Direction.WDIRECTION_TOP_TO_BOTTOM:
+                case Direction.LFSO_DIRECTION_90:
                     rot += 90;
                     break;
-                case Direction.WDIRECTION_BOTTOM_TO_TOP:
+                case Direction.LFSO_DIRECTION_270:
                     rot += 270;
                     break;
             }
@@ -1365,7 +1363,7 @@ namespace PdfExporter92
         static private PdfAnnotation MakeStamp(PdfWriter writer,
             ILFStampAnnotation stamp, LfCoordinates coords, Rotation_Amount imgrotation, bool pdfa)
         {
-            Image img = Image.GetInstance(StampMaker.GetImage(stamp, pdfa), System.Drawing.Imaging.ImageFormat.Png);
+            Image img = GetInstance(StampMaker.GetImage(stamp, pdfa), System.Drawing.Imaging.ImageFormat.Png);
             // Soft masks are turned off in PDF/A mode.
             if (pdfa)
             {
@@ -1422,10 +1420,10 @@ namespace PdfExporter92
                 System.Guid.NewGuid().ToString());
             // Locked, so viewers do not let the stamp be moved or resized.
             annot.Flags = PdfAnnotation.FLAGS_PRINT | PdfAnnotation.FLAGS_LOCKED;
-            annot.SetAppearance(PdfAnnotation.APPEARANCE_NORMAL, rotator);
+            annot.SetAppearance(PdfAnnotation.AppearanceNormal, rotator);
 
 			// Rotate records the same angle that the appearance matrix applies.
-			annot.Put(PdfName.ROTATE, new PdfNumber(computedRot));
+			annot.Put(PdfName.Rotate, new PdfNumber(computedRot));
 
             return annot;
         }
@@ -1446,7 +1444,7 @@ namespace PdfExporter92
             if (annot.Type == Annotation_Type.ANNOTATION_TYPE_BITMAP)
             {
 				ILFBitmapAnnotation bmp = (ILFBitmapAnnotation)annot;
-                img = Image.GetInstance(StampMaker.GetImage(bmp), System.Drawing.Imaging.ImageFormat.Png);
+                img = GetInstance(StampMaker.GetImage(bmp), System.Drawing.Imaging.ImageFormat.Png);
 
                 coords.TransformToPdf(bmp.Rectangle);
 				annrot = (int)bmp.Rotation;
@@ -1454,7 +1452,7 @@ namespace PdfExporter92
             else if (annot.Type == Annotation_Type.ANNOTATION_TYPE_STAMP)
             {
                 ILFStampAnnotation stamp = (ILFStampAnnotation)annot;
-                img = Image.GetInstance(StampMaker.GetImage(stamp, pdfa), System.Drawing.Imaging.ImageFormat.Png);
+                img = GetInstance(StampMaker.GetImage(stamp, pdfa), System.Drawing.Imaging.ImageFormat.Png);
                 coords.TransformToPdf(stamp.Rectangle);
 				annrot = (int)stamp.Rotation;
 			}
@@ -1465,13 +1463,13 @@ namespace PdfExporter92
 			// unrotated.
 			switch ((Rotation_Amount)(((int)imgrotation + annrot+360)%360))
 			{
-				case Rotation_Amount.RA_RIGHT:
+				case Rotation_Amount.Rot_90:
 					img.RotationDegrees = 270;
 					break;
-				case Rotation_Amount.RA_UPSIDEDOWN:
+				case Rotation_Amount.Rot_180:
 					img.RotationDegrees = 180;
 					break;
-				case Rotation_Amount.RA_LEFT:
+				case Rotation_Amount.Rot_270:
 					img.RotationDegrees = 90;
 					break;
 			}
@@ -1490,7 +1488,7 @@ namespace PdfExporter92
 		static private PdfAnnotation MakeBitmap(PdfWriter writer,
 			ILFBitmapAnnotation bmp, LfCoordinates coords, Rotation_Amount imgrotation, bool pdfa)
         {
-            Image img = Image.GetInstance(StampMaker.GetImage(bmp), System.Drawing.Imaging.ImageFormat.Png);
+            Image img = GetInstance(StampMaker.GetImage(bmp), System.Drawing.Imaging.ImageFormat.Png);
             Rectangle rect = coords.TransformToPdf(bmp.Rectangle);
 
             // Same combined rotation as in MakeStamp, kept in 0..359. Example: bitmap rotation 0
@@ -1519,11 +1517,24 @@ namespace PdfExporter92
             PdfAnnotation annot = PdfAnnotation.CreateStamp(writer, rect, bmp.Comment,
                 System.Guid.NewGuid().ToString());
             annot.Flags = PdfAnnotation.FLAGS_PRINT | PdfAnnotation.FLAGS_LOCKED;
-            annot.SetAppearance(PdfAnnotation.APPEARANCE_NORMAL, rotator);
+            annot.SetAppearance(PdfAnnotation.AppearanceNormal, rotator);
 
-			annot.Put(PdfName.ROTATE, new PdfNumber(computedRot));
+			annot.Put(PdfName.Rotate, new PdfNumber(computedRot));
 
             return annot;
+        }
+
+        /// <summary>
+        /// iTextSharp reads an image from its encoded bytes, so the drawing image is saved in the
+        /// given format first.
+        /// </summary>
+        static private Image GetInstance(System.Drawing.Image image, System.Drawing.Imaging.ImageFormat format)
+        {
+            using (MemoryStream ms = new MemoryStream())
+            {
+                image.Save(ms, format);
+                return Image.GetInstance(ms.ToArray());
+            }
         }
 
         /// <summary>

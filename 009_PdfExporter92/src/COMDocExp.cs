@@ -16,6 +16,13 @@ namespace PdfExporter92
     {
         private DocumentExporterClass m_docExp;
 
+        public COMDocExp()
+        {
+            m_docExp = new DocumentExporterClass();
+            // The exporter raises InvalidChecksum for a page image that fails verification.
+            m_docExp.InvalidChecksum += InvalidChecksumCallback;
+        }
+
         List<IWatermarkSpecification> m_watermarks;
         public List<IWatermarkSpecification> Watermarks
         {

@@ -50,7 +50,7 @@ namespace PdfExporter92
                 return;
             }
 
-            string[] ttcNames = BaseFont.EnumerateTTCNames(path);
+            string[] ttcNames = BaseFont.EnumerateTtcNames(path);
             if (null != ttcNames)
             {
                 for (int i = 0; i < ttcNames.Length; i++)

@@ -29,14 +29,14 @@ namespace PdfExporter92
         /// </summary>
         public static LFSO92Lib.Line_Style GetLineStyle(PdfDictionary annotDict)
         {
-            Line_Style lineStyle = Line_Style.Solid;
+            Line_Style lineStyle = Line_Style.LFSO_LSTYLE_SOLID;
             // The S entry is cast to a name. A value of any other type throws here.
             PdfName borderStyleName = (PdfName)annotDict.Get(PdfName.S);
             if (borderStyleName != null)
             {
                 if (borderStyleName.Equals(PdfName.S))
                 {
-                    lineStyle = Line_Style.Solid;
+                    lineStyle = Line_Style.LFSO_LSTYLE_SOLID;
                 }
                 else if (borderStyleName.Equals(PdfName.D))
                 {
@@ -50,7 +50,7 @@ namespace PdfExporter92
                         int si = ((PdfNumber)borderPattern.ArrayList[0]).IntValue;
                         if (si > 0 && si <= 6)
                         {
-                            Line_Style[] arrLineStyle = { Line_Style.Dash, Line_Style.Dot, Line_Style.DashDot, Line_Style.DashDotDot, Line_Style.SingleThick, Line_Style.DoubleThick };
+                            Line_Style[] arrLineStyle = { Line_Style.LFSO_LSTYLE_DASHED, Line_Style.LFSO_LSTYLE_DOTTED, Line_Style.LFSO_LSTYLE_DASH_DOT, Line_Style.LFSO_LSTYLE_DASH_DOT_DOT, Line_Style.LFSO_LSTYLE_NULL, Line_Style.LFSO_LSTYLE_INSIDE_FRAME };
                             lineStyle = arrLineStyle[si - 1];
                         }
 
@@ -64,11 +64,11 @@ namespace PdfExporter92
 
                             if (si == 1)
                             {
-                                lineStyle = Line_Style.LineCloudy;
+                                lineStyle = Line_Style.LFSO_LSTYLE_CLOUD;
                             }
                             else if (si == 2)
                             {
-                                lineStyle = Line_Style.LineThickCloudy;
+                                lineStyle = Line_Style.LFSO_LSTYLE_CLOUD_THIN;
                             }
                         }
                     }

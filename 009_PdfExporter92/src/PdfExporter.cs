@@ -113,30 +113,30 @@ namespace PdfExporter92
             {
                 // PDFXConformance has to be set before doc.Open so that the writer enforces
                 // PDF/A-1b from the first object; otherwise the PDF version is fixed at 1.6.
-                writer.PDFXConformance = PdfWriter.PDFA1B;
+                writer.PdfxConformance = PdfWriter.PDFA1B;
             }
             else
             {
-                writer.PdfVersion = PdfWriter.PDF_VERSION_1_6;
+                writer.PdfVersion = PdfWriter.VERSION_1_6;
             }
             // The output intent is added after Open because AddToBody needs an open writer.
             doc.Open();
 
             if (pdfa)
             {
-                PdfDictionary outi = new PdfDictionary(PdfName.OUTPUTINTENT);
-                outi.Put(PdfName.OUTPUTCONDITIONIDENTIFIER, new PdfString("sRGB IEC61966-2.1"));
-                outi.Put(PdfName.INFO, new PdfString("sRGB IEC61966-2.1"));
-                outi.Put(PdfName.S, PdfName.GTS_PDFA1);
-                ICC_Profile icc = ICC_Profile.GetInstance(Resources.srgb);
-                PdfICCBased dper = new PdfICCBased(icc);
+                PdfDictionary outi = new PdfDictionary(PdfName.Outputintent);
+                outi.Put(PdfName.Outputconditionidentifier, new PdfString("sRGB IEC61966-2.1"));
+                outi.Put(PdfName.Info, new PdfString("sRGB IEC61966-2.1"));
+                outi.Put(PdfName.S, PdfName.GtsPdfa1);
+                IccProfile icc = IccProfile.GetInstance(Resources.srgb);
+                PdfIccBased dper = new PdfIccBased(icc);
                 // The Alternate entry is removed from the ICC stream so the profile dictionary
                 // carries only what the PDF/A output intent needs.
-                dper.Remove(PdfName.ALTERNATE);
-                outi.Put(PdfName.DESTOUTPUTPROFILE, writer.AddToBody(dper).IndirectReference);
+                dper.Remove(PdfName.Alternate);
+                outi.Put(PdfName.Destoutputprofile, writer.AddToBody(dper).IndirectReference);
                 // PDF/A-1b requires an output intent with an embedded ICC profile; sRGB matches
                 // the colour space of the page images.
-                writer.ExtraCatalog.Put(PdfName.OUTPUTINTENTS, new PdfArray(outi));
+                writer.ExtraCatalog.Put(PdfName.Outputintents, new PdfArray(outi));
             }
             return doc;
         }
@@ -234,11 +234,11 @@ namespace PdfExporter92
                     }
                     // Annotations and redaction marks are only considered when the page has at
                     // least one annotation of any type.
-                    if (lfPage.get_AnnotationCount(Annotation_Type.LF_ANNOTATION_TYPE_ALL) > 0)
+                    if (lfPage.get_AnnotationCount(Annotation_Type.ANNOTATION_TYPE_ALL) > 0)
                     {
                         if (layersAnnotations && m_options.AnnotationOption == AnnotationOptions.PDFAnnotation &&
-                            (lfPage.get_AnnotationCount(Annotation_Type.LF_ANNOTATION_TYPE_GENERAL) > 0 ||
-                             lfPage.get_AnnotationCount(Annotation_Type.LF_ANNOTATION_TYPE_HYPERLINK) > 0)
+                            (lfPage.get_AnnotationCount(Annotation_Type.ANNOTATION_TYPE_GENERAL) > 0 ||
+                             lfPage.get_AnnotationCount(Annotation_Type.ANNOTATION_TYPE_HYPERLINK) > 0)
                             )
                         {
                             Annotations annotations = new Annotations(lfPage, writer);
@@ -293,7 +293,7 @@ namespace PdfExporter92
                 }
                 else if (!bCancel && lfPage != null && lfPage.TextSize > 0)
                 {
-                    Rectangle textPageRect = PageSize.LETTER;
+                    Rectangle textPageRect = PageSize.Letter;
                     if (doc == null)
                     {
                         doc = CreateDocument(textPageRect, pdfStream, IsPDFAConformance(m_options.PdfConformance), out writer);
@@ -329,7 +329,7 @@ namespace PdfExporter92
             if (doc == null && !bCancel)
             {
                 // No pages were written, we need to create an empty document
-                doc = CreateDocument(PageSize.LETTER, pdfStream, IsPDFAConformance(m_options.PdfConformance), out writer);
+                doc = CreateDocument(PageSize.Letter, pdfStream, IsPDFAConformance(m_options.PdfConformance), out writer);
                 bAddedBlank = true;
             }
 
@@ -350,11 +350,10 @@ namespace PdfExporter92
             if (bAddedBlank && m_options.CreateBlankImageOnEmptyPDF == true && !bCancel)
             {
                 // Add a blank white image so the empty document still has a page
-                using (System.Drawing.Bitmap bmp = new System.Drawing.Bitmap(1, 1))
                 {
                     // An opened document with no content would have no pages, so a one pixel white
-                    // image gives the empty PDF a single page.
-                    doc.Add(Image.GetInstance(bmp, Color.WHITE));
+                    // image (one RGB pixel, 8 bits a component) gives the empty PDF a single page.
+                    doc.Add(Image.GetInstance(1, 1, 3, 8, new byte[] { 255, 255, 255 }));
                 }
             }
             if (doc != null)
@@ -561,19 +560,19 @@ namespace PdfExporter92
         {
             switch (rotation)
             {
-                case Rotation_Amount.LF_ROT_NONE:
+                case Rotation_Amount.Rot_0:
                 default:
                     img.RotationDegrees = 0;
                     break;
-                case Rotation_Amount.LF_ROT_90:
+                case Rotation_Amount.Rot_90:
                     // The repository's rotation runs the other way from iTextSharp's
                     // counter-clockwise degrees, so 90 and 270 are swapped.
                     img.RotationDegrees = 270;
                     break;
-                case Rotation_Amount.LF_ROT_180:
+                case Rotation_Amount.Rot_180:
                     img.RotationDegrees = 180;
                     break;
-                case Rotation_Amount.LF_ROT_270:
+                case Rotation_Amount.Rot_270:
                     img.RotationDegrees = 90;
                     break;
             }
@@ -649,22 +648,22 @@ namespace PdfExporter92
                 }
                 // 1 bpp PNG is the default; Lossless asks for 24 bpp and PDF/A-1b overrides both,
                 // since the last assignment wins.
-                Document_Format format = Document_Format.Document_Format_PNG_1bpp;
+                Document_Format format = Document_Format.DOCUMENT_FORMAT_TWO_COLOR_PNG;
                 if (m_options.Lossless)
                 {
-                    format = Document_Format.Document_Format_PNG_24bpp;
+                    format = Document_Format.DOCUMENT_FORMAT_PNG;
                 }
                 if (m_options.PdfConformance == PdfConformances.PDFA_1b)
                 {
-                    format = Document_Format.Document_Format_Pdf_Image;
+                    format = Document_Format.DOCUMENT_FORMAT_EMBED_FAVOR_PDFA;
                 }
                 if (bVersion)
                 {
-                    pageData = exp.GetVersionImageData(lfDocVersion, pages, m_parent, pageNum, applyRedactions, applyAnnotations, format, (uint)m_options.BitDepth);
+                    pageData = exp.GetVersionImageData(lfDocVersion, pages, m_parent, pageNum, applyRedactions, applyAnnotations, format, m_options.BitDepth);
                 }
                 else
                 {
-                    pageData = exp.GetImageData(lfDoc, pages, m_parent, pageNum, applyRedactions, applyAnnotations, format, (uint)m_options.BitDepth);
+                    pageData = exp.GetImageData(lfDoc, pages, m_parent, pageNum, applyRedactions, applyAnnotations, format, m_options.BitDepth);
                 }
 
                 // try and create the image object for the iTextSharp library, if it cannot be created,
@@ -676,11 +675,11 @@ namespace PdfExporter92
                 catch (Exception)
                 {
                     List<Document_Format> alternateFormats = new List<Document_Format>();
-                    alternateFormats.Add(Document_Format.Document_Format_PNG_1bpp);
-                    alternateFormats.Add(Document_Format.Document_Format_PNG_24bpp);
-                    alternateFormats.Add(Document_Format.Document_Format_JPEG);
-                    alternateFormats.Add(Document_Format.Document_Format_GIF);
-                    alternateFormats.Add(Document_Format.Document_Format_BMP);
+                    alternateFormats.Add(Document_Format.DOCUMENT_FORMAT_TWO_COLOR_PNG);
+                    alternateFormats.Add(Document_Format.DOCUMENT_FORMAT_PNG);
+                    alternateFormats.Add(Document_Format.DOCUMENT_FORMAT_JPEG);
+                    alternateFormats.Add(Document_Format.DOCUMENT_FORMAT_GIF);
+                    alternateFormats.Add(Document_Format.DOCUMENT_FORMAT_BMP);
 
                     // The fallback tries each format in turn, skipping the one that already
                     // failed, and keeps the first one iTextSharp can read; if all fail, image
@@ -695,11 +694,11 @@ namespace PdfExporter92
                                 pageData = null;
                                 if (bVersion)
                                 {
-                                    pageData = exp.GetVersionImageData(lfDocVersion, pages, m_parent, pageNum, applyRedactions, applyAnnotations, f, (uint)m_options.BitDepth);
+                                    pageData = exp.GetVersionImageData(lfDocVersion, pages, m_parent, pageNum, applyRedactions, applyAnnotations, f, m_options.BitDepth);
                                 }
                                 else
                                 {
-                                    pageData = exp.GetImageData(lfDoc, pages, m_parent, pageNum, applyRedactions, applyAnnotations, f, (uint)m_options.BitDepth);
+                                    pageData = exp.GetImageData(lfDoc, pages, m_parent, pageNum, applyRedactions, applyAnnotations, f, m_options.BitDepth);
                                 }
                                 image = iTextSharp.text.Image.GetInstance(pageData);
                                 break;
@@ -749,20 +748,20 @@ namespace PdfExporter92
                     // LF_GetImageData fails with DocObject, but works for Image link. Not clear if Image::GetInstance failure is due
                     // to some colours in PNG, some issue with File->.NET, or .NET->PDF
                     // In the case of (2), we can workaround by trying again with bmp, tifs. For now, lets try with Palette Colour.
-                    Document_Format eColorType = Document_Format.Document_Format_GIF;
+                    Document_Format eColorType = Document_Format.DOCUMENT_FORMAT_GIF;
                     // A 1 bit image is retried as palette PNG; every other depth is retried as
                     // GIF.
                     if (lfImage.BitsPerPixel == 1)
                     {
-                        eColorType = Document_Format.Document_Format_PNG_P1bpp;
+                        eColorType = Document_Format.DOCUMENT_FORMAT_PNG;
                     }
                     if (bVersion)
                     {
-                        pageData = exp.GetVersionImageData(lfDocVersion, pages, m_parent, pageNum, applyRedactions, applyAnnotations, eColorType, (uint)m_options.BitDepth);
+                        pageData = exp.GetVersionImageData(lfDocVersion, pages, m_parent, pageNum, applyRedactions, applyAnnotations, eColorType, m_options.BitDepth);
                     }
                     else
                     {
-                        pageData = exp.GetImageData(lfDoc, pages, m_parent, pageNum, applyRedactions, applyAnnotations, eColorType, (uint)m_options.BitDepth);
+                        pageData = exp.GetImageData(lfDoc, pages, m_parent, pageNum, applyRedactions, applyAnnotations, eColorType, m_options.BitDepth);
                     }
                     exp.ReleaseComObject();
                     exp = null;
@@ -802,9 +801,9 @@ namespace PdfExporter92
             if (bApplyRedactions)
             {
                 // Annotation indexes are 1-based, up to and including the count.
-                for (int i = 1; i <= page.get_AnnotationCount(Annotation_Type.LF_ANNOTATION_TYPE_ST); i++)
+                for (int i = 1; i <= page.get_AnnotationCount(Annotation_Type.ANNOTATION_TYPE_REDACTION); i++)
                 {
-                    var annotation = (ILFLinkedAnnotation)page.get_Annotation(Annotation_Type.LF_ANNOTATION_TYPE_ST, i);
+                    var annotation = (ILFLinkedAnnotation)page.get_Annotation(Annotation_Type.ANNOTATION_TYPE_REDACTION, i);
                     int indStart = annotation.Start;
                     int indEnd = annotation.End;
                     // Start and End are inclusive character offsets; a redaction with End 0 or
@@ -942,10 +941,7 @@ namespace PdfExporter92
                 fonts.AddFont(new Font(BaseFont.CreateFont(BaseFont.TIMES_ROMAN, "", false), 10f));
                 fonts.AddFont(new Font(BaseFont.CreateFont(BaseFont.ZAPFDINGBATS, "", false), 10f));
 
-                // Asian fonts
-                Assembly asian = Assembly.Load("iTextAsian, Version=1.0.0.0, Culture=neutral, PublicKeyToken=8354ae6d2174ddca");
-                // Add the assembly to the resource search
-                BaseFont.AddToResourceSearch(asian);
+                // Asian fonts (their metrics are built into iTextSharp)
                 // A failure to load any Asian font stops the rest of the Asian fonts from being
                 // added, but the Western fonts remain.
                 try

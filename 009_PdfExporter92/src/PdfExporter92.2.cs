@@ -5,10 +5,8 @@ using System.Runtime.CompilerServices;
 using PdfExporter92.Util;
 
 using iTextSharp.text;
-using iTextSharp.text.io;
 using iTextSharp.text.xml;
 using iTextSharp.text.pdf;
-using iTextSharp.text.api;
 
 using LFSO92Lib;
 using DocumentProcessor92;

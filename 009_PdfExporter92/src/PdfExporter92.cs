@@ -412,7 +412,8 @@ namespace PdfExporter92
 		public PKCS12Signer(Stream keystoreStream, string password)
 		{
 			// The password must not be null, because ToCharArray is called on it.
-			this.m_store = new Pkcs12Store(keystoreStream, password.ToCharArray());
+			this.m_store = new Pkcs12StoreBuilder().Build();
+			this.m_store.Load(keystoreStream, password.ToCharArray());
 		}
 
 		public override void Sign(Stream sourceFile, Stream destinationFile)
@@ -445,7 +446,7 @@ namespace PdfExporter92
 				Certificates[i] = Certificate[i].Certificate;
 			}
 
-			appearance.SetCrypto(SigningSignatureKey, Certificates, null, PdfSignatureAppearance.SELF_SIGNED);
+			appearance.SetCrypto(SigningSignatureKey, Certificates, null, PdfSignatureAppearance.SelfSigned);
 			appearance.Reason = this.SignatureReason;
 			appearance.Location = this.SignatureLocation;
 			// A visible signature field named "sig" is placed on page 1.
@@ -482,7 +483,7 @@ namespace PdfExporter92
 				null,
 				Certificates,
 				null,
-				PdfSignatureAppearance.WINCER_SIGNED);
+				PdfSignatureAppearance.WincerSigned);
 			appearance.Reason = this.SignatureReason;
 			appearance.Location = this.SignatureLocation;
 			appearance.SignDate = DateTime.Now;
@@ -490,9 +491,9 @@ namespace PdfExporter92
 			appearance.Acro6Layers = true;
 			appearance.Render = PdfSignatureAppearance.SignatureRender.NameAndDescription;
 
-			PdfSignature dic = new PdfSignature(PdfName.ADOBE_PPKMS, PdfName.ADBE_PKCS7_SHA1);
+			PdfSignature dic = new PdfSignature(PdfName.AdobePpkms, PdfName.AdbePkcs7Sha1);
 			dic.Date = new PdfDate(appearance.SignDate);
-			dic.Name = PdfPKCS7.GetSubjectFields(Certificates[0]).GetField("CN");
+			dic.Name = PdfPkcs7.GetSubjectFields(Certificates[0]).GetField("CN");
 			if (appearance.Reason != null)
 				dic.Reason = appearance.Reason;
 			if (appearance.Location != null)
@@ -503,8 +504,8 @@ namespace PdfExporter92
 			// brackets, so it needs 4000 × 2 + 2 = 8002 characters of placeholder.
 			int contentEstimated = 4000;
 
-			Hashtable exc = new Hashtable();
-			exc[PdfName.CONTENTS] = contentEstimated * 2 + 2;
+			System.util.NullValueDictionary<PdfName, int> exc = new System.util.NullValueDictionary<PdfName, int>();
+			exc[PdfName.Contents] = contentEstimated * 2 + 2;
 			appearance.PreClose(exc);
 
 			HashAlgorithm sha = new SHA1CryptoServiceProvider();
@@ -532,7 +533,7 @@ namespace PdfExporter92
 			// encoded CMS is longer than 4000 bytes.
 			Array.Copy(pk, 0, outc, 0, pk.Length);
 
-			dic2.Put(PdfName.CONTENTS, new PdfString(outc).SetHexWriting(true));
+			dic2.Put(PdfName.Contents, new PdfString(outc).SetHexWriting(true));
 			appearance.Close(dic2);
 		}
 
@@ -635,9 +636,9 @@ namespace PdfExporter92
 			m_blackouts = new List<ILFLinkedAnnotation>();
 			m_page = page;
 			// Annotation indexes are 1-based, so the loop runs up to and including the count.
-			for(int i = 1; i <= page.get_AnnotationCount(Annotation_Type.Annotation_Redaction); ++i)
+			for(int i = 1; i <= page.get_AnnotationCount(Annotation_Type.ANNOTATION_TYPE_REDACTION); ++i)
 			{
-				ILFLinkedAnnotation blackout = (ILFLinkedAnnotation) page.get_Annotation(Annotation_Type.Annotation_Redaction, i);
+				ILFLinkedAnnotation blackout = (ILFLinkedAnnotation) page.get_Annotation(Annotation_Type.ANNOTATION_TYPE_REDACTION, i);
 				m_blackouts.Add(blackout);
 			}
 

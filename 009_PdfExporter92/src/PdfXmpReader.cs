@@ -27,10 +27,10 @@ namespace PdfExporter92
             originalName = null;
             PdfDictionary cat = reader.Catalog;
             // If the catalog has no /Metadata entry, an empty list and a null name are returned.
-            PRStream stream = (PRStream)PdfReader.GetPdfObject(cat.Get(PdfName.METADATA));
+            PrStream stream = (PrStream)PdfReader.GetPdfObject(cat.Get(PdfName.Metadata));
             if (stream != null)
             {
-                byte[] content = PdfReader.GetStreamBytes((PRStream)PdfReader.GetPdfObject(cat.Get(PdfName.METADATA)));
+                byte[] content = PdfReader.GetStreamBytes((PrStream)PdfReader.GetPdfObject(cat.Get(PdfName.Metadata)));
                 XmlTextReader xmlReader = new XmlTextReader(new MemoryStream(content));
                 // The resolver is cleared so external entities in the embedded XML are never
                 // fetched.

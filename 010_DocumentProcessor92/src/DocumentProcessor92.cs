@@ -97,6 +97,35 @@ namespace DocumentProcessor92 {
         [System.Runtime.InteropServices.DispId(28)]
         [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
         void ClearWatermarks();
+        
+        /// <summary>
+        /// The properties below are the ones PdfExporter92 sets. They come after the members above
+        /// so those keep their slots; their DispIds are numbered on from ClearWatermarks, not taken
+        /// from the type library.
+        /// </summary>
+        [System.Runtime.InteropServices.DispId(29)]
+        Document_Format Format { [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)] get; [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)] set; }
+        
+        [System.Runtime.InteropServices.DispId(30)]
+        bool Annotate { [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)] get; [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)] set; }
+        
+        [System.Runtime.InteropServices.DispId(31)]
+        bool BlackoutRedactions { [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)] get; [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)] set; }
+        
+        [System.Runtime.InteropServices.DispId(32)]
+        int OutputBitDepth { [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)] get; [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)] set; }
+        
+        /// <summary>
+        /// The folder is passed as IDispatch; PdfExporter92 hands in the document's parent folder.
+        /// </summary>
+        [System.Runtime.InteropServices.DispId(33)]
+        object ParentFolder { [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)] [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.IDispatch)] get; [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)] [param: System.Runtime.InteropServices.In()] [param: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.IDispatch)] set; }
+        
+        /// <summary>
+        /// When set, an image whose stored checksum does not match raises InvalidChecksum.
+        /// </summary>
+        [System.Runtime.InteropServices.DispId(34)]
+        bool VerifyImageChecksum { [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)] get; [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)] set; }
     }
     
     /// <summary>

@@ -22,68 +22,68 @@ namespace PdfExporter92.Importing
         /// </summary>
         private static bool debug = true;
 
-        public void AddAnnotationsToPage(ArrayList pageAnnotations, ILFPage page, PdfDictionary pageDict, iTextSharp.text.Image pageImage)
+        public void AddAnnotationsToPage(IList<PdfObject> pageAnnotations, ILFPage page, PdfDictionary pageDict, iTextSharp.text.Image pageImage)
         {
             MultipartAnnotationCollector collector = new MultipartAnnotationCollector();
             // All PDF coordinates are scaled against the page image size with no rotation applied.
-            LfCoordinates lfCoordinates = new LfCoordinates(pageImage, LFSO92Lib.Rotation_Amount.Rotation_Zero, -1, -1);
+            LfCoordinates lfCoordinates = new LfCoordinates(pageImage, LFSO92Lib.Rotation_Amount.Rot_0, -1, -1);
 
             foreach (PdfObject dictObject in pageAnnotations)
             {
                 PdfDictionary annotDict = (PdfDictionary)PdfReader.GetPdfObject(dictObject);
-                PdfObject subtype = annotDict.Get(PdfName.SUBTYPE);
-                PdfArray rect = (PdfArray)annotDict.Get(PdfName.RECT);
+                PdfObject subtype = annotDict.Get(PdfName.Subtype);
+                PdfArray rect = (PdfArray)annotDict.Get(PdfName.Rect);
                 
                 ILFAttachmentAnnotation attach = null;
                 byte[] attachData = null;
 
                 LfAnnotationWrapper wrapper = null;
 
-                if (subtype.Equals(PdfName.TEXT))
+                if (subtype.Equals(PdfName.Text))
                 {
                     // Note: CA = (custom annot?) was the best thing we could come up with
                     //       to distinguish different types of text annotations
                                     
                     if (annotDict.Get(PdfName.CA) == null)
                     {
-                        ILFStickyNote note = (ILFStickyNote)page.AddAnnotation(Annotation_Type.Type_Note);
+                        ILFStickyNote note = (ILFStickyNote)page.AddAnnotation(Annotation_Type.ANNOTATION_TYPE_STICKY_NOTE);
                         wrapper = new LfAnnotationWrapper(note);
                     }
-                    else if (annotDict.Get(PdfName.AP) == null)
+                    else if (annotDict.Get(PdfName.Ap) == null)
                     {
-                        ILFTextboxAnnotation lfA = (ILFTextboxAnnotation)page.AddAnnotation(Annotation_Type.Type_Textbox);
+                        ILFTextboxAnnotation lfA = (ILFTextboxAnnotation)page.AddAnnotation(Annotation_Type.ANNOTATION_TYPE_TEXTBOX);
                         wrapper = new LfAnnotationWrapper(lfA);
                         lfCoordinates.TransformFromPdf(lfA.Rectangle, rect);
                     }
                     else
                     {
-                        ILFCalloutAnnotation lfA = (ILFCalloutAnnotation)page.AddAnnotation(Annotation_Type.Type_Tiff_Callout);
+                        ILFCalloutAnnotation lfA = (ILFCalloutAnnotation)page.AddAnnotation(Annotation_Type.ANNOTATION_TYPE_CALLOUT);
                         wrapper = new LfAnnotationWrapper(lfA);
                         lfCoordinates.TransformFromPdf(lfA.Rectangle, rect);
                     }
                 }
-                else if (subtype.Equals(PdfName.FILEATTACHMENT))
+                else if (subtype.Equals(PdfName.Fileattachment))
                 {
-                    PdfDictionary fs = (PdfDictionary) PdfReader.GetPdfObject(annotDict.Get(PdfName.FS));
+                    PdfDictionary fs = (PdfDictionary) PdfReader.GetPdfObject(annotDict.Get(PdfName.Fs));
                     String fileName = fs.Get(PdfName.F).ToString();
                     PdfDictionary ef = (PdfDictionary)PdfReader.GetPdfObject(fs.Get(PdfName.EF));
-                    PRStream f = (PRStream)PdfReader.GetPdfObject(ef.Get(PdfName.F));
+                    PrStream f = (PrStream)PdfReader.GetPdfObject(ef.Get(PdfName.F));
 
                     attachData = PdfReader.GetStreamBytes(f);
 
-                    attach = (ILFAttachmentAnnotation)page.AddAnnotation(Annotation_Type.Type_Attachment);
+                    attach = (ILFAttachmentAnnotation)page.AddAnnotation(Annotation_Type.ANNOTATION_TYPE_ATTACHMENT);
                     attach.Filename = fileName;
                     wrapper = new LfAnnotationWrapper(attach);
                 }
-                else if (subtype.Equals(PdfName.STAMP))
+                else if (subtype.Equals(PdfName.Stamp))
                 {
                     // The stamp branch expects an appearance stream holding exactly one image.
                     if (!debug)
                     {
-                        PdfDictionary ap = (PdfDictionary)PdfReader.GetPdfObject(annotDict.Get(PdfName.AP));
-                        PRStream n = (PRStream)PdfReader.GetPdfObject(ap.Get(PdfName.N));
-                        PdfDictionary resDict = (PdfDictionary)PdfReader.GetPdfObject(((PdfDictionary) n).Get(PdfName.RESOURCES));
-                        PdfDictionary xobjectDict = (PdfDictionary)PdfReader.GetPdfObject(resDict.Get(PdfName.XOBJECT));
+                        PdfDictionary ap = (PdfDictionary)PdfReader.GetPdfObject(annotDict.Get(PdfName.Ap));
+                        PrStream n = (PrStream)PdfReader.GetPdfObject(ap.Get(PdfName.N));
+                        PdfDictionary resDict = (PdfDictionary)PdfReader.GetPdfObject(((PdfDictionary) n).Get(PdfName.Resources));
+                        PdfDictionary xobjectDict = (PdfDictionary)PdfReader.GetPdfObject(resDict.Get(PdfName.Xobject));
                         byte[] streamBytes = PdfReader.GetStreamBytes(n);
 
                         List<Bitmap> bitmaps = ContentParser.ExtractBitmaps(xobjectDict, streamBytes);
@@ -101,17 +101,17 @@ namespace PdfExporter92.Importing
                         {
                             // find non-white color, and assume that is the color
                             // of the shaded pixels in the bitmap
-                            iTextSharp.text.Color foreground = iTextSharp.text.Color.BLACK;
-                            foreach (iTextSharp.text.Color color in colors)
+                            iTextSharp.text.BaseColor foreground = iTextSharp.text.BaseColor.Black;
+                            foreach (iTextSharp.text.BaseColor color in colors)
                             {
-                                if (!color.Equals(iTextSharp.text.Color.WHITE))
+                                if (!color.Equals(iTextSharp.text.BaseColor.White))
                                 {
                                     foreground = color;
                                     break;
                                 }
                             }
 
-                            ILFStampAnnotation lfA = (ILFStampAnnotation)page.AddAnnotation(Annotation_Type.Type_Tiff_Label);
+                            ILFStampAnnotation lfA = (ILFStampAnnotation)page.AddAnnotation(Annotation_Type.ANNOTATION_TYPE_STAMP);
                             wrapper = new LfAnnotationWrapper(lfA);
                             lfA.Color = (uint)foreground.ToArgb();
 
@@ -122,31 +122,31 @@ namespace PdfExporter92.Importing
                         }
                         else
                         {
-                            ILFBitmapAnnotation lfA = (ILFBitmapAnnotation)page.AddAnnotation(Annotation_Type.Type_Bitmap);
+                            ILFBitmapAnnotation lfA = (ILFBitmapAnnotation)page.AddAnnotation(Annotation_Type.ANNOTATION_TYPE_BITMAP);
                             wrapper = new LfAnnotationWrapper(lfA);
                             byte[] data = bitmaps[0].PixelData;
                             lfA.Bitmap = data;
                         }                     
                     }
                 }
-                else if(subtype.Equals(PdfName.SQUARE) || subtype.Equals(PdfName.CIRCLE))
+                else if(subtype.Equals(PdfName.Square) || subtype.Equals(PdfName.Circle))
                 {
                     // Squares and circles without a border are taken to be highlight pieces. They
                     // are collected here and turned into annotations after the loop.
-                    if (annotDict.Get(PdfName.BORDER) == null)
+                    if (annotDict.Get(PdfName.Border) == null)
                     {
                         collector.AddAnnotation(annotDict);
                         continue;
                     }
 
-                    ILFRectangleAnnotation lfA = (ILFRectangleAnnotation)page.AddAnnotation(Annotation_Type.Type_Rectangle);
+                    ILFRectangleAnnotation lfA = (ILFRectangleAnnotation)page.AddAnnotation(Annotation_Type.ANNOTATION_TYPE_RECTANGLE);
                     wrapper = new LfAnnotationWrapper(lfA);
 
                     lfCoordinates.TransformFromPdf(lfA.Rectangle, rect);
                 }
-                else if (subtype.Equals(PdfName.LINE))
+                else if (subtype.Equals(PdfName.Line))
                 {
-                    ILFLineAnnotation lfA = (ILFLineAnnotation)page.AddAnnotation(Annotation_Type.Type_Line);
+                    ILFLineAnnotation lfA = (ILFLineAnnotation)page.AddAnnotation(Annotation_Type.ANNOTATION_TYPE_LINE);
                     wrapper = new LfAnnotationWrapper(lfA);
 
                     PdfArray lineData = (PdfArray)PdfReader.GetPdfObject(annotDict.Get(PdfName.L));
@@ -161,12 +161,12 @@ namespace PdfExporter92.Importing
 
                     lfCoordinates.TransformFromPdf(lfA.EndPosition, lineData);
                 }
-                else if (subtype.Equals(PdfName.INK))
+                else if (subtype.Equals(PdfName.Ink))
                 {
-                    ILFVectorAnnotation lfA = (ILFVectorAnnotation)page.AddAnnotation(Annotation_Type.Type_Freehand);                    
+                    ILFVectorAnnotation lfA = (ILFVectorAnnotation)page.AddAnnotation(Annotation_Type.ANNOTATION_TYPE_INK);                    
                     wrapper = new LfAnnotationWrapper(lfA);
 
-                    PdfArray points = (PdfArray)PdfReader.GetPdfObject(annotDict.Get(PdfName.INKLIST));
+                    PdfArray points = (PdfArray)PdfReader.GetPdfObject(annotDict.Get(PdfName.Inklist));
 
                     // Each InkList entry is a separate stroke, so a break goes before every stroke
                     // except the first.
@@ -190,28 +190,28 @@ namespace PdfExporter92.Importing
                         }
                     }
                 }
-                else if(subtype.Equals(PdfName.STRIKEOUT))
+                else if(subtype.Equals(PdfName.Strikeout))
                 {
                     // iText doesn't give us the box coordinates like LF so we have to transform these into a set of
                     // rectangles
 
-                    ILFLinkedAnnotation strikeout = (ILFLinkedAnnotation)page.AddAnnotation(Annotation_Type.Type_Strikethru);
+                    ILFLinkedAnnotation strikeout = (ILFLinkedAnnotation)page.AddAnnotation(Annotation_Type.ANNOTATION_TYPE_STRIKEOUT);
                     wrapper = new LfAnnotationWrapper(strikeout);
 
-                    foreach (iTextSharp.text.Rectangle rectangle in Annotations.FromQuadPoints((PdfArray)annotDict.Get(PdfName.QUADPOINTS)))
+                    foreach (iTextSharp.text.Rectangle rectangle in Annotations.FromQuadPoints((PdfArray)annotDict.Get(PdfName.Quadpoints)))
                     {
                         lfCoordinates.TransformFromPdf(strikeout.AddRectangle(), new PdfRectangle(rectangle));
                     }
                 }
-                else if (subtype.Equals(PdfName.UNDERLINE))
+                else if (subtype.Equals(PdfName.Underline))
                 {
                     // iText doesn't give us the box coordinates like LF so we have to transform these into a set of
                     // rectangles
 
-                    ILFLinkedAnnotation underline = (ILFLinkedAnnotation)page.AddAnnotation(Annotation_Type.Type_Underline);
+                    ILFLinkedAnnotation underline = (ILFLinkedAnnotation)page.AddAnnotation(Annotation_Type.ANNOTATION_TYPE_UNDERLINE);
                     wrapper = new LfAnnotationWrapper(underline);
 
-                    foreach (iTextSharp.text.Rectangle rectangle in Annotations.FromQuadPoints((PdfArray)annotDict.Get(PdfName.QUADPOINTS)))
+                    foreach (iTextSharp.text.Rectangle rectangle in Annotations.FromQuadPoints((PdfArray)annotDict.Get(PdfName.Quadpoints)))
                     {
                         lfCoordinates.TransformFromPdf(underline.AddRectangle(), new PdfRectangle(rectangle));
                     }
@@ -266,13 +266,13 @@ namespace PdfExporter92.Importing
                 // this will *probably* be greater then zero always
                 if (list.Count > 0)
                 {
-                    ILFLinkedAnnotation rectangle = (ILFLinkedAnnotation)page.AddAnnotation(Annotation_Type.Type_Highlight);
+                    ILFLinkedAnnotation rectangle = (ILFLinkedAnnotation)page.AddAnnotation(Annotation_Type.ANNOTATION_TYPE_HIGHLIGHT);
 
                     new LfAnnotationPropertyMap(list[0], new LfAnnotationWrapper(rectangle)).PdfToLf(lfCoordinates);
 
                     foreach (PdfDictionary dict in list)
                     {
-                        lfCoordinates.TransformFromPdf(rectangle.AddRectangle(), (PdfArray)dict.Get(PdfName.RECT));
+                        lfCoordinates.TransformFromPdf(rectangle.AddRectangle(), (PdfArray)dict.Get(PdfName.Rect));
                     }
 
                 }

@@ -22,7 +22,7 @@ namespace PdfExporter92.Importing
         public void AppendImages(ILFDocument doc, List<String> imageFiles)
         {
             m_importer.Document = doc;
-            m_importer.PageAction = Import_Page_Action.Page_Append;
+            m_importer.PageAction = Import_Page_Action.IMPORT_PAGE_ACTION_APPEND;
 
             foreach (String file in imageFiles)
             {
@@ -33,7 +33,7 @@ namespace PdfExporter92.Importing
         internal void AppendImage(ILFDocument doc, string tempfile)
         {
             m_importer.Document = doc;
-            m_importer.PageAction = Import_Page_Action.Page_Append;
+            m_importer.PageAction = Import_Page_Action.IMPORT_PAGE_ACTION_APPEND;
             m_importer.ImportImagesFromFile(tempfile);
         }
     }

@@ -33,8 +33,8 @@ namespace PdfExporter92.Importing
 
         public static List<ShownText> ExtractText(PdfReader reader, PdfDictionary pageDict)
         {
-            var contents = (PdfIndirectReference)pageDict.Get(PdfName.CONTENTS);
-            var stream = (PRStream)reader.GetPdfObject(contents.Number);
+            var contents = (PdfIndirectReference)pageDict.Get(PdfName.Contents);
+            var stream = (PrStream)reader.GetPdfObject(contents.Number);
             byte[] streamBytes = PdfReader.GetStreamBytes(stream);
             ContentParser parser = new ContentParser();
             
@@ -43,10 +43,10 @@ namespace PdfExporter92.Importing
 
         public static List<MemoryStream> ExtractBitmapStreams(PdfDictionary pageDict)
         {
-            var prstream = (PRStream)PdfReader.GetPdfObject(pageDict.Get(PdfName.CONTENTS));
+            var prstream = (PrStream)PdfReader.GetPdfObject(pageDict.Get(PdfName.Contents));
             byte[] streamBytes = PdfReader.GetStreamBytes(prstream);
-            var resources = (PdfDictionary)PdfReader.GetPdfObject(pageDict.Get(PdfName.RESOURCES));
-            var xobj = (PdfDictionary)PdfReader.GetPdfObject(resources.Get(PdfName.XOBJECT));
+            var resources = (PdfDictionary)PdfReader.GetPdfObject(pageDict.Get(PdfName.Resources));
+            var xobj = (PdfDictionary)PdfReader.GetPdfObject(resources.Get(PdfName.Xobject));
             return ExtractBitmapStreams(xobj, streamBytes);
 
         }
@@ -71,41 +71,41 @@ namespace PdfExporter92.Importing
                     if (map.TryGetValue(key, out r))
                     {
                         var dict = (PdfDictionary)PdfReader.GetPdfObject(obj);
-                        var subtype = (PdfName)PdfReader.GetPdfObject(dict.Get(PdfName.SUBTYPE));
-                        if (PdfName.IMAGE.Equals(subtype))
+                        var subtype = (PdfName)PdfReader.GetPdfObject(dict.Get(PdfName.Subtype));
+                        if (PdfName.Image.Equals(subtype))
                         {
-                            var filter = (PdfName)dict.Get(PdfName.FILTER);
-                            int height = Int32.Parse(dict.Get(PdfName.HEIGHT).ToString());
-                            int width = Int32.Parse(dict.Get(PdfName.WIDTH).ToString());
+                            var filter = (PdfName)dict.Get(PdfName.Filter);
+                            int height = Int32.Parse(dict.Get(PdfName.Height).ToString());
+                            int width = Int32.Parse(dict.Get(PdfName.Width).ToString());
                             MemoryStream stream = new MemoryStream();
                             int type;
 
-                            if (PdfName.CCITTFAXDECODE.Equals(filter))
+                            if (PdfName.Ccittfaxdecode.Equals(filter))
                             {
                                 // Handling the TIFF files is as complicated as you would imagine.
-                                byte[] inbytes = PdfReader.GetStreamBytesRaw((PRStream)dict);
+                                byte[] inbytes = PdfReader.GetStreamBytesRaw((PrStream)dict);
                                 byte[] bytes = new byte[FaxBufferLength(width, height)];
-                                TIFFFaxDecoder dec = new TIFFFaxDecoder(1, width, height);
+                                TiffFaxDecoder dec = new TiffFaxDecoder(1, width, height);
                                 dec.DecodeT6(bytes, inbytes, 0, height, 0);
                                 type = 1;
 
                                 new Bitmap(width, height, type, bytes).WriteBitmap(r, stream);
                             }
-                            else if (PdfName.DCTDECODE.Equals(filter))
+                            else if (PdfName.Dctdecode.Equals(filter))
                             {
                                 // DCTDecode is a filter for JPEG.  If you try to extract the stream
                                 // data bytes like normal, you just get the JPEG image data with
                                 // no CMYK conversion or indexed colorspace.  As in, the output
                                 // is totally wrong.
-                                byte[] inbytes = PdfReader.GetStreamBytesRaw((PRStream)dict);
+                                byte[] inbytes = PdfReader.GetStreamBytesRaw((PrStream)dict);
                                 type = 8;
 
                                 Tiff.MakeTiffJpeg(dict, inbytes, stream);
                             }
                             else
                             {
-                                byte[] bytes = PdfReader.GetStreamBytes((PRStream)dict);
-                                int depth = Int32.Parse(dict.Get(PdfName.BITSPERCOMPONENT).ToString());
+                                byte[] bytes = PdfReader.GetStreamBytes((PrStream)dict);
+                                int depth = Int32.Parse(dict.Get(PdfName.Bitspercomponent).ToString());
                                 type = depth * 3;
 
                                 new Bitmap(width, height, type, bytes).WriteBitmap(r, stream);
@@ -140,20 +140,20 @@ namespace PdfExporter92.Importing
                     if (map.TryGetValue(key, out r))
                     {
                         var dict = (PdfDictionary)PdfReader.GetPdfObject(obj);
-                        var subtype = (PdfName)PdfReader.GetPdfObject(dict.Get(PdfName.SUBTYPE));
-                        if (PdfName.IMAGE.Equals(subtype))
+                        var subtype = (PdfName)PdfReader.GetPdfObject(dict.Get(PdfName.Subtype));
+                        if (PdfName.Image.Equals(subtype))
                         {
-                            var filter = (PdfName)dict.Get(PdfName.FILTER);
-                            int height = Int32.Parse(dict.Get(PdfName.HEIGHT).ToString());
-                            int width = Int32.Parse(dict.Get(PdfName.WIDTH).ToString());
+                            var filter = (PdfName)dict.Get(PdfName.Filter);
+                            int height = Int32.Parse(dict.Get(PdfName.Height).ToString());
+                            int width = Int32.Parse(dict.Get(PdfName.Width).ToString());
                             int type;
 
-                            if (PdfName.CCITTFAXDECODE.Equals(filter))
+                            if (PdfName.Ccittfaxdecode.Equals(filter))
                             {
                                 // Handling the TIFF files is as complicated as you would imagine.
-                                byte[] inbytes = PdfReader.GetStreamBytesRaw((PRStream)dict);
+                                byte[] inbytes = PdfReader.GetStreamBytesRaw((PrStream)dict);
                                 byte[] bytes = new byte[FaxBufferLength(width, height)];
-                                TIFFFaxDecoder dec = new TIFFFaxDecoder(1, width, height);
+                                TiffFaxDecoder dec = new TiffFaxDecoder(1, width, height);
                                 dec.DecodeT6(bytes, inbytes, 0, height, 0);
                                 type = 1;
 
@@ -161,8 +161,8 @@ namespace PdfExporter92.Importing
                             }
                             else
                             {
-                                byte[] bytes = PdfReader.GetStreamBytes((PRStream)dict);
-                                int depth = Int32.Parse(dict.Get(PdfName.BITSPERCOMPONENT).ToString());
+                                byte[] bytes = PdfReader.GetStreamBytes((PrStream)dict);
+                                int depth = Int32.Parse(dict.Get(PdfName.Bitspercomponent).ToString());
                                 type = depth * 3;   // three color components per pixel
                                 
                                 bitmaps.Add(new Bitmap(width, height, type, bytes));
@@ -192,7 +192,7 @@ namespace PdfExporter92.Importing
             var retval = new List<DrawnImage>();
 
             byte[] content = contentstream;
-            var tok = new PRTokeniser(content);
+            var tok = new PrTokeniser(content);
             var operands = new List<string>();
             var opbuf = new float[6];
             var matrixOp = MODIFY_MATRIX;
@@ -200,7 +200,7 @@ namespace PdfExporter92.Importing
 
             while (tok.NextToken())
             {
-                if (PRTokeniser.TK_OTHER == tok.TokenType)
+                if (PrTokeniser.TK_OTHER == tok.TokenType)
                 {
                     string op = tok.StringValue;
                     if (op == matrixOp)
@@ -233,11 +233,11 @@ namespace PdfExporter92.Importing
         private static Dictionary<PdfName, LfPdfFont> GetFonts(PdfDictionary kid, PdfReader reader)
         {
             var map = new Dictionary<PdfName, LfPdfFont>();
-            var resources = (PdfDictionary)kid.Get(PdfName.RESOURCES);
-            var fonts = (PdfDictionary)PdfReader.GetPdfObject(resources.Get(PdfName.FONT));
+            var resources = (PdfDictionary)kid.Get(PdfName.Resources);
+            var fonts = (PdfDictionary)PdfReader.GetPdfObject(resources.Get(PdfName.Font));
             if (fonts != null)
             {
-                foreach (System.Collections.DictionaryEntry fontEntry in fonts)
+                foreach (var fontEntry in fonts)
                 {
                     var fontName = (PdfName)fontEntry.Key;
                     if (!map.ContainsKey(fontName))
@@ -245,14 +245,14 @@ namespace PdfExporter92.Importing
                         var fontobj = (PdfIndirectReference)fontEntry.Value;
                         var fontDict = (PdfDictionary)reader.GetPdfObject(fontobj.Number);
 
-                        var encoding = (PdfName)fontDict.Get(PdfName.ENCODING);
-                        var toUnicode = (PdfIndirectReference)fontDict.Get(PdfName.TOUNICODE);
+                        var encoding = (PdfName)fontDict.Get(PdfName.Encoding);
+                        var toUnicode = (PdfIndirectReference)fontDict.Get(PdfName.Tounicode);
 
                         CMap map2 = null;
                         if (toUnicode != null)
                         {
                             var streamObj = (PdfStream)reader.GetPdfObject(toUnicode.Number);
-                            byte[] streamBytes = PdfReader.GetStreamBytes((PRStream)streamObj);
+                            byte[] streamBytes = PdfReader.GetStreamBytes((PrStream)streamObj);
                             map2 = new CMap(streamBytes);
                         }
 
@@ -271,7 +271,7 @@ namespace PdfExporter92.Importing
         {
             var retval = new List<ShownText>();            
             byte[] content = contentstream;
-            var tok = new PRTokeniser(content);
+            var tok = new PrTokeniser(content);
             var stack = new Stack<string>();
 
             float size = 0;
@@ -282,7 +282,7 @@ namespace PdfExporter92.Importing
             while (tok.NextToken())
             {
                 // Parse a command and its operands; add words when text is encountered
-                if (PRTokeniser.TK_OTHER == tok.TokenType)
+                if (PrTokeniser.TK_OTHER == tok.TokenType)
                 {
                     string op = tok.StringValue;
                     if (op == SHOW_TEXT)

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using PdfExporter92.MetadataProfile;
 using System.IO;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
@@ -48,8 +47,8 @@ namespace PdfExporter92.Importing
 
                 // Get the actual page images contained in the PDF
                 var catalogDict = reader.Catalog;
-                var pagesDict = (PdfDictionary)PdfReader.GetPdfObject(catalogDict.Get(PdfName.PAGES));
-                var kidArray = (PdfArray)pagesDict.Get(PdfName.KIDS);
+                var pagesDict = (PdfDictionary)PdfReader.GetPdfObject(catalogDict.Get(PdfName.Pages));
+                var kidArray = (PdfArray)pagesDict.Get(PdfName.Kids);
                 for (int howManyPages = 0; howManyPages < reader.NumberOfPages; howManyPages++)
                 {
                     var pageDict = (PdfDictionary)PdfReader.GetPdfObject((PdfObject)kidArray.ArrayList[howManyPages]);
@@ -120,7 +119,7 @@ namespace PdfExporter92.Importing
         // Import the pdf annotations into the Obnevio page
         private static void ImportAnnotations(LFSO92Lib.ILFPage page, PdfDictionary pageDict, Image pageImage)
         {
-            var annotationArray = (PdfArray)PdfReader.GetPdfObject(pageDict.Get(PdfName.ANNOTS));
+            var annotationArray = (PdfArray)PdfReader.GetPdfObject(pageDict.Get(PdfName.Annots));
             var handler = new AnnotationReader();
             if (annotationArray != null)
             {

@@ -79,7 +79,7 @@ namespace PdfExporter92.Util
 				if (red == -1)
 					break;
  
-				Color draw = new Color(red, green, blue);
+				BaseColor draw = new BaseColor(red, green, blue);
  
 				// The Hashtable is used only as a set, so each distinct colour appears once among
 				// the keys.

@@ -44,24 +44,24 @@ namespace PdfExporter92.Util
 				short thickness = 1;
 				switch (lfAnnot.Type)
 				{
-					case Annotation_Type.LffAnnTypeCallout:
+					case Annotation_Type.ANNOTATION_TYPE_CALLOUT:
 						ILFCalloutAnnotation calloutAnnot = (ILFCalloutAnnotation)lfAnnot;
 						thickness = calloutAnnot.Thickness;
 						break;
-					case Annotation_Type.LffAnnTypeEllipse:
-					case Annotation_Type.LffAnnTypeSquiggle:
+					case Annotation_Type.ANNOTATION_TYPE_VECTOR:
+					case Annotation_Type.ANNOTATION_TYPE_INK:
 						ILFVectorAnnotation vectorAnnot = (ILFVectorAnnotation)lfAnnot;
 						thickness = vectorAnnot.Thickness;
 						break;
-					case Annotation_Type.LffAnnTypeLine:
+					case Annotation_Type.ANNOTATION_TYPE_LINE:
 						ILFLineAnnotation lineAnnot = (ILFLineAnnotation)lfAnnot;
 						thickness = lineAnnot.Thickness;
 						break;
-					case Annotation_Type.LffAnnTypeRectangle:
+					case Annotation_Type.ANNOTATION_TYPE_RECTANGLE:
 						ILFRectangleAnnotation rectAnnot = (ILFRectangleAnnotation)lfAnnot;
 						thickness = rectAnnot.Thickness;
 						break;
-					case Annotation_Type.LffAnnTypeTextbox:
+					case Annotation_Type.ANNOTATION_TYPE_TEXTBOX:
 						ILFTextboxAnnotation textboxAnnot = (ILFTextboxAnnotation)lfAnnot;
 						thickness = textboxAnnot.Thickness;
 						break;
@@ -73,37 +73,37 @@ namespace PdfExporter92.Util
 		/// <summary>
 		///  The fill color.
 		/// </summary>
-		public iTextSharp.text.Color FillColor
+		public iTextSharp.text.BaseColor FillColor
 		{
 			get
 			{
 				// BLACK, assuming this is not a page annotation, opacity will be 0
 				if (lfAnnot == null)
-					return iTextSharp.text.Color.BLACK;
+					return iTextSharp.text.BaseColor.Black;
 				
 				// Types not listed keep white.
 				uint lfColor = 0x00ffffff;
 				switch (lfAnnot.Type)
 				{ 
-					case Annotation_Type.LffAnnTypeHyperlink:
-					case Annotation_Type.LffAnnTypeMarker:
+					case Annotation_Type.ANNOTATION_TYPE_HYPERLINK:
+					case Annotation_Type.ANNOTATION_TYPE_HIGHLIGHT:
 						ILFLinkedAnnotation linkedAnnot = (ILFLinkedAnnotation)lfAnnot;
 						lfColor = linkedAnnot.Color;
 						break;
-					case Annotation_Type.LffAnnTypeCallout:
+					case Annotation_Type.ANNOTATION_TYPE_CALLOUT:
 						ILFCalloutAnnotation calloutAnnot = (ILFCalloutAnnotation)lfAnnot;
 						lfColor = calloutAnnot.FillColor;
 						break;
-					case Annotation_Type.LffAnnTypeLine:
+					case Annotation_Type.ANNOTATION_TYPE_LINE:
 						ILFLineAnnotation lineAnnot = (ILFLineAnnotation)lfAnnot;
 						// A line's fill comes from its end colour.
 						lfColor = lineAnnot.EndColor;
 						break;
-					case Annotation_Type.LffAnnTypeRectangle:
+					case Annotation_Type.ANNOTATION_TYPE_RECTANGLE:
 						ILFRectangleAnnotation rectAnnot = (ILFRectangleAnnotation)lfAnnot;
 						lfColor = rectAnnot.FillColor;
 						break;
-					case Annotation_Type.LffAnnTypeTextbox:
+					case Annotation_Type.ANNOTATION_TYPE_TEXTBOX:
 						ILFTextboxAnnotation textboxAnnot = (ILFTextboxAnnotation)lfAnnot;
 						lfColor = textboxAnnot.FillColor;
 						break;
@@ -127,32 +127,32 @@ namespace PdfExporter92.Util
 				int opacity = 100;
 				switch (lfAnnot.Type)
 				{
-					case Annotation_Type.LffAnnTypeBitmap:
+					case Annotation_Type.ANNOTATION_TYPE_BITMAP:
 						ILFBitmapAnnotation bitmapAnnot = (ILFBitmapAnnotation)lfAnnot;
 						opacity = bitmapAnnot.Opacity;
 						break;
-					case Annotation_Type.LffAnnTypeCallout:
+					case Annotation_Type.ANNOTATION_TYPE_CALLOUT:
 						ILFCalloutAnnotation calloutAnnot = (ILFCalloutAnnotation)lfAnnot;
 						opacity = calloutAnnot.Opacity;
 						break;
-					case Annotation_Type.LffAnnTypeEllipse:
-					case Annotation_Type.LffAnnTypeSquiggle:
+					case Annotation_Type.ANNOTATION_TYPE_VECTOR:
+					case Annotation_Type.ANNOTATION_TYPE_INK:
 						ILFVectorAnnotation vectorAnnot = (ILFVectorAnnotation)lfAnnot;
 						opacity = vectorAnnot.Opacity;
 						break;
-					case Annotation_Type.LffAnnTypeLine:
+					case Annotation_Type.ANNOTATION_TYPE_LINE:
 						ILFLineAnnotation lineAnnot = (ILFLineAnnotation)lfAnnot;
 						opacity = lineAnnot.Opacity;
 						break;
-					case Annotation_Type.LffAnnTypeRectangle:
+					case Annotation_Type.ANNOTATION_TYPE_RECTANGLE:
 						ILFRectangleAnnotation rectAnnot = (ILFRectangleAnnotation)lfAnnot;
 						opacity = rectAnnot.Opacity;
 						break;
-					case Annotation_Type.LffAnnTypeStamp:
+					case Annotation_Type.ANNOTATION_TYPE_STAMP:
 						ILFStampAnnotation stampAnnot = (ILFStampAnnotation)lfAnnot;
 						opacity = stampAnnot.Opacity;
 						break;
-					case Annotation_Type.LffAnnTypeTextbox:
+					case Annotation_Type.ANNOTATION_TYPE_TEXTBOX:
 						ILFTextboxAnnotation textboxAnnot = (ILFTextboxAnnotation)lfAnnot;
 						opacity = textboxAnnot.Opacity;
 						break;
@@ -179,56 +179,56 @@ namespace PdfExporter92.Util
 		/// </summary>
 		/// <param name="color"></param>
 		/// <returns></returns>
-		internal static iTextSharp.text.Color LfToColor(uint color)
+		internal static iTextSharp.text.BaseColor LfToColor(uint color)
 		{
 			// The low byte is red, the next byte green and the third byte blue. For example,
 			// 0x0000ff gives pure red and 0xff0000 gives pure blue. The top byte is ignored.
 			uint r = color & 0x00ff;
 			uint g = (color & 0xff00) >> 8;
 			uint b = (color & 0xff0000) >> 16;
-			return new iTextSharp.text.Color((float)r / 255, (float)g / 255, (float)b / 255);
+			return new iTextSharp.text.BaseColor((float)r / 255, (float)g / 255, (float)b / 255);
 		}
  
 		/// <summary>
 		///  The Line's color converted from the annotation line color to the iTextSharp surface line stroke color.
 		/// </summary>
-		public iTextSharp.text.Color LineColor
+		public iTextSharp.text.BaseColor LineColor
 		{
 			get
 			{
 				// BLACK, assuming this is not a page annotation, opacity will be 0
 				if (lfAnnot == null)
-					return iTextSharp.text.Color.BLACK;
+					return iTextSharp.text.BaseColor.Black;
 				
 				// Types not listed keep a white line.
 				uint lfColor = 0x00ffffff;
 				switch (lfAnnot.Type)
 				{
-					case Annotation_Type.LffAnnTypeCallout:
+					case Annotation_Type.ANNOTATION_TYPE_CALLOUT:
 						ILFCalloutAnnotation calloutAnnot = (ILFCalloutAnnotation)lfAnnot;
 						lfColor = calloutAnnot.LineColor;
 						break;
-					case Annotation_Type.LffAnnTypeEllipse:
-					case Annotation_Type.LffAnnTypeSquiggle:
+					case Annotation_Type.ANNOTATION_TYPE_VECTOR:
+					case Annotation_Type.ANNOTATION_TYPE_INK:
 						ILFVectorAnnotation vectorAnnot = (ILFVectorAnnotation)lfAnnot;
 						lfColor = vectorAnnot.Color;
 						break;
-					case Annotation_Type.LffAnnTypeLine:
+					case Annotation_Type.ANNOTATION_TYPE_LINE:
 						ILFLineAnnotation lineAnnot = (ILFLineAnnotation)lfAnnot;
 						lfColor = lineAnnot.Color;
 						break;
-					case Annotation_Type.LffAnnTypeRectangle:
+					case Annotation_Type.ANNOTATION_TYPE_RECTANGLE:
 						ILFRectangleAnnotation rectAnnot = (ILFRectangleAnnotation)lfAnnot;
 						lfColor = rectAnnot.LineColor;
 						break;
-					case Annotation_Type.LffAnnTypeUnderline:
-					case Annotation_Type.LffAnnTypeStrikeout:
+					case Annotation_Type.ANNOTATION_TYPE_UNDERLINE:
+					case Annotation_Type.ANNOTATION_TYPE_STRIKEOUT:
 						// Underline and strikeout take their stroke colour from the linked
 						// annotation's colour.
 						ILFLinkedAnnotation linkAnnot = (ILFLinkedAnnotation)lfAnnot;
 						lfColor = linkAnnot.Color;
 						break;
-					case Annotation_Type.LffAnnTypeTextbox:
+					case Annotation_Type.ANNOTATION_TYPE_TEXTBOX:
 						ILFTextboxAnnotation textAnnot = (ILFTextboxAnnotation)lfAnnot;
 						lfColor = textAnnot.LineColor;
 						break;

@@ -73,8 +73,8 @@ namespace PdfExporter92.Util
         private static PdfName OpenArrow = new PdfName("OpenArrow");
         private static PdfName ClosedArrow = new PdfName("ClosedArrow");
         private static PdfName Butt = new PdfName("Butt");
-        private static PdfName Circle = PdfName.CIRCLE;
-        private static PdfName Square = PdfName.SQUARE;
+        private static PdfName Circle = PdfName.Circle;
+        private static PdfName Square = PdfName.Square;
         private static PdfName OpenReversed = new PdfName("ROpenArrow");
         private static PdfName ClosedReversed = new PdfName("RClosedArrow");
         private static PdfName Slash = new PdfName("Slash");
@@ -136,7 +136,7 @@ namespace PdfExporter92.Util
                 PdfArray barr = new PdfArray();
                 barr.Add(new PdfNumber(0));
                 barr.Add(new PdfNumber(0));
-                m_annotDict.Put(PdfName.BORDER, barr);
+                m_annotDict.Put(PdfName.Border, barr);
             }
             else if (annotType == MyType.RECTANGLE)
             {
@@ -154,7 +154,7 @@ namespace PdfExporter92.Util
                     barr.Add(new PdfNumber(0));
                     barr.Add(new PdfNumber(0));
                 }
-                m_annotDict.Put(PdfName.BORDER, barr);
+                m_annotDict.Put(PdfName.Border, barr);
             }
 
             // Opacity is set as the alpha channel of the color.
@@ -182,7 +182,7 @@ namespace PdfExporter92.Util
                 // BORDER must already hold the two zero radii put in above; the thickness becomes
                 // the third entry, so a type added here but not to the BORDER step above would
                 // throw on a null array.
-                PdfArray barr = (PdfArray)m_annotDict.Get(PdfName.BORDER);
+                PdfArray barr = (PdfArray)m_annotDict.Get(PdfName.Border);
                 barr.Add(new PdfNumber(m_wrapper.Thickness * ThicknessConversion));
             }
 
@@ -191,7 +191,7 @@ namespace PdfExporter92.Util
             {
                 Line_Style lineStyle = m_wrapper.LineStyle;
                 PdfDictionary bsupdict = GetDashDictionary(lineStyle, m_wrapper.Thickness);
-                m_annotDict.Put(PdfName.BS, bsupdict);
+                m_annotDict.Put(PdfName.Bs, bsupdict);
 
                 // Clouds are a special PDF 1.6 "BE" type of annotation.
                 if (lineStyle == Line_Style.LFSO_LSTYLE_CLOUD || lineStyle == Line_Style.LFSO_LSTYLE_CLOUD_THIN)
@@ -242,7 +242,7 @@ namespace PdfExporter92.Util
                     PdfString da = new PdfString(String.Format("{0} {1} {2} rg /helv {3} Tf",
                         ca.ArrayList[0], ca.ArrayList[1], ca.ArrayList[2],
                         m_wrapper.TextSize));
-                    m_annotDict.Put(PdfName.DA, da);
+                    m_annotDict.Put(PdfName.Da, da);
 
                     // On dark fills (lightness 80 or less) the text turns white so it stays
                     // readable; the same color is used in the rich text below.
@@ -253,9 +253,9 @@ namespace PdfExporter92.Util
                     fontSize = m_wrapper.TextSize;
                     da = new PdfString(String.Format("font: Helvetica,sans-serif {0}pt; text-align:left; color:{1}",
                         m_wrapper.TextSize, fontColor));
-                    m_annotDict.Put(PdfName.DS, da);
+                    m_annotDict.Put(PdfName.Ds, da);
 
-                    m_annotDict.Put(PdfName.CONTENTS, new PdfString(m_wrapper.Text, PdfObject.UNICODE_BIG));
+                    m_annotDict.Put(PdfName.Contents, new PdfString(m_wrapper.Text, PdfObject.TEXT_UNICODE));
 
                     // text rotation
                     int rotation = (360 - (int)coords.GetRotationAmount()) % 360;
@@ -266,13 +266,13 @@ namespace PdfExporter92.Util
                         case Direction.LFSO_DIRECTION_270: rotation += 90; break;
                         case Direction.LFSO_DIRECTION_90: rotation += 270; break;
                     }
-                    m_annotDict.Put(PdfName.ROTATE, new PdfNumber(rotation));
+                    m_annotDict.Put(PdfName.Rotate, new PdfNumber(rotation));
                 }
             }
 
             if (annotType == MyType.STICKYNOTE)
             {
-                m_annotDict.Put(PdfName.CONTENTS, new PdfString(m_wrapper.Text, PdfObject.UNICODE_BIG));
+                m_annotDict.Put(PdfName.Contents, new PdfString(m_wrapper.Text, PdfObject.TEXT_UNICODE));
             }
 
             if (annotType == MyType.STICKYNOTE || annotType == MyType.CALLOUT || annotType == MyType.TEXTBOX)
@@ -336,9 +336,9 @@ namespace PdfExporter92.Util
                         "<body xmlns=\"http://www.w3.org/1999/xhtml\" xmlns:xfa=\"http://www.xfa.org/schema/xfa-data/1.0/\" xfa:APIVersion=\"Acrobat:11.0.10\" xfa:spec=\"2.0.2\" "+
                         "style=\"font-size:{0}.0pt;text-align:left;color:{1};font-weight:normal;font-style:normal;font-family:Helvetica,sans-serif;font-stretch:normal\">"+
                         "<p dir=\"rtl\"><span style=\"font-family:Helvetica;text-align:right\">{2}</span></p></body>",
-                        fontSize, fontColor, transformed), PdfObject.UNICODE_BIG);                
+                        fontSize, fontColor, transformed), PdfObject.TEXT_UNICODE);                
 
-                    m_annotDict.Put(PdfName.RC, pdfs);
+                    m_annotDict.Put(PdfName.Rc, pdfs);
                 }
             }
 
@@ -445,7 +445,7 @@ namespace PdfExporter92.Util
             {
                 Line_Style ls = Line_Style.LFSO_LSTYLE_SOLID;
 
-                PdfArray bs = (PdfArray)m_annotDict.Get(PdfName.BORDER);
+                PdfArray bs = (PdfArray)m_annotDict.Get(PdfName.Border);
                 PdfDictionary bsupDict = (PdfDictionary)m_annotDict.Get(new PdfName("BE"));
                 // A BE dictionary means a cloudy border; intensity 1 marks the thin cloud,
                 // matching the export that writes 0 for CLOUD and 1 for CLOUD_THIN.
@@ -499,7 +499,7 @@ namespace PdfExporter92.Util
             if ((annotType & (MyType.TEXTBOX | MyType.LINE |
                 MyType.RECTANGLE | MyType.POLYGON | MyType.CALLOUT | MyType.FREEHAND)) != 0)
             {
-                PdfArray barr = (PdfArray)m_annotDict.Get(PdfName.BORDER);
+                PdfArray barr = (PdfArray)m_annotDict.Get(PdfName.Border);
                 // Border width is read from the third BORDER entry and scaled back, e.g. 1.5 PDF
                 // units / 0.25 = 6 LF units; the cast to short truncates fractions.
                 short th = (short)(((PdfNumber)barr.ArrayList[2]).FloatValue / ThicknessConversion);
@@ -517,7 +517,7 @@ namespace PdfExporter92.Util
 
             if (annotType == MyType.STICKYNOTE || annotType == MyType.CALLOUT || annotType == MyType.TEXTBOX)
             {
-                m_wrapper.Text = ((PdfString)m_annotDict.Get(PdfName.CONTENTS)).ToString();
+                m_wrapper.Text = ((PdfString)m_annotDict.Get(PdfName.Contents)).ToString();
             }
 
             if (annotType == MyType.LINE)
@@ -530,15 +530,15 @@ namespace PdfExporter92.Util
             if (annotType == MyType.RECTANGLE)
             {
                 Box_Style boxStyle = Box_Style.LFSO_BSTYLE_STRAIGHT;
-                PdfName subtype = (PdfName)m_annotDict.Get(PdfName.SUBTYPE);
-                if (PdfName.CIRCLE.Equals(subtype))
+                PdfName subtype = (PdfName)m_annotDict.Get(PdfName.Subtype);
+                if (PdfName.Circle.Equals(subtype))
                 {
                     boxStyle = Box_Style.LFSO_BSTYLE_ELLIPSE;
                 }
-                else if (PdfName.SQUARE.Equals(subtype))
+                else if (PdfName.Square.Equals(subtype))
                 {
                     // Extruded rectangles are stored with a non-zero border corner radius.
-                    PdfArray border = (PdfArray)m_annotDict.Get(PdfName.BORDER);
+                    PdfArray border = (PdfArray)m_annotDict.Get(PdfName.Border);
                     PdfNumber width = (PdfNumber)border.ArrayList[0];
                     if (width.IntValue == 0)
                     {
@@ -593,7 +593,7 @@ namespace PdfExporter92.Util
                 case Line_Ending.LFSO_LEND_SQUARE: return Square;
                 case Line_Ending.LFSO_LEND_SLASH: return Slash;
                 // Endings with no PDF match are written as None.
-                default: return PdfName.NONE;
+                default: return PdfName.None;
             }
         }
 

@@ -2,7 +2,6 @@ using System;
 
 using iTextSharp.text;
 using iTextSharp.text.pdf;
-using iTextSharp.text.api;
 
 namespace PdfExporter92.Util
 {
@@ -19,7 +18,7 @@ namespace PdfExporter92.Util
         {
             m_map = map;
 
-            if (PdfName.WIN_ANSI_ENCODING.Equals(encoding))
+            if (PdfName.WinAnsiEncoding.Equals(encoding))
             {
                 m_encoding = "Cp1252";
             }

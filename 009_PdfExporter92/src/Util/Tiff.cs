@@ -28,8 +28,8 @@ namespace PdfExporter92.Util
 		{
 			// Rows and Columns must be present in decodeParams; a missing entry makes Get return
 			// null and ToString throw.
-			int height = int.Parse(decodeParams.Get(PdfName.ROWS).ToString());
-			int width = int.Parse(decodeParams.Get(PdfName.COLUMNS).ToString());
+			int height = int.Parse(decodeParams.Get(PdfName.Rows).ToString());
+			int width = int.Parse(decodeParams.Get(PdfName.Columns).ToString());
 
 			BinaryWriter bw = new BinaryWriter(outStream);
 			// Little-endian header: byte order "II", magic 42, then the offset 8 of the only IFD,

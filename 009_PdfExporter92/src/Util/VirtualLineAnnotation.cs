@@ -24,7 +24,7 @@ namespace PdfExporter92.Util
             // Line endings start as none rather than copied from the source, because the line is
             // rendered bare here; callers set BeginStyle and EndStyle themselves when the ending
             // shapes are known.
-            this.BeginStyle = Line_Ending.LE_NONE;
+            this.BeginStyle = Line_Ending.LFSO_LEND_NONE;
             // Only the scalar fields are copied here; BeginPosition and EndPosition stay unset and
             // must be assigned before the line is drawn.
             this.Color = vectorAnn.Color;
@@ -36,7 +36,7 @@ namespace PdfExporter92.Util
             // EndColor takes the source line colour, so both ends match the line unless a caller
             // overrides it.
             this.EndColor = vectorAnn.Color;
-            this.EndStyle = Line_Ending.LE_NONE;
+            this.EndStyle = Line_Ending.LFSO_LEND_NONE;
             this.ID = vectorAnn.ID;
             this.IsPrivate = vectorAnn.IsPrivate;
             this.LastModified = vectorAnn.LastModified;
@@ -160,7 +160,7 @@ namespace PdfExporter92.Util
         {
             // The type is fixed, so anything built from this class is always treated as a line
             // whatever the source annotation was.
-            get { return Annotation_Type.ANNO_LINE; }
+            get { return Annotation_Type.ANNOTATION_TYPE_LINE; }
         }
         #endregion
 
