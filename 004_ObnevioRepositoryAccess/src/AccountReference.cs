@@ -267,10 +267,10 @@ namespace Obnevio.RepositoryAccess
 					{
 						if (reader.LocalName == "trustee"
 							&& reader.NodeType == XmlNodeType.EndElement
-							&& reader.NamespaceURI == ProtocolUtil.StdXmlNsAlt)
+							&& reader.NamespaceURI == XmlUtil.LfNamespace)
 							break;
 						else if (reader.LocalName == "tt" && reader.NodeType == XmlNodeType.Element
-							&& reader.NamespaceURI == ProtocolUtil.StdXmlNsAlt)
+							&& reader.NamespaceURI == XmlUtil.LfNamespace)
 						{
 							// Any tt text other than "group" marks a user. Without a tt element
 							// IsUser stays false, which yields ObnevioGroup.
@@ -522,7 +522,7 @@ namespace Obnevio.RepositoryAccess
 			isWinComplete = true;
 		}
 
-		private void GetFromServer(Obnevio.HttpClient.HttpUrl uri, Session session)
+		private void GetFromServer(HttpUrl uri, Session session)
 		{
 			using (var req = session.CreateRequest(uri))
 			using (var resp = session.SendRequest(req))
@@ -542,7 +542,7 @@ namespace Obnevio.RepositoryAccess
 			// LDAP lookups answer with an ldapacct element and all others with trustee. A missing
 			// element means a malformed response.
 			bool isLdap = TrusteeType == TrusteeType.LdapAccount; 
-			if (isLdap ? !reader.ReadToFollowing("ldapacct", ProtocolUtil.StdXmlNsAlt) : !reader.ReadToFollowing("trustee", ProtocolUtil.StdXmlNsAlt))
+			if (isLdap ? !reader.ReadToFollowing("ldapacct", XmlUtil.LfNamespace) : !reader.ReadToFollowing("trustee", XmlUtil.LfNamespace))
 				throw new MalformedDataException(Properties.Resources.EIC_BAD_RESPONSE);
 
 			// The first pass is on the element itself, whose name matches no case; each later pass
@@ -576,7 +576,7 @@ namespace Obnevio.RepositoryAccess
 			// Child elements are read until the closing trustee or ldapacct element.
 			while (reader.Read())
 			{
-				if (reader.NodeType == XmlNodeType.Element && reader.NamespaceURI == ProtocolUtil.StdXmlNsAlt)
+				if (reader.NodeType == XmlNodeType.Element && reader.NamespaceURI == XmlUtil.LfNamespace)
 				{
 					if (reader.LocalName == "id")
 					{
@@ -597,7 +597,7 @@ namespace Obnevio.RepositoryAccess
 					else if (reader.LocalName == "isuser") // Data in LDAP mode
 						IsUser = reader.ReadString() == "isuser";
 				}
-				else if (reader.NodeType == XmlNodeType.EndElement && reader.NamespaceURI == ProtocolUtil.StdXmlNsAlt)
+				else if (reader.NodeType == XmlNodeType.EndElement && reader.NamespaceURI == XmlUtil.LfNamespace)
 				{
 					if (reader.LocalName == "trustee" || reader.LocalName == "ldapacct")
 					{
@@ -609,13 +609,13 @@ namespace Obnevio.RepositoryAccess
 			}
 		}
 
-		private Obnevio.HttpClient.HttpUrl GetUri()
+		private HttpUrl GetUri()
 		{
 			// LDAP prefers a SID query, then the name as a path. Trustee prefers the id, then the
 			// SID, then the name. With none of these set, it throws.
 			if (TrusteeType == TrusteeType.LdapAccount)
 			{
-				var uri = new Obnevio.HttpClient.HttpUrl("/+LF/ldapacct");
+				var uri = new HttpUrl("/+LF/ldapacct");
 				if (accountSid != null)
 					uri.InsertQuery("sid", accountSid.Value);
 				else if (!string.IsNullOrEmpty(accountName))
@@ -627,7 +627,7 @@ namespace Obnevio.RepositoryAccess
 			}
 			else
 			{
-				var uri = new Obnevio.HttpClient.HttpUrl("/+LF/trustee");
+				var uri = new HttpUrl("/+LF/trustee");
 				if (accountId > 0)
 					uri.InsertQuery("id", accountId.ToString(CultureInfo.InvariantCulture));
 				else if (accountSid != null)

@@ -173,7 +173,7 @@ namespace Obnevio.RepositoryAccess
 
                 using (HttpResponse res = Session.SendRequest(req))
                 {
-                    if (res.StatusCode != 200)
+                    if ((int)res.StatusCode != 200)
                         throw ProtocolUtil.DecodeError(res);
                 }
             }
@@ -185,7 +185,7 @@ namespace Obnevio.RepositoryAccess
         /// </summary>
         internal void ToXml(XmlWriter writer)
         {
-            writer.WriteStartElement("altedoc", ProtocolUtil.CrNamespaceUri);
+            writer.WriteStartElement("altedoc", XmlUtil.LfNamespace);
             if (IsPropertyModified(AltEdocProperties.MimeType))
                 writer.WriteAttributeString("altedocmime", mimeType);
             writer.WriteEndElement();

@@ -130,7 +130,7 @@ namespace Obnevio.RepositoryAccess
             // enumeration.
             response = session_.SendRequest(request);
             // Both 200 and 207 multi-status are accepted as success.
-            if (response.StatusCode != 200 && response.StatusCode != 207)
+            if ((int)response.StatusCode != 200 && (int)response.StatusCode != 207)
             {
                 response.Close();
                 throw ProtocolUtil.DecodeError(response);

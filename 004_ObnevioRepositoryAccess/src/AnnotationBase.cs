@@ -346,7 +346,7 @@ namespace Obnevio.RepositoryAccess
 
 		internal void ToXml(XmlWriter writer, int tmpId, LFVersion lfVer)
 		{
-			writer.WriteStartElement("LF", "ann", ProtocolUtil.NamespaceCr);
+			writer.WriteStartElement("LF", "ann", XmlUtil.LfNamespace);
 			// New annotations have no server id yet, so a caller-supplied temporary id identifies
 			// them in the request.
 			if (IsNew)
@@ -412,8 +412,8 @@ namespace Obnevio.RepositoryAccess
 
 		internal virtual void WriteElements(XmlWriter writer, LFVersion lfVer)
 		{
-			writer.WriteElementString("comment", ProtocolUtil.NamespaceCr, Comment);
-			writer.WriteElementString("customdata", ProtocolUtil.NamespaceCr, customData_);
+			writer.WriteElementString("comment", XmlUtil.LfNamespace, Comment);
+			writer.WriteElementString("customdata", XmlUtil.LfNamespace, customData_);
 		}
 
 

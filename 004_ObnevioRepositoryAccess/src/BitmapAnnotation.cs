@@ -205,21 +205,21 @@ namespace Obnevio.RepositoryAccess
             // x/y and x1/y1 both carry the top-left corner. x2/y2 carry the bottom-right corner,
             // computed as position plus size; for example, position (10,20) with size (100,50)
             // writes x2=110 and y2=70.
-            writer.WriteAttributeString("x", ProtocolXml.NamespaceUri, this.position.X.ToString(CultureInfo.InvariantCulture));
-            writer.WriteAttributeString("y", ProtocolXml.NamespaceUri, this.position.Y.ToString(CultureInfo.InvariantCulture));
-            writer.WriteAttributeString("x1", ProtocolXml.NamespaceUri, this.position.X.ToString(CultureInfo.InvariantCulture));
-            writer.WriteAttributeString("y1", ProtocolXml.NamespaceUri, this.position.Y.ToString(CultureInfo.InvariantCulture));
-            writer.WriteAttributeString("x2", ProtocolXml.NamespaceUri, (this.size.Width + this.position.X).ToString(CultureInfo.InvariantCulture));
-            writer.WriteAttributeString("y2", ProtocolXml.NamespaceUri, (this.size.Height + this.position.Y).ToString(CultureInfo.InvariantCulture));
+            writer.WriteAttributeString("x", XmlUtil.LfNamespace, this.position.X.ToString(CultureInfo.InvariantCulture));
+            writer.WriteAttributeString("y", XmlUtil.LfNamespace, this.position.Y.ToString(CultureInfo.InvariantCulture));
+            writer.WriteAttributeString("x1", XmlUtil.LfNamespace, this.position.X.ToString(CultureInfo.InvariantCulture));
+            writer.WriteAttributeString("y1", XmlUtil.LfNamespace, this.position.Y.ToString(CultureInfo.InvariantCulture));
+            writer.WriteAttributeString("x2", XmlUtil.LfNamespace, (this.size.Width + this.position.X).ToString(CultureInfo.InvariantCulture));
+            writer.WriteAttributeString("y2", XmlUtil.LfNamespace, (this.size.Height + this.position.Y).ToString(CultureInfo.InvariantCulture));
             // The colour mask is always written as zero, formatted as "0x000000".
-            writer.WriteAttributeString("colormask", ProtocolXml.NamespaceUri, string.Format(CultureInfo.InvariantCulture, "0x{0:x6}", 0));
-            writer.WriteAttributeString("opacity", ProtocolXml.NamespaceUri, this.opacity.ToString(CultureInfo.InvariantCulture));
+            writer.WriteAttributeString("colormask", XmlUtil.LfNamespace, string.Format(CultureInfo.InvariantCulture, "0x{0:x6}", 0));
+            writer.WriteAttributeString("opacity", XmlUtil.LfNamespace, this.opacity.ToString(CultureInfo.InvariantCulture));
             // Unlike the other attributes here, rotation is written without the protocol
             // namespace.
             writer.WriteAttributeString("rotation", XmlConvert.ToString(this.rotation));
             // ImageData must have been set before writing; the setter rejects null, but a new
             // instance starts with no data.
-            writer.WriteAttributeString("bitmap", ProtocolXml.NamespaceUri, Convert.ToBase64String(this.data));
+            writer.WriteAttributeString("bitmap", XmlUtil.LfNamespace, Convert.ToBase64String(this.data));
         }
 
         internal override void FromXml(XmlReader reader)

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using Obnevio.HttpClient;
+using System.Net;
 using Obnevio.RepositoryAccess.Properties;
 using System.Xml;
 using System.Globalization;
@@ -20,7 +21,7 @@ namespace Obnevio.RepositoryAccess
         delegate void AsyncExporter(Stream destStream);
 
         const int BUFFER_SIZE = 4096;
-        const string RepositoryNameSpace = "http://repository.example/namespaces/cr/";
+        const string RepositoryNameSpace = "http://obnevio.com/namespaces/cr/";
         const string OperationIdHeader = "X-LF-OperationID";
 
         int reasonId = 0;

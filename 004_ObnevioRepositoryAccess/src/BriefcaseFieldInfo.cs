@@ -116,7 +116,7 @@ namespace Obnevio.RepositoryAccess
                     // an id is ignored.
                     while (!reader.EOF)
                     {
-                        if (reader.NodeType == XmlNodeType.Element && reader.NamespaceURI == Namespaces.CommonNamespace)
+                        if (reader.NodeType == XmlNodeType.Element && reader.NamespaceURI == XmlUtil.LfNamespace)
                         {
                             if (reader.LocalName == "prop")
                             {
@@ -130,7 +130,7 @@ namespace Obnevio.RepositoryAccess
                                 }
                             }
                         }
-                        else if (reader.NodeType == XmlNodeType.EndElement && reader.NamespaceURI == Namespaces.CommonNamespace && reader.LocalName == "matchingprops")
+                        else if (reader.NodeType == XmlNodeType.EndElement && reader.NamespaceURI == XmlUtil.LfNamespace && reader.LocalName == "matchingprops")
                         {
                             break;
                         }

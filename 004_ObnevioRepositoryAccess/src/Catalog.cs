@@ -215,7 +215,7 @@ public sealed class Catalog : ObnevioObject
         if (!IsAttached)             // ok if we're already detached
             return;
 
-        using (var req = Session.CreateRequest(new HttpClient.HttpUrl("/+LF/catalog/detach")))
+        using (var req = Session.CreateRequest(new HttpUrl("/+LF/catalog/detach")))
         {
             req.Method = "POST";
 
@@ -251,7 +251,7 @@ public sealed class Catalog : ObnevioObject
         if (IsPropertyModified(CatalogProperties.Basic))
             SaveToServer(false);     // ensure current values are sent
 
-        using (var req = Session.CreateRequest(new HttpClient.HttpUrl("/+LF/catalog/attach")))
+        using (var req = Session.CreateRequest(new HttpUrl("/+LF/catalog/attach")))
         {
             req.Method = "POST";
             req.ContentType = "application/xml; charset=\"utf-8\"";
@@ -404,7 +404,7 @@ public sealed class Catalog : ObnevioObject
         if (Session.LFVersion < LFVersion.LF_83)
             throw new UnsupportedFeatureException(LFVersion.LF_83);
 
-        using (var req = Session.CreateRequest(new HttpClient.HttpUrl("/+LF/catalogconnstatus")))
+        using (var req = Session.CreateRequest(new HttpUrl("/+LF/catalogconnstatus")))
         {
             using (var resp = Session.SendRequest(req))
             {
@@ -593,9 +593,9 @@ public sealed class Catalog : ObnevioObject
         writer.WriteEndElement();
     }
 
-    HttpClient.HttpUrl GetUri()
+    HttpUrl GetUri()
     {
-        return new HttpClient.HttpUrl("/+LF/catalog");
+        return new HttpUrl("/+LF/catalog");
     }
 
     void NoteModification(CatalogProperties property)

@@ -1,4 +1,3 @@
-using Obnevio.RepositoryAccess.Databases;
 using System;
 using System.Xml;
 

@@ -55,7 +55,7 @@ namespace Obnevio.RepositoryAccess
                     System.Xml.XmlReader xr = XmlUtil.GetStdReader(response.GetResponseStream());
                     // A response without a "classlevel" element is malformed; unlike the
                     // discussion fetch, it is not ignored.
-                    if (!xr.ReadToFollowing("classlevel", XmlUtil.crNS))
+                    if (!xr.ReadToFollowing("classlevel", XmlUtil.LfNamespace))
                         throw new MalformedDataException(Properties.Resources.EIC_BAD_RESPONSE);
                     info.FromXml(xr);
                     xr.Close();

@@ -217,9 +217,9 @@ namespace Obnevio.RepositoryAccess
 			isNew = false;
 			while (!reader.EOF)
 			{
-				if (reader.LocalName == "classlevel" && reader.NodeType == XmlNodeType.EndElement && reader.NamespaceURI == ProtocolUtil.StdXmlNsAlt)
+				if (reader.LocalName == "classlevel" && reader.NodeType == XmlNodeType.EndElement && reader.NamespaceURI == XmlUtil.LfNamespace)
 					break;
-				if (reader.NodeType == XmlNodeType.Element && reader.NamespaceURI == ProtocolUtil.StdXmlNsAlt)
+				if (reader.NodeType == XmlNodeType.Element && reader.NamespaceURI == XmlUtil.LfNamespace)
 				{
 					if (reader.LocalName == "levelnum")
 						levelNum = XmlConvert.ToInt16(reader.ReadString());
@@ -236,9 +236,9 @@ namespace Obnevio.RepositoryAccess
 		internal void ToXml(XmlWriter writer)
 		{
 			// Only the name and description are written; the level number travels in the URI.
-			writer.WriteStartElement("LF", "classlevel", ProtocolUtil.StdXmlNsAlt);
-						writer.WriteElementString("LF", "name", ProtocolUtil.StdXmlNsAlt, name);
-						writer.WriteElementString("LF", "descrip", ProtocolUtil.StdXmlNsAlt, description);
+			writer.WriteStartElement("LF", "classlevel", XmlUtil.LfNamespace);
+						writer.WriteElementString("LF", "name", XmlUtil.LfNamespace, name);
+						writer.WriteElementString("LF", "descrip", XmlUtil.LfNamespace, description);
 			writer.WriteEndElement();
 		}
 

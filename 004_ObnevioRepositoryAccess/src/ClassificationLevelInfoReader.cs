@@ -106,7 +106,7 @@ namespace Obnevio.RepositoryAccess
 
             // The same request is sent again, so Reset restarts from the first level.
             response = session.SendRequest(request);
-            if (response.StatusCode != 200)
+            if ((int)response.StatusCode != 200)
             {
                 response.Close();
                 throw ProtocolUtil.DecodeError(response);

@@ -47,7 +47,7 @@ namespace Obnevio.RepositoryAccess
         internal DatabaseInfo(XmlReader reader)
         {
             // Skip to our element
-            if (!reader.ReadToFollowing(ProtocolUtil.SqlDatabaseElem, ProtocolUtil.CrNS))
+            if (!reader.ReadToFollowing(ProtocolUtil.SqlDatabaseElem, XmlUtil.LfNamespace))
             {
                 throw new MalformedDataException(Properties.Resources.EIC_BAD_RESPONSE);
             }
@@ -60,13 +60,13 @@ namespace Obnevio.RepositoryAccess
                 // Returns at the matching end tag, so any data after it is left for the caller to
                 // read.
                 if (reader.NodeType == XmlNodeType.EndElement &&
-                    reader.NamespaceURI == ProtocolUtil.CrNS &&
+                    reader.NamespaceURI == XmlUtil.LfNamespace &&
                     reader.LocalName == ProtocolUtil.SqlDatabaseElem)
                     return;
 
                 // Elements in other namespaces fall through to the plain Read below, which steps
                 // into their content instead of skipping it.
-                if (reader.NodeType == XmlNodeType.Element && reader.NamespaceURI == ProtocolUtil.CrNS) // All our child elements are in this namespace
+                if (reader.NodeType == XmlNodeType.Element && reader.NamespaceURI == XmlUtil.LfNamespace) // All our child elements are in this namespace
                 {
                     switch (reader.LocalName)
                     {

@@ -803,12 +803,12 @@ namespace Obnevio.RepositoryAccess {
             req.ContentType = "application/xml; charset=\"utf-8\"";
             req.Headers.Add("Depth", "0");
             XmlWriter writer = XmlWriter.Create(req.GetRequestStream());
-            writer.WriteStartElement("D", "propfind", ResourceManager.WEBDAV_NS);
+            writer.WriteStartElement("D", "propfind", XmlUtil.DavNamespace);
             // This declares the LF namespace prefix on the root, so the server's reply elements in
             // that namespace match the request.
-            writer.WriteAttributeString("xmlns", "LF", null, ResourceManager.LF_NS);
-            writer.WriteStartElement("prop", ResourceManager.WEBDAV_NS);
-            writer.WriteElementString("version-set", ResourceManager.WEBDAV_NS, "");
+            writer.WriteAttributeString("xmlns", "LF", null, XmlUtil.LfNamespace);
+            writer.WriteStartElement("prop", XmlUtil.DavNamespace);
+            writer.WriteElementString("version-set", XmlUtil.DavNamespace, "");
             writer.WriteEndElement();
             writer.WriteEndElement();
             writer.Close();
@@ -816,28 +816,28 @@ namespace Obnevio.RepositoryAccess {
             // send PROPFIND request and save HTTP response
             using (HttpResponse resp = session.SendRequest(req)) {
                // check for error response
-               if (resp.StatusCode != HttpStatusCode.MultiStatus) {
+               if (resp.StatusCode != (HttpStatusCode)207) {
                   throw ProtocolUtil.DecodeError(resp);
                }
 
                // parse response to retrieve the history array
                XmlReader reader = XmlUtil.GetStdReader(resp.GetResponseStream());
-               if (!reader.ReadToFollowing("response", ResourceManager.WEBDAV_NS)) {
+               if (!reader.ReadToFollowing("response", XmlUtil.DavNamespace)) {
                   throw new MalformedDataException(Properties.Resources.EIC_BAD_RESPONSE);
                }
 
-               if (!reader.ReadToFollowing("prop", ResourceManager.WEBDAV_NS)) {
+               if (!reader.ReadToFollowing("prop", XmlUtil.DavNamespace)) {
                   throw new MalformedDataException(Properties.Resources.EIC_BAD_RESPONSE);
                }
 
                // An empty or missing version-set element yields an empty history, not an error.
-               if (reader.ReadToFollowing("version-set", ResourceManager.WEBDAV_NS) && !reader.IsEmptyElement) {
+               if (reader.ReadToFollowing("version-set", XmlUtil.DavNamespace) && !reader.IsEmptyElement) {
                   while (reader.Read()) {
                      // The loop stops at the closing version-set element, so docversion elements
                      // outside the set are ignored.
-                     if (reader.NodeType == XmlNodeType.EndElement && reader.LocalName == "version-set" && reader.NamespaceURI == ResourceManager.WEBDAV_NS) {
+                     if (reader.NodeType == XmlNodeType.EndElement && reader.LocalName == "version-set" && reader.NamespaceURI == XmlUtil.DavNamespace) {
                         break;
-                     } else if (reader.LocalName == "docversion" && reader.NamespaceURI == ResourceManager.LF_NS) {
+                     } else if (reader.LocalName == "docversion" && reader.NamespaceURI == XmlUtil.LfNamespace) {
                         // Version 0 is a placeholder. FromXml fills the real values from the
                         // current element.
                         DocumentVersion doc = new DocumentVersion(entryId, 0, session);
@@ -890,8 +890,8 @@ namespace Obnevio.RepositoryAccess {
                   throw ProtocolUtil.DecodeError(resp);
 
                   // parse response to get the version number of the newly created document
-               } else if (resp.Headers.ContainsKey(ResourceManager.HTTP_LOCATION)) {
-                  newVersion = Document.ReadVersionFromHref(resp.Headers[ResourceManager.HTTP_LOCATION]);
+               } else if (resp.Headers.ContainsKey(ProtocolUtil.HTTP_LOCATION)) {
+                  newVersion = Document.ReadVersionFromHref(resp.Headers[ProtocolUtil.HTTP_LOCATION]);
                }
             }
          }
@@ -933,8 +933,8 @@ namespace Obnevio.RepositoryAccess {
             if (keepCheckout) {
                req.ContentType = "application/xml; charset=\"utf-8\"";
                XmlWriter writer = XmlWriter.Create(req.GetRequestStream());
-               writer.WriteStartElement("D", "checkin", ResourceManager.WEBDAV_NS);
-               writer.WriteElementString("D", "keep-checked-out", ResourceManager.WEBDAV_NS, "1");
+               writer.WriteStartElement("D", "checkin", XmlUtil.DavNamespace);
+               writer.WriteElementString("D", "keep-checked-out", XmlUtil.DavNamespace, "1");
                writer.WriteEndElement();
                writer.Close();
             }
@@ -943,8 +943,8 @@ namespace Obnevio.RepositoryAccess {
                // check response
                if (resp.StatusCode != HttpStatusCode.OK) {
                   throw ProtocolUtil.DecodeError(resp);
-               } else if(resp.Headers.ContainsKey(ResourceManager.HTTP_LOCATION)) {
-                  version = ReadVersionFromHref(resp.Headers[ResourceManager.HTTP_LOCATION]);
+               } else if(resp.Headers.ContainsKey(ProtocolUtil.HTTP_LOCATION)) {
+                  version = ReadVersionFromHref(resp.Headers[ProtocolUtil.HTTP_LOCATION]);
                }
             }
          }
@@ -979,11 +979,11 @@ namespace Obnevio.RepositoryAccess {
 
                // A response without a tags element is malformed. A tags element with no tag
                // children gives an empty collection.
-               if (!reader.ReadToFollowing("tags", ResourceManager.LF_NS)) {
+               if (!reader.ReadToFollowing("tags", XmlUtil.LfNamespace)) {
                   throw new MalformedDataException(Properties.Resources.EIC_BAD_RESPONSE);
                }
 
-               while (reader.ReadToFollowing("tag", ResourceManager.LF_NS)) {
+               while (reader.ReadToFollowing("tag", XmlUtil.LfNamespace)) {
                   collection.Add(TagWatermark.FromXml(reader));
                }
             }
@@ -1032,7 +1032,7 @@ namespace Obnevio.RepositoryAccess {
 
             using (HttpResponse resp = session.SendRequest(req)) {
                // check response
-               if (resp.StatusCode != HttpStatusCode.OK && resp.StatusCode != HttpStatusCode.MultiStatus) {
+               if (resp.StatusCode != HttpStatusCode.OK && resp.StatusCode != (HttpStatusCode)207) {
                   throw ProtocolUtil.DecodeError(resp);
                }
 
@@ -1046,7 +1046,7 @@ namespace Obnevio.RepositoryAccess {
                }
 
                // Only the first altedoc element in the response is read.
-               if (!reader.ReadToFollowing("altedoc", ResourceManager.LF_NS)) {
+               if (!reader.ReadToFollowing("altedoc", XmlUtil.LfNamespace)) {
                   throw new MalformedDataException(Properties.Resources.EIC_BAD_RESPONSE);
                }
 
@@ -1190,7 +1190,7 @@ namespace Obnevio.RepositoryAccess {
 
                // parse response to retrieve the version group id
                XmlReader reader = XmlUtil.GetStdReader(resp.GetResponseStream());
-               if (!reader.ReadToFollowing("vgroupid", ResourceManager.LF_NS)) {
+               if (!reader.ReadToFollowing("vgroupid", XmlUtil.LfNamespace)) {
                   throw new MalformedDataException(Properties.Resources.EIC_BAD_RESPONSE);
                }
 
@@ -1275,7 +1275,7 @@ namespace Obnevio.RepositoryAccess {
 
                // The lock object is built only after a plock element is found. On success this
                // method never returns null.
-               if (!reader.ReadToFollowing("plock", ResourceManager.LF_NS)) {
+               if (!reader.ReadToFollowing("plock", XmlUtil.LfNamespace)) {
                   throw new MalformedDataException(Properties.Resources.EIC_BAD_RESPONSE);
                }
 
@@ -1403,7 +1403,7 @@ namespace Obnevio.RepositoryAccess {
 
             // The destination URL goes in its own header. The source page is addressed by the
             // request URL.
-            req.Headers.Add(ResourceManager.HTTP_DESTINATION, destUrl.ToUrlString());
+            req.Headers.Add(ProtocolUtil.HTTP_DESTINATION, destUrl.ToUrlString());
 
             string ifTag = "";
 

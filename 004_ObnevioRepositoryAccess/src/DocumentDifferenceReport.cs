@@ -224,14 +224,14 @@ namespace Obnevio.RepositoryAccess
                 XmlReader reader = XmlUtil.GetStdReader(res.GetResponseStream());
                 // Without the docversiondiff element the response counts as malformed, and no
                 // partial report is kept.
-                if (!reader.ReadToFollowing("docversiondiff", Namespaces.CrNS))
+                if (!reader.ReadToFollowing("docversiondiff", XmlUtil.LfNamespace))
                     throw new MalformedDataException(XR.EIC_BAD_RESPONSE);
 
                 props = new Dictionary<string, string>();
                 // The loop runs to the end of the stream, not just to the end of the
                 // docversiondiff element.
                 while (reader.Read())
-                    if (reader.NodeType == XmlNodeType.Element && reader.NamespaceURI == Namespaces.CrNS)
+                    if (reader.NodeType == XmlNodeType.Element && reader.NamespaceURI == XmlUtil.LfNamespace)
                         props.Add(reader.LocalName, reader.ReadString());
             }
         }

@@ -680,12 +680,12 @@ namespace Obnevio.RepositoryAccess
 
         internal static void TargetSignatureToXml(IEnumerable targetSigs, XmlWriter writer)
         {
-            writer.WriteStartElement("LF", "targetsignatures", XmlUtil.REPOSITORY_XML_NS);
+            writer.WriteStartElement("LF", "targetsignatures", XmlUtil.LfNamespace);
             // Items that are neither DocumentSignatureInfo nor int still produce a
             // documentsignature element, but without an id attribute.
             foreach (object obj in targetSigs)
             {
-                writer.WriteStartElement("LF", "documentsignature", XmlUtil.REPOSITORY_XML_NS);
+                writer.WriteStartElement("LF", "documentsignature", XmlUtil.LfNamespace);
                 if (obj is DocumentSignatureInfo)
                     writer.WriteAttributeString("id", ((DocumentSignatureInfo)obj).Id.ToString(CultureInfo.InvariantCulture));
                 else if (obj is int)

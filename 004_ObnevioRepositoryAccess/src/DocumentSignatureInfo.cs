@@ -12,25 +12,6 @@ namespace Obnevio.RepositoryAccess
     using Obnevio.HttpClient;
 
     /// <summary>
-    /// Represents a "raw" timestamp. A timestamp is a time that is cryptographically guaranteed not to have changed.
-    /// </summary>
-    public interface IRawTimeStamp
-    {
-        /// <summary>
-        /// Gets the timestamp.
-        /// </summary>
-        DateTime Timestamp { get; }
-        /// <summary>
-        /// Gets the status of the signature.
-        /// </summary>
-        VerificationStatus Status { get; }
-        /// <summary>
-        /// Gets a list of certificates.
-        /// </summary>
-        X509Certificate2Collection Certificates { get; }
-    }
-
-    /// <summary>
     /// Represents a signature that typically targets the briefcase 
     /// document.
     /// </summary>

@@ -13,7 +13,7 @@ namespace Obnevio.RepositoryAccess
         {
             // Reads every documentsignature element that follows in the namespace, in document
             // order. It ends when the reader reaches end of input.
-            while (reader.ReadToFollowing("documentsignature", "http://repository.example/namespaces/cr/"))
+            while (reader.ReadToFollowing("documentsignature", "http://obnevio.com/namespaces/cr/"))
             {
                 DocumentSignatureInfo annotation = new DocumentSignatureInfo(session);
                 annotation.FromXml(reader);

@@ -46,7 +46,7 @@ namespace Obnevio.RepositoryAccess
                 {
                     // PROPFIND success is expected only as 207 multi-status; any other status is
                     // decoded as an error.
-                    if (httpResponse.StatusCode != 207)
+                    if ((int)httpResponse.StatusCode != 207)
                     {
                         throw ProtocolUtil.DecodeError(httpResponse);
                     }

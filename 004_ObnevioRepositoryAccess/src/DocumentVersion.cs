@@ -240,9 +240,9 @@ namespace Obnevio.RepositoryAccess
 
                 XmlWriter w = XmlWriter.Create(request.GetRequestStream());
                 w.WriteStartElement("D", "label", "DAV:");
-                // With the Fail strategy the server is asked to add the label, otherwise to set
+                // With the Add strategy the server is asked to add the label, otherwise to set
                 // it.
-                w.WriteStartElement(onConflict == LabelConflictStrategy.Fail ? "add" : "set", "DAV:");
+                w.WriteStartElement(onConflict == LabelConflictStrategy.Add ? "add" : "set", "DAV:");
                 w.WriteElementString("label-name", "DAV:", label);
                 w.WriteEndElement();
                 w.WriteEndElement();
@@ -250,15 +250,15 @@ namespace Obnevio.RepositoryAccess
 
                 using (HttpClient.HttpResponse response = mySession.SendRequest(request))
                 {
-                    if (response.StatusCode != HttpClient.Http.SuccessOK)
+                    if (response.StatusCode != System.Net.HttpStatusCode.OK)
                         throw ProtocolUtil.DecodeError(response);
                 }
             }
 
-            // The local list is updated only after the server accepts the change. With Fail a
+            // The local list is updated only after the server accepts the change. With Add a
             // duplicate is added locally only if the server accepted it; otherwise an existing
             // label is not listed twice.
-            if (onConflict == LabelConflictStrategy.Fail || !labels.Contains(label))
+            if (onConflict == LabelConflictStrategy.Add || !labels.Contains(label))
                 labels.Add(label);
         }
 
@@ -287,7 +287,7 @@ namespace Obnevio.RepositoryAccess
 
                 using (HttpClient.HttpResponse response = mySession.SendRequest(request))
                 {
-                    if (response.StatusCode != HttpClient.Http.SuccessOK)
+                    if (response.StatusCode != System.Net.HttpStatusCode.OK)
                         throw ProtocolUtil.DecodeError(response);
                 }
             }
@@ -317,7 +317,7 @@ namespace Obnevio.RepositoryAccess
 
                 using (HttpClient.HttpResponse response = mySession.SendRequest(request))
                 {
-                    if (response.StatusCode != HttpClient.Http.SuccessOK)
+                    if (response.StatusCode != System.Net.HttpStatusCode.OK)
                         throw ProtocolUtil.DecodeError(response);
                 }
             }
@@ -409,7 +409,7 @@ namespace Obnevio.RepositoryAccess
 
                 using (HttpClient.HttpResponse response = mySession.SendRequest(request))
                 {
-                    if (response.StatusCode != HttpClient.Http.SuccessOK)
+                    if (response.StatusCode != System.Net.HttpStatusCode.OK)
                         throw ProtocolUtil.DecodeError(response);
                 }
             }
@@ -417,7 +417,7 @@ namespace Obnevio.RepositoryAccess
 
         void GetFromServer()
         {
-            HttpClient.HttpUrl url = null;
+            HttpUrl url = null;
             bool byLabel = false;
 
             // An entry ID of 0 or less cannot be looked up either way.
@@ -491,7 +491,7 @@ namespace Obnevio.RepositoryAccess
 
                 using (HttpClient.HttpResponse response = mySession.SendRequest(request))
                 {
-                    if (response.StatusCode != HttpClient.Http.SuccessOK)
+                    if (response.StatusCode != System.Net.HttpStatusCode.OK)
                         throw ProtocolUtil.DecodeError(response);
                 }
             }
@@ -571,10 +571,10 @@ namespace Obnevio.RepositoryAccess
             if (pageSet.RangeCount < 1)
                 return;
 
-            HttpClient.HttpUrl from = GetUri();
+            HttpUrl from = GetUri();
             from.InsertQuery("pg", pageSet.ToString());
 
-            HttpClient.HttpUrl to = Entry.GetUri(destination.Path);
+            HttpUrl to = Entry.GetUri(destination.Path);
             to.InsertQuery("pg", destPageNum);
 
             Document.SendCopyMovePageRequest(from, to, Entry.GetUri(EntryId), Entry.GetUri(destination.Path), "XCOPYPAGE", null, destination.LockToken, copyAnnotations, mySession);
@@ -921,7 +921,7 @@ namespace Obnevio.RepositoryAccess
             if (Session.LFVersion < LFVersion.LF_83)
                 throw new UnsupportedFeatureException(LFVersion.LF_83);
 
-            HttpClient.HttpUrl url = new HttpClient.HttpUrl("/+LF/thumbnails");
+            HttpUrl url = new HttpUrl("/+LF/thumbnails");
             url.AddPathComponent(EntryId);
             url.InsertQuery("version", Version);
 
@@ -1011,7 +1011,7 @@ namespace Obnevio.RepositoryAccess
         /// <summary>
         /// Gets the server <see cref="Uri"/>.
         /// </summary>
-        HttpClient.HttpUrl GetUri()
+        HttpUrl GetUri()
         {
             // A URL for a version needs both IDs to be positive; a version known only by label
             // must be refreshed first.
@@ -1068,7 +1068,7 @@ namespace Obnevio.RepositoryAccess
             if (!IsConnected)
                 throw new NoConnectionException();
 
-            HttpClient.HttpUrl url = GetUri();
+            HttpUrl url = GetUri();
             url.InsertQuery("ann", "all");
             // The l parameter is sent as 0 along with the request for all annotations.
             url.InsertQuery("l", 0);

@@ -8,7 +8,6 @@ using System.Security.Principal;
 using System.Xml;
 using Obnevio.HttpClient;
 using Obnevio.RepositoryAccess.Properties;
-using Obnevio.RepositoryAccess.Tags;
 
 namespace Obnevio.RepositoryAccess
 {
@@ -867,7 +866,7 @@ namespace Obnevio.RepositoryAccess
 
     using (var httpResponse = session.SendRequest(httpRequest))
     {
-     if (httpResponse.StatusCode != HttpStatusCode.MultiStatus)
+     if (httpResponse.StatusCode != (HttpStatusCode)207)
       throw ProtocolUtil.DecodeError(httpResponse);
      if (httpResponse.ContentLength == 0)
       throw new MalformedDataException(Resources.EIC_BAD_RESPONSE);
@@ -914,7 +913,7 @@ namespace Obnevio.RepositoryAccess
     {
      // For a delete, a multistatus reply passes through CheckMultiStatusError and NoContent counts
      // as success. Every other status throws.
-     if (httpResponse.StatusCode == HttpStatusCode.MultiStatus)
+     if (httpResponse.StatusCode == (HttpStatusCode)207)
      {
       // There may have been an error in a child entry.
       ProtocolUtil.CheckMultiStatusError(httpResponse);
@@ -1020,16 +1019,16 @@ namespace Obnevio.RepositoryAccess
      // On a copy, a multistatus reply always ends in an exception. The status of the first
      // response element is turned into an error, and a body with no response or no status counts
      // as malformed.
-     if (httpResponse.StatusCode == HttpStatusCode.MultiStatus)
+     if (httpResponse.StatusCode == (HttpStatusCode)207)
      {
       // There may have been an error in a child entry. The status code has already been decoded,
       // so we can throw the exception.
       if (httpResponse.ContentLength == 0)
        throw new MalformedDataException(Resources.EIC_BAD_RESPONSE);
       var reader = XmlUtil.GetStdReader(httpResponse.GetResponseStream());
-      if (reader.ReadToFollowing("response", ProtocolUtil.DavNamespace))
+      if (reader.ReadToFollowing("response", XmlUtil.DavNamespace))
       {
-       if (!reader.ReadToDescendant("status", ProtocolUtil.DavNamespace))
+       if (!reader.ReadToDescendant("status", XmlUtil.DavNamespace))
         throw new MalformedDataException(Resources.EIC_BAD_RESPONSE);
        var status = ProtocolUtil.DecodeStatus(reader.ReadString());
        throw ProtocolUtil.DecodeError(status);
@@ -1150,7 +1149,7 @@ namespace Obnevio.RepositoryAccess
      }
      // A multistatus reply that CheckMultiStatusError does not throw on falls through and returns
      // the requested destination path unchanged.
-     if (httpResponse.StatusCode == HttpStatusCode.MultiStatus)
+     if (httpResponse.StatusCode == (HttpStatusCode)207)
      {
       // There may have been an error in a child entry.
       ProtocolUtil.CheckMultiStatusError(httpResponse);
@@ -1351,8 +1350,8 @@ namespace Obnevio.RepositoryAccess
     {
      // The element is never explicitly ended. Disposing the writer closes it, so the body is a
      // single self-closing newseries element with a code attribute.
-     writer.WriteStartElement("LF", "newseries", ProtocolUtil.LFNamespace);
-     writer.WriteAttributeString("xmlns", "LF", null, ProtocolUtil.LFNamespace);
+     writer.WriteStartElement("LF", "newseries", XmlUtil.LfNamespace);
+     writer.WriteAttributeString("xmlns", "LF", null, XmlUtil.LfNamespace);
      writer.WriteAttributeString("code", info.code_);
     }
 
@@ -1445,21 +1444,21 @@ namespace Obnevio.RepositoryAccess
     httpRequest.Headers.Add("Depth", "0");
     var reqStream = httpRequest.GetRequestStream();
     var writer = XmlWriter.Create(reqStream);
-    writer.WriteStartElement("D", "propfind", ProtocolUtil.DavNamespace);
-    writer.WriteAttributeString("xmlns", "LF", null, ProtocolUtil.LFNamespace);
+    writer.WriteStartElement("D", "propfind", XmlUtil.DavNamespace);
+    writer.WriteAttributeString("xmlns", "LF", null, XmlUtil.LfNamespace);
     // lfprops sits outside D:prop, and pset and psetex inside it. The server reply is read by
     // FieldValueCollection.FromXml.
-    writer.WriteElementString("LF", "lfprops", ProtocolUtil.LFNamespace, null);
-    writer.WriteStartElement("D", "prop", ProtocolUtil.DavNamespace);
-    writer.WriteElementString("LF", "pset", ProtocolUtil.LFNamespace, null);
-    writer.WriteElementString("LF", "psetex", ProtocolUtil.LFNamespace, null);
+    writer.WriteElementString("LF", "lfprops", XmlUtil.LfNamespace, null);
+    writer.WriteStartElement("D", "prop", XmlUtil.DavNamespace);
+    writer.WriteElementString("LF", "pset", XmlUtil.LfNamespace, null);
+    writer.WriteElementString("LF", "psetex", XmlUtil.LfNamespace, null);
     writer.WriteEndElement();
     writer.WriteEndElement();
     writer.Close();
 
     using (var httpResponse = session.SendRequest(httpRequest))
     {
-     if (httpResponse.StatusCode != HttpStatusCode.MultiStatus)
+     if (httpResponse.StatusCode != (HttpStatusCode)207)
       throw ProtocolUtil.DecodeError(httpResponse);
      var fieldReader = XmlUtil.GetStdReader(httpResponse.GetResponseStream());
      var fvc = new FieldValueCollection();
@@ -1548,10 +1547,10 @@ namespace Obnevio.RepositoryAccess
      {
       // The reader may already be positioned on the tags element, and reading forward from there
       // would skip it. So it searches only when it is not already on that element.
-      if (reader.NodeType != XmlNodeType.Element || reader.NamespaceURI != ProtocolUtil.LFNamespace || reader.LocalName != "tags")
+      if (reader.NodeType != XmlNodeType.Element || reader.NamespaceURI != XmlUtil.LfNamespace || reader.LocalName != "tags")
       {
        // not already on the tags element; search for it
-       if (!reader.ReadToFollowing("tags", ProtocolUtil.LFNamespace))
+       if (!reader.ReadToFollowing("tags", XmlUtil.LfNamespace))
         throw new MalformedDataException(Resources.EIC_BAD_RESPONSE);
       }
 

@@ -5,7 +5,6 @@ using System.Xml;
 using System.Globalization;
 using System.Collections.ObjectModel;
 using Obnevio.HttpClient;
-using Obnevio.Util;
 
 namespace Obnevio.RepositoryAccess
 {
@@ -371,6 +370,7 @@ namespace Obnevio.RepositoryAccess
 			Comment = 32,
 			FilterExpression = 64,
 			InheritFilter = 128,
+			Name = 256,
 			Language = 512,
 			IsNotIndexable = 1024,
 			Owner = 2048,
@@ -1211,7 +1211,7 @@ namespace Obnevio.RepositoryAccess
 
 				using (var rsp = Session.SendRequest(req))
 				{
-					if (rsp.StatusCode != 207) throw ProtocolUtil.DecodeError(rsp);
+					if ((int)rsp.StatusCode != 207) throw ProtocolUtil.DecodeError(rsp);
 					List<int> ret = new List<int>();
 					XmlReader reader = rsp.GetResponseStream().GetStdReader();
 					// A reply without a shortcuts element counts as malformed. A shortcuts element
@@ -1843,7 +1843,7 @@ namespace Obnevio.RepositoryAccess
 				if (!string.IsNullOrEmpty(LockToken)) req.Headers.Add("If", ProtocolUtil.GetUntaggedIfToken(LockToken));
 				using (var rsp = Session.SendRequest(req))
 				{
-					if (rsp.StatusCode != 204) throw ProtocolUtil.DecodeError(rsp);
+					if ((int)rsp.StatusCode != 204) throw ProtocolUtil.DecodeError(rsp);
 				}
 			}
 		}
@@ -1858,7 +1858,7 @@ namespace Obnevio.RepositoryAccess
 				if (!string.IsNullOrEmpty(LockToken)) req.Headers.Add("If", ProtocolUtil.GetUntaggedIfToken(LockToken));
 				using (var rsp = Session.SendRequest(req))
 				{
-					if (rsp.StatusCode != 204) throw ProtocolUtil.DecodeError(rsp);
+					if ((int)rsp.StatusCode != 204) throw ProtocolUtil.DecodeError(rsp);
 				}
 			}
 		}
@@ -1875,7 +1875,7 @@ namespace Obnevio.RepositoryAccess
 				if (!string.IsNullOrEmpty(LockToken)) req.Headers.Add("If", ProtocolUtil.GetUntaggedIfToken(LockToken));
 				using (var rsp = Session.SendRequest(req))
 				{
-					if (rsp.StatusCode != 204) throw ProtocolUtil.DecodeError(rsp);
+					if ((int)rsp.StatusCode != 204) throw ProtocolUtil.DecodeError(rsp);
 				}
 			}
 		}
@@ -1890,7 +1890,7 @@ namespace Obnevio.RepositoryAccess
 				if (!string.IsNullOrEmpty(LockToken)) req.Headers.Add("If", ProtocolUtil.GetUntaggedIfToken(LockToken));
 				using (var rsp = Session.SendRequest(req))
 				{
-					if (rsp.StatusCode != 204) throw ProtocolUtil.DecodeError(rsp);
+					if ((int)rsp.StatusCode != 204) throw ProtocolUtil.DecodeError(rsp);
 				}
 			}
 		}
@@ -1911,7 +1911,7 @@ namespace Obnevio.RepositoryAccess
 				writer.Close();
 				using (var rsp = Session.SendRequest(req))
 				{
-					if (rsp.StatusCode != 200) throw ProtocolUtil.DecodeError(rsp);
+					if ((int)rsp.StatusCode != 200) throw ProtocolUtil.DecodeError(rsp);
 					XmlReader reader = rsp.GetResponseStream().GetStdReader();
 					if (!reader.ReadToFollowing("reviewdate", "http://obnevio.com/namespaces/cr/"))
 					{
@@ -1940,7 +1940,7 @@ namespace Obnevio.RepositoryAccess
 				writer.Close();
 				using (var rsp = Session.SendRequest(req))
 				{
-					if (rsp.StatusCode != 200) throw ProtocolUtil.DecodeError(rsp);
+					if ((int)rsp.StatusCode != 200) throw ProtocolUtil.DecodeError(rsp);
 					XmlReader reader = rsp.GetResponseStream().GetStdReader();
 					if (!reader.ReadToFollowing("finalelig", "http://obnevio.com/namespaces/cr/"))
 					{
@@ -1980,7 +1980,7 @@ namespace Obnevio.RepositoryAccess
 				writer.Close();
 				using (var rsp = Session.SendRequest(req))
 				{
-					if (rsp.StatusCode != 200) throw ProtocolUtil.DecodeError(rsp);
+					if ((int)rsp.StatusCode != 200) throw ProtocolUtil.DecodeError(rsp);
 					XmlReader reader = rsp.GetResponseStream().GetStdReader();
 					if (!reader.ReadToFollowing("finalelig", "http://obnevio.com/namespaces/cr/"))
 					{
@@ -2007,7 +2007,7 @@ namespace Obnevio.RepositoryAccess
 				writer.Close();
 				using (var rsp = Session.SendRequest(req))
 				{
-					if (rsp.StatusCode != 200) throw ProtocolUtil.DecodeError(rsp);
+					if ((int)rsp.StatusCode != 200) throw ProtocolUtil.DecodeError(rsp);
 					XmlReader reader = rsp.GetResponseStream().GetStdReader();
 					if (!reader.ReadToFollowing("transfers", "http://obnevio.com/namespaces/cr/"))
 					{
@@ -2063,7 +2063,7 @@ namespace Obnevio.RepositoryAccess
 				writer.Close();
 				using (var rsp = Session.SendRequest(req))
 				{
-					if (rsp.StatusCode != 200) throw ProtocolUtil.DecodeError(rsp);
+					if ((int)rsp.StatusCode != 200) throw ProtocolUtil.DecodeError(rsp);
 					XmlReader reader = rsp.GetResponseStream().GetStdReader();
 					if (!reader.ReadToFollowing("transfers", "http://obnevio.com/namespaces/cr/"))
 					{
@@ -2106,7 +2106,7 @@ namespace Obnevio.RepositoryAccess
 				req.Method = "GET";
 				using (var rsp = Session.SendRequest(req))
 				{
-					if (rsp.StatusCode != 204) throw ProtocolUtil.DecodeError(rsp);
+					if ((int)rsp.StatusCode != 204) throw ProtocolUtil.DecodeError(rsp);
 					string header = rsp.GetResponseHeader("X-LF-EligibilityDate");
 					if (string.IsNullOrEmpty(header))
 					{

@@ -348,9 +348,9 @@ namespace Obnevio.RepositoryAccess
       writer.WriteEndElement();
     }
 
-    HttpClient.HttpUrl GetUri()
+    HttpUrl GetUri()
     {
-      HttpClient.HttpUrl uri = new HttpClient.HttpUrl("/+LF/linktype");
+      HttpUrl uri = new HttpUrl("/+LF/linktype");
       // An Id of 0 or less leaves the query off, giving the collection address used for creating a
       // new type.
       if (this.Id > 0)

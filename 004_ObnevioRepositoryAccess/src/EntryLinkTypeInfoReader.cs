@@ -29,7 +29,7 @@ namespace Obnevio.RepositoryAccess
       bool ok = false;
       try
       {
-        this.request = session.CreateRequest(new HttpClient.HttpUrl("/+LF/linktype/"));
+        this.request = session.CreateRequest(new HttpUrl("/+LF/linktype/"));
         // Reset sends the request and positions the reader at the collection element, so a failed
         // send or a bad response surfaces here as an exception.
         Reset();
@@ -107,7 +107,7 @@ namespace Obnevio.RepositoryAccess
       // The same request object is sent again on every Reset, so restarting reads the collection
       // from the server from the start.
       this.response = this.session.SendRequest(this.request);
-      if (this.response.StatusCode != 200)
+      if ((int)this.response.StatusCode != 200)
       {
         this.response.Close();
         throw ProtocolUtil.DecodeError(this.response);

@@ -180,7 +180,7 @@ namespace Obnevio.RepositoryAccess
             }
             // Sort and order are sent only for a column other than TimeOfCreation, so
             // SortDirection has no effect while sorting by that column.
-            if (SortColumn != PersistentLockColumn.TimeOfCreation)
+            if (SortColumn != PersistentLockColumn.CreationTime)
             {
                 if (strBuilder.Length != 0)
                 {

@@ -646,7 +646,7 @@ namespace Obnevio.RepositoryAccess
 				{
 					// A merge succeeds only with 204. 200 or any other status is decoded as an
 					// error.
-					if( resp.StatusCode != 204 )
+					if( (int)resp.StatusCode != 204 )
 						throw ProtocolUtil.DecodeError(resp);
 
 					// If the server omits X-LF-ID, the method returns 0, which is not a valid
@@ -671,7 +671,7 @@ namespace Obnevio.RepositoryAccess
 
 				using( HttpResponse resp = session.SendRequest(req) )
 				{
-					if( resp.StatusCode != 200 )
+					if( (int)resp.StatusCode != 200 )
 						throw ProtocolUtil.DecodeError(resp);
 
 					XmlReader xmlResp = XmlUtil.GetStdReader(resp.GetResponseStream());
@@ -696,9 +696,9 @@ namespace Obnevio.RepositoryAccess
 				{
 					// A 404 is not an error here. The method returns and leaves info's list values
 					// unchanged.
-					if( resp.StatusCode == 404 /* not found */ )
+					if( (int)resp.StatusCode == 404 /* not found */ )
 						return;
-					else if( resp.StatusCode != 200 /* "OK" */ )
+					else if( (int)resp.StatusCode != 200 /* "OK" */ )
 						throw ProtocolUtil.DecodeError(resp);
 
 					XmlReader xmlResp = XmlUtil.GetStdReader(resp.GetResponseStream());
@@ -725,7 +725,7 @@ namespace Obnevio.RepositoryAccess
 
 				using( HttpResponse resp = session.SendRequest(req) )
 				{
-					if( resp.StatusCode != (create ? 201 : 200) )
+					if( (int)resp.StatusCode != (create ? 201 : 200) )
 						throw ProtocolUtil.DecodeError(resp);
 
 					// Only a create reads the new ID from X-LF-ID. An update leaves info.Id as it
@@ -751,7 +751,7 @@ namespace Obnevio.RepositoryAccess
 				using( HttpResponse resp = session.SendRequest(req) )
 				{
 					// The delete succeeds with either 200 or 204.
-					if( resp.StatusCode != 200 && resp.StatusCode != 204 )
+					if( (int)resp.StatusCode != 200 && (int)resp.StatusCode != 204 )
 						throw ProtocolUtil.DecodeError(resp);
 				}
 			}
@@ -766,7 +766,7 @@ namespace Obnevio.RepositoryAccess
 			{
 				using( HttpResponse resp = session.SendRequest(req) )
 				{
-					if( resp.StatusCode != 200 )
+					if( (int)resp.StatusCode != 200 )
 						throw ProtocolUtil.DecodeError(resp);
 
 					XmlReader xmlResp = XmlUtil.GetStdReader(resp.GetResponseStream());

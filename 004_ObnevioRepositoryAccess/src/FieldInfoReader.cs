@@ -125,7 +125,7 @@ namespace Obnevio.RepositoryAccess
 
             // Each prop element in the listing namespace is one field; reaching the end of the
             // document ends the listing.
-            if (!reader.ReadToFollowing("prop", XmlNamespaceConstants.LF_NS))
+            if (!reader.ReadToFollowing("prop", XmlUtil.LfNamespace))
             {
                 return false;
             }
@@ -176,7 +176,7 @@ namespace Obnevio.RepositoryAccess
             reader = XmlUtil.GetStdReader(response.GetResponseStream());
             // A response without a col element is treated as malformed instead of as an empty
             // listing.
-            if (!reader.ReadToFollowing("col", XmlNamespaceConstants.LF_NS))
+            if (!reader.ReadToFollowing("col", XmlUtil.LfNamespace))
             {
                 throw new MalformedDataException(Resources.EIC_BAD_RESPONSE);
             }

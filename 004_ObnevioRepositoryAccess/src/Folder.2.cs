@@ -309,7 +309,7 @@ namespace Obnevio.RepositoryAccess
                 throw new ArgumentOutOfRangeException("entryId");
 
             // SelfOnly is rejected, because statistics are defined over descendants.
-            if (depth == EntryDepth.SelfOnly)
+            if (depth == EntryDepth.Zero)
                 throw new ArgumentException("Invalid entry depth", "depth");
 
             if (session == null)
@@ -353,7 +353,7 @@ namespace Obnevio.RepositoryAccess
                 throw new ArgumentException("Entry path is invalid.", "path");
 
             // Same depth rule as the ID overload.
-            if (depth == EntryDepth.SelfOnly)
+            if (depth == EntryDepth.Zero)
                 throw new ArgumentException("Invalid entry depth", "depth");
 
             if (session == null)
@@ -366,31 +366,31 @@ namespace Obnevio.RepositoryAccess
 
         #region internal methods
 
-        internal static string GetNameSuggestionFromServer(Obnevio.HttpClient.HttpUrl url, 
+        internal static string GetNameSuggestionFromServer(HttpUrl url, 
             bool isSubToken,
             Session session)
         {
             // This changes the caller's url in place by adding the name-suggestion operation to
             // its query.
-            url.InsertQuery(ProtocolConstants.OpQueryKey,
-                ProtocolConstants.NameSuggestionOp);
+            url.InsertQuery(ProtocolUtil.OpQueryKey,
+                ProtocolUtil.NameSuggestionOp);
 
             using (Obnevio.HttpClient.HttpRequest req = session.CreateRequest(url))
             {
                 // When isSubToken is false, the request explicitly declines sub-tokens.
                 if (!isSubToken)
-                    req.Headers.Add(ProtocolConstants.SubTokensHeader,
-                        ProtocolConstants.NoValue);
+                    req.Headers.Add(ProtocolUtil.SubTokensHeader,
+                        ProtocolUtil.NoValue);
 
                 using (Obnevio.HttpClient.HttpResponse resp = session.SendRequest(req))
                 {
-                    if (resp.StatusCode != 200)
+                    if ((int)resp.StatusCode != 200)
                         throw ProtocolUtil.DecodeError(resp);
 
                     XmlReader rdr = XmlUtil.GetStdReader(resp.GetResponseStream());
                     // A response without a name element is treated as malformed rather than as an
                     // empty suggestion.
-                    if (!rdr.ReadToFollowing("name", ProtocolConstants.XmlNamespace))
+                    if (!rdr.ReadToFollowing("name", XmlUtil.LfNamespace))
                     {
                         rdr.Close();
                         throw new MalformedDataException(Obnevio.RepositoryAccess.Properties.Resources.EIC_BAD_RESPONSE);

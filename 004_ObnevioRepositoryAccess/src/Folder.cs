@@ -336,7 +336,7 @@ namespace Obnevio.RepositoryAccess
 
             // Direct depth is not accepted for statistics; only the other EntryDepth values are
             // passed to the server.
-            if (depth == EntryDepth.Direct)
+            if (depth == EntryDepth.One)
                 throw new ArgumentException("Invalid entry depth", "depth");
 
             if (!this.IsConnected)
@@ -390,7 +390,7 @@ namespace Obnevio.RepositoryAccess
 
                 using (HttpClient.HttpResponse httpresp = this.Session.SendRequest(httpreq))
                 {
-                    if (httpresp.StatusCode != HttpClient.HttpStatusCode.OK)
+                    if (httpresp.StatusCode != System.Net.HttpStatusCode.OK)
                         throw ProtocolUtil.DecodeError(httpresp);
 
                     System.Xml.XmlReader reader = XmlUtil.GetStdReader(httpresp.GetResponseStream());
@@ -435,7 +435,7 @@ namespace Obnevio.RepositoryAccess
                 {
                     // Success here is 204 No Content only; any other status, even 200, is decoded
                     // as an error.
-                    if (httpresp.StatusCode != HttpClient.HttpStatusCode.NoContent)
+                    if (httpresp.StatusCode != System.Net.HttpStatusCode.NoContent)
                         throw ProtocolUtil.DecodeError(httpresp);
                 }
             }
@@ -491,7 +491,7 @@ namespace Obnevio.RepositoryAccess
 
                 using (HttpClient.HttpResponse httpresp = this.Session.SendRequest(httpreq))
                 {
-                    if (httpresp.StatusCode != HttpClient.HttpStatusCode.OK)
+                    if (httpresp.StatusCode != System.Net.HttpStatusCode.OK)
                         throw ProtocolUtil.DecodeError(httpresp);
 
                     System.Xml.XmlReader reader = XmlUtil.GetStdReader(httpresp.GetResponseStream());

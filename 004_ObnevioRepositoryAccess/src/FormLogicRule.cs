@@ -161,14 +161,14 @@ namespace Obnevio.RepositoryAccess
         {
           // 201 is accepted as success as well as 200, the same as in GetFromServer and
           // SaveToServer.
-          if (resp.StatusCode != 200 && resp.StatusCode != 201)
+          if ((int)resp.StatusCode != 200 && (int)resp.StatusCode != 201)
             throw ProtocolUtil.DecodeError(resp);
 
           using (XmlReader reader = XmlUtil.GetStdReader(resp.GetResponseStream()))
           { 
             List<int> ret = new List<int>();
             // The namespace is written out in full here, where the other methods use
-            // WedlUtil.NSCR.
+            // XmlUtil.LfNamespace.
             const string QNAME = "related_prop_id", QNS = "http://obnevio.com/namespaces/cr/";
 
             // Every related_prop_id element anywhere in the response is collected in document
@@ -259,7 +259,7 @@ namespace Obnevio.RepositoryAccess
 
         using (HttpResponse resp = session.SendRequest(req))
         {
-          if (resp.StatusCode != 200 && resp.StatusCode != 204)
+          if ((int)resp.StatusCode != 200 && (int)resp.StatusCode != 204)
             throw ProtocolUtil.DecodeError(resp);
         }
       }
@@ -277,12 +277,12 @@ namespace Obnevio.RepositoryAccess
 
         using (HttpResponse resp = session.SendRequest(req))
         {
-          if (resp.StatusCode != 200 && resp.StatusCode != 201)
+          if ((int)resp.StatusCode != 200 && (int)resp.StatusCode != 201)
             throw ProtocolUtil.DecodeError(resp);
 
           using (XmlReader reader = XmlUtil.GetStdReader(resp.GetResponseStream()))
           {
-            if (reader.ReadToFollowing("formlogicrule", WedlUtil.NSCR))
+            if (reader.ReadToFollowing("formlogicrule", XmlUtil.LfNamespace))
               info.FromXml(reader);
           }
         }
@@ -309,7 +309,7 @@ namespace Obnevio.RepositoryAccess
         // send request
         using (HttpResponse resp = session.SendRequest(req))
         {
-          if (resp.StatusCode != 200 && resp.StatusCode != 201)
+          if ((int)resp.StatusCode != 200 && (int)resp.StatusCode != 201)
             throw ProtocolUtil.DecodeError(resp);
         }
       }
@@ -332,7 +332,7 @@ namespace Obnevio.RepositoryAccess
         XmlWriter writer = XmlWriter.Create(req.GetRequestStream());
         // The F prefix is bound to the fields namespace on the root element, so the values written
         // by fieldVals can use it.
-        writer.WriteStartElement("LF", "propvals", WedlUtil.NSCR);
+        writer.WriteStartElement("LF", "propvals", XmlUtil.LfNamespace);
         writer.WriteAttributeString("xmlns", "F", null, "http://obnevio.com/namespaces/cr/fields/"); // fields
         writer.WriteAttributeString("xmlns", "D", null, "DAV:"); // DAV
         fieldVals.ToXml(writer);
@@ -343,7 +343,7 @@ namespace Obnevio.RepositoryAccess
         using (HttpResponse resp = session.SendRequest(req))
         {
           // Only 200 counts as success here, unlike the other calls, which also accept 201.
-          if (resp.StatusCode != 200)
+          if ((int)resp.StatusCode != 200)
             throw ProtocolUtil.DecodeError(resp);
 
           Guid ret = Guid.Empty;
@@ -354,7 +354,7 @@ namespace Obnevio.RepositoryAccess
           using (XmlReader reader = XmlUtil.GetStdReader(resp.GetResponseStream()))
           {
             // If no query_index element is present, index keeps the value the caller passed in.
-            if (reader.ReadToFollowing("query_index", WedlUtil.NSCR))
+            if (reader.ReadToFollowing("query_index", XmlUtil.LfNamespace))
               index = XmlConvert.ToInt32(reader.ReadString());
           }
 

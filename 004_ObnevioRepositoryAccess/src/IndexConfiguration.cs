@@ -113,13 +113,13 @@ namespace Obnevio.RepositoryAccess
             {
                 using (HttpClient.HttpResponse resp = Session.SendRequest(req))
                 {
-                    if (resp.StatusCode != HttpClient.HttpStatus.OK)
+                    if (resp.StatusCode != System.Net.HttpStatusCode.OK)
                     {
                         throw ProtocolUtil.DecodeError(resp);
                     }
 
                     XmlReader xmlrd = XmlUtil.GetStdReader(resp.GetResponseStream());
-                    if (!xmlrd.ReadToFollowing("index-configuration", FieldSetNamespace.StdNSName))
+                    if (!xmlrd.ReadToFollowing("index-configuration", XmlUtil.LfNamespace))
                     {
                         throw new MalformedDataException(Properties.Resources.EIC_BAD_RESPONSE);
                     }
@@ -127,7 +127,7 @@ namespace Obnevio.RepositoryAccess
                     {
                         if (xmlrd.NodeType == XmlNodeType.Element)
                         {
-                            if (xmlrd.NamespaceURI == FieldSetNamespace.StdNSName)
+                            if (xmlrd.NamespaceURI == XmlUtil.LfNamespace)
                             {
                                 if (xmlrd.LocalName == "auto-index")
                                 {
@@ -168,10 +168,10 @@ namespace Obnevio.RepositoryAccess
         {
             using (HttpClient.HttpRequest req = Session.CreateRequest(new HttpUrl("/+LF/indexstatus")))
             {
-                req.Method = ProtocolConstants.METHOD_DELETE;
+                req.Method = HttpVerb.DELETE;
                 using (HttpClient.HttpResponse resp = Session.SendRequest(req))
                 {
-                    if (resp.StatusCode != HttpClient.HttpStatus.OK)
+                    if (resp.StatusCode != System.Net.HttpStatusCode.OK)
                     {
                         throw ProtocolUtil.DecodeError(resp);
                     }
@@ -279,7 +279,7 @@ namespace Obnevio.RepositoryAccess
             {
                 using (HttpClient.HttpResponse resp = Session.SendRequest(req))
                 {
-                    if (resp.StatusCode != HttpClient.HttpStatus.OK)
+                    if (resp.StatusCode != System.Net.HttpStatusCode.OK)
                     {
                         throw ProtocolUtil.DecodeError(resp);
                     }
@@ -292,7 +292,7 @@ namespace Obnevio.RepositoryAccess
                     while (xmlrd.Read())
                     {
                         if (xmlrd.NodeType == XmlNodeType.Element 
-							&& xmlrd.NamespaceURI == FieldSetNamespace.StdNSName)
+							&& xmlrd.NamespaceURI == XmlUtil.LfNamespace)
                         {
                             if (xmlrd.LocalName == "index-queue-length")
                             {
@@ -346,12 +346,12 @@ namespace Obnevio.RepositoryAccess
             // Marks all entries to be not indexed.
             using (HttpClient.HttpRequest req = Session.CreateRequest(new HttpUrl("/+LF/entry/all")))
             {
-                req.Method = ProtocolConstants.METHOD_XMARKINDEXED;
+                req.Method = HttpVerb.XMARKINDEXED;
                 // "F" sets the indexed flag to false on every entry.
                 req.Headers.Add("X-LF-IsIndexed", "F");
                 using (HttpClient.HttpResponse resp = Session.SendRequest(req))
                 {
-                    if (resp.StatusCode != HttpClient.HttpStatus.OK)
+                    if (resp.StatusCode != System.Net.HttpStatusCode.OK)
                     {
                         throw ProtocolUtil.DecodeError(resp);
                     }
@@ -367,28 +367,28 @@ namespace Obnevio.RepositoryAccess
         {
             using (HttpClient.HttpRequest req = Session.CreateRequest(new HttpUrl("/+LF/idxconfig")))
 			{
-                req.Method = ProtocolConstants.METHOD_PUT;
+                req.Method = HttpVerb.PUT;
                 req.ContentType = "application/xml; charset=\"utf-8\"";
 
                 XmlWriter xmlwr = XmlWriter.Create(req.GetRequestStream());
-                xmlwr.WriteStartElement(FieldSetNamespace.StdNSPrefix, "index-configuration", FieldSetNamespace.StdNSName);
+                xmlwr.WriteStartElement(XmlUtil.LfPrefix, "index-configuration", XmlUtil.LfNamespace);
                 // Reset takes priority: when it is set, no auto-index value is written in the same
                 // request.
                 if ((setprops & IndexConfigProperties.Reset) != 0)
                 {
-                    xmlwr.WriteElementString("reset-index", FieldSetNamespace.StdNSName, null);
+                    xmlwr.WriteElementString("reset-index", XmlUtil.LfNamespace, null);
                 }
                 else if ((setprops & IndexConfigProperties.AutoIndex) != 0)
                 {
                     // The request writes "T" or "F", while Refresh reads "1" as on.
-                    xmlwr.WriteElementString("auto-index", FieldSetNamespace.StdNSName, WillAutoIndex ? "T" : "F");
+                    xmlwr.WriteElementString("auto-index", XmlUtil.LfNamespace, WillAutoIndex ? "T" : "F");
                 }
                 xmlwr.WriteEndElement();
                 xmlwr.Close();
 
                 using (HttpClient.HttpResponse resp = Session.SendRequest(req))
                 {
-                    if (resp.StatusCode != HttpClient.HttpStatus.OK)
+                    if (resp.StatusCode != System.Net.HttpStatusCode.OK)
                     {
                         throw ProtocolUtil.DecodeError(resp);
                     }
@@ -398,7 +398,7 @@ namespace Obnevio.RepositoryAccess
                     }
                     XmlReader xmlrd = XmlUtil.GetStdReader(resp.GetResponseStream());
 					
-                    if (!xmlrd.ReadToFollowing("index-configuration", FieldSetNamespace.StdNSName))
+                    if (!xmlrd.ReadToFollowing("index-configuration", XmlUtil.LfNamespace))
                     {
                         xmlrd.Close();
                         throw new MalformedDataException(Properties.Resources.EIC_BAD_RESPONSE);
@@ -406,7 +406,7 @@ namespace Obnevio.RepositoryAccess
 					
 					// The setter is used here, so a value differing from the local one sets the
 					// AutoIndex flag again; Save then clears it afterwards.
-					if (xmlrd.ReadToFollowing("auto-index", FieldSetNamespace.StdNSName))
+					if (xmlrd.ReadToFollowing("auto-index", XmlUtil.LfNamespace))
 					{
                     	WillAutoIndex = XmlConvert.ToBoolean(xmlrd.ReadElementContentAsString());
 					}
@@ -434,12 +434,12 @@ namespace Obnevio.RepositoryAccess
         {
             using (HttpClient.HttpRequest req = session.CreateRequest(new HttpUrl("/+LF/indexstatus")))
             {
-                req.Method = ProtocolConstants.METHOD_POST;
+                req.Method = HttpVerb.POST;
                 req.ContentType = "application/xml; charset=\"utf-8\"";
 
                 XmlWriter xmlwr = XmlWriter.Create(req.GetRequestStream());
-                xmlwr.WriteStartElement(FieldSetNamespace.StdNSPrefix, "index-status-info", FieldSetNamespace.StdNSName);
-                xmlwr.WriteStartElement("index-status", FieldSetNamespace.StdNSName);
+                xmlwr.WriteStartElement(XmlUtil.LfPrefix, "index-status-info", XmlUtil.LfNamespace);
+                xmlwr.WriteStartElement("index-status", XmlUtil.LfNamespace);
                 xmlwr.WriteString(status);
                 xmlwr.WriteEndElement();
                 xmlwr.WriteEndElement();
@@ -447,7 +447,7 @@ namespace Obnevio.RepositoryAccess
 
                 using (HttpClient.HttpResponse resp = session.SendRequest(req))
                 {
-                    if (resp.StatusCode != HttpClient.HttpStatus.OK)
+                    if (resp.StatusCode != System.Net.HttpStatusCode.OK)
                     {
                         throw ProtocolUtil.DecodeError(resp);
                     }
@@ -461,10 +461,10 @@ namespace Obnevio.RepositoryAccess
             // yet indexed.
             using (HttpClient.HttpRequest req = session.CreateRequest(new HttpUrl("/+LF/index/rep?indexall=" + (indexOpt == IndexOption.IndexAll ? "1" : "0"))))
             {
-                req.Method = ProtocolConstants.METHOD_POST;
+                req.Method = HttpVerb.POST;
                 using (HttpClient.HttpResponse resp = session.SendRequest(req))
                 {
-                    if (resp.StatusCode != HttpClient.HttpStatus.OK)
+                    if (resp.StatusCode != System.Net.HttpStatusCode.OK)
                     {
                         throw ProtocolUtil.DecodeError(resp);
                     }

@@ -91,7 +91,7 @@ namespace Obnevio.RepositoryAccess
 			{
 				using (HttpClient.HttpResponse response = session.SendRequest(request))
 				{
-					if (response.StatusCode != HttpClient.HttpStatusCode.OK)
+					if (response.StatusCode != System.Net.HttpStatusCode.OK)
 					{
 						throw ProtocolUtil.DecodeError(response);
 					}

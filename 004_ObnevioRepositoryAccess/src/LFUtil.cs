@@ -3,7 +3,6 @@ using System.Text.RegularExpressions;
 using System.Globalization;
 
 using Obnevio.I18n;
-using Obnevio.I18n.Parsing;
 
 namespace Obnevio.RepositoryAccess
 {

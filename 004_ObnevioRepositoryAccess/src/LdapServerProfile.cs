@@ -165,10 +165,10 @@ namespace Obnevio.RepositoryAccess
         {
             using (HttpClient.HttpRequest req = session.CreateRequest(uri))
             {
-                req.Method = ProtocolConstants.METHOD_DELETE;
+                req.Method = HttpVerb.DELETE;
                 using (HttpClient.HttpResponse resp = session.SendRequest(req))
                 {
-                    if (resp.StatusCode != HttpClient.HttpStatus.OK)
+                    if (resp.StatusCode != System.Net.HttpStatusCode.OK)
                     {
                         throw ProtocolUtil.DecodeError(resp);
                     }
@@ -189,7 +189,7 @@ namespace Obnevio.RepositoryAccess
             {
                 // Both create and update use PUT; only the create flag, passed into the XML and
                 // used below, tells them apart.
-                req.Method = ProtocolConstants.METHOD_PUT;
+                req.Method = HttpVerb.PUT;
                 req.ContentType = "application/xml; charset=\"utf-8\"";
 
                 XmlWriter xmlWriter = XmlWriter.Create(req.GetRequestStream());
@@ -199,7 +199,7 @@ namespace Obnevio.RepositoryAccess
 
                 using (HttpClient.HttpResponse resp = session.SendRequest(req))
                 {
-                    if (resp.StatusCode != HttpClient.HttpStatus.OK)
+                    if (resp.StatusCode != System.Net.HttpStatusCode.OK)
                     {
                         throw ProtocolUtil.DecodeError(resp);
                     }
@@ -226,10 +226,10 @@ namespace Obnevio.RepositoryAccess
         {
             using (HttpClient.HttpRequest req = session.CreateRequest(url))
             {
-                req.Method = ProtocolConstants.METHOD_GET;
+                req.Method = HttpVerb.GET;
                 using (HttpClient.HttpResponse resp = session.SendRequest(req))
                 {
-                    if (resp.StatusCode != HttpClient.HttpStatus.OK)
+                    if (resp.StatusCode != System.Net.HttpStatusCode.OK)
                     {
                         throw ProtocolUtil.DecodeError(resp);
                     }

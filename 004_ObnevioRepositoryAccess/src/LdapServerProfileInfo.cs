@@ -577,47 +577,47 @@ namespace Obnevio.RepositoryAccess
 
         internal void ToXml(XmlWriter writer, bool allprops)
         {
-            writer.WriteStartElement("LF", "ldapserverprofile", "http://repository.example/namespaces/cr/");
+            writer.WriteStartElement("LF", "ldapserverprofile", "http://obnevio.com/namespaces/cr/");
             writer.WriteAttributeString("xmlns", "D", null, "DAV:");
 
             // The name is always written because it identifies the profile; other elements go out
             // only when allprops is set or their flag is set.
-            writer.WriteElementString("LF", "name", "http://repository.example/namespaces/cr/", this.name);
+            writer.WriteElementString("LF", "name", "http://obnevio.com/namespaces/cr/", this.name);
 
             if (allprops || this.IsPropertyModified(LdapServerProfileProperties.ServerName))
             {
-                writer.WriteElementString("LF", "servername", "http://repository.example/namespaces/cr/", this.serverName);
+                writer.WriteElementString("LF", "servername", "http://obnevio.com/namespaces/cr/", this.serverName);
             }
             if (allprops || this.IsPropertyModified(LdapServerProfileProperties.DN))
             {
-                writer.WriteElementString("LF", "dnbase", "http://repository.example/namespaces/cr/", this.distringuishedNameBase);
+                writer.WriteElementString("LF", "dnbase", "http://obnevio.com/namespaces/cr/", this.distringuishedNameBase);
             }
             if (allprops || this.IsPropertyModified(LdapServerProfileProperties.Port))
             {
-                writer.WriteElementString("LF", "port", "http://repository.example/namespaces/cr/", this.port.ToString(CultureInfo.InvariantCulture));
+                writer.WriteElementString("LF", "port", "http://obnevio.com/namespaces/cr/", this.port.ToString(CultureInfo.InvariantCulture));
             }
             if (allprops || this.IsPropertyModified(LdapServerProfileProperties.SchemaType))
             {
-                writer.WriteElementString("LF", "ldapschematype", "http://repository.example/namespaces/cr/", ((int)this.schemaType).ToString(CultureInfo.InvariantCulture));
+                writer.WriteElementString("LF", "ldapschematype", "http://obnevio.com/namespaces/cr/", ((int)this.schemaType).ToString(CultureInfo.InvariantCulture));
             }
             if (allprops || this.IsPropertyModified(LdapServerProfileProperties.AuthType))
             {
-                writer.WriteElementString("LF", "ldapauthtype", "http://repository.example/namespaces/cr/", ((int)this.authType).ToString(CultureInfo.InvariantCulture));
+                writer.WriteElementString("LF", "ldapauthtype", "http://obnevio.com/namespaces/cr/", ((int)this.authType).ToString(CultureInfo.InvariantCulture));
             }
             if (allprops || this.IsPropertyModified(LdapServerProfileProperties.IsTls))
             {
-                writer.WriteElementString("LF", "isssl", "http://repository.example/namespaces/cr/", this.isTls ? "T" : "F");
+                writer.WriteElementString("LF", "isssl", "http://obnevio.com/namespaces/cr/", this.isTls ? "T" : "F");
             }
             if (allprops || this.IsPropertyModified(LdapServerProfileProperties.Username))
             {
-                writer.WriteElementString("LF", "username", "http://repository.example/namespaces/cr/", this.username);
+                writer.WriteElementString("LF", "username", "http://obnevio.com/namespaces/cr/", this.username);
             }
             if (allprops || this.IsPropertyModified(LdapServerProfileProperties.Password))
             {
                 // The password is sent as Base64 of its UTF-16LE bytes; for example "ab" becomes
                 // bytes 61 00 62 00, which encode as "YQBiAA==". A null password is sent as an
                 // empty string.
-                writer.WriteElementString("LF", "authdata", "http://repository.example/namespaces/cr/", Convert.ToBase64String(Encoding.Unicode.GetBytes(this.password ?? ""), Base64FormattingOptions.None));
+                writer.WriteElementString("LF", "authdata", "http://obnevio.com/namespaces/cr/", Convert.ToBase64String(Encoding.Unicode.GetBytes(this.password ?? ""), Base64FormattingOptions.None));
             }
 
             writer.WriteEndElement();
@@ -630,12 +630,12 @@ namespace Obnevio.RepositoryAccess
             // ldapserverprofile element or at the end of input.
             while (!reader.EOF)
             {
-                if (reader.NodeType == XmlNodeType.EndElement && reader.LocalName == "ldapserverprofile" && reader.NamespaceURI == "http://repository.example/namespaces/cr/")
+                if (reader.NodeType == XmlNodeType.EndElement && reader.LocalName == "ldapserverprofile" && reader.NamespaceURI == "http://obnevio.com/namespaces/cr/")
                 {
                     break;
                 }
 
-                if (reader.NodeType == XmlNodeType.Element && reader.NamespaceURI == "http://repository.example/namespaces/cr/")
+                if (reader.NodeType == XmlNodeType.Element && reader.NamespaceURI == "http://obnevio.com/namespaces/cr/")
                 {
                     if (reader.LocalName == "id")
                     {

@@ -78,7 +78,7 @@ namespace Obnevio.RepositoryAccess
                     System.Xml.XmlReader reader = XmlUtil.GetStdReader(response.GetResponseStream());
                     // Reads every certificate element in the response in order; an empty response
                     // yields an empty collection, not null.
-                    while (reader.ReadToFollowing("certificate", XmlUtil.REPOSITORY_XML_NS))
+                    while (reader.ReadToFollowing("certificate", XmlUtil.LfNamespace))
                     {
                         MireVio509Certificate c = new MireVio509Certificate(reader);
                         // Certificates returned without their own association are attributed to
@@ -120,7 +120,7 @@ namespace Obnevio.RepositoryAccess
                     MireVio509Certificate cert = null;
                     System.Xml.XmlReader reader = XmlUtil.GetStdReader(response.GetResponseStream());
                     // A 200 response with no certificate element also yields null.
-                    if (reader.ReadToFollowing("certificate", XmlUtil.REPOSITORY_XML_NS))
+                    if (reader.ReadToFollowing("certificate", XmlUtil.LfNamespace))
                         cert = new MireVio509Certificate(reader);
                     reader.Close();
                     return cert;

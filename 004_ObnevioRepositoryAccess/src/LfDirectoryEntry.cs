@@ -32,12 +32,12 @@ namespace Obnevio.RepositoryAccess
       {
         // Finish
         if (reader.LocalName == "directoryentry" && reader.NodeType == XmlNodeType.EndElement &&
-             reader.NamespaceURI == WedlUtil.NSCR)
+             reader.NamespaceURI == XmlUtil.LfNamespace)
         {
           break;
         }
 
-        if (reader.NodeType == XmlNodeType.Element && reader.NamespaceURI == WedlUtil.NSCR)
+        if (reader.NodeType == XmlNodeType.Element && reader.NamespaceURI == XmlUtil.LfNamespace)
         {
           int type;
           switch (reader.LocalName)

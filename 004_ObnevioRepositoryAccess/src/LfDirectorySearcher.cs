@@ -8,7 +8,6 @@ using System.Xml;
 using System.Xml.Schema;
 using Obnevio.HttpClient;
 using Obnevio.RepositoryAccess;
-using Obnevio.RepositoryAccess.Query;
 
 namespace Obnevio.RepositoryAccess
 {
@@ -266,22 +265,22 @@ namespace Obnevio.RepositoryAccess
         /// </summary>
         void ToXml(XmlWriter writer)
         {
-            writer.WriteStartElement("LF", "ldapquery", Namespaces.CommonNamespace);
-            writer.WriteAttributeString("xmlns", "D", null, Namespaces.DavNamespace);
-            writer.WriteStartElement("LF", "ldapserverprofile", Namespaces.CommonNamespace);
-            writer.WriteElementString("LF", "id", Namespaces.CommonNamespace, LdapServerProfileId.ToString(CultureInfo.InvariantCulture));
+            writer.WriteStartElement("LF", "ldapquery", XmlUtil.LfNamespace);
+            writer.WriteAttributeString("xmlns", "D", null, XmlUtil.DavNamespace);
+            writer.WriteStartElement("LF", "ldapserverprofile", XmlUtil.LfNamespace);
+            writer.WriteElementString("LF", "id", XmlUtil.LfNamespace, LdapServerProfileId.ToString(CultureInfo.InvariantCulture));
             writer.WriteEndElement();
 
             if (PropertiesToLoad != null && PropertiesToLoad.Count > 0)
             {
-                writer.WriteStartElement("LF", "ldapattributes", Namespaces.CommonNamespace);
+                writer.WriteStartElement("LF", "ldapattributes", XmlUtil.LfNamespace);
                 foreach (string name in PropertiesToLoad)
                 {
                     // Null or empty names are skipped. If every name is skipped, an empty
                     // ldapattributes element is still written.
                     if (!string.IsNullOrEmpty(name))
                     {
-                        writer.WriteStartElement("LF", "ldapattribute", Namespaces.CommonNamespace);
+                        writer.WriteStartElement("LF", "ldapattribute", XmlUtil.LfNamespace);
                         writer.WriteAttributeString("name", name);
                         writer.WriteEndElement();
                     }
@@ -291,25 +290,25 @@ namespace Obnevio.RepositoryAccess
 
             if (SearchRoot != null && !String.IsNullOrEmpty(SearchRoot.DistinguishedName))
             {
-                writer.WriteElementString("LF", "searchbase", Namespaces.CommonNamespace, SearchRoot.DistinguishedName);
+                writer.WriteElementString("LF", "searchbase", XmlUtil.LfNamespace, SearchRoot.DistinguishedName);
             }
 
             if (!string.IsNullOrEmpty(Filter))
             {
-                writer.WriteElementString("LF", "searchfilter", Namespaces.CommonNamespace, Filter);
+                writer.WriteElementString("LF", "searchfilter", XmlUtil.LfNamespace, Filter);
             }
 
             if (PageSize > 0)
             {
-                writer.WriteElementString("LF", "pagesize", Namespaces.CommonNamespace, PageSize.ToString(CultureInfo.InvariantCulture));
+                writer.WriteElementString("LF", "pagesize", XmlUtil.LfNamespace, PageSize.ToString(CultureInfo.InvariantCulture));
             }
 
             // Scope and flags are sent as integers, so SearchScope.Subtree becomes "2".
-            writer.WriteElementString("LF", "searchscope", Namespaces.CommonNamespace, ((int)SearchScope).ToString(CultureInfo.InvariantCulture));
-            writer.WriteElementString("LF", "flags", Namespaces.CommonNamespace, ((int)Flags).ToString(CultureInfo.InvariantCulture));
+            writer.WriteElementString("LF", "searchscope", XmlUtil.LfNamespace, ((int)SearchScope).ToString(CultureInfo.InvariantCulture));
+            writer.WriteElementString("LF", "flags", XmlUtil.LfNamespace, ((int)Flags).ToString(CultureInfo.InvariantCulture));
             // The value is inverted: Asynchronous true sends 0, asking the server not to wait for
             // the search to finish.
-            writer.WriteElementString("LF", "wait-until-finished", Namespaces.CommonNamespace, Asynchronous ? "0" : "1");
+            writer.WriteElementString("LF", "wait-until-finished", XmlUtil.LfNamespace, Asynchronous ? "0" : "1");
 
             writer.WriteEndElement();
         }

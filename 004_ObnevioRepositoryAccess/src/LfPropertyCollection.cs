@@ -28,7 +28,7 @@ namespace Obnevio.RepositoryAccess
 
       LfPropertyValueCollection current = null;
 
-      if (reader.LocalName == "ldapattributes" && reader.NamespaceURI == WedlUtil.NSCR && 
+      if (reader.LocalName == "ldapattributes" && reader.NamespaceURI == XmlUtil.LfNamespace && 
         reader.NodeType == XmlNodeType.Element)
       {
         // Reading past the empty element here moves the reader on. That lets the caller's continue
@@ -42,7 +42,7 @@ namespace Obnevio.RepositoryAccess
         while (!reader.EOF)
         {
           // Finish
-          if (reader.LocalName == "ldapattributes" && reader.NamespaceURI ==  WedlUtil.NSCR && 
+          if (reader.LocalName == "ldapattributes" && reader.NamespaceURI ==  XmlUtil.LfNamespace && 
             reader.NodeType == XmlNodeType.EndElement)
           {
             break;

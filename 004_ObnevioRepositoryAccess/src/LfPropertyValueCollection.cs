@@ -85,7 +85,7 @@ namespace Obnevio.RepositoryAccess
       // If the reader is not on an ldapattribute start element, an empty collection is returned
       // and the reader is not moved.
       if (reader.LocalName == "ldapattribute" && 
-        reader.NamespaceURI == WedlUtil.NSCR && 
+        reader.NamespaceURI == XmlUtil.LfNamespace && 
         reader.NodeType == XmlNodeType.Element)
       {
         // A self-closing ldapattribute has no values and no end tag, so scanning on would run into
@@ -97,7 +97,7 @@ namespace Obnevio.RepositoryAccess
         {
           // Finish
           if (reader.LocalName == "ldapattribute" && 
-            reader.NamespaceURI == WedlUtil.NSCR && 
+            reader.NamespaceURI == XmlUtil.LfNamespace && 
             reader.NodeType == XmlNodeType.EndElement)
           {
             break;
@@ -106,7 +106,7 @@ namespace Obnevio.RepositoryAccess
           // Each value should be an Element, but if the XML sent back is
           // somehow malformed, it's better to just skip it.
           if (reader.NodeType == XmlNodeType.Element && reader.LocalName == "v"
-            && reader.NamespaceURI == WedlUtil.NSCR)
+            && reader.NamespaceURI == XmlUtil.LfNamespace)
           {
             // An empty v element still adds an entry, converted from null. The index of each value
             // therefore matches its position in the XML.

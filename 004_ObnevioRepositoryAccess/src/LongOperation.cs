@@ -4,6 +4,7 @@ namespace Obnevio.RepositoryAccess
     using System.Xml;
     using Obnevio.RepositoryAccess.Properties;
     using Obnevio.HttpClient;
+    using System.Net;
     using System.IO;
 
     /// <summary>
@@ -335,7 +336,7 @@ namespace Obnevio.RepositoryAccess
                         {
                             // If no opstatus element is found, the cached values are left
                             // unchanged without error.
-                            if (reader.ReadToFollowing("opstatus", ProtocolUtil.XMLNS))
+                            if (reader.ReadToFollowing("opstatus", XmlUtil.LfNamespace))
                                 FromXml(reader);
                         }
                     }
@@ -363,13 +364,13 @@ namespace Obnevio.RepositoryAccess
         /// </summary>
         internal void FromXml(XmlReader reader)
         {
-            if (reader.LocalName == "opstatus" && reader.NamespaceURI == ProtocolUtil.XMLNS && reader.NodeType == XmlNodeType.Element)
+            if (reader.LocalName == "opstatus" && reader.NamespaceURI == XmlUtil.LfNamespace && reader.NodeType == XmlNodeType.Element)
             {
                 if (!reader.IsEmptyElement)
                 {
-                    while (!reader.EOF && !(reader.LocalName == "opstatus" && reader.NamespaceURI == ProtocolUtil.XMLNS && reader.NodeType == XmlNodeType.EndElement))
+                    while (!reader.EOF && !(reader.LocalName == "opstatus" && reader.NamespaceURI == XmlUtil.LfNamespace && reader.NodeType == XmlNodeType.EndElement))
                     {
-                        if (reader.NodeType == XmlNodeType.Element && reader.NamespaceURI == ProtocolUtil.XMLNS)
+                        if (reader.NodeType == XmlNodeType.Element && reader.NamespaceURI == XmlUtil.LfNamespace)
                         {
                             if (reader.LocalName == "percent")
                             {

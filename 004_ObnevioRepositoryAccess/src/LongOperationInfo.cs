@@ -33,13 +33,13 @@ namespace Obnevio.RepositoryAccess
 
         public LongOperationInfo(XmlReader reader)
         {
-            if (reader.ReadToFollowing("opinfo", ProtocolUtil.XMLNS))
+            if (reader.ReadToFollowing("opinfo", XmlUtil.LfNamespace))
             {
                 // Reads to the end of the stream rather than stopping at the closing opinfo tag,
                 // so later elements with the same names also count and the last value read wins.
                 while (reader.Read())
                 {
-                    if (reader.NodeType == XmlNodeType.Element && reader.NamespaceURI == ProtocolUtil.XMLNS)
+                    if (reader.NodeType == XmlNodeType.Element && reader.NamespaceURI == XmlUtil.LfNamespace)
                     {
                         if (reader.LocalName == "opid")
                         {

@@ -117,13 +117,13 @@ namespace Obnevio.RepositoryAccess
             while (!reader.EOF)
             {
                 if (reader.NodeType == XmlNodeType.EndElement
-                    && reader.NamespaceURI == ProtocolUtil.LF_NS_URN
+                    && reader.NamespaceURI == XmlUtil.LfNamespace
                     && reader.LocalName == "certificate")
                 {
                     break;
                 }
                 if (reader.NodeType == XmlNodeType.Element
-                    && reader.NamespaceURI == ProtocolUtil.LF_NS_URN)
+                    && reader.NamespaceURI == XmlUtil.LfNamespace)
                 {
                     if (reader.LocalName == "sid")
                     {
@@ -149,36 +149,36 @@ namespace Obnevio.RepositoryAccess
         /// <param name="writer">The XmlWriter.</param>
         internal void ToXml(XmlWriter writer)
         {
-            writer.WriteStartElement("LF", "certificate", ProtocolUtil.LF_NS_URN);
+            writer.WriteStartElement("LF", "certificate", XmlUtil.LfNamespace);
             // The null-coalescing fallbacks write empty elements instead of failing when a field
             // is missing.
-            writer.WriteElementString("LF", "serial", ProtocolUtil.LF_NS_URN,
+            writer.WriteElementString("LF", "serial", XmlUtil.LfNamespace,
                 this.Certificate.GetSerialNumberString() ?? "");
-            writer.WriteElementString("LF", "signaturealgorithm", ProtocolUtil.LF_NS_URN,
+            writer.WriteElementString("LF", "signaturealgorithm", XmlUtil.LfNamespace,
                 this.Certificate.SignatureAlgorithm.FriendlyName ?? "");
-            writer.WriteElementString("LF", "issuer", ProtocolUtil.LF_NS_URN,
+            writer.WriteElementString("LF", "issuer", XmlUtil.LfNamespace,
                 this.Certificate.GetNameInfo(X509NameType.SimpleName, true) ?? "");
-            writer.WriteElementString("LF", "subject", ProtocolUtil.LF_NS_URN,
+            writer.WriteElementString("LF", "subject", XmlUtil.LfNamespace,
                 this.Certificate.GetNameInfo(X509NameType.SimpleName, false) ?? "");
             // The SID element is left out when no user is associated.
             if (this.AssociatedSid != null)
             {
-                writer.WriteElementString("LF", "sid", ProtocolUtil.LF_NS_URN,
+                writer.WriteElementString("LF", "sid", XmlUtil.LfNamespace,
                     this.AssociatedSid.ToString());
             }
-            writer.WriteElementString("LF", "thumbprint", ProtocolUtil.LF_NS_URN,
+            writer.WriteElementString("LF", "thumbprint", XmlUtil.LfNamespace,
                 this.Certificate.Thumbprint ?? "");
             // The dates are written in RFC 1123 form, which is UTC with an invariant culture, for
             // example "Mon, 01 Jan 2024 00:00:00 GMT".
-            writer.WriteElementString("LF", "validfrom", ProtocolUtil.LF_NS_URN,
+            writer.WriteElementString("LF", "validfrom", XmlUtil.LfNamespace,
                 this.Certificate.NotBefore.ToUniversalTime().ToString("r", CultureInfo.InvariantCulture));
-            writer.WriteElementString("LF", "validto", ProtocolUtil.LF_NS_URN,
+            writer.WriteElementString("LF", "validto", XmlUtil.LfNamespace,
                 this.Certificate.NotAfter.ToUniversalTime().ToString("r", CultureInfo.InvariantCulture));
-            writer.WriteElementString("LF", "certificatedata", ProtocolUtil.LF_NS_URN,
+            writer.WriteElementString("LF", "certificatedata", XmlUtil.LfNamespace,
                 Convert.ToBase64String(this.Certificate.RawData ?? new byte[0]));
             // This reads the public key, so it fails for key types that the framework cannot load
             // as a key object.
-            writer.WriteElementString("LF", "keysize", ProtocolUtil.LF_NS_URN,
+            writer.WriteElementString("LF", "keysize", XmlUtil.LfNamespace,
                 XmlConvert.ToString(this.Certificate.PublicKey.Key.KeySize));
 
             writer.WriteEndElement();

@@ -331,10 +331,10 @@ namespace Obnevio.RepositoryAccess
         internal override void WriteElements(XmlWriter writer, LFVersion lfVer)
         {
             base.WriteElements(writer, lfVer);
-            writer.WriteStartElement("points", ProtocolXml.NamespaceUri);
+            writer.WriteStartElement("points", XmlUtil.LfNamespace);
             for (int i = 0; i < this.points.Count; i++)
             {
-                writer.WriteStartElement("pt", ProtocolXml.NamespaceUri);
+                writer.WriteStartElement("pt", XmlUtil.LfNamespace);
                 writer.WriteAttributeString("x", this.points[i].X.ToString(CultureInfo.InvariantCulture));
                 writer.WriteAttributeString("y", this.points[i].Y.ToString(CultureInfo.InvariantCulture));
                 writer.WriteEndElement();
@@ -376,7 +376,7 @@ namespace Obnevio.RepositoryAccess
             // empty.
             while (reader.Read())
             {
-                if (reader.NodeType == XmlNodeType.Element && reader.NamespaceURI == ProtocolXml.NamespaceUri && reader.LocalName == "points")
+                if (reader.NodeType == XmlNodeType.Element && reader.NamespaceURI == XmlUtil.LfNamespace && reader.LocalName == "points")
                 {
                     if (reader.IsEmptyElement)
                         return;
@@ -385,12 +385,12 @@ namespace Obnevio.RepositoryAccess
                     {
                         // Reading stops at the matching end tag, leaving the reader positioned on
                         // it.
-                        if (reader.NodeType == XmlNodeType.EndElement && reader.NamespaceURI == ProtocolXml.NamespaceUri && reader.LocalName == "points")
+                        if (reader.NodeType == XmlNodeType.EndElement && reader.NamespaceURI == XmlUtil.LfNamespace && reader.LocalName == "points")
                             return;
 
                         // Nodes other than pt elements inside points are ignored; each pt element
                         // needs both an x and a y attribute.
-                        if (reader.LocalName == "pt" && reader.NamespaceURI == ProtocolXml.NamespaceUri)
+                        if (reader.LocalName == "pt" && reader.NamespaceURI == XmlUtil.LfNamespace)
                             points.Add(new LfPoint(XmlConvert.ToInt32(reader.GetAttribute("x")), XmlConvert.ToInt32(reader.GetAttribute("y"))));
                     }
                 }

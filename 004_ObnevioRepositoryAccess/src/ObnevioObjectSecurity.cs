@@ -5,7 +5,6 @@ using System.Security.Principal;
 using System.Security.AccessControl;
 
 using Obnevio.HttpClient;
-using Obnevio.RepositoryAccess.Util;
 using Obnevio.RepositoryAccess;
 
 namespace Obnevio.RepositoryAccess
@@ -412,7 +411,7 @@ namespace Obnevio.RepositoryAccess
         /// </summary>
         private void FromXml(XmlReader reader, Session session)
         {
-            while (reader.ReadToFollowing("propstat", Namespaces.DAV))
+            while (reader.ReadToFollowing("propstat", XmlUtil.DavNamespace))
             {
                 // Status and error are reset for each propstat, so a failure in one propstat never
                 // marks another property as failed. A propstat without a status element counts as
@@ -570,7 +569,7 @@ namespace Obnevio.RepositoryAccess
                                     return ParseMask(rights.ToArray());
                             }
                             if (reader.NodeType == XmlNodeType.Element &&
-                                reader.NamespaceURI == Namespaces.DAV &&
+                                reader.NamespaceURI == XmlUtil.DavNamespace &&
                                 reader.LocalName == "privilege")
                             {
                                 // A DAV privilege element wraps a single right element. This loop
@@ -688,33 +687,33 @@ namespace Obnevio.RepositoryAccess
 
         private void WriteAccessRulesToXml(XmlWriter writer, Session session)
         {
-            writer.WriteStartElement("D", "acl", Namespaces.DAV);
-            writer.WriteAttributeString("xmlns", "LF", null, Namespaces.LF);
+            writer.WriteStartElement("D", "acl", XmlUtil.DavNamespace);
+            writer.WriteAttributeString("xmlns", "LF", null, XmlUtil.LfNamespace);
 
             // Only explicit rules are sent, since inherited rules come from the parent. The cast
             // requires every rule's identity to be a SecurityIdentifier.
             foreach (CommonAccessRule rule in GetAccessRules(true, false))
             {
-                writer.WriteStartElement("D", "ace", Namespaces.DAV);
+                writer.WriteStartElement("D", "ace", XmlUtil.DavNamespace);
                 SecurityIdentifier sid = (SecurityIdentifier)rule.IdentityReference;
                 // Begin of Principal
-                writer.WriteStartElement("D", "principal", Namespaces.DAV);
-                writer.WriteElementString("href", Namespaces.DAV, ProtocolUtil.GetRepositoryHref(session) + "/sid/" + sid.Value);
+                writer.WriteStartElement("D", "principal", XmlUtil.DavNamespace);
+                writer.WriteElementString("href", XmlUtil.DavNamespace, ProtocolUtil.GetRepositoryHref(session) + "/sid/" + sid.Value);
                 writer.WriteEndElement();
                 // End of Principal
                 // Begin of Grant/Deny
-                writer.WriteStartElement("D", rule.AccessControlType == AccessControlType.Allow ? "grant" : "deny", Namespaces.DAV);
-                writer.WriteStartElement("D", "privilege", Namespaces.DAV);
+                writer.WriteStartElement("D", rule.AccessControlType == AccessControlType.Allow ? "grant" : "deny", XmlUtil.DavNamespace);
+                writer.WriteStartElement("D", "privilege", XmlUtil.DavNamespace);
                 RightNameEntry[] xmlRightName = ToRightName(rule.RightsMask);
                 for (int j = 0; j < xmlRightName.Length; j++)
                 {
                     if (xmlRightName[j].IsLfNS)
                     {
-                        writer.WriteElementString("LF", xmlRightName[j].LocalName, Namespaces.LF, "");
+                        writer.WriteElementString("LF", xmlRightName[j].LocalName, XmlUtil.LfNamespace, "");
                     }
                     else
                     {
-                        writer.WriteElementString("D", xmlRightName[j].LocalName, Namespaces.DAV, "");
+                        writer.WriteElementString("D", xmlRightName[j].LocalName, XmlUtil.DavNamespace, "");
                     }
                 }
 
@@ -723,28 +722,28 @@ namespace Obnevio.RepositoryAccess
 
                 if (supportInheritance)
                 {
-                    writer.WriteStartElement("LF", "ace-flags", Namespaces.LF);
+                    writer.WriteStartElement("LF", "ace-flags", XmlUtil.LfNamespace);
                     // A rule with no inheritance flags is written as no-propagate-inherit, even if
                     // its PropagationFlags are not set.
                     if (rule.InheritanceFlags == InheritanceFlags.None)
                     {
-                        writer.WriteElementString("LF", "no-propagate-inherit", Namespaces.LF, "");
+                        writer.WriteElementString("LF", "no-propagate-inherit", XmlUtil.LfNamespace, "");
                     }
                     if ((rule.InheritanceFlags & InheritanceFlags.ObjectInherit) > 0)
                     {
-                        writer.WriteElementString("LF", "object-inherit", Namespaces.LF, "");
+                        writer.WriteElementString("LF", "object-inherit", XmlUtil.LfNamespace, "");
                     }
                     if ((rule.InheritanceFlags & InheritanceFlags.ContainerInherit) > 0)
                     {
-                        writer.WriteElementString("LF", "container-inherit", Namespaces.LF, "");
+                        writer.WriteElementString("LF", "container-inherit", XmlUtil.LfNamespace, "");
                     }
                     if ((rule.PropagationFlags & PropagationFlags.InheritOnly) > 0)
                     {
-                        writer.WriteElementString("LF", "inherit-only", Namespaces.LF, "");
+                        writer.WriteElementString("LF", "inherit-only", XmlUtil.LfNamespace, "");
                     }
                     if ((rule.PropagationFlags & PropagationFlags.NoPropagateInherit) > 0)
                     {
-                        writer.WriteElementString("LF", "no-propagate-inherit", Namespaces.LF, "");
+                        writer.WriteElementString("LF", "no-propagate-inherit", XmlUtil.LfNamespace, "");
                     }
                     writer.WriteEndElement();
                 }
@@ -754,7 +753,7 @@ namespace Obnevio.RepositoryAccess
             {
                 // "0" means the object is protected and does not inherit rights from its parent.
                 // "1" means it does inherit.
-                writer.WriteElementString("LF", "inherits-rights", Namespaces.LF, this.AreAccessRulesProtected ? "0" : "1");
+                writer.WriteElementString("LF", "inherits-rights", XmlUtil.LfNamespace, this.AreAccessRulesProtected ? "0" : "1");
             }
 
             writer.WriteEndElement();
@@ -823,7 +822,7 @@ namespace Obnevio.RepositoryAccess
 
                     // Any DAV status after the rights must end in " 200 OK". If there is no status
                     // element, the parsed mask is accepted as it is.
-                    if (reader.ReadToFollowing("status", Namespaces.DAV))
+                    if (reader.ReadToFollowing("status", XmlUtil.DavNamespace))
                     {
                         string statLine = reader.ReadString();
                         if (!statLine.EndsWith(" 200 OK"))
@@ -881,16 +880,16 @@ namespace Obnevio.RepositoryAccess
                     if (!string.IsNullOrEmpty(lockToken))
                         request.Headers.Add("If", ProtocolUtil.GetUntaggedIfToken(lockToken));
                     XmlWriter writer = XmlWriter.Create(request.GetRequestStream());
-                    writer.WriteStartElement("D", "propertyupdate", Namespaces.DAV);
-                    writer.WriteStartElement("set", Namespaces.DAV);
-                    writer.WriteStartElement("prop", Namespaces.DAV);
+                    writer.WriteStartElement("D", "propertyupdate", XmlUtil.DavNamespace);
+                    writer.WriteStartElement("set", XmlUtil.DavNamespace);
+                    writer.WriteStartElement("prop", XmlUtil.DavNamespace);
 
                     SecurityIdentifier sid = (SecurityIdentifier)security.GetOwner(typeof(SecurityIdentifier));
-                    writer.WriteStartElement("owner", Namespaces.DAV);
+                    writer.WriteStartElement("owner", XmlUtil.DavNamespace);
                     // If there is no owner SID, an empty owner element is sent.
                     if (sid != null)
                     {
-                        writer.WriteElementString("href", Namespaces.DAV, ProtocolUtil.GetRepositoryHref(session) + "/sid/" + sid.Value);
+                        writer.WriteElementString("href", XmlUtil.DavNamespace, ProtocolUtil.GetRepositoryHref(session) + "/sid/" + sid.Value);
                     }
                     writer.WriteEndElement();
 
@@ -928,19 +927,19 @@ namespace Obnevio.RepositoryAccess
                 request.Headers.Add("X-LF-FollowShortcut", "F");
                 request.Headers.Add("Depth", "0");
                 XmlWriter writer = XmlWriter.Create(request.GetRequestStream());
-                writer.WriteStartElement("D", "propfind", Namespaces.DAV);
-                writer.WriteStartElement("prop", Namespaces.DAV);
+                writer.WriteStartElement("D", "propfind", XmlUtil.DavNamespace);
+                writer.WriteStartElement("prop", XmlUtil.DavNamespace);
 
                 if ((includeSections & LFRightsSections.Owner) != 0)
-                    writer.WriteElementString("owner", Namespaces.DAV, "");
+                    writer.WriteElementString("owner", XmlUtil.DavNamespace, "");
                 if ((includeSections & LFRightsSections.Access) != 0)
                 {
-                    writer.WriteElementString("acl", Namespaces.DAV, "");
-                    writer.WriteElementString("D", "current-user-privilege-set", Namespaces.DAV, "");
+                    writer.WriteElementString("acl", XmlUtil.DavNamespace, "");
+                    writer.WriteElementString("D", "current-user-privilege-set", XmlUtil.DavNamespace, "");
                 }
                 else if (includeSections == LFRightsSections.CurrentUserRights)
                 {
-                    writer.WriteElementString("D", "current-user-privilege-set", Namespaces.DAV, "");
+                    writer.WriteElementString("D", "current-user-privilege-set", XmlUtil.DavNamespace, "");
                 }
 
                 writer.WriteEndElement();

@@ -444,6 +444,7 @@ namespace Obnevio.RepositoryAccess
 	[Serializable]
 	public enum TrusteeType
 	{
+		Undefined = 0,
 		ObnevioUser = 1,
 		ObnevioGroup = 2,
 		WindowsAccount = 3,

@@ -142,7 +142,7 @@ namespace Obnevio.RepositoryAccess
                 {
                     // Any status other than success is turned into the server's decoded error,
                     // before any of the body is parsed.
-                    if (res.StatusCode != ProtocolUtil.HTTP_SUCCESS)
+                    if (res.StatusCode != System.Net.HttpStatusCode.OK)
                         throw ProtocolUtil.DecodeError(res);
 
                     XmlReader reader = XmlUtil.GetStdReader(res.GetResponseStream());
@@ -152,7 +152,7 @@ namespace Obnevio.RepositoryAccess
                     while (reader.Read())
                     {
                         if (reader.NodeType == XmlNodeType.Element
-                            && reader.NamespaceURI == ProtocolUtil.LF_NS_URN)
+                            && reader.NamespaceURI == XmlUtil.LfNamespace)
                         {
                             if (reader.LocalName == "pg-img-changed")
                             {

@@ -6,6 +6,7 @@ using System.Xml;
 using System.Diagnostics.Contracts;
 using System.Globalization;
 using Obnevio.HttpClient;
+using System.Net;
 using Obnevio.RepositoryAccess.Properties;
 
 namespace Obnevio.RepositoryAccess
@@ -956,7 +957,7 @@ namespace Obnevio.RepositoryAccess
 
 				using (HttpResponse response = Session.SendRequest(request))
 				{
-					if (response.StatusCode != HttpStatusCode.Ok)
+					if (response.StatusCode != HttpStatusCode.OK)
 						throw ProtocolUtil.DecodeError(response);
 					// Local sizes and paths are cleared only after the server confirms the delete.
 					switch (pagePart)
@@ -1054,7 +1055,7 @@ namespace Obnevio.RepositoryAccess
 		internal bool FromXml(XmlReader reader)
 		{
 			// Returns false when no page element follows, and leaves this object unchanged.
-			if (!reader.ReadToFollowing("page", XmlNamespace.Prefix))
+			if (!reader.ReadToFollowing("page", XmlUtil.LfNamespace))
 				return false;
 			if (reader.MoveToFirstAttribute())
 			{
@@ -1062,13 +1063,13 @@ namespace Obnevio.RepositoryAccess
 				{
 					// Attributes that are not recognized are ignored. Image values given here can
 					// be replaced by the imgpart child below.
-					if (reader.LocalName == XmlLocalName.Flags)
+					if (reader.LocalName == ProtocolUtil.Flags)
 						this.flags = XmlConvert.ToInt32(reader.Value);
-					else if (reader.LocalName == XmlLocalName.PageId)
+					else if (reader.LocalName == ProtocolUtil.PageId)
 						this.PageId = XmlConvert.ToInt64(reader.Value);
 					else if (reader.LocalName == "pagenum")
 						PageNumber = XmlConvert.ToInt32(reader.Value);
-					else if (reader.LocalName == XmlLocalName.Language)
+					else if (reader.LocalName == ProtocolUtil.Language)
 						this.language = (null == reader.Value) ? "" : reader.Value;
 					else if (reader.LocalName == "bpp")
 						ImageDepth = XmlConvert.ToInt32(reader.Value);
@@ -1089,12 +1090,12 @@ namespace Obnevio.RepositoryAccess
 				// Stops at the closing page tag, so a reader over several pages can call this
 				// again for the next page.
 				if (reader.NodeType == XmlNodeType.EndElement &&
-					reader.LocalName == XmlLocalName.Page &&
-					reader.NamespaceURI == XmlNamespace.Prefix)
+					reader.LocalName == ProtocolUtil.Page &&
+					reader.NamespaceURI == XmlUtil.LfNamespace)
 				{
 					break;
 				}
-				if (reader.NamespaceURI == XmlNamespace.Prefix && reader.NodeType == XmlNodeType.Element)
+				if (reader.NamespaceURI == XmlUtil.LfNamespace && reader.NodeType == XmlNodeType.Element)
 				{
 					if (reader.LocalName == "imgpart")
 					{
@@ -1205,15 +1206,15 @@ namespace Obnevio.RepositoryAccess
 				// request stream.
 				XmlWriter writer = XmlWriter.Create(request.GetRequestStream());
 				writer.WriteStartElement("propertyupdate", "DAV:");
-				writer.WriteAttributeString("xmlns", "LF", null, XmlNamespace.Prefix);
+				writer.WriteAttributeString("xmlns", "LF", null, XmlUtil.LfNamespace);
 				writer.WriteStartElement("set", "DAV:");
 				writer.WriteStartElement("prop", "DAV:");
 				// Flags use the invariant culture so the number is formatted the same way on every
 				// locale.
-				writer.WriteElementString(XmlLocalName.Flags, XmlNamespace.Prefix,
+				writer.WriteElementString(ProtocolUtil.Flags, XmlUtil.LfNamespace,
 					Flags.ToString(CultureInfo.InvariantCulture));
-				writer.WriteElementString(XmlLocalName.Mask, XmlNamespace.Prefix, "3");
-				writer.WriteElementString(XmlLocalName.Language, XmlNamespace.Prefix, language);
+				writer.WriteElementString(ProtocolUtil.Mask, XmlUtil.LfNamespace, "3");
+				writer.WriteElementString(ProtocolUtil.Language, XmlUtil.LfNamespace, language);
 				writer.WriteEndElement();
 				writer.WriteEndElement();
 				writer.WriteEndElement();
@@ -1223,7 +1224,7 @@ namespace Obnevio.RepositoryAccess
 				HttpResponse response = Session.SendRequest(request);
 				try
 				{
-					if (response.StatusCode != HttpStatusCode.Ok)
+					if (response.StatusCode != HttpStatusCode.OK)
 						throw ProtocolUtil.DecodeError(response);
 				}
 				finally

@@ -1,8 +1,6 @@
 using System;
 using System.Xml;
 
-using Obnevio.RepositoryAccess.Http;
-using ProtocolUtil = Obnevio.RepositoryAccess.Http.ProtocolUtil;
 
 namespace Obnevio.RepositoryAccess
 {

@@ -39,7 +39,7 @@ namespace Obnevio.RepositoryAccess
             get
             {
                 // While not filled, the getter reports transparent whatever colour is stored.
-                if (fillStyle_ == FillStyle.NotFilled)
+                if (fillStyle_ == FillStyle.None)
                 {
                     return LfColor.TRANSPARENT;
                 }
@@ -73,7 +73,7 @@ namespace Obnevio.RepositoryAccess
                 // gives black. Any other style keeps the colour already stored, so set FillColor
                 // after FillStyle.
                 fillStyle_ = value;
-                if (fillStyle_ == FillStyle.NotFilled)
+                if (fillStyle_ == FillStyle.None)
                 {
                     FillColor = LfColor.TRANSPARENT;
                 }

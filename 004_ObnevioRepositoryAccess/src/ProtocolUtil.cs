@@ -5,6 +5,7 @@ using System.Globalization;
 using System.Runtime.InteropServices;
 using Obnevio.RepositoryAccess.Common;
 using Obnevio.HttpClient;
+using System.Net;
 using Obnevio.I18n;
 using Obnevio.RepositoryAccess.Records;
 
@@ -72,6 +73,84 @@ namespace Obnevio.RepositoryAccess
         public const Byte REPORT_DELIMITER = 0xCE;
 
         public const Int32 ROOT_FOLDER_ID = 1;
+
+        // Paths, query keys, headers and values of the protocol
+        public const String PathLfPrefix = "/+LF";
+        public const String PATH_searchplan = "/+LF/searchplan";
+        public const String PATH_tsa = "/+LF/timestampauthority";
+        public const String PATH_volcksum = "/+LF/volcksum";
+        public const String CutoffCriterionStem = "/coffcrit";
+        public const String IdQueryKey = "id";
+        public const String OpQueryKey = "op";
+        public const String TocIdQuery = "tocid";
+        public const String NameSuggestionOp = "suggestname";
+        public const String XmlContentType = "application/xml; charset=\"utf-8\"";
+        public const String HDR_LF_ID = "X-LF-ID";
+        public const String HDR_OVERWRITE = "Overwrite";
+        public const String SubTokensHeader = "X-LF-Substitute-Tokens";
+        public const String HTTP_LOCATION = "Location";
+        public const String HTTP_DESTINATION = "Destination";
+        public const String OVERWRITE_TRUE = "T";
+        public const String OVERWRITE_FALSE = "F";
+        public const String NoValue = "F";
+        public const String XMLBOOL_TRUE = "T";
+        public const String RFC1123FMT = "R";
+        public const String VOLTYPE_PHYSICAL = "physical";
+        public const String VOLTYPE_LOGICAL = "logical";
+
+        // Element and attribute names of the protocol (all in XmlUtil.LfNamespace)
+        public const String CR_ATTR_name = "name";
+        public const String CR_PROP_volume = "volume";
+        public const String CR_PROP_id = "id";
+        public const String CR_PROP_localid = "localid";
+        public const String CR_PROP_voltype = "voltype";
+        public const String CR_PROP_volflags = "volflags";
+        public const String CR_PROP_ismounted = "ismounted";
+        public const String CR_PROP_islocked = "islocked";
+        public const String CR_PROP_fpath = "fpath";
+        public const String CR_PROP_rpath = "rpath";
+        public const String CR_PROP_sourceid = "sourceid";
+        public const String CR_PROP_maxsize = "maxsize";
+        public const String CR_PROP_clearpasswords = "clearpasswords";
+        public const String CR_PROP_rolloverschedule = "rolloverschedule";
+        public const String CR_PROP_rolloverunit = "rolloverunit";
+        public const String CR_PROP_rolloverbasedate = "rolloverbasedate";
+        public const String CR_PROP_rolloverdate = "rolloverdate";
+        public const String ColElem = "col";
+        public const String IdElem = "id";
+        public const String NameElem = "name";
+        public const String Enable = "enabled";
+        public const String TSAProfile = "tsaprofile";
+        public const String TSADLLElem = "dllpath";
+        public const String TSAStoreNameElem = "storename";
+        public const String TSAThumbPrintElem = "thumbprint";
+        public const String TSAPathElem = "tsapath";
+        public const String TSATimeoutElem = "timeout";
+        public const String DocumentSignatureElem = "documentsignature";
+        public const String DigitalTimestampElem = "digitaltimestamp";
+        public const String SignatureValueElem = "signaturevalue";
+        public const String DigitalTimestampDataElem = "digitaltimestampdata";
+        public const String CutoffTimeElem = "cutofftime";
+        public const String SqlDatabaseElem = "sqldatabase";
+        public const String SqlDriverElem = "sqldriver";
+        public const String SqlServerNameElem = "datasource";
+        public const String SqlDatabaseNameElem = "sqldatabasename";
+        public const String SqlUserNameElem = "sqlusername";
+        public const String SqlTrustedAuthElem = "sqltrustedauth";
+        public const String CryptoKeyCol = "lfkeycollection";
+        public const String CryptoKeyElem = "cryptokey";
+        public const String CertifateElem = "cert";
+        public const String VersionAttribute = "version";
+        public const String NameAttribute = "name";
+        public const String Page = "page";
+        public const String PageId = "pageid";
+        public const String Flags = "flags";
+        public const String Mask = "mask";
+        public const String Language = "language";
+        public const String PublicStamp = "publicstamp";
+        public const String PersonalStamp = "personalstamp";
+        public const String StampData = "stampdata";
+        public const String StampOwnerSid = "ownersid";
 
         /// <summary>
         /// Uri.EscapeDataString leaves '.' unescaped, so it is replaced afterwards; a name such as

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Security.Principal;
 using System.Xml;
 using Obnevio.HttpClient;
+using System.Net;
 using Obnevio.RepositoryAccess.Properties;
 
 namespace Obnevio.RepositoryAccess

@@ -519,7 +519,7 @@ namespace Obnevio.RepositoryAccess
             {
                 using (HttpResponse response = session.SendRequest(request))
                 {
-                    if (response.StatusCode != 200)
+                    if ((int)response.StatusCode != 200)
                         throw ProtocolUtil.DecodeError(response);
 
                     XmlReader reader = XmlUtil.GetStdReader(response.GetResponseStream());
@@ -559,11 +559,11 @@ namespace Obnevio.RepositoryAccess
                 {
                     // A 200 status means the session was ended and 410 means it no longer exists.
                     // Every other status is turned into an exception.
-                    if (response.StatusCode == 200)
+                    if ((int)response.StatusCode == 200)
                     {
                         return true;
                     }
-                    else if (response.StatusCode == 410)
+                    else if ((int)response.StatusCode == 410)
                     {
                         return false;
                     }
@@ -1057,12 +1057,12 @@ namespace Obnevio.RepositoryAccess
 
                 using (HttpResponse response = session.SendRequest(request))
                 {
-                    if (response.StatusCode != 200)
+                    if ((int)response.StatusCode != 200)
                         throw ProtocolUtil.DecodeError(response);
 
                     //Find the first col element - the top-level folder.
                     XmlReader reader = XmlUtil.GetStdReader(new ReportReader(response.GetResponseStream()));
-                    if (!reader.ReadToFollowing("col", XmlNS.LF))
+                    if (!reader.ReadToFollowing("col", XmlUtil.LfNamespace))
                         throw new MalformedDataException(Properties.Resources.EIC_BAD_RESPONSE);
 
                     List<KeyValuePair<string, DriveType>> drives = new List<KeyValuePair<string, DriveType>>();
@@ -1072,7 +1072,7 @@ namespace Obnevio.RepositoryAccess
                     while (reader.Read())
                     {
                         //Find each dir element - each would-be subfolder.
-                        if (reader.NodeType == XmlNodeType.Element && reader.NamespaceURI == XmlNS.LF
+                        if (reader.NodeType == XmlNodeType.Element && reader.NamespaceURI == XmlUtil.LfNamespace
                             && reader.LocalName == "dir")
                         {
                             //Best to manually pull out drive letter and type - some attributes that should be common, aren't.
@@ -1126,26 +1126,26 @@ namespace Obnevio.RepositoryAccess
                 // The request body must be complete and closed before SendRequest is called, so
                 // the writer is closed first.
                 XmlWriter writer = XmlWriter.Create(request.GetRequestStream());
-                writer.WriteStartElement("LF", "col", XmlNS.LF);
-                writer.WriteElementString("folderpath", XmlNS.LF, parentPath);
-                writer.WriteElementString("dirfilter", XmlNS.LF, "D");
+                writer.WriteStartElement("LF", "col", XmlUtil.LfNamespace);
+                writer.WriteElementString("folderpath", XmlUtil.LfNamespace, parentPath);
+                writer.WriteElementString("dirfilter", XmlUtil.LfNamespace, "D");
                 writer.WriteEndElement();
                 writer.Close();
 
                 using (HttpResponse response = session.SendRequest(request))
                 {
-                    if (response.StatusCode != 200)
+                    if ((int)response.StatusCode != 200)
                         throw ProtocolUtil.DecodeError(response);
 
                     //Find the first col element - the top-level folder.
                     XmlReader reader = XmlUtil.GetStdReader(new ReportReader(response.GetResponseStream()));
-                    if (!reader.ReadToFollowing("col", XmlNS.LF))
+                    if (!reader.ReadToFollowing("col", XmlUtil.LfNamespace))
                         throw new MalformedDataException(Properties.Resources.EIC_BAD_RESPONSE);
 
                     List<string> names = new List<string>();
                     // ReadToFollowing also finds dir elements at any depth below col, not only its
                     // direct children.
-                    while (reader.ReadToFollowing("dir", XmlNS.LF))
+                    while (reader.ReadToFollowing("dir", XmlUtil.LfNamespace))
                     {
                         //Get each subdirectory's name.
                         names.Add(reader.GetAttribute("name"));
@@ -1180,16 +1180,16 @@ namespace Obnevio.RepositoryAccess
 
                 using (HttpResponse response = session.SendRequest(request))
                 {
-                    if (response.StatusCode != 200)
+                    if ((int)response.StatusCode != 200)
                         throw ProtocolUtil.DecodeError(response);
 
                     //Find the first col element - the top-level folder.
                     XmlReader reader = XmlUtil.GetStdReader(new ReportReader(response.GetResponseStream()));
-                    if (!reader.ReadToFollowing("col", XmlNS.LF))
+                    if (!reader.ReadToFollowing("col", XmlUtil.LfNamespace))
                         throw new MalformedDataException(Properties.Resources.EIC_BAD_RESPONSE);
 
                     List<string> names = new List<string>();
-                    while (reader.ReadToFollowing("extension", XmlNS.LF))
+                    while (reader.ReadToFollowing("extension", XmlUtil.LfNamespace))
                     {
                         //Get each file extension's name.
                         names.Add(reader.GetAttribute("name"));
@@ -1222,18 +1222,18 @@ namespace Obnevio.RepositoryAccess
             {
                 using (HttpResponse response = session.SendRequest(request))
                 {
-                    if (response.StatusCode != 200)
+                    if ((int)response.StatusCode != 200)
                         throw ProtocolUtil.DecodeError(response);
 
                     //Find the first file-types element - the top-level folder.
                     XmlReader reader = XmlUtil.GetStdReader(response.GetResponseStream());
 
-                    if (!reader.ReadToFollowing("file-types", XmlNS.LF))
+                    if (!reader.ReadToFollowing("file-types", XmlUtil.LfNamespace))
                         throw new MalformedDataException(Properties.Resources.EIC_BAD_RESPONSE);
 
                     List<FileType> fileTypes = new List<FileType>();
 
-                    while (reader.ReadToFollowing("file-type", XmlNS.LF))
+                    while (reader.ReadToFollowing("file-type", XmlUtil.LfNamespace))
                     {
                         // Empty tags can get tricky
                         if (reader.IsEmptyElement)
@@ -1253,12 +1253,12 @@ namespace Obnevio.RepositoryAccess
                         while (reader.Read())
                         {
                             // Got our end tag
-                            if (reader.NodeType == XmlNodeType.EndElement && reader.LocalName == "file-type" && reader.NamespaceURI == XmlNS.LF)
+                            if (reader.NodeType == XmlNodeType.EndElement && reader.LocalName == "file-type" && reader.NamespaceURI == XmlUtil.LfNamespace)
                             {
                                 break;
                             }
 
-                            if (reader.NodeType == XmlNodeType.Element && reader.NamespaceURI == XmlNS.LF)
+                            if (reader.NodeType == XmlNodeType.Element && reader.NamespaceURI == XmlUtil.LfNamespace)
                             {
                                 if (reader.LocalName == "extension")
                                 {
@@ -1304,17 +1304,17 @@ namespace Obnevio.RepositoryAccess
             {
                 using (HttpResponse response = session.SendRequest(request))
                 {
-                    if (response.StatusCode != 200)
+                    if ((int)response.StatusCode != 200)
                         throw ProtocolUtil.DecodeError(response);
 
                     //Return the attribute from each time zone.
                     List<string> zones = new List<string>();
 
                     XmlReader reader = XmlUtil.GetStdReader(response.GetResponseStream());
-                    if (!reader.ReadToFollowing("col", XmlNS.LF))
+                    if (!reader.ReadToFollowing("col", XmlUtil.LfNamespace))
                         throw new MalformedDataException(Properties.Resources.EIC_BAD_RESPONSE);
 
-                    while (reader.ReadToFollowing("tz", XmlNS.LF))
+                    while (reader.ReadToFollowing("tz", XmlUtil.LfNamespace))
                         zones.Add(reader.GetAttribute("tzid"));
 
                     reader.Close();
@@ -1395,11 +1395,11 @@ namespace Obnevio.RepositoryAccess
 
                     using (HttpResponse res = req.SendRequest())
                     {
-                        if (res.StatusCode != 200)
+                        if ((int)res.StatusCode != 200)
                             throw ProtocolUtil.DecodeError(res);
 
                         XmlReader reader = XmlUtil.GetStdReader(new ReportReader(res.GetResponseStream()));
-                        if (!reader.ReadToFollowing("repository", XmlNS.LF))
+                        if (!reader.ReadToFollowing("repository", XmlUtil.LfNamespace))
                         {
                             reader.Close();
                             throw new ObnevioRepositoryException();
@@ -1587,14 +1587,14 @@ namespace Obnevio.RepositoryAccess
                 request.ContentType = "application/xml; charset=\"utf-8\"";
 
                 XmlWriter writer = XmlWriter.Create(request.GetRequestStream());
-                writer.WriteStartElement("LF", "col", XmlNS.LF);
+                writer.WriteStartElement("LF", "col", XmlUtil.LfNamespace);
                 writer.WriteAttributeString("xmlns", "D", null, "DAV:");
 
                 // An empty sequence still produces a valid request with an empty col element. The
                 // public callers avoid that by checking the count first.
                 foreach (SecurityIdentifier sid in sids)
                 {
-                    writer.WriteStartElement("winacct", XmlNS.LF);
+                    writer.WriteStartElement("winacct", XmlUtil.LfNamespace);
                     writer.WriteAttributeString("name", sid.Value);
                     writer.WriteEndElement();
                 }
@@ -1604,7 +1604,7 @@ namespace Obnevio.RepositoryAccess
 
                 using (HttpResponse response = session.SendRequest(request))
                 {
-                    if (response.StatusCode != 200)
+                    if ((int)response.StatusCode != 200)
                         throw ProtocolUtil.DecodeError(response);
                 }
             }
@@ -1621,12 +1621,12 @@ namespace Obnevio.RepositoryAccess
                 request.ContentType = "application/xml; charset=\"utf-8\"";
 
                 XmlWriter writer = XmlWriter.Create(request.GetRequestStream());
-                writer.WriteStartElement("LF", "col", XmlNS.LF);
+                writer.WriteStartElement("LF", "col", XmlUtil.LfNamespace);
                 writer.WriteAttributeString("xmlns", "D", null, "DAV:");
 
                 foreach (string account in accounts)
                 {
-                    writer.WriteStartElement("ldapacct", XmlNS.LF);
+                    writer.WriteStartElement("ldapacct", XmlUtil.LfNamespace);
                     writer.WriteAttributeString("name", account);
                     writer.WriteEndElement();
                 }
@@ -1636,7 +1636,7 @@ namespace Obnevio.RepositoryAccess
 
                 using (HttpResponse response = session.SendRequest(request))
                 {
-                    if (response.StatusCode != 200)
+                    if ((int)response.StatusCode != 200)
                         throw ProtocolUtil.DecodeError(response);
                 }
             }

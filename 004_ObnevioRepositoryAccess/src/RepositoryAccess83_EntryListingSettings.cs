@@ -200,7 +200,7 @@ namespace Obnevio.RepositoryAccess
 		/// column was already present in the listing.</returns>
 		public bool AddColumn(SystemColumn columnType)
 		{
-			if (columnType == SystemColumn.Unknown)
+			if (columnType == SystemColumn.None)
 			{
 				throw new ArgumentException("System column is invalid.", "columnType");
 			}
@@ -327,7 +327,7 @@ namespace Obnevio.RepositoryAccess
 		/// column was not present in the listing.</returns>
 		public bool RemoveColumn(SystemColumn columnType)
 		{
-			if (columnType == SystemColumn.Unknown)
+			if (columnType == SystemColumn.None)
 			{
 				throw new ArgumentOutOfRangeException("columnType", "System column is invalid.");
 			}
@@ -424,7 +424,7 @@ namespace Obnevio.RepositoryAccess
 		/// <param name="sortDir">Enum specifying Ascending or Descending</param>
 		public void SetSortColumn(SystemColumn columnType, SortDirection sortDir)
 		{
-			if (columnType == SystemColumn.Unknown)
+			if (columnType == SystemColumn.None)
 			{
 				throw new ArgumentOutOfRangeException("columnType", "System Column is invalid.");
 			}

@@ -4,7 +4,6 @@ using System.Net;
 using System.Security.Principal;
 using System.Xml;
 
-using Obnevio.DocumentServices;
 using Obnevio.HttpClient;
 using Obnevio.RepositoryAccess.Activity;
 using Obnevio.RepositoryAccess.Audit;
@@ -46,7 +45,7 @@ namespace Obnevio.RepositoryAccess
                         throw new MalformedDataException(Properties.Resources.EIC_BAD_RESPONSE);
 
                     XmlReader reader = XmlUtil.GetStdReader(response.GetResponseStream());
-                    while (reader.ReadToFollowing("dboption", Namespaces.Repository))
+                    while (reader.ReadToFollowing("dboption", XmlUtil.LfNamespace))
                     {
                         // The name is matched without regard to case, so the server may echo the
                         // option under different casing.
@@ -80,7 +79,7 @@ namespace Obnevio.RepositoryAccess
                 // The body must be written and closed before SendRequest, or the request goes out
                 // without it.
                 XmlWriter writer = XmlWriter.Create(request.GetRequestStream());
-                writer.WriteStartElement("LF", "dboption", Namespaces.Repository);
+                writer.WriteStartElement("LF", "dboption", XmlUtil.LfNamespace);
                 writer.WriteAttributeString("name", name);
                 writer.WriteValue(newValue ?? "");
                 writer.WriteEndElement();
@@ -777,16 +776,16 @@ namespace Obnevio.RepositoryAccess
                     Dictionary<string, OptionValue> opts = new Dictionary<string, OptionValue>(8);
 
                     XmlReader reader = XmlUtil.GetStdReader(response.GetResponseStream());
-                    if (!reader.ReadToFollowing("dboptions", Namespaces.Repository))
+                    if (!reader.ReadToFollowing("dboptions", XmlUtil.LfNamespace))
                         throw new MalformedDataException(Properties.Resources.EIC_BAD_RESPONSE);
                     // Steps past the dboptions start tag so the loop sees its children, and stops
                     // at its matching end tag.
                     reader.Read();
                     while (!reader.EOF)
                     {
-                        if (reader.NodeType == XmlNodeType.EndElement && reader.NamespaceURI == Namespaces.Repository && reader.LocalName == "dboptions")
+                        if (reader.NodeType == XmlNodeType.EndElement && reader.NamespaceURI == XmlUtil.LfNamespace && reader.LocalName == "dboptions")
                             break;
-                        if (reader.NodeType == XmlNodeType.Element && reader.NamespaceURI == Namespaces.Repository && reader.LocalName == "dboption")
+                        if (reader.NodeType == XmlNodeType.Element && reader.NamespaceURI == XmlUtil.LfNamespace && reader.LocalName == "dboption")
                         {
                             string key = reader.GetAttribute("name");
                             // ReadString leaves the reader on the dboption end tag; the Read below
@@ -836,12 +835,12 @@ namespace Obnevio.RepositoryAccess
                 request.ContentType = "application/xml; charset=\"utf-8\"";
 
                 XmlWriter writer = XmlWriter.Create(request.GetRequestStream());
-                writer.WriteStartElement("LF", "dboptions", Namespaces.Repository);
+                writer.WriteStartElement("LF", "dboptions", XmlUtil.LfNamespace);
                 foreach (KeyValuePair<string, OptionValue> pair in this.options)
                 {
                     if (pair.Value.IsChanged)
                     {
-                        writer.WriteStartElement("dboption", Namespaces.Repository);
+                        writer.WriteStartElement("dboption", XmlUtil.LfNamespace);
                         writer.WriteAttributeString("name", pair.Key);
                         writer.WriteValue(pair.Value.Value);
                         writer.WriteEndElement();

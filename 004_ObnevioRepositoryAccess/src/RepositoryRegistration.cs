@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 
-using ProtocolUtil = Obnevio.RepositoryAccess.Http.ProtocolUtil;
 
 namespace Obnevio.RepositoryAccess
 {

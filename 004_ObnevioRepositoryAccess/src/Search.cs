@@ -1083,7 +1083,7 @@ namespace Obnevio.RepositoryAccess
             // Refresh pulls progress and error state from the server. A non-success code sets
             // Status to Error and then throws, so callers see both.
             this.operation.Refresh();
-            if (this.operation.ErrorCode != ObnevioErrorCode.Success)
+            if (this.operation.ErrorCode != 0)
             {
                 Status = SearchStatus.Error;
                 throw new ObnevioRepositoryException(this.operation.ErrorCode);
@@ -1304,7 +1304,7 @@ namespace Obnevio.RepositoryAccess
         /// <summary>
         /// The XML namespace of the repository protocol elements.
         /// </summary>
-        private const string CrNamespaceUri = "http://repository.example/namespaces/cr/";
+        private const string CrNamespaceUri = "http://obnevio.com/namespaces/cr/";
 
         /// <summary>
         /// The default value for Hits to Preload and is <c>50</c>.

@@ -64,12 +64,12 @@ namespace Obnevio.RepositoryAccess {
             PageNumber = pageNumber;
 
             // Use reference compare for the names
-            object XmlNs = reader.NameTable.Add(WebXmlNamespaces.CommonNamespaceV10), hit = reader.NameTable.Add("word-found");
+            object XmlNs = reader.NameTable.Add(XmlUtil.LfNamespace), hit = reader.NameTable.Add("word-found");
             // The namespace and element name are added to the reader's name table, so a reference
             // comparison against the reader's atomized names matches them without comparing
             // characters.
             if (reader.NodeType != XmlNodeType.Element || !object.ReferenceEquals(reader.NamespaceURI, XmlNs) || !object.ReferenceEquals(reader.LocalName, hit))
-                if (!reader.ReadToFollowing("word-found", WebXmlNamespaces.CommonNamespaceV10))
+                if (!reader.ReadToFollowing("word-found", XmlUtil.LfNamespace))
                     throw new MalformedDataException(Resources.EIC_BAD_RESPONSE);
 
             // found the start element

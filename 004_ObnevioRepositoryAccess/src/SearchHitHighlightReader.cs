@@ -144,11 +144,11 @@ namespace Obnevio.RepositoryAccess
             // Constructing SearchHitHighlight can leave the reader on the next word-found element
             // already. Searching forward in that case would skip it, so the search runs only when
             // the reader is not already on one.
-            if (!(reader.NodeType == XmlNodeType.Element && reader.NamespaceURI == XmlNamespaceConstants.LF_NS &&
+            if (!(reader.NodeType == XmlNodeType.Element && reader.NamespaceURI == XmlUtil.LfNamespace &&
                   reader.LocalName == "word-found"))
             {
                 // Nothing further matches, so the list is finished.
-                if (!reader.ReadToFollowing("word-found", XmlNamespaceConstants.LF_NS))
+                if (!reader.ReadToFollowing("word-found", XmlUtil.LfNamespace))
                 {
                     return false;
                 }
@@ -195,7 +195,7 @@ namespace Obnevio.RepositoryAccess
 
             reader = XmlUtil.GetStdReader(response.GetResponseStream());
             // Without word-founds, the response is malformed.
-            if (!reader.ReadToFollowing("word-founds", XmlNamespaceConstants.LF_NS))
+            if (!reader.ReadToFollowing("word-founds", XmlUtil.LfNamespace))
             {
                 throw new MalformedDataException(Resources.EIC_BAD_RESPONSE);
             }

@@ -174,7 +174,7 @@ namespace Obnevio.RepositoryAccess
                 XmlReader reader = XmlUtil.GetStdReader(response.GetResponseStream());
                 // A body that has no search-plan element in the repository namespace counts as
                 // malformed.
-                if (!reader.ReadToFollowing("search-plan", ProtocolUtil.CrNS))
+                if (!reader.ReadToFollowing("search-plan", XmlUtil.LfNamespace))
                 {
                     throw new MalformedDataException(Properties.Resources.EIC_BAD_RESPONSE);
                 }
@@ -192,7 +192,7 @@ namespace Obnevio.RepositoryAccess
         {
             using (HttpRequest request = session.CreateRequest(uri))
             {
-                request.Method = ProtocolUtil.DELETE_METH;
+                request.Method = HttpVerb.DELETE;
 
                 using (HttpResponse response = session.SendRequest(request))
                 {
@@ -211,7 +211,7 @@ namespace Obnevio.RepositoryAccess
             {
                 // A create is sent as POST to the collection URI, and an update as PUT to the
                 // plan's own URI.
-                request.Method = create ? ProtocolUtil.POST_METH : ProtocolUtil.PUT_METH;
+                request.Method = create ? HttpVerb.POST : HttpVerb.PUT;
                 request.ContentType = ProtocolUtil.XmlContentType;
 
                 // The writer has to be closed before SendRequest so that the whole XML body is

@@ -284,13 +284,13 @@ namespace Obnevio.RepositoryAccess
             while (!reader.EOF)
             {
                 // check end element
-                if (reader.NodeType == XmlNodeType.EndElement && reader.LocalName == "search-plan" && reader.NamespaceURI == XmlUtil.CrNsUri)
+                if (reader.NodeType == XmlNodeType.EndElement && reader.LocalName == "search-plan" && reader.NamespaceURI == XmlUtil.LfNamespace)
                 {
                     break;
                 }
 
                 // check element
-                if (reader.NodeType == XmlNodeType.Element && XmlUtil.CrNsUri == reader.NamespaceURI)
+                if (reader.NodeType == XmlNodeType.Element && XmlUtil.LfNamespace == reader.NamespaceURI)
                 {
                     if (reader.LocalName == "search-plan-id")
                     {
@@ -321,23 +321,23 @@ namespace Obnevio.RepositoryAccess
 
         internal void ToXml(XmlWriter writer, bool allProps)
         {
-            writer.WriteStartElement("LF", "search-plan", XmlUtil.CrNsUri);
+            writer.WriteStartElement("LF", "search-plan", XmlUtil.LfNamespace);
 
             if (allProps || IsPropertyModified(SearchPlanProperties.Name))
             {
-                writer.WriteElementString("LF", "search-plan-name", XmlUtil.CrNsUri, name ?? "");
+                writer.WriteElementString("LF", "search-plan-name", XmlUtil.LfNamespace, name ?? "");
             }
 
             if (allProps || IsPropertyModified(SearchPlanProperties.SearchSyntax))
             {
-                writer.WriteElementString("LF", "search-plan-query", XmlUtil.CrNsUri, searchSyntax ?? "");
+                writer.WriteElementString("LF", "search-plan-query", XmlUtil.LfNamespace, searchSyntax ?? "");
             }
 
             // Disabled is sent only when changed, even if allProps is true, so a new plan sends no
             // flag unless IsDisabled was set.
             if (IsPropertyModified(SearchPlanProperties.Disabled))
             {
-                writer.WriteElementString("LF", "search-plan-disabled", XmlUtil.CrNsUri, isDisabled ? "1" : "0");
+                writer.WriteElementString("LF", "search-plan-disabled", XmlUtil.LfNamespace, isDisabled ? "1" : "0");
             }
 
             writer.WriteEndElement();

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 
 using Obnevio.HttpClient;
-using Obnevio.RepositoryAccess.Provider.VFS;
 
 namespace Obnevio.RepositoryAccess
 {

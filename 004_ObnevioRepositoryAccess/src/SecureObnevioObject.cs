@@ -3,7 +3,6 @@ namespace Obnevio.RepositoryAccess {
     using System.IO;
     using System.Security.Principal;
     using Obnevio.RepositoryAccess.Properties;
-    using SSPI = Obnevio.RepositoryAccess.Interop.NativeMethods.SSPI;
 
     /// <summary>
 	/// Represents abstract base class of all Obnevio objects that have security. Not meant for public consumption.

@@ -5,7 +5,6 @@ using System.Collections.ObjectModel;
 using System.Diagnostics.CodeAnalysis;
 using System.Security.Principal;
 
-using Obnevio.DocumentServices;
 
 namespace Obnevio.RepositoryAccess
 {

@@ -153,7 +153,7 @@ namespace Obnevio.RepositoryAccess
 		{
 			MemoryStream ms = new MemoryStream(lpBuffer, offset, nNumberOfBytesRead, false);
 			XmlReader reader = XmlUtil.GetStdReader(ms);
-			if (!reader.ReadToFollowing("connection", XmlUtil.ObnevioNamespace))
+			if (!reader.ReadToFollowing("connection", XmlUtil.LfNamespace))
 				return false;
 			Struct.Host = reader.GetAttribute("host");
 			Struct.Repository = reader.GetAttribute("database");

@@ -13,6 +13,7 @@ using System.Threading;
 using Microsoft.Win32;
 
 using Obnevio.HttpClient;
+using System.Net;
 using Obnevio.RepositoryAccess.Email;
 
 using Resources = Obnevio.RepositoryAccess.Properties.Resources;

@@ -240,7 +240,7 @@ namespace Obnevio.RepositoryAccess
         /// On a 401 from a session that was connected, the session is rebuilt and the request is
         /// sent once more; a second 401 is returned to the caller.
         /// </summary>
-        internal HttpResponse SendRequest(HttpRequest request, WriteXmlContent contentDelegate, object[] args)
+        internal HttpResponse SendRequest(HttpRequest request, WriteXmlContent contentDelegate = null, object[] args = null)
         {
             WriteContent(request, contentDelegate, args);
             HttpResponse response = request.SendRequest();

@@ -272,7 +272,7 @@ namespace Obnevio.RepositoryAccess
                 ServerSession serverSess = svr.GetServerSess();
                 using (HttpRequest request = serverSess.CreateRequest(GetUri()))
                 {
-                    request.Method = ProtocolUtil.PUT_METH;
+                    request.Method = HttpVerb.PUT;
 
                     // ToXml writes the body. The URI is the collection path while the object is
                     // new, and the named path after that.
@@ -333,8 +333,8 @@ namespace Obnevio.RepositoryAccess
 
                 // Create the request.
                 XmlWriter writer = XmlWriter.Create(request.GetRequestStream());
-                writer.WriteStartElement(ProtocolUtil.CrPrefix, ProtocolUtil.DocumentSignatureElem, ProtocolUtil.CrNS);
-                writer.WriteElementString(ProtocolUtil.CrPrefix, ProtocolUtil.IdElem, ProtocolUtil.CrNS, XmlConvert.ToString(signature.Id));
+                writer.WriteStartElement(XmlUtil.LfPrefix, ProtocolUtil.DocumentSignatureElem, XmlUtil.LfNamespace);
+                writer.WriteElementString(XmlUtil.LfPrefix, ProtocolUtil.IdElem, XmlUtil.LfNamespace, XmlConvert.ToString(signature.Id));
                 writer.WriteEndElement();
                 // Closing the writer flushes the body before the request is sent.
                 writer.Close();
@@ -406,10 +406,10 @@ namespace Obnevio.RepositoryAccess
                 // tag.
                 if (reader.NodeType == XmlNodeType.EndElement &&
                     reader.LocalName == ProtocolUtil.TSAProfile &&
-                    reader.NamespaceURI == ProtocolUtil.CrNS)
+                    reader.NamespaceURI == XmlUtil.LfNamespace)
                     return;   // We read all the information needed.
 
-                if (reader.NodeType == XmlNodeType.Element && reader.NamespaceURI == ProtocolUtil.CrNS)
+                if (reader.NodeType == XmlNodeType.Element && reader.NamespaceURI == XmlUtil.LfNamespace)
                 {
                     switch (reader.LocalName)
                     {
@@ -458,22 +458,22 @@ namespace Obnevio.RepositoryAccess
 
         private void ToXml(XmlWriter writer, object[] objects)
         {
-            writer.WriteStartElement(ProtocolUtil.CrPrefix, ProtocolUtil.TSAProfile, ProtocolUtil.CrNS);
+            writer.WriteStartElement(XmlUtil.LfPrefix, ProtocolUtil.TSAProfile, XmlUtil.LfNamespace);
 
             // The name goes into the body only on create. After that the name is already part of
             // the URI.
             if (isNew)
             {
-                writer.WriteElementString(ProtocolUtil.CrPrefix, ProtocolUtil.NameElem, ProtocolUtil.CrNS, name);
+                writer.WriteElementString(XmlUtil.LfPrefix, ProtocolUtil.NameElem, XmlUtil.LfNamespace, name);
             }
 
-            writer.WriteElementString(ProtocolUtil.CrPrefix, ProtocolUtil.TSADLLElem, ProtocolUtil.CrNS, dllpath);
+            writer.WriteElementString(XmlUtil.LfPrefix, ProtocolUtil.TSADLLElem, XmlUtil.LfNamespace, dllpath);
             // Enabled is written as "1" or "0", which FromXml reads back correctly.
-            writer.WriteElementString(ProtocolUtil.CrPrefix, ProtocolUtil.Enable, ProtocolUtil.CrNS, enabled ? "1" : "0");
-            writer.WriteElementString(ProtocolUtil.CrPrefix, ProtocolUtil.TSAStoreNameElem, ProtocolUtil.CrNS, storeName);
-            writer.WriteElementString(ProtocolUtil.CrPrefix, ProtocolUtil.TSAThumbPrintElem, ProtocolUtil.CrNS, thumbprint);
-            writer.WriteElementString(ProtocolUtil.CrPrefix, ProtocolUtil.TSATimeoutElem, ProtocolUtil.CrNS, XmlConvert.ToString(timeout));
-            writer.WriteElementString(ProtocolUtil.CrPrefix, ProtocolUtil.TSAPathElem, ProtocolUtil.CrNS, tsapath);
+            writer.WriteElementString(XmlUtil.LfPrefix, ProtocolUtil.Enable, XmlUtil.LfNamespace, enabled ? "1" : "0");
+            writer.WriteElementString(XmlUtil.LfPrefix, ProtocolUtil.TSAStoreNameElem, XmlUtil.LfNamespace, storeName);
+            writer.WriteElementString(XmlUtil.LfPrefix, ProtocolUtil.TSAThumbPrintElem, XmlUtil.LfNamespace, thumbprint);
+            writer.WriteElementString(XmlUtil.LfPrefix, ProtocolUtil.TSATimeoutElem, XmlUtil.LfNamespace, XmlConvert.ToString(timeout));
+            writer.WriteElementString(XmlUtil.LfPrefix, ProtocolUtil.TSAPathElem, XmlUtil.LfNamespace, tsapath);
 
             writer.WriteEndElement();    // </lf:tsaprofile>
         }
@@ -489,12 +489,12 @@ namespace Obnevio.RepositoryAccess
 
             // Create the request.
 
-            writer.WriteStartElement(ProtocolUtil.CrPrefix, ProtocolUtil.DigitalTimestampElem, ProtocolUtil.CrNS);
-            writer.WriteElementString(ProtocolUtil.CrPrefix, ProtocolUtil.SignatureValueElem, ProtocolUtil.CrNS,
+            writer.WriteStartElement(XmlUtil.LfPrefix, ProtocolUtil.DigitalTimestampElem, XmlUtil.LfNamespace);
+            writer.WriteElementString(XmlUtil.LfPrefix, ProtocolUtil.SignatureValueElem, XmlUtil.LfNamespace,
                 Convert.ToBase64String(digitalTimestamp.Value));
-            writer.WriteElementString(ProtocolUtil.CrPrefix, ProtocolUtil.DigitalTimestampDataElem, ProtocolUtil.CrNS,
+            writer.WriteElementString(XmlUtil.LfPrefix, ProtocolUtil.DigitalTimestampDataElem, XmlUtil.LfNamespace,
                 Convert.ToBase64String(digitalTimestamp.DigitalTimestamp));
-            writer.WriteElementString(ProtocolUtil.CrPrefix, ProtocolUtil.CutoffTimeElem, ProtocolUtil.CrNS,
+            writer.WriteElementString(XmlUtil.LfPrefix, ProtocolUtil.CutoffTimeElem, XmlUtil.LfNamespace,
                 cutoffTimeString);
             writer.WriteEndElement();
         }

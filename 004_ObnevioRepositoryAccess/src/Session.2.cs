@@ -673,7 +673,7 @@ namespace Obnevio.RepositoryAccess
             httpConnection.UserAgent = session.ApplicationName;
             session.httpConnection = httpConnection;
             session.repository = repo;
-            session.sessionLocale = new SessionLocale(session, adjustLocale: true);
+            session.sessionLocale = new SessionLocale(session, true);
             session.SessionToken = @struct.Token;
             HttpCredential httpCredential = new HttpCredential();
             httpCredential.Scheme = HttpAuthenticationScheme.InheritedCredentials;
@@ -1007,7 +1007,7 @@ namespace Obnevio.RepositoryAccess
             // on every call.
             if (sessionLocale == null)
             {
-                sessionLocale = new SessionLocale(this, adjustLocale: true);
+                sessionLocale = new SessionLocale(this, true);
                 sessionLocale.Refresh();
             }
             if (sessionLocale.IsModified)
@@ -1403,7 +1403,7 @@ namespace Obnevio.RepositoryAccess
             }
             if (sessionLocale == null)
             {
-                sessionLocale = new SessionLocale(this, adjustLocale: true);
+                sessionLocale = new SessionLocale(this, true);
             }
             // The flags, registration and LogInEvent below happen only after the login request
             // succeeds. A failed login throws here and leaves the session unauthenticated and out
@@ -1945,7 +1945,7 @@ namespace Obnevio.RepositoryAccess
         internal string GetPLockTokenForId(int entryId)
         {
             PersistentLock persistentLock = new PersistentLock(entryId, this);
-            persistentLock.Refresh(refreshProps: false);
+            persistentLock.Refresh(false);
             // A lock token is returned only when the lock belongs to this session's user.
             if (persistentLock.Owner != UserIdentity)
             {

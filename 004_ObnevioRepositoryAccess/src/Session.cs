@@ -2,8 +2,6 @@ using System;
 using Obnevio.RepositoryAccess.Activity;
 using Obnevio.RepositoryAccess.Discussions;
 using System.Runtime.InteropServices.ComTypes;
-using Obnevio.RepositoryAccess.VolumeObjects;
-using Obnevio.RepositoryAccess.DataCapture;
 using System.Net.Sockets;
 using System.Resources;
 

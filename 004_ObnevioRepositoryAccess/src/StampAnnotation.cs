@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using System.Xml;
 
-using ProtocolUtil = Obnevio.RepositoryAccess.Http.ProtocolUtil;
 
 namespace Obnevio.RepositoryAccess
 {

@@ -395,20 +395,20 @@ namespace Obnevio.RepositoryAccess
             Contract.Requires(null != reader);
 
 			// Read name attribute.
-			isPublic = reader.LocalName == XmlLocalName.PublicStamp;
-			name = reader.GetAttribute(XmlLocalName.Name);
+			isPublic = reader.LocalName == ProtocolUtil.PublicStamp;
+			name = reader.GetAttribute(ProtocolUtil.NameAttribute);
 
 			while (!reader.EOF)
 			{
 				if (reader.NodeType == XmlNodeType.Element &&
-					reader.NamespaceURI == XmlNamespace.Prefix)
+					reader.NamespaceURI == XmlUtil.LfNamespace)
 				{
 					// Child elements outside the expected namespace are ignored.
-					if (reader.LocalName == XmlLocalName.Id)
+					if (reader.LocalName == ProtocolUtil.IdElem)
 						id = XmlConvert.ToInt32(reader.ReadString());
-					else if (reader.LocalName == XmlLocalName.StampData)
+					else if (reader.LocalName == ProtocolUtil.StampData)
 						data = Convert.FromBase64String(reader.ReadString());
-					else if (reader.LocalName == XmlLocalName.StampOwnerSid)
+					else if (reader.LocalName == ProtocolUtil.StampOwnerSid)
 					{
 						// An empty owner element yields a fixed SID. A non-empty value replaces
 						// it.
@@ -422,9 +422,9 @@ namespace Obnevio.RepositoryAccess
 				// Stops on the closing tag that matches the element's visibility. Otherwise it
 				// reads to the end of the stream.
 				if (reader.NodeType == XmlNodeType.EndElement &&
-					reader.NamespaceURI == XmlNamespace.Prefix &&
+					reader.NamespaceURI == XmlUtil.LfNamespace &&
 					reader.LocalName ==
-					(isPublic ? XmlLocalName.PublicStamp : XmlLocalName.PersonalStamp))
+					(isPublic ? ProtocolUtil.PublicStamp : ProtocolUtil.PersonalStamp))
 				{
 					break;
 				}
@@ -441,15 +441,15 @@ namespace Obnevio.RepositoryAccess
 			Contract.Requires(null != writer);
 
 			writer.WriteStartElement("LF",
-				isPublic ? XmlLocalName.PublicStamp : XmlLocalName.PersonalStamp,
-				XmlNamespace.Prefix);
+				isPublic ? ProtocolUtil.PublicStamp : ProtocolUtil.PersonalStamp,
+				XmlUtil.LfNamespace);
 
 			// Without allProps, only locally changed properties are written, so unchanged ones are
 			// left as they are on the server.
 			if (allProps || IsPropertyModified(StampProperties.Name))
-				writer.WriteAttributeString(XmlLocalName.Name, name);
+				writer.WriteAttributeString(ProtocolUtil.NameAttribute, name);
 			if (allProps || IsPropertyModified(StampProperties.ImageData))
-				writer.WriteAttributeString(XmlLocalName.StampData, Convert.ToBase64String(data));
+				writer.WriteAttributeString(ProtocolUtil.StampData, Convert.ToBase64String(data));
 
 			writer.WriteEndElement();
 		}

@@ -347,13 +347,13 @@ namespace Obnevio.RepositoryAccess
                 {
                     // Only 200 counts as success. Any other status is turned into an exception
                     // decoded from the response.
-                    if (resp.StatusCode != 200)
+                    if ((int)resp.StatusCode != 200)
                         throw ProtocolUtil.DecodeError(resp);
 
                     XmlReader rdr = XmlUtil.GetStdReader(resp.GetResponseStream());
                     // If the response has no tag element, info is left unchanged and no error is
                     // raised.
-                    if (rdr.ReadToFollowing("tag", ProtocolConstants.XmlNamespace))
+                    if (rdr.ReadToFollowing("tag", XmlUtil.LfNamespace))
                         info.FromXml(rdr);
                     rdr.Close();
                 }
@@ -381,7 +381,7 @@ namespace Obnevio.RepositoryAccess
                 {
                     // Create succeeds only with 201 and update only with 200. Any other status,
                     // including the other success code, throws.
-                    if (resp.StatusCode !=  (create ? 201 : 200))
+                    if ((int)resp.StatusCode !=  (create ? 201 : 200))
                         throw ProtocolUtil.DecodeError(resp);
 
                     if (create)
@@ -405,7 +405,7 @@ namespace Obnevio.RepositoryAccess
                 using (HttpResponse resp = session.SendRequest(req))
                 {
                     // Status codes are the same as folder deletions
-                    if (resp.StatusCode != 200 && resp.StatusCode != 204)
+                    if ((int)resp.StatusCode != 200 && (int)resp.StatusCode != 204)
                         throw ProtocolUtil.DecodeError(resp);
                 }
             }
@@ -413,7 +413,7 @@ namespace Obnevio.RepositoryAccess
 
         internal static HttpUrl GetUri()
         {
-            return new HttpUrl(ProtocolConstants.PathLfPrefix + "/tag");
+            return new HttpUrl(ProtocolUtil.PathLfPrefix + "/tag");
         }
 
         internal static HttpUrl GetUri(int tagId)
@@ -421,7 +421,7 @@ namespace Obnevio.RepositoryAccess
             HttpUrl uri = GetUri();
             // The ID goes in the query string and is formatted with the invariant culture, so the
             // URL does not depend on the local number format.
-            uri.InsertQuery(ProtocolConstants.IdQueryKey, tagId.ToString(CultureInfo.InvariantCulture));
+            uri.InsertQuery(ProtocolUtil.IdQueryKey, tagId.ToString(CultureInfo.InvariantCulture));
             return uri;
         }
 

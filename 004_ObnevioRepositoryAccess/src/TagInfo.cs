@@ -396,7 +396,7 @@ namespace Obnevio.RepositoryAccess
 			while (reader.Read())
 			{
 				if (reader.NodeType == XmlNodeType.Element &&
-						reader.NamespaceURI == ProtocolUtil.NamespaceCr)
+						reader.NamespaceURI == XmlUtil.LfNamespace)
 				{
 					if (reader.LocalName == "id")
 						Id = XmlConvert.ToInt32(reader.ReadString());
@@ -405,7 +405,7 @@ namespace Obnevio.RepositoryAccess
 					else if (reader.LocalName == "text")
 						wmText = reader.ReadString();
 				}
-				else if (reader.NodeType == XmlNodeType.EndElement && reader.NamespaceURI == ProtocolUtil.NamespaceCr && reader.LocalName == "tag")
+				else if (reader.NodeType == XmlNodeType.EndElement && reader.NamespaceURI == XmlUtil.LfNamespace && reader.LocalName == "tag")
 					break;
 			}
 		}
@@ -417,7 +417,7 @@ namespace Obnevio.RepositoryAccess
 		/// <param name="allProps">If true, writes all the properties of this TagInfo. Otherwise, only properties that were marked modified are written.</param>
 		internal void ToXml(XmlWriter writer, bool allProps)
 		{
-			writer.WriteStartElement("LF", "tag", ProtocolUtil.NamespaceCr);
+			writer.WriteStartElement("LF", "tag", XmlUtil.LfNamespace);
 			if (allProps || IsPropertyModified(TagProperties.Name))
 				writer.WriteAttributeString("name", name);
 			if (allProps || IsPropertyModified(TagProperties.IsSecure))
@@ -427,20 +427,20 @@ namespace Obnevio.RepositoryAccess
 			if (!IsNew)
 				writer.WriteElementString("id", XmlConvert.ToString(Id));
 			if (allProps || IsPropertyModified(TagProperties.Description))
-				writer.WriteElementString("descrip", ProtocolUtil.NamespaceCr, description);
+				writer.WriteElementString("descrip", XmlUtil.LfNamespace, description);
 			// Watermark settings are always sent as a whole group, and also whenever text is set,
 			// even if unchanged.
 			if (IsPropertyModified(TagProperties.Watermark) || !String.IsNullOrEmpty(wmText))
 			{
 				// Written as T/F, while the reader expects 1 for the required attribute.
-				writer.WriteElementString("required", ProtocolUtil.NamespaceCr, (wmIsMandatory ? "T" : "F"));
-				writer.WriteElementString("angle", ProtocolUtil.NamespaceCr, wmRotation.ToString(System.Globalization.CultureInfo.InvariantCulture));
-				writer.WriteElementString("text", ProtocolUtil.NamespaceCr, wmText);
-				writer.WriteElementString("size", ProtocolUtil.NamespaceCr, wmTextSize.ToString(System.Globalization.CultureInfo.InvariantCulture));
+				writer.WriteElementString("required", XmlUtil.LfNamespace, (wmIsMandatory ? "T" : "F"));
+				writer.WriteElementString("angle", XmlUtil.LfNamespace, wmRotation.ToString(System.Globalization.CultureInfo.InvariantCulture));
+				writer.WriteElementString("text", XmlUtil.LfNamespace, wmText);
+				writer.WriteElementString("size", XmlUtil.LfNamespace, wmTextSize.ToString(System.Globalization.CultureInfo.InvariantCulture));
 				int x, y;
 				ProtocolUtil.ConvertFromWMPosition(wmPosition, out x, out y);
-				writer.WriteElementString("x", ProtocolUtil.NamespaceCr, x.ToString(System.Globalization.CultureInfo.InvariantCulture));
-				writer.WriteElementString("y", ProtocolUtil.NamespaceCr, y.ToString(System.Globalization.CultureInfo.InvariantCulture));
+				writer.WriteElementString("x", XmlUtil.LfNamespace, x.ToString(System.Globalization.CultureInfo.InvariantCulture));
+				writer.WriteElementString("y", XmlUtil.LfNamespace, y.ToString(System.Globalization.CultureInfo.InvariantCulture));
 			}
 			writer.WriteEndElement();
 		}

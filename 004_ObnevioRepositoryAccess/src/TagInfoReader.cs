@@ -74,7 +74,7 @@ namespace Obnevio.RepositoryAccess {
                 throw new InvalidOperationException(Resources.EIC_OPERATION_NOT_RUNNING);
             // Each tag element that follows in the common namespace is one record. When there is
             // no further element, the collection has ended.
-            if (!reader.ReadToFollowing("tag", WebXmlNamespaces.CommonNamespaceV10))
+            if (!reader.ReadToFollowing("tag", XmlUtil.LfNamespace))
                 return false;
             current = new TagInfo(session);
             current.FromXml(reader);
@@ -107,7 +107,7 @@ namespace Obnevio.RepositoryAccess {
 			}
 			reader = XmlUtil.GetStdReader(response.GetResponseStream());
 			// The reader is positioned inside the col container before records are read.
-			if (!reader.ReadToFollowing("col", WebXmlNamespaces.CommonNamespaceV10))
+			if (!reader.ReadToFollowing("col", XmlUtil.LfNamespace))
 				throw new MalformedDataException(Resources.EIC_BAD_RESPONSE);
 			current = null;
         }        

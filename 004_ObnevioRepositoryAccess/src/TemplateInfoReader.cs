@@ -2,6 +2,7 @@ using System;
 using System.Xml;
 using System.Diagnostics.Contracts;
 using Obnevio.HttpClient;
+using System.Net;
 using Obnevio.RepositoryAccess.Properties;
 
 namespace Obnevio.RepositoryAccess
@@ -137,10 +138,10 @@ namespace Obnevio.RepositoryAccess
             // If the cursor is not already on a pset element, it scans forward to the next one.
             // False means no more items remain.
             if (reader.NodeType != XmlNodeType.Element ||
-                reader.NamespaceURI != XmlNamespace.Prefix ||
+                reader.NamespaceURI != XmlUtil.LfNamespace ||
                 reader.LocalName != "pset")
             {
-                if (!reader.ReadToFollowing("pset", XmlNamespace.Prefix))
+                if (!reader.ReadToFollowing("pset", XmlUtil.LfNamespace))
                     return false;
             }
 
@@ -181,7 +182,7 @@ namespace Obnevio.RepositoryAccess
             response = session.SendRequest(request);
             // On a non-OK status the response is closed before the error is decoded and thrown.
             // The caller never receives a half-opened reader.
-            if (response.StatusCode != HttpStatusCode.Ok)
+            if (response.StatusCode != HttpStatusCode.OK)
             {
                 response.Close();
                 throw ProtocolUtil.DecodeError(response);
@@ -189,7 +190,7 @@ namespace Obnevio.RepositoryAccess
 
             reader = XmlUtil.GetStdReader(response.GetResponseStream());
             // A body without a col element is treated as malformed rather than as an empty result.
-            if (!reader.ReadToFollowing("col", XmlNamespace.Prefix))
+            if (!reader.ReadToFollowing("col", XmlUtil.LfNamespace))
                 throw new MalformedDataException(Resources.EIC_BAD_RESPONSE);
             // Moves past the col start tag so that the first Read sees the first item or
             // whitespace.

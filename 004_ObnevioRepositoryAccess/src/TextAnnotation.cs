@@ -4,8 +4,6 @@ using System.Collections;
 using System.Globalization;
 using System.Collections.Generic;
 using Obnevio.RepositoryAccess.Common;
-using Obnevio.RepositoryAccess.ProtocolSerializer;
-using Obnevio.Util.I18N;
 using Obnevio.RepositoryAccess.Properties;
 
 namespace Obnevio.RepositoryAccess

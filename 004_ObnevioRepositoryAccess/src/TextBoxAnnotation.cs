@@ -365,13 +365,13 @@ namespace Obnevio.RepositoryAccess
 			// Colors are written as BGR strings. FromXml reads them back as hexadecimal, where -1
 			// means transparent.
 			writer.WriteAttributeString("fillcolor",
-				Obnevio.RepositoryAccess.Http.ProtocolUtil.BgrStringFromColor(fillColor));
+				ProtocolUtil.BgrStringFromColor(fillColor));
 
 			writer.WriteAttributeString("thickness",
 				lineThickness.ToString(CultureInfo.InvariantCulture));
 
 			writer.WriteAttributeString("linecolor",
-				Obnevio.RepositoryAccess.Http.ProtocolUtil.BgrStringFromColor(lineColor));
+				ProtocolUtil.BgrStringFromColor(lineColor));
 
 			// linestyle as int
 			writer.WriteAttributeString("linestyle",

@@ -232,9 +232,9 @@ namespace Obnevio.RepositoryAccess
                 {
                     // When the response has no linkedaccts element, the result is an empty
                     // collection rather than an error.
-                    if (reader.ReadToFollowing("linkedaccts", XmlUtil.Dns))
+                    if (reader.ReadToFollowing("linkedaccts", XmlUtil.LfNamespace))
                     {
-                        while (reader.ReadToFollowing("trustee", XmlUtil.Dns))
+                        while (reader.ReadToFollowing("trustee", XmlUtil.LfNamespace))
                         {
                             accts.Add(new AccountReference(reader.GetAttribute("name"), session));
                         }
@@ -295,12 +295,12 @@ namespace Obnevio.RepositoryAccess
                     // The first element read is the queried account itself, and its groups element
                     // follows it. Every later element of the same name is taken as an inherited
                     // group.
-                    if (!reader.ReadToFollowing(isLdapAccount ? "ldapacct" : "winacct", XmlUtil.Dns) || !reader.ReadToFollowing("groups", XmlUtil.Dns))
+                    if (!reader.ReadToFollowing(isLdapAccount ? "ldapacct" : "winacct", XmlUtil.LfNamespace) || !reader.ReadToFollowing("groups", XmlUtil.LfNamespace))
                     {
                         reader.Close();
                         return new AccountReferenceCollection(list);
                     }
-                    while (reader.ReadToFollowing(isLdapAccount ? "ldapacct" : "winacct", XmlUtil.Dns))
+                    while (reader.ReadToFollowing(isLdapAccount ? "ldapacct" : "winacct", XmlUtil.LfNamespace))
                     {
                         var tmpSid = new SecurityIdentifier(reader.GetAttribute("sid"));
                         if (isLdapAccount)
@@ -504,7 +504,7 @@ namespace Obnevio.RepositoryAccess
                     // The closing "|| ldapacct" test sits outside the namespace and element-type
                     // check, so an ldapacct local name stops the scan in any namespace or node
                     // type. The first matching element is what FromXml parses.
-                    if ((reader.NodeType == XmlNodeType.Element && reader.NamespaceURI == XmlUtil.Dns && (reader.LocalName == "trustee" || reader.LocalName == "winacct")) || reader.LocalName == "ldapacct")
+                    if ((reader.NodeType == XmlNodeType.Element && reader.NamespaceURI == XmlUtil.LfNamespace && (reader.LocalName == "trustee" || reader.LocalName == "winacct")) || reader.LocalName == "ldapacct")
                         break;
                 }
                 // EOF means no trustee, winacct or ldapacct element was found; info is then left
@@ -556,15 +556,15 @@ namespace Obnevio.RepositoryAccess
                 var writer = XmlWriter.Create(request.GetRequestStream());
                 // The body is a col element holding one winacct or ldapacct element, which carries
                 // the SID of the account whose settings are removed.
-                writer.WriteStartElement("LF", "col", XmlUtil.Dns);
+                writer.WriteStartElement("LF", "col", XmlUtil.LfNamespace);
                 writer.WriteAttributeString("xmlns", "D", null, "DAV:");
                 if (!isLdap)
                 {
-                    writer.WriteStartElement("winacct", XmlUtil.Dns);
+                    writer.WriteStartElement("winacct", XmlUtil.LfNamespace);
                 }
                 else
                 {
-                    writer.WriteStartElement("ldapacct", XmlUtil.Dns);
+                    writer.WriteStartElement("ldapacct", XmlUtil.LfNamespace);
                 }
                 writer.WriteAttributeString("sid", sid.Value);
                 writer.WriteEndElement();
@@ -590,7 +590,7 @@ namespace Obnevio.RepositoryAccess
                 {
                     request.ContentType = "application/xml; charset=\"utf-8\"";
                     var writer = XmlWriter.Create(request.GetRequestStream());
-                    writer.WriteStartElement("LF", "ldapacct", XmlUtil.Dns);
+                    writer.WriteStartElement("LF", "ldapacct", XmlUtil.LfNamespace);
                     writer.WriteAttributeString("xmlns", "D", null, "DAV:");
                     writer.WriteAttributeString("distinguishedname", distinguishedName);
                     writer.WriteEndElement();
@@ -620,11 +620,11 @@ namespace Obnevio.RepositoryAccess
 
                 using (XmlReader reader = XmlUtil.GetStdReader(response.GetResponseStream()))
                 {
-                    if (!reader.ReadToFollowing("col", XmlUtil.Dns))
+                    if (!reader.ReadToFollowing("col", XmlUtil.LfNamespace))
                         throw new MalformedDataException(Resources.EIC_BAD_RESPONSE);
 
                     var watermarks = new List<string>();
-                    while (reader.ReadToFollowing("watermark", XmlUtil.Dns))
+                    while (reader.ReadToFollowing("watermark", XmlUtil.LfNamespace))
                         watermarks.Add(reader.GetAttribute("text"));
                     return watermarks;
                 }

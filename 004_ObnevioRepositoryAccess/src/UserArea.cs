@@ -288,11 +288,11 @@ namespace Obnevio.RepositoryAccess
                         // checked next.
                         if (response.StatusCode != System.Net.HttpStatusCode.NoContent
                                 && response.StatusCode != System.Net.HttpStatusCode.OK
-                                && response.StatusCode != System.Net.HttpStatusCode.MultiStatus)
+                                && response.StatusCode != (System.Net.HttpStatusCode)207)
                         {
                             throw ProtocolUtil.DecodeError(response);
                         }
-                        if (response.StatusCode == System.Net.HttpStatusCode.MultiStatus)
+                        if (response.StatusCode == (System.Net.HttpStatusCode)207)
                         {
                             ProtocolUtil.CheckMultiStatusError(response);
                         }

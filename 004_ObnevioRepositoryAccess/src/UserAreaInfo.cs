@@ -339,18 +339,18 @@ namespace Obnevio.RepositoryAccess {
         internal void ToXml(XmlWriter writer) {
 			// Emits a userarea element with its name. The entry deltas are written as
 			// space-separated ID lists inside userareaop.
-			writer.WriteStartElement("LF", "userarea", WebXmlNamespaces.CommonNamespaceV10);
+			writer.WriteStartElement("LF", "userarea", XmlUtil.LfNamespace);
 			writer.WriteAttributeString("name", Name);
 			// A null list yields null and an empty list yields an empty string. Both leave out
 			// their element.
 			string addEntry = IdsToString(entriesToAdd);
 			string delEntry = IdsToString(entriesToRemove);
 			if (!string.IsNullOrEmpty(addEntry) || !string.IsNullOrEmpty(delEntry)) {
-				writer.WriteStartElement("LF", "userareaop", WebXmlNamespaces.CommonNamespaceV10);
+				writer.WriteStartElement("LF", "userareaop", XmlUtil.LfNamespace);
 				if (!string.IsNullOrEmpty(addEntry))
-					writer.WriteElementString("addentry", WebXmlNamespaces.CommonNamespaceV10, addEntry);
+					writer.WriteElementString("addentry", XmlUtil.LfNamespace, addEntry);
 				if (!string.IsNullOrEmpty(delEntry))
-					writer.WriteElementString("addentry", WebXmlNamespaces.CommonNamespaceV10, delEntry);
+					writer.WriteElementString("addentry", XmlUtil.LfNamespace, delEntry);
 				writer.WriteEndElement();
 			}
 			writer.WriteEndElement();

@@ -81,7 +81,7 @@ namespace Obnevio.RepositoryAccess {
             // Every Reset fetches the listing again from the server rather than rewinding a cached
             // stream.
             response = session.SendRequest(request);
-            if (response.StatusCode != 200) {
+            if ((int)response.StatusCode != 200) {
                 response.Close();
                 throw ProtocolUtil.DecodeError(response);
             }

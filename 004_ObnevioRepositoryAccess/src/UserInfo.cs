@@ -55,8 +55,8 @@ namespace Obnevio.RepositoryAccess
                     // The flag has inverted meaning: true clears PasswordNotChangable and false
                     // sets it. Other bits in flags are kept.
                     this.flags = (this.canChangePassword ?
-                        (this.flags & ~AccountFlags.PasswordNotChangable) :
-                        (this.flags | AccountFlags.PasswordNotChangable));
+                        (this.flags & ~AccountFlags.CannotChangePassword) :
+                        (this.flags | AccountFlags.CannotChangePassword));
                     NoteModification(AccountProperties.Flags);
                 }
             }
@@ -77,8 +77,8 @@ namespace Obnevio.RepositoryAccess
                     // Inverted like CanChangePassword: allowing passwords clears
                     // PasswordNotUsable.
                     this.flags = (this.canUsePassword ?
-                        (this.flags & ~AccountFlags.PasswordNotUsable) :
-                        (this.flags | AccountFlags.PasswordNotUsable));
+                        (this.flags & ~AccountFlags.CannotUsePassword) :
+                        (this.flags | AccountFlags.CannotUsePassword));
                     NoteModification(AccountProperties.Flags);
                 }
             }
@@ -248,8 +248,8 @@ namespace Obnevio.RepositoryAccess
                     this.passwordNeverExpires = value;
                     // Direct mapping: true sets NoPasswordExpiry.
                     this.flags = (this.passwordNeverExpires ?
-                        (this.flags | AccountFlags.NoPasswordExpiry) :
-                        (this.flags & ~AccountFlags.NoPasswordExpiry));
+                        (this.flags | AccountFlags.PasswordNeverExpires) :
+                        (this.flags & ~AccountFlags.PasswordNeverExpires));
                     NoteModification(AccountProperties.Flags);
                 }
             }

@@ -5,6 +5,7 @@ using System.Runtime.Serialization;
 using System.Xml;
 
 using Obnevio.HttpClient;
+using System.Net;
 using Obnevio.RepositoryAccess.Properties;
 namespace Obnevio.RepositoryAccess
 {

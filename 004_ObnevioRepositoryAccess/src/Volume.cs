@@ -730,7 +730,7 @@ namespace Obnevio.RepositoryAccess
             // parse the subnodes
             while (reader.Read())
             {
-                if (reader.NodeType == XmlNodeType.Element && reader.NamespaceURI == ProtocolUtil.CRSCHEMA)
+                if (reader.NodeType == XmlNodeType.Element && reader.NamespaceURI == XmlUtil.LfNamespace)
                 {
                     if (reader.LocalName == ProtocolUtil.CR_PROP_id)
                     {
@@ -802,7 +802,7 @@ namespace Obnevio.RepositoryAccess
                         if(!reader.IsEmptyElement) DateTime.TryParseExact(reader.ReadString(), ProtocolUtil.RFC1123FMT, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out rDate);
                     }
                 }
-                else if (reader.NodeType == XmlNodeType.EndElement && reader.NamespaceURI == ProtocolUtil.CRSCHEMA)
+                else if (reader.NodeType == XmlNodeType.EndElement && reader.NamespaceURI == XmlUtil.LfNamespace)
                 {
                     // Reading stops at the closing volume element, so the caller's reader is left
                     // positioned there.
@@ -813,18 +813,18 @@ namespace Obnevio.RepositoryAccess
 
         internal void ToXml(XmlWriter writer, bool allProps)
         {
-            writer.WriteStartElement(ProtocolUtil.CRPREFIX, ProtocolUtil.CR_PROP_volume, ProtocolUtil.CRSCHEMA);
+            writer.WriteStartElement(XmlUtil.LfPrefix, ProtocolUtil.CR_PROP_volume, XmlUtil.LfNamespace);
             // The DAV namespace is declared on the volume element so that nested content can use
             // the DAV prefix without declaring it again.
-            writer.WriteAttributeString(ProtocolUtil.XMLNS, ProtocolUtil.DAVPREFIX, null, ProtocolUtil.DAVSCHEMA);
+            writer.WriteAttributeString("xmlns", XmlUtil.DavPrefix, null, XmlUtil.DavNamespace);
 
             if (allProps || IsPropertyModified(VolumeProperties.Name))
                 writer.WriteAttributeString(ProtocolUtil.CR_ATTR_name, Name);
 
             // The type is sent only on a full save, which matches the rule that only a new object
             // can change it.
-            if (allProps) writer.WriteElementString(ProtocolUtil.CR_PROP_voltype, ProtocolUtil.CRSCHEMA, VolumeType == VolumeType.Physical ? ProtocolUtil.VOLTYPE_PHYSICAL : ProtocolUtil.VOLTYPE_LOGICAL);
-            if (IsPropertyModified(VolumeProperties.ClearPassword)) writer.WriteElementString(ProtocolUtil.CR_PROP_clearpasswords, ProtocolUtil.CRSCHEMA, ProtocolUtil.XMLBOOL_TRUE);
+            if (allProps) writer.WriteElementString(ProtocolUtil.CR_PROP_voltype, XmlUtil.LfNamespace, VolumeType == VolumeType.Physical ? ProtocolUtil.VOLTYPE_PHYSICAL : ProtocolUtil.VOLTYPE_LOGICAL);
+            if (IsPropertyModified(VolumeProperties.ClearPassword)) writer.WriteElementString(ProtocolUtil.CR_PROP_clearpasswords, XmlUtil.LfNamespace, ProtocolUtil.XMLBOOL_TRUE);
 
             VolumeFlags flags;
 
@@ -849,38 +849,38 @@ namespace Obnevio.RepositoryAccess
                 if (IsEncrypted) flags |= VolumeFlags.Encrypt;
                 if (IsCompressed) flags |= VolumeFlags.Compress;
                 if (IsDataChecksummed) flags |= VolumeFlags.Checksums;
-                writer.WriteElementString(ProtocolUtil.CR_PROP_volflags, ProtocolUtil.CRSCHEMA, XmlConvert.ToString((int) flags));
+                writer.WriteElementString(ProtocolUtil.CR_PROP_volflags, XmlUtil.LfNamespace, XmlConvert.ToString((int) flags));
             }
 
             // The rollover fields are never sent on a full save unless they were set locally. The
             // copy constructor sets them when the source has them.
             if (IsPropertyModified(VolumeProperties.RolloverBaseDate))
-                writer.WriteElementString(ProtocolUtil.CR_PROP_rolloverbasedate, ProtocolUtil.CRSCHEMA, rBaseDate.ToString(ProtocolUtil.RFC1123FMT, CultureInfo.InvariantCulture));
+                writer.WriteElementString(ProtocolUtil.CR_PROP_rolloverbasedate, XmlUtil.LfNamespace, rBaseDate.ToString(ProtocolUtil.RFC1123FMT, CultureInfo.InvariantCulture));
 
             if (IsPropertyModified(VolumeProperties.RolloverDate))
-                writer.WriteElementString(ProtocolUtil.CR_PROP_rolloverdate, ProtocolUtil.CRSCHEMA, rDate.ToString(ProtocolUtil.RFC1123FMT, CultureInfo.InvariantCulture));
+                writer.WriteElementString(ProtocolUtil.CR_PROP_rolloverdate, XmlUtil.LfNamespace, rDate.ToString(ProtocolUtil.RFC1123FMT, CultureInfo.InvariantCulture));
 
             if (IsPropertyModified(VolumeProperties.RolloverUnit))
-                writer.WriteElementString(ProtocolUtil.CR_PROP_rolloverschedule, ProtocolUtil.CRSCHEMA, ((int)runit).ToString(CultureInfo.InvariantCulture));
+                writer.WriteElementString(ProtocolUtil.CR_PROP_rolloverschedule, XmlUtil.LfNamespace, ((int)runit).ToString(CultureInfo.InvariantCulture));
 
             if (IsPropertyModified(VolumeProperties.RolloverPeriod))
-                writer.WriteElementString(ProtocolUtil.CR_PROP_rolloverunit, ProtocolUtil.CRSCHEMA, rperiod.ToString(CultureInfo.InvariantCulture));
+                writer.WriteElementString(ProtocolUtil.CR_PROP_rolloverunit, XmlUtil.LfNamespace, rperiod.ToString(CultureInfo.InvariantCulture));
             if (allProps || IsPropertyModified(VolumeProperties.RemovablePath))
-                writer.WriteElementString(ProtocolUtil.CR_PROP_rpath, ProtocolUtil.CRSCHEMA, RemovablePath);
+                writer.WriteElementString(ProtocolUtil.CR_PROP_rpath, XmlUtil.LfNamespace, RemovablePath);
             if (allProps || IsPropertyModified(VolumeProperties.FixedPath))
-                writer.WriteElementString(ProtocolUtil.CR_PROP_fpath, ProtocolUtil.CRSCHEMA, FixedPath);
+                writer.WriteElementString(ProtocolUtil.CR_PROP_fpath, XmlUtil.LfNamespace, FixedPath);
 
             if (allProps || IsPropertyModified(VolumeProperties.MaximumSize))    // can be UNLIMITED_SIZE also
-                writer.WriteElementString(ProtocolUtil.CR_PROP_maxsize, ProtocolUtil.CRSCHEMA, XmlConvert.ToString(maxSize));
+                writer.WriteElementString(ProtocolUtil.CR_PROP_maxsize, XmlUtil.LfNamespace, XmlConvert.ToString(maxSize));
 
             // Raising Encrypt sends the whole current password list. An empty list is still
             // written as an empty element.
             if (allProps || IsPropertyModified(VolumeProperties.Encrypt))
             {
-                writer.WriteStartElement(ProtocolUtil.CRPREFIX, "col", ProtocolUtil.CRSCHEMA);
+                writer.WriteStartElement(XmlUtil.LfPrefix, "col", XmlUtil.LfNamespace);
                 for (int i = 0; i < passwords.Count; i++)
                 {
-                    writer.WriteElementString("passwd", ProtocolUtil.CRSCHEMA, passwords[i]);
+                    writer.WriteElementString("passwd", XmlUtil.LfNamespace, passwords[i]);
                 }
                 writer.WriteEndElement();
             }

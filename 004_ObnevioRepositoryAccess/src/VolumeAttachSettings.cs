@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-using Obnevio.RepositoryAccess.Provider.VFS;
 
 namespace Obnevio.RepositoryAccess
 {

@@ -74,7 +74,7 @@ namespace Obnevio.RepositoryAccess {
             if (response != null) { response.Close(); response = null; }
             response = session.SendRequest(request);
             // Any status other than 200 is turned into an error decoded from the response body.
-            if (response.StatusCode != 200) {
+            if ((int)response.StatusCode != 200) {
                 response.Close();
                 throw ProtocolUtil.DecodeError(response);
             }

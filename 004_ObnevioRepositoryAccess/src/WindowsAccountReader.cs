@@ -2,7 +2,6 @@ namespace Obnevio.RepositoryAccess {
     using System;
     using System.Xml;
     using Obnevio.HttpClient;
-    using Obnevio.RepositoryAccess.Interop;
     using Obnevio.RepositoryAccess.Properties;
 
     using SID = System.Security.Principal.SecurityIdentifier;
@@ -76,7 +75,7 @@ namespace Obnevio.RepositoryAccess {
                 throw new InvalidOperationException(Resources.EIC_OPERATION_NOT_RUNNING);
             // Each winacct element that follows in the common namespace is one record. When there
             // is no further element, the collection has ended.
-            if (!reader.ReadToFollowing("winacct", WebXmlNamespaces.CommonNamespaceV10))
+            if (!reader.ReadToFollowing("winacct", XmlUtil.LfNamespace))
                 return false;
             current = new TrusteeInfo(session);
             current.FromXml(reader);
@@ -111,7 +110,7 @@ namespace Obnevio.RepositoryAccess {
 			reader = XmlUtil.GetStdReader(response.GetResponseStream());
 			// The reader is positioned inside the col container, so the following Read calls find
 			// records only after it.
-			if (!reader.ReadToFollowing("col", WebXmlNamespaces.CommonNamespaceV10))
+			if (!reader.ReadToFollowing("col", XmlUtil.LfNamespace))
 				throw new MalformedDataException(Resources.EIC_BAD_RESPONSE);
 			current = null;
         }

@@ -23,7 +23,7 @@ namespace Obnevio.RepositoryAccess
     public const string LfFieldPrefix = "F";
 
     /// <summary>Create a standard XmlReader with good default settings.</summary>
-    public static XmlReader GetStdReader(Stream input)
+    public static XmlReader GetStdReader(this Stream input)
     {
       return new LFXmlReader(input);
     }

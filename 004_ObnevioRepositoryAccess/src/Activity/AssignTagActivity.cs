@@ -44,7 +44,7 @@ namespace Obnevio.RepositoryAccess.Activity
         {
             // Elements other than the namespaced enschange element are left untouched, so the
             // record keeps its defaults.
-            if (reader.LocalName != "enschange" || reader.NamespaceURI != XmlUtil.REPOSITORY_XML_NS)
+            if (reader.LocalName != "enschange" || reader.NamespaceURI != XmlUtil.LfNamespace)
                 return;
 
             // An element with no attributes leaves every property at its default.

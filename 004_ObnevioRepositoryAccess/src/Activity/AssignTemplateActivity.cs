@@ -67,7 +67,7 @@ namespace Obnevio.RepositoryAccess.Activity
         {
             // Any other element is ignored and the properties keep their defaults; it is not an
             // error.
-            if ((reader.LocalName != "enschange") || (reader.NamespaceURI != CRNamespace))
+            if ((reader.LocalName != "enschange") || (reader.NamespaceURI != XmlUtil.LfNamespace))
                 return;
 
             // An element with no attributes leaves every property at its default.

@@ -29,7 +29,7 @@ namespace Obnevio.RepositoryAccess.Activity
 		internal override void FromXml(XmlReader reader)
 		{
 			// Signature records arrive as documentsignature elements; anything else is ignored.
-			if (reader.LocalName != "documentsignature" || reader.NamespaceURI != ProtocolUtil.StdXmlNsAlt)
+			if (reader.LocalName != "documentsignature" || reader.NamespaceURI != XmlUtil.LfNamespace)
 				return;
 
 			if (!reader.MoveToFirstAttribute())

@@ -19,7 +19,7 @@ namespace Obnevio.RepositoryAccess.Activity
         /// </summary>
         internal override void FromXml(XmlReader reader)
         {
-            if (reader.LocalName != "enschange" || reader.NamespaceURI != ProtocolUtil.CrNamespaceUri)
+            if (reader.LocalName != "enschange" || reader.NamespaceURI != XmlUtil.LfNamespace)
                 return;
 
             // read attributes

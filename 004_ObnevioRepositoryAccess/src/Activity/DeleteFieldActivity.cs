@@ -43,7 +43,7 @@ namespace Obnevio.RepositoryAccess.Activity
 		{
 			// Only a prop element in the repository namespace is read; otherwise FieldId stays 0
 			// and FieldName stays null.
-			if (reader.LocalName == "prop" && reader.NamespaceURI == XmlUtil.CR_NAMESPACE)
+			if (reader.LocalName == "prop" && reader.NamespaceURI == XmlUtil.LfNamespace)
 			{
 				if (reader.MoveToFirstAttribute())
 				{

@@ -33,7 +33,7 @@ namespace Obnevio.RepositoryAccess.Activity
 		internal override void FromXml(XmlReader reader)
 		{
 			// Any other element is ignored, leaving all properties at their defaults.
-			if (reader.LocalName != "enschange" || reader.NamespaceURI != ProtocolUtil.StdXmlNsAlt)
+			if (reader.LocalName != "enschange" || reader.NamespaceURI != XmlUtil.LfNamespace)
 				return;
 
 			// An element without attributes leaves every property at its default.

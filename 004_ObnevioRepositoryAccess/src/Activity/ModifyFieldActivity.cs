@@ -28,7 +28,7 @@ namespace Obnevio.RepositoryAccess.Activity
         {
             // Only a prop element in the cr namespace carries the field data; any other element
             // leaves FieldName and FieldId unset.
-            if (reader.LocalName != "prop" || reader.NamespaceURI != "http://repository.example/namespaces/cr/")
+            if (reader.LocalName != "prop" || reader.NamespaceURI != "http://obnevio.com/namespaces/cr/")
             {
                 return;
             }

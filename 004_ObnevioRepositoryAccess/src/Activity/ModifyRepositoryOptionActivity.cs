@@ -31,7 +31,7 @@ namespace Obnevio.RepositoryAccess.Activity
 		/// </summary>
 		internal override void FromXml(XmlReader reader)
 		{
-			if (reader.LocalName == "dboption" && reader.NamespaceURI == XmlUtil.CR_NAMESPACE)
+			if (reader.LocalName == "dboption" && reader.NamespaceURI == XmlUtil.LfNamespace)
 			{
 				if (reader.MoveToFirstAttribute())
 				{

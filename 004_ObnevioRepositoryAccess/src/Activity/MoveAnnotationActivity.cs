@@ -75,7 +75,7 @@ namespace Obnevio.RepositoryAccess.Activity
 
 		internal override void FromXml(XmlReader reader)
 		{
-			if (reader.LocalName != "enschange" || reader.NamespaceURI != XmlUtil.ObnevioNamespace)
+			if (reader.LocalName != "enschange" || reader.NamespaceURI != XmlUtil.LfNamespace)
 				return;
 
 			if (!reader.MoveToFirstAttribute())

@@ -59,7 +59,7 @@ namespace Obnevio.RepositoryAccess.Activity
         /// </summary>
         internal override void FromXml (XmlReader reader)
         {
-            if (reader.LocalName != "enschange" || reader.NamespaceURI != XmlUtil.crNS)
+            if (reader.LocalName != "enschange" || reader.NamespaceURI != XmlUtil.LfNamespace)
                 return;
             // With no attributes every property keeps its default, for example an empty Guid or 0.
             if (!reader.MoveToFirstAttribute())

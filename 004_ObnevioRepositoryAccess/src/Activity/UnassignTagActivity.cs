@@ -39,7 +39,7 @@ namespace Obnevio.RepositoryAccess.Activity
 		internal override void FromXml(XmlReader reader)
 		{
 			// Any other element is ignored, leaving all properties at their defaults.
-			if (reader.LocalName != "enschange" || reader.NamespaceURI != ProtocolUtil.StdXmlNsAlt)
+			if (reader.LocalName != "enschange" || reader.NamespaceURI != XmlUtil.LfNamespace)
 				return;
 
 			// Attributes may come in any order and unknown ones are skipped. The reader is left on

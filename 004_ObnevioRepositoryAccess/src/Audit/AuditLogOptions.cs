@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Security.Policy;
 using System.Runtime.Serialization.Formatters.Binary;
-using Obnevio.HttpClient83;
 using Properties = Obnevio.RepositoryAccess.Properties;
 
 namespace Obnevio.RepositoryAccess.Audit

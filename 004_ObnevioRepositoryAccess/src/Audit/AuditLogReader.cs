@@ -86,7 +86,7 @@ namespace Obnevio.RepositoryAccess.Audit
 
             // Each call advances the same forward-only reader to the next auditlog element;
             // AuditLog is built from the reader positioned on it.
-            if (reader.ReadToFollowing("auditlog", ProtocolUtil.CrNamespaceUri))
+            if (reader.ReadToFollowing("auditlog", XmlUtil.LfNamespace))
             {
                 current = new AuditLog(session, reader);
                 return true;
@@ -111,7 +111,7 @@ namespace Obnevio.RepositoryAccess.Audit
             response = session.SendRequest(request);
 
             // The response is closed before decoding the error.
-            if (response.StatusCode != 200)
+            if ((int)response.StatusCode != 200)
             {
                 response.Close();
                 throw ProtocolUtil.DecodeError(response);
@@ -119,7 +119,7 @@ namespace Obnevio.RepositoryAccess.Audit
             reader = XmlUtil.GetStdReader(response.GetResponseStream());
             // A successful response must contain a col element; reading of entries starts after
             // it.
-            if (!reader.ReadToFollowing("col", ProtocolUtil.CrNamespaceUri))
+            if (!reader.ReadToFollowing("col", XmlUtil.LfNamespace))
                 throw new MalformedDataException(Resources.EIC_BAD_RESPONSE);
 
             current = null;

@@ -46,7 +46,7 @@ namespace Obnevio.RepositoryAccess.Audit
             {
                 // The query carries the account's SID string and the numeric value of the audit
                 // event type.
-                HttpClient.HttpUrl url = new HttpClient.HttpUrl("/+LF/auditreason");
+                HttpUrl url = new HttpUrl("/+LF/auditreason");
                 url.InsertQuery("sid", acctRef.Value);
                 url.InsertQuery("auditevent", (int)type);
                 request = session.CreateRequest(url);
@@ -136,7 +136,7 @@ namespace Obnevio.RepositoryAccess.Audit
 
             response = session.SendRequest(request);
             // Any status other than OK closes the response before the error is decoded and thrown.
-            if (response.StatusCode != HttpClient.Http.SuccessOK)
+            if (response.StatusCode != System.Net.HttpStatusCode.OK)
             {
                 response.Close();
                 throw ProtocolUtil.DecodeError(response);

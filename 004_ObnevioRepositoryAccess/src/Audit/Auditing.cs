@@ -29,7 +29,7 @@ public static class Auditing
         if (session == null)
             throw new ArgumentNullException(nameof(session));
 
-        using (var req = session.CreateRequest(new HttpClient.HttpUrl("/+LF/auditlog")))
+        using (var req = session.CreateRequest(new HttpUrl("/+LF/auditlog")))
         {
             req.Method = "DELETE";
             req.ContentType = "application/xml; charset=\"utf-8\"";
@@ -63,7 +63,7 @@ public static class Auditing
         if (session == null)
             throw new ArgumentNullException(nameof(session));
 
-        var url = new HttpClient.HttpUrl("/+LF/auditlog");
+        var url = new HttpUrl("/+LF/auditlog");
         // The rollover=t query turns the POST on the log resource into a rollover. A successful
         // reply carries no body.
         url.InsertQuery("rollover", "t");

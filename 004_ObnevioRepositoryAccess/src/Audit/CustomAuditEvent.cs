@@ -993,8 +993,8 @@ namespace Obnevio.RepositoryAccess.Audit
                 // The XML body is written and closed before SendRequest. The request stream has to
                 // be complete before the response can be read.
                 XmlWriter xmlWriter = System.Xml.XmlWriter.Create(request.GetRequestStream());
-                xmlWriter.WriteStartElement("LF", "customauditevent", "http://repository.example/namespaces/cr/");
-                xmlWriter.WriteElementString("customdata", "http://repository.example/namespaces/cr/", customdata);
+                xmlWriter.WriteStartElement("LF", "customauditevent", "http://obnevio.com/namespaces/cr/");
+                xmlWriter.WriteElementString("customdata", "http://obnevio.com/namespaces/cr/", customdata);
                 xmlWriter.WriteEndElement();
                 xmlWriter.Close();
 

@@ -181,7 +181,7 @@ namespace Obnevio.RepositoryAccess.Audit
                         throw ProtocolUtil.DecodeError(response);
 
                     XmlReader reader = XmlUtil.GetStdReader(response.GetResponseStream());
-                    if (!reader.ReadToFollowing("customauditreason", Namespaces.CommonNamespace))
+                    if (!reader.ReadToFollowing("customauditreason", XmlUtil.LfNamespace))
                         throw new MalformedDataException(Obnevio.RepositoryAccess.Properties.Resources.EIC_BAD_RESPONSE);
 
                     this.FromXml(reader);
@@ -198,8 +198,8 @@ namespace Obnevio.RepositoryAccess.Audit
                 request.ContentType = "application/xml; charset=\"utf-8\"";
 
                 XmlWriter writer = XmlWriter.Create(request.GetRequestStream());
-                writer.WriteStartElement("LF", "customauditreason", Namespaces.CommonNamespace);
-                writer.WriteElementString("LF", "name", Namespaces.CommonNamespace, this.EventName);
+                writer.WriteStartElement("LF", "customauditreason", XmlUtil.LfNamespace);
+                writer.WriteElementString("LF", "name", XmlUtil.LfNamespace, this.EventName);
                 writer.WriteEndElement();
                 writer.Close();
 
@@ -213,7 +213,7 @@ namespace Obnevio.RepositoryAccess.Audit
                     if (IsNew)
                     {
                         XmlReader reader = XmlUtil.GetStdReader(response.GetResponseStream());
-                        if (!reader.ReadToFollowing("customauditreason", Namespaces.CommonNamespace))
+                        if (!reader.ReadToFollowing("customauditreason", XmlUtil.LfNamespace))
                             throw new MalformedDataException(Obnevio.RepositoryAccess.Properties.Resources.EIC_BAD_RESPONSE);
 
                         this.FromXml(reader);
@@ -231,12 +231,12 @@ namespace Obnevio.RepositoryAccess.Audit
             {
                 // Stops at the closing customauditreason element so that following siblings are
                 // not consumed.
-                if (reader.NodeType == XmlNodeType.EndElement && reader.NamespaceURI == Namespaces.CommonNamespace && reader.LocalName == "customauditreason")
+                if (reader.NodeType == XmlNodeType.EndElement && reader.NamespaceURI == XmlUtil.LfNamespace && reader.LocalName == "customauditreason")
                 {
                     break;
                 }
 
-                if (reader.NodeType == XmlNodeType.Element && reader.NamespaceURI == Namespaces.CommonNamespace)
+                if (reader.NodeType == XmlNodeType.Element && reader.NamespaceURI == XmlUtil.LfNamespace)
                 {
                     if (reader.LocalName == "id")
                     {

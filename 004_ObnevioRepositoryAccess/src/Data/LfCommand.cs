@@ -403,7 +403,7 @@ namespace Obnevio.RepositoryAccess.Data
 
         internal Guid Execute(bool waitUntilCompleted) {
             using (HttpRequest request = connection.Session.CreateRequest(GetExecuteUri(waitUntilCompleted))) {
-                if (TableType == TableType.SystemTables) {
+                if (TableType == TableType.BuiltIn) {
                     request.Method = "SEARCH";
                     request.ContentType = "application/xml; charset=\"utf-8\"";
                     XmlWriter writer = XmlWriter.Create(request.GetRequestStream());
@@ -872,7 +872,7 @@ namespace Obnevio.RepositoryAccess.Data
         }
 
         private HttpUrl GetExecuteUri(bool waitUntilCompleted) {
-            if (TableType == TableType.SystemTables) {
+            if (TableType == TableType.BuiltIn) {
                 return new HttpUrl("/+LF/query/execute");
             } else {
                 // Queries that are not system-table queries run an operation that was already

@@ -184,9 +184,10 @@ namespace Obnevio.RepositoryAccess.Data
             data = null;
             table.Clear();
 
-            // The server-side operation is ended for queries, and for any operation when the
-            // connection is closed with it. Other operations stay open on the server.
-            if (queryType == TableType.Query || behavior == CommandBehavior.CloseConnection)
+            // The server-side operation is ended for built-in table queries, whose operation no
+            // command holds, and for any operation when the connection is closed with it. Parsed
+            // operations are ended by their command.
+            if (queryType == TableType.BuiltIn || behavior == CommandBehavior.CloseConnection)
             {
                 // A reader created from a connection uses that connection's current session. A
                 // reader created from a bare session uses the session it was given.

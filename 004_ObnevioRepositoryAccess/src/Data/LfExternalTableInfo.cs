@@ -393,27 +393,27 @@ namespace Obnevio.RepositoryAccess.Data
 
         internal void ToXml(XmlWriter writer)
         {
-            writer.WriteStartElement("LF", "external-db", XmlUtil.CrNsUri);
+            writer.WriteStartElement("LF", "external-db", XmlUtil.LfNamespace);
 
             // Empty values are left out of the XML instead of being sent as empty elements.
             if (!String.IsNullOrEmpty(lfTable))
             {
-                writer.WriteElementString("lfe-tblname", XmlUtil.CrNsUri, lfTable);
+                writer.WriteElementString("lfe-tblname", XmlUtil.LfNamespace, lfTable);
             }
 
             if (!String.IsNullOrEmpty(externalDB))
             {
-                writer.WriteElementString("ext-dbname", XmlUtil.CrNsUri, externalDB);
+                writer.WriteElementString("ext-dbname", XmlUtil.LfNamespace, externalDB);
             }
 
             if (!String.IsNullOrEmpty(externalSchema))
             {
-                writer.WriteElementString("ext-schema", XmlUtil.CrNsUri, externalSchema);
+                writer.WriteElementString("ext-schema", XmlUtil.LfNamespace, externalSchema);
             }
 
             if (!String.IsNullOrEmpty(externalTable))
             {
-                writer.WriteElementString("ext-table", XmlUtil.CrNsUri, externalTable);
+                writer.WriteElementString("ext-table", XmlUtil.LfNamespace, externalTable);
             }
 
             writer.WriteEndElement();

@@ -110,7 +110,7 @@ namespace Obnevio.RepositoryAccess.Data
 
             // This skips to the next item element anywhere after the cursor; when none is left it
             // returns false and the current item stays unchanged.
-            if (this.reader.ReadToFollowing("external-db", ProtocolUtil.LF_NS_URN))
+            if (this.reader.ReadToFollowing("external-db", XmlUtil.LfNamespace))
             {
                 current = new LfExternalTableInfo();
                 // Each item keeps the session so it can make further requests of its own later.
@@ -150,7 +150,7 @@ namespace Obnevio.RepositoryAccess.Data
 
             // Any status other than success is turned into the server's decoded error, after the
             // response is closed.
-            if ((int)this.response.StatusCode != (int)ProtocolUtil.HTTP_SUCCESS)
+            if ((int)this.response.StatusCode != (int)System.Net.HttpStatusCode.OK)
             {
                 this.response.Close();
                 throw ProtocolUtil.DecodeError(this.response);
@@ -159,7 +159,7 @@ namespace Obnevio.RepositoryAccess.Data
             this.reader = XmlUtil.GetStdReader(this.response.GetResponseStream());
 
             // strip off some guff at the top
-            if (!this.reader.ReadToFollowing("external-dbs", ProtocolUtil.LF_NS_URN))
+            if (!this.reader.ReadToFollowing("external-dbs", XmlUtil.LfNamespace))
                 throw new MalformedDataException(Resources.EIC_BAD_RESPONSE);
             // After a reset nothing is current until the next Read.
             current = null;

@@ -202,13 +202,13 @@ namespace Obnevio.RepositoryAccess.Discussions
             {
                 using (HttpResponse res = session.SendRequest(req))
                 {
-                    if (res.StatusCode != ProtocolUtil.HTTP_SUCCESS)
+                    if (res.StatusCode != System.Net.HttpStatusCode.OK)
                         throw ProtocolUtil.DecodeError(res);
 
                     XmlReader reader = XmlUtil.GetStdReader(res.GetResponseStream());
 
                     // strip off some guff at the top
-                    if (reader.ReadToFollowing("alertempl", ProtocolUtil.LF_NS_URN))
+                    if (reader.ReadToFollowing("alertempl", XmlUtil.LfNamespace))
                         info.FromXml(reader);
                     reader.Close();
                 }
@@ -235,8 +235,8 @@ namespace Obnevio.RepositoryAccess.Discussions
             {
                 // Create uses POST with overwrite set to false, and update uses PUT with overwrite
                 // set to true, so a create never replaces an existing template.
-                req.Method = create ? ProtocolUtil.HTTP_POST : ProtocolUtil.HTTP_PUT;
-                req.ContentType = ProtocolUtil.CONTENT_XML;
+                req.Method = create ? HttpVerb.POST : HttpVerb.PUT;
+                req.ContentType = ProtocolUtil.XmlContentType;
 
                 // Set overwrite
                 req.Headers.Add(ProtocolUtil.HDR_OVERWRITE, create ? ProtocolUtil.OVERWRITE_FALSE : ProtocolUtil.OVERWRITE_TRUE);
@@ -251,7 +251,7 @@ namespace Obnevio.RepositoryAccess.Discussions
                 {
                     // A create must return 201 and an update must return 200; any other status is
                     // turned into the server's decoded error.
-                    if (res.StatusCode != (create ? ProtocolUtil.HTTP_CREATED : ProtocolUtil.HTTP_SUCCESS))
+                    if (res.StatusCode != (create ? System.Net.HttpStatusCode.Created : System.Net.HttpStatusCode.OK))
                         throw ProtocolUtil.DecodeError(res);
                     if (create)
                     {
@@ -284,11 +284,11 @@ namespace Obnevio.RepositoryAccess.Discussions
         {
             using (HttpRequest req = session.CreateRequest(uri))
             {
-                req.Method = ProtocolUtil.HTTP_DELETE;
+                req.Method = HttpVerb.DELETE;
                 using (HttpResponse res = session.SendRequest(req))
                 {
                     // Both 200 and 204 count as a successful delete.
-                    if (res.StatusCode != ProtocolUtil.HTTP_SUCCESS && res.StatusCode != ProtocolUtil.HTTP_NO_CONTENT)
+                    if (res.StatusCode != System.Net.HttpStatusCode.OK && res.StatusCode != System.Net.HttpStatusCode.NoContent)
                         throw ProtocolUtil.DecodeError(res);
                 }
             }

@@ -306,7 +306,7 @@ namespace Obnevio.RepositoryAccess.Discussions
             // this template for the next one.
             while (reader.Read())
             {
-                if (reader.NodeType == XmlNodeType.Element && XmlUtil.CrNsUri == reader.NamespaceURI)
+                if (reader.NodeType == XmlNodeType.Element && XmlUtil.LfNamespace == reader.NamespaceURI)
                 {
                     if (reader.LocalName == "id")
                     {
@@ -329,7 +329,7 @@ namespace Obnevio.RepositoryAccess.Discussions
                         body = reader.ReadString();
                     }
                 }
-                else if (reader.NodeType == XmlNodeType.EndElement && XmlUtil.CrNsUri == reader.NamespaceURI && reader.LocalName == "alertempl")
+                else if (reader.NodeType == XmlNodeType.EndElement && XmlUtil.LfNamespace == reader.NamespaceURI && reader.LocalName == "alertempl")
                 {
                     break;
                 }
@@ -344,10 +344,10 @@ namespace Obnevio.RepositoryAccess.Discussions
         {
             // Name and subject go as attributes, while the body goes as a child element named
             // text.
-            writer.WriteStartElement("LF", "alertempl", XmlUtil.CrNsUri);
+            writer.WriteStartElement("LF", "alertempl", XmlUtil.LfNamespace);
             writer.WriteAttributeString("name", name ?? ""); 
             writer.WriteAttributeString("subject", subject ?? "");
-            writer.WriteElementString("LF", "text", XmlUtil.CrNsUri, body ?? "");
+            writer.WriteElementString("LF", "text", XmlUtil.LfNamespace, body ?? "");
             writer.WriteEndElement();
         }
 

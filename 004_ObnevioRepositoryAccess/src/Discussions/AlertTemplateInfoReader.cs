@@ -90,7 +90,7 @@ namespace Obnevio.RepositoryAccess.Discussions
 
             // Each call moves forward to the next alertempl element only, so there is no going
             // back without Reset.
-            if (!reader.ReadToFollowing("alertempl", CRNamespace))
+            if (!reader.ReadToFollowing("alertempl", XmlUtil.LfNamespace))
                 return false;
 
             current = new AlertTemplateInfo(session);
@@ -127,7 +127,7 @@ namespace Obnevio.RepositoryAccess.Discussions
             reader = XmlUtil.GetStdReader(response.GetResponseStream());
             // A response without a col element is rejected at once, so Read never runs on a body
             // of an unexpected shape.
-            if (!reader.ReadToFollowing("col", CRNamespace))
+            if (!reader.ReadToFollowing("col", XmlUtil.LfNamespace))
                 throw new MalformedDataException(Properties.Resources.EIC_BAD_RESPONSE);
 
             current = null;

@@ -174,7 +174,7 @@ namespace Obnevio.RepositoryAccess.Discussions
                         // element "comment", our local name, and populate
                         // our comment accordingly.
 
-                        if (reader.ReadToFollowing("comment", XmlUtil.REPOSITORY_XML_NS))
+                        if (reader.ReadToFollowing("comment", XmlUtil.LfNamespace))
                             info.FromXml(reader);
                     }
                 }

@@ -358,7 +358,7 @@ namespace Obnevio.RepositoryAccess.Discussions
             {
                 // Reads until the end of the comment element; only child elements in the protocol
                 // namespace are interpreted.
-                if (reader.NodeType == XmlNodeType.Element && reader.NamespaceURI == ProtocolUtil.CrNamespaceUri)
+                if (reader.NodeType == XmlNodeType.Element && reader.NamespaceURI == XmlUtil.LfNamespace)
                 {
                     if (reader.LocalName == "id")
                         Id = XmlConvert.ToInt32(reader.ReadString());
@@ -387,10 +387,10 @@ namespace Obnevio.RepositoryAccess.Discussions
 
                         while (reader.Read())
                         {
-                            if (reader.NodeType == XmlNodeType.EndElement && reader.LocalName == "attachments" && reader.NamespaceURI == ProtocolUtil.CrNamespaceUri)
+                            if (reader.NodeType == XmlNodeType.EndElement && reader.LocalName == "attachments" && reader.NamespaceURI == XmlUtil.LfNamespace)
                                 break;
 
-                            if (reader.NodeType == XmlNodeType.Element && reader.LocalName == "attachment" && reader.NamespaceURI == ProtocolUtil.CrNamespaceUri)
+                            if (reader.NodeType == XmlNodeType.Element && reader.LocalName == "attachment" && reader.NamespaceURI == XmlUtil.LfNamespace)
                             {
                                 CommentAttachment att = new CommentAttachment();
                                 att.FromXml(reader);
@@ -402,23 +402,23 @@ namespace Obnevio.RepositoryAccess.Discussions
                     else if (reader.LocalName == "text")
                         body = reader.ReadString();
                 }
-                else if (reader.NodeType == XmlNodeType.EndElement && reader.NamespaceURI == ProtocolUtil.CrNamespaceUri && reader.LocalName == "comment")
+                else if (reader.NodeType == XmlNodeType.EndElement && reader.NamespaceURI == XmlUtil.LfNamespace && reader.LocalName == "comment")
                     break;
             }
         }
 
         internal void ToXml(XmlWriter writer, bool create)
         {
-            writer.WriteStartElement("LF", "comment", ProtocolUtil.CrNamespaceUri);
+            writer.WriteStartElement("LF", "comment", XmlUtil.LfNamespace);
             if (attachments != null && attachments.Count > 0)
             {
-                writer.WriteStartElement("LF", "attachments", ProtocolUtil.CrNamespaceUri);
+                writer.WriteStartElement("LF", "attachments", XmlUtil.LfNamespace);
                 foreach (CommentAttachment attachment in attachments)
                 {
                     // Null entries are skipped when writing.
                     if (attachment != null)
                     {
-                        writer.WriteStartElement("LF", "attachment", ProtocolUtil.CrNamespaceUri);
+                        writer.WriteStartElement("LF", "attachment", XmlUtil.LfNamespace);
 
                         writer.WriteAttributeString("tocid", attachment.DocumentId.ToString(CultureInfo.InvariantCulture));
                         writer.WriteAttributeString("descrip", attachment.Description ?? "");
@@ -429,7 +429,7 @@ namespace Obnevio.RepositoryAccess.Discussions
                 writer.WriteEndElement();
             }
             // The text element is always written, even when the body is null.
-            writer.WriteElementString("LF", "text", ProtocolUtil.CrNamespaceUri, body);
+            writer.WriteElementString("LF", "text", XmlUtil.LfNamespace, body);
 
             writer.WriteEndElement();
         }

@@ -84,7 +84,7 @@ namespace Obnevio.RepositoryAccess.Discussions
             // This scans forward for the next comment element in the repository namespace. At the
             // end of the stream it returns false, and current keeps the last comment that was
             // read.
-            if (!reader.ReadToFollowing("comment", ProtocolUtil.CrNS))
+            if (!reader.ReadToFollowing("comment", XmlUtil.LfNamespace))
                 return false;
 
             current = new CommentInfo(session);
@@ -131,7 +131,7 @@ namespace Obnevio.RepositoryAccess.Discussions
             reader = XmlUtil.GetStdReader(response.GetResponseStream());
 
             // The root must be <col>.
-            if (!reader.ReadToFollowing(ProtocolUtil.ColElem, ProtocolUtil.CrNS))
+            if (!reader.ReadToFollowing(ProtocolUtil.ColElem, XmlUtil.LfNamespace))
             {
                 // When the body has no col root the response stays open here. It is released later
                 // by Close or by the constructor's cleanup.

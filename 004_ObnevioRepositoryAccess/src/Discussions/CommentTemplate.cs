@@ -76,8 +76,8 @@ namespace Obnevio.RepositoryAccess.Discussions
             }
 
             CommentTemplateInfo commentTemplateInfo = new CommentTemplateInfo(commentTemplateId, folderId, session);
-            // download: false is passed to the refresh of the freshly built info.
-            commentTemplateInfo.Refresh(download: false);
+            // false is passed to the refresh of the freshly built info.
+            commentTemplateInfo.Refresh(false);
             return commentTemplateInfo;
         }
 
@@ -113,7 +113,7 @@ namespace Obnevio.RepositoryAccess.Discussions
                 xmlWriter.Close();
                 using (HttpResponse httpResponse = session.SendRequest(httpRequest))
                 {
-                    if (httpResponse.StatusCode != (create ? 201 : 200))
+                    if ((int)httpResponse.StatusCode != (create ? 201 : 200))
                     {
                         throw ProtocolUtil.DecodeError(httpResponse);
                     }
@@ -144,7 +144,7 @@ namespace Obnevio.RepositoryAccess.Discussions
             {
                 using (HttpResponse httpResponse = session.SendRequest(request))
                 {
-                    if (httpResponse.StatusCode != 200)
+                    if ((int)httpResponse.StatusCode != 200)
                     {
                         throw ProtocolUtil.DecodeError(httpResponse);
                     }
@@ -170,7 +170,7 @@ namespace Obnevio.RepositoryAccess.Discussions
                 using (HttpResponse httpResponse = session.SendRequest(httpRequest))
                 {
                     // DELETE accepts 200 or 204 (no content).
-                    if (httpResponse.StatusCode != 200 && httpResponse.StatusCode != 204)
+                    if ((int)httpResponse.StatusCode != 200 && (int)httpResponse.StatusCode != 204)
                     {
                         throw ProtocolUtil.DecodeError(httpResponse);
                     }

@@ -229,7 +229,7 @@ namespace Obnevio.RepositoryAccess.Discussions
             while (reader.Read())
             {
                 if (reader.NodeType == XmlNodeType.Element &&
-                    reader.NamespaceURI == XmlUtil.crNS)
+                    reader.NamespaceURI == XmlUtil.LfNamespace)
                 {
                     // Elements are assigned directly to the fields, so parsing does not raise
                     // modification flags.
@@ -247,7 +247,7 @@ namespace Obnevio.RepositoryAccess.Discussions
                 // Parsing stops at the closing "commentempl" element so the outer reader can
                 // continue with the next item.
                 if (reader.NodeType == XmlNodeType.EndElement &&
-                    reader.NamespaceURI == XmlUtil.crNS &&
+                    reader.NamespaceURI == XmlUtil.LfNamespace &&
                     reader.LocalName == "commentempl")
                 {
                     break;
@@ -259,9 +259,9 @@ namespace Obnevio.RepositoryAccess.Discussions
         {
             // The name is written as an attribute and the body as a "text" element; allProps is
             // not used here.
-            writer.WriteStartElement("LF", "commentempl", XmlUtil.crNS);
+            writer.WriteStartElement("LF", "commentempl", XmlUtil.LfNamespace);
             writer.WriteAttributeString("name", name);
-            writer.WriteElementString("LF", "text", XmlUtil.crNS, body);
+            writer.WriteElementString("LF", "text", XmlUtil.LfNamespace, body);
             writer.WriteEndElement();
         }
 

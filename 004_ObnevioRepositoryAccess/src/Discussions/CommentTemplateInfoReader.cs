@@ -2,6 +2,7 @@ using System;
 using Obnevio.RepositoryAccess.Activity;
 using System.Xml;
 using Obnevio.HttpClient;
+using System.Net;
 using Obnevio.RepositoryAccess;
 
 namespace Obnevio.RepositoryAccess.Discussions
@@ -77,7 +78,7 @@ namespace Obnevio.RepositoryAccess.Discussions
             }
             // Each call moves to the next commentempl element; false means no more templates, and
             // current keeps the last one read.
-            if (!reader.ReadToFollowing("commentempl", XmlUtil.CrNsUri))
+            if (!reader.ReadToFollowing("commentempl", XmlUtil.LfNamespace))
             {
                 return false;
             }
@@ -105,7 +106,7 @@ namespace Obnevio.RepositoryAccess.Discussions
                 response = null;
             }
             response = session.SendRequest(request);
-            if (response.StatusCode != HttpStatusCode.Ok)
+            if (response.StatusCode != HttpStatusCode.OK)
             {
                 // The response is closed before the error is decoded from it; this relies on
                 // DecodeError not needing an open stream.
@@ -115,7 +116,7 @@ namespace Obnevio.RepositoryAccess.Discussions
             reader = XmlUtil.GetStdReader(response.GetResponseStream());
             // A response without a col element is treated as malformed instead of as an empty
             // list.
-            if (!reader.ReadToFollowing("col", XmlUtil.CrNsUri))
+            if (!reader.ReadToFollowing("col", XmlUtil.LfNamespace))
             {
                 throw new MalformedDataException(Properties.Resources.EIC_BAD_RESPONSE);
             }

@@ -561,7 +561,7 @@ namespace Obnevio.RepositoryAccess.Discussions
                     System.Xml.XmlReader reader = XmlUtil.GetStdReader(response.GetResponseStream());
                     // If no "discussion" element is present, info is left unchanged and no error
                     // is raised.
-                    if (reader.ReadToFollowing("discussion", XmlUtil.crNS))
+                    if (reader.ReadToFollowing("discussion", XmlUtil.LfNamespace))
                         info.FromXml(reader);
                     reader.Close();
                 }

@@ -80,7 +80,7 @@ namespace Obnevio.RepositoryAccess.Discussions
 		{
 			if (IsClosed) throw new InvalidOperationException(Resources.EIC_OPERATION_NOT_RUNNING);
 
-			if (!reader.ReadToFollowing("discussion", XmlUtil.ObnevioNamespace)) return false;
+			if (!reader.ReadToFollowing("discussion", XmlUtil.LfNamespace)) return false;
 
 			current = new DiscussionInfo(session);
 			current.FromXml(reader);
@@ -108,14 +108,14 @@ namespace Obnevio.RepositoryAccess.Discussions
 			}
 
 			response = session.SendRequest(request);
-			if (response.StatusCode != HttpClient.HttpStatusCode.OK)
+			if (response.StatusCode != System.Net.HttpStatusCode.OK)
 			{
 				response.Close();
 				throw ProtocolUtil.DecodeError(response);
 			}
 
 			reader = XmlUtil.GetStdReader(response.GetResponseStream());
-			if (!reader.ReadToFollowing("col", XmlUtil.ObnevioNamespace)) throw new MalformedDataException(Resources.EIC_BAD_RESPONSE);
+			if (!reader.ReadToFollowing("col", XmlUtil.LfNamespace)) throw new MalformedDataException(Resources.EIC_BAD_RESPONSE);
 			current = null;
 		}
 	}

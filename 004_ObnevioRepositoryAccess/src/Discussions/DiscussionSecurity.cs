@@ -19,10 +19,10 @@ namespace Obnevio.RepositoryAccess.Discussions
             new RightNameEntry((int)DiscussionRights.Moderate, "moderate", true),
             new RightNameEntry((int)DiscussionRights.AddWatch , "add-watch", true),
             new RightNameEntry((int)DiscussionRights.AddAnyWatch, "add-any-watch", true),
-            new RightNameEntry((int)StandardRights.Delete, "delete", true),
-            new RightNameEntry((int)StandardRights.ReadPermissions, "read-acl", false),
-            new RightNameEntry((int)StandardRights.ChangePermissions, "write-acl", false),
-            new RightNameEntry((int)StandardRights.TakeOwnership, "write-owner", true)
+            new RightNameEntry((int)DiscussionRights.Delete, "delete", true),
+            new RightNameEntry((int)DiscussionRights.ReadPermissions, "read-acl", false),
+            new RightNameEntry((int)DiscussionRights.ChangePermissions, "write-acl", false),
+            new RightNameEntry((int)DiscussionRights.TakeOwnership, "write-owner", true)
             };
 
         /// <summary>

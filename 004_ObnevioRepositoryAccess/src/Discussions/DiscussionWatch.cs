@@ -97,7 +97,7 @@ namespace Obnevio.RepositoryAccess.Discussions
         /// </summary>
         internal void ToXml(XmlWriter writer)
         {
-            writer.WriteStartElement("LF", "dwatch", Namespaces.CrNS);
+            writer.WriteStartElement("LF", "dwatch", XmlUtil.LfNamespace);
                 if (UserSid != null)
                     writer.WriteAttributeString("sid", UserSid.Value);
 

@@ -66,7 +66,7 @@ namespace Obnevio.RepositoryAccess.Discussions
             if (IsClosed)
                 throw new InvalidOperationException(Properties.Resources.EIC_OPERATION_NOT_RUNNING);
 
-            if (!reader.ReadToFollowing("dwatch", XmlUtil.crNS))
+            if (!reader.ReadToFollowing("dwatch", XmlUtil.LfNamespace))
                 return false;
             current = new DiscussionWatch();
             // The return value of FromXml is not checked, so every "dwatch" element counts as an
@@ -100,7 +100,7 @@ namespace Obnevio.RepositoryAccess.Discussions
             }
             reader = XmlUtil.GetStdReader(response.GetResponseStream());
             // The reader must reach the "col" wrapper, or the response is treated as malformed.
-            if (!reader.ReadToFollowing("col", XmlUtil.crNS))
+            if (!reader.ReadToFollowing("col", XmlUtil.LfNamespace))
                 throw new MalformedDataException(Properties.Resources.EIC_BAD_RESPONSE);
             current = null;
         }

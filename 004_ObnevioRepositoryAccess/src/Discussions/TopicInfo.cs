@@ -314,7 +314,7 @@ namespace Obnevio.RepositoryAccess.Discussions
             uri.InsertQuery("bidx", beginIndex);
             uri.InsertQuery("eidx", endIndex);
             // The server expects "1" for ascending order; any other direction is sent as "0".
-            uri.InsertQuery("sortasc", sortDir == SortDirection.Increasing ? "1" : "0");
+            uri.InsertQuery("sortasc", sortDir == SortDirection.Ascending ? "1" : "0");
             return new CommentInfoReader(uri, Session);
         }
 
@@ -439,7 +439,7 @@ namespace Obnevio.RepositoryAccess.Discussions
             // only for "1".
             while (reader.Read())
             {
-                if (reader.NodeType == XmlNodeType.Element && reader.NamespaceURI == Namespaces.CrNS)
+                if (reader.NodeType == XmlNodeType.Element && reader.NamespaceURI == XmlUtil.LfNamespace)
                 {
                     if (reader.LocalName == "id")
                         Id = XmlConvert.ToInt32(reader.ReadString());
@@ -468,7 +468,7 @@ namespace Obnevio.RepositoryAccess.Discussions
                     else if (reader.LocalName == "replycount")
                         ReplyCount = XmlConvert.ToInt32(reader.ReadString());
                 }
-                else if (reader.NodeType == XmlNodeType.EndElement && reader.NamespaceURI == Namespaces.CrNS
+                else if (reader.NodeType == XmlNodeType.EndElement && reader.NamespaceURI == XmlUtil.LfNamespace
                     && reader.LocalName == "topic")
                     break;
             }
@@ -485,19 +485,19 @@ namespace Obnevio.RepositoryAccess.Discussions
             // The title is always written, with null sent as empty. Creation adds the discussion
             // id, the attachments (null entries skipped) and the first comment. An update adds
             // only the lock state.
-            writer.WriteStartElement("LF", "topic", Namespaces.CrNS);
+            writer.WriteStartElement("LF", "topic", XmlUtil.LfNamespace);
             writer.WriteAttributeString("name", title ?? "");
             if (create)
             {
                 writer.WriteAttributeString("discussionid",
                     DiscussionId.ToString(System.Globalization.CultureInfo.InvariantCulture));
 
-                writer.WriteStartElement("LF", "attachments", Namespaces.CrNS);
+                writer.WriteStartElement("LF", "attachments", XmlUtil.LfNamespace);
                 if (attach != null)
                     foreach (CommentAttachment a in attach)
                         if (a != null)
                         {
-                            writer.WriteStartElement("LF", "attachment", Namespaces.CrNS);
+                            writer.WriteStartElement("LF", "attachment", XmlUtil.LfNamespace);
                             writer.WriteAttributeString("tocid",
                                 a.DocumentId.ToString(System.Globalization.CultureInfo.InvariantCulture));
                             writer.WriteAttributeString("descrip",
@@ -506,7 +506,7 @@ namespace Obnevio.RepositoryAccess.Discussions
                         }
                 writer.WriteEndElement();
 
-                writer.WriteElementString("LF", "text", Namespaces.CrNS,
+                writer.WriteElementString("LF", "text", XmlUtil.LfNamespace,
                     this.firstcomment ?? "");
             }
             else

@@ -87,7 +87,7 @@ namespace Obnevio.RepositoryAccess.Discussions
 
             // This scans forward for the next topic element in the repository namespace. At the
             // end of the stream it returns false, and current keeps the last topic that was read.
-            if (!reader.ReadToFollowing("topic", ProtocolUtil.CrNS))
+            if (!reader.ReadToFollowing("topic", XmlUtil.LfNamespace))
                 return false;
 
             current = new TopicInfo(session);
@@ -133,7 +133,7 @@ namespace Obnevio.RepositoryAccess.Discussions
             reader = XmlUtil.GetStdReader(response.GetResponseStream());
             
             // The root must be <col>.
-            if (!reader.ReadToFollowing(ProtocolUtil.ColElem, ProtocolUtil.CrNS))
+            if (!reader.ReadToFollowing(ProtocolUtil.ColElem, XmlUtil.LfNamespace))
             {
                 // When the body has no col root the response stays open here. It is released later
                 // by Close or by the constructor's cleanup.

@@ -337,7 +337,7 @@ namespace Obnevio.RepositoryAccess.Email
 			// notification element was found.
 			if (reader.LocalName != "emailnotification" || reader.NodeType != XmlNodeType.Element)
 			{
-				if (!reader.ReadToFollowing("emailnotification", XmlUtil.CR_NAMESPACE))
+				if (!reader.ReadToFollowing("emailnotification", XmlUtil.LfNamespace))
 					return false;
 			}
 
@@ -346,9 +346,9 @@ namespace Obnevio.RepositoryAccess.Email
 				return false;
 
 			while (!(reader.NodeType == XmlNodeType.EndElement && reader.LocalName == "emailnotification" &&
-				reader.NamespaceURI == XmlUtil.CR_NAMESPACE))
+				reader.NamespaceURI == XmlUtil.LfNamespace))
 			{
-				if (reader.NodeType == XmlNodeType.Element && reader.NamespaceURI == XmlUtil.CR_NAMESPACE)
+				if (reader.NodeType == XmlNodeType.Element && reader.NamespaceURI == XmlUtil.LfNamespace)
 				{
 					switch (reader.LocalName)
 					{
@@ -452,25 +452,25 @@ namespace Obnevio.RepositoryAccess.Email
 
 		internal void ToXml(XmlWriter writer, Object[] args)
 		{
-			writer.WriteStartElement("LF", "emailnotification", XmlUtil.CR_NAMESPACE);
+			writer.WriteStartElement("LF", "emailnotification", XmlUtil.LfNamespace);
 
 			// Only modified properties are written, so a save sends a partial update.
 			if (IsPropertyModified(EmailNotificationProperties.Addresses))
 			{
-				writer.WriteStartElement("LF", "addresses", XmlUtil.CR_NAMESPACE);
+				writer.WriteStartElement("LF", "addresses", XmlUtil.LfNamespace);
 				foreach (String i in addresses)
 				{
-					writer.WriteElementString("LF", "address", XmlUtil.CR_NAMESPACE, i);
+					writer.WriteElementString("LF", "address", XmlUtil.LfNamespace, i);
 				}
 				writer.WriteEndElement();
 			}
 
 			if (IsPropertyModified(EmailNotificationProperties.Options))
 			{
-				writer.WriteStartElement("LF", "options", XmlUtil.CR_NAMESPACE);
+				writer.WriteStartElement("LF", "options", XmlUtil.LfNamespace);
 				foreach (KeyValuePair<String, String> option in options)
 				{
-					writer.WriteStartElement("LF", "option", XmlUtil.CR_NAMESPACE);
+					writer.WriteStartElement("LF", "option", XmlUtil.LfNamespace);
 					writer.WriteAttributeString("name", option.Key);
 					writer.WriteAttributeString("v", option.Value ?? "");
 					writer.WriteEndElement();
@@ -480,12 +480,12 @@ namespace Obnevio.RepositoryAccess.Email
 
 			if (IsPropertyModified(EmailNotificationProperties.Enabled))
 			{
-				writer.WriteElementString("LF", "enabled", XmlUtil.CR_NAMESPACE, enabled ? "1" : "0");
+				writer.WriteElementString("LF", "enabled", XmlUtil.LfNamespace, enabled ? "1" : "0");
 			}
 
 			if (IsPropertyModified(EmailNotificationProperties.ServerProfile))
 			{
-				writer.WriteStartElement("LF", "emailserverprofile", XmlUtil.CR_NAMESPACE);
+				writer.WriteStartElement("LF", "emailserverprofile", XmlUtil.LfNamespace);
 				writer.WriteAttributeString("id", serverProfile.ToString(CultureInfo.InvariantCulture));
 				writer.WriteEndElement();
 			}

@@ -104,7 +104,7 @@ namespace Obnevio.RepositoryAccess.Email
 
             // Returns false once no further "emailnotification" element follows, which is the
             // normal end of the list.
-            if (!reader.ReadToFollowing("emailnotification", XmlUtil.crNS))
+            if (!reader.ReadToFollowing("emailnotification", XmlUtil.LfNamespace))
                 return false;
             // The session field decides which concrete info type is built, matching the
             // constructor that was used.
@@ -149,7 +149,7 @@ namespace Obnevio.RepositoryAccess.Email
             reader = XmlUtil.GetStdReader(response.GetResponseStream());
             // The reader is positioned on the "col" collection element so that Read can search
             // forward for items.
-            if (!reader.ReadToFollowing("col", XmlUtil.crNS))
+            if (!reader.ReadToFollowing("col", XmlUtil.LfNamespace))
                 throw new MalformedDataException(Properties.Resources.EIC_BAD_RESPONSE);
             // current is cleared so that a restarted enumeration exposes no item from the previous
             // pass.

@@ -12,12 +12,6 @@ namespace Obnevio.RepositoryAccess.Linq
 		Average,
 	}
 
-	internal enum JoinType
-	{
-		Cross,
-		Inner,
-	}
-
 	internal enum OrderType
 	{
 		Ascending,

@@ -55,10 +55,10 @@ namespace Obnevio.RepositoryAccess.Linq
         public TResult Execute<TResult>(Expression expression)
         {            
             IDisposable result = null;
-            // A non-generic result type is a single value, as from Count or First. The first
-            // element of the projected sequence is returned and the reader disposed. Sequence
+            // A result type that is not a sequence is a single value, as from Count or First. The
+            // first element of the projected sequence is returned and the reader disposed. Sequence
             // results are returned unenumerated.
-            if (!expression.Type.IsGenericType)
+            if (TypeSystem.GetElementType(expression.Type) == expression.Type)
             {
                 using (result = (IDisposable)Execute(expression))
                 {
@@ -83,9 +83,9 @@ namespace Obnevio.RepositoryAccess.Linq
             }
             ProjectionExpression projection = this.Translate(expression);
 
-            string commandText = QueryFormatter.Format(projection.Source);
+            QueryCommand command = QueryFormatter.Format(projection.Source);
             // The command text is recorded before anything runs.
-            context.LastCommandText = commandText;
+            context.LastCommandText = command.CommandText;
 
             // Provider is read at run time from the root queryable. Nested projections then call
             // back into that query's provider and connection, not necessarily this instance.
@@ -100,7 +100,7 @@ namespace Obnevio.RepositoryAccess.Linq
                         providerAccess,
                         "Execute",
                         null,
-                        Expression.Constant(commandText),
+                        Expression.Constant(command),
                         fnReader);
 
                 call = Expression.Convert(call, expression.Type);
@@ -112,14 +112,24 @@ namespace Obnevio.RepositoryAccess.Linq
             else
             {
                 Func<LfDataReader, object> fnRead = (Func<LfDataReader, object>)fnReader.Compile();
-                return this.Execute(commandText, fnRead);
+                return this.Execute(command, fnRead);
             }
         }
 
-        public object Execute(string commandText, Func<LfDataReader, object> fnRead)
+        public object Execute(QueryCommand command, Func<LfDataReader, object> fnRead)
         {
             LfCommand cmd = connection.CreateCommand();
-            cmd.CommandText = commandText;
+            cmd.CommandText = command.CommandText;
+            // The values go as bind variables: the server parses the text, then takes them.
+            if (command.ParameterValues.Count > 0)
+            {
+                for (int i = 0; i < command.ParameterValues.Count; i++)
+                {
+                    cmd.Parameters[i].Value = command.ParameterValues[i];
+                }
+                cmd.Prepare();
+                cmd.FinishParameters();
+            }
 
             // The reader goes to fnRead, which wraps it in a ProjectionReader. This method never
             // closes it, so the caller owns it.
@@ -268,7 +278,7 @@ namespace Obnevio.RepositoryAccess.Linq
             protected override Expression VisitProjection(ProjectionExpression p)
             {
                 // Runs a sub-command on the same connection
-                string commandText = QueryFormatter.Format(p.Source);
+                QueryCommand command = QueryFormatter.Format(p.Source);
                 LambdaExpression fnProjector = ProjectionBuilder.Build(p, this.providerAccess);
                 LambdaExpression fnReader = QueryProvider.GetReader(fnProjector, /*boxReturn*/ true);
                 Type elementType = typeof(IEnumerable<>).MakeGenericType(p.Projector.Type);
@@ -277,7 +287,7 @@ namespace Obnevio.RepositoryAccess.Linq
                         providerAccess,
                         "Execute",
                         null,
-                        Expression.Constant(commandText),
+                        Expression.Constant(command),
                         fnReader),
                     elementType);
             }

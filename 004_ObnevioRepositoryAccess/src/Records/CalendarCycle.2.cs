@@ -131,7 +131,7 @@ namespace Obnevio.RepositoryAccess.Records
                 req.Method = "DELETE";
                 using (HttpClient.HttpResponse resp = session.SendRequest(req))
                 {
-                    if (resp.StatusCode != HttpClient.HttpStatusCode.OK)
+                    if (resp.StatusCode != System.Net.HttpStatusCode.OK)
                         throw ProtocolUtil.DecodeError(resp);
                 }
             }
@@ -152,7 +152,7 @@ namespace Obnevio.RepositoryAccess.Records
 
                 using (HttpClient.HttpResponse resp = session.SendRequest(req))
                 {
-                    if (resp.StatusCode != HttpClient.HttpStatusCode.OK)
+                    if (resp.StatusCode != System.Net.HttpStatusCode.OK)
                         throw ProtocolUtil.DecodeError(resp);
                     // Only a create reads the reply back, so server-assigned values reach info; a
                     // missing calcycle element is not an error here.
@@ -174,7 +174,7 @@ namespace Obnevio.RepositoryAccess.Records
             {
                 using (HttpClient.HttpResponse resp = session.SendRequest(req))
                 {
-                    if (resp.StatusCode != HttpClient.HttpStatusCode.OK)
+                    if (resp.StatusCode != System.Net.HttpStatusCode.OK)
                         throw ProtocolUtil.DecodeError(resp);
 
                     using (XmlReader xr = XmlUtil.GetStdReader(resp.GetResponseStream()))

@@ -266,7 +266,7 @@ namespace Obnevio.RepositoryAccess.Records
       /// <param name="month">The month.</param>
       /// <param name="description">A descriptive text for the month.</param>
       /// <exception cref="ArgumentNullException">The description is null.</exception>
-      /// <exception cref="InvalidOperationException">ItemType is not <see cref="CalendarCycleType.Yearly"/></exception>
+      /// <exception cref="InvalidOperationException">ItemType is not <see cref="CalendarCycleType.Annual"/></exception>
       /// <exception cref="ArgumentOutOfRangeException">The month already exists in this set.</exception>
       public void Add(MonthOfYear month, string description)
       {
@@ -316,7 +316,7 @@ namespace Obnevio.RepositoryAccess.Records
 
          int index = 0;
 
-         if (type == CalendarCycleType.Yearly)
+         if (type == CalendarCycleType.Annual)
             index = IndexOf(period.Month);
          else
             index = IndexOf(period.DayOfWeek);
@@ -324,7 +324,7 @@ namespace Obnevio.RepositoryAccess.Records
          if (index != -1)
             throw new ArgumentException(ObnevioResource.LookupObnevioErrorMessage(9002), "period"); //The specified value already exists in this collection
 
-         if (type == CalendarCycleType.Yearly)
+         if (type == CalendarCycleType.Annual)
             index = GetInsertPosition(period.Month);
          else
             index = GetInsertPosition(period.DayOfWeek);      
@@ -342,7 +342,7 @@ namespace Obnevio.RepositoryAccess.Records
       /// <param name="month">The month.</param>
       /// <param name="description">The descriptive text for the month.</param>
       /// <exception cref="ArgumentNullException">The description is null.</exception>
-      /// <exception cref="InvalidOperationException">ItemType is not <see cref="CalendarCycleType.Yearly"/></exception>
+      /// <exception cref="InvalidOperationException">ItemType is not <see cref="CalendarCycleType.Annual"/></exception>
       public void SetItemDescription(MonthOfYear month, string description)
       {
          if (description == null)
@@ -414,7 +414,7 @@ namespace Obnevio.RepositoryAccess.Records
       /// </summary>
       /// <param name="month">The month to remove.</param>
       /// <returns>true if the month was found and removed.</returns>
-      /// <exception cref="InvalidOperationException">ItemType is not <see cref="CalendarCycleType.Yearly"/></exception>
+      /// <exception cref="InvalidOperationException">ItemType is not <see cref="CalendarCycleType.Annual"/></exception>
       public bool Remove(MonthOfYear month)
       {
          int index = IndexOf(month);
@@ -479,7 +479,7 @@ namespace Obnevio.RepositoryAccess.Records
       /// <returns>The zero-based index of the month, or -1 if the month is not in this set.</returns>
       public int IndexOf(MonthOfYear month)
       {
-         if (this.CalendarCycleType != CalendarCycleType.Yearly)
+         if (this.CalendarCycleType != CalendarCycleType.Annual)
             throw new InvalidOperationException(Resources.EIC_CYCLE_WRONG_TYPE);
 
          // Linear search is enough because a cycle holds at most twelve months or seven days.
@@ -611,7 +611,7 @@ namespace Obnevio.RepositoryAccess.Records
       
       #region private methods
 
-      private HttpClient.HttpUrl GetUri()
+      private HttpUrl GetUri()
       {
          // Lookup order: id first, then the code if it was not changed locally, otherwise the
          // collection address for creation.
@@ -683,27 +683,27 @@ namespace Obnevio.RepositoryAccess.Records
 
       internal void ToXml(System.Xml.XmlWriter writer)
       {
-         writer.WriteStartElement("LF", "calcycle", LFNamespaces.CROWNAMESPACEURN);
+         writer.WriteStartElement("LF", "calcycle", XmlUtil.LfNamespace);
          // Declares the D prefix for the second namespace on the root element.
-         writer.WriteAttributeString("xmlns", "D", null, LFNamespaces.WEBDAVNAMESPACEURN);
+         writer.WriteAttributeString("xmlns", "D", null, XmlUtil.DavNamespace);
 
          // Any type other than Yearly is written as W.
-         writer.WriteAttributeString("type", (this.CalendarCycleType == CalendarCycleType.Yearly ? "Y" : "W"));
+         writer.WriteAttributeString("type", (this.CalendarCycleType == CalendarCycleType.Annual ? "Y" : "W"));
          writer.WriteAttributeString("code", this.Code);
 
-         writer.WriteElementString("descrip", LFNamespaces.CROWNAMESPACEURN, this.Description);
-         writer.WriteStartElement("calperiods", LFNamespaces.CROWNAMESPACEURN);
+         writer.WriteElementString("descrip", XmlUtil.LfNamespace, this.Description);
+         writer.WriteStartElement("calperiods", XmlUtil.LfNamespace);
       
-         if (this.CalendarCycleType == CalendarCycleType.Yearly)
+         if (this.CalendarCycleType == CalendarCycleType.Annual)
          {
             foreach (var pair in items)
             {
-               writer.WriteStartElement("calperiod", LFNamespaces.CROWNAMESPACEURN);
+               writer.WriteStartElement("calperiod", XmlUtil.LfNamespace);
                      
                // The ord attribute holds the numeric enum value, and FromXml casts it straight
                // back to the same enum.
                writer.WriteAttributeString("ord", ((int)pair.Month).ToString(CultureInfo.InvariantCulture));
-               writer.WriteElementString("descrip", LFNamespaces.CROWNAMESPACEURN, pair.Description);
+               writer.WriteElementString("descrip", XmlUtil.LfNamespace, pair.Description);
                     
                writer.WriteEndElement(); //calperiod
             }
@@ -712,10 +712,10 @@ namespace Obnevio.RepositoryAccess.Records
          {
             foreach (var pair in items)
             {
-               writer.WriteStartElement("calperiod", LFNamespaces.CROWNAMESPACEURN);
+               writer.WriteStartElement("calperiod", XmlUtil.LfNamespace);
                      
                writer.WriteAttributeString("ord", ((int)pair.DayOfWeek).ToString(CultureInfo.InvariantCulture));
-               writer.WriteElementString("descrip", LFNamespaces.CROWNAMESPACEURN, pair.Description);
+               writer.WriteElementString("descrip", XmlUtil.LfNamespace, pair.Description);
                     
                writer.WriteEndElement(); //calperiod
             }
@@ -730,7 +730,7 @@ namespace Obnevio.RepositoryAccess.Records
          while (reader.MoveToNextAttribute())
          {
             if (reader.LocalName == "type")
-               type = (reader.Value == "Y" ? CalendarCycleType.Yearly : CalendarCycleType.Weekly);
+               type = (reader.Value == "Y" ? CalendarCycleType.Annual : CalendarCycleType.Weekly);
             else if (reader.LocalName == "code")
                code = reader.Value;
             else if (reader.LocalName == "id")
@@ -742,9 +742,9 @@ namespace Obnevio.RepositoryAccess.Records
          {
             while (reader.Read())
             {
-               if (reader.NodeType == XmlNodeType.EndElement && reader.NamespaceURI == LFNamespaces.CROWNAMESPACEURN && reader.LocalName == "calcycle")
+               if (reader.NodeType == XmlNodeType.EndElement && reader.NamespaceURI == XmlUtil.LfNamespace && reader.LocalName == "calcycle")
                   break;
-               else if (reader.NodeType == XmlNodeType.Element && reader.NamespaceURI == LFNamespaces.CROWNAMESPACEURN)
+               else if (reader.NodeType == XmlNodeType.Element && reader.NamespaceURI == XmlUtil.LfNamespace)
                {
                   if (reader.LocalName == "descrip")
                      description = reader.ReadString();
@@ -758,15 +758,15 @@ namespace Obnevio.RepositoryAccess.Records
                   {
                      while (reader.Read())
                      {
-                        if (reader.NodeType == XmlNodeType.EndElement && reader.LocalName == "calperiods" && reader.NamespaceURI == LFNamespaces.CROWNAMESPACEURN)
+                        if (reader.NodeType == XmlNodeType.EndElement && reader.LocalName == "calperiods" && reader.NamespaceURI == XmlUtil.LfNamespace)
                            break;
-                        else if (reader.NodeType == XmlNodeType.Element && reader.LocalName == "calperiod" && reader.NamespaceURI == LFNamespaces.CROWNAMESPACEURN)
+                        else if (reader.NodeType == XmlNodeType.Element && reader.LocalName == "calperiod" && reader.NamespaceURI == XmlUtil.LfNamespace)
                         {
                            // A calperiod without an ord attribute makes ToInt32 throw on the null
                            // value.
                            var ord = XmlConvert.ToInt32(reader.GetAttribute("ord"));
                            var text = "";
-                           if (reader.ReadToFollowing("descrip", LFNamespaces.CROWNAMESPACEURN)) //descrip
+                           if (reader.ReadToFollowing("descrip", XmlUtil.LfNamespace)) //descrip
                               text = reader.ReadString();
                            
                            // The cycle type must already be known from the attributes so each ord

@@ -117,7 +117,7 @@ namespace Obnevio.RepositoryAccess.Records
 
 			// Reads forward in the same stream; once no further calcycle element follows, Read
 			// keeps returning false until Reset reissues the request.
-			if (!reader.ReadToFollowing("calcycle", XmlUtil.CR_NAMESPACE))
+			if (!reader.ReadToFollowing("calcycle", XmlUtil.LfNamespace))
 				return false;
 
 			current = new CalendarCycleInfo(mySession);
@@ -148,7 +148,7 @@ namespace Obnevio.RepositoryAccess.Records
 			reader = XmlUtil.GetStdReader(this.response.GetResponseStream());
 
 			// Find aggregate element
-			if (!reader.ReadToFollowing("col", XmlUtil.CR_NAMESPACE))
+			if (!reader.ReadToFollowing("col", XmlUtil.LfNamespace))
 				throw new MalformedDataException(Resources.EIC_BAD_RESPONSE);
 			// No cycle is current until the next successful Read.
 			current = null;

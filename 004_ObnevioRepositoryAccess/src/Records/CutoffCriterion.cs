@@ -58,7 +58,7 @@ namespace Obnevio.RepositoryAccess.Records
                     {
                         // Only the duplicate error leads to a rename. Every other repository error
                         // is rethrown with its original stack trace.
-                        if (e.ErrorCode == (int)RepositoryErrorCode.DuplicateObjectException)
+                        if (e.ErrorCode == ErrorCodes.AlreadyExists)
                             savedObject.Name = LFUtil.GetCandidateName(
                                 info.Name, ++tryCount, 255);
                         else
@@ -237,14 +237,14 @@ namespace Obnevio.RepositoryAccess.Records
             {
                 using (HttpResponse resp = session.SendRequest(req))
                 {
-                    if (resp.StatusCode != 200)
+                    if ((int)resp.StatusCode != 200)
                         throw ProtocolUtil.DecodeError(resp);
 
                     XmlReader rdr = XmlUtil.GetStdReader(resp.GetResponseStream());
 
                     // If the response has no coffcrit element, info is left unchanged and no error
                     // is raised.
-                    if (rdr.ReadToFollowing("coffcrit", ProtocolConstants.XmlNamespace))
+                    if (rdr.ReadToFollowing("coffcrit", XmlUtil.LfNamespace))
                         info.FromXml(rdr);
                     rdr.Close();
                 }
@@ -269,7 +269,7 @@ namespace Obnevio.RepositoryAccess.Records
                 using (HttpResponse resp = session.SendRequest(req))
                 {
                     // Either 200 or 201 is accepted, whichever operation was performed.
-                    if (resp.StatusCode != 201 && resp.StatusCode != 200)
+                    if ((int)resp.StatusCode != 201 && (int)resp.StatusCode != 200)
                         throw ProtocolUtil.DecodeError(resp);
 
                     // Create returns the created term in the response.
@@ -278,7 +278,7 @@ namespace Obnevio.RepositoryAccess.Records
                         // The server's copy is loaded back into info, so fields assigned by the
                         // server, such as the ID, become visible to the caller.
                         XmlReader rdr = XmlUtil.GetStdReader(resp.GetResponseStream());
-                        if (rdr.ReadToFollowing("coffcrit", ProtocolConstants.XmlNamespace))
+                        if (rdr.ReadToFollowing("coffcrit", XmlUtil.LfNamespace))
                             info.FromXml(rdr);
                     }
                 }
@@ -295,7 +295,7 @@ namespace Obnevio.RepositoryAccess.Records
                 {
                     // Only 200 counts as success here. Unlike tag deletion, 204 is treated as an
                     // error.
-                    if (resp.StatusCode != 200)
+                    if ((int)resp.StatusCode != 200)
                         throw ProtocolUtil.DecodeError(resp);
                 }
             }
@@ -303,21 +303,21 @@ namespace Obnevio.RepositoryAccess.Records
 
         internal static HttpUrl GetUri()
         {
-            return new HttpUrl(ProtocolConstants.PathLfPrefix + ProtocolConstants.CutoffCriterionStem);
+            return new HttpUrl(ProtocolUtil.PathLfPrefix + ProtocolUtil.CutoffCriterionStem);
         }
 
         internal static HttpUrl GetUri(int cutoffId)
         {
-            HttpUrl uri = new HttpUrl(ProtocolConstants.PathLfPrefix + ProtocolConstants.CutoffCriterionStem);
+            HttpUrl uri = new HttpUrl(ProtocolUtil.PathLfPrefix + ProtocolUtil.CutoffCriterionStem);
             // The ID goes in the query string and is formatted with the invariant culture.
-            uri.InsertQuery(ProtocolConstants.IdQueryKey, cutoffId.ToString(CultureInfo.InvariantCulture));
+            uri.InsertQuery(ProtocolUtil.IdQueryKey, cutoffId.ToString(CultureInfo.InvariantCulture));
             return uri;
         }
 
 
         internal static HttpUrl GetUri(string cutoffName)
         {
-            HttpUrl uri = new HttpUrl(ProtocolConstants.PathLfPrefix + ProtocolConstants.CutoffCriterionStem);
+            HttpUrl uri = new HttpUrl(ProtocolUtil.PathLfPrefix + ProtocolUtil.CutoffCriterionStem);
             // The name is added as a path segment after the cutoff-criterion stem.
             uri.AddPathComponent(cutoffName);
             return uri;

@@ -86,7 +86,7 @@ namespace Obnevio.RepositoryAccess.Records
 
             // Advances to the next criterion element in the response; reaching the end of the
             // stream ends enumeration.
-            if (!this.reader.ReadToFollowing("coffcrit", "http://repository.example/namespaces/cr/"))
+            if (!this.reader.ReadToFollowing("coffcrit", "http://obnevio.com/namespaces/cr/"))
             {
                 // No more element
                 return false;
@@ -128,7 +128,7 @@ namespace Obnevio.RepositoryAccess.Records
 
             this.reader = XmlUtil.GetStdReader(this.response.GetResponseStream());
             // The response must contain the collection element before any criterion is read.
-            if (!this.reader.ReadToFollowing("col", "http://repository.example/namespaces/cr/"))
+            if (!this.reader.ReadToFollowing("col", "http://obnevio.com/namespaces/cr/"))
             {
                 throw new MalformedDataException(Properties.Resources.EIC_BAD_RESPONSE);
             }

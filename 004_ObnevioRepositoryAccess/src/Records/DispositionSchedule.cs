@@ -232,12 +232,12 @@ namespace Obnevio.RepositoryAccess.Records
         {
             using (HttpClient.HttpRequest req = session.CreateRequest(uri))
             {
-                req.Method = ProtocolConstants.METHOD_DELETE;
+                req.Method = HttpVerb.DELETE;
                 using (HttpClient.HttpResponse resp = session.SendRequest(req))
                 {
                     // Only 200 counts as success; any other status, including other 2xx codes, is
                     // turned into an exception from the response body.
-                    if (resp.StatusCode != HttpClient.HttpStatus.OK)
+                    if (resp.StatusCode != System.Net.HttpStatusCode.OK)
                     {
                         throw ProtocolUtil.DecodeError(resp);
                     }
@@ -258,11 +258,11 @@ namespace Obnevio.RepositoryAccess.Records
             {
                 if (isNew)
                 {
-                    req.Method = ProtocolConstants.METHOD_POST;
+                    req.Method = HttpVerb.POST;
                 }
                 else
                 {
-                    req.Method = ProtocolConstants.METHOD_PUT;
+                    req.Method = HttpVerb.PUT;
                 }
                 // The body is always UTF-8 XML, which the server expects for every save.
                 req.ContentType = "application/xml; charset=\"utf-8\"";
@@ -275,7 +275,7 @@ namespace Obnevio.RepositoryAccess.Records
 
                 using (HttpClient.HttpResponse resp = session.SendRequest(req))
                 {
-                    if (resp.StatusCode != HttpClient.HttpStatus.OK)
+                    if (resp.StatusCode != System.Net.HttpStatusCode.OK)
                     {
                         throw ProtocolUtil.DecodeError(resp);
                     }
@@ -285,7 +285,7 @@ namespace Obnevio.RepositoryAccess.Records
                     {
                         using (XmlReader xmlrd = XmlUtil.GetStdReader(resp.GetResponseStream()))
                         {
-                            if (!xmlrd.ReadToFollowing("dispsched", FieldSetNamespace.StdNSName))
+                            if (!xmlrd.ReadToFollowing("dispsched", XmlUtil.LfNamespace))
                             {
                                 throw new MalformedDataException(Properties.Resources.EIC_BAD_RESPONSE);
                             }
@@ -310,7 +310,7 @@ namespace Obnevio.RepositoryAccess.Records
             {
                 using (HttpClient.HttpResponse resp = session.SendRequest(req))
                 {
-                    if (resp.StatusCode != HttpClient.HttpStatus.OK)
+                    if (resp.StatusCode != System.Net.HttpStatusCode.OK)
                     {
                         throw ProtocolUtil.DecodeError(resp);
                     }
@@ -320,7 +320,7 @@ namespace Obnevio.RepositoryAccess.Records
                         // even when empty.
                         using (XmlReader xmlrd = XmlUtil.GetStdReader(resp.GetResponseStream()))
                         {
-                            if (!xmlrd.ReadToFollowing("dispsched", FieldSetNamespace.StdNSName))
+                            if (!xmlrd.ReadToFollowing("dispsched", XmlUtil.LfNamespace))
                             {
                                 throw new MalformedDataException(Properties.Resources.EIC_BAD_RESPONSE);
                             }

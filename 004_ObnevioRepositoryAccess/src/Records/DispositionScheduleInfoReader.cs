@@ -1,6 +1,5 @@
 using System;
 
-using Obnevio.RepositoryAccess.Http;
 
 namespace Obnevio.RepositoryAccess.Records
 {
@@ -116,7 +115,7 @@ namespace Obnevio.RepositoryAccess.Records
 			// read the headers and figure out which operation needs to be taken
 			if ((int)response.StatusCode != 200)
 			{
-				throw Obnevio.RepositoryAccess.Http.ProtocolUtil.DecodeError(response);
+				throw ProtocolUtil.DecodeError(response);
 			}
 
 			// read xml from the response stream

@@ -3,7 +3,6 @@ using System.IO;
 using System.Net;
 using System.Xml;
 
-using Obnevio.DocumentServices;
 using Obnevio.HttpClient;
 
 namespace Obnevio.RepositoryAccess.Records
@@ -144,7 +143,7 @@ namespace Obnevio.RepositoryAccess.Records
                         throw ProtocolUtil.DecodeError(response);
 
                     XmlReader reader = XmlUtil.GetStdReader(response.GetResponseStream());
-                    if (!reader.ReadToFollowing("eventtype", Namespaces.Repository))
+                    if (!reader.ReadToFollowing("eventtype", XmlUtil.LfNamespace))
                         throw new MalformedDataException(global::Obnevio.RepositoryAccess.Properties.Resources.EIC_BAD_RESPONSE);
                     info.FromXml(reader);
                     reader.Close();
@@ -174,7 +173,7 @@ namespace Obnevio.RepositoryAccess.Records
                     if (isCreate)
                     {
                         XmlReader xmlReader = XmlUtil.GetStdReader(response.GetResponseStream());
-                        if (xmlReader.ReadToFollowing("eventtype", Namespaces.Repository))
+                        if (xmlReader.ReadToFollowing("eventtype", XmlUtil.LfNamespace))
                             info.FromXml(xmlReader);
                     }
                 }

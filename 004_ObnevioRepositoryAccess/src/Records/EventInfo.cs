@@ -266,7 +266,7 @@ namespace Obnevio.RepositoryAccess.Records
 
       internal void ToXml(System.Xml.XmlWriter writer)
       {
-         writer.WriteStartElement("eventtype", LFNamespaces.CROWNAMESPACEURN);
+         writer.WriteStartElement("eventtype", XmlUtil.LfNamespace);
 
          // The id attribute is written only for saved events; a new event is sent with name and
          // description alone.
@@ -281,7 +281,7 @@ namespace Obnevio.RepositoryAccess.Records
 
       internal void FromXml(System.Xml.XmlReader reader)
       {
-         object obnevioNamespace = reader.NameTable.Add(LFNamespaces.CROWNAMESPACEURN);
+         object obnevioNamespace = reader.NameTable.Add(XmlUtil.LfNamespace);
          // A missing id attribute gives null here, which XmlConvert.ToInt32 rejects with an
          // exception.
          id = System.Xml.XmlConvert.ToInt32(reader.GetAttribute("id"));
@@ -315,7 +315,7 @@ namespace Obnevio.RepositoryAccess.Records
          }
       }
 
-      internal HttpClient.HttpUrl GetUri()
+      internal HttpUrl GetUri()
       {
          // Lookup order: id first, then the name if it was not changed locally, otherwise the
          // collection address used for creating a new event.

@@ -1,6 +1,7 @@
 using System;
 using System.Xml;
 using Obnevio.HttpClient;
+using System.Net;
 using Obnevio.RepositoryAccess.Properties;
 
 namespace Obnevio.RepositoryAccess.Records

@@ -397,12 +397,12 @@ namespace Obnevio.RepositoryAccess.Records
 
         private void ToXml(XmlWriter writer)
         {
-            writer.WriteStartElement("D", "propertyupdate", XmlNamespaceConstants.DAV_NS);
+            writer.WriteStartElement("D", "propertyupdate", XmlUtil.DavNamespace);
             // Declares the LF prefix at the root so that child elements in the LF namespace can
             // share it.
-            writer.WriteAttributeString("xmlns", "LF", null, XmlNamespaceConstants.LF_NS);
-            writer.WriteStartElement("D", "set", XmlNamespaceConstants.DAV_NS);
-            writer.WriteStartElement("D", "prop", XmlNamespaceConstants.DAV_NS);
+            writer.WriteAttributeString("xmlns", "LF", null, XmlUtil.LfNamespace);
+            writer.WriteStartElement("D", "set", XmlUtil.DavNamespace);
+            writer.WriteStartElement("D", "prop", XmlUtil.DavNamespace);
 
             if (IsPropertyModified(RecProperties.LastReviewDate))
             {
@@ -411,19 +411,19 @@ namespace Obnevio.RepositoryAccess.Records
                     // Written in RFC 1123 format with the invariant culture. The value is not
                     // converted to UTC first, so the time zone suffix says GMT whatever the Kind
                     // of the value.
-                    writer.WriteElementString("lastreviewdate", XmlNamespaceConstants.LF_NS, lastReviewDate.ToString("r", CultureInfo.InvariantCulture));
+                    writer.WriteElementString("lastreviewdate", XmlUtil.LfNamespace, lastReviewDate.ToString("r", CultureInfo.InvariantCulture));
                 }
                 else
                 {
                     // An empty element tells the server to unset the date; MinValue stands for no
                     // date.
-                    writer.WriteElementString("lastreviewdate", XmlNamespaceConstants.LF_NS, null);
+                    writer.WriteElementString("lastreviewdate", XmlUtil.LfNamespace, null);
                 }
             }
 
             if (IsPropertyModified(RecProperties.DispSchedId))
             {
-                writer.WriteElementString("LF", "dispschedid", XmlNamespaceConstants.LF_NS,
+                writer.WriteElementString("LF", "dispschedid", XmlUtil.LfNamespace,
                                           dispSchedId.ToString(CultureInfo.InvariantCulture));
             }
 
@@ -435,13 +435,13 @@ namespace Obnevio.RepositoryAccess.Records
         private void FromXml(XmlReader reader)
         {
             //find the main response element
-            if (!reader.ReadToFollowing("response", XmlNamespaceConstants.DAV_NS))
+            if (!reader.ReadToFollowing("response", XmlUtil.DavNamespace))
             {
                 throw new MalformedDataException(Resources.EIC_BAD_RESPONSE);
             }
             //find the properties element
-            if (!reader.ReadToFollowing("propstat", XmlNamespaceConstants.DAV_NS) ||
-                !reader.ReadToFollowing("prop", XmlNamespaceConstants.DAV_NS))
+            if (!reader.ReadToFollowing("propstat", XmlUtil.DavNamespace) ||
+                !reader.ReadToFollowing("prop", XmlUtil.DavNamespace))
             {
                 throw new MalformedDataException(Resources.EIC_BAD_RESPONSE);
             }
@@ -449,7 +449,7 @@ namespace Obnevio.RepositoryAccess.Records
             //skip the prop start element
             while (reader.Read())
             {
-                if (reader.NodeType == XmlNodeType.Element && reader.NamespaceURI == XmlNamespaceConstants.LF_NS)
+                if (reader.NodeType == XmlNodeType.Element && reader.NamespaceURI == XmlUtil.LfNamespace)
                 {
                     if (reader.LocalName == "transfers")
                     {
@@ -462,7 +462,7 @@ namespace Obnevio.RepositoryAccess.Records
                         while (reader.Read())
                         {
                             if (reader.NodeType == XmlNodeType.Element &&
-                                reader.NamespaceURI == XmlNamespaceConstants.LF_NS &&
+                                reader.NamespaceURI == XmlUtil.LfNamespace &&
                                 reader.LocalName == "transfer")
                             {
                                 TransferDate td = new TransferDate();
@@ -494,7 +494,7 @@ namespace Obnevio.RepositoryAccess.Records
                                 transferredDate.Add(td);
                             }
                             else if (reader.NodeType == XmlNodeType.EndElement &&
-                                     reader.NamespaceURI == XmlNamespaceConstants.LF_NS &&
+                                     reader.NamespaceURI == XmlUtil.LfNamespace &&
                                      reader.LocalName == "transfers")
                             {
                                 break;
@@ -589,7 +589,7 @@ namespace Obnevio.RepositoryAccess.Records
                 }
                 if (reader.LocalName == "prop" &&
                     reader.NodeType == XmlNodeType.Element &&
-                    reader.NamespaceURI == XmlNamespaceConstants.DAV_NS)
+                    reader.NamespaceURI == XmlUtil.DavNamespace)
                 {
                     break;
                 }
@@ -606,30 +606,30 @@ namespace Obnevio.RepositoryAccess.Records
                 req.ContentType = "application/xml; charset=\"utf-8\"";
                 using (XmlWriter writer = XmlWriter.Create(req.GetRequestStream()))
                 {
-                    writer.WriteStartElement("D", "propfind", XmlNamespaceConstants.DAV_NS);
-                    writer.WriteAttributeString("xmlns", "LF", null, XmlNamespaceConstants.LF_NS);
-                    writer.WriteStartElement("D", "prop", XmlNamespaceConstants.DAV_NS);
+                    writer.WriteStartElement("D", "propfind", XmlUtil.DavNamespace);
+                    writer.WriteAttributeString("xmlns", "LF", null, XmlUtil.LfNamespace);
+                    writer.WriteStartElement("D", "prop", XmlUtil.DavNamespace);
                     // Empty elements name the properties to return; the server fills in the
                     // values.
-                    writer.WriteElementString("LF", "lastreviewdate", XmlNamespaceConstants.LF_NS, null);
-                    writer.WriteElementString("LF", "nextreviewdate", XmlNamespaceConstants.LF_NS, null);
-                    writer.WriteElementString("LF", "reviewer", XmlNamespaceConstants.LF_NS, null);
-                    writer.WriteElementString("LF", "recordfolderid", XmlNamespaceConstants.LF_NS, null);
-                    writer.WriteElementString("LF", "locationid", XmlNamespaceConstants.LF_NS, null);
-                    writer.WriteElementString("LF", "dispschedid", XmlNamespaceConstants.LF_NS, null);
-                    writer.WriteElementString("LF", "activeschedid", XmlNamespaceConstants.LF_NS, null);
-                    writer.WriteElementString("LF", "iscutoff", XmlNamespaceConstants.LF_NS, null);
-                    writer.WriteElementString("LF", "iseligdisp", XmlNamespaceConstants.LF_NS, null);
-                    writer.WriteElementString("LF", "rmstate", XmlNamespaceConstants.LF_NS, null);
-                    writer.WriteElementString("LF", "iseligcutoff", XmlNamespaceConstants.LF_NS, null);
-                    writer.WriteElementString("LF", "cutoffdate", XmlNamespaceConstants.LF_NS, null);
-                    writer.WriteElementString("LF", "finalelig", XmlNamespaceConstants.LF_NS, null);
-                    writer.WriteElementString("LF", "finaldate", XmlNamespaceConstants.LF_NS, null);
-                    writer.WriteElementString("LF", "triggerdate", XmlNamespaceConstants.LF_NS, null);
-                    writer.WriteElementString("LF", "isdispositioned", XmlNamespaceConstants.LF_NS, null);
-                    writer.WriteElementString("LF", "cutoffelig", XmlNamespaceConstants.LF_NS, null);
-                    writer.WriteElementString("LF", "isindividuallycutoff", XmlNamespaceConstants.LF_NS, null);
-                    writer.WriteElementString("LF", "transfers", XmlNamespaceConstants.LF_NS, null);
+                    writer.WriteElementString("LF", "lastreviewdate", XmlUtil.LfNamespace, null);
+                    writer.WriteElementString("LF", "nextreviewdate", XmlUtil.LfNamespace, null);
+                    writer.WriteElementString("LF", "reviewer", XmlUtil.LfNamespace, null);
+                    writer.WriteElementString("LF", "recordfolderid", XmlUtil.LfNamespace, null);
+                    writer.WriteElementString("LF", "locationid", XmlUtil.LfNamespace, null);
+                    writer.WriteElementString("LF", "dispschedid", XmlUtil.LfNamespace, null);
+                    writer.WriteElementString("LF", "activeschedid", XmlUtil.LfNamespace, null);
+                    writer.WriteElementString("LF", "iscutoff", XmlUtil.LfNamespace, null);
+                    writer.WriteElementString("LF", "iseligdisp", XmlUtil.LfNamespace, null);
+                    writer.WriteElementString("LF", "rmstate", XmlUtil.LfNamespace, null);
+                    writer.WriteElementString("LF", "iseligcutoff", XmlUtil.LfNamespace, null);
+                    writer.WriteElementString("LF", "cutoffdate", XmlUtil.LfNamespace, null);
+                    writer.WriteElementString("LF", "finalelig", XmlUtil.LfNamespace, null);
+                    writer.WriteElementString("LF", "finaldate", XmlUtil.LfNamespace, null);
+                    writer.WriteElementString("LF", "triggerdate", XmlUtil.LfNamespace, null);
+                    writer.WriteElementString("LF", "isdispositioned", XmlUtil.LfNamespace, null);
+                    writer.WriteElementString("LF", "cutoffelig", XmlUtil.LfNamespace, null);
+                    writer.WriteElementString("LF", "isindividuallycutoff", XmlUtil.LfNamespace, null);
+                    writer.WriteElementString("LF", "transfers", XmlUtil.LfNamespace, null);
                     writer.WriteEndElement();
                     writer.WriteEndElement();
                     writer.Close();
@@ -697,7 +697,7 @@ namespace Obnevio.RepositoryAccess.Records
                 using (XmlWriter writer = XmlWriter.Create(req.GetRequestStream()))
                 {
                     writer.WriteStartElement("LF", "settrigger",
-                                             XmlNamespaceConstants.LF_NS);
+                                             XmlUtil.LfNamespace);
                     if (IsPropertyModified(RecProperties.Trigger))
                     {
                         // MinValue asks the server to clear the trigger date, with isset set to F.

@@ -460,7 +460,7 @@ namespace Obnevio.RepositoryAccess.Records
                 {
                     // A successful PROPPATCH answers with 207 Multi-Status; any other status is
                     // turned into an exception, and a 207 can still report a failed property.
-                    if ( resp.StatusCode != System.Net.HttpStatusCode.MultiStatus ) 
+                    if ( resp.StatusCode != (System.Net.HttpStatusCode)207 ) 
                         throw ProtocolUtil.DecodeError( resp );
                     ProtocolUtil.CheckMultiStatusError( resp );
                 }
@@ -484,7 +484,7 @@ namespace Obnevio.RepositoryAccess.Records
                 XmlWriter w = XmlWriter.Create( req.GetRequestStream() );
                 w.WriteStartElement( "D", "propfind", "DAV:" );
                 w.WriteStartElement( "prop", "DAV:" );
-                w.WriteAttributeString( "xmlns", "LF", null, CRNamespace );
+                w.WriteAttributeString( "xmlns", "LF", null, XmlUtil.LfNamespace );
                 rsp.WriteRequestColumns( w, session.LFVersion );
                 w.WriteEndElement();
                 w.WriteEndElement();
@@ -492,7 +492,7 @@ namespace Obnevio.RepositoryAccess.Records
 
                 using ( Obnevio.HttpClient.HttpResponse resp = session.SendRequest( req ) )
                 {
-                    if ( resp.StatusCode != System.Net.HttpStatusCode.MultiStatus )
+                    if ( resp.StatusCode != (System.Net.HttpStatusCode)207 )
                         throw ProtocolUtil.DecodeError( resp );
                     
                     // An empty 207 response is treated as malformed, because otherwise every
@@ -529,7 +529,7 @@ namespace Obnevio.RepositoryAccess.Records
             while (reader.Read())
             {
                 if (reader.NodeType == XmlNodeType.Element &&
-                    reader.NamespaceURI == CRNamespace)
+                    reader.NamespaceURI == XmlUtil.LfNamespace)
                 {
                     switch (reader.LocalName)
                     {
@@ -564,17 +564,17 @@ namespace Obnevio.RepositoryAccess.Records
         void WriteRequestColumns(XmlWriter writer, LFVersion version)
         {
             // This info depends upon the server version.
-            writer.WriteElementString("LF", "dispschedid", CRNamespace, null);
-            writer.WriteElementString("LF", "authority", CRNamespace, null);
-            writer.WriteElementString("LF", "reviewcycleid", CRNamespace, null);
-            writer.WriteElementString("LF", "coffcritid", CRNamespace, null);
-            writer.WriteElementString("LF", "permanent", CRNamespace, null);
+            writer.WriteElementString("LF", "dispschedid", XmlUtil.LfNamespace, null);
+            writer.WriteElementString("LF", "authority", XmlUtil.LfNamespace, null);
+            writer.WriteElementString("LF", "reviewcycleid", XmlUtil.LfNamespace, null);
+            writer.WriteElementString("LF", "coffcritid", XmlUtil.LfNamespace, null);
+            writer.WriteElementString("LF", "permanent", XmlUtil.LfNamespace, null);
             // Servers older than 8.3 are not asked for the interval properties, so those fields
             // keep their defaults there.
-            if (version >= LFVersion.v830)
+            if (version >= LFVersion.LF_83)
             {
-                writer.WriteElementString("reviewinterval", CRNamespace, null);
-                writer.WriteElementString("reviewintervalunit", CRNamespace, null);
+                writer.WriteElementString("reviewinterval", XmlUtil.LfNamespace, null);
+                writer.WriteElementString("reviewintervalunit", XmlUtil.LfNamespace, null);
             }
         }
 

@@ -538,7 +538,7 @@ namespace Obnevio.RepositoryAccess.Records
 				}
 				using (HttpResponse response = Session.SendRequest(request))
 				{
-					if (response.StatusCode != 200)
+					if ((int)response.StatusCode != 200)
 						throw ProtocolUtil.DecodeError(response);
 
 					List<AltRetentionEvent> value = new List<AltRetentionEvent>();
@@ -546,10 +546,10 @@ namespace Obnevio.RepositoryAccess.Records
 					XmlReader reader = XmlUtil.GetStdReader(response.GetResponseStream());
 					// A response without a settrigger element is rejected. One with no trigger
 					// children gives an empty array.
-					if(reader.ReadToFollowing("settrigger", ProtocolUtil.cr_namespace) == false)
+					if(reader.ReadToFollowing("settrigger", XmlUtil.LfNamespace) == false)
 						throw new MalformedDataException();
 
-					while(reader.ReadToFollowing("trigger", ProtocolUtil.cr_namespace))
+					while(reader.ReadToFollowing("trigger", XmlUtil.LfNamespace))
 					{
 						AltRetentionEvent trigger = new AltRetentionEvent();
 						if(reader.MoveToFirstAttribute())
@@ -764,34 +764,34 @@ namespace Obnevio.RepositoryAccess.Records
 		// Writes properties that WebDAV reports on
 		private void WriteRequestColumns(XmlWriter writer, LFVersion version)
 		{
-			writer.WriteElementString("reviewcycleid", ProtocolUtil.cr_namespace, null);
-			writer.WriteElementString("iscutoff", ProtocolUtil.cr_namespace, null);
-			writer.WriteElementString("locationid", ProtocolUtil.cr_namespace, null);
-			writer.WriteElementString("isclosed", ProtocolUtil.cr_namespace, null);
-			writer.WriteElementString("rmstate", ProtocolUtil.cr_namespace, null);
-			writer.WriteElementString("iseligcutoff", ProtocolUtil.cr_namespace, null);
-			writer.WriteElementString("iseligdisp", ProtocolUtil.cr_namespace, null);
-			writer.WriteElementString("dispschedid", ProtocolUtil.cr_namespace, null);
-			writer.WriteElementString("activeschedid", ProtocolUtil.cr_namespace, null);
-			writer.WriteElementString("coffcritid", ProtocolUtil.cr_namespace, null);
-			writer.WriteElementString("filingdate", ProtocolUtil.cr_namespace, null);
-			writer.WriteElementString("cutoffelig", ProtocolUtil.cr_namespace, null);
-			writer.WriteElementString("cutoffdate", ProtocolUtil.cr_namespace, null);
-			writer.WriteElementString("finalelig", ProtocolUtil.cr_namespace, null);
-			writer.WriteElementString("finaldate", ProtocolUtil.cr_namespace, null);
-			writer.WriteElementString("authority", ProtocolUtil.cr_namespace, null);
-			writer.WriteElementString("triggerdate", ProtocolUtil.cr_namespace, null);
-			writer.WriteElementString("eventdate", ProtocolUtil.cr_namespace, null);
-			writer.WriteElementString("isdispositioned", ProtocolUtil.cr_namespace, null);
-			writer.WriteElementString("eventtypes", ProtocolUtil.cr_namespace, null);
-			writer.WriteElementString("transfers", ProtocolUtil.cr_namespace, null);
-			writer.WriteElementString("permanent", ProtocolUtil.cr_namespace, null);
+			writer.WriteElementString("reviewcycleid", XmlUtil.LfNamespace, null);
+			writer.WriteElementString("iscutoff", XmlUtil.LfNamespace, null);
+			writer.WriteElementString("locationid", XmlUtil.LfNamespace, null);
+			writer.WriteElementString("isclosed", XmlUtil.LfNamespace, null);
+			writer.WriteElementString("rmstate", XmlUtil.LfNamespace, null);
+			writer.WriteElementString("iseligcutoff", XmlUtil.LfNamespace, null);
+			writer.WriteElementString("iseligdisp", XmlUtil.LfNamespace, null);
+			writer.WriteElementString("dispschedid", XmlUtil.LfNamespace, null);
+			writer.WriteElementString("activeschedid", XmlUtil.LfNamespace, null);
+			writer.WriteElementString("coffcritid", XmlUtil.LfNamespace, null);
+			writer.WriteElementString("filingdate", XmlUtil.LfNamespace, null);
+			writer.WriteElementString("cutoffelig", XmlUtil.LfNamespace, null);
+			writer.WriteElementString("cutoffdate", XmlUtil.LfNamespace, null);
+			writer.WriteElementString("finalelig", XmlUtil.LfNamespace, null);
+			writer.WriteElementString("finaldate", XmlUtil.LfNamespace, null);
+			writer.WriteElementString("authority", XmlUtil.LfNamespace, null);
+			writer.WriteElementString("triggerdate", XmlUtil.LfNamespace, null);
+			writer.WriteElementString("eventdate", XmlUtil.LfNamespace, null);
+			writer.WriteElementString("isdispositioned", XmlUtil.LfNamespace, null);
+			writer.WriteElementString("eventtypes", XmlUtil.LfNamespace, null);
+			writer.WriteElementString("transfers", XmlUtil.LfNamespace, null);
+			writer.WriteElementString("permanent", XmlUtil.LfNamespace, null);
 			// The review interval and unit are requested only from servers at LF_830 or later. On
 			// older servers both keep their defaults, 0 and the enum default.
-			if(version >= LFVersion.LF_830)
+			if(version >= LFVersion.LF_83)
 			{
-				writer.WriteElementString("reviewinterval", ProtocolUtil.cr_namespace, null);
-				writer.WriteElementString("reviewintervalunit", ProtocolUtil.cr_namespace, null);
+				writer.WriteElementString("reviewinterval", XmlUtil.LfNamespace, null);
+				writer.WriteElementString("reviewintervalunit", XmlUtil.LfNamespace, null);
 			} 
 		}
 		#region Serialize/Deserialize
@@ -802,41 +802,41 @@ namespace Obnevio.RepositoryAccess.Records
 			writer.WriteStartElement("D", "propertyupdate", "DAV:");
 			// This declares the LF prefix for the cr namespace once on the root, so the child
 			// elements written with that namespace share a single declaration.
-			writer.WriteAttributeString("xmlns", "LF", null, ProtocolUtil.cr_namespace);
+			writer.WriteAttributeString("xmlns", "LF", null, XmlUtil.LfNamespace);
 			writer.WriteStartElement("set", "DAV:");
 			writer.WriteStartElement("prop", "DAV:");
 
 			if (IsPropertyModified(RfpProperties.Authority))
-				writer.WriteElementString("authority", ProtocolUtil.cr_namespace, authority);
+				writer.WriteElementString("authority", XmlUtil.LfNamespace, authority);
 
 			if (IsPropertyModified(RfpProperties.DispSchedId))
-				writer.WriteElementString("dispschedid", ProtocolUtil.cr_namespace, XmlConvert.ToString(dispSchedId));
+				writer.WriteElementString("dispschedid", XmlUtil.LfNamespace, XmlConvert.ToString(dispSchedId));
 
 			if (IsPropertyModified(RfpProperties.Authority))
-				writer.WriteElementString("authority", ProtocolUtil.cr_namespace, authority);
+				writer.WriteElementString("authority", XmlUtil.LfNamespace, authority);
 
 			if (IsPropertyModified(RfpProperties.ReviewCycleId))
-				writer.WriteElementString("reviewcycleid", ProtocolUtil.cr_namespace, XmlConvert.ToString(reviewCycleId));
+				writer.WriteElementString("reviewcycleid", XmlUtil.LfNamespace, XmlConvert.ToString(reviewCycleId));
 
 			if (IsPropertyModified(RfpProperties.ReviewInterval))
-				writer.WriteElementString("reviewinterval", ProtocolUtil.cr_namespace, XmlConvert.ToString(reviewInterval));
+				writer.WriteElementString("reviewinterval", XmlUtil.LfNamespace, XmlConvert.ToString(reviewInterval));
 
 			if (IsPropertyModified(RfpProperties.ReviewIntervalUnit))
-				writer.WriteElementString("reviewintervalunit", ProtocolUtil.cr_namespace, CalendarCycle.ToString(reviewIntervalUnit));
+				writer.WriteElementString("reviewintervalunit", XmlUtil.LfNamespace, CalendarCycle.ToString(reviewIntervalUnit));
 
 			if (IsPropertyModified(RfpProperties.CoffId))
-				writer.WriteElementString("coffcritid", ProtocolUtil.cr_namespace, coffId.ToString(CultureInfo.InvariantCulture));
+				writer.WriteElementString("coffcritid", XmlUtil.LfNamespace, coffId.ToString(CultureInfo.InvariantCulture));
 
 			if (IsPropertyModified(RfpProperties.IsPermanent))
-				writer.WriteElementString("permanent", ProtocolUtil.cr_namespace, isPermanent ? "T" : "F");
+				writer.WriteElementString("permanent", XmlUtil.LfNamespace, isPermanent ? "T" : "F");
 
 			if (IsPropertyModified(RfpProperties.IsClosed))
-				writer.WriteElementString("isclosed", ProtocolUtil.cr_namespace, isClosed ? "T" : "F");
+				writer.WriteElementString("isclosed", XmlUtil.LfNamespace, isClosed ? "T" : "F");
 
 			// "r" writes the RFC 1123 form, which labels the value as GMT without converting it. A
 			// local time is therefore sent with a GMT label.
 			if (IsPropertyModified(RfpProperties.FilingDate))
-				writer.WriteElementString("filingdate", ProtocolUtil.cr_namespace, filingDate.ToString("r", CultureInfo.InvariantCulture));
+				writer.WriteElementString("filingdate", XmlUtil.LfNamespace, filingDate.ToString("r", CultureInfo.InvariantCulture));
 
 			writer.WriteEndElement();
 			writer.WriteEndElement();
@@ -848,8 +848,8 @@ namespace Obnevio.RepositoryAccess.Records
 		{
 			// Adding the namespaces to the reader's NameTable returns the atomized strings, so the
 			// namespace checks below can compare references instead of string contents.
-			Object http_cr_ns = reader.NameTable.Add(ProtocolUtil.cr_namespace);
-			Object http_dav = reader.NameTable.Add(ProtocolUtil.dav_namespace);
+			Object http_cr_ns = reader.NameTable.Add(XmlUtil.LfNamespace);
+			Object http_dav = reader.NameTable.Add(XmlUtil.DavNamespace);
 
 			if (!reader.ReadToFollowing("propstat", "DAV:"))
 				throw new MalformedDataException(Resources.EIC_BAD_RESPONSE);
@@ -1081,7 +1081,7 @@ namespace Obnevio.RepositoryAccess.Records
 				{
 					// XLFSETTRIGGER and XLFSETEVENT expect 204 No Content, while PROPPATCH and
 					// PROPFIND expect 207 Multi-Status.
-					if (response.StatusCode != 204)
+					if ((int)response.StatusCode != 204)
 					{
 						throw ProtocolUtil.DecodeError(response);
 					}
@@ -1124,7 +1124,7 @@ namespace Obnevio.RepositoryAccess.Records
 
 				using (HttpResponse response = Session.SendRequest(request))
 				{
-					if (response.StatusCode != 204)
+					if ((int)response.StatusCode != 204)
 					{
 						throw ProtocolUtil.DecodeError(response);
 					}
@@ -1149,7 +1149,7 @@ namespace Obnevio.RepositoryAccess.Records
 
 				using (HttpResponse response = Session.SendRequest(request))
 				{
-					if (response.StatusCode != 207)
+					if ((int)response.StatusCode != 207)
 					{
 						throw ProtocolUtil.DecodeError(response);
 					}
@@ -1173,7 +1173,7 @@ namespace Obnevio.RepositoryAccess.Records
 
 				XmlWriter writer = XmlWriter.Create(request.GetRequestStream());
 				writer.WriteStartElement("D", "propfind", "DAV:");
-				writer.WriteAttributeString("xmlns", "LF", null, ProtocolUtil.cr_namespace);
+				writer.WriteAttributeString("xmlns", "LF", null, XmlUtil.LfNamespace);
 				writer.WriteStartElement("D", "prop", "DAV:");
 				WriteRequestColumns(writer, Session.LFVersion);
 				writer.WriteEndElement();
@@ -1182,7 +1182,7 @@ namespace Obnevio.RepositoryAccess.Records
 
 				using (HttpResponse response = Session.SendRequest(request))
 				{
-					if (response.StatusCode != 207)
+					if ((int)response.StatusCode != 207)
 						throw ProtocolUtil.DecodeError(response);
 
 					XmlReader reader = XmlUtil.GetStdReader(response.GetResponseStream());
@@ -1206,11 +1206,11 @@ namespace Obnevio.RepositoryAccess.Records
 				}
 				using (HttpResponse response = Session.SendRequest(request))
 				{
-					if (response.StatusCode != 200)
+					if ((int)response.StatusCode != 200)
 						throw ProtocolUtil.DecodeError(response);
 
 					XmlReader reader = XmlUtil.GetStdReader(response.GetResponseStream());
-					if(reader.ReadToFollowing(rootLocalname, ProtocolUtil.cr_namespace) == false)
+					if(reader.ReadToFollowing(rootLocalname, XmlUtil.LfNamespace) == false)
 						throw new MalformedDataException();
 					// Only the exact text "T" counts as true. Any other text, including "1", reads
 					// as false.
@@ -1231,19 +1231,19 @@ namespace Obnevio.RepositoryAccess.Records
 
 				using (HttpResponse response = Session.SendRequest(request))
 				{
-					if (response.StatusCode != 200)
+					if ((int)response.StatusCode != 200)
 						throw ProtocolUtil.DecodeError(response);
 
 					List<int> value = new List<int>();
 
 					XmlReader reader = XmlUtil.GetStdReader(response.GetResponseStream());
-					if (reader.ReadToFollowing("entrylisting", ProtocolUtil.cr_namespace) == false)
+					if (reader.ReadToFollowing("entrylisting", XmlUtil.LfNamespace) == false)
 						throw new MalformedDataException();
 
 					// ReadToFollowing searches to the end of the document, not just within
 					// entrylisting, so every id element in the cr namespace that follows is
 					// collected. An empty listing returns an empty array.
-					while(reader.ReadToFollowing("id", ProtocolUtil.cr_namespace))
+					while(reader.ReadToFollowing("id", XmlUtil.LfNamespace))
 					{
 						value.Add(XmlConvert.ToInt32(reader.ReadString()));
 					}
