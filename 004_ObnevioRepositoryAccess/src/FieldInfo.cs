@@ -47,7 +47,7 @@ namespace Obnevio.RepositoryAccess
       AllWritable        = 0x7FFE,
     }
 
-    private const string RepositoryNamespace = "http://vendor.example/namespaces/cr/";
+    private const string RepositoryNamespace = "http://obnevio.com/namespaces/cr/";
 
     private FieldType type = FieldType.String;
     internal string currency = "";

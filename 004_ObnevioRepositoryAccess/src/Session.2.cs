@@ -1507,6 +1507,8 @@ namespace Obnevio.RepositoryAccess
                     // session before the new login.
                     LogOut();
                     LoginToServer(repository, credentials);
+                    // The resent request carries the new session's token.
+                    request.Headers["Cookie"] = "sesstoken=" + SessionToken;
                     return request.SendRequest();
                 }
                 return httpResponse;

@@ -1,0 +1,69 @@
+// Stand-in for the document repository server program that 004_ObnevioRepositoryAccess connects
+// to. It serves one repository, kept in memory, on 127.0.0.1:
+//   RepositoryServer <port> <user:password>... [--repository <name>] [--session-timeout <seconds>]
+// The repository name (default "Repository") is what clients log in to; sessions idle longer than
+// the timeout (default 900 seconds) expire. It runs until it is stopped (Ctrl+C).
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Threading;
+
+namespace Obnevio.Stubs.RepositoryServer
+{
+    internal static class Program
+    {
+        private static int Main(string[] args)
+        {
+            int port;
+            List<string> users = new List<string>();
+            string name = "Repository";
+            int timeout = 900;
+            if (args.Length < 2 || !int.TryParse(args[0], NumberStyles.None, CultureInfo.InvariantCulture, out port))
+            {
+                return Usage();
+            }
+            for (int i = 1; i < args.Length; i++)
+            {
+                if (args[i] == "--repository" && i + 1 < args.Length)
+                {
+                    name = args[++i];
+                }
+                else if (args[i] == "--session-timeout" && i + 1 < args.Length && int.TryParse(args[i + 1], NumberStyles.None, CultureInfo.InvariantCulture, out timeout))
+                {
+                    i++;
+                }
+                else if (args[i].IndexOf(':') > 0)
+                {
+                    users.Add(args[i]);
+                }
+                else
+                {
+                    return Usage();
+                }
+            }
+            if (users.Count == 0)
+            {
+                return Usage();
+            }
+
+            RepositoryServer server = new RepositoryServer(port, users, name, TimeSpan.FromSeconds(timeout));
+            server.Start();
+            Console.WriteLine("Repository \"{0}\" (stand-in server) listening on 127.0.0.1:{1}", name, server.Port);
+            ManualResetEvent stop = new ManualResetEvent(false);
+            Console.CancelKeyPress += delegate(object sender, ConsoleCancelEventArgs e)
+            {
+                e.Cancel = true;
+                stop.Set();
+            };
+            stop.WaitOne();
+            server.Stop();
+            return 0;
+        }
+
+        private static int Usage()
+        {
+            Console.Error.WriteLine("usage: RepositoryServer <port> <user:password>... [--repository <name>] [--session-timeout <seconds>]");
+            return 1;
+        }
+    }
+}

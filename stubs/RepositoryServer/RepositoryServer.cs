@@ -1,0 +1,337 @@
+// Stand-in for the document repository server that 004_ObnevioRepositoryAccess is the client
+// of. This part routes each request (the URL under /lf, the verb, the X-LF-* headers) to its
+// handler and answers the session requests: connect and ping (OPTIONS with X-LF-Session), log in
+// with Basic credentials (GET /+LF/sess/cur, answered with the sesstoken cookie and the session's
+// XML), log out, the session locale and the server information report.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Xml;
+using System.Xml.Linq;
+
+namespace Obnevio.Stubs.RepositoryServer
+{
+    /// <summary>
+    /// The stand-in server: one repository, the users it was started with, listening on
+    /// 127.0.0.1.
+    /// </summary>
+    public sealed partial class RepositoryServer
+    {
+        private const string Version = "RepositoryServer 8.3.0 (stand-in)";
+        private const string XmlContentType = "application/xml; charset=\"utf-8\"";
+
+        private readonly Repository repository;
+        private readonly HttpServer http;
+
+        /// <param name="port">The port on 127.0.0.1; 0 picks a free one.</param>
+        /// <param name="users">The accepted "user:password" pairs.</param>
+        /// <param name="repositoryName">The repository's name, which clients give as the Host.</param>
+        /// <param name="sessionTimeout">How long a session may stay idle before it expires.</param>
+        public RepositoryServer(int port, IEnumerable<string> users, string repositoryName, TimeSpan sessionTimeout)
+        {
+            repository = new Repository(repositoryName, sessionTimeout);
+            foreach (string pair in users)
+            {
+                int colon = pair.IndexOf(':');
+                if (colon <= 0)
+                {
+                    throw new ArgumentException("A user is given as user:password, not \"" + pair + "\".");
+                }
+                repository.AddUser(pair.Substring(0, colon), pair.Substring(colon + 1));
+            }
+            http = new HttpServer(port, Dispatch);
+        }
+
+        public int Port
+        {
+            get { return http.Port; }
+        }
+
+        public void Start()
+        {
+            http.Start();
+        }
+
+        public void Stop()
+        {
+            http.Stop();
+        }
+
+        private Response Dispatch(Request request)
+        {
+            lock (repository)
+            {
+                try
+                {
+                    return Route(request);
+                }
+                catch (RepositoryError e)
+                {
+                    return e.ToResponse();
+                }
+                catch (XmlException)
+                {
+                    return RepositoryError.BadRequest(ErrorCode.BadXml, "Bad XML").ToResponse();
+                }
+            }
+        }
+
+        private Response Route(Request request)
+        {
+            List<string> segments = request.Segments;
+            if (segments.Count == 0 || segments[0] != "lf")
+            {
+                throw RepositoryError.NotFound(request.Path);
+            }
+            if (request.Method == "OPTIONS")
+            {
+                return Options(request);
+            }
+            bool lf = segments.Count >= 2 && segments[1] == "+LF";
+            string area = lf && segments.Count > 2 ? segments[2] : "";
+            List<string> rest = segments.Skip(3).ToList();
+            if (area == "sess")
+            {
+                return SessionRequest(request, rest);
+            }
+            if (area == "serverinfo")
+            {
+                return ServerInfo(request);
+            }
+            // Everything else needs a session.
+            RepositorySession session = CurrentSession(request);
+            if (!lf)
+            {
+                List<string> names = segments.Skip(1).Select(s => s.Replace('\\', '/')).ToList();
+                return EntryRequest(request, session, repository.FindPath(names), names);
+            }
+            switch (area)
+            {
+                case "entry":
+                    return EntryRequest(request, session, EntryById(request, rest), null);
+                case "plock":
+                    return PersistentLock(request, EntryById(request, rest));
+                case "prop":
+                    return FieldRequest(request, rest);
+                case "pset":
+                    return TemplateRequest(request, rest);
+                case "search":
+                    return SearchRequest(request, session, rest);
+                case "op":
+                    return OperationRequest(request, session, rest);
+            }
+            throw new RepositoryError(501, ErrorCode.UnrecognizedOperation, "/+LF/" + area + " is not served by this stand-in.");
+        }
+
+        /// <summary>
+        /// The session of the request's sesstoken cookie.
+        /// </summary>
+        private RepositorySession CurrentSession(Request request)
+        {
+            return repository.FindSession(request.Cookie("sesstoken"));
+        }
+
+        private Response Options(Request request)
+        {
+            string mode = request.Header("X-LF-Session");
+            if (mode == "Init")
+            {
+                CheckRepositoryName(request);
+            }
+            else if (mode == "Ping")
+            {
+                CurrentSession(request);
+            }
+            else if (mode == "Close")
+            {
+                repository.CloseSession(CurrentSession(request));
+            }
+            return new Response(200).With("Allow", "OPTIONS, GET, PUT, POST, DELETE, MKCOL, COPY, MOVE, PROPFIND, PROPPATCH, SEARCH, XREPORT, XDELPAGE");
+        }
+
+        /// <summary>
+        /// A client names the repository it wants in the Host header.
+        /// </summary>
+        private void CheckRepositoryName(Request request)
+        {
+            string host = request.Header("Host") ?? "";
+            if (!string.Equals(host, repository.Name, StringComparison.OrdinalIgnoreCase))
+            {
+                throw new RepositoryError(404, ErrorCode.RepositoryNotFound, "No repository \"" + host + "\" here.");
+            }
+        }
+
+        private Response SessionRequest(Request request, List<string> rest)
+        {
+            if (rest.Count == 0 || rest[0] != "cur")
+            {
+                throw RepositoryError.NotFound("Session");
+            }
+            if (rest.Count == 2 && rest[1] == "locale")
+            {
+                return LocaleRequest(request, CurrentSession(request));
+            }
+            if (request.Method != "GET")
+            {
+                throw new RepositoryError(405, ErrorCode.UnrecognizedOperation, request.Method + " on the session");
+            }
+            if (request.Header("Authorization") == null)
+            {
+                return Xml(200, SessionXml(CurrentSession(request)));
+            }
+            return LogIn(request);
+        }
+
+        private Response LogIn(Request request)
+        {
+            CheckRepositoryName(request);
+            string authorization = request.Header("Authorization");
+            User user = null;
+            if (authorization.StartsWith("Basic ", StringComparison.OrdinalIgnoreCase))
+            {
+                string pair;
+                try
+                {
+                    pair = Encoding.UTF8.GetString(Convert.FromBase64String(authorization.Substring(6).Trim()));
+                }
+                catch (FormatException)
+                {
+                    pair = "";
+                }
+                int colon = pair.IndexOf(':');
+                User known;
+                if (colon > 0 && repository.Users.TryGetValue(pair.Substring(0, colon), out known) && known.Password == pair.Substring(colon + 1))
+                {
+                    user = known;
+                }
+            }
+            if (user == null)
+            {
+                throw new RepositoryError(401, ErrorCode.BadCredentials, "Wrong user name or password.");
+            }
+
+            DateTime? lastLogIn = user.LastLogIn;
+            RepositorySession session = repository.OpenSession(user);
+            user.LastLogIn = session.LoginTime;
+            string mode = request.Header("X-LF-Session") ?? "";
+            session.ReadOnly = mode.Contains("read-only");
+            session.Locale["name"] = request.Header("X-LF-LocaleName") ?? "en_US";
+            session.Locale["tzid"] = request.Header("X-LF-TimeZone") ?? "UTC";
+            XElement xml = SessionXml(session);
+            if (lastLogIn.HasValue)
+            {
+                xml.Add(new XElement(Protocol.Cr + "lastlogon", lastLogIn.Value.ToString("r", CultureInfo.InvariantCulture)));
+            }
+            string hostName = request.Header("X-LF-Hostname");
+            if (hostName != null)
+            {
+                xml.Add(new XElement(Protocol.Cr + "hostname", hostName));
+            }
+            return Xml(200, xml).With("Set-Cookie", "sesstoken=" + session.Token + "; path=/");
+        }
+
+        private static XElement SessionXml(RepositorySession session)
+        {
+            return new XElement(Protocol.Cr + "sess", new XAttribute(XNamespace.Xmlns + "LF", Protocol.CrNamespace),
+                new XElement(Protocol.Cr + "sessid", session.Id),
+                new XElement(Protocol.Cr + "username", session.User.Name),
+                new XElement(Protocol.Cr + "readonly", session.ReadOnly ? "T" : "F"),
+                new XElement(Protocol.Cr + "sid", session.User.Sid),
+                new XElement(Protocol.Cr + "priv", 0),
+                new XElement(Protocol.Cr + "uif", 0),
+                new XElement(Protocol.Cr + "auditmask", 0),
+                new XElement(Protocol.Cr + "logintime", session.LoginTime.ToString("r", CultureInfo.InvariantCulture)),
+                new XElement(Protocol.Cr + "passwdexp", 0));
+        }
+
+        /// <summary>
+        /// GET answers the session's locale settings; PUT changes the ones it names.
+        /// </summary>
+        private Response LocaleRequest(Request request, RepositorySession session)
+        {
+            if (request.Method == "PUT")
+            {
+                XElement info = ParseBody(request);
+                foreach (XAttribute attribute in info.Attributes().Where(a => !a.IsNamespaceDeclaration))
+                {
+                    session.Locale[attribute.Name.LocalName] = attribute.Value;
+                }
+            }
+            else if (request.Method != "GET")
+            {
+                throw new RepositoryError(405, ErrorCode.UnrecognizedOperation, request.Method + " on the locale");
+            }
+            XElement xml = new XElement(Protocol.Cr + "localeinfo", new XAttribute(XNamespace.Xmlns + "LF", Protocol.CrNamespace));
+            foreach (KeyValuePair<string, string> setting in session.Locale)
+            {
+                xml.Add(new XAttribute(setting.Key, setting.Value));
+            }
+            xml.Add(new XElement(Protocol.Cr + "localedisplayname", session.Locale["name"]));
+            return Xml(200, xml);
+        }
+
+        /// <summary>
+        /// The server information report; it needs no session.
+        /// </summary>
+        private Response ServerInfo(Request request)
+        {
+            ReportWriter report = new ReportWriter();
+            report.StartElement("server", Protocol.CrNamespace);
+            report.Attribute("listenport", Port.ToString(CultureInfo.InvariantCulture));
+            report.Attribute("sslport", "443");
+            report.Attribute("notificationport", "5051");
+            report.Attribute("lfapiport", "1888");
+            report.Attribute("version", Version);
+            report.Attribute("company", "");
+            report.Attribute("serial", "");
+            report.Attribute("user", "");
+            report.Attribute("productid", "0");
+            report.Attribute("flexiblelic", "false");
+            report.Attribute("defaultrepository", repository.Name);
+            report.Attribute("accesslogpath", "");
+            report.Attribute("accesslogformat", "");
+            report.Attribute("rwsessions", repository.Sessions.Values.Count(s => !s.ReadOnly).ToString(CultureInfo.InvariantCulture));
+            report.Attribute("rosessions", repository.Sessions.Values.Count(s => s.ReadOnly).ToString(CultureInfo.InvariantCulture));
+            report.EndElement();
+            return new Response(200).WithBody(report.ToArray(), "application/octet-stream");
+        }
+
+        /// <summary>
+        /// The request body as XML, or a 400 when there is none.
+        /// </summary>
+        private static XElement ParseBody(Request request)
+        {
+            if (request.Body.Length == 0)
+            {
+                throw RepositoryError.BadRequest(ErrorCode.BadXml, "The request needs an XML body.");
+            }
+            using (MemoryStream body = new MemoryStream(request.Body))
+            {
+                return XDocument.Load(body).Root;
+            }
+        }
+
+        private static Response Xml(int status, XElement root)
+        {
+            MemoryStream buffer = new MemoryStream();
+            using (XmlWriter writer = XmlWriter.Create(buffer, new XmlWriterSettings { Encoding = new UTF8Encoding(false) }))
+            {
+                root.WriteTo(writer);
+            }
+            return new Response(status).WithBody(buffer.ToArray(), XmlContentType);
+        }
+
+        private static int ParseInt(string text, string what)
+        {
+            int value;
+            if (text == null || !int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out value))
+            {
+                throw RepositoryError.BadRequest(ErrorCode.OutOfRange, "Bad " + what + " \"" + text + "\"");
+            }
+            return value;
+        }
+    }
+}
