@@ -573,46 +573,46 @@ namespace Obnevio.RepositoryAccess
                     ((IDictionary<string, object>)mapReq.Headers).Add("X-LF-OperationID", this.longOperation.Uuid);
 
                     XmlWriter w = XmlWriter.Create(mapReq.GetRequestStream());
-                    w.WriteStartElement("LF", "briefcaseexecute", "http://vendor.example/namespaces/cr/");
+                    w.WriteStartElement("LF", "briefcaseexecute", XmlUtil.LfNamespace);
                     w.WriteAttributeString("xmlns", "D", null, "DAV:");
                     string dest = "/+LF/entry/" + DestinationFolder.Id.ToString(CultureInfo.InvariantCulture);
-                    w.WriteElementString("importpath", "http://vendor.example/namespaces/cr/", dest);
-                    w.WriteElementString("importvolume", "http://vendor.example/namespaces/cr/", DestinationVolume.Name);
+                    w.WriteElementString("importpath", XmlUtil.LfNamespace, dest);
+                    w.WriteElementString("importvolume", XmlUtil.LfNamespace, DestinationVolume.Name);
                     // A strategy not listed here writes no element, leaving the choice to the
                     // server.
                     switch (OnFolderConflict)
                     {
                         case FolderConflictStrategy.Merge:
-                            w.WriteElementString("onfoldconflict", "http://vendor.example/namespaces/cr/", "M");
+                            w.WriteElementString("onfoldconflict", XmlUtil.LfNamespace, "M");
                             break;
                         case FolderConflictStrategy.MakeUnique:
-                            w.WriteElementString("onfoldconflict", "http://vendor.example/namespaces/cr/", "U");
+                            w.WriteElementString("onfoldconflict", XmlUtil.LfNamespace, "U");
                             break;
                         case FolderConflictStrategy.Fail:
-                            w.WriteElementString("onfoldconflict", "http://vendor.example/namespaces/cr/", "F");
+                            w.WriteElementString("onfoldconflict", XmlUtil.LfNamespace, "F");
                             break;
                     }
                     switch (OnDocumentConflict)
                     {
                         case DocumentConflictStrategy.Fail:
-                            w.WriteElementString("ondocconflict", "http://vendor.example/namespaces/cr/", "F");
+                            w.WriteElementString("ondocconflict", XmlUtil.LfNamespace, "F");
                             break;
                         case DocumentConflictStrategy.Overwrite:
-                            w.WriteElementString("ondocconflict", "http://vendor.example/namespaces/cr/", "O");
+                            w.WriteElementString("ondocconflict", XmlUtil.LfNamespace, "O");
                             break;
                         case DocumentConflictStrategy.Skip:
-                            w.WriteElementString("ondocconflict", "http://vendor.example/namespaces/cr/", "S");
+                            w.WriteElementString("ondocconflict", XmlUtil.LfNamespace, "S");
                             break;
                         case DocumentConflictStrategy.MakeUnique:
-                            w.WriteElementString("ondocconflict", "http://vendor.example/namespaces/cr/", "U");
+                            w.WriteElementString("ondocconflict", XmlUtil.LfNamespace, "U");
                             break;
                     }
-                    w.WriteStartElement("propmap", "http://vendor.example/namespaces/cr/");
+                    w.WriteStartElement("propmap", XmlUtil.LfNamespace);
                     // Fields are written before templates. Each mapping carries the briefcase ID
                     // and an action, plus realid for Match and realname for Create.
                     for (int i = 0; i < briefcaseFields.Count; i++)
                     {
-                        w.WriteStartElement("mapping", "http://vendor.example/namespaces/cr/");
+                        w.WriteStartElement("mapping", XmlUtil.LfNamespace);
                         // write briefcase field ID
                         int briefcaseId = briefcaseFields[i].BriefcaseId;
                         w.WriteAttributeString("briefcaseid", briefcaseId.ToString(CultureInfo.InvariantCulture));
@@ -655,10 +655,10 @@ namespace Obnevio.RepositoryAccess
                         w.WriteEndElement();
                     }
                     w.WriteEndElement();
-                    w.WriteStartElement("propsetmap", "http://vendor.example/namespaces/cr/");
+                    w.WriteStartElement("propsetmap", XmlUtil.LfNamespace);
                     for (int i = 0; i < briefcaseTemplates.Count; i++)
                     {
-                        w.WriteStartElement("mapping", "http://vendor.example/namespaces/cr/");
+                        w.WriteStartElement("mapping", XmlUtil.LfNamespace);
                         // write briefcase template ID
                         int briefcaseId = briefcaseTemplates[i].BriefcaseId;
                         w.WriteAttributeString("briefcaseid", briefcaseId.ToString(CultureInfo.InvariantCulture));
@@ -1207,9 +1207,9 @@ namespace Obnevio.RepositoryAccess
                 {
                     // The namespace is atomised in the reader's name table, so the ReferenceEquals
                     // checks below compare it by reference.
-                    string cr_namespace = reader.NameTable.Add("http://vendor.example/namespaces/cr/");
+                    string cr_namespace = reader.NameTable.Add(XmlUtil.LfNamespace);
                     // get all template fields
-                    if (reader.ReadToFollowing("properties", "http://vendor.example/namespaces/cr/") && !reader.IsEmptyElement)
+                    if (reader.ReadToFollowing("properties", XmlUtil.LfNamespace) && !reader.IsEmptyElement)
                     {
                         reader.Read();
                         while (!reader.EOF)
@@ -1231,8 +1231,8 @@ namespace Obnevio.RepositoryAccess
                     }
 
                     // get all templates
-                    if (reader.ReadToFollowing("psets", "http://vendor.example/namespaces/cr/") &&
-                    reader.ReadToDescendant("pset", "http://vendor.example/namespaces/cr/"))
+                    if (reader.ReadToFollowing("psets", XmlUtil.LfNamespace) &&
+                    reader.ReadToDescendant("pset", XmlUtil.LfNamespace))
                     {
                         do
                         {
@@ -1292,7 +1292,7 @@ namespace Obnevio.RepositoryAccess
                                 }
                                 else if (reader.NodeType == XmlNodeType.Element && ReferenceEquals(reader.NamespaceURI, cr_namespace) && reader.LocalName == "matchingpsets")
                                 {
-                                    if (reader.ReadToDescendant("pset", "http://vendor.example/namespaces/cr/"))
+                                    if (reader.ReadToDescendant("pset", XmlUtil.LfNamespace))
                                     {
                                         do
                                         {
@@ -1304,7 +1304,7 @@ namespace Obnevio.RepositoryAccess
                                                 TemplateInfo templ = Template.GetInfo(templId, Session);
                                                 matchingTemplates.Add(templ);
                                             }
-                                        } while (reader.ReadToNextSibling("pset", "http://vendor.example/namespaces/cr/"));
+                                        } while (reader.ReadToNextSibling("pset", XmlUtil.LfNamespace));
                                     }
                                 }
                                 else if (reader.NodeType == XmlNodeType.EndElement && ReferenceEquals(reader.NamespaceURI, cr_namespace) && reader.LocalName == "pset")
@@ -1323,7 +1323,7 @@ namespace Obnevio.RepositoryAccess
                             // up when it was built.
                             templInfo.MatchStrategy = defaultAction;
                             briefcaseTemplates.Add(templInfo);
-                        } while (reader.ReadToNextSibling("pset", "http://vendor.example/namespaces/cr/"));
+                        } while (reader.ReadToNextSibling("pset", XmlUtil.LfNamespace));
                     }
                 }
             }

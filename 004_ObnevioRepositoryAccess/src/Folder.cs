@@ -396,7 +396,7 @@ namespace Obnevio.RepositoryAccess
                     System.Xml.XmlReader reader = XmlUtil.GetStdReader(httpresp.GetResponseStream());
                     // Only the id attribute of the first "location" element in that namespace is
                     // used; a response without it is treated as malformed.
-                    if (reader.ReadToFollowing("location", "http://vendor.example/namespaces/cr/"))
+                    if (reader.ReadToFollowing("location", XmlUtil.LfNamespace))
                         return System.Xml.XmlConvert.ToInt32(reader.GetAttribute("id"));
 
                     throw new MalformedDataException(Properties.Resources.EIC_BAD_RESPONSE);
@@ -464,14 +464,14 @@ namespace Obnevio.RepositoryAccess
                     httpreq.Headers.Add("If", ProtocolUtil.GetUntaggedIfToken(this.LockToken));
 
                 System.Xml.XmlWriter writer = System.Xml.XmlWriter.Create(httpreq.GetRequestStream());
-                writer.WriteStartElement("LF", "eventtypes", "http://vendor.example/namespaces/cr/");
+                writer.WriteStartElement("LF", "eventtypes", XmlUtil.LfNamespace);
 
                 // The enumerable is consumed once while writing, so emptiness can only be found
                 // after the loop; an empty input throws before the request is sent.
                 int item_count = 0;
                 foreach (System.Collections.Generic.KeyValuePair<int, DateTime> event_info in eventDates)
                 {
-                    writer.WriteStartElement("LF", "eventtype", "http://vendor.example/namespaces/cr/");
+                    writer.WriteStartElement("LF", "eventtype", XmlUtil.LfNamespace);
                     writer.WriteAttributeString("eventtypeid", event_info.Key.ToString(CultureInfo.InvariantCulture));
                     // The "r" format writes RFC 1123 text such as "Tue, 05 Mar 2024 00:00:00 GMT";
                     // the value is formatted as given, with no conversion to UTC first.
@@ -495,7 +495,7 @@ namespace Obnevio.RepositoryAccess
                         throw ProtocolUtil.DecodeError(httpresp);
 
                     System.Xml.XmlReader reader = XmlUtil.GetStdReader(httpresp.GetResponseStream());
-                    if (!reader.ReadToFollowing("cutoffelig", "http://vendor.example/namespaces/cr/"))
+                    if (!reader.ReadToFollowing("cutoffelig", XmlUtil.LfNamespace))
                         throw new MalformedDataException();
 
                     // The cutoff date is parsed with invariant culture, and text without a zone is
