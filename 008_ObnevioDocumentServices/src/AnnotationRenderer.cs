@@ -209,7 +209,7 @@ namespace Obnevio.DocumentServices
                     }
 
                     PathGeometry polyGeometry = new PathGeometry(pFigCollection);
-                    if (polyAnn.FillStyle != FillStyle.Transparent)
+                    if (polyAnn.FillStyle != FillStyle.None)
                     {
                         sourceDrawingContext.DrawGeometry(fillBrush, penAnnot, polyGeometry);
                         overlayDrawingContext.DrawGeometry(brushSourceOpacity, penForSource, polyGeometry);
@@ -647,7 +647,7 @@ namespace Obnevio.DocumentServices
         /// <param name="rectDest"></param>
         private void AddBitmapToImage(BitmapSource annotImage, BitmapSource maskImage, Rect rectDest)
         {
-            AddBitmapToImage(annotImage, maskImage, rectDest, PageRotation.Rotate0);
+            AddBitmapToImage(annotImage, maskImage, rectDest, PageRotation.None);
         }
 
         private void AddBitmapToImage(BitmapSource annotImage, BitmapSource maskImage, Rect rectDest, PageRotation rotation)
@@ -677,10 +677,10 @@ namespace Obnevio.DocumentServices
                     rectDest = AdjustRectForDpi(rectDest, rotation);
                     int height = annotImage.PixelHeight;
                     int width = annotImage.PixelWidth;
-                    if (rotation == PageRotation.Rotate0 || rotation == PageRotation.Rotate180)
+                    if (rotation == PageRotation.None || rotation == PageRotation.UpsideDown)
                         height = (int)(height * image.DpiY / image.DpiX);
                     else
-                        if (rotation == PageRotation.Rotate270 || rotation == PageRotation.Rotate90)
+                        if (rotation == PageRotation.Counterclockwise || rotation == PageRotation.Clockwise)
                             width = (int)(width * image.DpiX / image.DpiY);
 
                     LfiResizedBitmap resizedSourceTmp = new LfiResizedBitmap(resizedSource, width, height, LfiResizeOptions.None);
@@ -777,7 +777,7 @@ namespace Obnevio.DocumentServices
             Rect drawRect = RotateRectangle(new Rect(coordinates.X, coordinates.Y, coordinates.Width, coordinates.Height), rotation);
 
             // Get the rotation editing direction of the text
-            int angle = GetAngleFromRotationAndTextDirection(PageRotation.Rotate0, direction);
+            int angle = GetAngleFromRotationAndTextDirection(PageRotation.None, direction);
 
             Rect rtImage = drawRect;
 
@@ -856,7 +856,7 @@ namespace Obnevio.DocumentServices
 
         private void DrawArrow(AnnotationBase annot)
         {
-            DrawArrow(annot, PageRotation.Rotate0);
+            DrawArrow(annot, PageRotation.None);
         }
 
         private void DrawArrow(AnnotationBase annotation, PageRotation rotation)
@@ -1013,7 +1013,7 @@ namespace Obnevio.DocumentServices
 
         private int AdjustThickness(int thickness)
         {
-            return AdjustThickness(thickness, PageRotation.Rotate0);
+            return AdjustThickness(thickness, PageRotation.None);
         }
 
         private int AdjustThickness(int thickness, PageRotation rotation)
@@ -1027,10 +1027,10 @@ namespace Obnevio.DocumentServices
                 return iThickness;
             }
 
-            if (rotation == PageRotation.Rotate270 || rotation == PageRotation.Rotate90)
+            if (rotation == PageRotation.Counterclockwise || rotation == PageRotation.Clockwise)
                 if (image.DpiX > image.DpiY)
                     iThickness = (int)(iThickness * image.DpiY / image.DpiX);
-            if (rotation == PageRotation.Rotate0 || rotation == PageRotation.Rotate180)
+            if (rotation == PageRotation.None || rotation == PageRotation.UpsideDown)
                 if (image.DpiX < image.DpiY)
                     iThickness = (int)(iThickness * image.DpiX / image.DpiY);
             if (iThickness == 0)
@@ -1051,15 +1051,15 @@ namespace Obnevio.DocumentServices
 
             switch (rotation)
             {
-                case PageRotation.Rotate270:
+                case PageRotation.Counterclockwise:
                     {
                         return new Point((int)(image.PixelWidth * xDpiRatio - pt.Y), pt.X);
                     }
-                case PageRotation.Rotate180:
+                case PageRotation.UpsideDown:
                     {
                         return new Point(image.PixelWidth - pt.X, (int)(image.PixelHeight * yDpiRatio - pt.Y));
                     }
-                case PageRotation.Rotate90:
+                case PageRotation.Clockwise:
                     {
                         return new Point((pt.Y), (image.PixelHeight - pt.X));
                     }
@@ -1074,11 +1074,11 @@ namespace Obnevio.DocumentServices
         {
             switch (rotation)
             {
-                case PageRotation.Rotate270:
+                case PageRotation.Counterclockwise:
                     return new Rect(image.PixelWidth * image.DpiY / image.DpiX - rect.Y - rect.Height, rect.X, rect.Height, rect.Width);
-                case PageRotation.Rotate180:
+                case PageRotation.UpsideDown:
                     return new Rect(image.PixelWidth - rect.X - rect.Width, image.PixelHeight * image.DpiX / image.DpiY - rect.Y - rect.Height, rect.Width, rect.Height);
-                case PageRotation.Rotate90:
+                case PageRotation.Clockwise:
                     return new Rect(rect.Y, image.PixelHeight - rect.X - rect.Width, rect.Height, rect.Width);
                 default:
                     break;
@@ -1090,11 +1090,11 @@ namespace Obnevio.DocumentServices
         {
             if (image.DpiX != image.DpiY && image.DpiX > 0 && image.DpiY > 0)
             {
-                if (rotation == PageRotation.Rotate0 || rotation == PageRotation.Rotate180)
+                if (rotation == PageRotation.None || rotation == PageRotation.UpsideDown)
                 {
                     return new Rect(rect.X, (int)(rect.Y * image.DpiY / image.DpiX), rect.Width, (int)(rect.Height * image.DpiY / image.DpiX));
                 }
-                else if (rotation == PageRotation.Rotate270 || rotation == PageRotation.Rotate90)
+                else if (rotation == PageRotation.Counterclockwise || rotation == PageRotation.Clockwise)
                 {
                     return new Rect((int)(rect.X * image.DpiX / image.DpiY), rect.Y, (int)(rect.Width * image.DpiX / image.DpiY), rect.Height);
                 }
@@ -1111,15 +1111,15 @@ namespace Obnevio.DocumentServices
             double y;
             switch (rotation)
             {
-                case PageRotation.Rotate90:
-                case PageRotation.Rotate270:
+                case PageRotation.Clockwise:
+                case PageRotation.Counterclockwise:
                     {
                         x = point.X;
                         y = (int)(point.Y * image.DpiX / image.DpiY);
                         break;
                     }
-                case PageRotation.Rotate0:
-                case PageRotation.Rotate180:
+                case PageRotation.None:
+                case PageRotation.UpsideDown:
                     {
                         x = point.X;
                         y = (int)(point.Y * image.DpiY / image.DpiX);
@@ -1140,15 +1140,15 @@ namespace Obnevio.DocumentServices
             double y;
             switch (rotation)
             {
-                case PageRotation.Rotate90:
-                case PageRotation.Rotate270:
+                case PageRotation.Clockwise:
+                case PageRotation.Counterclockwise:
                     {
                         x = size.Width;
                         y = (int)(size.Height * image.DpiX / image.DpiY);
                         break;
                     }
-                case PageRotation.Rotate0:
-                case PageRotation.Rotate180:
+                case PageRotation.None:
+                case PageRotation.UpsideDown:
                     {
                         x = size.Width;
                         y = (int)(size.Height * image.DpiY / image.DpiX);
@@ -1183,7 +1183,7 @@ namespace Obnevio.DocumentServices
 
         private Rect LfRectangleToRect(LfRectangle lfRect)
         {
-            return LfRectangleToRect(lfRect, PageRotation.Rotate0);
+            return LfRectangleToRect(lfRect, PageRotation.None);
         }
 
         private Rect LfRectangleToRect(LfRectangle lfRect, PageRotation rotation)
@@ -1197,7 +1197,7 @@ namespace Obnevio.DocumentServices
 
         private Int32Rect LfRectangleToInt32Rect(LfRectangle lfRect)
         {
-            return LfRectangleToInt32Rect(lfRect, PageRotation.Rotate0);
+            return LfRectangleToInt32Rect(lfRect, PageRotation.None);
         }
 
         private Int32Rect LfRectangleToInt32Rect(LfRectangle lfRect, PageRotation rotation)
@@ -1211,7 +1211,7 @@ namespace Obnevio.DocumentServices
 
         private Size LfSizeToSize(LfSize lfSize)
         {
-            return LfSizeToSize(lfSize, PageRotation.Rotate0);
+            return LfSizeToSize(lfSize, PageRotation.None);
         }
 
         private Size LfSizeToSize(LfSize lfSize, PageRotation rotation)
@@ -1236,9 +1236,9 @@ namespace Obnevio.DocumentServices
         {
             switch (lineStyle)
             {
-                case LineStyle.Dash:
+                case LineStyle.Dashes:
                     return DashStyles.Dash;
-                case LineStyle.Dot:
+                case LineStyle.Dots:
                     return DashStyles.Dot;
                 case LineStyle.DashDot:
                     return DashStyles.DashDot;
@@ -1316,7 +1316,7 @@ namespace Obnevio.DocumentServices
             double x1, y1, x2 = 0, y2 = 0;
             switch (style)
             {
-                case LineEndingStyle.ClosedArrow:
+                case LineEndingStyle.Closed:
                     {
                         x1 = end.X + (deltaY - deltaX * 1.732);
                         y2 = end.Y - (deltaY * 1.732 + deltaX);
@@ -1327,7 +1327,7 @@ namespace Obnevio.DocumentServices
                         points.Add(end);
                     }
                     break;
-                case LineEndingStyle.ClosedReverseArrow:
+                case LineEndingStyle.ClosedReversed:
                     {
                         x1 = end.X + (deltaY + deltaX * 1.732);
                         y2 = end.Y + (deltaY * 1.732 - deltaX);
@@ -1346,7 +1346,7 @@ namespace Obnevio.DocumentServices
                         points.Add(new Point(end.X + deltaX, end.Y + deltaY));
                     }
                     break;
-                case LineEndingStyle.OpenArrow:
+                case LineEndingStyle.Open:
                     {
                         x1 = end.X + (deltaY - deltaX * 1.732);
                         y2 = end.Y - (deltaY * 1.732 + deltaX);
@@ -1356,7 +1356,7 @@ namespace Obnevio.DocumentServices
                         imageContext.DrawLine(pen, new Point(x2, y1), end);
                     }
                     break;
-                case LineEndingStyle.OpenReverseArrow:
+                case LineEndingStyle.OpenReversed:
                     {
                         x1 = end.X + (deltaY + deltaX * 1.732);
                         y2 = end.Y + (deltaY * 1.732 - deltaX);
@@ -1378,7 +1378,7 @@ namespace Obnevio.DocumentServices
                         imageContext.DrawLine(pen, new Point(end.X + deltaY, end.Y - deltaX), new Point(end.X - deltaY, end.Y + deltaX));
                     }
                     break;
-                case LineEndingStyle.Circle:
+                case LineEndingStyle.Round:
                     {
                         x1 = end.X;
                         y1 = end.Y;
@@ -1557,32 +1557,32 @@ namespace Obnevio.DocumentServices
             int angle;
             switch (rotation)
             {
-                case PageRotation.Rotate90:
+                case PageRotation.Clockwise:
                     angle = 90;
                     break;
-                case PageRotation.Rotate180:
+                case PageRotation.UpsideDown:
                     angle = 180;
                     break;
-                case PageRotation.Rotate270:
+                case PageRotation.Counterclockwise:
                     angle = 270;
                     break;
-                case PageRotation.Rotate0:
+                case PageRotation.None:
                 default:
                     angle = 0;
                     break;
             }
             switch (direction)
             {
-                case TextDirection.Rotated270:
+                case TextDirection.BottomToTop:
                     angle += 90;
                     break;
-                case TextDirection.Rotated180:
+                case TextDirection.RightToLeft:
                     angle += 180;
                     break;
-                case TextDirection.Rotated90:
+                case TextDirection.TopToBottom:
                     angle += 270;
                     break;
-                case TextDirection.Rotated0:
+                case TextDirection.LeftToRight:
                 default:
                     break;
             }

@@ -456,11 +456,11 @@ namespace Obnevio.DocumentServices
             {
                 case PagePart.Image:
                     return basePath + ".tif";
-                case PagePart.Locator:
+                case PagePart.Locations:
                     return basePath + ".loc";
                 case PagePart.Text:
                     return basePath + ".txt";
-                case PagePart.Layout:
+                case PagePart.Thumbnail:
                     return basePath + ".lft";
                 default:
                     // Any PagePart value not listed has no storage extension and is refused.
@@ -500,7 +500,7 @@ namespace Obnevio.DocumentServices
                     xPos = 0;
                     yPos = 1;
                     break;
-                case WatermarkPosition.MiddleCenter:
+                case WatermarkPosition.DeadCenter:
                     xPos = 1;
                     yPos = 1;
                     break;
@@ -520,8 +520,7 @@ namespace Obnevio.DocumentServices
                     xPos = 2;
                     yPos = 2;
                     break;
-                // Tile has no single grid cell and is rejected along with unknown values.
-                case WatermarkPosition.Tile:
+                // Values outside the 3 x 3 grid are rejected.
                 default:
                     throw new ArgumentException("Invalid WatermarkPosition", "wmPosition");
             }
@@ -688,9 +687,7 @@ namespace Obnevio.DocumentServices
             switch (ann.AnnotationType)
             {
                 case AnnotationType.Redaction:
-                case AnnotationType.RedactionWithText:
                 case AnnotationType.Highlight:
-                case AnnotationType.HighlightWithText:
                     { /// Annotation based on ITextRedaction and TextAnnotationBase
                         TextAnnotation text = (TextAnnotation)ann;
                         if (text.ImageRectangles.Count == 0)
@@ -714,7 +711,7 @@ namespace Obnevio.DocumentServices
                         /// Note is 16x16, basically only use the position
                         return note.Position.X + note.Position.Y;
                     }
-                case AnnotationType.EmbeddedObject:
+                case AnnotationType.Attachment:
                     { /// Embedded object
                         AttachmentAnnotation emb = (AttachmentAnnotation)ann;
                         /// We don't know the size of the embedded object, basically use position
@@ -747,7 +744,7 @@ namespace Obnevio.DocumentServices
                         return rect.Coordinates.Left + rect.Coordinates.Top;
                     }
                 case AnnotationType.Polyline:
-                case AnnotationType.FreehandLine:
+                case AnnotationType.FreeHand:
                     { /// Polyline
                         MultipointAnnotation obj = (MultipointAnnotation)ann;
                         if (obj.PointCount == 0)

@@ -1108,7 +1108,18 @@ namespace Obnevio.DocumentServices
             StringBuilder sb = new StringBuilder(16);
             // The buffer holds 16 characters, which is enough for the short numeric code that
             // LOCALE_IPAPERSIZE returns.
-            if (GetLocaleInfo(LOCALE_USER_DEFAULT, (uint)LCTYPE.LOCALE_IPAPERSIZE, sb, 16) > 0)
+            int length;
+            try
+            {
+                length = GetLocaleInfo(LOCALE_USER_DEFAULT, (uint)LCTYPE.LOCALE_IPAPERSIZE, sb, 16);
+            }
+            catch (TypeLoadException)
+            {
+                // kernel32's GetLocaleInfo is Windows only (elsewhere the library or the entry
+                // point is not found); that fails as a 0 return does.
+                length = 0;
+            }
+            if (length > 0)
             {
                 string val = sb.ToString();
                 switch (val)

@@ -771,7 +771,7 @@ namespace Obnevio.DocumentServices
         private static void WriteRawImage(Stream imageStream, int size, PageInfo page)
         {
             imageStream.Seek(0, SeekOrigin.Begin);
-            using (Stream part = page.WritePagePart(PagePart.RawImage, size))
+            using (Stream part = page.WritePagePart(PagePart.Image, size))
             {
                 byte[] buffer = new byte[128 * 1024];
                 int readBytes = 0;

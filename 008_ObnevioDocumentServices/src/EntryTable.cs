@@ -1415,18 +1415,18 @@ namespace Obnevio.DocumentServices
             {
                 // "unique" and any unknown value both map to Rename.
                 case "unique":
-                    conflictActionDs = FolderConflictStrategy.Rename;
+                    conflictActionDs = FolderConflictStrategy.MakeUnique;
                     break;
                 // "merge" maps to UseExisting, so content goes into the folder that already
                 // exists.
                 case "merge":
-                    conflictActionDs = FolderConflictStrategy.UseExisting;
+                    conflictActionDs = FolderConflictStrategy.Merge;
                     break;
                 case "fail":
                     conflictActionDs = FolderConflictStrategy.Fail;
                     break;
                 default:
-                    conflictActionDs = FolderConflictStrategy.Rename;
+                    conflictActionDs = FolderConflictStrategy.MakeUnique;
                     break;
             }
             return conflictActionDs;
@@ -1438,7 +1438,7 @@ namespace Obnevio.DocumentServices
             {
                 // The matching is case-sensitive; "Overwrite" falls to the default, Rename.
                 case "unique":
-                    conflictActionDs = DocumentConflictStrategy.Rename;
+                    conflictActionDs = DocumentConflictStrategy.MakeUnique;
                     break;
                 case "overwrite":
                     conflictActionDs = DocumentConflictStrategy.Overwrite;
@@ -1450,7 +1450,7 @@ namespace Obnevio.DocumentServices
                     conflictActionDs = DocumentConflictStrategy.Fail;
                     break;
                 default:
-                    conflictActionDs = DocumentConflictStrategy.Rename;
+                    conflictActionDs = DocumentConflictStrategy.MakeUnique;
                     break;
             }
             return conflictActionDs;
@@ -1463,14 +1463,14 @@ namespace Obnevio.DocumentServices
                 case "solid": return LineStyle.Solid;
                 // Input names do not line up with enum names by position; for example "dashed1"
                 // maps to Dot and "dashed4" to Dash.
-                case "dashed1": return LineStyle.Dot;
+                case "dashed1": return LineStyle.Dots;
                 case "dashed2": return LineStyle.DashDot;
                 case "dashed3": return LineStyle.DashDotDot;
-                case "dashed4": return LineStyle.Dash;
-                case "dashed5": return LineStyle.Rounded;
-                case "dashed6": return LineStyle.Square;
-                case "cloud1": return LineStyle.CircleArc;
-                case "cloud2": return LineStyle.Cloud;
+                case "dashed4": return LineStyle.Dashes;
+                case "dashed5": return LineStyle.Dashed5;
+                case "dashed6": return LineStyle.Dashed6;
+                case "cloud1": return LineStyle.Cloud1;
+                case "cloud2": return LineStyle.Cloud2;
                 // Unknown line styles are written as Solid.
                 default: return LineStyle.Solid;
             }

@@ -5,7 +5,7 @@ namespace Obnevio.DocumentServices
     /// </summary>
     interface IVolumeFile
     {
-        Obnevio.DocumentServices.ZipLib.Tar.FileTarEntry [] GetTarEntries();
+        FileTarEntry [] GetTarEntries();
         void Process();
         void Cleanup();
     }

@@ -421,7 +421,7 @@ namespace Obnevio.DocumentServices
             }
 
             // if they are in the same position then merge them together
-            for (WatermarkPosition position = WatermarkPosition.UpperLeftCorner; position <= WatermarkPosition.LowerRightCorner; position++)
+            for (WatermarkPosition position = WatermarkPosition.TopLeft; position <= WatermarkPosition.BottomRight; position++)
             {
                 WatermarkSpecification watermark = new WatermarkSpecification();
                 watermark.Position = position;
@@ -677,15 +677,15 @@ namespace Obnevio.DocumentServices
                     int yMargin = image.PixelHeight * 2 / 100;
                     switch (watermark.Position)
                     {
-                        case WatermarkPosition.UpperLeftCorner:
+                        case WatermarkPosition.TopLeft:
                             rotatedRect.X = xMargin;
                             rotatedRect.Y = yMargin;
                             break;
-                        case WatermarkPosition.UpperCenter:
+                        case WatermarkPosition.TopCenter:
                             rotatedRect.X = image.PixelWidth / 2 - rotatedTextBitmap.PixelWidth / 2;
                             rotatedRect.Y = yMargin;
                             break;
-                        case WatermarkPosition.UpperRightCorner:
+                        case WatermarkPosition.TopRight:
                             rotatedRect.X = image.PixelWidth - xMargin - rotatedTextBitmap.PixelWidth;
                             rotatedRect.Y = yMargin;
                             break;
@@ -693,7 +693,7 @@ namespace Obnevio.DocumentServices
                             rotatedRect.X = xMargin;
                             rotatedRect.Y = image.PixelHeight / 2 - rotatedTextBitmap.PixelHeight / 2;
                             break;
-                        case WatermarkPosition.MiddleCenter:
+                        case WatermarkPosition.DeadCenter:
                             rotatedRect.X = image.PixelWidth / 2 - rotatedTextBitmap.PixelWidth / 2;
                             rotatedRect.Y = image.PixelHeight / 2 - rotatedTextBitmap.PixelHeight / 2;
                             break;
@@ -701,15 +701,15 @@ namespace Obnevio.DocumentServices
                             rotatedRect.X = image.PixelWidth - xMargin - rotatedTextBitmap.PixelWidth;
                             rotatedRect.Y = image.PixelHeight / 2 - rotatedTextBitmap.PixelHeight / 2;
                             break;
-                        case WatermarkPosition.LowerLeftCorner:
+                        case WatermarkPosition.BottomLeft:
                             rotatedRect.X = xMargin;
                             rotatedRect.Y = image.PixelHeight - yMargin - rotatedTextBitmap.PixelHeight;
                             break;
-                        case WatermarkPosition.LowerCenter:
+                        case WatermarkPosition.BottomCenter:
                             rotatedRect.X = image.PixelWidth / 2 - rotatedTextBitmap.PixelWidth / 2;
                             rotatedRect.Y = image.PixelHeight - yMargin - rotatedTextBitmap.PixelHeight;
                             break;
-                        case WatermarkPosition.LowerRightCorner:
+                        case WatermarkPosition.BottomRight:
                             rotatedRect.X = image.PixelWidth - xMargin - rotatedTextBitmap.PixelWidth;
                             rotatedRect.Y = image.PixelHeight - yMargin - rotatedTextBitmap.PixelHeight;
                             break;
@@ -814,16 +814,16 @@ namespace Obnevio.DocumentServices
                             case AnnotationType.TextBox:
                                 // The page is still unrotated at this point, because RotateImage
                                 // runs after DrawAnnotations, so the text is drawn at 0°.
-                                renderer.DrawTextBoxAnnotation((TextBoxAnnotation)annotation, PageRotation.Clockwise0);
+                                renderer.DrawTextBoxAnnotation((TextBoxAnnotation)annotation, PageRotation.None);
                                 break;
                             case AnnotationType.Callout:
-                                renderer.DrawCalloutAnnotation((CalloutAnnotation)annotation, PageRotation.Clockwise0);
+                                renderer.DrawCalloutAnnotation((CalloutAnnotation)annotation, PageRotation.None);
                                 break;
-                            case AnnotationType.StrikeOut:
-                                renderer.DrawStrikeoutAnnotation((StrikeoutAnnotation)annotation, PageRotation.Clockwise0);
+                            case AnnotationType.Strikeout:
+                                renderer.DrawStrikeoutAnnotation((StrikeoutAnnotation)annotation, PageRotation.None);
                                 break;
                             case AnnotationType.Underline:
-                                renderer.DrawUnderlineAnnotation((UnderlineAnnotation)annotation, PageRotation.Clockwise0);
+                                renderer.DrawUnderlineAnnotation((UnderlineAnnotation)annotation, PageRotation.None);
                                 break;
                         }
                     }
@@ -891,13 +891,13 @@ namespace Obnevio.DocumentServices
             int angle = 0;
             switch (rotation)
             {
-                case PageRotation.Clockwise90:
+                case PageRotation.Clockwise:
                     angle = 90;
                     break;
-                case PageRotation.Clockwise180:
+                case PageRotation.UpsideDown:
                     angle = 180;
                     break;
-                case PageRotation.Clockwise270:
+                case PageRotation.Counterclockwise:
                     angle = 270;
                     break;
                 default:

@@ -4,7 +4,6 @@ using System.IO;
 using System.Xml;
 using System.Xml.Schema;
 using Obnevio.RepositoryAccess.Common;
-using Obnevio.RepositoryAccess.Common.ApiUtils;
 using Obnevio.RepositoryAccess;
 
 namespace Obnevio.DocumentServices
@@ -328,17 +327,17 @@ namespace Obnevio.DocumentServices
                             {
                                 switch (request.RequestType)
                                 {
-                                    case BriefcaseRequestType.Data:
+                                    case BriefcaseRequestType.WriteData:
                                         // Write request
                                         byte[] contentBuffer = new byte[request.DataRequested];
                                         int contentRead = bcStream.Read(contentBuffer, 0, contentBuffer.Length);
                                         request = importer.WriteData(contentBuffer, contentRead);
                                         break;
-                                    case BriefcaseRequestType.Stop:
+                                    case BriefcaseRequestType.Finished:
                                         // Stop request
                                         request = null;
                                         break;
-                                    case BriefcaseRequestType.MatchTemplatesAndFields:
+                                    case BriefcaseRequestType.MatchTemplates:
                                         // Match templates and fields request
                                         IList<BriefcaseFieldInfo> bfields = request.MatchFields;
 
@@ -348,14 +347,14 @@ namespace Obnevio.DocumentServices
                                             // Fields with no repository counterpart get
                                             // NoMatchingRequired, whatever strategy the manifest
                                             // configured.
-                                            field.MatchStrategy = (field.MatchField != null) ? fieldStrategy : BriefcaseFieldMatchStrategy.NoMatchingRequired;
+                                            field.MatchStrategy = (field.MatchField != null) ? fieldStrategy : BriefcaseFieldMatchStrategy.Create;
                                         }
 
                                         IList<BriefcaseTemplateInfo> bTemplates = request.MatchTemplates;
                                         foreach (BriefcaseTemplateInfo template in bTemplates)
                                         {
                                             BriefcaseFieldMatchStrategy templateStrategy = tables.QueryTemplateMatchStrategy(template.Name);
-                                            template.MatchStrategy = (template.MatchTemplate != null) ? templateStrategy : BriefcaseFieldMatchStrategy.NoMatchingRequired;
+                                            template.MatchStrategy = (template.MatchTemplate != null) ? templateStrategy : BriefcaseFieldMatchStrategy.Create;
                                         }
 
                                         request = importer.FinishedMatchingTemplates();

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Xml;
 using Obnevio.RepositoryAccess.Common;
-using Obnevio.RepositoryAccess.Common.ApiUtils;
-using Obnevio.RepositoryAccess.Common.IndexBuilders;
 using Obnevio.RepositoryAccess;
 
 namespace Obnevio.DocumentServices

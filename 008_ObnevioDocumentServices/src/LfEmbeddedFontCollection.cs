@@ -37,7 +37,7 @@ namespace Obnevio.DocumentServices
             if (ttcPath == null) throw new ArgumentNullException("ttcPath");
             // A missing collection file is silently ignored, unlike a null path.
             if (!File.Exists(ttcPath)) return;
-            string[] names = BaseFont.EnumerateTTCNames(ttcPath);
+            string[] names = BaseFont.EnumerateTtcNames(ttcPath);
             if(names != null) 
             {
                 for(int i = 0; i < names.Length; ++i) 
@@ -114,7 +114,7 @@ namespace Obnevio.DocumentServices
         {
             // Throws when no font could be added, for example when none of the default font files
             // exist.
-            if (fonts.Count == 0)
+            if (Fonts.Count == 0)
                 throw new InvalidOperationException("No font is defined.");
             char[] cc = text.ToCharArray();
             int len = cc.Length;
@@ -138,9 +138,9 @@ namespace Obnevio.DocumentServices
                 if (Utilities.IsSurrogatePair(cc, k)) 
                 {
                     int u = Utilities.ConvertToUtf32(cc, k);
-                    for (int f = 0, size = fonts.Count; f < size; ++f) 
+                    for (int f = 0, size = Fonts.Count; f < size; ++f) 
                     {
-                        iTextSharp.text.Font font = (iTextSharp.text.Font)fonts[f];
+                        iTextSharp.text.Font font = (iTextSharp.text.Font)Fonts[f];
                         if (font.BaseFont.CharExists(u)) 
                         {
                             if (specialFontIndex != f) 
@@ -149,7 +149,7 @@ namespace Obnevio.DocumentServices
                                 // each chunk holds text in a single font.
                                 if (tempBuffer.Length > 0 && specialFontIndex != -1) 
                                 {
-                                    Chunk specialChunk = new Chunk(tempBuffer.ToString(), (iTextSharp.text.Font)fonts[specialFontIndex]);
+                                    Chunk specialChunk = new Chunk(tempBuffer.ToString(), (iTextSharp.text.Font)Fonts[specialFontIndex]);
                                     result.Add(specialChunk);
                                     tempBuffer.Length = 0;
                                 }
@@ -164,16 +164,16 @@ namespace Obnevio.DocumentServices
                 else 
                 {
                     // Characters no font contains are dropped from the output.
-                    for (int f = 0; f < fonts.Count; ++f) 
+                    for (int f = 0; f < Fonts.Count; ++f) 
                     {
-                        iTextSharp.text.Font font =  (iTextSharp.text.Font) fonts[f];
+                        iTextSharp.text.Font font =  (iTextSharp.text.Font) Fonts[f];
                         if (font.BaseFont.CharExists(c)) 
                         {
                             if (specialFontIndex != f) 
                             {
                                 if (tempBuffer.Length > 0 && specialFontIndex != -1) 
                                 {
-                                    Chunk specialChunk = new Chunk(tempBuffer.ToString(), (iTextSharp.text.Font)fonts[specialFontIndex]);
+                                    Chunk specialChunk = new Chunk(tempBuffer.ToString(), (iTextSharp.text.Font)Fonts[specialFontIndex]);
                                     result.Add(specialChunk);
                                     tempBuffer.Length = 0;
                                 }
@@ -188,7 +188,7 @@ namespace Obnevio.DocumentServices
             if (tempBuffer.Length > 0) 
             {
                 // Text made only of line breaks falls back to the first font.
-                Chunk specialChunk = new Chunk(tempBuffer.ToString(), (iTextSharp.text.Font)fonts[specialFontIndex == -1 ? 0 : specialFontIndex]);
+                Chunk specialChunk = new Chunk(tempBuffer.ToString(), (iTextSharp.text.Font)Fonts[specialFontIndex == -1 ? 0 : specialFontIndex]);
                 result.Add(specialChunk);
             }
             return result;

@@ -471,13 +471,13 @@ namespace Obnevio.DocumentServices
                 // Rotations not listed here, including none, leave the angle at 0 (upright).
                 switch (page.ImageRotation)
                 {
-                    case Obnevio.RepositoryAccess.PageRotation.Rotate180:
+                    case Obnevio.RepositoryAccess.PageRotation.UpsideDown:
                         ocrAngle = 1;
                         break;
-                    case Obnevio.RepositoryAccess.PageRotation.Rotate90Left:
+                    case Obnevio.RepositoryAccess.PageRotation.Counterclockwise:
                         ocrAngle = 2;
                         break;
-                    case Obnevio.RepositoryAccess.PageRotation.Rotate90Right:
+                    case Obnevio.RepositoryAccess.PageRotation.Clockwise:
                         ocrAngle = 3;
                         break;
                 }

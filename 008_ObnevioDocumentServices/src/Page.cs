@@ -7,13 +7,6 @@ using System.Xml;
 
 namespace Obnevio.DocumentServices {
     /// <summary>
-    /// Called with the path of each temporary file that is created.
-    /// </summary>
-    internal delegate void TempFileCreated(string temppath);
-
-    internal delegate void WarningOccurs(XmlNode node, string message, Exception e);
-
-    /// <summary>
     /// One page image, together with the rotation, crop, annotation, redaction and watermark
     /// settings used when rendering it.
     /// </summary>

@@ -34,7 +34,7 @@ namespace Obnevio.DocumentServices
             this.includeRedactions = includeRedactions;
             // Only PDF/A-1a and PDF/A-1b count as archival output here; any other conformance
             // level takes the ordinary, non-PDF/A path in every writer below.
-            this.isPdfAConformant = pdfWriter.PDFXConformance == PdfWriter.PDFA1A || pdfWriter.PDFXConformance == PdfWriter.PDFA1B;
+            this.isPdfAConformant = pdfWriter.PdfxConformance == PdfWriter.PDFA1A || pdfWriter.PdfxConformance == PdfWriter.PDFA1B;
             this.Fonts = preferredFonts;
             // PDF/A requires every font to be embedded, so a font selector must exist before the
             // text-box and callout writers run. When the caller passes none, the default embedded
@@ -85,7 +85,7 @@ namespace Obnevio.DocumentServices
             // The attachment icon uses a fixed 24 by 30 box anchored at the annotation position.
             Rectangle pdfRect = coords.TransformToPdf(new LfRectangle(attachAnn.Position, new LfSize(24, 30)));
             PdfAnnotation ann = new PdfAnnotation(pdfWriter, pdfRect);
-            ann.Put(PdfName.SUBTYPE, PdfName.FILEATTACHMENT);
+            ann.Put(PdfName.Subtype, PdfName.Fileattachment);
 
             if (attachAnn.Creator != null)
                 ann.Put(PdfName.T, new PdfString(GetCreatorName(attachAnn.Creator, attachAnn.Session), "UnicodeBig"));
@@ -98,7 +98,7 @@ namespace Obnevio.DocumentServices
             {
                 this.Exporter.ExportAttachment(attachAnn, tmpPath);
                 fs = PdfFileSpecification.FileEmbedded(pdfWriter, tmpPath, attachAnn.FileName, null);
-                ann.Put(PdfName.FS, fs);
+                ann.Put(PdfName.Fs, fs);
                 ann.Put(PdfName.M, new PdfDate(attachAnn.LastModified));
                 ann.Put(LfAnnId, new PdfNumber(attachAnn.ItemId));
 
@@ -186,13 +186,13 @@ namespace Obnevio.DocumentServices
             // Print makes the stamp appear on paper. Locked stops viewers from moving or deleting
             // it.
             ann.Flags = PdfAnnotation.FLAGS_PRINT | PdfAnnotation.FLAGS_LOCKED;
-            ann.SetAppearance(PdfAnnotation.APPEARANCE_NORMAL, app);
+            ann.SetAppearance(PdfAnnotation.AppearanceNormal, app);
 
             if (bitmapAnn.Creator != null)
                 ann.Put(PdfName.T, new PdfString(GetCreatorName(bitmapAnn.Creator, bitmapAnn.Session), "UnicodeBig"));
             ann.Put(PdfName.M, new PdfDate(bitmapAnn.LastModified));
             ann.Put(LfAnnId, new PdfNumber(bitmapAnn.ItemId));
-            ann.Put(PdfName.ROTATE, new PdfNumber(rotation));
+            ann.Put(PdfName.Rotate, new PdfNumber(rotation));
             pdfWriter.AddAnnotation(ann);
         }
 
@@ -205,16 +205,16 @@ namespace Obnevio.DocumentServices
             Rectangle pdfRect = coords.TransformToPdf(calloutAnn.BoxCoordinates);
             PdfAnnotation ann = new PdfAnnotation(pdfWriter, pdfRect);
             ann.Flags = PdfAnnotation.FLAGS_PRINT;
-            ann.Put(PdfName.SUBTYPE, new PdfName("FreeText"));
+            ann.Put(PdfName.Subtype, new PdfName("FreeText"));
             ann.Put(new PdfName("IT"), new PdfName("FreeTextCallout"));
-            ann.Put(PdfName.BS, GetDashDictionary(calloutAnn.BorderStyle, calloutAnn.BorderThickness));
+            ann.Put(PdfName.Bs, GetDashDictionary(calloutAnn.BorderStyle, calloutAnn.BorderThickness));
             // RoundEnded and SquaredEnded borders become a cloudy border effect (/S /C). The
             // intensity is 0 for round and 1 for squared.
-            if (calloutAnn.BorderStyle == LineStyle.RoundEnded || calloutAnn.BorderStyle == LineStyle.SquaredEnded)
+            if (calloutAnn.BorderStyle == LineStyle.Cloud1 || calloutAnn.BorderStyle == LineStyle.Cloud2)
             {
                 PdfDictionary borderStyle = new PdfDictionary();
                 borderStyle.Put(PdfName.S, PdfName.C);
-                borderStyle.Put(PdfName.I, new PdfNumber(calloutAnn.BorderStyle == LineStyle.RoundEnded ? 0 : 1));
+                borderStyle.Put(PdfName.I, new PdfNumber(calloutAnn.BorderStyle == LineStyle.Cloud1 ? 0 : 1));
                 ann.Put(new PdfName("BE"), borderStyle);
             }
             PdfArray colorComponents = ColorToFloat(calloutAnn.BorderColor);
@@ -224,18 +224,18 @@ namespace Obnevio.DocumentServices
             {
                 BaseFont bf = GetBaseFont(calloutAnn.Text);
                 PdfContentByte cb = new PdfContentByte(pdfWriter);
-                cb.SetRGBColorFillF(calloutAnn.BorderColor.R / 255f, calloutAnn.BorderColor.G / 255f, calloutAnn.BorderColor.B / 255f);
+                cb.SetRgbColorFillF(calloutAnn.BorderColor.R / 255f, calloutAnn.BorderColor.G / 255f, calloutAnn.BorderColor.B / 255f);
                 cb.SetFontAndSize(bf, calloutAnn.TextSize);
                 cb.FormatText(calloutAnn.Text);
-                ann.Put(PdfName.DA, new PdfString(cb.ToString()));
+                ann.Put(PdfName.Da, new PdfString(cb.ToString()));
             }
             else
             {
                 // The invariant culture keeps the decimal separators as dots. A comma decimal
                 // would make the appearance string invalid PDF syntax.
-                ann.Put(PdfName.DA, new PdfString(string.Format(CultureInfo.InvariantCulture, "{0} {1} {2} rg /Helv {3} Tf",
+                ann.Put(PdfName.Da, new PdfString(string.Format(CultureInfo.InvariantCulture, "{0} {1} {2} rg /Helv {3} Tf",
                     colorComponents.ArrayList[0], colorComponents.ArrayList[1], colorComponents.ArrayList[2], calloutAnn.TextSize)));
-                ann.Put(PdfName.DS, new PdfString(string.Format(CultureInfo.InvariantCulture, "font:Helvetica sans-serif, {0}pt; text-align:left; color:#000000",
+                ann.Put(PdfName.Ds, new PdfString(string.Format(CultureInfo.InvariantCulture, "font:Helvetica sans-serif, {0}pt; text-align:left; color:#000000",
                     calloutAnn.TextSize)));
             }
             // The page angle is turned from counter-clockwise to clockwise. For example, a page
@@ -243,27 +243,27 @@ namespace Obnevio.DocumentServices
             int textRot = (360 - this.coords.GetRotationAngle()) % 360;
             switch (calloutAnn.Direction)
             {
-            case TextDirection.Normal:
+            case TextDirection.LeftToRight:
                 //                     text angle = (360 - ccw source to target angle) mod 360
                 //                                = (360 - ccw pg angle) mod 360
                 //                                = (360 - (360 - cw pg angle)) mod 360 
                 //                                = cw pg angle mod 360
                 break;
-            case TextDirection.Rotated90:
+            case TextDirection.TopToBottom:
                 //                     text angle = (360 - ccw source to target angle) mod 360
                 //                                = (360 - (ccw pg angle + 90)) mod 360
                 //                                = (360 - (360 - cw pg angle + 90)) mod 360 +
                 //                                = (cw pg angle + 90) mod 360 
                 textRot += 90;
                 break;
-            case TextDirection.Rotated180:
+            case TextDirection.RightToLeft:
                 //                     text angle = (360 - ccw source to target angle) mod 360
                 //                                = (360 - (ccw pg angle + 180)) mod 360
                 //                                = (360 - (360 - cw pg angle + 180)) mod 360 +
                 //                                = (cw pg angle + 180) mod 360                 
                 textRot += 180;
                 break;
-            case TextDirection.Rotated270:
+            case TextDirection.BottomToTop:
                 //                     text angle = (360 - ccw source to target angle) mod 360
                 //                                = (360 - (ccw pg angle + 270)) mod 360
                 //                                = (360 - (360 - cw pg angle + 270)) mod 360 +
@@ -271,8 +271,8 @@ namespace Obnevio.DocumentServices
                 textRot += 270;
                 break;
             }
-            ann.Put(PdfName.ROTATE, new PdfNumber(textRot));
-            ann.Put(PdfName.CONTENTS, new PdfString(calloutAnn.Text, PdfObject.TEXT_UNICODE));
+            ann.Put(PdfName.Rotate, new PdfNumber(textRot));
+            ann.Put(PdfName.Contents, new PdfString(calloutAnn.Text, PdfObject.TEXT_UNICODE));
             ann.Put(PdfName.C, ColorToFloat(calloutAnn.FillColor));
             ann.Put(PdfName.CA, new PdfNumber(GetOpacity(calloutAnn.Opacity)));
             ann.Put(new PdfName("LE"), GetLineEndingStyleName(calloutAnn.FocusStyle));
@@ -353,7 +353,7 @@ namespace Obnevio.DocumentServices
                 // as filled boxes at opacity 50, so the text underneath shows through.
                 if (isPdfAConformant)
                 {
-                    WriteMarkup(highlightAnn.ItemId, PdfAnnotation.MARKUP_HIGHLIGHT, highlightAnn.Color, creator, highlightAnn.Comment, highlightAnn.LastModified, highlightAnn.ImageRectangles, coords, pdfWriter, TextDirection.Normal);
+                    WriteMarkup(highlightAnn.ItemId, PdfAnnotation.MARKUP_HIGHLIGHT, highlightAnn.Color, creator, highlightAnn.Comment, highlightAnn.LastModified, highlightAnn.ImageRectangles, coords, pdfWriter, TextDirection.LeftToRight);
                 }
                 else
                 {
@@ -401,12 +401,12 @@ namespace Obnevio.DocumentServices
             ann.Put(PdfName.C, ColorToFloat(lineAnn.Color));
             ann.Put(new PdfName("IC"), ColorToFloat(lineAnn.EndColor));
             ann.Put(PdfName.CA, new PdfNumber(GetOpacity(lineAnn.Opacity)));
-            ann.Put(PdfName.BS, GetDashDictionary(lineAnn.Style, lineAnn.Thickness));
-            if (lineAnn.Style == LineStyle.RoundEnded || lineAnn.Style == LineStyle.SquaredEnded)
+            ann.Put(PdfName.Bs, GetDashDictionary(lineAnn.Style, lineAnn.Thickness));
+            if (lineAnn.Style == LineStyle.Cloud1 || lineAnn.Style == LineStyle.Cloud2)
             {
                 PdfDictionary borderStyle = new PdfDictionary();
                 borderStyle.Put(PdfName.S, PdfName.C);
-                borderStyle.Put(PdfName.I, new PdfNumber(lineAnn.Style == LineStyle.RoundEnded ? 0 : 1));
+                borderStyle.Put(PdfName.I, new PdfNumber(lineAnn.Style == LineStyle.Cloud1 ? 0 : 1));
                 ann.Put(new PdfName("BE"), borderStyle);
             }
             PdfArray endArr = new PdfArray();
@@ -497,12 +497,12 @@ namespace Obnevio.DocumentServices
             Rectangle pdfRect = this.coords.TransformToPdf(rectAnn.Coordinates);
             PdfAnnotation annot = PdfAnnotation.CreateSquareCircle(pdfWriter, pdfRect, rectAnn.Comment, rectAnn.Style != BoxStyle.Rectangle);
             annot.Flags = PdfAnnotation.FLAGS_PRINT;
-            annot.Put(PdfName.BS, GetDashDictionary(rectAnn.BorderStyle, rectAnn.BorderThickness));
-            if (rectAnn.BorderStyle == LineStyle.RoundEnded || rectAnn.BorderStyle == LineStyle.SquaredEnded)
+            annot.Put(PdfName.Bs, GetDashDictionary(rectAnn.BorderStyle, rectAnn.BorderThickness));
+            if (rectAnn.BorderStyle == LineStyle.Cloud1 || rectAnn.BorderStyle == LineStyle.Cloud2)
             {
                 PdfDictionary borderStyle = new PdfDictionary();
                 borderStyle.Put(PdfName.S, PdfName.C);
-                borderStyle.Put(PdfName.I, new PdfNumber(rectAnn.BorderStyle == LineStyle.RoundEnded ? 0 : 1));
+                borderStyle.Put(PdfName.I, new PdfNumber(rectAnn.BorderStyle == LineStyle.Cloud1 ? 0 : 1));
                 annot.Put(new PdfName("BE"), borderStyle);
             }
             annot.Put(PdfName.C, ColorToFloat(rectAnn.BorderColor));
@@ -597,13 +597,13 @@ namespace Obnevio.DocumentServices
             Rectangle pdfRect = coords.TransformToPdf(stampAnn.Coordinates);
             PdfAnnotation ann = PdfAnnotation.CreateStamp(pdfWriter, pdfRect, stampAnn.Comment, Guid.NewGuid().ToString());
             ann.Flags = PdfAnnotation.FLAGS_PRINT | PdfAnnotation.FLAGS_LOCKED;
-            ann.SetAppearance(PdfAnnotation.APPEARANCE_NORMAL, app);
+            ann.SetAppearance(PdfAnnotation.AppearanceNormal, app);
 
             if (stampAnn.Creator != null)
                 ann.Put(PdfName.T, new PdfString(GetCreatorName(stampAnn.Creator, stampAnn.Session), "UnicodeBig"));
             ann.Put(PdfName.M, new PdfDate(stampAnn.LastModified));
             ann.Put(LfAnnId, new PdfNumber(stampAnn.ItemId));
-            ann.Put(PdfName.ROTATE, new PdfNumber(rotation));
+            ann.Put(PdfName.Rotate, new PdfNumber(rotation));
             pdfWriter.AddAnnotation(ann);
         }
 
@@ -692,49 +692,49 @@ namespace Obnevio.DocumentServices
         {
             Rectangle pdfRect = this.coords.TransformToPdf(textboxAnn.Coordinates);
             PdfAnnotation ann = new PdfAnnotation(pdfWriter, pdfRect);
-            ann.Put(PdfName.SUBTYPE, PdfName.FREETEXT);
+            ann.Put(PdfName.Subtype, PdfName.Freetext);
             ann.Flags = PdfAnnotation.FLAGS_PRINT;
             PdfArray borderColor = ColorToFloat(textboxAnn.BorderColor);
             if (PdfAConformance)
             {
                 BaseFont bf = GetBaseFont(textboxAnn.Text);
                 PdfContentByte cb = new PdfContentByte(pdfWriter);
-                cb.SetRGBColorFillF(textboxAnn.BorderColor.R / 255f, textboxAnn.BorderColor.G / 255f, textboxAnn.BorderColor.B / 255f);
+                cb.SetRgbColorFillF(textboxAnn.BorderColor.R / 255f, textboxAnn.BorderColor.G / 255f, textboxAnn.BorderColor.B / 255f);
                 cb.SetFontAndSize(bf, textboxAnn.TextSize);
                 cb.FormatText(textboxAnn.Text);
-                ann.Put(PdfName.DA, new PdfString(cb.ToString()));
+                ann.Put(PdfName.Da, new PdfString(cb.ToString()));
             }
             else
             {
-                ann.Put(PdfName.DA, new PdfString(string.Format(CultureInfo.InvariantCulture, "{0} {1} {2} rg /Helv {3} Tf",
+                ann.Put(PdfName.Da, new PdfString(string.Format(CultureInfo.InvariantCulture, "{0} {1} {2} rg /Helv {3} Tf",
                     borderColor.ArrayList[0], borderColor.ArrayList[1], borderColor.ArrayList[2], textboxAnn.TextSize)));
-                ann.Put(PdfName.DS, new PdfString(string.Format(CultureInfo.InvariantCulture, "font: Helvetica, sans-serif {0}pt; text-align:left; color:#000000",
+                ann.Put(PdfName.Ds, new PdfString(string.Format(CultureInfo.InvariantCulture, "font: Helvetica, sans-serif {0}pt; text-align:left; color:#000000",
                     textboxAnn.TextSize)));
             }
             int textRot = (360 - this.coords.GetRotationAngle()) % 360;
             switch (textboxAnn.Direction)
             {
-            case TextDirection.Normal:
+            case TextDirection.LeftToRight:
                 //                     text angle = (360 - ccw source to target angle) mod 360
                 //                                = (360 - ccw pg angle) mod 360
                 //                                = (360 - (360 - cw pg angle)) mod 360 
                 //                                = cw pg angle mod 360
                 break;
-            case TextDirection.Rotated90:
+            case TextDirection.TopToBottom:
                 //                     text angle = (360 - ccw source to target angle) mod 360
                 //                                = (360 - (ccw pg angle + 90)) mod 360
                 //                                = (360 - (360 - cw pg angle + 90)) mod 360 +
                 //                                = (cw pg angle + 90) mod 360 
                 textRot += 90;
                 break;
-            case TextDirection.Rotated180:
+            case TextDirection.RightToLeft:
                 //                     text angle = (360 - ccw source to target angle) mod 360
                 //                                = (360 - (ccw pg angle + 180)) mod 360
                 //                                = (360 - (360 - cw pg angle + 180)) mod 360 +
                 //                                = (cw pg angle + 180) mod 360                 
                 textRot += 180;
                 break;
-            case TextDirection.Rotated270:
+            case TextDirection.BottomToTop:
                 //                     text angle = (360 - ccw source to target angle) mod 360
                 //                                = (360 - (ccw pg angle + 270)) mod 360
                 //                                = (360 - (360 - cw pg angle + 270)) mod 360 +
@@ -742,14 +742,14 @@ namespace Obnevio.DocumentServices
                 textRot += 270;
                 break;
             }
-            ann.Put(PdfName.ROTATE, new PdfNumber(textRot));
-            ann.Put(PdfName.CONTENTS, new PdfString(textboxAnn.Text, PdfObject.TEXT_UNICODE));
-            ann.Put(PdfName.BS, GetDashDictionary(textboxAnn.BorderStyle, textboxAnn.BorderThickness));
-            if (textboxAnn.BorderStyle == LineStyle.RoundEnded || textboxAnn.BorderStyle == LineStyle.SquaredEnded)
+            ann.Put(PdfName.Rotate, new PdfNumber(textRot));
+            ann.Put(PdfName.Contents, new PdfString(textboxAnn.Text, PdfObject.TEXT_UNICODE));
+            ann.Put(PdfName.Bs, GetDashDictionary(textboxAnn.BorderStyle, textboxAnn.BorderThickness));
+            if (textboxAnn.BorderStyle == LineStyle.Cloud1 || textboxAnn.BorderStyle == LineStyle.Cloud2)
             {
                 PdfDictionary borderStyle = new PdfDictionary();
                 borderStyle.Put(PdfName.S, PdfName.C);
-                borderStyle.Put(PdfName.I, new PdfNumber(textboxAnn.BorderStyle == LineStyle.RoundEnded ? 0 : 1));
+                borderStyle.Put(PdfName.I, new PdfNumber(textboxAnn.BorderStyle == LineStyle.Cloud1 ? 0 : 1));
                 ann.Put(new PdfName("BE"), borderStyle);
             }
             ann.Put(PdfName.C, ColorToFloat(textboxAnn.FillColor));
@@ -833,25 +833,25 @@ namespace Obnevio.DocumentServices
             polyFile.Flags = PdfAnnotation.FLAGS_PRINT;
             // Any fill style other than Empty makes the shape a closed Polygon with an interior
             // colour. Otherwise it becomes an open PolyLine.
-            if (polyAnn.FillStyle != FillStyle.Empty)
+            if (polyAnn.FillStyle != FillStyle.None)
             {
-                polyFile.Put(PdfName.SUBTYPE, Polygon);
+                polyFile.Put(PdfName.Subtype, Polygon);
                 polyFile.Put(new PdfName("IC"), ColorToFloat(polyAnn.FillColor));
             }
             else
             {
-                polyFile.Put(PdfName.SUBTYPE, PolyLine);
+                polyFile.Put(PdfName.Subtype, PolyLine);
             }
             polyFile.Put(Vertices, allPoints);
             PdfArray colorArr = ColorToFloat(polyAnn.Color);
             polyFile.Put(PdfName.C, colorArr);
             polyFile.Put(PdfName.CA, new PdfNumber(GetOpacity(polyAnn.Opacity)));
-            polyFile.Put(PdfName.BS, GetDashDictionary(polyAnn.Style, polyAnn.Thickness));
-            if (polyAnn.Style == LineStyle.RoundEnded || polyAnn.Style == LineStyle.SquaredEnded)
+            polyFile.Put(PdfName.Bs, GetDashDictionary(polyAnn.Style, polyAnn.Thickness));
+            if (polyAnn.Style == LineStyle.Cloud1 || polyAnn.Style == LineStyle.Cloud2)
             {
                 PdfDictionary borderStyle = new PdfDictionary();
                 borderStyle.Put(PdfName.S, PdfName.C);
-                borderStyle.Put(PdfName.I, new PdfNumber(polyAnn.Style == LineStyle.RoundEnded ? 0 : 1));
+                borderStyle.Put(PdfName.I, new PdfNumber(polyAnn.Style == LineStyle.Cloud1 ? 0 : 1));
                 polyFile.Put(new PdfName("BE"), borderStyle);
             }
             if (polyAnn.Creator != null)
@@ -906,8 +906,8 @@ namespace Obnevio.DocumentServices
             PdfAnnotation freehandFile = new PdfAnnotation(pdfWriter, new Rectangle(minX, minY, maxX, maxY));
 
             freehandFile.Flags = PdfAnnotation.FLAGS_PRINT;
-            freehandFile.Put(PdfName.SUBTYPE, PdfName.INK);
-            freehandFile.Put(PdfName.INKLIST, arrOfArrOfPts);
+            freehandFile.Put(PdfName.Subtype, PdfName.Ink);
+            freehandFile.Put(PdfName.Inklist, arrOfArrOfPts);
             PdfArray colorArr = ColorToFloat(freehandAnn.Color);
             freehandFile.Put(PdfName.C, colorArr);
             freehandFile.Put(new PdfName("IC"), colorArr);
@@ -918,7 +918,7 @@ namespace Obnevio.DocumentServices
             // This uses the same quarter scaling of thickness as GetDashDictionary. For example,
             // thickness 8 gives a border width of 2.
             borderStyle.Add(new PdfNumber(freehandAnn.Thickness * 0.25f));
-            freehandFile.Put(PdfName.BORDER, borderStyle);
+            freehandFile.Put(PdfName.Border, borderStyle);
             if (freehandAnn.Creator != null)
                 freehandFile.Put(PdfName.T, new PdfString(GetCreatorName(freehandAnn.Creator, freehandAnn.Session), "UnicodeBig"));
             freehandFile.Put(PdfName.M, new PdfDate(freehandAnn.LastModified));
@@ -1055,27 +1055,27 @@ namespace Obnevio.DocumentServices
             // Normal is a solid line, so no /S or /D entries are written. Styles without a dash
             // case, such as the rounded and squared ones, still get /S /D with an empty dash
             // array.
-            if (style != LineStyle.Normal)
+            if (style != LineStyle.Solid)
             {
                 borderStyle.Put(PdfName.S, PdfName.D);
                 PdfArray dashArr = new PdfArray();
                 switch (style)
                 {
-                case LineStyle.Dashed:
+                case LineStyle.Dashes:
                     dashArr.Add(new PdfNumber(3f * calcThickness));
                     dashArr.Add(new PdfNumber(1f * calcThickness));
                     break;
-                case LineStyle.Dotted:
+                case LineStyle.Dots:
                     dashArr.Add(new PdfNumber(1f * calcThickness));
                     dashArr.Add(new PdfNumber(1f * calcThickness));
                     break;
-                case LineStyle.DotDashed:
+                case LineStyle.DashDot:
                     dashArr.Add(new PdfNumber(3f * calcThickness));
                     dashArr.Add(new PdfNumber(1f * calcThickness));
                     dashArr.Add(new PdfNumber(1f * calcThickness));
                     dashArr.Add(new PdfNumber(1f * calcThickness));
                     break;
-                case LineStyle.DotDotDashed:
+                case LineStyle.DashDotDot:
                     dashArr.Add(new PdfNumber(3f * calcThickness));
                     dashArr.Add(new PdfNumber(1f * calcThickness));
                     dashArr.Add(new PdfNumber(1f * calcThickness));
@@ -1096,24 +1096,24 @@ namespace Obnevio.DocumentServices
             // Unknown values fall back to no line ending rather than failing.
             default:
             case LineEndingStyle.None:
-                return PdfName.NONE;
+                return PdfName.None;
             case LineEndingStyle.Diamond:
                 return DiamondStyle;
-            case LineEndingStyle.ClosedArrow:
+            case LineEndingStyle.Closed:
                 return ClosedArrowStyle;
-            case LineEndingStyle.OpenArrow:
+            case LineEndingStyle.Open:
                 return OpenArrowStyle;
-            case LineEndingStyle.OpenReversedArrow:
+            case LineEndingStyle.OpenReversed:
                 return OpenReversedStyle;
-            case LineEndingStyle.RoundEnded:
-                return PdfName.CIRCLE;
-            case LineEndingStyle.SquaredEnded:
-                return PdfName.SQUARE;
-            case LineEndingStyle.SlashEnded:
+            case LineEndingStyle.Round:
+                return PdfName.Circle;
+            case LineEndingStyle.Square:
+                return PdfName.Square;
+            case LineEndingStyle.Slash:
                 return SlashStyle;
-            case LineEndingStyle.ClosedReversedArrow:
+            case LineEndingStyle.ClosedReversed:
                 return CloseReversedStyle;
-            case LineEndingStyle.Normal:
+            case LineEndingStyle.Butt:
                 return ButtStyle;
             }
         }
@@ -1138,27 +1138,27 @@ namespace Obnevio.DocumentServices
             int textRot = (360 - coords.GetRotationAngle());
             switch (direct)
             {
-            case TextDirection.Normal:
+            case TextDirection.LeftToRight:
                 //                     text angle = (360 - ccw source to target angle) mod 360
                 //                                = (360 - ccw pg angle) mod 360
                 //                                = (360 - (360 - cw pg angle)) mod 360 
                 //                                = cw pg angle mod 360
                 break;
-            case TextDirection.Rotated90:
+            case TextDirection.TopToBottom:
                 //                     text angle = (360 - ccw source to target angle) mod 360
                 //                                = (360 - (ccw pg angle + 90)) mod 360
                 //                                = (360 - (360 - cw pg angle + 90)) mod 360 +
                 //                                = (cw pg angle + 90) mod 360 
                 textRot += 90;
                 break;
-            case TextDirection.Rotated180:
+            case TextDirection.RightToLeft:
                 //                     text angle = (360 - ccw source to target angle) mod 360
                 //                                = (360 - (ccw pg angle + 180)) mod 360
                 //                                = (360 - (360 - cw pg angle + 180)) mod 360 +
                 //                                = (cw pg angle + 180) mod 360                 
                 textRot += 180;
                 break;
-            case TextDirection.Rotated270:
+            case TextDirection.BottomToTop:
                 //                     text angle = (360 - ccw source to target angle) mod 360
                 //                                = (360 - (ccw pg angle + 270)) mod 360
                 //                                = (360 - (360 - cw pg angle + 270)) mod 360 +

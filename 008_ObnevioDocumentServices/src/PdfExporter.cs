@@ -15,6 +15,7 @@ using iTextSharp.text.pdf.codec;
 
 using Obnevio.RepositoryAccess;
 using Obnevio.RepositoryAccess.Common;
+using Document = iTextSharp.text.Document;
 
 namespace Obnevio.DocumentServices
 {
@@ -91,7 +92,7 @@ namespace Obnevio.DocumentServices
 
             if (isPdfAConformant)
             {
-                pdfWriter.PDFXConformance = PdfWriter.PDFA1B;
+                pdfWriter.PdfxConformance = PdfWriter.PDFA1B;
             }
             else
             {
@@ -100,7 +101,7 @@ namespace Obnevio.DocumentServices
 
             if (IsEncrypted)
             {
-                pdfWriter.SetEncryption(EncryptionAlgorithm == PdfEncryption.RC4_128Bit ? PdfWriter.ENCRYPTION_RC4_128 : PdfWriter.ENCRYPTION_RC4_40, UserPassword, OwnerPassword, GetPermission(Options));
+                pdfWriter.SetEncryption(EncryptionAlgorithm == PdfEncryption.RC4_128Bit ? PdfWriter.STANDARD_ENCRYPTION_128 : PdfWriter.STANDARD_ENCRYPTION_40, UserPassword, OwnerPassword, GetPermission(Options));
             }
 
             pdfDocument.Open();
@@ -109,19 +110,19 @@ namespace Obnevio.DocumentServices
             // Add /OutputIntent to the catalog
             if (isPdfAConformant)
             {
-                PdfDictionary outputIntetion = new PdfDictionary(PdfName.OUTPUTINTENT);
+                PdfDictionary outputIntetion = new PdfDictionary(PdfName.Outputintent);
                 PdfString sRGB = new PdfString("sRGB IEC61966-2.1");
-                outputIntetion.Put(PdfName.OUTPUTCONDITIONIDENTIFIER, sRGB);
-                outputIntetion.Put(PdfName.INFO, sRGB);
-                outputIntetion.Put(PdfName.S, PdfName.GTS_PDFA1);
+                outputIntetion.Put(PdfName.Outputconditionidentifier, sRGB);
+                outputIntetion.Put(PdfName.Info, sRGB);
+                outputIntetion.Put(PdfName.S, PdfName.GtsPdfa1);
 
-                var icc = ICC_Profile.GetInstance(Obnevio.DocumentServices.Properties.Resources.srgb);
-                var pdfIcc = new PdfICCBased(icc);
-                pdfIcc.Remove(PdfName.ALTERNATE);
+                var icc = IccProfile.GetInstance(Obnevio.DocumentServices.Properties.Resources.srgb);
+                var pdfIcc = new PdfIccBased(icc);
+                pdfIcc.Remove(PdfName.Alternate);
 
-                outputIntetion.Put(PdfName.DESTOUTPUTPROFILE, pdfWriter.AddToBody(pdfIcc).IndirectReference);
+                outputIntetion.Put(PdfName.Destoutputprofile, pdfWriter.AddToBody(pdfIcc).IndirectReference);
 
-                pdfWriter.ExtraCatalog.Put(PdfName.OUTPUTINTENTS, new PdfArray(outputIntetion));
+                pdfWriter.ExtraCatalog.Put(PdfName.Outputintents, new PdfArray(outputIntetion));
             }
 
             bool includeText = !(((Options & PdfExportOptions.IncludeText) == 0) ? false : true);
@@ -345,19 +346,19 @@ namespace Obnevio.DocumentServices
             switch (pageSize)
             {
                 case PdfPageSize.Letter:
-                    return PageSize.LETTER;
+                    return PageSize.Letter;
                 case PdfPageSize.Legal:
-                    return PageSize.LEGAL;
+                    return PageSize.Legal;
                 case PdfPageSize.Ledger:
-                    return PageSize.LEDGER;
+                    return PageSize.Ledger;
                 case PdfPageSize.Tabloid:
-                    return PageSize.TABLOID;
+                    return PageSize.Tabloid;
                 case PdfPageSize.Halfletter:
-                    return PageSize.HALFLETTER;
+                    return PageSize.Halfletter;
                 case PdfPageSize.Folio:
-                    return PageSize.FLSA;
+                    return PageSize.Flsa;
                 case PdfPageSize.Executive:
-                    return PageSize.EXECUTIVE;
+                    return PageSize.Executive;
                 case PdfPageSize.Quarto:
                     return new iTextSharp.text.Rectangle(648.0F, 792.0F);
                 case PdfPageSize.USStdFanfold:
@@ -414,15 +415,15 @@ namespace Obnevio.DocumentServices
                     return PageSize.B10;
 
                 case PdfPageSize.ArchA:
-                    return PageSize.ARCH_A;
+                    return PageSize.ArchA;
                 case PdfPageSize.ArchB:
-                    return PageSize.ARCH_B;
+                    return PageSize.ArchB;
                 case PdfPageSize.ArchC:
-                    return PageSize.ARCH_C;
+                    return PageSize.ArchC;
                 case PdfPageSize.ArchD:
-                    return PageSize.ARCH_D;
+                    return PageSize.ArchD;
                 case PdfPageSize.ArchE:
-                    return PageSize.ARCH_E;
+                    return PageSize.ArchE;
                 case PdfPageSize.ArchE1:
                     return new iTextSharp.text.Rectangle(2160.0F, 3024.0F);
                 case PdfPageSize.JisB4:
@@ -437,7 +438,7 @@ namespace Obnevio.DocumentServices
                     return new iTextSharp.text.Rectangle(396.0F, 612.0F);
 
                 default:
-                    return PageSize.LETTER;
+                    return PageSize.Letter;
             }
 
         }
@@ -554,13 +555,13 @@ namespace Obnevio.DocumentServices
             {
                 switch (annotation.AnnotationType)
                 {
-                    case AnnotationType.FileAttachment:
+                    case AnnotationType.Attachment:
                         annotater.WriteAnnotation((AttachmentAnnotation)annotation);
                         break;
-                    case AnnotationType.Image:
+                    case AnnotationType.Bitmap:
                         annotater.WriteAnnotation((BitmapAnnotation)annotation, pageInfo.ImageRotationAngle);
                         break;
-                    case AnnotationType.CalloutAnnotation:
+                    case AnnotationType.Callout:
                         annotater.WriteAnnotation((CalloutAnnotation)annotation);
                         break;
                     case AnnotationType.Highlight:
@@ -596,7 +597,7 @@ namespace Obnevio.DocumentServices
                     case AnnotationType.Underline:
                         annotater.WriteAnnotation((UnderlineAnnotation)annotation);
                         break;
-                    case AnnotationType.Freehand:
+                    case AnnotationType.FreeHand:
                         annotater.WriteAnnotation((FreeHandAnnotation)annotation);
                         break;
                 }
@@ -634,7 +635,7 @@ namespace Obnevio.DocumentServices
 
             LfRectangle[] locations;
 
-            using (var pageLocations = pageInfo.ReadPagePart(PagePart.PageWordLocations))
+            using (var pageLocations = pageInfo.ReadPagePart(PagePart.Locations))
             using (WordLocationsReader reader = new WordLocationsReader(pageLocations))
             {
                 if (pageLocations.Length < 8)
@@ -666,7 +667,7 @@ namespace Obnevio.DocumentServices
                     PageTextWord pageWord = default(PageTextWord);
                     for (locationsCount = 0; (!wordsReader.EndOfStream) && (locationsCount < locations.Length); ++locationsCount)
                     {
-                        if (!wordsReader.Read(ref pageWord))
+                        if (!wordsReader.Read(out pageWord))
                         {
                             break;
                         }
@@ -684,7 +685,7 @@ namespace Obnevio.DocumentServices
                             {
                                 providedFont = ((Chunk)lfPhrase.Chunks[0]).Font;
                             }
-                            Debug.Assert(providedFont.BaseFont != null || providedFont.CalculatedBaseFont != null);
+                            Debug.Assert(providedFont.BaseFont != null || providedFont.GetCalculatedBaseFont(true) != null);
                             BaseFont baseFont = providedFont.BaseFont ?? providedFont.GetCalculatedBaseFont(true);
 
                             var wordRect = new iTextSharp.text.Rectangle(locations[locationsCount].Left * scaleX, locations[locationsCount].Top * scaleY, locations[locationsCount].Right * scaleX, locations[locationsCount].Bottom * scaleY);
@@ -803,13 +804,13 @@ namespace Obnevio.DocumentServices
                             locations[i].Height = temp;
                         }
                         break;
-                    case PageRotation.Flip:
+                    case PageRotation.UpsideDown:
                         {
                             locations[i].X = imageSize.Width - locations[i].Right;
                             locations[i].Y = imageSize.Height - locations[i].Bottom;
                         }
                         break;
-                    case PageRotation.CounterClockwise:
+                    case PageRotation.Counterclockwise:
                         {
                             int temp = locations[i].Right;
                             locations[i].X = locations[i].Y;

@@ -2,16 +2,9 @@ using Obnevio.RepositoryAccess;
 using Obnevio.DocumentServices.ZipLib;
 using Obnevio.DocumentServices.ZipLib.Tar;
 
-using TarBuffer = Obnevio.DocumentServices.ZipLib.Tar.TarBuffer;
-using TarArchive = Obnevio.DocumentServices.ZipLib.Tar.TarArchive;
 using Obnevio.RepositoryAccess.Common;
-using Obnevio.Api;
-using Obnevio.DocumentServices.Redaction;
-using Obnevio.DocumentServices.PostScript;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
-using Obnevio.DocumentServices.OCRForPDF;
-using Obnevio.DocumentServices.Conversion;
 using System.Resources;
 
 namespace Obnevio.DocumentServices

@@ -63,6 +63,11 @@ namespace Obnevio.DocumentServices
             tableManager.IssueWarning(node, message, e);
         }
 
+        protected void IssueWarning(XmlNode node, string message)
+        {
+            IssueWarning(node, message, null);
+        }
+
         protected string GetTempFile()
         {
             return GetTempFile(null);
@@ -110,6 +115,11 @@ namespace Obnevio.DocumentServices
             }
 
             root.Attributes.Append(attr);
+        }
+
+        protected string ConvertRefFiles(XmlNode node)
+        {
+            return ConvertRefFiles(node, null);
         }
 
         protected string ConvertRefFiles(XmlNode node, string basePath)

@@ -47,7 +47,7 @@ namespace Obnevio.DocumentServices
         { EntryTable entryTable = (EntryTable)tables[5];
           return entryTable.FolderConflictAction;
         }
-        return FolderConflictStrategy.Reject;
+        return FolderConflictStrategy.Fail;
       }
     }
 
@@ -58,7 +58,7 @@ namespace Obnevio.DocumentServices
         { EntryTable entryTable = (EntryTable)tables[5];
           return entryTable.DocumentConflictAction;
         }
-        return DocumentConflictStrategy.CheckOutOldVersion;
+        return DocumentConflictStrategy.Fail;
       }
     }
 
@@ -67,7 +67,7 @@ namespace Obnevio.DocumentServices
       this.importXml = xmlDoc;
       this.session = session;
       this.manager = new XmlNamespaceManager(xmlDoc.NameTable);
-      this.manager.AddNamespace("LF", DSConst.XmlNamespaceIE);
+      this.manager.AddNamespace("LF", DSUtil.LFImportNamespace);
     }
 
     /// <summary>
@@ -193,7 +193,7 @@ namespace Obnevio.DocumentServices
             return ConflictActionFromString(conflictAttr.Value);
         }
       }
-      return BriefcaseFieldMatchStrategy.Rename;
+      return BriefcaseFieldMatchStrategy.Create;
     }
 
     public BriefcaseFieldMatchStrategy QueryTemplateMatchStrategy(string psetName)
@@ -207,7 +207,7 @@ namespace Obnevio.DocumentServices
             return ConflictActionFromString(conflictAttr.Value);
         }
       }
-      return BriefcaseFieldMatchStrategy.Rename;
+      return BriefcaseFieldMatchStrategy.Create;
     }
 
     /// <summary>
@@ -218,13 +218,13 @@ namespace Obnevio.DocumentServices
     { switch (str)
       {
       case "rename":
-        return BriefcaseFieldMatchStrategy.Rename;
+        return BriefcaseFieldMatchStrategy.Create;
       case "merge":
-        return BriefcaseFieldMatchStrategy.Merge;
+        return BriefcaseFieldMatchStrategy.Match;
       case "ignore":
-        return BriefcaseFieldMatchStrategy.Ignore;
+        return BriefcaseFieldMatchStrategy.IgnoreField;
       default:
-        return BriefcaseFieldMatchStrategy.Merge;
+        return BriefcaseFieldMatchStrategy.Match;
       }
     }
 

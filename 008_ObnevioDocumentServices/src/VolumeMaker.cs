@@ -223,7 +223,7 @@ namespace Obnevio.DocumentServices
 
             // Only item-list fields get a nested list element. It is written even when the list is
             // empty, leaving an empty list element.
-            if (field.FieldType == FieldType.ItemList)
+            if (field.FieldType == FieldType.List)
             {
                 writer.WriteStartElement("list", "http://obnevio.com/namespaces/cr/");
 
@@ -952,13 +952,14 @@ namespace Obnevio.DocumentServices
 
             // Creates the store subdirectory for this ID, so the caller can write straight to the
             // returned path.
-            string edocDir = Path.Combine(RootDirectoryPath, DSUtil.GetEdocStoreDirectory(writer.Index2));
+            // Store paths use '\\'; on disk it becomes the platform's directory separator.
+            string edocDir = Path.Combine(RootDirectoryPath, DSUtil.GetEdocStoreDirectory(writer.Index2).Replace('\\', Path.DirectorySeparatorChar));
             if (!Directory.Exists(edocDir))
                 Directory.CreateDirectory(edocDir);
 
             // Post-increment: the path uses the current store ID, and the next call gets the next
             // one.
-            return Path.Combine(RootDirectoryPath, DSUtil.GetEdocStorePath(writer.Index2++));
+            return Path.Combine(RootDirectoryPath, DSUtil.GetEdocStorePath(writer.Index2++).Replace('\\', Path.DirectorySeparatorChar));
         }
         /// <summary>
         /// Add a new electronic document store node for the current document, and copies the specified file into Edoc Store.
@@ -1005,7 +1006,7 @@ namespace Obnevio.DocumentServices
 
             // Creates the page store directory now, so every later AddPagePart path for this page
             // points into an existing directory.
-            string pageDir = Path.Combine(RootDirectoryPath, DSUtil.GetPageStoreDirectory(writer.Index1));
+            string pageDir = Path.Combine(RootDirectoryPath, DSUtil.GetPageStoreDirectory(writer.Index1).Replace('\\', Path.DirectorySeparatorChar));
             if (!Directory.Exists(pageDir))
                 Directory.CreateDirectory(pageDir);
         }
@@ -1036,7 +1037,7 @@ namespace Obnevio.DocumentServices
                 throw new InvalidOperationException("VolumeMaker is not in a valid state for the requested operation.");
             }
 
-            return Path.Combine(RootDirectoryPath, DSUtil.GetPagePartStorePath(writer.Index1, pagePart));
+            return Path.Combine(RootDirectoryPath, DSUtil.GetPagePartStorePath(writer.Index1, pagePart).Replace('\\', Path.DirectorySeparatorChar));
         }
         /// <summary>
         /// Add the image, annotations, OCR, or thumbnail into the current page.
@@ -1044,7 +1045,7 @@ namespace Obnevio.DocumentServices
         /// <param name="pagePart">The page part to be added to the page.</param>
         /// <param name="externalResource">The page part file path.</param>
         /// <remarks>
-        /// If <paramref name="pagePart"/> is <see cref="Obnevio.RepositoryAccess.PagePart.WordLocations"/>, the specified file will
+        /// If <paramref name="pagePart"/> is <see cref="Obnevio.RepositoryAccess.PagePart.Locations"/>, the specified file will
         /// be converted from the UTF-16 format provided by <see cref="DSWordLocationQueue"/> to the server-compatible format if it
         /// is in that format. If the format is unsupported (or the file name extension is .lft and the data isn't), then the volume
         /// will not be valid in server-compatible format. If <paramref name="pagePart"/> is
@@ -1065,7 +1066,7 @@ namespace Obnevio.DocumentServices
             {
                 // Word locations and text are converted on the way into the store; every other
                 // part is copied byte for byte, overwriting any existing file.
-                case PagePart.WordLocations:
+                case PagePart.Locations:
                     DSUtil.ConvertToServerCompatible(externalResource, AddPagePart(pagePart));
                     break;
                 case PagePart.Text:
@@ -1151,10 +1152,10 @@ namespace Obnevio.DocumentServices
 
                     // Post-increment reserves this store ID, so the next edoc or attachment gets a
                     // new one.
-                    attachPath = Path.Combine(RootDirectoryPath, DSUtil.GetEdocStorePath(writer.Index2++));
+                    attachPath = Path.Combine(RootDirectoryPath, DSUtil.GetEdocStorePath(writer.Index2++).Replace('\\', Path.DirectorySeparatorChar));
                     break;
 
-                case AnnotationType.ImageBitmap:
+                case AnnotationType.Bitmap:
                     BitmapAnnotation bitmapbuf = (BitmapAnnotation)annotation;
                     // The bitmap's position and size are turned into a rectangle, so it is written
                     // as pos1..pos4 like the other box annotations.
@@ -1256,7 +1257,7 @@ namespace Obnevio.DocumentServices
                     writer.WriteAttributeString("stampid", XmlConvert.ToString(stampbuf.StampId));
                     break;
 
-                case AnnotationType.StrikeOut:
+                case AnnotationType.Strikeout:
                     StrikeoutAnnotation soutbuf = (StrikeoutAnnotation)annotation;
                     writer.WriteAttributeString("color1", XmlConvert.ToString(soutbuf.Color.ToBgr()));
                     WriteTextAnnotation(soutbuf);
@@ -1279,7 +1280,7 @@ namespace Obnevio.DocumentServices
                     writer.WriteAttributeString("color1", XmlConvert.ToString(ulineBuf.Color.ToBgr()));
                     WriteTextAnnotation(ulineBuf);
                     break;
-                case AnnotationType.Freehand:
+                case AnnotationType.FreeHand:
                     FreeHandAnnotation freehandbuf = (FreeHandAnnotation)annotation;
                     writer.WriteAttributeString("color1", XmlConvert.ToString(freehandbuf.Color.ToBgr()));
                     writer.WriteAttributeString("thickness", XmlConvert.ToString(freehandbuf.Thickness));

@@ -223,7 +223,7 @@ namespace Obnevio.DocumentServices
                         FooterText = "",
                         HeaderScale = 100,
                         HeaderText = "",
-                        Position = WatermarkPosition.Center,
+                        Position = WatermarkPosition.DeadCenter,
                         Span = 100
                     });
                 }

@@ -230,7 +230,7 @@ namespace Obnevio.RepositoryAccess.Common
 		public static readonly LfPoint Origin = new LfPoint(0, 0);
 
 		// A point to represent LfPointType.Break.
-		internal static readonly LfPoint Break = new LfPoint(-1, -1);
+		public static readonly LfPoint Break = new LfPoint(-1, -1);
 		#endregion
 	}
 }

@@ -1,0 +1,155 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using System.Xml;
+using Obnevio.DocumentServices;
+using Obnevio.RepositoryAccess;
+using Obnevio.Stubs.RepositoryServer;
+using Xunit;
+
+/// <summary>
+/// Text import and export run against the stand-in repository server (stubs/RepositoryServer) on
+/// 127.0.0.1; making a volume on disk and the import engine's manifest check need no server.
+/// </summary>
+public class DocumentServicesTests : IDisposable
+{
+    const string ImportNs = "http://obnevio.com/namespaces/importengine";
+
+    RepositoryServer server;
+    Session session;
+
+    public void Dispose()
+    {
+        if (session != null && session.IsAuthenticated)
+        {
+            session.LogOut();
+        }
+        if (server != null)
+        {
+            server.Stop();
+        }
+    }
+
+    [Fact]
+    public void TextImportedIntoPagesExportsBackPageByPage()
+    {
+        server = new RepositoryServer(0, new[] { "admin:secret" }, "Repository", TimeSpan.FromMinutes(15));
+        server.Start();
+        session = Session.Create(new RepositoryRegistration("127.0.0.1", "Repository", server.Port, 443), "admin", "secret");
+        int docId = Document.Create("\\Notes", null, EntryNameOption.None, session);
+
+        // A page ends at a form feed or after TextLinesPerPage lines; long lines wrap at a space.
+        DocumentImporter importer = new DocumentImporter { Document = Document.GetDocumentInfo(docId, session), TextLinesPerPage = 2, CharactersPerLine = 12 };
+        List<int> imported = new List<int>();
+        importer.ImportedPageEvent += (sender, e) => imported.Add(e.PageNumber);
+        byte[] text = Encoding.UTF8.GetBytes("one\r\ntwo\r\nthree\fthe second part\r\n\f");
+        Assert.Equal(3, importer.ImportText(new MemoryStream(text), Encoding.UTF8));
+        Assert.Equal(new[] { 1, 2, 3 }, imported);
+
+        DocumentExporter exporter = new DocumentExporter { PageFormat = DocumentPageFormat.Text, TextEncoding = new UTF8Encoding(false) };
+        MemoryStream output = new MemoryStream();
+        exporter.ExportPages(Document.GetDocumentInfo(docId, session), new PageSet("1-3"), output);
+        Assert.Equal("one\r\ntwo\r\n\fthree\r\n\fthe second \r\npart\r\n", Encoding.UTF8.GetString(output.ToArray()));
+    }
+
+    [Fact]
+    public void VolumeMakerWritesEntriesAndTheirStores()
+    {
+        string root = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        string edoc = Path.GetTempFileName();
+        string text = Path.GetTempFileName();
+        File.WriteAllText(edoc, "%PDF-1.4 bill");
+        File.WriteAllText(text, "INV-7 due", Encoding.UTF8);
+        try
+        {
+            VolumeMaker volume = new VolumeMaker(root, "VOL1");
+            volume.StartEntries();
+            volume.StartFolder(new CommonEntryProperties { Name = "Bills" });
+            Guid bill = volume.StartDocument(new CommonEntryProperties { Name = "Bill 1" }, "English");
+            volume.AddElecDocument(new ElecDocumentAttributes { MimeType = "application/pdf", Extension = "pdf" }, edoc);
+            volume.StartPage(new PageAttributes { HasText = true, Rotation = PageRotation.Clockwise });
+            volume.AddPagePart(PagePart.Text, text);
+            volume.EndPage();
+            volume.EndDocument();
+            volume.AddShortcut(new CommonEntryProperties { Name = "Latest bill" }, bill);
+            volume.EndFolder();
+            volume.EndEntries();
+
+            foreach (string table in new[] { "vol.xml", "VOLUME.ID", "prop.xml", "tag.xml", "stamp.xml", "link.xml", "vergrp.xml" })
+            {
+                Assert.True(File.Exists(Path.Combine(root, table)), table);
+            }
+            XmlDocument toc = new XmlDocument();
+            toc.Load(Path.Combine(root, "toc.xml"));
+            XmlNamespaceManager ns = new XmlNamespaceManager(toc.NameTable);
+            ns.AddNamespace("LF", "http://obnevio.com/namespaces/cr/");
+            XmlElement doc = (XmlElement)toc.SelectSingleNode("/LF:toc/LF:folder[@name='Bills']/LF:doc[@name='Bill 1']", ns);
+            Assert.Equal("English", doc.GetAttribute("language"));
+            XmlElement edocNode = (XmlElement)doc.SelectSingleNode("LF:edoc", ns);
+            Assert.Equal("1", edocNode.GetAttribute("storeid"));
+            Assert.Equal("application/pdf", edocNode.GetAttribute("contenttype"));
+            XmlElement page = (XmlElement)doc.SelectSingleNode("LF:pg", ns);
+            Assert.Equal("1", page.GetAttribute("rotated"));
+            Assert.Equal("1", page.GetAttribute("flipped"));
+            Assert.Equal("1", page.GetAttribute("hastxt"));
+            XmlElement shortcut = (XmlElement)toc.SelectSingleNode("/LF:toc/LF:folder/LF:shortcut[@name='Latest bill']", ns);
+            Assert.Equal(XmlConvert.ToString(bill), shortcut.GetAttribute("linkto"));
+
+            // Stores go into the nested store folders: e00/00/00/ for edocs, 00/00/00/ for pages.
+            Assert.Equal("%PDF-1.4 bill", File.ReadAllText(Path.Combine(root, "e00", "00", "00", "00000001")));
+            Assert.Equal("INV-7 due", File.ReadAllText(Path.Combine(root, "00", "00", "00", "00000001.txt"), Encoding.Unicode));
+
+            Assert.Throws<ArgumentException>(() => new VolumeMaker(root, "VOL2"));
+        }
+        finally
+        {
+            Directory.Delete(root, true);
+            File.Delete(edoc);
+            File.Delete(text);
+        }
+    }
+
+    static Stream Manifest(string body)
+    {
+        return new MemoryStream(Encoding.UTF8.GetBytes("<import xmlns='" + ImportNs + "'>" + body + "</import>"));
+    }
+
+    [Fact]
+    public void ImportEngineChecksTheManifestAgainstItsSchema()
+    {
+        ImportEngine engine = new ImportEngine(null);
+
+        // Every error is collected before the one exception is thrown: here a page's ocr flag
+        // that is no boolean, and a tag without is_secure.
+        Assert.Throws<ImportEngineException>(() => engine.Process(Manifest(
+            "<tags><tag name='Paid' /></tags>" +
+            "<toc on_document_conflict='unique' on_folder_conflict='merge'>" +
+            "<document name='Bill'><pages><page ocr='maybe' /></pages></document></toc>")));
+        ICollection<ImportEngineException> errors = engine.GetAllLoggedExceptions();
+        Assert.Equal(2, errors.Count);
+
+        // A manifest using the sections the engine reads passes the schema; the engine then
+        // turns to the repository, which needs a session.
+        Exception e = Record.Exception(() => engine.Process(Manifest(
+            "<fields><field name='Invoice' type='string' multivalued='false'><list /></field></fields>" +
+            "<templates><template name='Billing'><fieldname>Invoice</fieldname></template></templates>" +
+            "<tags><tag name='Paid' is_secure='false' watermark_text='PAID' watermark_x_position='center' /></tags>" +
+            "<stamps><stamp name='Approved'><fileref ref='approved.bmp' /></stamp></stamps>" +
+            "<toc on_document_conflict='unique' on_folder_conflict='merge'>" +
+            "<folder name='Bills' id='f1'><childentries>" +
+            "<document name='Bill 1' id='d1' template='Billing'>" +
+            "<metadata><entrytags><entrytag name='Paid' /></entrytags>" +
+            "<field_values><field_value name='Invoice'>INV-7</field_value></field_values></metadata>" +
+            "<electronic_document content_type='application/pdf' extract_text='false'><fileref ref='bill.pdf' /></electronic_document>" +
+            "<pages><filebase ref='scans' /><page ocr='true' ocrlanguage='English'>" +
+            "<imagepart index='0' rotated='false'><fileref ref='bill.tif' /></imagepart>" +
+            "<annotations><stickynote_annotation x_position='10' y_position='20'><text>call</text></stickynote_annotation>" +
+            "<redaction_annotation start_position='0' end_position='4'><rects><rect x1='1' y1='2' x2='3' y2='4' /></rects></redaction_annotation>" +
+            "</annotations></page></pages></document>" +
+            "<shortcut name='Link' linkto='d1' /></childentries></folder></toc>" +
+            "<briefcases><briefcase path='Old'><fileref ref='old.lfb' /></briefcase></briefcases>")));
+        Assert.Equal("session", Assert.IsType<ArgumentNullException>(e).ParamName);
+        Assert.Empty(engine.GetAllLoggedExceptions());
+    }
+}
