@@ -12,6 +12,7 @@
  */
 #include <errno.h>
 #include <netdb.h>
+#include <poll.h>
 #include <pthread.h>
 #include <stdint.h>
 #include <stdio.h>
@@ -251,6 +252,31 @@ static void set_timeout(int fd, int option, int ms)
 	setsockopt(fd, SOL_SOCKET, option, &tv, sizeof(tv));
 }
 
+/* connect() interrupted by a signal (Mono's garbage collector sends them) goes on in the
+   background: wait for it to finish and take its result. */
+static int connect_fd(int fd, const struct sockaddr *addr, socklen_t length, int ms)
+{
+	struct pollfd p;
+	int error = 0, n;
+	socklen_t size = sizeof(error);
+	if (connect(fd, addr, length) == 0)
+		return 0;
+	if (errno != EINTR)
+		return -1;
+	p.fd = fd;
+	p.events = POLLOUT;
+	do
+		n = poll(&p, 1, ms > 0 ? ms : -1);
+	while (n < 0 && errno == EINTR);
+	if (n == 0)
+		errno = EINPROGRESS;
+	else if (n > 0 && getsockopt(fd, SOL_SOCKET, SO_ERROR, &error, &size) == 0 && error == 0)
+		return 0;
+	else if (n > 0)
+		errno = error;
+	return -1;
+}
+
 static int io_error(void)
 {
 	return (errno == EAGAIN || errno == EWOULDBLOCK || errno == EINPROGRESS) ? ERROR_WINHTTP_TIMEOUT : ERROR_WINHTTP_CONNECTION_ERROR;
@@ -288,7 +314,7 @@ static int open_socket(Handle *r)
 			continue;
 		/* On Linux the send timeout also bounds connect(). */
 		set_timeout(fd, SO_SNDTIMEO, r->timeouts[1]);
-		if (connect(fd, ai->ai_addr, ai->ai_addrlen) == 0)
+		if (connect_fd(fd, ai->ai_addr, ai->ai_addrlen, r->timeouts[1]) == 0)
 		{
 			set_timeout(fd, SO_SNDTIMEO, r->timeouts[2]);
 			set_timeout(fd, SO_RCVTIMEO, r->timeouts[3]);
