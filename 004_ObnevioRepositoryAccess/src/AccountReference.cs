@@ -250,7 +250,7 @@ namespace Obnevio.RepositoryAccess
 				value = reader.GetAttribute("sid");
 				if (value != null)
 					accountSid = new SecurityIdentifier(value);
-				IsUser = reader.GetAttribute("isuser") == "0";
+				IsUser = reader.GetAttribute("isuser") == "1";
 				TrusteeType = TrusteeType.LdapAccount;
 			}
 			else if (reader.LocalName == "trustee")

@@ -2090,14 +2090,13 @@ namespace Obnevio.RepositoryAccess
                         if (!reader.ReadToFollowing("col", "http://obnevio.com/namespaces/cr/"))
                             throw new MalformedDataException(Resources.EIC_BAD_RESPONSE);
 
-                        // One NamedUser object is reused for every entry, so each Add receives the
-                        // same instance with its fields overwritten. Whether the entries stay
-                        // distinct depends on NamedUserDatabase.Add.
+                        // Each entry is read into a NamedUser of its own.
                         Admin.NamedUser nutemp = new Admin.NamedUser();
                         while (!reader.EOF)
                         {
                             if (reader.ReadToFollowing("nameduser", "http://obnevio.com/namespaces/cr/"))
                             {
+                                nutemp = new Admin.NamedUser();
                                 while (!reader.EOF)
                                 {
                                     if (reader.NodeType == XmlNodeType.Element && reader.NamespaceURI == "http://obnevio.com/namespaces/cr/")
@@ -2168,13 +2167,13 @@ namespace Obnevio.RepositoryAccess
                         if (!reader.ReadToFollowing("col", "http://obnevio.com/namespaces/cr/"))
                             throw new ObnevioRepositoryException();
 
-                        // As with named users, one NamedDevice instance is filled and added for
-                        // every entry.
+                        // As with named users, each entry is read into a NamedDevice of its own.
                         Admin.NamedDevice nutemp = new Admin.NamedDevice();
                         while (!reader.EOF)
                         {
                             if (reader.ReadToFollowing("nameddevice", "http://obnevio.com/namespaces/cr/"))
                             {
+                                nutemp = new Admin.NamedDevice();
                                 while (!reader.EOF)
                                 {
                                     if (reader.NodeType == XmlNodeType.Element && reader.NamespaceURI == "http://obnevio.com/namespaces/cr/")

@@ -398,7 +398,7 @@ namespace Obnevio.RepositoryAccess
 			writer.WriteAttributeString("y2",
 				coordinates.Bottom.ToString(CultureInfo.InvariantCulture));
 
-			writer.WriteAttributeString("direction", direction.ToString());
+			writer.WriteAttributeString("direction", ((int)direction).ToString(CultureInfo.InvariantCulture));
 		}
 
 		internal override void WriteElements(XmlWriter writer, LFVersion lfVer)

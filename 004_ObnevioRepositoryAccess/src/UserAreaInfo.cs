@@ -328,6 +328,7 @@ namespace Obnevio.RepositoryAccess {
 				// describes the local changes.
 				UserAreaUtil.SaveToServer(this, GetUri(), IsNew, this.Session);
 				setProps = 0;
+				entriesToAdd = entriesToRemove = null;
 			}
 			else // nothing to do, don't clear pending flag in case it was the session that was pending
 				return;
@@ -350,7 +351,7 @@ namespace Obnevio.RepositoryAccess {
 				if (!string.IsNullOrEmpty(addEntry))
 					writer.WriteElementString("addentry", XmlUtil.LfNamespace, addEntry);
 				if (!string.IsNullOrEmpty(delEntry))
-					writer.WriteElementString("addentry", XmlUtil.LfNamespace, delEntry);
+					writer.WriteElementString("delentry", XmlUtil.LfNamespace, delEntry);
 				writer.WriteEndElement();
 			}
 			writer.WriteEndElement();

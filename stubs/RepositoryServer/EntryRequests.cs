@@ -2,8 +2,8 @@
 // (/lf/Folder/Name) or by id (/lf/+LF/entry/12). XREPORT with an LF:browse body answers the entry
 // or its children as an entry list; MKCOL and PUT with X-LF-CreateEntry create folders and
 // documents; COPY, MOVE and DELETE work on the tree; PROPFIND and PROPPATCH read and write the
-// template, the field values and a few properties; GET /+LF/plock/{id} tells there is no
-// persistent lock. Electronic documents and pages are in PageRequests.cs.
+// template, the field values and a few properties; DELETE puts an entry in the recycle bin.
+// Electronic documents and pages are in PageRequests.cs.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -38,6 +38,11 @@ namespace Obnevio.Stubs.RepositoryServer
         /// <param name="names">The path's names when the entry was addressed by path, else null.</param>
         private Response EntryRequest(Request request, RepositorySession session, Entry entry, List<string> names)
         {
+            Response extended = EntryStateRequest(request, entry, names, session) ?? RecordsEntryRequest(request, entry, names) ?? DiscussionEntryRequest(request, entry, names);
+            if (extended != null)
+            {
+                return extended;
+            }
             bool pagePart = request.QueryValue("ppart") != null;
             switch (request.Method)
             {
@@ -87,7 +92,8 @@ namespace Obnevio.Stubs.RepositoryServer
                     {
                         return ClearPagePart(request, Existing(entry, names));
                     }
-                    repository.Delete(Existing(entry, names));
+                    Notify(session, "DELETE", Existing(entry, names));
+                    Recycle(Existing(entry, names), session);
                     return new Response(204);
                 case "COPY":
                     return CopyOrMove(request, Existing(entry, names), session, false);
@@ -97,18 +103,6 @@ namespace Obnevio.Stubs.RepositoryServer
             throw new RepositoryError(405, ErrorCode.UnrecognizedOperation, request.Method + " is not served on entries by this stand-in.");
         }
 
-        /// <summary>
-        /// GET /+LF/plock/{id}: the entry's persistent lock; entries here hold none, which an
-        /// LF:plock element without lock attributes says.
-        /// </summary>
-        private static Response PersistentLock(Request request, Entry entry)
-        {
-            if (request.Method != "GET")
-            {
-                throw new RepositoryError(501, ErrorCode.UnrecognizedOperation, "Persistent locks are not served by this stand-in.");
-            }
-            return Xml(200, new XElement(Cr + "plock", LfPrefix(), new XAttribute("tocid", entry.Id)));
-        }
 
         private static Entry Existing(Entry entry, List<string> names)
         {
@@ -145,6 +139,7 @@ namespace Obnevio.Stubs.RepositoryServer
                     }
                     Repository.CheckName(names[i]);
                     next = repository.NewEntry(parent, names[i], EntryKind.Folder, session.User);
+                    Notify(session, "CREATE", next);
                 }
                 if (!next.IsFolder)
                 {
@@ -163,6 +158,7 @@ namespace Obnevio.Stubs.RepositoryServer
                 name = Repository.FreeName(parent, name);
             }
             Entry entry = repository.NewEntry(parent, name, kind, session.User);
+            Notify(session, "CREATE", entry);
             string volume = request.Header("X-LF-Volume");
             if (!string.IsNullOrEmpty(volume))
             {
@@ -240,6 +236,7 @@ namespace Obnevio.Stubs.RepositoryServer
             Entry result;
             if (move)
             {
+                string oldPath = source.UrlPath;
                 source.Parent.Children.Remove(source);
                 source.Parent.Touch();
                 source.Parent = folder;
@@ -248,10 +245,12 @@ namespace Obnevio.Stubs.RepositoryServer
                 folder.Touch();
                 source.Touch();
                 result = source;
+                Notify(session, "MOVE", source, oldPath);
             }
             else
             {
                 result = repository.Copy(source, folder, name, session.User);
+                Notify(session, "COPY", result, source: source);
             }
             Response response = Created(result);
             response.Status = status;
@@ -296,17 +295,19 @@ namespace Obnevio.Stubs.RepositoryServer
         }
 
         /// <summary>
-        /// The entry type filter of a listing (shortcuts do not exist here).
+        /// The entry type filter of a listing.
         /// </summary>
         private static bool PassesFilter(Entry entry, int filter)
         {
             switch (filter)
             {
                 case 1: return entry.IsFolder;
-                case 2: return !entry.IsFolder;
-                case 3: case 6: case 7: return false;
+                case 2: return entry.Kind == EntryKind.Document;
+                case 3: return entry.Kind == EntryKind.Shortcut;
+                case 6: return entry.Kind == EntryKind.Shortcut && entry.Target.IsFolder;
+                case 7: return entry.Kind == EntryKind.Shortcut && !entry.Target.IsFolder;
                 case 4: return !entry.IsFolder;
-                case 5: return entry.IsFolder;
+                case 5: return entry.Kind != EntryKind.Document;
                 default: return true;
             }
         }

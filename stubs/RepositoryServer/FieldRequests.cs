@@ -432,6 +432,7 @@ namespace Obnevio.Stubs.RepositoryServer
                     change();
                 }
                 entry.Touch();
+                Notify(CurrentSession(request), "RELEASE", entry, activityMask: FieldActivities(setProps, remove));
             }
             XElement answer = new XElement(Dav + "multistatus",
                 new XAttribute(XNamespace.Xmlns + "D", Protocol.DavNamespace), LfPrefix(),

@@ -1,8 +1,11 @@
 // Stand-in for the document repository server program that 004_ObnevioRepositoryAccess connects
 // to. It serves one repository, kept in memory, on 127.0.0.1:
 //   RepositoryServer <port> <user:password>... [--repository <name>] [--session-timeout <seconds>]
+//                    [--ldif <file>]
 // The repository name (default "Repository") is what clients log in to; sessions idle longer than
-// the timeout (default 900 seconds) expire. It runs until it is stopped (Ctrl+C).
+// the timeout (default 900 seconds) expire. The first user is the repository's administrator. The
+// LDIF file holds the directory its LDAP server profiles search. It runs until it is stopped
+// (Ctrl+C).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -18,6 +21,7 @@ namespace Obnevio.Stubs.RepositoryServer
             List<string> users = new List<string>();
             string name = "Repository";
             int timeout = 900;
+            string ldif = null;
             if (args.Length < 2 || !int.TryParse(args[0], NumberStyles.None, CultureInfo.InvariantCulture, out port))
             {
                 return Usage();
@@ -31,6 +35,10 @@ namespace Obnevio.Stubs.RepositoryServer
                 else if (args[i] == "--session-timeout" && i + 1 < args.Length && int.TryParse(args[i + 1], NumberStyles.None, CultureInfo.InvariantCulture, out timeout))
                 {
                     i++;
+                }
+                else if (args[i] == "--ldif" && i + 1 < args.Length)
+                {
+                    ldif = args[++i];
                 }
                 else if (args[i].IndexOf(':') > 0)
                 {
@@ -47,6 +55,10 @@ namespace Obnevio.Stubs.RepositoryServer
             }
 
             RepositoryServer server = new RepositoryServer(port, users, name, TimeSpan.FromSeconds(timeout));
+            if (ldif != null)
+            {
+                server.LoadDirectory(ldif);
+            }
             server.Start();
             Console.WriteLine("Repository \"{0}\" (stand-in server) listening on 127.0.0.1:{1}", name, server.Port);
             ManualResetEvent stop = new ManualResetEvent(false);
@@ -62,7 +74,7 @@ namespace Obnevio.Stubs.RepositoryServer
 
         private static int Usage()
         {
-            Console.Error.WriteLine("usage: RepositoryServer <port> <user:password>... [--repository <name>] [--session-timeout <seconds>]");
+            Console.Error.WriteLine("usage: RepositoryServer <port> <user:password>... [--repository <name>] [--session-timeout <seconds>] [--ldif <file>]");
             return 1;
         }
     }

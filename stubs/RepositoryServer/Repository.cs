@@ -29,6 +29,11 @@ namespace Obnevio.Stubs.RepositoryServer
         /// The session's locale settings by their attribute names (name, tzid, patterns...).
         /// </summary>
         public Dictionary<string, string> Locale = new Dictionary<string, string>();
+        /// <summary>
+        /// The client's host (X-LF-Hostname) and program (User-Agent) at log-in.
+        /// </summary>
+        public string HostName = "";
+        public string UserAgent = "";
     }
 
     /// <summary>
@@ -37,10 +42,12 @@ namespace Obnevio.Stubs.RepositoryServer
     internal enum EntryKind
     {
         Document = -2,
+        Shortcut = -1,
         Folder = 0,
+        RecordSeries = 1,
     }
 
-    internal sealed class Page
+    internal sealed partial class Page
     {
         public long Id;
         public int Flags;
@@ -51,7 +58,7 @@ namespace Obnevio.Stubs.RepositoryServer
         public Dictionary<string, byte[]> Parts = new Dictionary<string, byte[]>();
     }
 
-    internal sealed class Entry
+    internal sealed partial class Entry
     {
         public int Id;
         public Guid Uuid = Guid.NewGuid();
@@ -69,6 +76,10 @@ namespace Obnevio.Stubs.RepositoryServer
         /// </summary>
         public Dictionary<string, List<string>> Fields = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
         public string Comment = "";
+        /// <summary>
+        /// A record series' code.
+        /// </summary>
+        public string Code = "";
         public string Language = "";
         public string Extension = "";
         public bool IsNotIndexable;
@@ -80,7 +91,7 @@ namespace Obnevio.Stubs.RepositoryServer
 
         public bool IsFolder
         {
-            get { return Kind == EntryKind.Folder; }
+            get { return Kind != EntryKind.Document && Kind != EntryKind.Shortcut; }
         }
 
         /// <summary>
@@ -195,7 +206,7 @@ namespace Obnevio.Stubs.RepositoryServer
     /// <summary>
     /// The whole in-memory state. Every request runs under a lock on this object.
     /// </summary>
-    internal sealed class Repository
+    internal sealed partial class Repository
     {
         public const int RootId = 1;
 
@@ -227,11 +238,23 @@ namespace Obnevio.Stubs.RepositoryServer
             Root.Volume = "DEFAULT";
         }
 
+        /// <summary>
+        /// The relative id the next account SID takes.
+        /// </summary>
+        public int NextRid = 1000;
+
         public void AddUser(string name, string password)
         {
-            // Each user gets a SID of its own in one made-up domain.
-            string sid = string.Format(CultureInfo.InvariantCulture, "S-1-5-21-1111111111-2222222222-3333333333-{0}", 1000 + Users.Count);
-            Users[name] = new User { Name = name, Password = password, Sid = sid };
+            Users[name] = new User { Name = name, Password = password, Sid = NewAccountSid() };
+        }
+
+        /// <summary>
+        /// A SID of its own in the repository-account form (S-1-9-, first sub-authority
+        /// 0x00BADCAD) that 004's AccountReference.IsAccountSid recognises.
+        /// </summary>
+        public string NewAccountSid()
+        {
+            return string.Format(CultureInfo.InvariantCulture, "S-1-9-12246189-1111111111-2222222222-3333333333-0-{0}", NextRid++);
         }
 
         public RepositorySession OpenSession(User user)

@@ -14,7 +14,11 @@ namespace Obnevio.Stubs.RepositoryServer
         public const int EntryNotFound = 9001;
         public const int AlreadyExists = 9002;
         public const int NoRendition = 9003;
+        public const int VolumeNotFound = 9006;
         public const int BadCredentials = 9010;
+        public const int TrusteeNotFound = 9012;
+        public const int AccessDenied = 9013;
+        public const int EntryLocked = 9014;
         public const int TemplateNotFound = 9015;
         public const int FieldNotFound = 9016;
         public const int BadFieldValue = 9017;
@@ -22,10 +26,28 @@ namespace Obnevio.Stubs.RepositoryServer
         public const int InvalidName = 9019;
         public const int OutOfRange = 9020;
         public const int PageNotFound = 9021;
+        public const int ModifiedSince = 9047;
+        public const int BadColumn = 9050;
         public const int UnrecognizedOperation = 9051;
         public const int BadXml = 9057;
+        public const int AnnotationNotFound = 9060;
         public const int SessionGone = 9067;
+        public const int TagNotFound = 9077;
         public const int BadSyntax = 9084;
+        public const int AmbiguousColumns = 9089;
+        public const int LinkTypeNotFound = 9094;
+        public const int EntryLinkNotFound = 9095;
+        public const int StampNotFound = 9096;
+        public const int NotVersioned = 9098;
+        public const int AlreadyCheckedOut = 9099;
+        public const int NotCheckedOut = 9100;
+        public const int VersionNotFound = 9102;
+        public const int LabelNotFound = 9103;
+        public const int BadBriefcase = 9112;
+        public const int InvalidPassword = 9231;
+        public const int VersionGroupNotFound = 9137;
+        public const int VersionGroupBadVersion = 9139;
+        public const int NoSuchLock = 9240;
     }
 
     /// <summary>

@@ -53,11 +53,13 @@ namespace Obnevio.Stubs.RepositoryServer
         public void Start()
         {
             http.Start();
+            StartNotifications();
         }
 
         public void Stop()
         {
             http.Stop();
+            StopNotifications();
         }
 
         private Response Dispatch(Request request)
@@ -101,8 +103,18 @@ namespace Obnevio.Stubs.RepositoryServer
             {
                 return ServerInfo(request);
             }
+            Response open = OpenAdminRequest(request, area);
+            if (open != null)
+            {
+                return open;
+            }
             // Everything else needs a session.
             RepositorySession session = CurrentSession(request);
+            Response secured = SecurityRequest(request) ?? SignatureRequest(request);
+            if (secured != null)
+            {
+                return secured;
+            }
             if (!lf)
             {
                 List<string> names = segments.Skip(1).Select(s => s.Replace('\\', '/')).ToList();
@@ -113,7 +125,26 @@ namespace Obnevio.Stubs.RepositoryServer
                 case "entry":
                     return EntryRequest(request, session, EntryById(request, rest), null);
                 case "plock":
-                    return PersistentLock(request, EntryById(request, rest));
+                    return PersistentLockRequest(request, EntryById(request, rest));
+                case "plocks":
+                case "locks":
+                    return LockListing(request, area == "plocks");
+                case "version":
+                    return VersionRequest(request, rest);
+                case "history":
+                    return HistoryRequest(request, rest);
+                case "vergroup":
+                    return VersionGroupRequest(request);
+                case "tag":
+                    return TagRequest(request, rest);
+                case "stamp":
+                    return StampRequest(request, rest);
+                case "recyclebin":
+                    return RecycleBinRequest(request, rest);
+                case "uarea":
+                    return UserAreaRequest(request, rest);
+                case "linktype":
+                    return LinkTypeRequest(request);
                 case "prop":
                     return FieldRequest(request, rest);
                 case "pset":
@@ -122,6 +153,70 @@ namespace Obnevio.Stubs.RepositoryServer
                     return SearchRequest(request, session, rest);
                 case "op":
                     return OperationRequest(request, session, rest);
+                case "query":
+                    return QueryRequest(request, session, rest);
+                case "briefcase":
+                    return BriefcaseRequest(request, session);
+                case "trustee":
+                    return TrusteeRequest(request, rest);
+                case "addmembers":
+                case "delmembers":
+                    return MembershipRequest(request, area == "addmembers");
+                case "changepasswd":
+                    return ChangePassword(request);
+                case "ldapacct":
+                    return LdapAccountRequest(request, rest);
+                case "setacctsec":
+                    return SetAccountSecurity(request);
+                case "ldapserverprofile":
+                    return LdapProfileRequest(request, rest);
+                case "ldapquery":
+                    return LdapQueryRequest(request, rest);
+                case "classlevel":
+                    return ClassLevelRequest(request, rest);
+                case "documentsignature":
+                    return DocumentSignatureRequest(request, rest);
+                case "certificates":
+                    return CertificateRequest(request, rest);
+                case "auditlog":
+                    return AuditLogRequest(request, rest);
+                case "customaudit":
+                    return CustomAuditRequest(request);
+                case "location":
+                    return RecordObjectRequest(request, rest, locations);
+                case "event":
+                    return RecordObjectRequest(request, rest, eventTypes);
+                case "calcycle":
+                    return RecordObjectRequest(request, rest, calendarCycles);
+                case "coffcrit":
+                    return RecordObjectRequest(request, rest, cutoffCriteria);
+                case "dispsched":
+                    return RecordObjectRequest(request, rest, schedules);
+                case "calclocation":
+                    return ProjectedLocation(request);
+                case "discussion":
+                case "topic":
+                case "comment":
+                    return DiscussionRequest(request, area, rest);
+                case "emailserverprofile":
+                    return EmailServerProfileRequest(request, rest);
+                case "emailnotification":
+                    return EmailNotificationRequest(request);
+                case "terminate":
+                    return TerminateSession(request, rest);
+                case "dboption":
+                case "dboptions":
+                    return RepositoryOptionRequest(request, area, rest);
+                case "catalog":
+                    return CatalogRequest(request, rest);
+                case "catalogconnstatus":
+                    return CatalogConnectionStatus(request);
+                case "vol":
+                    return VolumeRequest(request, rest);
+                case "volxmlquery":
+                    return ExportedVolumeQuery(request);
+                case "volcksum":
+                    return ChecksumRequest(request);
             }
             throw new RepositoryError(501, ErrorCode.UnrecognizedOperation, "/+LF/" + area + " is not served by this stand-in.");
         }
@@ -166,6 +261,10 @@ namespace Obnevio.Stubs.RepositoryServer
 
         private Response SessionRequest(Request request, List<string> rest)
         {
+            if (rest.Count == 0 && request.Method == "GET")
+            {
+                return SessionList(request);
+            }
             if (rest.Count == 0 || rest[0] != "cur")
             {
                 throw RepositoryError.NotFound("Session");
@@ -220,6 +319,8 @@ namespace Obnevio.Stubs.RepositoryServer
             session.ReadOnly = mode.Contains("read-only");
             session.Locale["name"] = request.Header("X-LF-LocaleName") ?? "en_US";
             session.Locale["tzid"] = request.Header("X-LF-TimeZone") ?? "UTC";
+            session.HostName = request.Header("X-LF-Hostname") ?? "";
+            session.UserAgent = request.Header("User-Agent") ?? "";
             XElement xml = SessionXml(session);
             if (lastLogIn.HasValue)
             {
@@ -282,7 +383,7 @@ namespace Obnevio.Stubs.RepositoryServer
             report.StartElement("server", Protocol.CrNamespace);
             report.Attribute("listenport", Port.ToString(CultureInfo.InvariantCulture));
             report.Attribute("sslport", "443");
-            report.Attribute("notificationport", "5051");
+            report.Attribute("notificationport", NotificationPort.ToString(CultureInfo.InvariantCulture));
             report.Attribute("lfapiport", "1888");
             report.Attribute("version", Version);
             report.Attribute("company", "");

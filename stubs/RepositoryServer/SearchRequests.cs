@@ -57,6 +57,11 @@ namespace Obnevio.Stubs.RepositoryServer
 
         private Response OperationRequest(Request request, RepositorySession session, List<string> rest)
         {
+            Response volumeOperation = VolumeOperationRequest(request, rest.Count > 0 ? rest[0] : null);
+            if (volumeOperation != null)
+            {
+                return volumeOperation;
+            }
             SearchRun run = FindSearch(rest.Count > 0 ? rest[0] : null, session);
             if (request.Method == "DELETE")
             {

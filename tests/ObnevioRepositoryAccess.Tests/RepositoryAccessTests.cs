@@ -59,7 +59,7 @@ public class RepositoryAccessTests : IDisposable
 
         Assert.True(s.IsAuthenticated);
         Assert.Equal("admin", s.UserName);
-        Assert.StartsWith("S-1-5-21-", s.UserIdentity.Value);
+        Assert.StartsWith("S-1-9-", s.UserIdentity.Value);
         Assert.Contains("8.3.0", s.ServerVersion);
         Assert.Equal(830, s.ServerVersionNumber);
         Assert.NotNull(s.GetSessionLocale().ObnevioLocale);

@@ -110,13 +110,14 @@ namespace Obnevio.RepositoryAccess.Activity
 			{
 				char c = '\0';
 				// Peeking fills the receive buffer and may block; after data is seen, the read
-				// timeout is set to infinite.
+				// timeout is set to infinite (through the socket, which takes Infinite on every
+				// platform; TcpClient passes -1 on to setsockopt, which Linux refuses).
 				bool found = PeekNextChar(ref c);
 
 				if (m_sslconn != null)
 					m_sslconn.ReadTimeout = System.Threading.Timeout.Infinite;
 				else
-					this.m_client.ReceiveTimeout = System.Threading.Timeout.Infinite;
+					this.m_client.Client.ReceiveTimeout = System.Threading.Timeout.Infinite;
 
 				return found;
 			}

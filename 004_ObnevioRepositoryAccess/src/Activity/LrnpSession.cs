@@ -15,11 +15,11 @@ namespace Obnevio.RepositoryAccess.Activity
 		//constants
 		const string CONTENT_TYPE = "Content-type: application/vnd.obnevio.lrnp\r\n\r\n";
         /// <summary>
-        /// Error code and message both start at byte 49 of an ERR payload; the code is the three
-        /// ASCII digits there.
+        /// Error code and message both start at byte 46 of an ERR payload, right after the
+        /// content-type header; the code is the three ASCII digits there.
         /// </summary>
-        const int ERROR_CODE_OFFSET = 49;
-        const int ERROR_MESSAGE_OFFSET = 49;
+        const int ERROR_CODE_OFFSET = 46;
+        const int ERROR_MESSAGE_OFFSET = 46;
         const int SEND_PERIOD = 100;
 
 		//queue 0
@@ -400,8 +400,8 @@ namespace Obnevio.RepositoryAccess.Activity
 
 		private static int ParseErrorCode(LrnpFrame frame)
 		{
-			// Returns 0 unless the payload is longer than 52 bytes, enough to hold the three
-			// digits at 49..51.
+			// Returns 0 unless the payload is longer than 48 bytes, enough to hold the three
+			// digits at 46..48.
 			if(frame.PayloadSize <= ERROR_CODE_OFFSET + 2) return 0;
 			return 
 				(frame.Payload[ERROR_CODE_OFFSET] - '0') * SEND_PERIOD

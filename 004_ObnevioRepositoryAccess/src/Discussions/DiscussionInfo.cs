@@ -66,12 +66,12 @@ namespace Obnevio.RepositoryAccess.Discussions
         }
 
         /// <summary>
-        /// This property is a stub, it always throws NotSupportedException.
+        /// Whether this discussion is not on the server yet.
         /// </summary>
         public override bool IsNew
         {
-            // This object cannot be created on the server without creating its enclosing folder.
-            get { throw new NotSupportedException(); }
+            // Id 0 means the discussion is not on the server; it is then created in its folder.
+            get { return Id == 0; }
         }
 
         /// <summary>

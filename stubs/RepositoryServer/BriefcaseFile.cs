@@ -1,0 +1,297 @@
+// Stand-in for the briefcase files the repository server writes on export and reads on import.
+// A briefcase is a gzip-compressed ustar archive: "manifest.xml" first (an LF:manifest, holding
+// LF:LFSignedBriefcase when the briefcase is prepared for signing), then "briefcase.xml" with the
+// fields, templates and entries (their field values, electronic documents and pages). With
+// passwords the archive is encrypted: a header (magic 1111903326, version 1.0, the IV, the length
+// of the key XML), the key XML (an LFBriefcaseHeader whose "Obnevio Encrypted Briefcase" key is
+// sealed once per password) and the AES-128-CBC ciphertext. A briefcase prepared for signing ends
+// with a hash trailer: the SHA-1 of all bytes before it, the trailer's length (4 bytes), its type
+// (0) and a zero (8 bytes); clients append signature trailers (type 1) after it.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using System.Xml;
+using System.Xml.Linq;
+
+namespace Obnevio.Stubs.RepositoryServer
+{
+    internal static class BriefcaseFile
+    {
+        private const int Magic = 1111903326;
+        private const int TrailerSize = 13;
+        private const string KeyName = "Obnevio Encrypted Briefcase";
+        // The CryptoAPI numbers of the algorithms named in the key XML.
+        private const int Sha1Algorithm = 0x8004;
+        private const int Aes128Algorithm = 0x660E;
+
+        public static byte[] Write(XElement manifest, XElement content, IList<string> passwords)
+        {
+            bool signable = manifest.Element(Protocol.Cr + "LFSignedBriefcase") != null;
+            MemoryStream file = new MemoryStream();
+            byte[] archive = Compress(manifest, content);
+            if (passwords.Count == 0)
+            {
+                file.Write(archive, 0, archive.Length);
+            }
+            else
+            {
+                using (Aes aes = Aes.Create())
+                {
+                    aes.KeySize = 128;
+                    XElement key = new XElement("cryptokey", new XAttribute("name", KeyName),
+                        new XAttribute("hashalg", Sha1Algorithm), new XAttribute("encryptalg", Aes128Algorithm));
+                    foreach (string password in passwords)
+                    {
+                        key.Add(SealKey(aes.Key, password));
+                    }
+                    XElement header = new XElement("LFBriefcaseHeader", signable ? new XElement("LFSignedBriefcase") : null,
+                        new XElement("lfkeycollection", new XAttribute("version", 1), key));
+                    byte[] xml = Encoding.UTF8.GetBytes(header.ToString(SaveOptions.DisableFormatting));
+                    BinaryWriter writer = new BinaryWriter(file);
+                    writer.Write(Magic);
+                    writer.Write((short)1);
+                    writer.Write((short)0);
+                    writer.Write(aes.IV);
+                    writer.Write(xml.Length);
+                    writer.Write(xml);
+                    byte[] cipher = aes.CreateEncryptor().TransformFinalBlock(archive, 0, archive.Length);
+                    writer.Write(cipher);
+                    writer.Flush();
+                }
+            }
+            if (signable)
+            {
+                byte[] hash;
+                using (SHA1 sha = SHA1.Create())
+                {
+                    hash = sha.ComputeHash(file.ToArray());
+                }
+                BinaryWriter writer = new BinaryWriter(file);
+                writer.Write(hash);
+                writer.Write(hash.Length);
+                writer.Write((byte)0);
+                writer.Write(0L);
+                writer.Flush();
+            }
+            return file.ToArray();
+        }
+
+        /// <summary>
+        /// The files of a briefcase by name. A briefcase that is not well formed, whose hash does
+        /// not match or that cannot be read is refused with 9112, a wrong password with 9231.
+        /// </summary>
+        public static Dictionary<string, XElement> Read(byte[] data, string password)
+        {
+            try
+            {
+                if (data.Length >= 28 && BitConverter.ToInt32(data, 0) == Magic)
+                {
+                    int xmlLength = BitConverter.ToInt32(data, 24);
+                    XElement header = XElement.Parse(Encoding.UTF8.GetString(data, 28, xmlLength));
+                    int end = header.Element("LFSignedBriefcase") != null ? HashedLength(data) : data.Length;
+                    byte[] iv = new byte[16];
+                    Array.Copy(data, 8, iv, 0, 16);
+                    byte[] key = OpenKey(header, password ?? "");
+                    using (Aes aes = Aes.Create())
+                    {
+                        byte[] archive = aes.CreateDecryptor(key, iv).TransformFinalBlock(data, 28 + xmlLength, end - 28 - xmlLength);
+                        return Decompress(archive, archive.Length, false);
+                    }
+                }
+                bool signable = Decompress(data, data.Length, true)["manifest.xml"].Element(Protocol.Cr + "LFSignedBriefcase") != null;
+                return Decompress(data, signable ? HashedLength(data) : data.Length, false);
+            }
+            catch (Exception e)
+            {
+                if (e is RepositoryError)
+                {
+                    throw;
+                }
+                if (e is InvalidDataException || e is IOException || e is XmlException || e is CryptographicException
+                    || e is KeyNotFoundException || e is ArgumentException || e is FormatException || e is EndOfStreamException)
+                {
+                    throw RepositoryError.BadRequest(ErrorCode.BadBriefcase, "The briefcase is damaged: " + e.Message);
+                }
+                throw;
+            }
+        }
+
+        /// <summary>
+        /// The length of the briefcase before its hash trailer, once the trailers (walked back
+        /// from the end) are well formed and the hash matches.
+        /// </summary>
+        private static int HashedLength(byte[] data)
+        {
+            int end = data.Length;
+            while (end >= TrailerSize)
+            {
+                int length = BitConverter.ToInt32(data, end - TrailerSize);
+                byte type = data[end - TrailerSize + 4];
+                long briefcaseLength = BitConverter.ToInt64(data, end - TrailerSize + 5);
+                int start = end - TrailerSize - length;
+                if (type > 1 || length < 0 || start < 0)
+                {
+                    break;
+                }
+                if (briefcaseLength == 0)
+                {
+                    using (SHA1 sha = SHA1.Create())
+                    {
+                        byte[] hash = sha.ComputeHash(data, 0, start);
+                        if (type != 0 || !hash.SequenceEqual(data.Skip(start).Take(length)))
+                        {
+                            break;
+                        }
+                    }
+                    return start;
+                }
+                end = start;
+            }
+            throw RepositoryError.BadRequest(ErrorCode.BadBriefcase, "The briefcase's trailer or hash is damaged.");
+        }
+
+        /// <summary>
+        /// One blob of the key: the content key after its MD5, sealed with AES-CBC (zero IV) under
+        /// a key derived from the password and a salt as CryptDeriveKey derives it from a SHA-1.
+        /// </summary>
+        private static XElement SealKey(byte[] contentKey, string password)
+        {
+            byte[] salt = new byte[16];
+            using (RandomNumberGenerator random = RandomNumberGenerator.Create())
+            {
+                random.GetBytes(salt);
+            }
+            byte[] plain;
+            using (MD5 md5 = MD5.Create())
+            {
+                plain = md5.ComputeHash(contentKey).Concat(contentKey).ToArray();
+            }
+            using (Aes aes = Aes.Create())
+            {
+                byte[] sealedKey = aes.CreateEncryptor(DeriveKey(password, salt, contentKey.Length), new byte[16]).TransformFinalBlock(plain, 0, plain.Length);
+                return new XElement("blob", new XAttribute("encryptalg", Aes128Algorithm), new XAttribute("hashalg", Sha1Algorithm),
+                    new XAttribute("key", Hex(sealedKey)), new XAttribute("salt", Hex(salt)));
+            }
+        }
+
+        private static byte[] OpenKey(XElement header, string password)
+        {
+            foreach (XElement blob in header.Descendants("cryptokey").Where(k => (string)k.Attribute("name") == KeyName).Elements("blob"))
+            {
+                byte[] sealedKey = Unhex((string)blob.Attribute("key"));
+                try
+                {
+                    using (Aes aes = Aes.Create())
+                    using (MD5 md5 = MD5.Create())
+                    {
+                        byte[] plain = aes.CreateDecryptor(DeriveKey(password, Unhex((string)blob.Attribute("salt")), 16), new byte[16]).TransformFinalBlock(sealedKey, 0, sealedKey.Length);
+                        byte[] key = plain.Skip(16).ToArray();
+                        if (plain.Length > 16 && md5.ComputeHash(key).SequenceEqual(plain.Take(16)))
+                        {
+                            return key;
+                        }
+                    }
+                }
+                catch (CryptographicException)
+                {
+                    // Another password's blob.
+                }
+            }
+            throw new RepositoryError(403, ErrorCode.InvalidPassword, "The password does not open the briefcase.");
+        }
+
+        private static byte[] DeriveKey(string password, byte[] salt, int size)
+        {
+            using (SHA1 sha = SHA1.Create())
+            {
+                byte[] hash = sha.ComputeHash(Encoding.UTF8.GetBytes(password).Concat(salt).ToArray());
+                byte[] inner = Enumerable.Repeat((byte)0x36, 64).ToArray();
+                byte[] outer = Enumerable.Repeat((byte)0x5c, 64).ToArray();
+                for (int i = 0; i < hash.Length; i++)
+                {
+                    inner[i] ^= hash[i];
+                    outer[i] ^= hash[i];
+                }
+                return sha.ComputeHash(inner).Concat(sha.ComputeHash(outer)).Take(size).ToArray();
+            }
+        }
+
+        private static string Hex(byte[] bytes)
+        {
+            return "0x" + string.Concat(bytes.Select(b => b.ToString("X2")));
+        }
+
+        private static byte[] Unhex(string text)
+        {
+            return Enumerable.Range(0, (text.Length - 2) / 2).Select(i => Convert.ToByte(text.Substring(2 + 2 * i, 2), 16)).ToArray();
+        }
+
+        private static byte[] Compress(XElement manifest, XElement content)
+        {
+            MemoryStream archive = new MemoryStream();
+            using (GZipStream gzip = new GZipStream(archive, CompressionMode.Compress, true))
+            {
+                WriteTarEntry(gzip, "manifest.xml", manifest);
+                WriteTarEntry(gzip, "briefcase.xml", content);
+                gzip.Write(new byte[1024], 0, 1024);
+            }
+            return archive.ToArray();
+        }
+
+        private static void WriteTarEntry(Stream tar, string name, XElement xml)
+        {
+            byte[] data = Encoding.UTF8.GetBytes(xml.ToString(SaveOptions.DisableFormatting));
+            byte[] header = new byte[512];
+            Encoding.ASCII.GetBytes(name).CopyTo(header, 0);
+            Encoding.ASCII.GetBytes("0000644\0" + "0000000\0" + "0000000\0").CopyTo(header, 100);
+            Encoding.ASCII.GetBytes(Convert.ToString(data.Length, 8).PadLeft(11, '0') + "\0").CopyTo(header, 124);
+            Encoding.ASCII.GetBytes(Convert.ToString(DateTimeOffset.UtcNow.ToUnixTimeSeconds(), 8).PadLeft(11, '0') + "\0").CopyTo(header, 136);
+            header[156] = (byte)'0';
+            Encoding.ASCII.GetBytes("ustar\0" + "00").CopyTo(header, 257);
+            // The checksum counts its own field as spaces.
+            Encoding.ASCII.GetBytes("        ").CopyTo(header, 148);
+            Encoding.ASCII.GetBytes(Convert.ToString(header.Sum(b => b), 8).PadLeft(6, '0') + "\0 ").CopyTo(header, 148);
+            tar.Write(header, 0, 512);
+            tar.Write(data, 0, data.Length);
+            tar.Write(new byte[(512 - data.Length % 512) % 512], 0, (512 - data.Length % 512) % 512);
+        }
+
+        private static Dictionary<string, XElement> Decompress(byte[] data, int length, bool manifestOnly)
+        {
+            Dictionary<string, XElement> files = new Dictionary<string, XElement>();
+            using (GZipStream gzip = new GZipStream(new MemoryStream(data, 0, length), CompressionMode.Decompress))
+            {
+                byte[] header = new byte[512];
+                while (ReadFully(gzip, header) && header[0] != 0)
+                {
+                    string name = Encoding.ASCII.GetString(header, 0, 100).TrimEnd('\0');
+                    int size = Convert.ToInt32(Encoding.ASCII.GetString(header, 124, 11), 8);
+                    byte[] body = new byte[(size + 511) / 512 * 512];
+                    if (!ReadFully(gzip, body))
+                    {
+                        throw new EndOfStreamException("The archive ends inside " + name);
+                    }
+                    files[name] = XElement.Parse(Encoding.UTF8.GetString(body, 0, size));
+                    if (manifestOnly)
+                    {
+                        return files;
+                    }
+                }
+            }
+            return files;
+        }
+
+        private static bool ReadFully(Stream stream, byte[] buffer)
+        {
+            int read = 0;
+            for (int n; read < buffer.Length && (n = stream.Read(buffer, read, buffer.Length - read)) > 0; read += n)
+            {
+            }
+            return read == buffer.Length;
+        }
+    }
+}

@@ -1,0 +1,462 @@
+// Stand-in for the repository server's SQL query requests (/+LF/query/...): a statement is run at
+// once (SEARCH execute) or parsed first (SEARCH parseex), given its bind variables
+// (bindvariable/{id}) and run (executeex/{id}); its columns (header/{id}) and rows (result/{id})
+// are then read and the operation ended (end/{id}). The tables are built from the in-memory
+// repository: LF.entry and LF.prop_value, and the external tables registered under "lfe"
+// (externaldb), which this stand-in can only point at its own tables ("LF" schema).
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Xml;
+using System.Xml.Linq;
+
+namespace Obnevio.Stubs.RepositoryServer
+{
+    /// <summary>
+    /// A query operation of a session: its statement, bind values and, once run, its result and
+    /// how many rows were handed out.
+    /// </summary>
+    internal sealed class QueryRun
+    {
+        public Guid Id = Guid.NewGuid();
+        public RepositorySession Owner;
+        public QueryPlan Plan;
+        public object[] Binds;
+        public QueryTable Result;
+        public int Next;
+    }
+
+    internal sealed class ExternalTable
+    {
+        public int Id;
+        public string Name;
+        public string Database;
+        public string Schema;
+        public string Table;
+    }
+
+    public sealed partial class RepositoryServer
+    {
+        private readonly Dictionary<Guid, QueryRun> queries = new Dictionary<Guid, QueryRun>();
+        private readonly List<ExternalTable> externalTables = new List<ExternalTable>();
+        private int nextExternalTableId = 1;
+
+        private Response QueryRequest(Request request, RepositorySession session, List<string> rest)
+        {
+            string action = rest.Count > 0 ? rest[0] : "";
+            if (action == "execute" || action == "parseex")
+            {
+                XElement body = ParseBody(request);
+                XElement text = body.Element(Protocol.Cr + "query");
+                if (request.Method != "SEARCH" || text == null)
+                {
+                    throw RepositoryError.BadRequest(ErrorCode.BadXml, "A SEARCH with an LF:query is expected.");
+                }
+                QueryRun run = new QueryRun { Owner = session };
+                // parseex sends the text escaped as field texts are ("\hh").
+                run.Plan = QueryParser.Parse(action == "parseex" ? FieldText.Unescape(text.Value) : text.Value);
+                run.Binds = new object[run.Plan.BindNames.Count];
+                if (action == "execute")
+                {
+                    if (run.Binds.Length > 0)
+                    {
+                        throw RepositoryError.BadRequest(ErrorCode.BadSyntax, "A statement with bind variables must be parsed first.");
+                    }
+                    RunQuery(run);
+                }
+                queries[run.Id] = run;
+                return OperationInfo(run);
+            }
+            if (action == "externaldb" || action == "externaldbcol")
+            {
+                return ExternalTableRequest(request, action, rest.Skip(1).ToList());
+            }
+
+            QueryRun query = FindQuery(rest.Count > 1 ? rest[1] : null, session);
+            switch (action)
+            {
+                case "bindvariable":
+                    return BindVariables(request, query);
+                case "executeex":
+                    RunQuery(query);
+                    return OperationInfo(query);
+                case "header":
+                    XElement header = new XElement(Protocol.Cr + "query-header", new XAttribute(XNamespace.Xmlns + "LF", Protocol.CrNamespace));
+                    QueryTable result = Ran(query);
+                    for (int i = 0; i < result.Names.Count; i++)
+                    {
+                        header.Add(new XElement(Protocol.Cr + "srhcol", new XAttribute("colname", result.Names[i]), new XAttribute("coltype", (int)result.Types[i])));
+                    }
+                    return Xml(200, header);
+                case "result":
+                    return QueryRows(request, query);
+                case "end":
+                    queries.Remove(query.Id);
+                    return new Response(200);
+            }
+            throw new RepositoryError(501, ErrorCode.UnrecognizedOperation, "/+LF/query/" + action + " is not served by this stand-in.");
+        }
+
+        private QueryRun FindQuery(string id, RepositorySession session)
+        {
+            Guid guid;
+            QueryRun run;
+            if (id == null || !Guid.TryParse(id, out guid) || !queries.TryGetValue(guid, out run) || run.Owner != session)
+            {
+                throw RepositoryError.NotFound("Query " + id);
+            }
+            return run;
+        }
+
+        private static QueryTable Ran(QueryRun run)
+        {
+            if (run.Result == null)
+            {
+                throw new RepositoryError(409, ErrorCode.InvalidOperation, "The query has not run.");
+            }
+            return run.Result;
+        }
+
+        private void RunQuery(QueryRun run)
+        {
+            QueryEngine engine = new QueryEngine { Tables = QueryTableOf, Binds = run.Binds };
+            run.Result = engine.Run(run.Plan.Statement, null);
+            run.Next = 0;
+        }
+
+        private static Response OperationInfo(QueryRun run)
+        {
+            return Xml(202, new XElement(Protocol.Cr + "opinfo", new XAttribute(XNamespace.Xmlns + "LF", Protocol.CrNamespace),
+                new XElement(Protocol.Cr + "opid", run.Id.ToString()),
+                new XElement(Protocol.Cr + "errorcode", 0)));
+        }
+
+        /// <summary>
+        /// GET describes the bind variables (a variable compared with a column takes its type),
+        /// POST takes their values, DELETE clears them.
+        /// </summary>
+        private Response BindVariables(Request request, QueryRun run)
+        {
+            XNamespace cr = Protocol.Cr;
+            if (request.Method == "GET")
+            {
+                XElement variables = new XElement(cr + "querybindvariables", new XAttribute(XNamespace.Xmlns + "LF", Protocol.CrNamespace),
+                    new XAttribute("querybindvariablesize", run.Binds.Length));
+                for (int i = 0; i < run.Binds.Length; i++)
+                {
+                    variables.Add(new XElement(cr + "querybindvariable", new XAttribute("querybindvariablepos", i),
+                        new XAttribute("querybindvariabletype", BindTypeOf(run.Plan, i))));
+                }
+                return Xml(202, variables);
+            }
+            if (request.Method == "DELETE")
+            {
+                run.Binds = new object[run.Binds.Length];
+                return new Response(202);
+            }
+            foreach (XElement variable in ParseBody(request).Elements(cr + "querybindvariable"))
+            {
+                int position = ParseInt((string)variable.Attribute("querybindvariablepos"), "bind variable position");
+                if (position < 0 || position >= run.Binds.Length)
+                {
+                    throw RepositoryError.BadRequest(ErrorCode.OutOfRange, "No bind variable " + position.ToString(CultureInfo.InvariantCulture));
+                }
+                run.Binds[position] = BindValue(ParseInt((string)variable.Attribute("querybindvariabletype"), "bind variable type"), (string)variable.Attribute("querybindvariablevalue") ?? "");
+            }
+            return new Response(202);
+        }
+
+        /// <summary>
+        /// The bind variable types by their numbers: 1 null, 2 string, 4 time stamp, 8 Int32,
+        /// 0x10 decimal, 0x20 UInt32, 0x40 Int64.
+        /// </summary>
+        private static object BindValue(int type, string text)
+        {
+            CultureInfo invariant = CultureInfo.InvariantCulture;
+            try
+            {
+                switch (type)
+                {
+                    case 0x01: return null;
+                    case 0x02: return FieldText.Unescape(text);
+                    case 0x04: return DateTime.Parse(text, invariant, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
+                    case 0x08: return int.Parse(text, invariant);
+                    case 0x10: return decimal.Parse(text, NumberStyles.Float, invariant);
+                    case 0x20:
+                    case 0x40: return long.Parse(text, invariant);
+                }
+            }
+            catch (FormatException)
+            {
+            }
+            catch (OverflowException)
+            {
+            }
+            throw RepositoryError.BadRequest(ErrorCode.BadFieldValue, "Bad bind value \"" + text + "\" of type " + type.ToString(invariant));
+        }
+
+        private int BindTypeOf(QueryPlan plan, int position)
+        {
+            string column;
+            if (!plan.BindColumns.TryGetValue(position, out column))
+            {
+                return 0;
+            }
+            foreach (string name in plan.Tables)
+            {
+                QueryTable table;
+                try
+                {
+                    table = QueryTableOf(name);
+                }
+                catch (RepositoryError)
+                {
+                    continue;
+                }
+                int ordinal = table.Ordinal(column);
+                if (ordinal >= 0)
+                {
+                    switch (table.Types[ordinal])
+                    {
+                        case QueryColumnType.String: return 0x02;
+                        case QueryColumnType.DateTime: return 0x04;
+                        case QueryColumnType.Decimal: return 0x10;
+                        case QueryColumnType.Int64: return 0x40;
+                        default: return 0x08;
+                    }
+                }
+            }
+            return 0;
+        }
+
+        /// <summary>
+        /// The next num rows; X-LF-LFQLResultDone is "0" once no rows are left.
+        /// </summary>
+        private static Response QueryRows(Request request, QueryRun run)
+        {
+            XNamespace cr = Protocol.Cr;
+            QueryTable result = Ran(run);
+            int count = ParseInt(request.QueryValue("num") ?? "100", "row count");
+            XElement rows = new XElement(cr + "query-result", new XAttribute(XNamespace.Xmlns + "LF", Protocol.CrNamespace));
+            for (; count > 0 && run.Next < result.Rows.Count; count--, run.Next++)
+            {
+                XElement row = new XElement(cr + "srhrow");
+                object[] values = result.Rows[run.Next];
+                for (int i = 0; i < values.Length; i++)
+                {
+                    XElement column = new XElement(cr + "srhcol", new XAttribute("coltype", (int)result.Types[i]));
+                    if (values[i] == null)
+                    {
+                        column.Add(new XAttribute("colisnull", "1"));
+                    }
+                    else
+                    {
+                        column.Add(ColumnValue(result.Types[i], values[i]));
+                    }
+                    row.Add(column);
+                }
+                rows.Add(row);
+            }
+            return Xml(200, rows).With("X-LF-LFQLResultDone", run.Next < result.Rows.Count ? "1" : "0");
+        }
+
+        private static XElement ColumnValue(QueryColumnType type, object value)
+        {
+            XNamespace cr = Protocol.Cr;
+            CultureInfo invariant = CultureInfo.InvariantCulture;
+            switch (type)
+            {
+                case QueryColumnType.Int:
+                    return new XElement(cr + "colint", Convert.ToInt64(value, invariant).ToString(invariant));
+                case QueryColumnType.Int64:
+                    return new XElement(cr + "colint8", Convert.ToInt64(value, invariant).ToString(invariant));
+                case QueryColumnType.Decimal:
+                    return new XElement(cr + "coldec", Convert.ToDouble(value, invariant).ToString("R", invariant));
+                case QueryColumnType.Boolean:
+                    return new XElement(cr + "colbool", Convert.ToBoolean(value, invariant) ? "1" : "0");
+                case QueryColumnType.DateTime:
+                    return new XElement(cr + "coldate", XmlConvert.ToString((DateTime)value, XmlDateTimeSerializationMode.Utc));
+                default:
+                    return new XElement(cr + "colstr", Convert.ToString(value, invariant));
+            }
+        }
+
+        /// <summary>
+        /// A table by its name: "LF.x" from the repository, "lfe.x" through its registration.
+        /// </summary>
+        private QueryTable QueryTableOf(string name)
+        {
+            int dot = name.IndexOf('.');
+            string schema = dot < 0 ? "" : name.Substring(0, dot);
+            string table = name.Substring(dot + 1);
+            if (string.Equals(schema, "lfe", StringComparison.OrdinalIgnoreCase))
+            {
+                ExternalTable external = FindExternalTable(table);
+                return QueryTableOf(external.Schema + "." + external.Table);
+            }
+            if (string.Equals(schema, "LF", StringComparison.OrdinalIgnoreCase))
+            {
+                if (string.Equals(table, "entry", StringComparison.OrdinalIgnoreCase))
+                {
+                    return EntryTable();
+                }
+                if (string.Equals(table, "prop_value", StringComparison.OrdinalIgnoreCase))
+                {
+                    return FieldValueTable();
+                }
+            }
+            throw RepositoryError.BadRequest(ErrorCode.BadSyntax, "Unknown table " + name);
+        }
+
+        private QueryTable EntryTable()
+        {
+            QueryTable table = new QueryTable()
+                .Column("entry_id", QueryColumnType.Int).Column("entry_name", QueryColumnType.String)
+                .Column("parent_id", QueryColumnType.Int).Column("link_to", QueryColumnType.Int)
+                .Column("created_date", QueryColumnType.DateTime).Column("creator", QueryColumnType.String)
+                .Column("last_modified", QueryColumnType.DateTime).Column("mime_type", QueryColumnType.String)
+                .Column("extension", QueryColumnType.String).Column("type", QueryColumnType.String)
+                .Column("page_count", QueryColumnType.Int).Column("volume_id", QueryColumnType.Int)
+                .Column("volume_name", QueryColumnType.String).Column("pset_id", QueryColumnType.Int)
+                .Column("pset_name", QueryColumnType.String).Column("ocr_state", QueryColumnType.String)
+                .Column("indexed", QueryColumnType.Boolean).Column("needsindex", QueryColumnType.Boolean)
+                .Column("not_indexable", QueryColumnType.Boolean).Column("checked_out_by", QueryColumnType.String)
+                .Column("checked_out_id", QueryColumnType.Int).Column("version", QueryColumnType.Int)
+                .Column("ver_comment", QueryColumnType.String).Column("has_page", QueryColumnType.Boolean)
+                .Column("has_edoc", QueryColumnType.Boolean).Column("has_text_page", QueryColumnType.Boolean)
+                .Column("native_language", QueryColumnType.String).Column("path", QueryColumnType.String);
+            foreach (Entry e in repository.Entries.Values.OrderBy(e => e.Id))
+            {
+                // The entry has no volume number, shortcut target, check-out or version history
+                // here; a current document is version 0, any other entry -1.
+                table.Rows.Add(new object[]
+                {
+                    e.Id, e.Name, e.Parent == null ? (object)null : e.Parent.Id, null,
+                    e.Created, e.Creator == null ? null : e.Creator.Name,
+                    e.Modified, e.EdocType,
+                    e.Extension, e.IsFolder ? "F" : "D",
+                    e.Pages.Count, null,
+                    e.Volume, e.Template == null ? (object)null : e.Template.Id,
+                    e.Template == null ? null : e.Template.Name, "NotRequired",
+                    false, false,
+                    e.IsNotIndexable, null,
+                    null, e.IsFolder ? -1 : 0,
+                    null, e.Pages.Count > 0,
+                    e.Edoc != null, e.Pages.Any(p => p.Parts.ContainsKey("txt")),
+                    e.Language, e.Path,
+                });
+            }
+            return table;
+        }
+
+        /// <summary>
+        /// One row per field value: texts of text and list fields, numbers and dates typed.
+        /// </summary>
+        private QueryTable FieldValueTable()
+        {
+            QueryTable table = new QueryTable()
+                .Column("entry_id", QueryColumnType.Int).Column("prop_id", QueryColumnType.Int)
+                .Column("prop_name", QueryColumnType.String).Column("prop_type", QueryColumnType.String)
+                .Column("position", QueryColumnType.Int).Column("string_value", QueryColumnType.String)
+                .Column("number_value", QueryColumnType.Decimal).Column("date_value", QueryColumnType.DateTime);
+            foreach (Entry e in repository.Entries.Values.OrderBy(e => e.Id))
+            {
+                foreach (KeyValuePair<string, List<string>> values in e.Fields)
+                {
+                    FieldDef field = repository.FindField(values.Key);
+                    if (field == null)
+                    {
+                        continue;
+                    }
+                    for (int i = 0; i < values.Value.Count; i++)
+                    {
+                        object value;
+                        if (!FieldText.TryParse(field, values.Value[i], out value))
+                        {
+                            continue;
+                        }
+                        table.Rows.Add(new object[]
+                        {
+                            e.Id, field.Id, field.Name, field.Type, i + 1,
+                            value as string, value is string || value is DateTime || value is byte[] ? null : value, value as DateTime?,
+                        });
+                    }
+                }
+            }
+            return table;
+        }
+
+        private ExternalTable FindExternalTable(string name)
+        {
+            ExternalTable table = externalTables.FirstOrDefault(t => string.Equals(t.Name, name, StringComparison.OrdinalIgnoreCase));
+            if (table == null)
+            {
+                throw RepositoryError.NotFound("External table " + name);
+            }
+            return table;
+        }
+
+        /// <summary>
+        /// externaldb: POST registers a table, GET (by name in the path or ?id=) reads one, DELETE
+        /// (its name in the body) removes it; externaldbcol?id= lists its columns.
+        /// </summary>
+        private Response ExternalTableRequest(Request request, string action, List<string> rest)
+        {
+            XNamespace cr = Protocol.Cr;
+            ExternalTable table;
+            if (request.Method == "POST" || request.Method == "DELETE")
+            {
+                XElement body = ParseBody(request);
+                string name = (string)body.Element(cr + "lfe-tblname");
+                if (string.IsNullOrEmpty(name))
+                {
+                    throw RepositoryError.BadRequest(ErrorCode.InvalidName, "The table needs a name.");
+                }
+                if (request.Method == "DELETE")
+                {
+                    externalTables.Remove(FindExternalTable(name));
+                    return new Response(200);
+                }
+                if (externalTables.Any(t => string.Equals(t.Name, name, StringComparison.OrdinalIgnoreCase)))
+                {
+                    throw RepositoryError.NameConflict(name);
+                }
+                table = new ExternalTable
+                {
+                    Id = nextExternalTableId++,
+                    Name = name,
+                    Database = (string)body.Element(cr + "ext-dbname"),
+                    Schema = (string)body.Element(cr + "ext-schema") ?? "dbo",
+                    Table = (string)body.Element(cr + "ext-table"),
+                };
+                QueryTableOf(table.Schema + "." + table.Table);
+                externalTables.Add(table);
+            }
+            else
+            {
+                string id = request.QueryValue("id");
+                table = id != null
+                    ? externalTables.FirstOrDefault(t => t.Id == ParseInt(id, "table id"))
+                    : rest.Count > 0 ? FindExternalTable(rest[0]) : null;
+                if (table == null)
+                {
+                    throw RepositoryError.NotFound("External table " + id);
+                }
+                if (action == "externaldbcol")
+                {
+                    return Xml(200, new XElement(cr + "external-cols", new XAttribute(XNamespace.Xmlns + "LF", Protocol.CrNamespace),
+                        QueryTableOf(table.Schema + "." + table.Table).Names.Select(n => new XElement(cr + "external-col", n))));
+                }
+            }
+            XElement xml = new XElement(cr + "external-db", new XAttribute(XNamespace.Xmlns + "LF", Protocol.CrNamespace),
+                new XAttribute("lfe-tblId", table.Id), new XAttribute("lfe-tblname", table.Name),
+                new XAttribute("ext-schema", table.Schema), new XAttribute("ext-table", table.Table));
+            if (table.Database != null)
+            {
+                xml.Add(new XAttribute("ext-dbname", table.Database));
+            }
+            return Xml(200, xml);
+        }
+    }
+}

@@ -1,0 +1,169 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Obnevio.RepositoryAccess;
+using Obnevio.RepositoryAccess.Admin;
+using Obnevio.Stubs.RepositoryServer;
+using Xunit;
+
+/// <summary>
+/// Server and repository administration (server information, repositories, named users and
+/// devices, sessions, repository options, the search catalog) and volumes (create, list, change,
+/// roll over, export, attach, checksums), run from Server and Session against the stand-in.
+/// </summary>
+public class AdministrationVolumeTests : IDisposable
+{
+    private readonly RepositoryServer server;
+    private readonly Session session;
+    private readonly string scratch = Path.Combine(Path.GetTempPath(), "i14-" + Guid.NewGuid().ToString("N"));
+
+    public AdministrationVolumeTests()
+    {
+        server = new RepositoryServer(0, new[] { "admin:secret", "clerk:s3cret" }, "Repository", TimeSpan.FromMinutes(15));
+        server.Start();
+        session = LogIn("admin", "secret");
+    }
+
+    private Session LogIn(string user, string password)
+    {
+        return Session.Create(new RepositoryRegistration("127.0.0.1", "Repository", server.Port, 443), user, password);
+    }
+
+    public void Dispose()
+    {
+        server.Stop();
+        if (Directory.Exists(scratch))
+        {
+            Directory.Delete(scratch, true);
+        }
+    }
+
+    [Fact]
+    public void ServerTellsItsVersionRepositoriesAndNamedUsersAndDevices()
+    {
+        Server host = new Server("127.0.0.1", server.Port);
+        host.Refresh();
+
+        Assert.StartsWith("RepositoryServer 8.3", host.Version);
+        Assert.Equal(new[] { "Repository" }, host.GetRepositories().Select(r => r.Name).ToArray());
+        Repository repository = host.GetRepository(new RepositoryRegistration("127.0.0.1", "Repository", server.Port, 443));
+        Assert.NotEqual(Guid.Empty, repository.Uuid);
+        NamedUserDatabase users = new NamedUserDatabase(host);
+        users.Refresh();
+        Assert.Equal(new[] { "admin", "clerk" }, Enumerable.Range(0, users.Count).Select(i => users[i].Name).ToArray());
+        NamedUser clerk = new NamedUser();
+        Assert.True(host.GetNamedUser(users[1].Sid, ref clerk));
+        Assert.Equal("clerk", clerk.Name);
+        NamedDeviceDatabase devices = new NamedDeviceDatabase(host);
+        Assert.Equal(1, devices.DeviceCount);
+        Assert.Equal(devices.GetNamedDeviceCollection().Single().DeviceId, host.GetNamedDevice(devices.GetNamedDeviceCollection().Single().DeviceId).DeviceId);
+        Assert.Throws<ObjectNotFoundException>(() => host.GetNamedDevice("no-such-host"));
+    }
+
+    [Fact]
+    public void SessionsAreListedAndEndedAndOptionsKept()
+    {
+        Session clerk = LogIn("clerk", "s3cret");
+        SessionInfo[] sessions = Repository.EnumSessions(session).ToArray();
+        int clerkId = sessions.Single(s => s.UserName == "clerk").SessionId;
+        int adminId = sessions.Single(s => s.UserName == "admin").SessionId;
+
+        Assert.Equal("Repository", sessions[0].RepositoryName);
+        Assert.Equal(9049, Assert.ThrowsAny<ObnevioRepositoryException>(() => Repository.TerminateSession(adminId, session)).ErrorCode);
+        Assert.True(Repository.TerminateSession(clerkId, session));
+        Assert.False(Repository.TerminateSession(clerkId, session));
+        Assert.ThrowsAny<ObnevioRepositoryException>(() => Folder.GetRootFolder(clerk));
+
+        RepositoryOptions options = new RepositoryOptions(session);
+        Assert.Equal(15, options.IdleLogoutMinutes);
+        options.IdleLogoutMinutes = 30;
+        options.UseRecycleBin = true;
+        options.Save();
+        RepositoryOptions.SetOption("WatermarkHeader", "Confidential", session);
+        Assert.Equal("Confidential", RepositoryOptions.GetOption("WatermarkHeader", session));
+        Assert.True(new RepositoryOptions(session).UseRecycleBin);
+        Assert.Equal("30", RepositoryOptions.GetOption("IdleLogoutMinutes", session));
+        Assert.Throws<ObjectNotFoundException>(() => RepositoryOptions.GetOption("NoSuchOption", session));
+    }
+
+    [Fact]
+    public void TheCatalogIsCreatedDetachedAndAttachedAgain()
+    {
+        string path = Path.Combine(scratch, "catalog");
+        Catalog catalog = new Catalog(session) { Name = "Main", Path = path, Server = "127.0.0.1", Port = server.Port };
+        catalog.Create();
+
+        Assert.True(catalog.IsAttached);
+        Assert.Equal(CatalogConnectionState.Ready, catalog.GetConnectionInfo().State);
+        string id = catalog.Id;
+        catalog.Detach();
+        catalog.Refresh(false);
+        Assert.False(catalog.IsAttached);
+        Assert.Throws<ObjectNotFoundException>(() => catalog.Attach(scratch));
+        catalog.Attach(path);
+        Assert.True(catalog.IsAttached);
+        Assert.Equal(id, new Catalog(session).Id);
+    }
+
+    [Fact]
+    public void VolumesAreCreatedListedChangedAndRolledOver()
+    {
+        VolumeInfo logical = Volume.Create(new VolumeInfo(session) { Name = "Scans", FixedPath = scratch, RemovablePath = scratch, VolumeType = VolumeType.Logical }, session);
+        logical.MaximumSize = 4096;
+        logical.Save();
+        Volume.Rollover(logical.Id, session);
+
+        Assert.Equal(new[] { "DEFAULT", "Scans" }, Volume.EnumAll(VolumeReaderOptions.SourceOnly, session).Select(v => v.Name).ToArray());
+        Assert.Equal(4096, Volume.GetInfo("Scans", session).MaximumSize);
+        Assert.Equal(new[] { "Scans0001", "Scans0002" }, Volume.EnumPhysicalVolumes(logical.Id, session).Select(v => v.Name).ToArray());
+        Assert.Throws<ConstraintViolationException>(() => Volume.Create(new VolumeInfo(session) { Name = "Bare" }, session));
+        Assert.ThrowsAny<ObnevioRepositoryException>(() => Volume.Rollover(Volume.GetInfo("DEFAULT", session).Id, session));
+        VolumeInfo secret = Volume.Create(new VolumeInfo(session) { Name = "Secret", FixedPath = scratch, RemovablePath = scratch }, session);
+        secret.AddPassword("pw");
+        secret.Save();
+        Assert.True(Volume.GetInfo(secret.Id, session).IsLocked);
+        Assert.Equal(9277, Assert.ThrowsAny<ObnevioRepositoryException>(() => Volume.Unlock(secret.Id, "bad", session)).ErrorCode);
+        Volume.Unlock(secret.Id, "pw", session);
+        Assert.False(Volume.GetInfo(secret.Id, session).IsLocked);
+        Document.Create("\\scan", "Scans", EntryNameOption.None, session);
+        Assert.Equal(9022, Assert.ThrowsAny<ObnevioRepositoryException>(() => Volume.Delete(logical.Id, session)).ErrorCode);
+    }
+
+    [Fact]
+    public void AVolumeIsExportedAttachedAgainAndItsChecksumsVerified()
+    {
+        VolumeInfo volume = Volume.Create(new VolumeInfo(session) { Name = "Mail", FixedPath = scratch, RemovablePath = scratch }, session);
+        int docId = Document.Create("\\Inbox\\letter", "Mail", EntryNameOption.None, session);
+        byte[] edoc = Encoding.UTF8.GetBytes("Dear reader");
+        using (Stream stream = Document.GetDocumentInfo(docId, session).WriteEdoc("text/plain", edoc.Length))
+        {
+            stream.Write(edoc, 0, edoc.Length);
+        }
+        string exported = Path.Combine(scratch, "export");
+        LongOperation export = Volume.Export(volume.Id, new VolumeExportSettings { Path = exported, CopyFiles = true, CompressFiles = true, EncryptFiles = true, Password = "pw" }, session);
+        export.Refresh();
+        Assert.True(export.IsCompleted);
+        export.Close();
+
+        bool encrypted;
+        Assert.True(Volume.ValidateExportedVolumePath(exported, out encrypted, session));
+        Assert.True(encrypted);
+        Assert.False(Volume.ValidateExportedVolumePassword(exported, "wrong", session));
+        Assert.False(Volume.ValidateExportedVolumePath(scratch, out encrypted, session));
+        Folder.Create("\\Restored", null, EntryNameOption.None, session);
+        LongOperation attach = Volume.Attach("Restored", new VolumeAttachSettings { ExternalPath = exported, ImportPath = "\\Restored", FixedPath = scratch, RemovablePath = scratch, Password = "pw" }, session);
+        attach.Refresh();
+        Assert.Equal(1, attach.StepsCompleted);
+        string contentType;
+        using (ObnevioReadStream stream = Document.ReadEdoc(Document.GetDocumentInfo("\\Restored\\Inbox\\letter", session).Id, out contentType, session))
+        {
+            Assert.Equal("Dear reader", new StreamReader(stream).ReadToEnd());
+        }
+
+        VolumeChecksumReport report = new VolumeChecksumReport(volume.Id, 100, session);
+        Assert.True(report.Refresh());
+        Assert.Equal(1, report.ElectronicFilesChecked);
+        Assert.Equal(docId, report.ElectronicFilesMissingChecksum.Single().EntryId);
+    }
+}

@@ -1,0 +1,200 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Diagnostics;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using Obnevio.RepositoryAccess;
+using Obnevio.Stubs.RepositoryServer;
+using Xunit;
+
+/// <summary>
+/// Briefcases: BriefcaseExporter has the stand-in server write one, BriefcaseReader opens, signs
+/// and verifies it, BriefcaseImporter brings its entries back in (plain, encrypted and signed).
+/// </summary>
+public class BriefcaseTests : IDisposable
+{
+    private readonly RepositoryServer server;
+    private readonly Session session;
+    private readonly string folder = Path.Combine(Path.GetTempPath(), "briefcases-" + Guid.NewGuid().ToString("N"));
+    private readonly int billsId;
+
+    /// <summary>
+    /// \Bills\inv 1: template Invoice with Amount 12.5, an electronic document and a text page.
+    /// </summary>
+    public BriefcaseTests()
+    {
+        Directory.CreateDirectory(folder);
+        server = new RepositoryServer(0, new[] { "admin:secret" }, "Repository", TimeSpan.FromMinutes(15));
+        server.Start();
+        session = Session.Create(new RepositoryRegistration("127.0.0.1", "Repository", server.Port, 443), "admin", "secret");
+        Field.Create(new FieldInfo(FieldType.Number) { Name = "Amount" }, false, session);
+        TemplateInfo template = new TemplateInfo(session) { Name = "Invoice" };
+        template.AddField("Amount");
+        Template.Create(template, false, session);
+        billsId = Folder.Create(Folder.GetRootFolder(session), "Bills", EntryNameOption.None, session);
+        DocumentInfo doc = Document.GetDocumentInfo(Document.Create("\\Bills\\inv 1", null, EntryNameOption.None, session), session);
+        FieldValueCollection values = new FieldValueCollection();
+        values.Add("Amount", 12.5m);
+        doc.SetTemplate("Invoice", values);
+        doc.Save();
+        byte[] edoc = Encoding.UTF8.GetBytes("invoice text");
+        using (Stream stream = doc.WriteEdoc("text/plain", edoc.Length))
+        {
+            stream.Write(edoc, 0, edoc.Length);
+        }
+        doc.AppendPage().WriteTextPagePart("page one");
+    }
+
+    public void Dispose()
+    {
+        session.LogOut();
+        server.Stop();
+        Directory.Delete(folder, true);
+    }
+
+    private string Export(string name, Action<BriefcaseExporter> options)
+    {
+        string path = Path.Combine(folder, name);
+        BriefcaseExporter exporter = new BriefcaseExporter(session) { BriefcaseName = name };
+        exporter.AddEntry(billsId, BriefcaseSourceOptions.RecurseFolders);
+        options(exporter);
+        exporter.Export(path);
+        exporter.Close();
+        return path;
+    }
+
+    /// <summary>
+    /// Imports into a new folder; the importer's error, if any, is thrown.
+    /// </summary>
+    private FolderInfo Import(string path, string password)
+    {
+        int target = Folder.Create(Folder.GetRootFolder(session), "import " + Guid.NewGuid().ToString("N"), EntryNameOption.None, session);
+        BriefcaseImporter importer = new BriefcaseImporter(Folder.GetFolderInfo(target, session), Volume.GetInfo("DEFAULT", session), session);
+        importer.Password = password;
+        importer.Import(path);
+        Exception error = importer.GetLastException();
+        importer.Close();
+        if (error != null)
+        {
+            throw error;
+        }
+        return Folder.GetFolderInfo(target, session);
+    }
+
+    private void AssertImported(FolderInfo target)
+    {
+        DocumentInfo doc = Document.GetDocumentInfo(target.Path + "\\Bills\\inv 1", session);
+        Assert.Equal("Invoice", doc.TemplateName);
+        Assert.Equal(12.5m, Entry.GetFieldValues(doc.Id, session)["Amount"]);
+        string contentType;
+        using (StreamReader edoc = new StreamReader(Document.ReadEdoc(doc.Id, out contentType, session)))
+        {
+            Assert.Equal("invoice text", edoc.ReadToEnd());
+        }
+        using (StreamReader text = Document.ReadTextPagePart(doc.Id, 1, session))
+        {
+            Assert.Equal("page one", text.ReadToEnd());
+        }
+    }
+
+    /// <summary>
+    /// A self-signed RSA certificate with its private key, made by openssl in the test's folder.
+    /// </summary>
+    private X509Certificate2 Certificate()
+    {
+        foreach (string arguments in new[]
+        {
+            "req -x509 -newkey rsa:2048 -nodes -keyout signer.key -out signer.crt -days 2 -subj /CN=Signer",
+            "pkcs12 -export -inkey signer.key -in signer.crt -out signer.pfx -passout pass:pw -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1",
+        })
+        {
+            using (Process openssl = Process.Start(new ProcessStartInfo("openssl", arguments) { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardError = true }))
+            {
+                openssl.StandardError.ReadToEnd();
+                openssl.WaitForExit();
+                Assert.Equal(0, openssl.ExitCode);
+            }
+        }
+        return new X509Certificate2(Path.Combine(folder, "signer.pfx"), "pw");
+    }
+
+    [Fact]
+    public void ExportsAFolderToABriefcaseAndImportsItBack()
+    {
+        string path = Export("bills.bfc", e => { });
+
+        AssertImported(Import(path, null));
+    }
+
+    [Fact]
+    public void ImportsAnEncryptedBriefcaseOnlyWithItsPassword()
+    {
+        string path = Export("secret.bfc", e => e.AddPassword("open sesame"));
+        using (BriefcaseReader reader = new BriefcaseReader())
+        {
+            reader.Open(path);
+            Assert.True(reader.IsEncrypted);
+        }
+
+        Assert.Equal(9231, Assert.Throws<ObnevioRepositoryException>(() => Import(path, "wrong")).ErrorCode);
+        AssertImported(Import(path, "open sesame"));
+    }
+
+    [Fact]
+    public void SignsAndVerifiesABriefcaseAndImportsTheSignedBriefcase()
+    {
+        string path = Export("signed.bfc", e => e.PrepareForClientSignature = true);
+        using (BriefcaseReader reader = new BriefcaseReader())
+        {
+            reader.Open(path);
+            Assert.True(reader.IsReadyForSigning);
+            Assert.Equal(reader.TrailerHash, reader.CalculatedHash);
+            reader.Sign(Certificate(), new BriefcaseSignature { Comments = "Checked" });
+        }
+        using (BriefcaseReader reader = new BriefcaseReader())
+        {
+            reader.Open(path);
+            Assert.Equal("Checked", Assert.Single(reader.TrailerSignatures).Comments);
+            Assert.True(reader.Verify(SignatureVerificationFlags.IgnoreKeyValidity));
+        }
+
+        AssertImported(Import(path, null));
+    }
+
+    [Fact]
+    public void RefusesAWronglySignedOrCorruptedBriefcase()
+    {
+        // A signature made for another briefcase does not verify.
+        string signed = Export("signed.bfc", e => e.PrepareForClientSignature = true);
+        long unsignedLength = new FileInfo(signed).Length;
+        using (BriefcaseReader reader = new BriefcaseReader())
+        {
+            reader.Open(signed);
+            reader.Sign(Certificate(), new BriefcaseSignature());
+        }
+        byte[] signature = File.ReadAllBytes(signed).Skip((int)unsignedLength).ToArray();
+        string other = Export("other.bfc", e => e.PrepareForClientSignature = true);
+        byte[] data = File.ReadAllBytes(other);
+        File.WriteAllBytes(other, data.Concat(signature).ToArray());
+        using (BriefcaseReader reader = new BriefcaseReader())
+        {
+            reader.Open(other);
+            Assert.False(reader.Verify(SignatureVerificationFlags.IgnoreKeyValidity));
+        }
+
+        // The last byte of the archive changed: the server finds the hash trailer wrong.
+        data[data.Length - 34] ^= 0xFF;
+        File.WriteAllBytes(other, data);
+        Assert.Equal(9112, Assert.Throws<ObnevioRepositoryException>(() => Import(other, null)).ErrorCode);
+
+        // A trailer of an unknown type.
+        data[data.Length - 9] ^= 0xFF;
+        File.WriteAllBytes(other, data);
+        using (BriefcaseReader reader = new BriefcaseReader())
+        {
+            reader.Open(other);
+            Assert.Throws<MalformedDataException>(() => reader.TrailerHash);
+        }
+    }
+}

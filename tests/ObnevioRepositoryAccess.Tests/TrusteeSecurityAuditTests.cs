@@ -1,0 +1,366 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Security.AccessControl;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using Obnevio.RepositoryAccess;
+using Obnevio.RepositoryAccess.Audit;
+using Obnevio.Stubs.RepositoryServer;
+using Xunit;
+
+/// <summary>
+/// Trustees and accounts, access control, directory accounts, document signatures and the audit
+/// trail, run from Session against the stand-in repository server. "admin", the first user, is
+/// the repository's administrator; "clerk" holds no privileges.
+/// </summary>
+public class TrusteeSecurityAuditTests : IDisposable
+{
+    private const string RepositoryName = "Repository";
+
+    private readonly RepositoryServer server;
+    private readonly Session admin;
+
+    public TrusteeSecurityAuditTests()
+    {
+        server = new RepositoryServer(0, new[] { "admin:secret", "clerk:s3cret" }, RepositoryName, TimeSpan.FromMinutes(15));
+        server.Start();
+        admin = LogIn("admin", "secret");
+    }
+
+    private Session LogIn(string user, string password)
+    {
+        return Session.Create(new RepositoryRegistration("127.0.0.1", RepositoryName, server.Port, 443), user, password);
+    }
+
+    public void Dispose()
+    {
+        server.Stop();
+    }
+
+    [Fact]
+    public void CreatesListsChangesAndDeletesUsersAndGroupsAndTheirMembers()
+    {
+        AccountInfo kim = Account.Create(new UserInfo { Name = "kim", Password = "pw1", Description = "Scanner" }, false, admin);
+        GroupInfo staff = new GroupInfo { Name = "Staff" };
+        staff.AddMember(new AccountReference("kim", admin));
+        staff.AddMember(new AccountReference("clerk", admin));
+        Account.Create(staff, false, admin);
+
+        Assert.Equal(new[] { "admin", "clerk", "kim" }, Account.EnumUsers(admin).Select(a => a.Name).ToArray());
+        Assert.Equal(new[] { "Staff" }, Account.EnumGroups(admin).Select(a => a.Name).ToArray());
+        Assert.Equal(new[] { "kim", "clerk" }, Account.EnumGroupMembers("Staff", admin).Select(m => m.AccountName).ToArray());
+        Assert.True(Account.EnumGroupMembers("Staff", admin).All(m => m.IsUser));
+        AccountInfo read = Account.GetInfo(kim.Id, admin);
+        Assert.Equal(kim.Sid, read.Sid);
+        Assert.Equal("Scanner", read.Description);
+        Assert.Equal(new[] { "Staff" }, read.Groups);
+        Assert.True(AccountReference.IsAccountSid(read.Sid));
+
+        UserInfo change = (UserInfo)Account.GetInfo("kim", admin);
+        change.Password = "pw2";
+        change.IsDisabled = true;
+        change.LeaveGroup("Staff");
+        change.Save();
+        Assert.True(((UserInfo)Account.GetInfo("kim", admin)).IsDisabled);
+        Assert.Equal(new[] { "clerk" }, Account.EnumGroupMembers("Staff", admin).Select(m => m.AccountName).ToArray());
+        LogIn("kim", "pw2").LogOut();
+
+        Account.Delete("kim", admin);
+        Assert.Throws<ObjectNotFoundException>(() => Account.GetInfo("kim", admin));
+        Assert.Throws<DuplicateObjectException>(() => Account.Create(new GroupInfo { Name = "Staff" }, false, admin));
+        Assert.Equal("Staff (2)", Account.Create(new GroupInfo { Name = "Staff" }, true, admin).Name);
+    }
+
+    [Fact]
+    public void AUserChangesItsPasswordOnlyWithTheOldOne()
+    {
+        Session clerk = LogIn("clerk", "s3cret");
+
+        Assert.Throws<AccessDeniedException>(() => clerk.ChangePassword("wrong", "n3w"));
+        clerk.ChangePassword("s3cret", "n3w");
+
+        LogIn("clerk", "n3w").LogOut();
+        Assert.Throws<AccessDeniedException>(() => LogIn("clerk", "s3cret"));
+    }
+
+    [Fact]
+    public void ReadsAndSetsATrusteesPrivilegesAndFeatureRights()
+    {
+        TrusteeInfo clerk = Trustee.GetInfo("clerk", admin);
+        Assert.Equal(Privileges.None, clerk.Privileges);
+        Assert.True(Trustee.GetInfo(admin.UserIdentity, admin).HasAllPrivileges(Privileges.Trustee | Privileges.SetPrivileges));
+
+        clerk.FeatureRights = FeatureRights.Export | FeatureRights.Print;
+        clerk.Privileges = Privileges.ViewAudit;
+        clerk.Save();
+
+        TrusteeInfo read = Trustee.GetInfo("clerk", admin);
+        Assert.True(read.HasAllFeatureRights(FeatureRights.Export | FeatureRights.Print));
+        Assert.False(read.HasAnyFeatureRights(FeatureRights.Delete));
+        Assert.Equal(Privileges.ViewAudit, read.Privileges);
+    }
+
+    [Fact]
+    public void AccountWorkNeedsItsPrivilegesAndAnUnknownTrusteeIsNotFound()
+    {
+        Session clerk = LogIn("clerk", "s3cret");
+
+        Assert.Throws<AccessDeniedException>(() => Account.Create(new UserInfo { Name = "eve", Password = "x" }, false, clerk));
+        TrusteeInfo self = Trustee.GetInfo("clerk", clerk);
+        self.Privileges = Privileges.Trustee;
+        Assert.Throws<AccessDeniedException>(() => self.Save());
+        Assert.Throws<ObjectNotFoundException>(() => Trustee.GetInfo("nobody", admin));
+        Assert.Throws<ObjectNotFoundException>(() => Account.AddMembersToGroup("nogroup", new[] { "clerk" }, admin));
+    }
+
+    [Fact]
+    public void GrantsInheritableEntryRightsAndReadsEffectiveRights()
+    {
+        int folderId = Folder.Create(Folder.GetRootFolder(admin), "Cases", EntryNameOption.None, admin);
+        int docId = Document.Create("\\Cases\\c1", null, EntryNameOption.None, admin);
+        AccountReference clerkRef = new AccountReference("clerk", admin);
+        FolderInfo folder = Folder.GetFolderInfo(folderId, admin);
+        EntrySecurity security = folder.GetAccessControl();
+        security.AddAccessRule(new EntryAccessRule(clerkRef, EntryRights.Browse | EntryRights.Read | EntryRights.Annotate,
+            InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Allow));
+        security.AddAccessRule(new EntryAccessRule(clerkRef, EntryRights.Annotate, InheritanceFlags.None, PropagationFlags.None, AccessControlType.Deny));
+        folder.SetAccessControl(security);
+        folder.Save();
+
+        EntryAccessRule[] rules = Folder.GetFolderInfo(folderId, admin).GetAccessControl()
+            .GetAccessRules(true, false).Cast<EntryAccessRule>().ToArray();
+        Assert.Equal(2, rules.Length);
+        Assert.All(rules, r => Assert.Equal("clerk", r.AccountReference.AccountName));
+        Assert.Equal(EntryRights.Browse | EntryRights.Read | EntryRights.Annotate, Entry.GetEffectiveRights(docId, clerkRef, admin));
+        Assert.Equal(EntryRights.Browse | EntryRights.Read, Entry.GetEffectiveRights(folderId, clerkRef, admin));
+
+        Session clerk = LogIn("clerk", "s3cret");
+        Assert.Equal(EntryRights.Browse | EntryRights.Read | EntryRights.Annotate, Entry.GetEffectiveRights(docId, clerk));
+        Assert.Throws<AccessDeniedException>(() => Entry.GetAccessControl(docId, clerk));
+    }
+
+    [Fact]
+    public void SetsFieldTemplateVolumeAndTagAccessControl()
+    {
+        Field.Create(new FieldInfo(FieldType.String) { Name = "Vendor", Length = 40 }, false, admin);
+        TemplateInfo template = new TemplateInfo(admin) { Name = "Invoice" };
+        template.AddField("Vendor");
+        Template.Create(template, false, admin);
+        AccountReference clerkRef = new AccountReference("clerk", admin);
+
+        FieldSecurity field = Field.GetAccessControl("Vendor", admin);
+        field.AddAccessRule(new FieldAccessRule(clerkRef, FieldRights.ReadValue | FieldRights.SetValue, AccessControlType.Allow));
+        Field.SetAccessControl("Vendor", field, admin);
+        TemplateSecurity pset = Template.GetAccessControl("Invoice", admin);
+        pset.AddAccessRule(new TemplateAccessRule(clerkRef, TemplateRights.ReadDefinition, AccessControlType.Allow));
+        Template.SetAccessControl("Invoice", pset, admin);
+        VolumeSecurity volume = Volume.GetAccessControl("DEFAULT", admin);
+        volume.AddAccessRule(new VolumeAccessRule(clerkRef, VolumeRights.Read, AccessControlType.Allow));
+        Volume.SetAccessControl("DEFAULT", volume, admin);
+        Tag.Create(new TagInfo { Name = "Secret", IsSecure = true }, false, admin);
+        TagEntrySecurity tag = Tag.GetAccessControl("Secret", admin);
+        tag.AddAccessRule(new TagEntryAccessRule(clerkRef, FeatureRights.Print, AccessControlType.Allow));
+        Tag.SetAccessControl("Secret", tag, admin);
+
+        Session clerk = LogIn("clerk", "s3cret");
+        Assert.Equal(FieldRights.ReadValue | FieldRights.SetValue, Field.GetEffectiveRights("Vendor", clerk));
+        Assert.Equal(TemplateRights.ReadDefinition, Template.GetEffectiveRights("Invoice", clerk));
+        Assert.Equal(VolumeRights.Read, Volume.GetEffectiveRights("DEFAULT", clerk));
+        Assert.Equal(1, Field.GetAccessControl("Vendor", admin).GetAccessRules(true, false).Count);
+        Assert.Equal(FeatureRights.Print, ((TagEntryAccessRule)Tag.GetAccessControl("Secret", admin).GetAccessRules(true, false)[0]).FeatureRights);
+        Assert.Throws<AccessDeniedException>(() => Field.SetAccessControl("Vendor", field, clerk));
+    }
+
+    [Fact]
+    public void CreatesReadsChangesAndDeletesClassificationLevels()
+    {
+        ClassificationLevelInfo secret = new ClassificationLevelInfo(admin) { LevelNumber = 3, Name = "Secret", Description = "Need to know" };
+        secret.Save();
+        new ClassificationLevelInfo(admin) { LevelNumber = 1, Name = "Public" }.Save();
+
+        Assert.Equal(new[] { "Public", "Secret" }, ClassificationLevel.Enum(admin).Select(l => l.Name).ToArray());
+        ClassificationLevelInfo read = ClassificationLevel.GetInfo(3, admin);
+        Assert.Equal("Need to know", read.Description);
+        read.Name = "Top secret";
+        read.Save();
+        Assert.Equal("Top secret", ClassificationLevel.GetInfo(3, admin).Name);
+
+        ClassificationLevel.Delete(3, admin);
+        Assert.Throws<ObjectNotFoundException>(() => ClassificationLevel.GetInfo(3, admin));
+        Assert.Throws<AccessDeniedException>(() => new ClassificationLevelInfo(LogIn("clerk", "s3cret")) { LevelNumber = 2, Name = "Internal" }.Save());
+    }
+
+    [Fact]
+    public void SearchesADirectoryThroughAnLdapProfileAndTakesItsAccountsIn()
+    {
+        string ldif = Path.GetTempFileName();
+        File.WriteAllText(ldif,
+            "dn: ou=People,dc=example,dc=com\nobjectClass: organizationalUnit\nou: People\n\n" +
+            "dn: cn=Jane Doe,ou=People,dc=example,dc=com\nobjectClass: inetOrgPerson\nobjectClass: person\ncn: Jane Doe\nmail: jane@example.com\n\n" +
+            "dn: cn=John Roe,ou=People,dc=example,dc=com\nobjectClass: person\ncn: John Roe\n\n" +
+            "dn: cn=Auditors,dc=example,dc=com\nobjectClass: groupOfNames\ncn: Auditors\n");
+        server.LoadDirectory(ldif);
+        File.Delete(ldif);
+        LdapServerProfileInfo profile = LdapServerProfile.Create(new LdapServerProfileInfo
+        {
+            Name = "Corp", ServerName = "ldap.example.com", DistinguishedNameBase = "dc=example,dc=com", Port = 389,
+        }, admin);
+        Assert.Equal(new[] { "Corp" }, LdapServerProfile.EnumLdapServerProfiles(admin).Select(p => p.Name).ToArray());
+        Assert.Equal("ldap.example.com", LdapServerProfile.GetInfo("Corp", admin).ServerName);
+
+        LfDirectorySearcher searcher = profile.GetSearcher();
+        searcher.Filter = "(&(objectClass=person)(cn=J*e))";
+        searcher.LoadProperties = true;
+        LfSearchResultCollection found = searcher.FindAll();
+        Assert.Equal(new[] { "cn=Jane Doe,ou=People,dc=example,dc=com", "cn=John Roe,ou=People,dc=example,dc=com" }, found.Select(e => e.DistinguishedName).ToArray());
+        Assert.Equal(DirectoryEntryType.User, found[0].DirectoryEntryType);
+        Assert.Equal("jane@example.com", found[0].Properties["mail"][0]);
+        LfSearchResultCollection top = new LfDirectorySearcher(admin)
+        {
+            LdapServerProfileId = profile.Id, SearchRoot = new LfDirectoryEntry(profile.Id, "dc=example,dc=com"),
+        }.FindChildren();
+        Assert.Equal(new[] { DirectoryEntryType.Location, DirectoryEntryType.Group }, top.Select(e => e.DirectoryEntryType).ToArray());
+
+        AccountReference jane = new AccountReference("jane@example.com", admin);
+        Assert.Equal(TrusteeType.LdapAccount, jane.TrusteeType);
+        Assert.True(AccountReference.IsLdapAccountSid(jane.ToSecurityIdentifier()));
+        Account.Create(new GroupInfo { Name = "Reviewers" }, false, admin);
+        Account.AddMembersToGroup("Reviewers", new[] { jane.AccountName }, admin);
+        AccountReference member = Account.EnumGroupMembers("Reviewers", admin).Single();
+        Assert.Equal(jane.ToSecurityIdentifier(), member.ToSecurityIdentifier());
+        Assert.True(member.IsUser);
+
+        LdapServerProfile.Delete("Corp", admin);
+        Assert.Throws<ObjectNotFoundException>(() => LdapServerProfile.GetInfo("Corp", admin));
+    }
+
+    /// <summary>
+    /// A self-signed RSA certificate with its private key, made with openssl.
+    /// </summary>
+    private static X509Certificate2 TestCertificate()
+    {
+        string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        try
+        {
+            OpenSsl(folder, "req -x509 -newkey rsa:2048 -nodes -keyout key.pem -out cert.pem -days 30 -subj /CN=TestSigner");
+            OpenSsl(folder, "pkcs12 -export -inkey key.pem -in cert.pem -out cert.pfx -passout pass:pw -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1");
+            return new X509Certificate2(File.ReadAllBytes(Path.Combine(folder, "cert.pfx")), "pw", X509KeyStorageFlags.Exportable);
+        }
+        finally
+        {
+            Directory.Delete(folder, true);
+        }
+    }
+
+    private static void OpenSsl(string folder, string arguments)
+    {
+        ProcessStartInfo start = new ProcessStartInfo("openssl", arguments) { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardError = true };
+        using (Process process = Process.Start(start))
+        {
+            process.StandardError.ReadToEnd();
+            process.WaitForExit();
+            Assert.Equal(0, process.ExitCode);
+        }
+    }
+
+    private int SignedDocument(X509Certificate2 certificate)
+    {
+        int docId = Document.Create("\\contract", null, EntryNameOption.None, admin);
+        byte[] text = Encoding.UTF8.GetBytes("terms");
+        using (Stream stream = Document.GetDocumentInfo(docId, admin).WriteEdoc("text/plain", text.Length))
+        {
+            stream.Write(text, 0, text.Length);
+        }
+        DocumentSignatureInfo signature = new DocumentSignatureInfo(docId, admin)
+        {
+            Certificate = certificate, Method = DocumentSignature.RSA_SHA256, Comments = "Approved",
+        };
+        signature.Save();
+        return docId;
+    }
+
+    [Fact]
+    public void SignsADocumentListsAndVerifiesItsSignatures()
+    {
+        int docId = SignedDocument(TestCertificate());
+
+        DocumentSignatureInfo signature = DocumentSignature.GetSignatures(docId, admin).Single();
+        Assert.Equal(admin.UserIdentity, signature.Signer);
+        Assert.Equal("Approved", signature.Comments);
+        Assert.False(signature.IsCounterSignature);
+        Assert.Equal(VerificationStatus.Success, signature.Verify(new SignatureVerificationOptions { VerificationFlags = SignatureVerificationFlags.IgnoreKeyValidity }));
+
+        DocumentSignature.Delete(signature.Id, true, admin);
+        Assert.Empty(DocumentSignature.GetSignatures(docId, admin));
+    }
+
+    [Fact]
+    public void ASignatureOfAChangedDocumentIsInvalid()
+    {
+        int docId = SignedDocument(TestCertificate());
+        byte[] text = Encoding.UTF8.GetBytes("other terms");
+        using (Stream stream = Document.GetDocumentInfo(docId, admin).WriteEdoc("text/plain", text.Length))
+        {
+            stream.Write(text, 0, text.Length);
+        }
+
+        DocumentSignatureInfo signature = DocumentSignature.GetSignatures(docId, admin).Single();
+        Assert.Equal(VerificationStatus.Invalid, signature.Verify(new SignatureVerificationOptions { VerificationFlags = SignatureVerificationFlags.IgnoreKeyValidity }));
+    }
+
+    [Fact]
+    public void KeepsCertificatesOfTrusteesInTheCertificateStore()
+    {
+        X509Certificate2 certificate = TestCertificate();
+        LfCertificateStore store = new LfCertificateStore(admin);
+        store.AddCertificate(certificate, admin.UserIdentity, false);
+
+        MireVio509CertificateCollection own = store.GetCertificates(admin.UserIdentity);
+        Assert.Equal(1, own.Count);
+        Assert.Equal(certificate.Thumbprint, own[0].Certificate.Thumbprint);
+        Assert.Equal(admin.UserIdentity, store.GetCertificate(certificate.Thumbprint).AssociatedSid);
+        Assert.Equal(1, store.GetAllCertificates().Count);
+        Assert.Throws<DuplicateObjectException>(() => store.AddCertificate(certificate, admin.UserIdentity, false));
+        Assert.True(store.RemoveCertificate(certificate.Thumbprint));
+        Assert.Null(store.GetCertificate(certificate.Thumbprint));
+    }
+
+    [Fact]
+    public void WritesCustomAuditEventsAndReadsTheAuditLogWithOptions()
+    {
+        CustomAuditReason reason = new CustomAuditReason(admin) { EventName = "Inspection" };
+        reason.Save();
+        CustomAuditEvent inspection = new CustomAuditEvent(reason, admin);
+        inspection["Inspector"] = "Kim";
+        inspection.ReportAuditEvent();
+        Account.Create(new GroupInfo { Name = "Auditors" }, false, admin);
+
+        string path = Path.GetTempFileName();
+        using (Stream contents = Auditing.GetLogContents(new AuditLogOptions { AuditFilterMask = AuditClasses.Custom, MaxLogFormatVersion = 1 }, admin))
+        using (FileStream file = File.Create(path))
+        {
+            contents.CopyTo(file);
+        }
+        using (AuditRecordReader reader = new AuditRecordReader(path))
+        {
+            AuditRecordHeader header;
+            byte[] data = reader.ReadAuditEvent(out header);
+            Assert.Equal(AuditEventType.CustomAudit, header.EventType);
+            Assert.Equal("admin", header.UserName);
+            Assert.Equal(reason.Id, BitConverter.ToInt32(data, 0));
+            Assert.Null(reader.ReadAuditEvent(out header));
+        }
+        File.Delete(path);
+
+        Auditing.RolloverCurrentLog(admin);
+        AuditLog archived = Auditing.EnumArchivedAuditLogs(admin).Single();
+        Assert.Equal(2, archived.LastEventId - archived.FirstEventId + 1);
+        archived.Delete();
+        Assert.Empty(Auditing.EnumArchivedAuditLogs(admin));
+        Assert.Equal(new[] { "Inspection" }, new CustomAuditReasonReader(admin).Select(r => r.EventName).ToArray());
+        Assert.Throws<AccessDeniedException>(() => Auditing.GetCurrentLogContents(LogIn("clerk", "s3cret")));
+    }
+}
