@@ -1,14 +1,19 @@
 // Stand-in for the briefcase files the repository server writes on export and reads on import.
 // A briefcase is a gzip-compressed ustar archive: "manifest.xml" first (an LF:manifest, holding
-// LF:LFSignedBriefcase when the briefcase is prepared for signing), then "briefcase.xml" with the
-// fields, templates and entries (their field values, electronic documents and pages). With
-// passwords the archive is encrypted: a header (magic 1111903326, version 1.0, the IV, the length
-// of the key XML), the key XML (an LFBriefcaseHeader whose "Obnevio Encrypted Briefcase" key is
-// sealed once per password) and the AES-128-CBC ciphertext. A briefcase prepared for signing ends
-// with a hash trailer: the SHA-1 of all bytes before it, the trailer's length (4 bytes), its type
-// (0) and a zero (8 bytes); clients append signature trailers (type 1) after it.
+// LF:LFSignedBriefcase when the briefcase is prepared for signing), then the files 008's import
+// engine writes: "prop.xml" (the fields and templates), "toc.xml" (the folders and documents with
+// their field values, electronic documents and pages), each electronic document under its store
+// path (e00\00\00\00000001) and each page part under its page's store path and extension
+// (00\00\00\00000001.TXT). 008's import engine streams the archive uncompressed and without a
+// manifest; that is read as well. With passwords the archive is encrypted: a header (magic
+// 1111903326, version 1.0, the IV, the length of the key XML), the key XML (an LFBriefcaseHeader
+// whose "Obnevio Encrypted Briefcase" key is sealed once per password) and the AES-128-CBC
+// ciphertext. A briefcase prepared for signing ends with a hash trailer: the SHA-1 of all bytes
+// before it, the trailer's length (4 bytes), its type (0) and a zero (8 bytes); clients append
+// signature trailers (type 1) after it.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -28,11 +33,36 @@ namespace Obnevio.Stubs.RepositoryServer
         private const int Sha1Algorithm = 0x8004;
         private const int Aes128Algorithm = 0x660E;
 
-        public static byte[] Write(XElement manifest, XElement content, IList<string> passwords)
+        /// <summary>
+        /// The page part names with the extensions of their files.
+        /// </summary>
+        public static readonly Dictionary<string, string> PartExtensions = new Dictionary<string, string>
+        {
+            { "img", "TIF" }, { "txt", "TXT" }, { "loc", "LOC" }, { "lft", "LFT" },
+        };
+
+        /// <summary>
+        /// A page's store path: the three high bytes of its store id as folders, then the id, all
+        /// in hex (0x12345678 is 12\34\56\12345678).
+        /// </summary>
+        public static string PagePath(int storeId)
+        {
+            return string.Format(CultureInfo.InvariantCulture, "{0:X2}\\{1:X2}\\{2:X2}\\{3:X8}", (storeId >> 24) & 0xFF, (storeId >> 16) & 0xFF, (storeId >> 8) & 0xFF, storeId);
+        }
+
+        /// <summary>
+        /// An electronic document's store path: the page's with an "e" before it.
+        /// </summary>
+        public static string EdocPath(int storeId)
+        {
+            return "e" + PagePath(storeId);
+        }
+
+        public static byte[] Write(XElement manifest, IEnumerable<KeyValuePair<string, byte[]>> files, IList<string> passwords)
         {
             bool signable = manifest.Element(Protocol.Cr + "LFSignedBriefcase") != null;
             MemoryStream file = new MemoryStream();
-            byte[] archive = Compress(manifest, content);
+            byte[] archive = Compress(manifest, files);
             if (passwords.Count == 0)
             {
                 file.Write(archive, 0, archive.Length);
@@ -84,7 +114,7 @@ namespace Obnevio.Stubs.RepositoryServer
         /// The files of a briefcase by name. A briefcase that is not well formed, whose hash does
         /// not match or that cannot be read is refused with 9112, a wrong password with 9231.
         /// </summary>
-        public static Dictionary<string, XElement> Read(byte[] data, string password)
+        public static Dictionary<string, byte[]> Read(byte[] data, string password)
         {
             try
             {
@@ -102,7 +132,9 @@ namespace Obnevio.Stubs.RepositoryServer
                         return Decompress(archive, archive.Length, false);
                     }
                 }
-                bool signable = Decompress(data, data.Length, true)["manifest.xml"].Element(Protocol.Cr + "LFSignedBriefcase") != null;
+                byte[] manifest;
+                bool signable = Decompress(data, data.Length, true).TryGetValue("manifest.xml", out manifest)
+                    && Xml(manifest).Element(Protocol.Cr + "LFSignedBriefcase") != null;
                 return Decompress(data, signable ? HashedLength(data) : data.Length, false);
             }
             catch (Exception e)
@@ -118,6 +150,31 @@ namespace Obnevio.Stubs.RepositoryServer
                 }
                 throw;
             }
+        }
+
+        /// <summary>
+        /// One of the briefcase's XML files; one that is missing or damaged is refused with 9112.
+        /// </summary>
+        public static XElement Table(Dictionary<string, byte[]> files, string name)
+        {
+            byte[] table;
+            if (!files.TryGetValue(name, out table))
+            {
+                throw RepositoryError.BadRequest(ErrorCode.BadBriefcase, "The briefcase holds no " + name);
+            }
+            try
+            {
+                return Xml(table);
+            }
+            catch (XmlException e)
+            {
+                throw RepositoryError.BadRequest(ErrorCode.BadBriefcase, "The briefcase's " + name + " is damaged: " + e.Message);
+            }
+        }
+
+        private static XElement Xml(byte[] data)
+        {
+            return XElement.Load(new MemoryStream(data));
         }
 
         /// <summary>
@@ -230,21 +287,23 @@ namespace Obnevio.Stubs.RepositoryServer
             return Enumerable.Range(0, (text.Length - 2) / 2).Select(i => Convert.ToByte(text.Substring(2 + 2 * i, 2), 16)).ToArray();
         }
 
-        private static byte[] Compress(XElement manifest, XElement content)
+        private static byte[] Compress(XElement manifest, IEnumerable<KeyValuePair<string, byte[]>> files)
         {
             MemoryStream archive = new MemoryStream();
             using (GZipStream gzip = new GZipStream(archive, CompressionMode.Compress, true))
             {
-                WriteTarEntry(gzip, "manifest.xml", manifest);
-                WriteTarEntry(gzip, "briefcase.xml", content);
+                WriteTarEntry(gzip, "manifest.xml", Encoding.UTF8.GetBytes(manifest.ToString(SaveOptions.DisableFormatting)));
+                foreach (KeyValuePair<string, byte[]> file in files)
+                {
+                    WriteTarEntry(gzip, file.Key, file.Value);
+                }
                 gzip.Write(new byte[1024], 0, 1024);
             }
             return archive.ToArray();
         }
 
-        private static void WriteTarEntry(Stream tar, string name, XElement xml)
+        private static void WriteTarEntry(Stream tar, string name, byte[] data)
         {
-            byte[] data = Encoding.UTF8.GetBytes(xml.ToString(SaveOptions.DisableFormatting));
             byte[] header = new byte[512];
             Encoding.ASCII.GetBytes(name).CopyTo(header, 0);
             Encoding.ASCII.GetBytes("0000644\0" + "0000000\0" + "0000000\0").CopyTo(header, 100);
@@ -260,23 +319,28 @@ namespace Obnevio.Stubs.RepositoryServer
             tar.Write(new byte[(512 - data.Length % 512) % 512], 0, (512 - data.Length % 512) % 512);
         }
 
-        private static Dictionary<string, XElement> Decompress(byte[] data, int length, bool manifestOnly)
+        /// <summary>
+        /// The files of the archive (gzip-compressed or not), or only its first one.
+        /// </summary>
+        private static Dictionary<string, byte[]> Decompress(byte[] data, int length, bool firstOnly)
         {
-            Dictionary<string, XElement> files = new Dictionary<string, XElement>();
-            using (GZipStream gzip = new GZipStream(new MemoryStream(data, 0, length), CompressionMode.Decompress))
+            Dictionary<string, byte[]> files = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
+            Stream archive = new MemoryStream(data, 0, length);
+            using (Stream tar = length > 2 && data[0] == 0x1F && data[1] == 0x8B ? new GZipStream(archive, CompressionMode.Decompress) : archive)
             {
                 byte[] header = new byte[512];
-                while (ReadFully(gzip, header) && header[0] != 0)
+                while (ReadFully(tar, header) && header[0] != 0)
                 {
                     string name = Encoding.ASCII.GetString(header, 0, 100).TrimEnd('\0');
                     int size = Convert.ToInt32(Encoding.ASCII.GetString(header, 124, 11), 8);
                     byte[] body = new byte[(size + 511) / 512 * 512];
-                    if (!ReadFully(gzip, body))
+                    if (!ReadFully(tar, body))
                     {
                         throw new EndOfStreamException("The archive ends inside " + name);
                     }
-                    files[name] = XElement.Parse(Encoding.UTF8.GetString(body, 0, size));
-                    if (manifestOnly)
+                    Array.Resize(ref body, size);
+                    files[name] = body;
+                    if (firstOnly)
                     {
                         return files;
                     }

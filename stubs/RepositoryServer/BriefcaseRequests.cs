@@ -1,21 +1,24 @@
 // Stand-in for the repository server's briefcase requests (/+LF/briefcase). XLFBEXPORT answers
 // a briefcase (BriefcaseFile) of the entries and search results the body names, with their
-// fields and templates; XLFBIMPORT takes a briefcase (whole, or in chunks ending with an empty one
-// when X-LF-LongOperation is "T"); XLFBIMPQUERY lists its fields and templates with the ones of
-// the same name proposed as matches; XLFBEXECUTE imports its entries into a folder as the body's
-// mappings and conflict rules say. Each answers under a long operation (X-LF-OperationID) whose
-// status /+LF/op/{id} serves.
+// fields and templates, in the layout 008's import engine writes; XLFBIMPORT takes a briefcase
+// (whole, or in chunks ending with an empty one when X-LF-LongOperation is "T"); XLFBIMPQUERY
+// lists its fields and templates with the ones of the same name proposed as matches; XLFBEXECUTE
+// imports its entries (folders and documents; shortcuts, tags, links and annotations are not
+// taken) into a folder as the body's mappings and conflict rules say. Each answers under a long
+// operation (X-LF-OperationID) whose status /+LF/op/{id} serves.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Xml.Linq;
 
 namespace Obnevio.Stubs.RepositoryServer
 {
     /// <summary>
-    /// A briefcase being imported: the bytes received so far and, once complete, its files.
+    /// A briefcase being imported: the bytes received so far and, once complete, its files with
+    /// its fields and templates (prop.xml) and entries (toc.xml).
     /// </summary>
     internal sealed class BriefcaseImport
     {
@@ -23,7 +26,23 @@ namespace Obnevio.Stubs.RepositoryServer
         public MemoryStream Data = new MemoryStream();
         public string Password;
         public string Volume;
-        public Dictionary<string, XElement> Files;
+        public Dictionary<string, byte[]> Files;
+        public XElement Props;
+        public XElement Toc;
+    }
+
+    /// <summary>
+    /// A briefcase being written: what the include flags let in, the fields and templates its
+    /// entries use and its files, with the store ids given so far.
+    /// </summary>
+    internal sealed class BriefcaseExport
+    {
+        public Func<string, bool> Include;
+        public List<FieldDef> Fields = new List<FieldDef>();
+        public List<TemplateDef> Templates = new List<TemplateDef>();
+        public List<KeyValuePair<string, byte[]>> Files = new List<KeyValuePair<string, byte[]>>();
+        public int Edocs;
+        public int Pages;
     }
 
     public sealed partial class RepositoryServer
@@ -72,23 +91,23 @@ namespace Obnevio.Stubs.RepositoryServer
                 sources.AddRange(run.Hits.Select(hit => new KeyValuePair<Entry, int>(hit, depth)));
             }
 
-            Func<string, bool> include = name => (string)body.Element(cr + name) != "F";
-            Dictionary<FieldDef, int> fields = new Dictionary<FieldDef, int>();
-            Dictionary<TemplateDef, int> templates = new Dictionary<TemplateDef, int>();
-            List<XElement> entries = sources.Select(s => BriefcaseEntry(s.Key, s.Value, include, fields, templates)).Where(e => e != null).ToList();
-            XElement content = new XElement(cr + "briefcase", LfPrefix(),
-                fields.Select(f => BriefcaseField(f.Key, f.Value)),
-                templates.Select(t => new XElement(cr + "pset", new XAttribute("briefcaseid", t.Value), new XAttribute("name", t.Key.Name), new XAttribute("descrip", t.Key.Description),
-                    t.Key.Fields.Where(fields.ContainsKey).Select(f => new XElement(cr + "prop", new XAttribute("briefcaseid", fields[f]))))),
-                entries);
+            BriefcaseExport export = new BriefcaseExport { Include = name => (string)body.Element(cr + name) != "F" };
+            XElement toc = new XElement(cr + "toc", LfPrefix(), new XAttribute("version", "1.1"),
+                sources.Select(s => BriefcaseEntry(s.Key, s.Value, export)).Where(e => e != null).ToList());
+            XElement props = new XElement(cr + "props", LfPrefix(), new XAttribute("version", "1.0"),
+                export.Fields.Select(PropXml),
+                export.Templates.Select(t => new XElement(cr + "pset", new XAttribute("name", t.Name), new XAttribute("description", t.Description),
+                    t.Fields.Select(f => new XElement(cr + "prop", f.Name)))));
+            export.Files.Add(new KeyValuePair<string, byte[]>("prop.xml", Encoding.UTF8.GetBytes(props.ToString(SaveOptions.DisableFormatting))));
+            export.Files.Add(new KeyValuePair<string, byte[]>("toc.xml", Encoding.UTF8.GetBytes(toc.ToString(SaveOptions.DisableFormatting))));
             XElement manifest = new XElement(cr + "manifest", LfPrefix(),
                 new XElement(cr + "name", (string)body.Element(cr + "briefcasename") ?? ""),
                 new XElement(cr + "version", (string)body.Element(cr + "exportversion") ?? ""),
                 new XElement(cr + "description", (string)body.Element(cr + "commenttext") ?? ""),
                 (string)body.Element(cr + "includesignature") == "T" ? new XElement(cr + "LFSignedBriefcase") : null);
-            byte[] briefcase = BriefcaseFile.Write(manifest, content, body.Elements(cr + "passwd").Select(p => p.Value).ToList());
+            byte[] briefcase = BriefcaseFile.Write(manifest, export.Files, body.Elements(cr + "passwd").Select(p => p.Value).ToList());
 
-            VolumeOperation operation = new VolumeOperation { Owner = session, Type = BriefcaseExportOperation, Steps = content.Descendants(cr + "entry").Count() };
+            VolumeOperation operation = new VolumeOperation { Owner = session, Type = BriefcaseExportOperation, Steps = toc.Descendants().Count(e => e.Name == cr + "folder" || e.Name == cr + "doc") };
             volumeOperations[operation.Id] = operation;
             return new Response(200).WithBody(briefcase, "application/octet-stream").With("X-LF-OperationID", operation.Id.ToString());
         }
@@ -106,54 +125,111 @@ namespace Obnevio.Stubs.RepositoryServer
         }
 
         /// <summary>
-        /// An entry with its template, field values, electronic document and pages as far as the
-        /// include flags let them in, and its children down to the depth; null for a document
-        /// when documents are left out.
+        /// A field's definition as prop.xml holds it: its default under the attribute of its type.
         /// </summary>
-        private XElement BriefcaseEntry(Entry entry, int depth, Func<string, bool> include, Dictionary<FieldDef, int> fields, Dictionary<TemplateDef, int> templates)
+        private static XElement PropXml(FieldDef field)
         {
             XNamespace cr = Protocol.Cr;
-            if (!entry.IsFolder && !include("includedocuments"))
+            return new XElement(cr + "prop", new XAttribute("name", field.Name), new XAttribute("type", field.Type),
+                new XAttribute("len", field.Length), new XAttribute("flags", field.Flags), new XAttribute("condition", field.Constraint),
+                new XAttribute("conditionerr", field.ConstraintError), new XAttribute("description", field.Description),
+                new XAttribute(DefaultAttribute(field.Type), field.Default),
+                field.Type == "L" ? new XElement(cr + "list", field.ListItems.Select(i => new XElement(cr + "v", i))) : null);
+        }
+
+        private static void ReadProp(FieldDef field, XElement prop)
+        {
+            field.Type = (string)prop.Attribute("type") ?? "S";
+            field.Length = (int?)prop.Attribute("len") ?? 0;
+            field.Flags = (int?)prop.Attribute("flags") ?? 0;
+            field.Constraint = (string)prop.Attribute("condition") ?? "";
+            field.ConstraintError = (string)prop.Attribute("conditionerr") ?? "";
+            field.Description = (string)prop.Attribute("description") ?? "";
+            field.Default = (string)prop.Attribute(DefaultAttribute(field.Type)) ?? "";
+            field.ListItems = prop.Elements(Protocol.Cr + "list").Elements(Protocol.Cr + "v").Select(v => v.Value).ToList();
+        }
+
+        private static string DefaultAttribute(string type)
+        {
+            switch (type)
+            {
+                case "H":
+                case "I":
+                case "N":
+                    return "defnum";
+                case "D":
+                case "A":
+                    return "defdate";
+                case "T":
+                    return "deftime";
+                case "B":
+                    return "defblob";
+            }
+            return "defstr";
+        }
+
+        /// <summary>
+        /// An entry (LF:folder or LF:doc) with its template, field values, electronic document
+        /// and pages as far as the include flags let them in, their files added to the briefcase,
+        /// and its children down to the depth; null for a document when documents are left out.
+        /// </summary>
+        private XElement BriefcaseEntry(Entry entry, int depth, BriefcaseExport export)
+        {
+            XNamespace cr = Protocol.Cr;
+            if (!entry.IsFolder && !export.Include("includedocuments"))
             {
                 return null;
             }
-            XElement xml = new XElement(cr + "entry", new XAttribute("type", entry.IsFolder ? "F" : "D"), new XAttribute("name", entry.Name),
-                new XAttribute("comment", entry.Comment), new XAttribute("language", entry.Language), new XAttribute("extension", entry.Extension),
-                new XAttribute("notindexable", entry.IsNotIndexable ? "T" : "F"));
-            if (entry.Template != null)
+            XElement xml = new XElement(cr + (entry.IsFolder ? "folder" : "doc"), new XAttribute("name", entry.Name), new XAttribute("id", entry.Uuid),
+                new XAttribute("comment", entry.Comment), new XAttribute("language", entry.Language), new XAttribute("pset", entry.Template == null ? "" : entry.Template.Name));
+            if (entry.Template != null && !export.Templates.Contains(entry.Template))
             {
-                if (!templates.ContainsKey(entry.Template))
-                {
-                    templates[entry.Template] = templates.Count + 1;
-                }
-                xml.Add(new XAttribute("pset", templates[entry.Template]));
+                export.Templates.Add(entry.Template);
+                export.Fields.AddRange(entry.Template.Fields.Except(export.Fields));
             }
-            foreach (KeyValuePair<string, List<string>> values in entry.Fields)
+            XElement values = new XElement(cr + "propvals");
+            foreach (KeyValuePair<string, List<string>> field in entry.Fields)
             {
-                FieldDef field = repository.FindField(values.Key);
-                if (field == null)
+                FieldDef def = repository.FindField(field.Key);
+                if (def == null)
                 {
                     continue;
                 }
-                if (!fields.ContainsKey(field))
+                if (!export.Fields.Contains(def))
                 {
-                    fields[field] = fields.Count + 1;
+                    export.Fields.Add(def);
                 }
-                xml.Add(new XElement(cr + "field", new XAttribute("briefcaseid", fields[field]), values.Value.Select(v => new XElement(cr + "v", v))));
+                values.Add(field.Value.Select((v, i) => new XElement(cr + "pv", new XAttribute("name", def.Name), new XAttribute("pos", i), v)));
             }
-            if (entry.Edoc != null && include("includeelecfiles"))
+            xml.Add(values);
+            if (entry.Edoc != null && export.Include("includeelecfiles"))
             {
-                xml.Add(new XElement(cr + "edoc", new XAttribute("mime", entry.EdocType), Convert.ToBase64String(entry.Edoc)));
+                int storeId = ++export.Edocs;
+                xml.Add(new XElement(cr + "edoc", new XAttribute("contenttype", entry.EdocType), new XAttribute("ext", entry.Extension), new XAttribute("storeid", storeId)));
+                export.Files.Add(new KeyValuePair<string, byte[]>(BriefcaseFile.EdocPath(storeId), entry.Edoc));
             }
-            foreach (Page page in entry.Pages)
+            if (!entry.IsFolder)
             {
-                xml.Add(new XElement(cr + "page", new XAttribute("flags", page.Flags), new XAttribute("language", page.Language),
-                    page.Parts.Where(p => p.Key == "img" ? include("includeimages") : p.Key == "txt" || p.Key == "loc" ? include("includetext") : true)
-                        .Select(p => new XElement(cr + "part", new XAttribute("name", p.Key), Convert.ToBase64String(p.Value)))));
+                XElement pages = new XElement(cr + "pages");
+                foreach (Page page in entry.Pages)
+                {
+                    int storeId = ++export.Pages;
+                    // The low two bits of the page flags are the rotation: rotated and flipped.
+                    pages.Add(new XElement(cr + "pg", new XAttribute("rotated", (page.Flags >> 1) & 1), new XAttribute("flipped", page.Flags & 1),
+                        new XAttribute("storeid", storeId), new XAttribute("id", storeId), new XAttribute("language", page.Language)));
+                    foreach (KeyValuePair<string, byte[]> part in page.Parts)
+                    {
+                        if (part.Key == "img" ? export.Include("includeimages") : part.Key == "txt" || part.Key == "loc" ? export.Include("includetext") : true)
+                        {
+                            export.Files.Add(new KeyValuePair<string, byte[]>(BriefcaseFile.PagePath(storeId) + "." + BriefcaseFile.PartExtensions[part.Key], part.Value));
+                        }
+                    }
+                }
+                xml.Add(pages);
             }
-            if (depth != 0)
+            if (depth != 0 && entry.IsFolder)
             {
-                xml.Add(entry.Children.Select(c => BriefcaseEntry(c, depth - 1, include, fields, templates)).Where(c => c != null));
+                xml.Add(new XElement(cr + "childentries", entry.Children.Select(c => BriefcaseEntry(c, depth - 1, export)).Where(c => c != null).ToList()));
             }
             return xml;
         }
@@ -183,10 +259,8 @@ namespace Obnevio.Stubs.RepositoryServer
                 try
                 {
                     import.Files = BriefcaseFile.Read(import.Data.ToArray(), import.Password);
-                    if (!import.Files.ContainsKey("briefcase.xml"))
-                    {
-                        throw RepositoryError.BadRequest(ErrorCode.BadBriefcase, "The briefcase holds no entries file.");
-                    }
+                    import.Props = BriefcaseFile.Table(import.Files, "prop.xml");
+                    import.Toc = BriefcaseFile.Table(import.Files, "toc.xml");
                 }
                 catch (RepositoryError)
                 {
@@ -210,13 +284,22 @@ namespace Obnevio.Stubs.RepositoryServer
             return import;
         }
 
-        private static XElement BriefcaseContent(BriefcaseImport import)
+        /// <summary>
+        /// The briefcase's fields (LF:prop) and templates (LF:pset) from prop.xml; the briefcase
+        /// id of each is its place among its kind there, counted from 1.
+        /// </summary>
+        private static XElement BriefcaseProps(BriefcaseImport import)
         {
-            if (import.Files == null)
+            if (import.Toc == null)
             {
                 throw new RepositoryError(409, ErrorCode.InvalidOperation, "The briefcase has not been received in full.");
             }
-            return import.Files["briefcase.xml"];
+            return import.Props;
+        }
+
+        private static bool IsBriefcaseEntry(XElement xml)
+        {
+            return xml.Name == Protocol.Cr + "folder" || xml.Name == Protocol.Cr + "doc";
         }
 
         /// <summary>
@@ -225,12 +308,15 @@ namespace Obnevio.Stubs.RepositoryServer
         private Response BriefcaseImportQuery(BriefcaseImport import)
         {
             XNamespace cr = Protocol.Cr;
-            XElement content = BriefcaseContent(import);
+            XElement props = BriefcaseProps(import);
+            List<string> fieldNames = props.Elements(cr + "prop").Select(p => (string)p.Attribute("name")).ToList();
             XElement properties = new XElement(cr + "properties");
-            foreach (XElement field in content.Elements(cr + "prop"))
+            foreach (XElement field in props.Elements(cr + "prop"))
             {
-                XElement prop = new XElement(field);
-                FieldDef existing = repository.FindField((string)field.Attribute("name"));
+                FieldDef read = new FieldDef { Name = (string)field.Attribute("name") };
+                ReadProp(read, field);
+                XElement prop = BriefcaseField(read, properties.Elements().Count() + 1);
+                FieldDef existing = repository.FindField(read.Name);
                 if (existing != null)
                 {
                     prop.Add(new XElement(cr + "defaultmapping", new XAttribute("action", "match"), new XAttribute("realid", existing.Id)));
@@ -238,11 +324,13 @@ namespace Obnevio.Stubs.RepositoryServer
                 properties.Add(prop);
             }
             XElement templates = new XElement(cr + "psets");
-            foreach (XElement template in content.Elements(cr + "pset"))
+            foreach (XElement template in props.Elements(cr + "pset"))
             {
                 TemplateDef existing = repository.FindTemplate((string)template.Attribute("name"));
-                templates.Add(new XElement(cr + "pset", template.Attribute("briefcaseid"), template.Attribute("name"),
-                    new XElement(cr + "properties", template.Elements(cr + "prop")),
+                templates.Add(new XElement(cr + "pset", new XAttribute("briefcaseid", templates.Elements().Count() + 1), template.Attribute("name"),
+                    new XElement(cr + "properties", template.Elements(cr + "prop")
+                        .Select(p => fieldNames.FindIndex(n => string.Equals(n, p.Value, StringComparison.OrdinalIgnoreCase))).Where(i => i >= 0)
+                        .Select(i => new XElement(cr + "prop", new XAttribute("briefcaseid", i + 1)))),
                     existing == null ? null : new XElement(cr + "defaultmapping", new XAttribute("action", "match"), new XAttribute("realid", existing.Id))));
             }
             return Xml(200, new XElement(cr + "briefcaseinfo", LfPrefix(), properties, templates));
@@ -258,7 +346,7 @@ namespace Obnevio.Stubs.RepositoryServer
         private Response ExecuteBriefcaseImport(Request request, RepositorySession session, BriefcaseImport import)
         {
             XNamespace cr = Protocol.Cr;
-            XElement content = BriefcaseContent(import);
+            XElement props = BriefcaseProps(import);
             XElement body = ParseBody(request);
             string path = (string)body.Element(cr + "importpath") ?? "";
             Entry folder = repository.FindEntry(ParseInt(path.Substring(path.LastIndexOf('/') + 1), "folder id"));
@@ -267,64 +355,66 @@ namespace Obnevio.Stubs.RepositoryServer
                 throw new RepositoryError(409, ErrorCode.InvalidOperation, "The import goes into a folder.");
             }
 
-            Dictionary<string, FieldDef> fields = new Dictionary<string, FieldDef>();
-            HashSet<string> leaveOut = new HashSet<string>();
-            foreach (XElement field in content.Elements(cr + "prop"))
+            // Fields and templates by their names in the briefcase.
+            Dictionary<string, FieldDef> fields = new Dictionary<string, FieldDef>(StringComparer.OrdinalIgnoreCase);
+            HashSet<string> leaveOut = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            int id = 0;
+            foreach (XElement field in props.Elements(cr + "prop"))
             {
-                string id = (string)field.Attribute("briefcaseid");
-                XElement mapping = Mapping(body, "propmap", id);
+                XElement mapping = Mapping(body, "propmap", ++id);
                 string action = mapping == null ? "followpropset" : (string)mapping.Attribute("action");
                 string name = (string)field.Attribute("name");
                 switch (action)
                 {
                     case "match":
                         int realId = ParseInt((string)mapping.Attribute("realid"), "field id");
-                        fields[id] = repository.FieldDefs.FirstOrDefault(f => f.Id == realId) ?? throw new RepositoryError(404, ErrorCode.FieldNotFound, "No field " + realId.ToString(CultureInfo.InvariantCulture));
+                        fields[name] = repository.FieldDefs.FirstOrDefault(f => f.Id == realId) ?? throw new RepositoryError(404, ErrorCode.FieldNotFound, "No field " + realId.ToString(CultureInfo.InvariantCulture));
                         break;
                     case "createprop":
-                        name = CheckObjectName((string)mapping.Attribute("realname") ?? name);
-                        if (repository.FindField(name) != null)
+                        string newName = CheckObjectName((string)mapping.Attribute("realname") ?? name);
+                        if (repository.FindField(newName) != null)
                         {
-                            throw RepositoryError.NameConflict(name);
+                            throw RepositoryError.NameConflict(newName);
                         }
-                        FieldDef created = repository.AddField(name);
-                        ReadField(created, field);
-                        fields[id] = created;
+                        FieldDef created = repository.AddField(newName);
+                        ReadProp(created, field);
+                        fields[name] = created;
                         break;
                     case "followpropset":
-                        fields[id] = repository.FindField(name);
+                        fields[name] = repository.FindField(name);
                         break;
                     case "ignoredoc":
-                        leaveOut.Add("prop" + id);
+                        leaveOut.Add("prop" + name);
                         break;
                 }
             }
-            Dictionary<string, TemplateDef> templates = new Dictionary<string, TemplateDef>();
-            foreach (XElement template in content.Elements(cr + "pset"))
+            Dictionary<string, TemplateDef> templates = new Dictionary<string, TemplateDef>(StringComparer.OrdinalIgnoreCase);
+            id = 0;
+            foreach (XElement template in props.Elements(cr + "pset"))
             {
-                string id = (string)template.Attribute("briefcaseid");
-                XElement mapping = Mapping(body, "propsetmap", id);
+                XElement mapping = Mapping(body, "propsetmap", ++id);
                 string action = mapping == null ? "createprop" : (string)mapping.Attribute("action");
+                string name = (string)template.Attribute("name");
                 if (action == "match")
                 {
                     int realId = ParseInt((string)mapping.Attribute("realid"), "template id");
-                    templates[id] = repository.Templates.FirstOrDefault(t => t.Id == realId) ?? throw new RepositoryError(404, ErrorCode.TemplateNotFound, "No template " + realId.ToString(CultureInfo.InvariantCulture));
+                    templates[name] = repository.Templates.FirstOrDefault(t => t.Id == realId) ?? throw new RepositoryError(404, ErrorCode.TemplateNotFound, "No template " + realId.ToString(CultureInfo.InvariantCulture));
                 }
                 else if (action == "createprop")
                 {
-                    string name = CheckObjectName((string)mapping?.Attribute("realname") ?? (string)template.Attribute("name"));
-                    if (repository.FindTemplate(name) != null)
+                    string newName = CheckObjectName((string)mapping?.Attribute("realname") ?? name);
+                    if (repository.FindTemplate(newName) != null)
                     {
-                        throw RepositoryError.NameConflict(name);
+                        throw RepositoryError.NameConflict(newName);
                     }
-                    TemplateDef created = repository.AddTemplate(name);
-                    created.Description = (string)template.Attribute("descrip") ?? "";
-                    created.Fields.AddRange(template.Elements(cr + "prop").Select(p => fields.ContainsKey((string)p.Attribute("briefcaseid")) ? fields[(string)p.Attribute("briefcaseid")] : null).Where(f => f != null).Distinct());
-                    templates[id] = created;
+                    TemplateDef created = repository.AddTemplate(newName);
+                    created.Description = (string)template.Attribute("description") ?? "";
+                    created.Fields.AddRange(template.Elements(cr + "prop").Select(p => fields.ContainsKey(p.Value) ? fields[p.Value] : null).Where(f => f != null).Distinct());
+                    templates[name] = created;
                 }
                 else if (action == "ignoredoc")
                 {
-                    leaveOut.Add("pset" + id);
+                    leaveOut.Add("pset" + name);
                 }
             }
 
@@ -337,8 +427,9 @@ namespace Obnevio.Stubs.RepositoryServer
                 Fields = fields,
                 Templates = templates,
                 LeaveOut = leaveOut,
+                Files = import.Files,
             };
-            foreach (XElement entry in content.Elements(cr + "entry"))
+            foreach (XElement entry in import.Toc.Elements().Where(IsBriefcaseEntry))
             {
                 ImportBriefcaseEntry(entry, folder, target);
             }
@@ -347,10 +438,10 @@ namespace Obnevio.Stubs.RepositoryServer
             return new Response(200);
         }
 
-        private static XElement Mapping(XElement body, string map, string briefcaseId)
+        private static XElement Mapping(XElement body, string map, int briefcaseId)
         {
             XElement maps = body.Element(Protocol.Cr + map);
-            return maps == null ? null : maps.Elements(Protocol.Cr + "mapping").FirstOrDefault(m => (string)m.Attribute("briefcaseid") == briefcaseId);
+            return maps == null ? null : maps.Elements(Protocol.Cr + "mapping").FirstOrDefault(m => (string)m.Attribute("briefcaseid") == briefcaseId.ToString(CultureInfo.InvariantCulture));
         }
 
         /// <summary>
@@ -365,15 +456,17 @@ namespace Obnevio.Stubs.RepositoryServer
             public Dictionary<string, FieldDef> Fields;
             public Dictionary<string, TemplateDef> Templates;
             public HashSet<string> LeaveOut;
+            public Dictionary<string, byte[]> Files;
             public int Count;
         }
 
         private void ImportBriefcaseEntry(XElement xml, Entry folder, BriefcaseTarget target)
         {
             XNamespace cr = Protocol.Cr;
-            bool isFolder = (string)xml.Attribute("type") == "F";
-            string pset = (string)xml.Attribute("pset");
-            if (target.LeaveOut.Contains("pset" + pset) || xml.Elements(cr + "field").Any(f => target.LeaveOut.Contains("prop" + (string)f.Attribute("briefcaseid"))))
+            bool isFolder = xml.Name == cr + "folder";
+            string pset = (string)xml.Attribute("pset") ?? "";
+            List<XElement> values = xml.Elements(cr + "propvals").Elements(cr + "pv").ToList();
+            if (target.LeaveOut.Contains("pset" + pset) || values.Any(v => target.LeaveOut.Contains("prop" + (string)v.Attribute("name"))))
             {
                 return;
             }
@@ -411,43 +504,47 @@ namespace Obnevio.Stubs.RepositoryServer
                 entry.Volume = string.IsNullOrEmpty(target.Volume) ? folder.Volume : target.Volume;
                 entry.Comment = (string)xml.Attribute("comment") ?? "";
                 entry.Language = (string)xml.Attribute("language") ?? "";
-                entry.Extension = (string)xml.Attribute("extension") ?? "";
-                entry.IsNotIndexable = (string)xml.Attribute("notindexable") == "T";
                 TemplateDef template;
-                if (pset != null && target.Templates.TryGetValue(pset, out template))
+                if (target.Templates.TryGetValue(pset, out template))
                 {
                     SetTemplate(entry, template);
                 }
-                foreach (XElement field in xml.Elements(cr + "field"))
+                foreach (IGrouping<string, XElement> field in values.GroupBy(v => (string)v.Attribute("name"), StringComparer.OrdinalIgnoreCase))
                 {
                     FieldDef def;
-                    if (target.Fields.TryGetValue((string)field.Attribute("briefcaseid"), out def) && def != null)
+                    if (target.Fields.TryGetValue(field.Key, out def) && def != null)
                     {
-                        entry.Fields[def.Name] = field.Elements(cr + "v").Select(v => v.Value).ToList();
+                        entry.Fields[def.Name] = field.OrderBy(v => (int?)v.Attribute("pos") ?? 0).Select(v => v.Value).ToList();
                     }
                 }
                 XElement edoc = xml.Element(cr + "edoc");
-                if (edoc != null)
+                byte[] data;
+                if (edoc != null && target.Files.TryGetValue(BriefcaseFile.EdocPath((int)edoc.Attribute("storeid")), out data))
                 {
-                    entry.Edoc = Convert.FromBase64String(edoc.Value);
-                    entry.EdocType = (string)edoc.Attribute("mime") ?? "";
+                    entry.Edoc = data;
+                    entry.EdocType = (string)edoc.Attribute("contenttype") ?? "";
+                    entry.Extension = (string)edoc.Attribute("ext") ?? "";
                     entry.EdocModified = DateTime.UtcNow;
                 }
-                foreach (XElement pageXml in xml.Elements(cr + "page"))
+                foreach (XElement pg in xml.Elements(cr + "pages").Elements(cr + "pg"))
                 {
                     Page page = repository.NewPage();
-                    page.Flags = ParseInt((string)pageXml.Attribute("flags") ?? "0", "page flags");
-                    page.Language = (string)pageXml.Attribute("language") ?? "";
-                    foreach (XElement part in pageXml.Elements(cr + "part"))
+                    page.Flags = ((string)pg.Attribute("rotated") == "1" ? 2 : 0) | ((string)pg.Attribute("flipped") == "1" ? 1 : 0);
+                    page.Language = (string)pg.Attribute("language") ?? "";
+                    string store = BriefcaseFile.PagePath((int)pg.Attribute("storeid"));
+                    foreach (KeyValuePair<string, string> part in BriefcaseFile.PartExtensions)
                     {
-                        page.Parts[(string)part.Attribute("name")] = Convert.FromBase64String(part.Value);
+                        if (target.Files.TryGetValue(store + "." + part.Value, out data))
+                        {
+                            page.Parts[part.Key] = data;
+                        }
                     }
                     entry.Pages.Add(page);
                 }
                 target.Count++;
                 Notify(target.Session, "CREATE", entry);
             }
-            foreach (XElement child in xml.Elements(cr + "entry"))
+            foreach (XElement child in xml.Elements(cr + "childentries").Elements().Where(IsBriefcaseEntry))
             {
                 ImportBriefcaseEntry(child, entry, target);
             }

@@ -9,8 +9,9 @@ using Obnevio.Stubs.RepositoryServer;
 using Xunit;
 
 /// <summary>
-/// Text import and export run against the stand-in repository server (stubs/RepositoryServer) on
-/// 127.0.0.1; making a volume on disk and the import engine's manifest check need no server.
+/// Text import and export and the import engine's briefcase run against the stand-in repository
+/// server (stubs/RepositoryServer) on 127.0.0.1; making a volume on disk and the import engine's
+/// manifest check need no server.
 /// </summary>
 public class DocumentServicesTests : IDisposable
 {
@@ -151,5 +152,40 @@ public class DocumentServicesTests : IDisposable
             "<briefcases><briefcase path='Old'><fileref ref='old.lfb' /></briefcase></briefcases>")));
         Assert.Equal("session", Assert.IsType<ArgumentNullException>(e).ParamName);
         Assert.Empty(engine.GetAllLoggedExceptions());
+    }
+
+    [Fact]
+    public void ImportEngineBringsTheManifestsEntriesIntoTheRepository()
+    {
+        server = new RepositoryServer(0, new[] { "admin:secret" }, "Repository", TimeSpan.FromMinutes(15));
+        server.Start();
+        session = Session.Create(new RepositoryRegistration("127.0.0.1", "Repository", server.Port, 443), "admin", "secret");
+        string text = Path.GetTempFileName();
+        File.WriteAllText(text, "INV-7 due", Encoding.UTF8);
+        try
+        {
+            // The engine writes the entries into a briefcase that 004's BriefcaseImporter streams
+            // to the server.
+            ImportEngine engine = new ImportEngine(session) { VolumeName = "DEFAULT" };
+            engine.Process(Manifest(
+                "<fields><field name='Invoice' type='string' /></fields>" +
+                "<toc on_document_conflict='unique' on_folder_conflict='merge'>" +
+                "<folder name='Bills'><childentries><document name='Bill 1'>" +
+                "<metadata><field_values><field_value name='Invoice'>INV-7</field_value></field_values></metadata>" +
+                "<pages><page><textpart><fileref ref='" + text + "' /></textpart></page></pages>" +
+                "</document></childentries></folder></toc>"));
+
+            Assert.Empty(engine.GetAllLoggedExceptions());
+            DocumentInfo doc = Document.GetDocumentInfo("\\Bills\\Bill 1", session);
+            Assert.Equal("INV-7", Entry.GetFieldValues(doc.Id, session)["Invoice"]);
+            using (StreamReader page = Document.ReadTextPagePart(doc.Id, 1, session))
+            {
+                Assert.Equal("INV-7 due", page.ReadToEnd());
+            }
+        }
+        finally
+        {
+            File.Delete(text);
+        }
     }
 }
