@@ -5,7 +5,6 @@ using System.Text;
 using System.Xml;
 using Obnevio.DocumentServices;
 using Obnevio.RepositoryAccess;
-using Obnevio.Stubs.RepositoryServer;
 using Xunit;
 
 /// <summary>
@@ -13,31 +12,15 @@ using Xunit;
 /// server (stubs/RepositoryServer) on 127.0.0.1; making a volume on disk and the import engine's
 /// manifest check need no server.
 /// </summary>
-public class DocumentServicesTests : IDisposable
+public class DocumentServicesTests : RepositoryServerTest
 {
     const string ImportNs = "http://obnevio.com/namespaces/importengine";
-
-    RepositoryServer server;
-    Session session;
-
-    public void Dispose()
-    {
-        if (session != null && session.IsAuthenticated)
-        {
-            session.LogOut();
-        }
-        if (server != null)
-        {
-            server.Stop();
-        }
-    }
 
     [Fact]
     public void TextImportedIntoPagesExportsBackPageByPage()
     {
-        server = new RepositoryServer(0, new[] { "admin:secret" }, "Repository", TimeSpan.FromMinutes(15));
-        server.Start();
-        session = Session.Create(new RepositoryRegistration("127.0.0.1", "Repository", server.Port, 443), "admin", "secret");
+        Start(TimeSpan.FromMinutes(15), "admin:secret");
+        session = LogIn("admin", "secret");
         int docId = Document.Create("\\Notes", null, EntryNameOption.None, session);
 
         // A page ends at a form feed or after TextLinesPerPage lines; long lines wrap at a space.
@@ -157,9 +140,8 @@ public class DocumentServicesTests : IDisposable
     [Fact]
     public void ImportEngineBringsTheManifestsEntriesIntoTheRepository()
     {
-        server = new RepositoryServer(0, new[] { "admin:secret" }, "Repository", TimeSpan.FromMinutes(15));
-        server.Start();
-        session = Session.Create(new RepositoryRegistration("127.0.0.1", "Repository", server.Port, 443), "admin", "secret");
+        Start(TimeSpan.FromMinutes(15), "admin:secret");
+        session = LogIn("admin", "secret");
         string text = Path.GetTempFileName();
         File.WriteAllText(text, "INV-7 due", Encoding.UTF8);
         try

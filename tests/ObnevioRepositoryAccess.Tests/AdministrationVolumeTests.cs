@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using Obnevio.RepositoryAccess;
 using Obnevio.RepositoryAccess.Admin;
-using Obnevio.Stubs.RepositoryServer;
 using Xunit;
 
 /// <summary>
@@ -12,27 +11,19 @@ using Xunit;
 /// devices, sessions, repository options, the search catalog) and volumes (create, list, change,
 /// roll over, export, attach, checksums), run from Server and Session against the stand-in.
 /// </summary>
-public class AdministrationVolumeTests : IDisposable
+public class AdministrationVolumeTests : RepositoryServerTest
 {
-    private readonly RepositoryServer server;
-    private readonly Session session;
     private readonly string scratch = Path.Combine(Path.GetTempPath(), "i14-" + Guid.NewGuid().ToString("N"));
 
     public AdministrationVolumeTests()
     {
-        server = new RepositoryServer(0, new[] { "admin:secret", "clerk:s3cret" }, "Repository", TimeSpan.FromMinutes(15));
-        server.Start();
+        Start(TimeSpan.FromMinutes(15), "admin:secret", "clerk:s3cret");
         session = LogIn("admin", "secret");
     }
 
-    private Session LogIn(string user, string password)
+    public override void Dispose()
     {
-        return Session.Create(new RepositoryRegistration("127.0.0.1", "Repository", server.Port, 443), user, password);
-    }
-
-    public void Dispose()
-    {
-        server.Stop();
+        base.Dispose();
         if (Directory.Exists(scratch))
         {
             Directory.Delete(scratch, true);

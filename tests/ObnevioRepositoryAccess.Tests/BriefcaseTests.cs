@@ -1,21 +1,16 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Diagnostics;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Obnevio.RepositoryAccess;
-using Obnevio.Stubs.RepositoryServer;
 using Xunit;
 
 /// <summary>
 /// Briefcases: BriefcaseExporter has the stand-in server write one, BriefcaseReader opens, signs
 /// and verifies it, BriefcaseImporter brings its entries back in (plain, encrypted and signed).
 /// </summary>
-public class BriefcaseTests : IDisposable
+public class BriefcaseTests : RepositoryServerTest
 {
-    private readonly RepositoryServer server;
-    private readonly Session session;
     private readonly string folder = Path.Combine(Path.GetTempPath(), "briefcases-" + Guid.NewGuid().ToString("N"));
     private readonly int billsId;
 
@@ -25,9 +20,8 @@ public class BriefcaseTests : IDisposable
     public BriefcaseTests()
     {
         Directory.CreateDirectory(folder);
-        server = new RepositoryServer(0, new[] { "admin:secret" }, "Repository", TimeSpan.FromMinutes(15));
-        server.Start();
-        session = Session.Create(new RepositoryRegistration("127.0.0.1", "Repository", server.Port, 443), "admin", "secret");
+        Start(TimeSpan.FromMinutes(15), "admin:secret");
+        session = LogIn("admin", "secret");
         Field.Create(new FieldInfo(FieldType.Number) { Name = "Amount" }, false, session);
         TemplateInfo template = new TemplateInfo(session) { Name = "Invoice" };
         template.AddField("Amount");
@@ -46,10 +40,9 @@ public class BriefcaseTests : IDisposable
         doc.AppendPage().WriteTextPagePart("page one");
     }
 
-    public void Dispose()
+    public override void Dispose()
     {
-        session.LogOut();
-        server.Stop();
+        base.Dispose();
         Directory.Delete(folder, true);
     }
 
@@ -98,27 +91,6 @@ public class BriefcaseTests : IDisposable
         }
     }
 
-    /// <summary>
-    /// A self-signed RSA certificate with its private key, made by openssl in the test's folder.
-    /// </summary>
-    private X509Certificate2 Certificate()
-    {
-        foreach (string arguments in new[]
-        {
-            "req -x509 -newkey rsa:2048 -nodes -keyout signer.key -out signer.crt -days 2 -subj /CN=Signer",
-            "pkcs12 -export -inkey signer.key -in signer.crt -out signer.pfx -passout pass:pw -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1",
-        })
-        {
-            using (Process openssl = Process.Start(new ProcessStartInfo("openssl", arguments) { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardError = true }))
-            {
-                openssl.StandardError.ReadToEnd();
-                openssl.WaitForExit();
-                Assert.Equal(0, openssl.ExitCode);
-            }
-        }
-        return new X509Certificate2(Path.Combine(folder, "signer.pfx"), "pw");
-    }
-
     [Fact]
     public void ExportsAFolderToABriefcaseAndImportsItBack()
     {
@@ -150,7 +122,7 @@ public class BriefcaseTests : IDisposable
             reader.Open(path);
             Assert.True(reader.IsReadyForSigning);
             Assert.Equal(reader.TrailerHash, reader.CalculatedHash);
-            reader.Sign(Certificate(), new BriefcaseSignature { Comments = "Checked" });
+            reader.Sign(TestCertificate(), new BriefcaseSignature { Comments = "Checked" });
         }
         using (BriefcaseReader reader = new BriefcaseReader())
         {
@@ -171,7 +143,7 @@ public class BriefcaseTests : IDisposable
         using (BriefcaseReader reader = new BriefcaseReader())
         {
             reader.Open(signed);
-            reader.Sign(Certificate(), new BriefcaseSignature());
+            reader.Sign(TestCertificate(), new BriefcaseSignature());
         }
         byte[] signature = File.ReadAllBytes(signed).Skip((int)unsignedLength).ToArray();
         string other = Export("other.bfc", e => e.PrepareForClientSignature = true);

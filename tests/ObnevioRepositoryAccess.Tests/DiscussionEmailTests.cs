@@ -7,33 +7,18 @@ using System.Threading.Tasks;
 using Obnevio.RepositoryAccess;
 using Obnevio.RepositoryAccess.Discussions;
 using Obnevio.RepositoryAccess.Email;
-using Obnevio.Stubs.RepositoryServer;
 using Xunit;
 
 /// <summary>
 /// Discussions (topics, comments, templates, watches) and the e-mail settings (server profiles
 /// and their test message, notifications), run from Session against the stand-in server.
 /// </summary>
-public class DiscussionEmailTests : IDisposable
+public class DiscussionEmailTests : RepositoryServerTest
 {
-    private readonly RepositoryServer server;
-    private readonly Session session;
-
     public DiscussionEmailTests()
     {
-        server = new RepositoryServer(0, new[] { "admin:secret", "clerk:s3cret" }, "Repository", TimeSpan.FromMinutes(15));
-        server.Start();
+        Start(TimeSpan.FromMinutes(15), "admin:secret", "clerk:s3cret");
         session = LogIn("admin", "secret");
-    }
-
-    private Session LogIn(string user, string password)
-    {
-        return Session.Create(new RepositoryRegistration("127.0.0.1", "Repository", server.Port, 443), user, password);
-    }
-
-    public void Dispose()
-    {
-        server.Stop();
     }
 
     [Fact]

@@ -5,35 +5,20 @@ using System.Linq;
 using System.Text;
 using Obnevio.RepositoryAccess;
 using Obnevio.RepositoryAccess.Common;
-using Obnevio.Stubs.RepositoryServer;
 using Xunit;
 
 /// <summary>
 /// Versions, annotations and stamps, tags, locks, the recycle bin and user areas, entry links and
 /// shortcuts, run from Session against the stand-in repository server.
 /// </summary>
-public class EntryStateTests : IDisposable
+public class EntryStateTests : RepositoryServerTest
 {
-    private const string RepositoryName = "Repository";
-
-    private readonly RepositoryServer server;
     private readonly Session admin;
 
     public EntryStateTests()
     {
-        server = new RepositoryServer(0, new[] { "admin:secret", "clerk:s3cret" }, RepositoryName, TimeSpan.FromMinutes(15));
-        server.Start();
+        Start(TimeSpan.FromMinutes(15), "admin:secret", "clerk:s3cret");
         admin = LogIn("admin", "secret");
-    }
-
-    private Session LogIn(string user, string password)
-    {
-        return Session.Create(new RepositoryRegistration("127.0.0.1", RepositoryName, server.Port, 443), user, password);
-    }
-
-    public void Dispose()
-    {
-        server.Stop();
     }
 
     private static void WriteEdoc(DocumentInfo doc, string text)

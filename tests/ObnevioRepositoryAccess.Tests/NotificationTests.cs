@@ -1,30 +1,19 @@
 using System;
 using Obnevio.RepositoryAccess;
 using Obnevio.RepositoryAccess.Activity;
-using Obnevio.Stubs.RepositoryServer;
 using Xunit;
 
 /// <summary>
 /// Activity notifications: a NotificationListener's LRNP connection to the stand-in server's
 /// notification port, its subscriptions and the activity records of the entries that change.
 /// </summary>
-public class NotificationTests : IDisposable
+public class NotificationTests : RepositoryServerTest
 {
-    private readonly RepositoryServer server;
-    private readonly Session session;
-
     public NotificationTests()
     {
-        server = new RepositoryServer(0, new[] { "admin:secret" }, "Repository", TimeSpan.FromMinutes(15));
-        server.Start();
+        Start(TimeSpan.FromMinutes(15), "admin:secret");
         // The registration takes the notification port from the server's information report.
         session = Session.Create(new RepositoryRegistration(new Server("127.0.0.1", server.Port), "Repository"), "admin", "secret");
-    }
-
-    public void Dispose()
-    {
-        session.LogOut();
-        server.Stop();
     }
 
     private static T Next<T>(NotificationListener listener) where T : ActivityRecord

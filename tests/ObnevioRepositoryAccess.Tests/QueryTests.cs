@@ -4,17 +4,14 @@ using System.Linq;
 using Obnevio.RepositoryAccess;
 using Obnevio.RepositoryAccess.Data;
 using Obnevio.RepositoryAccess.Linq;
-using Obnevio.Stubs.RepositoryServer;
 using Xunit;
 
 /// <summary>
 /// SQL queries over the repository: the data classes (LfConnection, LfCommand, LfDataReader,
 /// LfExternalTable) and RepositoryContext's Linq queries, run by the stand-in server's query engine.
 /// </summary>
-public class QueryTests : IDisposable
+public class QueryTests : RepositoryServerTest
 {
-    private readonly RepositoryServer server;
-    private readonly Session session;
     private readonly int folderId;
 
     /// <summary>
@@ -23,9 +20,8 @@ public class QueryTests : IDisposable
     /// </summary>
     public QueryTests()
     {
-        server = new RepositoryServer(0, new[] { "admin:secret" }, "Repository", TimeSpan.FromMinutes(15));
-        server.Start();
-        session = Session.Create(new RepositoryRegistration("127.0.0.1", "Repository", server.Port, 443), "admin", "secret");
+        Start(TimeSpan.FromMinutes(15), "admin:secret");
+        session = LogIn("admin", "secret");
         Field.Create(new FieldInfo(FieldType.Number) { Name = "Amount" }, false, session);
         folderId = Folder.Create(Folder.GetRootFolder(session), "Letters", EntryNameOption.None, session);
         Folder.Create("\\Letters\\Old", null, EntryNameOption.None, session);
@@ -44,12 +40,6 @@ public class QueryTests : IDisposable
                 info.Save();
             }
         }
-    }
-
-    public void Dispose()
-    {
-        session.LogOut();
-        server.Stop();
     }
 
     [Fact]

@@ -3,7 +3,6 @@ using System.Linq;
 using Obnevio.RepositoryAccess;
 using Obnevio.RepositoryAccess.Common;
 using Obnevio.RepositoryAccess.Records;
-using Obnevio.Stubs.RepositoryServer;
 using Xunit;
 
 /// <summary>
@@ -11,22 +10,12 @@ using Xunit;
 /// types, calendar cycles, cutoff criteria and disposition schedules, record series and their
 /// record folders and records, cutoff and final disposition.
 /// </summary>
-public class RecordsManagementTests : IDisposable
+public class RecordsManagementTests : RepositoryServerTest
 {
-    private readonly RepositoryServer server;
-    private readonly Session session;
-
     public RecordsManagementTests()
     {
-        server = new RepositoryServer(0, new[] { "admin:secret" }, "Repository", TimeSpan.FromMinutes(15));
-        server.Start();
-        session = Session.Create(new RepositoryRegistration("127.0.0.1", "Repository", server.Port, 443), "admin", "secret");
-    }
-
-    public void Dispose()
-    {
-        session.LogOut();
-        server.Stop();
+        Start(TimeSpan.FromMinutes(15), "admin:secret");
+        session = LogIn("admin", "secret");
     }
 
     [Fact]

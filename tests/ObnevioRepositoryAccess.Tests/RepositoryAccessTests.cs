@@ -4,30 +4,17 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using Obnevio.RepositoryAccess;
-using Obnevio.Stubs.RepositoryServer;
 using Xunit;
 
 /// <summary>
 /// The core jobs of the repository client, run from Session against the stand-in repository
 /// server (stubs/RepositoryServer), which each test starts on a free port of 127.0.0.1.
 /// </summary>
-public class RepositoryAccessTests : IDisposable
+public class RepositoryAccessTests : RepositoryServerTest
 {
-    private const string RepositoryName = "Repository";
-
-    private RepositoryServer server;
-    private Session session;
-
-    private RepositoryServer Start(TimeSpan sessionTimeout)
+    private void Start(TimeSpan sessionTimeout)
     {
-        server = new RepositoryServer(0, new[] { "admin:secret", "clerk:s3cret" }, RepositoryName, sessionTimeout);
-        server.Start();
-        return server;
-    }
-
-    private RepositoryRegistration Registration
-    {
-        get { return new RepositoryRegistration("127.0.0.1", RepositoryName, server.Port, 443); }
+        Start(sessionTimeout, "admin:secret", "clerk:s3cret");
     }
 
     private Session LogIn()
@@ -36,20 +23,8 @@ public class RepositoryAccessTests : IDisposable
         {
             Start(TimeSpan.FromMinutes(15));
         }
-        session = Session.Create(Registration, "admin", "secret");
+        session = LogIn("admin", "secret");
         return session;
-    }
-
-    public void Dispose()
-    {
-        if (session != null && session.IsAuthenticated)
-        {
-            session.LogOut();
-        }
-        if (server != null)
-        {
-            server.Stop();
-        }
     }
 
     [Fact]

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Security.AccessControl;
@@ -7,7 +6,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Obnevio.RepositoryAccess;
 using Obnevio.RepositoryAccess.Audit;
-using Obnevio.Stubs.RepositoryServer;
 using Xunit;
 
 /// <summary>
@@ -15,28 +13,14 @@ using Xunit;
 /// trail, run from Session against the stand-in repository server. "admin", the first user, is
 /// the repository's administrator; "clerk" holds no privileges.
 /// </summary>
-public class TrusteeSecurityAuditTests : IDisposable
+public class TrusteeSecurityAuditTests : RepositoryServerTest
 {
-    private const string RepositoryName = "Repository";
-
-    private readonly RepositoryServer server;
     private readonly Session admin;
 
     public TrusteeSecurityAuditTests()
     {
-        server = new RepositoryServer(0, new[] { "admin:secret", "clerk:s3cret" }, RepositoryName, TimeSpan.FromMinutes(15));
-        server.Start();
+        Start(TimeSpan.FromMinutes(15), "admin:secret", "clerk:s3cret");
         admin = LogIn("admin", "secret");
-    }
-
-    private Session LogIn(string user, string password)
-    {
-        return Session.Create(new RepositoryRegistration("127.0.0.1", RepositoryName, server.Port, 443), user, password);
-    }
-
-    public void Dispose()
-    {
-        server.Stop();
     }
 
     [Fact]
@@ -234,36 +218,6 @@ public class TrusteeSecurityAuditTests : IDisposable
 
         LdapServerProfile.Delete("Corp", admin);
         Assert.Throws<ObjectNotFoundException>(() => LdapServerProfile.GetInfo("Corp", admin));
-    }
-
-    /// <summary>
-    /// A self-signed RSA certificate with its private key, made with openssl.
-    /// </summary>
-    private static X509Certificate2 TestCertificate()
-    {
-        string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
-        try
-        {
-            OpenSsl(folder, "req -x509 -newkey rsa:2048 -nodes -keyout key.pem -out cert.pem -days 30 -subj /CN=TestSigner");
-            OpenSsl(folder, "pkcs12 -export -inkey key.pem -in cert.pem -out cert.pfx -passout pass:pw -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1");
-            return new X509Certificate2(File.ReadAllBytes(Path.Combine(folder, "cert.pfx")), "pw", X509KeyStorageFlags.Exportable);
-        }
-        finally
-        {
-            Directory.Delete(folder, true);
-        }
-    }
-
-    private static void OpenSsl(string folder, string arguments)
-    {
-        ProcessStartInfo start = new ProcessStartInfo("openssl", arguments) { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardError = true };
-        using (Process process = Process.Start(start))
-        {
-            process.StandardError.ReadToEnd();
-            process.WaitForExit();
-            Assert.Equal(0, process.ExitCode);
-        }
     }
 
     private int SignedDocument(X509Certificate2 certificate)
