@@ -577,7 +577,10 @@ namespace Obnevio.RepositoryAccess
                     w.WriteAttributeString("xmlns", "D", null, "DAV:");
                     string dest = "/+LF/entry/" + DestinationFolder.Id.ToString(CultureInfo.InvariantCulture);
                     w.WriteElementString("importpath", XmlUtil.LfNamespace, dest);
-                    w.WriteElementString("importvolume", XmlUtil.LfNamespace, DestinationVolume.Name);
+                    if (DestinationVolume != null)
+                    {
+                        w.WriteElementString("importvolume", XmlUtil.LfNamespace, DestinationVolume.Name);
+                    }
                     // A strategy not listed here writes no element, leaving the choice to the
                     // server.
                     switch (OnFolderConflict)

@@ -45,8 +45,8 @@ namespace Obnevio.DocumentServices
             set
             {
                 options = value;
-                isPdfAConformant = !(((options & PdfExportOptions.PdfAConformance) == 0) ? false : true);
-                bool includeElecDoc = !(((options & PdfExportOptions.IncludeElecDoc) == 0) ? false : true);
+                isPdfAConformant = (((options & PdfExportOptions.PdfAConformance) == 0) ? false : true);
+                bool includeElecDoc = (((options & PdfExportOptions.IncludeElecDoc) == 0) ? false : true);
 
                 if (isPdfAConformant)
                 {
@@ -125,7 +125,7 @@ namespace Obnevio.DocumentServices
                 pdfWriter.ExtraCatalog.Put(PdfName.Outputintents, new PdfArray(outputIntetion));
             }
 
-            bool includeText = !(((Options & PdfExportOptions.IncludeText) == 0) ? false : true);
+            bool includeText = (((Options & PdfExportOptions.IncludeText) == 0) ? false : true);
             bool hasPage = false;
             int currentPage = 0;
 
@@ -202,7 +202,7 @@ namespace Obnevio.DocumentServices
                 pdfDocument.Add(blankImage);
             }
 
-            bool includeElecDoc = !(((Options & PdfExportOptions.IncludeElecDoc) == 0) ? false : true);
+            bool includeElecDoc = (((Options & PdfExportOptions.IncludeElecDoc) == 0) ? false : true);
 
             // process electronic document
             if (includeElecDoc && (Document.GetStatistics().ElecDocumentSize != 0))

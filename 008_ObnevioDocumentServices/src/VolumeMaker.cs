@@ -517,13 +517,13 @@ namespace Obnevio.DocumentServices
             }
             writer.WriteAttributeString("stampOwner", binSID);
 
-            string encodebuf = "";
+            // HexEncodeFile starts with "0x", so a stamp without image data gets data="0x".
+            string encodebuf = "0x";
             if (stamp.ImageData != null && stamp.ImageData.Length > 0)
             {
                 encodebuf = DSUtil.HexEncodeFile(new MemoryStream(stamp.ImageData));
             }
-            // The "0x" prefix is always written, so a stamp without image data gets data="0x".
-            writer.WriteAttributeString("data", "0x" + encodebuf);
+            writer.WriteAttributeString("data", encodebuf);
             writer.WriteAttributeString("isHidden", "0");
 
             writer.WriteEndElement();

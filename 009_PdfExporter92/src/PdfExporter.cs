@@ -206,15 +206,15 @@ namespace PdfExporter92
                     {
                         if (image.DpiX > 72)
                         {
-                            // The literal 72 is an int, but DpiX is an int too, so 72 / DpiX would
-                            // truncate to zero if not for the float return of image.DpiX; the
-                            // result is a percentage for ScalePercent, not a factor.
-                            iTextSharpScalePercentForX = (72 / image.DpiX) * 100;
+                            // DpiX is an int, so 72 is divided as a float lest the quotient
+                            // truncate to zero; the result is a percentage for ScalePercent, not
+                            // a factor.
+                            iTextSharpScalePercentForX = (72f / image.DpiX) * 100;
                         }
 
                         if (image.DpiY > 72)
                         {
-                            iTextSharpScalePercentForY = (72 / image.DpiY) * 100;
+                            iTextSharpScalePercentForY = (72f / image.DpiY) * 100;
                         }
                     }
                     image.ScalePercent((float)(iTextSharpScalePercentForX), (float)(iTextSharpScalePercentForY));

@@ -35,6 +35,11 @@ public class DocumentServicesTests : RepositoryServerTest
         MemoryStream output = new MemoryStream();
         exporter.ExportPages(Document.GetDocumentInfo(docId, session), new PageSet("1-3"), output);
         Assert.Equal("one\r\ntwo\r\n\fthree\r\n\fthe second \r\npart\r\n", Encoding.UTF8.GetString(output.ToArray()));
+
+        // As PDF without options, no page text is written (it and page images are drawn through
+        // WPF, which is not here), so the PDF is left without a page.
+        IOException e = Assert.Throws<IOException>(() => exporter.ExportPdf(Document.GetDocumentInfo(docId, session), new PageSet("1-3"), PdfExportOptions.None, new MemoryStream()));
+        Assert.Contains("no pages", e.Message);
     }
 
     [Fact]
@@ -48,6 +53,10 @@ public class DocumentServicesTests : RepositoryServerTest
         try
         {
             VolumeMaker volume = new VolumeMaker(root, "VOL1");
+            volume.StartStamps();
+            volume.AddStamp(new StampInfo { Name = "Paid", ImageData = new byte[] { 1, 2, 0xab } });
+            volume.AddStamp(new StampInfo { Name = "Blank" });
+            volume.EndStamps();
             volume.StartEntries();
             volume.StartFolder(new CommonEntryProperties { Name = "Bills" });
             Guid bill = volume.StartDocument(new CommonEntryProperties { Name = "Bill 1" }, "English");
@@ -79,6 +88,11 @@ public class DocumentServicesTests : RepositoryServerTest
             Assert.Equal("1", page.GetAttribute("hastxt"));
             XmlElement shortcut = (XmlElement)toc.SelectSingleNode("/LF:toc/LF:folder/LF:shortcut[@name='Latest bill']", ns);
             Assert.Equal(XmlConvert.ToString(bill), shortcut.GetAttribute("linkto"));
+
+            // The image data is written as hex after one "0x" prefix.
+            string stamps = File.ReadAllText(Path.Combine(root, "stamp.xml"));
+            Assert.Contains("stampName=\"Paid\" stampId=\"1\" stampOwner=\"NULL\" data=\"0x0102ab\"", stamps);
+            Assert.Contains("stampName=\"Blank\" stampId=\"2\" stampOwner=\"NULL\" data=\"0x\"", stamps);
 
             // Stores go into the nested store folders: e00/00/00/ for edocs, 00/00/00/ for pages.
             Assert.Equal("%PDF-1.4 bill", File.ReadAllText(Path.Combine(root, "e00", "00", "00", "00000001")));
@@ -148,7 +162,8 @@ public class DocumentServicesTests : RepositoryServerTest
         {
             // The engine writes the entries into a briefcase that 004's BriefcaseImporter streams
             // to the server.
-            ImportEngine engine = new ImportEngine(session) { VolumeName = "DEFAULT" };
+            // Without a VolumeName the server picks the volume.
+            ImportEngine engine = new ImportEngine(session);
             engine.Process(Manifest(
                 "<fields><field name='Invoice' type='string' /></fields>" +
                 "<toc on_document_conflict='unique' on_folder_conflict='merge'>" +
