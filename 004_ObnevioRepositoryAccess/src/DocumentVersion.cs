@@ -65,9 +65,9 @@ namespace Obnevio.RepositoryAccess
         /// <param name="session">Session to a Obnevio repository</param>
         public DocumentVersion(int entryId, string label, Session session)
         {
-            // Built this way, Version stays 0 and the label is the only identifier, so
-            // GetFromServer falls back to a lookup by this label while GetUri refuses to build a
-            // version URL.
+            // Built this way, Version is 0 and the label is the only identifier until Refresh
+            // takes the version number from a lookup by this label; GetUri refuses to build a
+            // version URL before that.
             EntryId = entryId;
             labels.Add(label);
             mySession = session;
@@ -348,8 +348,9 @@ namespace Obnevio.RepositoryAccess
         public void Refresh()
         {
             // Fetching into a throwaway object means a failed request leaves this object's values
-            // unchanged; the properties are copied over only on success.
-            DocumentVersion d = new DocumentVersion(EntryId, Version, Session);
+            // unchanged; the properties are copied over only on success. It is built the way this
+            // object was: by its label while Version is 0.
+            DocumentVersion d = Version == 0 && labels.Count > 0 ? new DocumentVersion(EntryId, labels[0], Session) : new DocumentVersion(EntryId, Version, Session);
             d.GetFromServer();
 
             // The new lists replace the old ones instead of being merged, so labels and subjects
@@ -367,6 +368,7 @@ namespace Obnevio.RepositoryAccess
             TemplateName = d.TemplateName;
             Creator = d.Creator;
             ChangeReport = d.ChangeReport;
+            Version = d.Version;
         }
 
         /// <summary>
@@ -469,7 +471,9 @@ namespace Obnevio.RepositoryAccess
                         throw new MalformedDataException(Obnevio.RepositoryAccess.Properties.Resources.EIC_BAD_RESPONSE);
 
                     // FromXml appends to the existing label and subject lists, so this is meant to
-                    // be called on a new object, as Refresh does.
+                    // be called on a new object, as Refresh does; the label a lookup went by is
+                    // listed again in the answer.
+                    labels.Clear();
                     FromXml(reader);
                 }
             }

@@ -5,7 +5,8 @@
 // releases a lock by its Lock-Token. GET /+LF/plock/{id} answers an entry's persistent lock,
 // /+LF/plocks and /+LF/locks list the locks. A locked entry refuses changes from anyone but
 // its holder or a request naming the lock in its If header. This part also sends an entry's
-// version control, annotation, tag, version group, link and shortcut requests to their handlers.
+// version control (and a PROPFIND naming a version by its Label), annotation, tag, version
+// group, link and shortcut requests to their handlers.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -49,6 +50,10 @@ namespace Obnevio.Stubs.RepositoryServer
             if (request.QueryValue("vgroupid") != null)
             {
                 return VersionGroupEntryRequest(request, entry);
+            }
+            if (request.Method == "PROPFIND" && request.Header("Label") != null)
+            {
+                return LabeledVersion(request, entry);
             }
             if (request.QueryValue("links") != null || request.QueryValue("notes") != null || request.Method == "XLINK")
             {

@@ -135,6 +135,8 @@ namespace Obnevio.Stubs.RepositoryServer
                     return HistoryRequest(request, rest);
                 case "vergroup":
                     return VersionGroupRequest(request);
+                case "versiondiff":
+                    return VersionDifferenceRequest(request, rest);
                 case "tag":
                     return TagRequest(request, rest);
                 case "stamp":

@@ -17,6 +17,10 @@ namespace Obnevio.Stubs.RepositoryServer
     {
         public int Id;
         public Entry Document;
+        /// <summary>
+        /// The version signed, 0 for the document.
+        /// </summary>
+        public int Version;
         public string SignerSid;
         public DateTime Time;
         public List<int> Targets = new List<int>();
@@ -53,8 +57,9 @@ namespace Obnevio.Stubs.RepositoryServer
                 return null;
             }
             RepositorySession session = CurrentSession(request);
-            Securable target = SecurableOf(request);
-            Entry document = target == null ? null : target.Entry;
+            VersionRecord version = AddressedVersion(request);
+            Securable target = version == null ? SecurableOf(request) : null;
+            Entry document = version != null ? repository.FindEntry(version.Content.Id) : target == null ? null : target.Entry;
             if (document == null || document.IsFolder)
             {
                 throw RepositoryError.BadRequest(ErrorCode.InvalidOperation, "Only a document is signed.");
@@ -63,7 +68,7 @@ namespace Obnevio.Stubs.RepositoryServer
             List<DocumentSignatureRecord> targets = TargetsOf(body, document);
             if (request.Method == "XLFGETMANIFEST")
             {
-                return new Response(200).WithBody(SignatureManifest(document, targets), XmlContentType);
+                return new Response(200).WithBody(SignatureManifest(version == null ? document : version.Content, targets), XmlContentType);
             }
             if (body == null)
             {
@@ -73,6 +78,7 @@ namespace Obnevio.Stubs.RepositoryServer
             {
                 Id = nextSignatureId++,
                 Document = document,
+                Version = version == null ? 0 : version.Number,
                 SignerSid = session.User.Sid,
                 Time = DateTime.UtcNow,
                 Targets = targets.Select(t => t.Id).ToList(),
@@ -132,7 +138,7 @@ namespace Obnevio.Stubs.RepositoryServer
             return new XElement(Cr + "documentsignature",
                 new XElement(Cr + "id", signature.Id),
                 new XElement(Cr + "tocid", signature.Document.Id),
-                new XElement(Cr + "docversionnumber", 0),
+                new XElement(Cr + "docversionnumber", signature.Version),
                 new XElement(Cr + "sid", signature.SignerSid),
                 new XElement(Cr + "timestamp", signature.Time.ToString("r", CultureInfo.InvariantCulture)),
                 new XElement(Cr + "iscountersignature", signature.Targets.Count > 0 ? "T" : "F"),

@@ -1,9 +1,12 @@
 // Stand-in for the repository server's version control of documents: VERSION-CONTROL,
 // CHECKOUT, CHECKIN and UNCHECKOUT on an entry (a check-in keeps the document's content as a new
 // version, answered in Location), /+LF/version/{id}/{n} for one version (its electronic
-// document, pages and fields; PROPFIND of LF:docversion; LABEL; UPDATE of its comment or, with
-// no body, a revert to it; DELETE), PROPFIND of the version-set at /+LF/history/{id}, and
-// version groups: ?vgroupid= on an entry and /+LF/vergroup?id=.
+// document, pages and fields; PROPFIND of LF:docversion, also asked on the entry by a Label
+// header; LABEL; UPDATE of its comment or, with no body, a revert to it; DELETE; COPY to a new
+// document and XCOPYPAGE of its pages into a document), PROPFIND of the version-set at
+// /+LF/history/{id}, the differences of two versions at /+LF/versiondiff/{id}, and version
+// groups: ?vgroupid= on an entry and /+LF/vergroup?id=. Signing a version is in
+// SignatureRequests.cs.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -99,6 +102,10 @@ namespace Obnevio.Stubs.RepositoryServer
             VersionRecord version = FindVersion(entry, ParseInt(rest[1], "version"));
             switch (request.Method)
             {
+                case "COPY":
+                    return CopyOrMove(request, version.Content, session, false);
+                case "XCOPYPAGE":
+                    return CopyVersionPages(request, version, session);
                 case "GET":
                 case "XREPORT":
                     return EntryRequest(request, session, version.Content, null);
@@ -131,6 +138,151 @@ namespace Obnevio.Stubs.RepositoryServer
                     return new Response(200);
             }
             throw new RepositoryError(405, ErrorCode.UnrecognizedOperation, request.Method + " on a version");
+        }
+
+        /// <summary>
+        /// The version a /+LF/version/{id}/{n} request names, or null for a request on another
+        /// path.
+        /// </summary>
+        private VersionRecord AddressedVersion(Request request)
+        {
+            List<string> segments = request.Segments;
+            if (segments.Count != 5 || segments[1] != "+LF" || segments[2] != "version")
+            {
+                return null;
+            }
+            return FindVersion(repository.FindEntry(ParseInt(segments[3], "entry id")), ParseInt(segments[4], "version"));
+        }
+
+        /// <summary>
+        /// PROPFIND on a document with a Label header: the properties of the version holding the
+        /// label.
+        /// </summary>
+        private static Response LabeledVersion(Request request, Entry entry)
+        {
+            string label = request.Header("Label");
+            VersionRecord version = (Document(entry).Versions ?? new List<VersionRecord>()).FirstOrDefault(v => v.Labels.Contains(label));
+            if (version == null)
+            {
+                throw new RepositoryError(404, ErrorCode.LabelNotFound, "Label \"" + label + "\" not found");
+            }
+            return DocumentVersionAnswer(entry, version);
+        }
+
+        /// <summary>
+        /// XCOPYPAGE ?pg= on a version: copies the version's pages, with their annotations unless
+        /// X-LF-CopyAnn is F, into the Destination document before its page ?pg=.
+        /// </summary>
+        private Response CopyVersionPages(Request request, VersionRecord version, RepositorySession session)
+        {
+            List<Page> pages = PagesOf(version.Content, request.QueryValue("pg"));
+            string[] destination = (request.Header("Destination") ?? "").Split('?');
+            List<string> names = HttpServer.SplitPath(destination[0]).Select(s => s.Replace('\\', '/')).ToList();
+            Entry target = Document(Existing(repository.FindPath(names), names));
+            CheckLock(request, target, session);
+            string at = destination.Length < 2 ? null : destination[1].Split('&').Where(q => q.StartsWith("pg=", StringComparison.Ordinal)).Select(q => q.Substring(3)).FirstOrDefault();
+            int number = ParseInt(at, "page number");
+            if (number < 1 || number > target.Pages.Count + 1)
+            {
+                throw RepositoryError.BadRequest(ErrorCode.OutOfRange, "Page " + at + " is out of range.");
+            }
+            bool annotations = request.Header("X-LF-CopyAnn") != "F";
+            target.Pages.InsertRange(number - 1, pages.Select(page =>
+            {
+                Page copy = page.Copy();
+                copy.Id = repository.NewPage().Id;
+                copy.Annotations = annotations ? copy.Annotations : new List<PageAnnotation>();
+                copy.Annotations.ForEach(a => a.Id = repository.NextAnnotationId++);
+                return copy;
+            }).ToList());
+            target.Touch();
+            return new Response(200);
+        }
+
+        /// <summary>
+        /// GET /+LF/versiondiff/{id}?v1=&amp;v2=: how version v2 of a document differs from v1:
+        /// pages (told apart by their ids) added, deleted and with a changed image or text, the
+        /// electronic document, the template, field values and annotations on the pages both
+        /// hold. With ?pagenum= (a page of the current document) or ?pgid1=&amp;pgid2= (a page of
+        /// each version) the same for one page.
+        /// </summary>
+        private Response VersionDifferenceRequest(Request request, List<string> rest)
+        {
+            CurrentSession(request);
+            if (rest.Count != 1 || request.Method != "GET")
+            {
+                throw RepositoryError.NotFound(request.Path);
+            }
+            Entry entry = Document(repository.FindEntry(ParseInt(rest[0], "entry id")));
+            Entry first = FindVersion(entry, ParseInt(request.QueryValue("v1"), "version")).Content;
+            Entry second = FindVersion(entry, ParseInt(request.QueryValue("v2"), "version")).Content;
+            if (request.QueryValue("pagenum") != null || request.QueryValue("pgid1") != null)
+            {
+                string id1 = request.QueryValue("pgid1"), id2 = request.QueryValue("pgid2");
+                if (id1 == null)
+                {
+                    int number = ParseInt(request.QueryValue("pagenum"), "page number");
+                    id1 = id2 = number < 1 || number > entry.Pages.Count ? null : entry.Pages[number - 1].Id.ToString(CultureInfo.InvariantCulture);
+                }
+                Page page1 = first.Pages.FirstOrDefault(p => p.Id.ToString(CultureInfo.InvariantCulture) == id1);
+                Page page2 = second.Pages.FirstOrDefault(p => p.Id.ToString(CultureInfo.InvariantCulture) == id2);
+                if (page1 == null || page2 == null)
+                {
+                    throw new RepositoryError(404, ErrorCode.PageNotFound, "No such page in both versions.");
+                }
+                int[] changes = AnnotationChanges(page1, page2);
+                return Xml(200, new XElement(Cr + "pageversiondiff", LfPrefix(),
+                    new XElement(Cr + "pg-img-changed", PartChanged(page1, page2, "img") ? "T" : "F"),
+                    new XElement(Cr + "pg-txt-changed", PartChanged(page1, page2, "txt") ? "T" : "F"),
+                    new XElement(Cr + "pg-anns-added", changes[0]),
+                    new XElement(Cr + "pg-anns-deleted", changes[1]),
+                    new XElement(Cr + "pg-anns-changed", changes[2])));
+            }
+            List<Page[]> kept = second.Pages.Select(p => new[] { first.Pages.FirstOrDefault(o => o.Id == p.Id), p }).Where(pair => pair[0] != null).ToList();
+            List<int[]> annotationChanges = kept.Select(pair => AnnotationChanges(pair[0], pair[1])).ToList();
+            List<string> fields1 = first.Fields.Keys.ToList(), fields2 = second.Fields.Keys.ToList();
+            return Xml(200, new XElement(Cr + "docversiondiff", LfPrefix(),
+                new XElement(Cr + "pages-added", second.Pages.Count - kept.Count),
+                new XElement(Cr + "pages-del", first.Pages.Count - kept.Count),
+                new XElement(Cr + "pages-img-changed", kept.Count(pair => PartChanged(pair[0], pair[1], "img"))),
+                new XElement(Cr + "pages-txt-changed", kept.Count(pair => PartChanged(pair[0], pair[1], "txt"))),
+                new XElement(Cr + "edoc-changed", first.EdocType != second.EdocType || !Same(first.Edoc, second.Edoc) ? "T" : "F"),
+                new XElement(Cr + "fields-added", fields2.Count(f => !first.Fields.ContainsKey(f))),
+                new XElement(Cr + "fields-del", fields1.Count(f => !second.Fields.ContainsKey(f))),
+                new XElement(Cr + "fields-changed", fields1.Count(f => second.Fields.ContainsKey(f) && !first.Fields[f].SequenceEqual(second.Fields[f]))),
+                new XElement(Cr + "template-changed", first.Template != second.Template ? "T" : "F"),
+                new XElement(Cr + "anns-added", annotationChanges.Sum(c => c[0])),
+                new XElement(Cr + "anns-deleted", annotationChanges.Sum(c => c[1])),
+                new XElement(Cr + "anns-changed", annotationChanges.Sum(c => c[2]))));
+        }
+
+        private static bool Same(byte[] first, byte[] second)
+        {
+            return first == null || second == null ? first == second : first.SequenceEqual(second);
+        }
+
+        private static bool PartChanged(Page first, Page second, string part)
+        {
+            byte[] data1, data2;
+            first.Parts.TryGetValue(part, out data1);
+            second.Parts.TryGetValue(part, out data2);
+            return !Same(data1, data2);
+        }
+
+        /// <summary>
+        /// The annotations added to, deleted from and changed on a page from one version to
+        /// another, told apart by their ids.
+        /// </summary>
+        private static int[] AnnotationChanges(Page first, Page second)
+        {
+            Func<Page, PageAnnotation, PageAnnotation> match = (page, a) => page.Annotations.FirstOrDefault(o => o.Id == a.Id);
+            return new[]
+            {
+                second.Annotations.Count(a => match(first, a) == null),
+                first.Annotations.Count(a => match(second, a) == null),
+                second.Annotations.Count(a => match(first, a) != null
+                    && (!XNode.DeepEquals(match(first, a).Xml, a.Xml) || !Same(match(first, a).Attachment, a.Attachment))),
+            };
         }
 
         /// <summary>

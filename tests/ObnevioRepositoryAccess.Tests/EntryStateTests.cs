@@ -65,6 +65,11 @@ public class EntryStateTests : RepositoryServerTest
         first.Refresh();
         Assert.Equal(new[] { "signed" }, first.Labels);
         Assert.Equal("as signed", first.Comment);
+        DocumentVersion byLabel = new DocumentVersion(docId, "signed", admin);
+        byLabel.Refresh();
+        Assert.Equal(1, byLabel.Version);
+        Assert.Equal(new[] { "signed" }, byLabel.Labels);
+        Assert.Equal("as signed", byLabel.Comment);
         string contentType;
         Assert.Equal("first draft", ReadAll(first.ReadEdoc(out contentType)));
         Assert.Equal("text/plain", contentType);
@@ -79,6 +84,7 @@ public class EntryStateTests : RepositoryServerTest
         Assert.Equal("second draft", ReadAll(Document.ReadEdoc(docId, out contentType, admin)));
 
         Assert.Throws<ObjectNotFoundException>(() => new DocumentVersion(docId, 3, admin).Refresh());
+        Assert.Throws<ObjectNotFoundException>(() => new DocumentVersion(docId, "unsigned", admin).Refresh());
     }
 
     [Fact]
