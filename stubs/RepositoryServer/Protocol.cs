@@ -61,6 +61,9 @@ namespace Obnevio.Stubs.RepositoryServer
             new SystemColumn("column_isindexed", 21, ColumnType.Bool, e => false),
             new SystemColumn("column_elecsize", 22, ColumnType.Int8, e => e.Edoc == null ? 0L : e.Edoc.LongLength),
             new SystemColumn("column_displayname", 41, ColumnType.String, e => e.Name),
+            // A search hit's hit count and relevance, in a search result listing only.
+            new SystemColumn("column_hitcount", 40, ColumnType.Int, e => RepositoryServer.ListedHitCount(e)),
+            new SystemColumn("column_relevance_ranking", 76, ColumnType.Int, e => RepositoryServer.ListedRelevance(e)),
             new SystemColumn("column_linktype", 52, ColumnType.Int, e => (int)(e.Target ?? e).Kind),
             new SystemColumn("column_notindexable", 56, ColumnType.Bool, e => e.IsNotIndexable),
             new SystemColumn("column_comment", 57, ColumnType.String, e => e.Comment),

@@ -194,7 +194,7 @@ namespace Obnevio.Stubs.RepositoryServer
         public List<FieldDef> Fields = new List<FieldDef>();
     }
 
-    internal sealed class SearchRun
+    internal sealed partial class SearchRun
     {
         public Guid Id = Guid.NewGuid();
         public RepositorySession Owner;

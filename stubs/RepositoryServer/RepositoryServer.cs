@@ -153,6 +153,12 @@ namespace Obnevio.Stubs.RepositoryServer
                     return SearchRequest(request, session, rest);
                 case "op":
                     return OperationRequest(request, session, rest);
+                case "cancelop":
+                    return CancelOperation(session, rest);
+                case "log":
+                    return OperationLog(session, rest);
+                case "searchplan":
+                    return SearchPlanRequest(request, rest);
                 case "query":
                     return QueryRequest(request, session, rest);
                 case "briefcase":
