@@ -1,8 +1,10 @@
 // Stand-in for the repository server's field and template requests: field definitions under
 // /+LF/prop (by name in the path or ?id=), templates under /+LF/pset, created with PUT (Overwrite
-// F), changed with PUT (Overwrite T), read with GET and removed with DELETE; and the field values
-// of an entry, read with PROPFIND (LF:lfprops) and written with PROPPATCH together with its
-// template and a few properties, answered with a multistatus.
+// F), changed with PUT (Overwrite T), read with GET and removed with DELETE, merged with
+// XLFPROPMERGE, and read as they were when a document version was made (?docid&version, also once
+// changed or deleted); and the field values of an entry, read with PROPFIND (LF:lfprops) and
+// written with PROPPATCH together with its template and a few properties, answered with a
+// multistatus.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -17,6 +19,12 @@ namespace Obnevio.Stubs.RepositoryServer
     {
         private static readonly XNamespace Cr = Protocol.Cr;
         private static readonly XNamespace Dav = Protocol.Dav;
+
+        /// <summary>
+        /// Field definitions as they were before each change, with the time of the change; a
+        /// definition with no name marks the field's creation.
+        /// </summary>
+        private readonly List<KeyValuePair<DateTime, FieldDef>> fieldHistory = new List<KeyValuePair<DateTime, FieldDef>>();
 
         private Response FieldRequest(Request request, List<string> rest)
         {
@@ -36,6 +44,14 @@ namespace Obnevio.Stubs.RepositoryServer
             }
 
             string name = rest.Count > 0 ? rest[0] : null;
+            if (request.QueryValue("docid") != null)
+            {
+                return VersionFieldRequest(request, name);
+            }
+            if (request.Method == "XLFPROPMERGE")
+            {
+                return MergeFields(request, name);
+            }
             FieldDef field = name != null ? repository.FindField(name) : repository.FieldDefs.FirstOrDefault(f => f.Id == ParseInt(request.QueryValue("id"), "field id"));
             if (request.Method == "PUT")
             {
@@ -49,6 +65,7 @@ namespace Obnevio.Stubs.RepositoryServer
                         throw RepositoryError.NameConflict(name);
                     }
                     field = repository.AddField(CheckObjectName(newName));
+                    KeepFieldDefinition(new FieldDef { Id = field.Id });
                 }
                 else if (field == null)
                 {
@@ -57,6 +74,10 @@ namespace Obnevio.Stubs.RepositoryServer
                 else if (!string.Equals(newName, field.Name, StringComparison.OrdinalIgnoreCase) && repository.FindField(newName) != null)
                 {
                     throw RepositoryError.NameConflict(newName);
+                }
+                else
+                {
+                    KeepFieldDefinition(field);
                 }
                 field.Name = CheckObjectName(newName);
                 ReadField(field, xml);
@@ -68,6 +89,7 @@ namespace Obnevio.Stubs.RepositoryServer
             }
             if (request.Method == "DELETE")
             {
+                KeepFieldDefinition(field);
                 repository.FieldDefs.Remove(field);
                 foreach (TemplateDef template in repository.Templates)
                 {
@@ -77,6 +99,7 @@ namespace Obnevio.Stubs.RepositoryServer
                 {
                     entry.Fields.Remove(field.Name);
                 }
+                DropFormLogicRules();
                 return new Response(204);
             }
             if (request.Method != "GET")
@@ -98,6 +121,133 @@ namespace Obnevio.Stubs.RepositoryServer
                     xml.Add(LfPrefix());
                     return Xml(200, xml);
             }
+        }
+
+        private void KeepFieldDefinition(FieldDef field)
+        {
+            fieldHistory.Add(new KeyValuePair<DateTime, FieldDef>(DateTime.UtcNow, new FieldDef
+            {
+                Id = field.Id, Name = field.Name, Type = field.Type, Flags = field.Flags, Length = field.Length,
+                Constraint = field.Constraint, ConstraintError = field.ConstraintError, Description = field.Description,
+                Default = field.Default, Format = field.Format, Pattern = field.Pattern, Currency = field.Currency,
+                ListItems = new List<string>(field.ListItems),
+            }));
+        }
+
+        /// <summary>
+        /// GET /+LF/prop/{name}?docid&amp;version: the definition the field of that name had when the
+        /// version was made (each field's first definition kept after that time, else its current
+        /// one), with LF:property_deleted telling whether the field is gone since. The version must
+        /// hold a value of the field or have it in its template.
+        /// </summary>
+        private Response VersionFieldRequest(Request request, string name)
+        {
+            Entry entry = repository.FindEntry(ParseInt(request.QueryValue("docid"), "entry id"));
+            VersionRecord version = FindVersion(entry, ParseInt(request.QueryValue("version"), "version"));
+            FieldDef field = fieldHistory.Where(h => h.Key > version.Created).Select(h => h.Value).Concat(repository.FieldDefs)
+                .GroupBy(f => f.Id).Select(g => g.First()).FirstOrDefault(f => string.Equals(f.Name, name, StringComparison.OrdinalIgnoreCase));
+            Entry content = version.Content;
+            if (field == null || !(content.Fields.ContainsKey(field.Name) || (content.Template != null && content.Template.Fields.Any(f => f.Id == field.Id))))
+            {
+                throw new RepositoryError(404, ErrorCode.FieldNotFound, "No field " + name + " in version " + version.Number.ToString(CultureInfo.InvariantCulture));
+            }
+            XElement xml = FieldXml(field);
+            xml.Add(LfPrefix(), new XElement(Cr + "property_deleted", repository.FieldDefs.Any(f => f.Id == field.Id) ? "F" : "T"));
+            return Xml(200, xml);
+        }
+
+        /// <summary>
+        /// XLFPROPMERGE /+LF/prop/{name}: the fields of the body become one named in the path. The
+        /// one of them already of that name is kept, else the first, which takes the name (with
+        /// X-LF-Autorename T a free "name (n)" when another field has it); every entry's values of
+        /// the others move to it and they go. An entry with differing values in more than one of
+        /// them is a conflict (onpropmergeconflict): 0 makes the field multi-valued with all the
+        /// values, 1 keeps the first field's, 2 fails the merge. With removefrompsets T the fields
+        /// leave every template; else the kept one takes the place of the first of them a template
+        /// holds. Answered with 204 and the kept field's id in X-LF-ID.
+        /// </summary>
+        private Response MergeFields(Request request, string name)
+        {
+            XElement body = ParseBody(request);
+            List<FieldDef> sources = new List<FieldDef>();
+            foreach (XElement prop in body.Elements("properties").Elements("prop"))
+            {
+                FieldDef source = repository.FindField((string)prop.Attribute("name"));
+                if (source == null)
+                {
+                    throw new RepositoryError(404, ErrorCode.FieldNotFound, "No field " + (string)prop.Attribute("name"));
+                }
+                if (!sources.Contains(source))
+                {
+                    sources.Add(source);
+                }
+            }
+            if (sources.Count < 2 || sources.Any(f => f.Type != sources[0].Type))
+            {
+                throw new RepositoryError(409, ErrorCode.InvalidOperation, "Two or more fields of one type are merged.");
+            }
+            string newName = CheckObjectName(name);
+            FieldDef target = sources.FirstOrDefault(f => string.Equals(f.Name, newName, StringComparison.OrdinalIgnoreCase)) ?? sources[0];
+            FieldDef holder = repository.FindField(newName);
+            if (holder != null && !sources.Contains(holder))
+            {
+                if (request.Header("X-LF-Autorename") != "T")
+                {
+                    throw RepositoryError.NameConflict(newName);
+                }
+                for (int n = 2; repository.FindField(newName) != null; n++)
+                {
+                    newName = string.Format(CultureInfo.InvariantCulture, "{0} ({1})", name, n);
+                }
+            }
+
+            string onConflict = (string)body.Element("onpropmergeconflict") ?? "2";
+            bool multiValue = false;
+            Dictionary<Entry, List<string>> merged = new Dictionary<Entry, List<string>>();
+            foreach (Entry entry in repository.Entries.Values)
+            {
+                List<List<string>> found = sources.Where(f => entry.Fields.ContainsKey(f.Name)).Select(f => entry.Fields[f.Name]).ToList();
+                if (found.Count == 0)
+                {
+                    continue;
+                }
+                List<string> values = found[0];
+                if (found.Any(v => !v.SequenceEqual(values)))
+                {
+                    if (onConflict == "2")
+                    {
+                        throw new RepositoryError(409, ErrorCode.InvalidOperation, "\"" + entry.Name + "\" has values in more than one of the fields.");
+                    }
+                    if (onConflict == "0")
+                    {
+                        values = found.SelectMany(v => v).Distinct().ToList();
+                        multiValue = true;
+                    }
+                }
+                merged[entry] = values;
+            }
+
+            sources.ForEach(KeepFieldDefinition);
+            foreach (KeyValuePair<Entry, List<string>> values in merged)
+            {
+                sources.ForEach(f => values.Key.Fields.Remove(f.Name));
+                values.Key.Fields[newName] = values.Value;
+            }
+            foreach (TemplateDef template in repository.Templates)
+            {
+                int first = template.Fields.FindIndex(sources.Contains);
+                template.Fields.RemoveAll(sources.Contains);
+                if (first >= 0 && (string)body.Element("removefrompsets") != "T")
+                {
+                    template.Fields.Insert(first, target);
+                }
+            }
+            repository.FieldDefs.RemoveAll(f => f != target && sources.Contains(f));
+            target.Name = newName;
+            target.Flags |= multiValue ? 1 : 0;
+            target.ListItems = sources.SelectMany(f => f.ListItems).Distinct().ToList();
+            DropFormLogicRules();
+            return new Response(204).With("X-LF-ID", target.Id.ToString(CultureInfo.InvariantCulture));
         }
 
         private IEnumerable<TemplateDef> TemplatesOf(FieldDef field)
@@ -214,6 +364,7 @@ namespace Obnevio.Stubs.RepositoryServer
                 }
                 template.Name = newName == null ? template.Name : CheckObjectName(newName);
                 template.Fields = fields;
+                DropFormLogicRules();
                 if (xml.Attribute("descrip") != null)
                 {
                     template.Description = (string)xml.Attribute("descrip");
@@ -236,6 +387,7 @@ namespace Obnevio.Stubs.RepositoryServer
                 {
                     SetTemplate(entry, null);
                 }
+                DropFormLogicRules();
                 return new Response(204);
             }
             if (request.Method != "GET")

@@ -149,6 +149,8 @@ namespace Obnevio.Stubs.RepositoryServer
                     return FieldRequest(request, rest);
                 case "pset":
                     return TemplateRequest(request, rest);
+                case "formlogicrule":
+                    return FormLogicRuleRequest(request, session);
                 case "search":
                     return SearchRequest(request, session, rest);
                 case "op":
