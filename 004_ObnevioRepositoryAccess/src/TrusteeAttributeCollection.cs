@@ -443,9 +443,7 @@ namespace Obnevio.RepositoryAccess
             {
                 map.Remove(attrib.Key);
             }
-            // Removed entries were already taken off count when Remove was called. Subtracting
-            // them again here lowers count twice for each removed attribute.
-            count -= toRemove.Count;
+            // Removed entries were already taken off count when Remove was called.
 
             ClearPending();
         }

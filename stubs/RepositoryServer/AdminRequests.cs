@@ -54,7 +54,7 @@ namespace Obnevio.Stubs.RepositoryServer
                 case "nameduser":
                     return NamedUsers(request, false);
                 case "lfnameduser":
-                    return NamedUsers(request, true);
+                    return request.Method == "POST" ? SaveNamedUserStatus(request) : NamedUsers(request, true);
                 case "nameddevice":
                     return NamedDevices(request);
             }
@@ -99,19 +99,22 @@ namespace Obnevio.Stubs.RepositoryServer
         private readonly Guid repositoryUuid = Guid.NewGuid();
 
         /// <summary>
-        /// The named users (each user the server was started with), by ?sid= one of them.
+        /// The named users (each user the server was started with), by ?sid= one of them; the
+        /// repository's named users (/+LF/lfnameduser) are those whose named-user status is not
+        /// none, read-only or not as their status says.
         /// </summary>
         private Response NamedUsers(Request request, bool withUserName)
         {
             string sid = request.QueryValue("sid");
-            List<User> users = repository.Users.Values.Where(u => sid == null || u.Sid == sid).OrderBy(u => u.Name).ToList();
+            List<User> users = repository.Users.Values.Where(u => (sid == null || u.Sid == sid) && (!withUserName || NamedUserStatusOf(u) != 0)).OrderBy(u => u.Name).ToList();
             if (sid != null && users.Count == 0)
             {
                 throw RepositoryError.NotFound("Named user " + sid);
             }
             IEnumerable<XElement> items = users.Select(u => new XElement(Cr + "nameduser",
                 withUserName ? new XElement(Cr + "username", u.Name) : null,
-                new XElement(Cr + "name", u.Name), new XElement(Cr + "sid", u.Sid), new XElement(Cr + "readonly", "false")));
+                new XElement(Cr + "name", withUserName ? repository.Name : u.Name), new XElement(Cr + "sid", u.Sid),
+                new XElement(Cr + "readonly", withUserName && NamedUserStatusOf(u) == 1 ? "true" : "false")));
             return Xml(200, sid == null ? new XElement(Cr + "col", LfPrefix(), items) : items.Single());
         }
 

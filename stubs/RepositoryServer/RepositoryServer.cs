@@ -120,6 +120,11 @@ namespace Obnevio.Stubs.RepositoryServer
                 List<string> names = segments.Skip(1).Select(s => s.Replace('\\', '/')).ToList();
                 return EntryRequest(request, session, repository.FindPath(names), names);
             }
+            Response account = AccountRequest(request, area);
+            if (account != null)
+            {
+                return account;
+            }
             switch (area)
             {
                 case "entry":

@@ -4,11 +4,22 @@
 // answers /+LF/trustee (list, read, create, change, delete), /+LF/addmembers and
 // /+LF/delmembers, /+LF/changepasswd, /+LF/ldapacct and /+LF/setacctsec. The first user the
 // server was started with is the repository's administrator and holds every privilege.
+// Windows accounts are trustees known by their SID alone, kept like the directory accounts (the
+// stand-in reaches no Windows domain; signing in with one is not served here). Any trustee has
+// attributes (PROPFIND/PROPPATCH ?sid= LF:lfprops on /+LF/trustee, /+LF/ldapacct and
+// /+LF/winacct), watermarks (/+LF/watermark, /+LF/addwatermark, /+LF/delwatermark) and assigned
+// tags (/+LF/assigntag, /+LF/unassigntag); /+LF/delacctsec clears what a Windows or directory
+// account was given. /+LF/winacct reads and lists Windows accounts, /+LF/linkacct and
+// /+LF/unlinkacct link them to repository accounts, /+LF/winauth and /+LF/ldapauth grant, deny
+// and revoke log-on access of Windows and directory accounts, and POST /+LF/lfnameduser sets a
+// user's named-user status.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Security.Principal;
 using System.Text;
+using System.Xml;
 using System.Xml.Linq;
 
 namespace Obnevio.Stubs.RepositoryServer
@@ -18,6 +29,7 @@ namespace Obnevio.Stubs.RepositoryServer
         User,
         Group,
         Ldap,
+        Windows,
     }
 
     /// <summary>
@@ -68,6 +80,20 @@ namespace Obnevio.Stubs.RepositoryServer
         /// </summary>
         public bool IsSecured = true;
         public List<Trustee> Members = new List<Trustee>();
+        /// <summary>
+        /// A user's named-user status (as 004's NamedUserStatus: 0 none, 1 read-only, 2
+        /// read-write).
+        /// </summary>
+        public int NamedUserStatus = 2;
+        /// <summary>
+        /// The SIDs of the Windows accounts linked to a repository account.
+        /// </summary>
+        public List<string> LinkedSids = new List<string>();
+        public List<int> TagIds = new List<int>();
+        public List<string> Watermarks = new List<string>();
+        public Dictionary<string, string> Attributes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        public bool LogOnGranted;
+        public bool LogOnDenied;
     }
 
     public sealed partial class RepositoryServer
@@ -77,6 +103,7 @@ namespace Obnevio.Stubs.RepositoryServer
         private const string LdapSidPrefix = "S-1-9-12246187-1111111111-2222222222-3333333333-0-";
 
         private readonly List<Trustee> trustees = new List<Trustee>();
+        private readonly List<Trustee> windowsAccounts = new List<Trustee>();
         private int nextTrusteeId = 1;
         private int nextLdapRid = 1000;
 
@@ -191,14 +218,18 @@ namespace Obnevio.Stubs.RepositoryServer
         private Response TrusteeRequest(Request request, List<string> rest)
         {
             RepositorySession session = CurrentSession(request);
-            // A trustee is named in the path (name or SID) or by ?id=.
+            // A trustee is named in the path (name or SID), by ?id= or by ?sid=.
             string key = rest.Count > 0 ? rest[0] : request.QueryValue("id");
             if (rest.Count == 0 && key != null)
             {
                 key = Trustees.Where(t => t.Id == ParseInt(key, "trustee id")).Select(t => t.Sid).FirstOrDefault() ?? "";
             }
+            key = key ?? request.QueryValue("sid");
             switch (request.Method)
             {
+                case "PROPFIND":
+                case "PROPPATCH":
+                    return AttributeRequest(request, session, ExistingTrustee(key));
                 case "GET":
                     HashSet<string> fields = new HashSet<string>((request.QueryValue("fields") ?? "").Split('|'));
                     if (key == null)
@@ -242,6 +273,10 @@ namespace Obnevio.Stubs.RepositoryServer
             {
                 xml = LdapAccountXml(trustee);
             }
+            else if (trustee.Kind == TrusteeKind.Windows)
+            {
+                xml = WindowsAccountXml(trustee.Sid);
+            }
             else
             {
                 xml = new XElement(Cr + "trustee", new XAttribute("name", trustee.Name));
@@ -280,7 +315,9 @@ namespace Obnevio.Stubs.RepositoryServer
             {
                 xml.Add(new XElement(Cr + "auditmask", trustee.AuditMask));
             }
-            if (wanted("issecured"))
+            // Whether a directory or Windows account was given settings is told with it always
+            // (004 asks for no such field).
+            if (wanted("issecured") || trustee.Kind == TrusteeKind.Ldap || trustee.Kind == TrusteeKind.Windows)
             {
                 xml.Add(new XElement(Cr + "issecured", trustee.IsSecured ? "T" : "F"));
             }
@@ -296,21 +333,33 @@ namespace Obnevio.Stubs.RepositoryServer
             {
                 xml.Add(new XElement(Cr + "temppassword", trustee.TempPassword));
             }
+            if (trustee.Kind == TrusteeKind.User && wanted("lfnameduserstatus"))
+            {
+                xml.Add(new XElement(Cr + "lfnameduserstatus", trustee.NamedUserStatus));
+            }
             if (trustee.Kind == TrusteeKind.Group && wanted("members"))
             {
                 xml.Add(new XElement(Cr + "members", trustee.Members.Select(MemberXml)));
             }
-            if (wanted("groups"))
+            if (wanted("groups") && (trustee.Kind == TrusteeKind.Ldap || trustee.Kind == TrusteeKind.Windows))
+            {
+                xml.Add(new XElement(Cr + "groups", DirectoryGroupsOf(trustee).Select(LdapAccountXml)));
+            }
+            else if (wanted("groups"))
             {
                 xml.Add(new XElement(Cr + "groups", GroupsOf(trustee).Select(g => new XElement(Cr + "trustee", new XAttribute("name", g.Name)))));
             }
             if (wanted("linkedaccts"))
             {
-                xml.Add(new XElement(Cr + "linkedaccts"));
+                // A repository account lists the Windows accounts linked to it, a Windows account
+                // the repository accounts it is linked to.
+                xml.Add(new XElement(Cr + "linkedaccts", trustee.LinkedSids.Select(WindowsAccountXml),
+                    Trustees.Where(t => t.LinkedSids.Contains(trustee.Sid)).Select(MemberXml)));
             }
             if (wanted("tags"))
             {
-                xml.Add(new XElement(Cr + "tags"));
+                xml.Add(new XElement(Cr + "tags", repository.Tags.Where(t => trustee.TagIds.Contains(t.Id)).Select(t => new XElement(Cr + "tag",
+                    new XAttribute("id", t.Id), new XAttribute("name", t.Name), new XAttribute("secure", t.IsSecure ? "1" : "0")))));
             }
             return xml;
         }
@@ -323,6 +372,14 @@ namespace Obnevio.Stubs.RepositoryServer
             }
             return new XElement(Cr + "trustee", new XAttribute("name", member.Name), new XAttribute("sid", member.Sid),
                 new XElement(Cr + "tt", member.Kind == TrusteeKind.User ? "user" : "group"));
+        }
+
+        /// <summary>
+        /// A Windows account: its SID is its name too.
+        /// </summary>
+        private static XElement WindowsAccountXml(string sid)
+        {
+            return new XElement(Cr + "winacct", new XAttribute("name", sid), new XAttribute("sid", sid));
         }
 
         private static XElement LdapAccountXml(Trustee trustee)
@@ -485,39 +542,406 @@ namespace Obnevio.Stubs.RepositoryServer
 
         /// <summary>
         /// GET /+LF/ldapacct/name (a distinguished or sign-in name) or ?sid= reads a directory
-        /// account.
+        /// account, PROPFIND and PROPPATCH its attributes; ?type= lists directory accounts.
         /// </summary>
         private Response LdapAccountRequest(Request request, List<string> rest)
         {
-            CurrentSession(request);
+            RepositorySession session = CurrentSession(request);
             HashSet<string> fields = new HashSet<string>((request.QueryValue("fields") ?? "").Split('|'));
             string key = rest.Count > 0 ? rest[0] : request.QueryValue("sid");
             if (key == null)
             {
-                throw new RepositoryError(501, ErrorCode.UnrecognizedOperation, "Listing directory accounts is not served by this stand-in.");
+                return Xml(200, Collection(OfListType(Trustees.Where(t => t.Kind == TrusteeKind.Ldap), request.QueryValue("type")).Select(t => TrusteeXml(t, fields))));
             }
             Trustee trustee = ExistingTrustee(key);
             if (trustee.Kind != TrusteeKind.Ldap)
             {
                 throw new RepositoryError(404, ErrorCode.TrusteeNotFound, "\"" + key + "\" is no directory account.");
             }
+            if (request.Method == "PROPFIND" || request.Method == "PROPPATCH")
+            {
+                return AttributeRequest(request, session, trustee);
+            }
             return Xml(200, WithLfPrefix(TrusteeXml(trustee, fields)));
         }
 
         /// <summary>
-        /// POST /+LF/setacctsec: security settings of a directory account, in a collection.
+        /// GET /+LF/winacct?sid= reads a Windows account (or a directory account), PROPFIND and
+        /// PROPPATCH its attributes; ?type= lists Windows accounts.
+        /// </summary>
+        private Response WindowsAccountRequest(Request request)
+        {
+            RepositorySession session = CurrentSession(request);
+            HashSet<string> fields = new HashSet<string>((request.QueryValue("fields") ?? "").Split('|'));
+            string sid = request.QueryValue("sid");
+            if (sid == null)
+            {
+                return Xml(200, Collection(OfListType(windowsAccounts, request.QueryValue("type")).Select(t => TrusteeXml(t, fields))));
+            }
+            Trustee trustee = AccountOfSid(sid);
+            if (request.Method == "PROPFIND" || request.Method == "PROPPATCH")
+            {
+                return AttributeRequest(request, session, trustee);
+            }
+            return Xml(200, WithLfPrefix(TrusteeXml(trustee, fields)));
+        }
+
+        /// <summary>
+        /// The accounts of a list type: secured (given security settings), granted or denied
+        /// log-on access.
+        /// </summary>
+        private static IEnumerable<Trustee> OfListType(IEnumerable<Trustee> accounts, string type)
+        {
+            switch (type)
+            {
+                case "secured":
+                    return accounts.Where(t => t.IsSecured);
+                case "granted":
+                    return accounts.Where(t => t.LogOnGranted);
+                case "denied":
+                    return accounts.Where(t => t.LogOnDenied);
+            }
+            throw RepositoryError.BadRequest(ErrorCode.OutOfRange, "Bad account list type \"" + type + "\"");
+        }
+
+        /// <summary>
+        /// Whether a SID is a Windows one: at most five sub-authorities (repository and directory
+        /// accounts' have six).
+        /// </summary>
+        private static bool IsWindowsSid(string sid)
+        {
+            try
+            {
+                return sid != null && new SecurityIdentifier(sid).BinaryLength <= 28;
+            }
+            catch (ArgumentException)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// The Windows account of a SID, kept from when it is first named.
+        /// </summary>
+        private Trustee WindowsAccount(string sid)
+        {
+            if (!IsWindowsSid(sid))
+            {
+                throw new RepositoryError(404, ErrorCode.TrusteeNotFound, "\"" + sid + "\" is no Windows account.");
+            }
+            Trustee trustee = windowsAccounts.FirstOrDefault(t => string.Equals(t.Sid, sid, StringComparison.OrdinalIgnoreCase));
+            if (trustee == null)
+            {
+                trustee = new Trustee { Kind = TrusteeKind.Windows, Name = sid, Sid = sid, IsSecured = false };
+                windowsAccounts.Add(trustee);
+            }
+            return trustee;
+        }
+
+        /// <summary>
+        /// The trustee of a SID: a repository or directory account, else a Windows account.
+        /// </summary>
+        private Trustee AccountOfSid(string sid)
+        {
+            return (sid == null ? null : FindTrustee(sid)) ?? WindowsAccount(sid);
+        }
+
+        /// <summary>
+        /// The directory groups a directory account is in (a group's member values name its
+        /// members), directly or through other groups.
+        /// </summary>
+        private List<Trustee> DirectoryGroupsOf(Trustee trustee)
+        {
+            List<DirectoryEntry> groups = new List<DirectoryEntry>();
+            Queue<string> next = new Queue<string>();
+            if (trustee.Directory != null)
+            {
+                next.Enqueue(trustee.Directory.Dn);
+            }
+            while (next.Count > 0)
+            {
+                string dn = next.Dequeue();
+                foreach (DirectoryEntry group in directory.Where(e => e.Type == DirectoryEntryKind.Group && !groups.Contains(e)
+                    && e.Values("member").Contains(dn, StringComparer.OrdinalIgnoreCase)).ToList())
+                {
+                    groups.Add(group);
+                    next.Enqueue(group.Dn);
+                }
+            }
+            return groups.Select(LdapTrustee).ToList();
+        }
+
+        /// <summary>
+        /// POST /+LF/setacctsec: security settings of directory and Windows accounts, in a
+        /// collection.
         /// </summary>
         private Response SetAccountSecurity(Request request)
         {
             RepositorySession session = CurrentSession(request);
             RequirePrivilege(session, Privilege.Trustee);
-            foreach (XElement account in ParseBody(request).Elements(Cr + "ldapacct"))
+            foreach (XElement account in ParseBody(request).Elements().Where(e => e.Name == Cr + "ldapacct" || e.Name == Cr + "winacct"))
             {
-                Trustee trustee = ExistingTrustee((string)account.Attribute("sid"));
+                string sid = (string)account.Attribute("sid");
+                Trustee trustee = account.Name == Cr + "winacct" ? WindowsAccount(sid) : ExistingTrustee(sid);
                 ApplyTrustee(session, trustee, account);
                 Audit(session, AuditEvent.ModifyAccount, trustee.Name);
             }
             return new Response(200);
+        }
+
+        /// <summary>
+        /// PROPFIND (LF:lfprops) answers a trustee's attributes, all or those ?filter= names
+        /// (comma-separated); PROPPATCH sets those of D:set and removes those of D:remove. Values
+        /// are kept as the client sends them (escaped).
+        /// </summary>
+        private Response AttributeRequest(Request request, RepositorySession session, Trustee trustee)
+        {
+            XElement prop = new XElement(Dav + "prop");
+            if (request.Method == "PROPFIND")
+            {
+                string filter = request.QueryValue("filter");
+                HashSet<string> names = filter == null ? null : new HashSet<string>(filter.Split(',').Select(n => n.Trim()), StringComparer.OrdinalIgnoreCase);
+                prop.Add(new XElement(Cr + "lfprops", trustee.Attributes.Where(a => names == null || names.Contains(a.Key))
+                    .Select(a => new XElement(Cr + "prop", new XAttribute("name", a.Key), new XElement(Cr + "v", a.Value)))));
+            }
+            else
+            {
+                RequirePrivilege(session, Privilege.Trustee);
+                XElement update = ParseBody(request);
+                foreach (XElement set in update.Elements(Dav + "set").Elements(Dav + "prop").Elements())
+                {
+                    trustee.Attributes[XmlConvert.DecodeName(set.Name.LocalName)] = set.Value;
+                    prop.Add(new XElement(set.Name));
+                }
+                foreach (XElement remove in update.Elements(Dav + "remove").Elements(Dav + "prop").Elements())
+                {
+                    trustee.Attributes.Remove(XmlConvert.DecodeName(remove.Name.LocalName));
+                    prop.Add(new XElement(remove.Name));
+                }
+                Audit(session, AuditEvent.ModifyAccount, trustee.Name);
+            }
+            return Xml(207, new XElement(Dav + "multistatus", new XAttribute(XNamespace.Xmlns + "D", Protocol.DavNamespace), LfPrefix(),
+                new XElement(Dav + "response",
+                    new XElement(Dav + "href", request.Path),
+                    new XElement(Dav + "propstat", prop, new XElement(Dav + "status", "HTTP/1.1 200 OK")))));
+        }
+
+        /// <summary>
+        /// GET /+LF/watermark?sid= lists a trustee's watermarks; POST /+LF/addwatermark and
+        /// /+LF/delwatermark (?sid=&amp;watermark=) add and remove one.
+        /// </summary>
+        private Response WatermarkRequest(Request request, string area)
+        {
+            RepositorySession session = CurrentSession(request);
+            Trustee trustee = AccountOfSid(request.QueryValue("sid"));
+            if (area == "watermark")
+            {
+                return Xml(200, Collection(trustee.Watermarks.Select(w => new XElement(Cr + "watermark", new XAttribute("text", w)))));
+            }
+            RequirePrivilege(session, Privilege.Trustee);
+            string watermark = request.QueryValue("watermark");
+            if (string.IsNullOrEmpty(watermark))
+            {
+                throw RepositoryError.BadRequest(ErrorCode.InvalidName, "A watermark needs a text.");
+            }
+            if (area == "delwatermark")
+            {
+                trustee.Watermarks.Remove(watermark);
+            }
+            else if (!trustee.Watermarks.Contains(watermark))
+            {
+                trustee.Watermarks.Add(watermark);
+            }
+            Audit(session, AuditEvent.ModifyAccount, trustee.Name);
+            return new Response(200);
+        }
+
+        /// <summary>
+        /// POST /+LF/assigntag and /+LF/unassigntag (?tagid=&amp;sid=): a tag assigned to a trustee.
+        /// </summary>
+        private Response TagAssignment(Request request, bool assign)
+        {
+            RepositorySession session = CurrentSession(request);
+            RequirePrivilege(session, Privilege.Trustee);
+            Trustee trustee = AccountOfSid(request.QueryValue("sid"));
+            TagDef tag = FindTag(request.QueryValue("tagid"));
+            if (!assign)
+            {
+                trustee.TagIds.Remove(tag.Id);
+            }
+            else if (!trustee.TagIds.Contains(tag.Id))
+            {
+                trustee.TagIds.Add(tag.Id);
+            }
+            Audit(session, AuditEvent.ModifyAccount, trustee.Name);
+            return new Response(200);
+        }
+
+        /// <summary>
+        /// POST /+LF/delacctsec: clears what the Windows or directory accounts of the collection
+        /// were given: their security settings, tags and watermarks, as the query asks (audit
+        /// reasons are not kept for trustees here).
+        /// </summary>
+        private Response DeleteAccountSecurity(Request request)
+        {
+            RepositorySession session = CurrentSession(request);
+            RequirePrivilege(session, Privilege.Trustee);
+            foreach (XElement account in ParseBody(request).Elements().Where(e => e.Name == Cr + "ldapacct" || e.Name == Cr + "winacct"))
+            {
+                Trustee trustee = AccountOfSid((string)account.Attribute("sid"));
+                if (trustee.Kind != TrusteeKind.Ldap && trustee.Kind != TrusteeKind.Windows)
+                {
+                    throw RepositoryError.BadRequest(ErrorCode.InvalidOperation, "Only a Windows or directory account's security is deleted.");
+                }
+                if (request.QueryValue("security") == "1")
+                {
+                    trustee.Privileges = trustee.FeatureRights = trustee.AuditMask = 0;
+                    trustee.AuditMaskAssigned = trustee.ReadonlyAccess = trustee.IsSecured = false;
+                }
+                if (request.QueryValue("tags") == "1")
+                {
+                    trustee.TagIds.Clear();
+                }
+                if (request.QueryValue("watermarks") == "1")
+                {
+                    trustee.Watermarks.Clear();
+                }
+                Audit(session, AuditEvent.ModifyAccount, trustee.Name);
+            }
+            return new Response(200);
+        }
+
+        /// <summary>
+        /// POST /+LF/linkacct and /+LF/unlinkacct (?user= or ?group=): Windows accounts, named by
+        /// their SIDs, linked to a repository account or unlinked.
+        /// </summary>
+        private Response LinkRequest(Request request, bool link)
+        {
+            RepositorySession session = CurrentSession(request);
+            RequirePrivilege(session, Privilege.Trustee);
+            Trustee account = ExistingTrustee(request.QueryValue("user") ?? request.QueryValue("group"));
+            if (account.Kind != TrusteeKind.User && account.Kind != TrusteeKind.Group)
+            {
+                throw RepositoryError.BadRequest(ErrorCode.InvalidOperation, "Windows accounts are linked to repository accounts only.");
+            }
+            foreach (XElement windows in ParseBody(request).Elements(Cr + "winacct"))
+            {
+                string sid = WindowsAccount((string)windows.Attribute("name")).Sid;
+                if (!link)
+                {
+                    account.LinkedSids.Remove(sid);
+                }
+                else if (!account.LinkedSids.Contains(sid))
+                {
+                    account.LinkedSids.Add(sid);
+                }
+            }
+            Audit(session, AuditEvent.ModifyAccount, account.Name);
+            return new Response(200);
+        }
+
+        /// <summary>
+        /// POST /+LF/winauth (Windows accounts by SID) and /+LF/ldapauth (directory accounts by
+        /// name) with ?op=grant, deny, revokegrant or revokedeny: log-on access to the repository.
+        /// Granting takes a denial away and denying a grant.
+        /// </summary>
+        private Response LogOnAccessRequest(Request request, bool ldap)
+        {
+            RepositorySession session = CurrentSession(request);
+            RequirePrivilege(session, Privilege.Trustee);
+            string op = request.QueryValue("op");
+            if (op != "grant" && op != "deny" && op != "revokegrant" && op != "revokedeny")
+            {
+                throw RepositoryError.BadRequest(ErrorCode.OutOfRange, "Bad log-on access operation \"" + op + "\"");
+            }
+            foreach (XElement account in ParseBody(request).Elements(Cr + (ldap ? "ldapacct" : "winacct")))
+            {
+                string name = (string)account.Attribute("name");
+                Trustee trustee = ldap ? ExistingTrustee(name) : WindowsAccount(name);
+                if (trustee.Kind != (ldap ? TrusteeKind.Ldap : TrusteeKind.Windows))
+                {
+                    throw new RepositoryError(404, ErrorCode.TrusteeNotFound, "\"" + name + "\" is no directory account.");
+                }
+                switch (op)
+                {
+                    case "grant":
+                        trustee.LogOnGranted = true;
+                        trustee.LogOnDenied = false;
+                        break;
+                    case "deny":
+                        trustee.LogOnDenied = true;
+                        trustee.LogOnGranted = false;
+                        break;
+                    case "revokegrant":
+                        trustee.LogOnGranted = false;
+                        break;
+                    default:
+                        trustee.LogOnDenied = false;
+                        break;
+                }
+                Audit(session, AuditEvent.ModifyAccount, trustee.Name);
+            }
+            return new Response(200);
+        }
+
+        /// <summary>
+        /// POST /+LF/lfnameduser: a user's named-user status (LF:lfnameduserstatus).
+        /// </summary>
+        private Response SaveNamedUserStatus(Request request)
+        {
+            RepositorySession session = CurrentSession(request);
+            RequirePrivilege(session, Privilege.Trustee);
+            XElement body = ParseBody(request);
+            Trustee trustee = ExistingTrustee((string)body.Element(Cr + "sid") ?? (string)body.Element(Cr + "name"));
+            int status = ParseInt((string)body.Element(Cr + "lfnameduserstatus"), "named user status");
+            if (trustee.Kind != TrusteeKind.User)
+            {
+                throw RepositoryError.BadRequest(ErrorCode.InvalidOperation, "Only a user is a named user.");
+            }
+            if (status < 0 || status > 2)
+            {
+                throw RepositoryError.BadRequest(ErrorCode.OutOfRange, "Bad named user status " + status);
+            }
+            trustee.NamedUserStatus = status;
+            Audit(session, AuditEvent.ModifyAccount, trustee.Name);
+            return new Response(200);
+        }
+
+        /// <summary>
+        /// A user's named-user status.
+        /// </summary>
+        private int NamedUserStatusOf(User user)
+        {
+            return Trustees.First(t => t.User == user).NamedUserStatus;
+        }
+
+        /// <summary>
+        /// The requests on Windows accounts and on what any account is given, by their area;
+        /// null for other areas.
+        /// </summary>
+        private Response AccountRequest(Request request, string area)
+        {
+            switch (area)
+            {
+                case "winacct":
+                    return WindowsAccountRequest(request);
+                case "watermark":
+                case "addwatermark":
+                case "delwatermark":
+                    return WatermarkRequest(request, area);
+                case "assigntag":
+                case "unassigntag":
+                    return TagAssignment(request, area == "assigntag");
+                case "delacctsec":
+                    return DeleteAccountSecurity(request);
+                case "linkacct":
+                case "unlinkacct":
+                    return LinkRequest(request, area == "linkacct");
+                case "winauth":
+                case "ldapauth":
+                    return LogOnAccessRequest(request, area == "ldapauth");
+            }
+            return null;
         }
     }
 }
