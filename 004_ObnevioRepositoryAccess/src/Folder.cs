@@ -334,9 +334,9 @@ namespace Obnevio.RepositoryAccess
             if (this.IsNew)
                 throw new InvalidOperationException(Properties.Resources.EIC_NOT_IDENTIFIED);
 
-            // Direct depth is not accepted for statistics; only the other EntryDepth values are
-            // passed to the server.
-            if (depth == EntryDepth.One)
+            // Depth zero is not accepted for statistics, as in Folder.GetStatistics; the other
+            // EntryDepth values are passed to the server.
+            if (depth == EntryDepth.Zero)
                 throw new ArgumentException("Invalid entry depth", "depth");
 
             if (!this.IsConnected)

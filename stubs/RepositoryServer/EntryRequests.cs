@@ -2,8 +2,12 @@
 // (/lf/Folder/Name) or by id (/lf/+LF/entry/12). XREPORT with an LF:browse body answers the entry
 // or its children as an entry list; MKCOL and PUT with X-LF-CreateEntry create folders and
 // documents; COPY, MOVE and DELETE work on the tree; PROPFIND and PROPPATCH read and write the
-// template, the field values and a few properties; DELETE puts an entry in the recycle bin.
-// Electronic documents and pages are in PageRequests.cs.
+// template, the field values and a few properties, the shortcuts to an entry and a folder's or
+// document's statistics; DELETE puts an entry in the recycle bin. GET <folder>/<name>?op=suggestname
+// suggests a free name; XMIGRATE puts entries on another volume and XMARKINDEXED /+LF/entry/all
+// sets every entry's indexed flag: the stand-in keeps no volume files and runs no index engine, so
+// an entry's volume name and indexed flag are all that change. Electronic documents and pages are in
+// PageRequests.cs.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -13,8 +17,28 @@ using System.Xml.Linq;
 
 namespace Obnevio.Stubs.RepositoryServer
 {
+    internal sealed partial class Entry
+    {
+        /// <summary>
+        /// The classification level number (0 for none); a folder's filter expression, whether it
+        /// takes its parent's instead, and whether documents made in it go under version control.
+        /// </summary>
+        public int ClassLevel;
+        public string FilterExpression = "";
+        public bool InheritFilter;
+        public bool AutoVersionChildren;
+        /// <summary>
+        /// Set when the client gave the electronic document's last-modified time; the upload that
+        /// follows keeps it.
+        /// </summary>
+        public bool EdocModifiedGiven;
+    }
+
     public sealed partial class RepositoryServer
     {
+        private const int EntryCopyOperation = 9;
+        private const int EntryMigrateOperation = 11;
+
         private Entry EntryById(Request request, List<string> rest)
         {
             if (rest.Count != 1)
@@ -53,7 +77,7 @@ namespace Obnevio.Stubs.RepositoryServer
                     }
                     return Browse(request, Existing(entry, names));
                 case "PROPFIND":
-                    return FieldValues(Existing(entry, names));
+                    return EntryPropFind(request, Existing(entry, names));
                 case "PROPPATCH":
                     if (request.QueryValue("pgid") != null)
                     {
@@ -76,8 +100,12 @@ namespace Obnevio.Stubs.RepositoryServer
                     {
                         return DeleteEdoc(Existing(entry, names));
                     }
-                    return WriteEdoc(request, Existing(entry, names));
+                    return WriteEdocKeepingGivenTime(request, Existing(entry, names));
                 case "GET":
+                    if (request.QueryValue("op") == "suggestname")
+                    {
+                        return SuggestName(names);
+                    }
                     return pagePart ? ReadPagePart(request, Existing(entry, names)) : ReadEdoc(request, Existing(entry, names));
                 case "POST":
                     if (request.QueryValue("op") == "insertpg")
@@ -99,6 +127,8 @@ namespace Obnevio.Stubs.RepositoryServer
                     return CopyOrMove(request, Existing(entry, names), session, false);
                 case "MOVE":
                     return CopyOrMove(request, Existing(entry, names), session, true);
+                case "XMIGRATE":
+                    return Migrate(request, Existing(entry, names), session);
             }
             throw new RepositoryError(405, ErrorCode.UnrecognizedOperation, request.Method + " is not served on entries by this stand-in.");
         }
@@ -208,6 +238,11 @@ namespace Obnevio.Stubs.RepositoryServer
             }
             string name = names[names.Count - 1];
             Repository.CheckName(name);
+            string volume = request.Header("X-LF-Volume");
+            if (!move && !string.IsNullOrEmpty(volume))
+            {
+                volume = NamedVolume(volume).Name;
+            }
 
             int status = 201;
             Entry existing = folder.Child(name);
@@ -249,12 +284,206 @@ namespace Obnevio.Stubs.RepositoryServer
             }
             else
             {
-                result = repository.Copy(source, folder, name, session.User);
+                string options = request.Header("X-LF-CopyEntryOptions") ?? "";
+                result = repository.Copy(source, folder, name, session.User, options.Contains("FoldersOnly"));
+                CopiedAlong(source, result, options.Contains("IncludeACLs"), string.IsNullOrEmpty(volume) ? null : volume);
                 Notify(session, "COPY", result, source: source);
             }
             Response response = Created(result);
             response.Status = status;
+            if (!move && request.Header("X-LF-LongOperation") == "T")
+            {
+                response.With("X-LF-OperationID", NewVolumeOperation(session, EntryCopyOperation, 1 + Descendants(result).Count()).Id.ToString());
+            }
             return response;
+        }
+
+        /// <summary>
+        /// What a copy takes beyond Repository.Copy: the entry properties, the access lists when
+        /// asked (X-LF-CopyEntryOptions IncludeACLs) and the volume named (X-LF-Volume), for the
+        /// copy and the copies below it, which have their sources' names.
+        /// </summary>
+        private void CopiedAlong(Entry source, Entry copy, bool accessLists, string volume)
+        {
+            copy.ClassLevel = source.ClassLevel;
+            copy.FilterExpression = source.FilterExpression;
+            copy.InheritFilter = source.InheritFilter;
+            copy.AutoVersionChildren = source.AutoVersionChildren;
+            if (accessLists)
+            {
+                AccessList from = AccessListOf(source);
+                AccessList to = AccessListOf(copy);
+                to.Protected = from.Protected;
+                to.Entries = new List<AccessEntry>(from.Entries);
+            }
+            if (volume != null)
+            {
+                copy.Volume = volume;
+            }
+            foreach (Entry child in copy.Children)
+            {
+                CopiedAlong(source.Child(child.Name), child, accessLists, volume);
+            }
+        }
+
+        /// <summary>
+        /// The volume of a name, or a 404 (9006) when there is none.
+        /// </summary>
+        private VolumeDef NamedVolume(string name)
+        {
+            VolumeDef volume = volumes.FirstOrDefault(v => string.Equals(v.Name, name, StringComparison.OrdinalIgnoreCase));
+            if (volume == null)
+            {
+                throw new RepositoryError(404, ErrorCode.VolumeNotFound, "Volume \"" + name + "\" not found");
+            }
+            return volume;
+        }
+
+        /// <summary>
+        /// XMIGRATE: puts the entry (Depth 0), it and its children (1) or it and all below it
+        /// (infinite) on the volume X-LF-Volume names. With X-LF-LongOperation "T" the answer names
+        /// a finished operation.
+        /// </summary>
+        private Response Migrate(Request request, Entry entry, RepositorySession session)
+        {
+            VolumeDef volume = NamedVolume(request.Header("X-LF-Volume"));
+            string depth = request.Header("Depth") ?? "infinite";
+            List<Entry> migrated = new List<Entry> { entry };
+            if (depth != "0")
+            {
+                migrated.AddRange(depth == "1" ? entry.Children : Descendants(entry));
+            }
+            foreach (Entry e in migrated)
+            {
+                e.Volume = volume.Name;
+            }
+            Response response = new Response(200);
+            if (request.Header("X-LF-LongOperation") == "T")
+            {
+                response.With("X-LF-OperationID", NewVolumeOperation(session, EntryMigrateOperation, migrated.Count).Id.ToString());
+            }
+            return response;
+        }
+
+        /// <summary>
+        /// XMARKINDEXED /+LF/entry/all: every entry's indexed flag takes X-LF-IsIndexed.
+        /// </summary>
+        private Response MarkAllIndexed(Request request)
+        {
+            CurrentSession(request);
+            bool indexed = request.Header("X-LF-IsIndexed") == "T";
+            foreach (Entry entry in repository.Entries.Values)
+            {
+                entry.IsIndexed = indexed;
+            }
+            return new Response(200);
+        }
+
+        /// <summary>
+        /// PUT of the electronic document. A last-modified time the client gave for it before
+        /// (PROPPATCH LF:edoclastmod) stays instead of the upload's time.
+        /// </summary>
+        private static Response WriteEdocKeepingGivenTime(Request request, Entry entry)
+        {
+            DateTime given = entry.EdocModified;
+            Response written = WriteEdoc(request, entry);
+            if (entry.EdocModifiedGiven)
+            {
+                entry.EdocModified = given;
+                entry.EdocModifiedGiven = false;
+            }
+            return written;
+        }
+
+        /// <summary>
+        /// GET &lt;folder&gt;/&lt;name&gt;?op=suggestname: the name itself when the folder holds no
+        /// such entry, else the free name an automatic rename would give it.
+        /// </summary>
+        private Response SuggestName(List<string> names)
+        {
+            if (names == null || names.Count == 0)
+            {
+                throw new RepositoryError(405, ErrorCode.InvalidOperation, "A name is suggested for a path.");
+            }
+            Entry folder = repository.FindPath(names.Take(names.Count - 1).ToList());
+            if (folder == null || !folder.IsFolder)
+            {
+                throw new RepositoryError(409, ErrorCode.EntryNotFound, "The parent folder does not exist.");
+            }
+            return Xml(200, new XElement(Cr + "name", LfPrefix(), Repository.FreeName(folder, names[names.Count - 1])));
+        }
+
+        /// <summary>
+        /// PROPFIND of the shortcuts to the entry (LF:shortcuts), a folder's statistics over its
+        /// children (LF:fold-stats) or everything below it (LF:fold-stats-inf), or a document's
+        /// (LF:doc-stats and D:getcontentlength); otherwise the template and field values.
+        /// </summary>
+        private Response EntryPropFind(Request request, Entry entry)
+        {
+            XElement prop = request.Body.Length == 0 ? null : ParseBody(request).Element(Dav + "prop");
+            Func<string, bool> asks = name => prop != null && prop.Element(Cr + name) != null;
+            if (asks("shortcuts"))
+            {
+                return EntryProps(entry, new XElement(Cr + "shortcuts", repository.Entries.Values.Where(e => e.Kind == EntryKind.Shortcut && e.Target == entry)
+                    .Select(e => new XElement(Cr + "entry", new XAttribute("tocid", e.Id)))));
+            }
+            if (asks("fold-stats") || asks("fold-stats-inf"))
+            {
+                if (!entry.IsFolder)
+                {
+                    throw new RepositoryError(409, ErrorCode.InvalidOperation, "\"" + entry.Name + "\" is not a folder.");
+                }
+                bool all = asks("fold-stats-inf");
+                List<Entry> counted = all ? Descendants(entry).ToList() : entry.Children;
+                List<Entry> documents = counted.Where(e => e.Kind == EntryKind.Document).ToList();
+                List<Page> pages = documents.SelectMany(d => d.Pages).ToList();
+                return EntryProps(entry, new XElement(Cr + (all ? "fold-stats-inf" : "fold-stats"),
+                    new XAttribute("doc-count", documents.Count),
+                    // The folder counts itself.
+                    new XAttribute("folder-count", 1 + counted.Count(e => e.IsFolder)),
+                    new XAttribute("shortcut-count", counted.Count(e => e.Kind == EntryKind.Shortcut)),
+                    new XAttribute("pset-count", counted.Where(e => e.Template != null).Select(e => e.Template).Distinct().Count()),
+                    new XAttribute("indexed-count", counted.Count(e => e.IsIndexed)),
+                    new XAttribute("edoc-count", documents.Count(d => d.Edoc != null)),
+                    new XAttribute("edoc-size", documents.Sum(d => d.Edoc == null ? 0 : d.Edoc.LongLength)),
+                    new XAttribute("page-count", pages.Count),
+                    PagePartStatistics(pages, "img", true), PagePartStatistics(pages, "txt", true),
+                    PagePartStatistics(pages, "loc", false), PagePartStatistics(pages, "lft", false)));
+            }
+            if (asks("doc-stats"))
+            {
+                Entry document = Document(entry);
+                return EntryProps(document, new XElement(Dav + "getcontentlength", document.Edoc == null ? 0 : document.Edoc.LongLength),
+                    new XElement(Cr + "doc-stats", new XAttribute("page-count", document.Pages.Count),
+                        PartNames.Select(part => new XAttribute(part + "-count", document.Pages.Count(p => p.Parts.ContainsKey(part))))));
+            }
+            return FieldValues(entry);
+        }
+
+        /// <summary>
+        /// The size (part-size) and, when asked, the number of pages (part-count) of one page part.
+        /// </summary>
+        private static IEnumerable<XAttribute> PagePartStatistics(List<Page> pages, string part, bool count)
+        {
+            List<byte[]> parts = pages.Where(p => p.Parts.ContainsKey(part)).Select(p => p.Parts[part]).ToList();
+            if (count)
+            {
+                yield return new XAttribute(part + "-count", parts.Count);
+            }
+            yield return new XAttribute(part + "-size", parts.Sum(b => b.LongLength));
+        }
+
+        /// <summary>
+        /// A multistatus answering properties of an entry.
+        /// </summary>
+        private static Response EntryProps(Entry entry, params object[] props)
+        {
+            return Xml(207, new XElement(Dav + "multistatus", new XAttribute(XNamespace.Xmlns + "D", Protocol.DavNamespace), LfPrefix(),
+                new XElement(Dav + "response",
+                    new XElement(Dav + "href", "/lf/+LF/entry/" + entry.Id.ToString(CultureInfo.InvariantCulture)),
+                    new XElement(Dav + "propstat",
+                        new XElement(Dav + "prop", props),
+                        new XElement(Dav + "status", "HTTP/1.1 200 OK")))));
         }
 
         /// <summary>
@@ -265,9 +494,18 @@ namespace Obnevio.Stubs.RepositoryServer
         {
             XElement browse = ParseBody(request);
             int depth = ParseInt((string)browse.Element(Protocol.Cr + "depth") ?? "0", "depth");
+            bool follow = (string)browse.Element(Protocol.Cr + "followshortcut") == "T";
             List<Entry> rows;
             if (depth == 0)
             {
+                if (follow && entry.Kind == EntryKind.Shortcut)
+                {
+                    entry = LiveTarget(entry);
+                    if (entry == null)
+                    {
+                        throw RepositoryError.NotFound("The shortcut's target");
+                    }
+                }
                 rows = new List<Entry> { entry };
             }
             else
@@ -278,8 +516,30 @@ namespace Obnevio.Stubs.RepositoryServer
                 }
                 rows = depth == 1 ? new List<Entry>(entry.Children) : Descendants(entry).ToList();
                 rows = rows.Where(e => PassesFilter(e, (int?)browse.Element(Protocol.Cr + "entryfilter") ?? 0)).ToList();
+                if ((string)browse.Element(Protocol.Cr + "includeshortcuts") == "F")
+                {
+                    rows.RemoveAll(e => e.Kind == EntryKind.Shortcut);
+                }
+                // An old version is a document of a version group that holds a later one.
+                if ((string)browse.Element(Protocol.Cr + "omitoldversions") == "T")
+                {
+                    rows.RemoveAll(e => e.GroupId != 0 && repository.Entries.Values.Any(o => o.GroupId == e.GroupId && o.GroupVersion > e.GroupVersion));
+                }
+                if (follow)
+                {
+                    rows = rows.Select(e => e.Kind == EntryKind.Shortcut ? LiveTarget(e) ?? e : e).ToList();
+                }
             }
             return Listing(browse, rows).With("X-LF-Realname", entry.UrlPath);
+        }
+
+        /// <summary>
+        /// The entry a shortcut points to, or null when it was deleted.
+        /// </summary>
+        private Entry LiveTarget(Entry shortcut)
+        {
+            Entry target;
+            return shortcut.Target != null && repository.Entries.TryGetValue(shortcut.Target.Id, out target) && target == shortcut.Target ? target : null;
         }
 
         private static IEnumerable<Entry> Descendants(Entry folder)

@@ -404,6 +404,40 @@ namespace Obnevio.Stubs.RepositoryServer
                 {
                     changes.Add(() => entry.IsNotIndexable = value == "T");
                 }
+                else if (prop.Name == Cr + "levelnum")
+                {
+                    int level;
+                    code = int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out level) && (level == 0 || classLevels.ContainsKey(level)) ? 0 : ErrorCode.OutOfRange;
+                    changes.Add(() => entry.ClassLevel = level);
+                }
+                else if (prop.Name == Cr + "filterexpr")
+                {
+                    bool inherit = (string)prop.Attribute("inheritfilter") == "T";
+                    changes.Add(() => { entry.FilterExpression = value; entry.InheritFilter = inherit; });
+                }
+                else if (prop.Name == Cr + "forcedvercontrol")
+                {
+                    changes.Add(() => entry.AutoVersionChildren = value == "T");
+                }
+                else if (prop.Name == Cr + "edoclastmod")
+                {
+                    DateTime time;
+                    code = DateTime.TryParseExact(value, "r", CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out time) ? 0 : ErrorCode.BadXml;
+                    changes.Add(() => { entry.EdocModified = time; entry.EdocModifiedGiven = true; });
+                }
+                else if (prop.Name == Dav + "owner")
+                {
+                    // Checked as an owner saved alone is (SecurityRequests.cs).
+                    RepositorySession session = CurrentSession(request);
+                    Securable target = new Securable { Key = entry, Kind = "entry", Entry = entry, Url = entry.UrlPath };
+                    Demand(session, target, EffectiveRights(TrusteeOf(session), target), Lf("write-owner"));
+                    XElement href = prop.Element(Dav + "href");
+                    changes.Add(() =>
+                    {
+                        AccessListOf(entry).OwnerSid = href == null ? null : SidOfHref(href.Value);
+                        Audit(session, AuditEvent.ChangeEntryOwner, target.Url, entry: entry);
+                    });
+                }
                 else
                 {
                     code = ErrorCode.UnrecognizedOperation;

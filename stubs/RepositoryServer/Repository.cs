@@ -83,6 +83,7 @@ namespace Obnevio.Stubs.RepositoryServer
         public string Language = "";
         public string Extension = "";
         public bool IsNotIndexable;
+        public bool IsIndexed;
         public byte[] Edoc;
         public string EdocType = "";
         public DateTime EdocModified;
@@ -403,9 +404,10 @@ namespace Obnevio.Stubs.RepositoryServer
         }
 
         /// <summary>
-        /// Copies an entry (a folder with all it holds) under another folder with a new name.
+        /// Copies an entry (a folder with all it holds, or with only the folders it holds) under
+        /// another folder with a new name.
         /// </summary>
-        public Entry Copy(Entry source, Entry folder, string name, User user)
+        public Entry Copy(Entry source, Entry folder, string name, User user, bool foldersOnly = false)
         {
             Entry copy = NewEntry(folder, name, source.Kind, user);
             copy.Volume = source.Volume;
@@ -418,6 +420,7 @@ namespace Obnevio.Stubs.RepositoryServer
             copy.Language = source.Language;
             copy.Extension = source.Extension;
             copy.IsNotIndexable = source.IsNotIndexable;
+            copy.Target = source.Target;
             copy.Edoc = source.Edoc;
             copy.EdocType = source.EdocType;
             copy.EdocModified = source.EdocModified;
@@ -432,9 +435,9 @@ namespace Obnevio.Stubs.RepositoryServer
                 }
                 copy.Pages.Add(pageCopy);
             }
-            foreach (Entry child in source.Children.ToList())
+            foreach (Entry child in source.Children.Where(c => c.IsFolder || !foldersOnly).ToList())
             {
-                Copy(child, copy, child.Name, user);
+                Copy(child, copy, child.Name, user, foldersOnly);
             }
             return copy;
         }

@@ -2,7 +2,9 @@
 // of. This part routes each request (the URL under /lf, the verb, the X-LF-* headers) to its
 // handler and answers the session requests: connect and ping (OPTIONS with X-LF-Session), log in
 // with Basic credentials (GET /+LF/sess/cur, answered with the sesstoken cookie and the session's
-// XML), log out, the session locale and the server information report.
+// XML), log out, the session locale, the session's variables (/+LF/sessionvariable) and the
+// server information report. A session carries the privileges and feature rights its user's
+// trustee holds.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -25,6 +27,7 @@ namespace Obnevio.Stubs.RepositoryServer
 
         private readonly Repository repository;
         private readonly HttpServer http;
+        private readonly Dictionary<RepositorySession, Dictionary<string, XElement>> sessionVariables = new Dictionary<RepositorySession, Dictionary<string, XElement>>();
 
         /// <param name="port">The port on 127.0.0.1; 0 picks a free one.</param>
         /// <param name="users">The accepted "user:password" pairs.</param>
@@ -123,6 +126,10 @@ namespace Obnevio.Stubs.RepositoryServer
             switch (area)
             {
                 case "entry":
+                    if (request.Method == "XMARKINDEXED" && rest.Count == 1 && rest[0] == "all")
+                    {
+                        return MarkAllIndexed(request);
+                    }
                     return EntryRequest(request, session, EntryById(request, rest), null);
                 case "plock":
                     return PersistentLockRequest(request, EntryById(request, rest));
@@ -157,6 +164,8 @@ namespace Obnevio.Stubs.RepositoryServer
                     return QueryRequest(request, session, rest);
                 case "briefcase":
                     return BriefcaseRequest(request, session);
+                case "sessionvariable":
+                    return SessionVariableRequest(request, session);
                 case "trustee":
                     return TrusteeRequest(request, rest);
                 case "addmembers":
@@ -279,7 +288,15 @@ namespace Obnevio.Stubs.RepositoryServer
             }
             if (request.Header("Authorization") == null)
             {
-                return Xml(200, SessionXml(CurrentSession(request)));
+                RepositorySession session = CurrentSession(request);
+                if (request.QueryValue("fields") == "groups")
+                {
+                    // The groups alone, every one the user is in directly or through another.
+                    return Xml(200, new XElement(Protocol.Cr + "sess", new XAttribute(XNamespace.Xmlns + "LF", Protocol.CrNamespace),
+                        new XElement(Protocol.Cr + "groups", WithGroups(TrusteeOf(session)).Where(g => g.Kind == TrusteeKind.Group)
+                            .Select(g => new XElement(Protocol.Cr + "trustee", new XAttribute("sid", g.Sid), new XAttribute("name", g.Name))))));
+                }
+                return Xml(200, SessionXml(session));
             }
             return LogIn(request);
         }
@@ -334,18 +351,64 @@ namespace Obnevio.Stubs.RepositoryServer
             return Xml(200, xml).With("Set-Cookie", "sesstoken=" + session.Token + "; path=/");
         }
 
-        private static XElement SessionXml(RepositorySession session)
+        private XElement SessionXml(RepositorySession session)
         {
+            Trustee trustee = TrusteeOf(session);
             return new XElement(Protocol.Cr + "sess", new XAttribute(XNamespace.Xmlns + "LF", Protocol.CrNamespace),
                 new XElement(Protocol.Cr + "sessid", session.Id),
                 new XElement(Protocol.Cr + "username", session.User.Name),
                 new XElement(Protocol.Cr + "readonly", session.ReadOnly ? "T" : "F"),
                 new XElement(Protocol.Cr + "sid", session.User.Sid),
-                new XElement(Protocol.Cr + "priv", 0),
-                new XElement(Protocol.Cr + "uif", 0),
+                new XElement(Protocol.Cr + "priv", trustee.Privileges),
+                new XElement(Protocol.Cr + "uif", trustee.FeatureRights),
                 new XElement(Protocol.Cr + "auditmask", 0),
                 new XElement(Protocol.Cr + "logintime", session.LoginTime.ToString("r", CultureInfo.InvariantCulture)),
                 new XElement(Protocol.Cr + "passwdexp", 0));
+        }
+
+        /// <summary>
+        /// POST sets a variable of the session (its name, type letter and value text as sent),
+        /// GET answers one or, with ?all=1, all of them, DELETE removes one or all.
+        /// </summary>
+        private Response SessionVariableRequest(Request request, RepositorySession session)
+        {
+            Dictionary<string, XElement> variables;
+            if (!sessionVariables.TryGetValue(session, out variables))
+            {
+                variables = sessionVariables[session] = new Dictionary<string, XElement>(StringComparer.OrdinalIgnoreCase);
+            }
+            bool all = request.QueryValue("all") == "1";
+            XElement sent = all ? null : ParseBody(request);
+            string name = all ? null : (string)sent.Attribute("session-variable-name") ?? "";
+            switch (request.Method)
+            {
+                case "POST":
+                    variables[name] = sent;
+                    return new Response(200);
+                case "GET":
+                    if (all)
+                    {
+                        return Xml(200, new XElement(Protocol.Cr + "session-variables", new XAttribute(XNamespace.Xmlns + "LF", Protocol.CrNamespace),
+                            variables.Values.Select(v => new XElement(v))));
+                    }
+                    XElement variable;
+                    if (!variables.TryGetValue(name, out variable))
+                    {
+                        throw RepositoryError.NotFound("Session variable \"" + name + "\"");
+                    }
+                    return Xml(200, variable);
+                case "DELETE":
+                    if (all)
+                    {
+                        variables.Clear();
+                    }
+                    else if (!variables.Remove(name))
+                    {
+                        throw RepositoryError.NotFound("Session variable \"" + name + "\"");
+                    }
+                    return new Response(200);
+            }
+            throw new RepositoryError(405, ErrorCode.UnrecognizedOperation, request.Method + " on session variables");
         }
 
         /// <summary>

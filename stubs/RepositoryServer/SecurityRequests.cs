@@ -123,7 +123,9 @@ namespace Obnevio.Stubs.RepositoryServer
             {
                 body = request.Body.Length == 0 ? null : ParseBody(request);
                 XElement prop = body == null ? null : body.Descendants(D("prop")).FirstOrDefault();
-                if (prop == null || !prop.Elements().Any(p => p.Name == D("owner") || p.Name == D("acl") || p.Name == D("current-user-privilege-set")))
+                // An entry's owner saved along with other properties is set with them (FieldRequests.cs).
+                if (prop == null || !prop.Elements().Any(p => p.Name == D("owner") || p.Name == D("acl") || p.Name == D("current-user-privilege-set"))
+                    || (request.Method == "PROPPATCH" && body.Descendants(D("prop")).Elements().Any(p => p.Name != D("owner"))))
                 {
                     return null;
                 }
