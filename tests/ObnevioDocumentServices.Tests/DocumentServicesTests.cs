@@ -36,10 +36,45 @@ public class DocumentServicesTests : RepositoryServerTest
         exporter.ExportPages(Document.GetDocumentInfo(docId, session), new PageSet("1-3"), output);
         Assert.Equal("one\r\ntwo\r\n\fthree\r\n\fthe second \r\npart\r\n", Encoding.UTF8.GetString(output.ToArray()));
 
+        // One page is checked against the document's page count.
+        output = new MemoryStream();
+        exporter.ExportPage(Document.GetDocumentInfo(docId, session), 3, output);
+        Assert.Equal("the second \r\npart\r\n", Encoding.UTF8.GetString(output.ToArray()));
+
         // As PDF without options, no page text is written (it and page images are drawn through
         // WPF, which is not here), so the PDF is left without a page.
         IOException e = Assert.Throws<IOException>(() => exporter.ExportPdf(Document.GetDocumentInfo(docId, session), new PageSet("1-3"), PdfExportOptions.None, new MemoryStream()));
         Assert.Contains("no pages", e.Message);
+    }
+
+    [Fact]
+    public void ElectronicDocumentImportKeepsTheFilesTimeAndExtension()
+    {
+        Start(TimeSpan.FromMinutes(15), "admin:secret");
+        session = LogIn("admin", "secret");
+        int docId = Document.Create("\\march", null, EntryNameOption.None, session);
+        string file = Path.GetTempFileName();
+        try
+        {
+            File.WriteAllText(file, "march figures");
+            DateTime written = new DateTime(2020, 3, 31, 17, 0, 0, DateTimeKind.Utc);
+            File.SetLastWriteTimeUtc(file, written);
+            new DocumentImporter { Document = Document.GetDocumentInfo(docId, session) }.ImportEdoc("text/plain", file);
+
+            DocumentInfo imported = Document.GetDocumentInfo(docId, session);
+            Assert.Equal(written, imported.ElecDocumentLastModifiedUtc);
+            Assert.Equal("tmp", imported.Extension);
+            string contentType;
+            using (StreamReader edoc = new StreamReader(Document.ReadEdoc(docId, out contentType, session)))
+            {
+                Assert.Equal("march figures", edoc.ReadToEnd());
+            }
+            Assert.Equal("text/plain", contentType);
+        }
+        finally
+        {
+            File.Delete(file);
+        }
     }
 
     [Fact]

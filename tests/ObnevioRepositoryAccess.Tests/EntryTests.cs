@@ -5,7 +5,6 @@ using System.Linq;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Text;
-using Obnevio.DocumentServices;
 using Obnevio.RepositoryAccess;
 using Xunit;
 
@@ -158,11 +157,6 @@ public class EntryTests : RepositoryServerTest
         Assert.Equal(22, children.TextFileSize);
         Assert.Equal(12, children.ElectronicFileSize);
         Assert.Equal(2, Folder.GetStatistics(folderId, admin).DocumentCount);
-
-        // 008 checks the page number against the document's statistics.
-        MemoryStream page = new MemoryStream();
-        new DocumentExporter { PageFormat = DocumentPageFormat.Text, TextEncoding = new UTF8Encoding(false) }.ExportPage(doc, 3, page);
-        Assert.Equal("three", Encoding.UTF8.GetString(page.ToArray()).TrimEnd());
     }
 
     [Fact]
@@ -193,24 +187,14 @@ public class EntryTests : RepositoryServerTest
         Assert.Equal("to check", Document.GetDocumentInfo(docId, admin).Comment);
         Assert.Equal(clerk, Entry.GetAccessControl(docId, admin).GetOwner(typeof(SecurityIdentifier)));
 
-        // 008 gives the file's time before it uploads the file; the upload keeps it.
-        string file = Path.GetTempFileName();
-        try
-        {
-            File.WriteAllText(file, "march figures");
-            DateTime written = new DateTime(2020, 3, 31, 17, 0, 0, DateTimeKind.Utc);
-            File.SetLastWriteTimeUtc(file, written);
-            new DocumentImporter { Document = doc }.ImportEdoc("text/plain", file);
-            DocumentInfo imported = Document.GetDocumentInfo(docId, admin);
-            Assert.Equal(written, imported.ElecDocumentLastModifiedUtc);
-            Assert.Equal("tmp", imported.Extension);
-            WriteEdoc(imported, "april figures");
-            Assert.True(Document.GetDocumentInfo(docId, admin).ElecDocumentLastModifiedUtc > written);
-        }
-        finally
-        {
-            File.Delete(file);
-        }
+        // A time given before the upload stays; a later upload sets its own.
+        DateTime written = new DateTime(2020, 3, 31, 17, 0, 0, DateTimeKind.Utc);
+        doc.ElecDocumentLastModifiedUtc = written;
+        doc.Save();
+        WriteEdoc(doc, "march figures");
+        Assert.Equal(written, Document.GetDocumentInfo(docId, admin).ElecDocumentLastModifiedUtc);
+        WriteEdoc(doc, "april figures");
+        Assert.True(Document.GetDocumentInfo(docId, admin).ElecDocumentLastModifiedUtc > written);
 
         doc.PutUnderVersionControl();
         doc.CheckOut();
