@@ -61,6 +61,7 @@ namespace Obnevio.RepositoryAccess
             // before the modified flags are checked.
             AlternateEdoc temp = new AlternateEdoc(entryId, name, version, Session);
             Document.GetAlternateEdocFromServer(GetUri(), temp, Session);
+            exist = true;
 
             // discard client-side changes
             if (!keepChanges)

@@ -1130,7 +1130,7 @@ namespace Obnevio.RepositoryAccess
             // The alternate edoc object is built locally and then created on the server. If the
             // server call throws, the object is not returned.
             AlternateEdoc aobj = new AlternateEdoc(this.Id, altEdocName, 0, this.Session);
-            Document.CreateAlternateEdocToServer(aobj, Session);
+            aobj.Save();
             return aobj;
         }
 

@@ -3,10 +3,11 @@
 // answers their ids for the client's tempids; PUT ?ann=mult replaces them; GET ?ann=all reads
 // them (one page or the whole document); DELETE and MOVE ?ann={id} delete one or move it to the
 // page in X-LF-ID and X-LF-PageID; GET and PUT ?ann={id}&l=1 read and write an attachment
-// annotation's file. An annotation is kept in the form it is read back in: the client writes
-// its comment, custom data and text as child elements and its flags as T/F, and reads them as
-// attributes and 1/0. Stamps live at /+LF/stamp/public, /+LF/stamp/personal (the user's own) and
-// /+LF/stamp?id=.
+// annotation's file; GET ?ann={id}&l=1&op=history reads a note's history, the text it was given
+// each time it was saved while it kept history (keephist), by whom and when. An annotation is
+// kept in the form it is read back in: the client writes its comment, custom data and text as
+// child elements and its flags as T/F, and reads them as attributes and 1/0. Stamps live at
+// /+LF/stamp/public, /+LF/stamp/personal (the user's own) and /+LF/stamp?id=.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -15,6 +16,14 @@ using System.Xml.Linq;
 
 namespace Obnevio.Stubs.RepositoryServer
 {
+    internal sealed partial class PageAnnotation
+    {
+        /// <summary>
+        /// A note's LF:revision elements, oldest first.
+        /// </summary>
+        public List<XElement> History = new List<XElement>();
+    }
+
     public sealed partial class RepositoryServer
     {
         private const int StampAnnotationType = 16;
@@ -44,6 +53,7 @@ namespace Obnevio.Stubs.RepositoryServer
                         PageAnnotation added = new PageAnnotation { Id = repository.NextAnnotationId++, Xml = Normalize(item) };
                         added.Xml.SetAttributeValue("created", DateTime.UtcNow.ToString("r", CultureInfo.InvariantCulture));
                         added.Xml.SetAttributeValue("sid", session.User.Sid);
+                        KeepHistory(added, null, session);
                         page.Annotations.Add(added);
                         ids.Add(new XElement(Cr + "ann", new XAttribute("tempid", (string)item.Attribute("tempid")), new XAttribute("id", added.Id)));
                     }
@@ -58,7 +68,9 @@ namespace Obnevio.Stubs.RepositoryServer
                             XElement xml = Normalize(item);
                             xml.SetAttributeValue("created", (string)changed.Xml.Attribute("created"));
                             xml.SetAttributeValue("sid", (string)changed.Xml.Attribute("sid"));
+                            string before = (string)changed.Xml.Attribute("text");
                             changed.Xml = xml;
+                            KeepHistory(changed, before, session);
                         }
                         entry.Touch();
                         return new Response(200);
@@ -68,6 +80,10 @@ namespace Obnevio.Stubs.RepositoryServer
                     return new Response(200).With("X-LF-ID", attached.Id.ToString(CultureInfo.InvariantCulture));
                 case "GET":
                     PageAnnotation file = FindAnnotation(page, ann);
+                    if (request.QueryValue("op") == "history")
+                    {
+                        return Xml(200, new XElement(Cr + "history", LfPrefix(), file.History));
+                    }
                     if (file.Attachment == null)
                     {
                         throw new RepositoryError(404, ErrorCode.NoRendition, "The annotation has no attachment.");
@@ -97,6 +113,19 @@ namespace Obnevio.Stubs.RepositoryServer
                     return new Response(200).With("X-LF-ID", moved.Id.ToString(CultureInfo.InvariantCulture));
             }
             throw new RepositoryError(405, ErrorCode.UnrecognizedOperation, request.Method + " on an annotation");
+        }
+
+        /// <summary>
+        /// Adds a revision to a note that keeps history when its text is new or changed.
+        /// </summary>
+        private static void KeepHistory(PageAnnotation note, string before, RepositorySession session)
+        {
+            string text = (string)note.Xml.Attribute("text");
+            if ((string)note.Xml.Attribute("keephist") == "1" && text != null && text != before)
+            {
+                note.History.Add(new XElement(Cr + "revision", new XAttribute("text", text), new XAttribute("sid", session.User.Sid),
+                    new XAttribute("timestamp", DateTime.UtcNow.ToString("r", CultureInfo.InvariantCulture))));
+            }
         }
 
         private static PageAnnotation FindAnnotation(Page page, string id)

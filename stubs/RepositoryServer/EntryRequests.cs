@@ -43,6 +43,10 @@ namespace Obnevio.Stubs.RepositoryServer
             {
                 return extended;
             }
+            if (request.QueryValue("altedoc") != null)
+            {
+                return AlternateEdocRequest(request, Existing(entry, names), session);
+            }
             bool pagePart = request.QueryValue("ppart") != null;
             switch (request.Method)
             {
@@ -74,11 +78,11 @@ namespace Obnevio.Stubs.RepositoryServer
                     }
                     if (request.Header("X-LF-DeleteElec") == "T")
                     {
-                        return DeleteEdoc(Existing(entry, names));
+                        return DeleteEdoc(Existing(entry, names), session);
                     }
                     return WriteEdoc(request, Existing(entry, names));
                 case "GET":
-                    return pagePart ? ReadPagePart(request, Existing(entry, names)) : ReadEdoc(request, Existing(entry, names));
+                    return pagePart ? ReadPagePart(request, Existing(entry, names), session) : ReadEdoc(request, Existing(entry, names), session);
                 case "POST":
                     if (request.QueryValue("op") == "insertpg")
                     {
@@ -86,7 +90,10 @@ namespace Obnevio.Stubs.RepositoryServer
                     }
                     break;
                 case "XDELPAGE":
-                    return DeletePages(request, Existing(entry, names));
+                    return DeletePages(request, Existing(entry, names), session);
+                case "XCOPYPAGE":
+                case "XMOVEPAGE":
+                    return CopyOrMovePages(request, Existing(entry, names), session, request.Method == "XMOVEPAGE");
                 case "DELETE":
                     if (pagePart)
                     {

@@ -1,12 +1,17 @@
 // Stand-in for the repository server's electronic document and page requests on a document
 // entry: GET and PUT of the electronic document (PUT with X-LF-DeleteElec removes it), POST
 // ?op=insertpg, XDELPAGE ?pg=, GET/PUT/DELETE of a page part (?pg= or ?pgid=, and ?ppart= img,
-// txt, loc or lft), PROPPATCH of a page's flags and language, and the XREPORT ?op=pageinfo
-// report of the pages.
+// txt, loc or lft), PROPPATCH of a page's flags and language, the XREPORT ?op=pageinfo report of
+// the pages, XCOPYPAGE and XMOVEPAGE ?pg= to the page given in the Destination, and
+// /+LF/thumbnails/{id}. A deleted electronic document or page goes to the recycle bin. Reading
+// content needs the Read right on the document. Pages are not rendered here (that is the
+// server's own engine): a thumbnail is the page's stored lft part.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
+using System.Text;
 using System.Xml.Linq;
 
 namespace Obnevio.Stubs.RepositoryServer
@@ -24,9 +29,10 @@ namespace Obnevio.Stubs.RepositoryServer
             return entry;
         }
 
-        private static Response ReadEdoc(Request request, Entry entry)
+        private Response ReadEdoc(Request request, Entry entry, RepositorySession session)
         {
-            if (Document(entry).Edoc == null)
+            DemandRead(session, Document(entry));
+            if (entry.Edoc == null)
             {
                 throw new RepositoryError(404, ErrorCode.NoRendition, "\"" + entry.Name + "\" has no electronic document.");
             }
@@ -47,9 +53,17 @@ namespace Obnevio.Stubs.RepositoryServer
             return new Response(created ? 201 : 200);
         }
 
-        private static Response DeleteEdoc(Entry entry)
+        private Response DeleteEdoc(Entry entry, RepositorySession session)
         {
-            Document(entry).Edoc = null;
+            if (Document(entry).Edoc != null)
+            {
+                repository.RecycleBin.Add(new RecycledEntry
+                {
+                    Entry = entry, ParentPath = entry.Parent.ProtocolPath, Deleted = DateTime.UtcNow, Deleter = session.User,
+                    Edoc = entry.Edoc, EdocType = entry.EdocType, EdocExtension = entry.Extension, StoreId = nextStoreId++,
+                });
+            }
+            entry.Edoc = null;
             entry.EdocType = "";
             entry.Extension = "";
             entry.Touch();
@@ -72,16 +86,137 @@ namespace Obnevio.Stubs.RepositoryServer
             return new Response(201).With("X-LF-PageID", page.Id.ToString(CultureInfo.InvariantCulture));
         }
 
-        private static Response DeletePages(Request request, Entry entry)
+        private Response DeletePages(Request request, Entry entry, RepositorySession session)
         {
             List<Page> pages = PagesOf(Document(entry), request.QueryValue("pg"));
+            foreach (Page page in pages)
+            {
+                repository.RecycleBin.Add(new RecycledEntry
+                {
+                    Entry = entry, ParentPath = entry.Parent.ProtocolPath, Deleted = DateTime.UtcNow, Deleter = session.User,
+                    Page = page, PageNumber = entry.Pages.IndexOf(page) + 1, StoreId = page.Id,
+                });
+            }
             entry.Pages.RemoveAll(pages.Contains);
             entry.Touch();
             return new Response(204);
         }
 
-        private static Response ReadPagePart(Request request, Entry entry)
+        /// <summary>
+        /// XCOPYPAGE or XMOVEPAGE ?pg=: the pages go before the page that the Destination's ?pg=
+        /// numbers (after the last one for the page count + 1) in the document its path names,
+        /// which for a move may be the same document. Copies are new pages, with copies of the
+        /// annotations unless X-LF-CopyAnn is "F"; moved pages keep their annotations.
+        /// </summary>
+        private Response CopyOrMovePages(Request request, Entry entry, RepositorySession session, bool move)
         {
+            List<Page> pages = PagesOf(Document(entry), request.QueryValue("pg"));
+            string destination = request.Header("Destination") ?? "";
+            int question = destination.IndexOf('?');
+            List<string> names = HttpServer.SplitPath(question < 0 ? destination : destination.Substring(0, question)).Select(s => s.Replace('\\', '/')).ToList();
+            if (names.Count > 0 && names[0] == "lf")
+            {
+                names.RemoveAt(0);
+            }
+            Entry target = Document(Existing(repository.FindPath(names), names));
+            string position = question < 0 ? null : destination.Substring(question + 1).Split('&')
+                .Where(p => p.StartsWith("pg=", StringComparison.Ordinal)).Select(p => p.Substring(3)).FirstOrDefault();
+            int number = ParseInt(position, "page number");
+            if (number < 1 || number > target.Pages.Count + 1)
+            {
+                throw RepositoryError.BadRequest(ErrorCode.OutOfRange, "Page " + number.ToString(CultureInfo.InvariantCulture) + " is out of range.");
+            }
+            Page before = number <= target.Pages.Count ? target.Pages[number - 1] : null;
+            if (move && pages.Contains(before))
+            {
+                throw RepositoryError.BadRequest(ErrorCode.OutOfRange, "Pages cannot move to a place among themselves.");
+            }
+            if (target != entry)
+            {
+                CheckLock(request, target, session);
+            }
+            List<Page> placed = pages;
+            if (move)
+            {
+                entry.Pages.RemoveAll(pages.Contains);
+                entry.Touch();
+            }
+            else
+            {
+                placed = pages.Select(p => CopyPage(p, request.Header("X-LF-CopyAnn") != "F")).ToList();
+            }
+            target.Pages.InsertRange(before == null ? target.Pages.Count : target.Pages.IndexOf(before), placed);
+            target.Touch();
+            return new Response(200);
+        }
+
+        private Page CopyPage(Page page, bool annotations)
+        {
+            Page copy = page.Copy();
+            copy.Id = repository.NewPage().Id;
+            if (!annotations)
+            {
+                copy.Annotations.Clear();
+            }
+            foreach (PageAnnotation annotation in copy.Annotations)
+            {
+                annotation.Id = repository.NextAnnotationId++;
+            }
+            return copy;
+        }
+
+        /// <summary>
+        /// /+LF/thumbnails/{id}[?version=n] with an LF:entry body of LF:pagenum elements: per
+        /// page four lines (document id, template id, page id, size), then the page's lft part and
+        /// a line end; a page without one has size 0 and nothing after.
+        /// </summary>
+        private Response Thumbnails(Request request, RepositorySession session, List<string> rest)
+        {
+            Entry entry = Document(repository.FindEntry(ParseInt(rest.Count == 1 ? rest[0] : null, "entry id")));
+            DemandRead(session, entry);
+            string version = request.QueryValue("version");
+            Entry content = version == null ? entry : FindVersion(entry, ParseInt(version, "version")).Content;
+            MemoryStream answer = new MemoryStream();
+            foreach (XElement number in ParseBody(request).Elements(Cr + "pagenum"))
+            {
+                int n = ParseInt(number.Value, "page number");
+                if (n < 1 || n > content.Pages.Count)
+                {
+                    throw new RepositoryError(404, ErrorCode.PageNotFound, "No such page.");
+                }
+                Page page = content.Pages[n - 1];
+                byte[] data;
+                int size = page.Parts.TryGetValue("lft", out data) ? data.Length : 0;
+                byte[] head = Encoding.ASCII.GetBytes(string.Format(CultureInfo.InvariantCulture, "{0}\r\n{1}\r\n{2}\r\n{3}\r\n",
+                    entry.Id, content.Template == null ? 0 : content.Template.Id, page.Id, size));
+                answer.Write(head, 0, head.Length);
+                if (size > 0)
+                {
+                    answer.Write(data, 0, size);
+                    answer.Write(new byte[] { 13, 10 }, 0, 2);
+                }
+            }
+            return new Response(200).WithBody(answer.ToArray(), "application/octet-stream");
+        }
+
+        /// <summary>
+        /// Refuses reading a document's content without the Read right on it; a version's content
+        /// is checked on its document.
+        /// </summary>
+        private void DemandRead(RepositorySession session, Entry entry)
+        {
+            Entry document;
+            if (!repository.Entries.TryGetValue(entry.Id, out document))
+            {
+                document = entry;
+            }
+            Securable target = new Securable { Key = document, Kind = "entry", Entry = document, Url = document.UrlPath };
+            Demand(session, target, EffectiveRights(TrusteeOf(session), target), D("read"));
+        }
+
+        private Response ReadPagePart(Request request, Entry entry, RepositorySession session)
+        {
+            DemandRead(session, Document(entry));
             Page page = AddressedPage(request, entry);
             string part = PartName(request);
             byte[] data;

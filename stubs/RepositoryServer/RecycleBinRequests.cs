@@ -1,8 +1,11 @@
 // Stand-in for the repository server's recycle bin and user areas. A deleted entry (with what
-// it holds) goes to the recycle bin: GET /+LF/recyclebin lists it (unprefixed entry rows under a
-// root giving the total, filtered by parentid= and sid=, sorted and windowed), MOVE
-// /+LF/recyclebin/{id or uuid} restores it at the Destination path, DELETE purges it (all: every
-// entry, or every one the sid= user deleted). A user area (/+LF/uarea) is a user's named list of
+// it holds), a deleted page and a deleted electronic document go to the recycle bin: GET
+// /+LF/recyclebin lists them (unprefixed entry rows under a root giving the total, filtered by
+// parentid= and sid=, sorted and windowed; a page or electronic document row names its
+// document), MOVE /+LF/recyclebin/{id or uuid} restores one at the Destination path (a page or
+// electronic document, chosen by ?pg= or ?edocid=, into the document there), DELETE purges it
+// (all: every one, or every one the sid= user deleted). GET /+LF/recyclebintrustees lists the
+// users who deleted what the recycle bin holds. A user area (/+LF/uarea) is a user's named list of
 // entries: GET lists or reads them, POST creates one (Overwrite F) or renames it and adds or
 // removes entries, DELETE deletes it, XREPORT ?id= browses its entries as an entry list.
 using System;
@@ -13,8 +16,36 @@ using System.Xml.Linq;
 
 namespace Obnevio.Stubs.RepositoryServer
 {
+    internal sealed partial class RecycledEntry
+    {
+        /// <summary>
+        /// A deleted page, with its number when it was deleted, or a deleted electronic document;
+        /// Entry is then the document it was deleted from. Both null for a deleted entry.
+        /// </summary>
+        public Page Page;
+        public int PageNumber;
+        public byte[] Edoc;
+        public string EdocType = "";
+        public string EdocExtension = "";
+        /// <summary>
+        /// The id a page or electronic document row is named by: the page's id, or one of its own.
+        /// </summary>
+        public long StoreId;
+
+        /// <summary>
+        /// The row kind as the listing's doctype numbers it: 0 entry, 1 page, 2 electronic document.
+        /// </summary>
+        public int Kind
+        {
+            get { return Page != null ? 1 : Edoc != null ? 2 : 0; }
+        }
+    }
+
     public sealed partial class RepositoryServer
     {
+        private const int EntryRestoreOperation = 12;
+        private long nextStoreId = 1;
+
         /// <summary>
         /// Deletes an entry into the recycle bin.
         /// </summary>
@@ -45,9 +76,11 @@ namespace Obnevio.Stubs.RepositoryServer
                 return new Response(200);
             }
             Guid uuid;
-            RecycledEntry recycled = Guid.TryParse(rest[0], out uuid)
-                ? repository.RecycleBin.FirstOrDefault(r => r.Entry.Uuid == uuid)
-                : repository.RecycleBin.FirstOrDefault(r => r.Entry.Id == ParseInt(rest[0], "entry id"));
+            int kind = request.QueryValue("pg") != null ? 1 : request.QueryValue("edocid") != null ? 2 : 0;
+            string storeId = request.QueryValue(kind == 1 ? "pg" : "edocid");
+            RecycledEntry recycled = repository.RecycleBin.FirstOrDefault(r => r.Kind == kind
+                && (kind == 0 || r.StoreId.ToString(CultureInfo.InvariantCulture) == storeId)
+                && (Guid.TryParse(rest[0], out uuid) ? r.Entry.Uuid == uuid : r.Entry.Id == ParseInt(rest[0], "entry id")));
             if (recycled == null)
             {
                 throw RepositoryError.NotFound("Recycled entry " + rest[0]);
@@ -62,6 +95,11 @@ namespace Obnevio.Stubs.RepositoryServer
                     if (names.Count > 0 && names[0] == "lf")
                     {
                         names.RemoveAt(0);
+                    }
+                    if (kind != 0)
+                    {
+                        RestoreContent(request, recycled, Document(Existing(repository.FindPath(names), names)));
+                        return Restored(request, session);
                     }
                     Entry folder = names.Count == 0 ? null : repository.FindPath(names.Take(names.Count - 1).ToList());
                     if (folder == null || !folder.IsFolder)
@@ -81,9 +119,73 @@ namespace Obnevio.Stubs.RepositoryServer
                     folder.Touch();
                     repository.Register(entry);
                     repository.RecycleBin.Remove(recycled);
-                    return new Response(200);
+                    return Restored(request, session);
             }
             throw new RepositoryError(405, ErrorCode.UnrecognizedOperation, request.Method + " in the recycle bin");
+        }
+
+        /// <summary>
+        /// The answer to a restore; one asked for as a long operation (X-LF-LongOperation "T"),
+        /// already done, names its operation.
+        /// </summary>
+        private Response Restored(Request request, RepositorySession session)
+        {
+            Response restored = new Response(200);
+            if (request.Header("X-LF-LongOperation") == "T")
+            {
+                restored.With("X-LF-OperationID", NewVolumeOperation(session, EntryRestoreOperation, 1).Id.ToString());
+            }
+            return restored;
+        }
+
+        /// <summary>
+        /// Puts a recycled page or electronic document back into a document. A page goes where
+        /// ?method= says: 1 first, 2 last, 3 before the page whose id ?pgid= gives, otherwise (0,
+        /// or none) at the number it had. An electronic document needs a document without one.
+        /// </summary>
+        private void RestoreContent(Request request, RecycledEntry recycled, Entry document)
+        {
+            if (recycled.Page == null)
+            {
+                if (document.Edoc != null)
+                {
+                    throw new RepositoryError(409, ErrorCode.AlreadyExists, "\"" + document.Name + "\" has an electronic document.");
+                }
+                document.Edoc = recycled.Edoc;
+                document.EdocType = recycled.EdocType;
+                document.Extension = recycled.EdocExtension;
+                document.EdocModified = DateTime.UtcNow;
+            }
+            else
+            {
+                int index;
+                switch (request.QueryValue("method"))
+                {
+                    case "1": index = 0; break;
+                    case "2": index = document.Pages.Count; break;
+                    case "3":
+                        index = document.Pages.FindIndex(p => p.Id.ToString(CultureInfo.InvariantCulture) == request.QueryValue("pgid"));
+                        if (index < 0)
+                        {
+                            throw new RepositoryError(404, ErrorCode.PageNotFound, "No such page.");
+                        }
+                        break;
+                    default: index = Math.Min(recycled.PageNumber - 1, document.Pages.Count); break;
+                }
+                document.Pages.Insert(index, recycled.Page);
+            }
+            document.Touch();
+            repository.RecycleBin.Remove(recycled);
+        }
+
+        /// <summary>
+        /// GET /+LF/recyclebintrustees: an LF:trustee for each user who deleted something the
+        /// recycle bin holds.
+        /// </summary>
+        private Response RecycleBinTrustees(Request request)
+        {
+            CurrentSession(request);
+            return Xml(200, Collection(repository.RecycleBin.Select(r => r.Deleter.Sid).Distinct().Select(sid => new XElement(Cr + "trustee", new XAttribute("sid", sid)))));
         }
 
         /// <summary>
@@ -92,6 +194,10 @@ namespace Obnevio.Stubs.RepositoryServer
         private void Purge(RecycledEntry recycled)
         {
             repository.RecycleBin.Remove(recycled);
+            if (recycled.Kind != 0)
+            {
+                return;
+            }
             repository.Links.RemoveAll(l => l.Source.IsWithin(recycled.Entry) || l.Target.IsWithin(recycled.Entry));
         }
 
@@ -139,11 +245,23 @@ namespace Obnevio.Stubs.RepositoryServer
                     new XAttribute("deleted", r.Deleted.ToString("r", CultureInfo.InvariantCulture)),
                     new XAttribute("sid", r.Deleter.Sid),
                     new XAttribute("username", r.Deleter.Name),
-                    new XAttribute("edocmime", r.Entry.EdocType),
-                    new XAttribute("extension", r.Entry.Extension),
-                    new XAttribute("doctype", 0),
-                    new XAttribute("page-count", r.Entry.Pages.Count),
-                    new XAttribute("size", r.Entry.Edoc == null ? 0 : r.Entry.Edoc.LongLength)))));
+                    new XAttribute("edocmime", r.Kind == 2 ? r.EdocType : r.Entry.EdocType),
+                    new XAttribute("extension", r.Kind == 2 ? r.EdocExtension : r.Entry.Extension),
+                    new XAttribute("doctype", r.Kind),
+                    new XAttribute("pagenum", r.PageNumber),
+                    new XAttribute("edocid", r.StoreId),
+                    new XAttribute("page-count", r.Kind == 1 ? 1 : r.Entry.Pages.Count),
+                    new XAttribute("size", RecycledSize(r))))));
+        }
+
+        private static long RecycledSize(RecycledEntry recycled)
+        {
+            byte[] data = recycled.Edoc ?? recycled.Entry.Edoc;
+            if (recycled.Page != null)
+            {
+                recycled.Page.Parts.TryGetValue("img", out data);
+            }
+            return data == null ? 0 : data.LongLength;
         }
 
         private Response UserAreaRequest(Request request, List<string> rest)

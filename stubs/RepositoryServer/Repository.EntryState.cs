@@ -60,6 +60,7 @@ namespace Obnevio.Stubs.RepositoryServer
             EdocModified = source.EdocModified;
             Modified = source.Modified;
             Pages = source.Pages.Select(p => p.Copy()).ToList();
+            AltEdocs = source.AltEdocs.ToDictionary(a => a.Key, a => a.Value.Copy(), StringComparer.OrdinalIgnoreCase);
         }
     }
 
@@ -73,7 +74,7 @@ namespace Obnevio.Stubs.RepositoryServer
         public Page Copy()
         {
             Page copy = new Page { Id = Id, Flags = Flags, Language = Language, Parts = new Dictionary<string, byte[]>(Parts) };
-            copy.Annotations = Annotations.Select(a => new PageAnnotation { Id = a.Id, Xml = new XElement(a.Xml), Attachment = a.Attachment }).ToList();
+            copy.Annotations = Annotations.Select(a => new PageAnnotation { Id = a.Id, Xml = new XElement(a.Xml), Attachment = a.Attachment, History = new List<XElement>(a.History) }).ToList();
             return copy;
         }
     }
@@ -82,7 +83,7 @@ namespace Obnevio.Stubs.RepositoryServer
     /// An annotation as the client described it (normalized to the form it is read back in),
     /// and an attachment annotation's file.
     /// </summary>
-    internal sealed class PageAnnotation
+    internal sealed partial class PageAnnotation
     {
         public int Id;
         public XElement Xml;
@@ -168,7 +169,7 @@ namespace Obnevio.Stubs.RepositoryServer
         public string Comment = "";
     }
 
-    internal sealed class RecycledEntry
+    internal sealed partial class RecycledEntry
     {
         public Entry Entry;
         /// <summary>

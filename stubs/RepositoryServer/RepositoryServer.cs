@@ -141,6 +141,10 @@ namespace Obnevio.Stubs.RepositoryServer
                     return StampRequest(request, rest);
                 case "recyclebin":
                     return RecycleBinRequest(request, rest);
+                case "recyclebintrustees":
+                    return RecycleBinTrustees(request);
+                case "thumbnails":
+                    return Thumbnails(request, session, rest);
                 case "uarea":
                     return UserAreaRequest(request, rest);
                 case "linktype":

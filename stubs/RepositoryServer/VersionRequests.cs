@@ -97,6 +97,10 @@ namespace Obnevio.Stubs.RepositoryServer
             }
             Entry entry = repository.FindEntry(ParseInt(rest[0], "entry id"));
             VersionRecord version = FindVersion(entry, ParseInt(rest[1], "version"));
+            if (request.Method == "PROPFIND" && request.QueryValue("altedoc") != null)
+            {
+                return AlternateEdocRequest(request, version.Content, session);
+            }
             switch (request.Method)
             {
                 case "GET":
