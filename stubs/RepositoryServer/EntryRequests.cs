@@ -67,6 +67,10 @@ namespace Obnevio.Stubs.RepositoryServer
             {
                 return extended;
             }
+            if (request.QueryValue("altedoc") != null)
+            {
+                return AlternateEdocRequest(request, Existing(entry, names), session);
+            }
             bool pagePart = request.QueryValue("ppart") != null;
             switch (request.Method)
             {
@@ -98,7 +102,7 @@ namespace Obnevio.Stubs.RepositoryServer
                     }
                     if (request.Header("X-LF-DeleteElec") == "T")
                     {
-                        return DeleteEdoc(Existing(entry, names));
+                        return DeleteEdoc(Existing(entry, names), session);
                     }
                     return WriteEdocKeepingGivenTime(request, Existing(entry, names));
                 case "GET":
@@ -106,7 +110,7 @@ namespace Obnevio.Stubs.RepositoryServer
                     {
                         return SuggestName(names);
                     }
-                    return pagePart ? ReadPagePart(request, Existing(entry, names)) : ReadEdoc(request, Existing(entry, names));
+                    return pagePart ? ReadPagePart(request, Existing(entry, names), session) : ReadEdoc(request, Existing(entry, names), session);
                 case "POST":
                     if (request.QueryValue("op") == "insertpg")
                     {
@@ -114,7 +118,10 @@ namespace Obnevio.Stubs.RepositoryServer
                     }
                     break;
                 case "XDELPAGE":
-                    return DeletePages(request, Existing(entry, names));
+                    return DeletePages(request, Existing(entry, names), session);
+                case "XCOPYPAGE":
+                case "XMOVEPAGE":
+                    return CopyOrMovePages(request, Existing(entry, names), session, request.Method == "XMOVEPAGE");
                 case "DELETE":
                     if (pagePart)
                     {

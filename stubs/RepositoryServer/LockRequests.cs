@@ -17,7 +17,7 @@ namespace Obnevio.Stubs.RepositoryServer
 {
     public sealed partial class RepositoryServer
     {
-        private static readonly string[] ReadMethods = { "GET", "XREPORT", "PROPFIND", "COPY", "UNLOCK" };
+        private static readonly string[] ReadMethods = { "GET", "XREPORT", "PROPFIND", "COPY", "XCOPYPAGE", "UNLOCK" };
 
         /// <summary>
         /// The entry requests beyond content and fields; null for one EntryRequest serves itself.

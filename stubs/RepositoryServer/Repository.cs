@@ -424,6 +424,7 @@ namespace Obnevio.Stubs.RepositoryServer
             copy.Edoc = source.Edoc;
             copy.EdocType = source.EdocType;
             copy.EdocModified = source.EdocModified;
+            copy.AltEdocs = source.AltEdocs.ToDictionary(a => a.Key, a => a.Value.Copy(), StringComparer.OrdinalIgnoreCase);
             foreach (Page page in source.Pages)
             {
                 Page pageCopy = NewPage();
