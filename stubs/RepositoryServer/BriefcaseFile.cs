@@ -10,7 +10,9 @@
 // whose "Obnevio Encrypted Briefcase" key is sealed once per password) and the AES-128-CBC
 // ciphertext. A briefcase prepared for signing ends with a hash trailer: the SHA-1 of all bytes
 // before it, the trailer's length (4 bytes), its type (0) and a zero (8 bytes); clients append
-// signature trailers (type 1) after it.
+// signature trailers (type 1) after it, and so does the server when it signs a briefcase with its
+// own certificate (a self-signed one written here). The time-stamp authority is not rebuilt: a
+// server signature carries no time stamp.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -18,6 +20,8 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Security.Cryptography.Xml;
 using System.Text;
 using System.Xml;
 using System.Xml.Linq;
@@ -108,6 +112,118 @@ namespace Obnevio.Stubs.RepositoryServer
                 writer.Flush();
             }
             return file.ToArray();
+        }
+
+        /// <summary>
+        /// The briefcase with a signature trailer added as clients add theirs: the image's type,
+        /// the image and the comment (texts in UTF-16), the time, the signer's SID, the signed XML
+        /// and an empty time stamp, each with its length, then the trailer's length, its type (1)
+        /// and that length with both footers.
+        /// </summary>
+        public static byte[] Sign(byte[] briefcase, X509Certificate2 certificate, RSA key, string comment, byte[] image, string imageType, byte[] signer)
+        {
+            byte[] signedXml;
+            using (SHA1 sha = SHA1.Create())
+            {
+                signedXml = SignatureXml(sha.ComputeHash(briefcase, 0, HashedLength(briefcase)), image.Length == 0 ? null : sha.ComputeHash(image),
+                    comment.Length == 0 ? null : sha.ComputeHash(Encoding.Unicode.GetBytes(comment)), certificate, key);
+            }
+            MemoryStream trailer = new MemoryStream();
+            BinaryWriter writer = new BinaryWriter(trailer);
+            foreach (byte[] part in new[] { Encoding.Unicode.GetBytes(imageType), image, Encoding.Unicode.GetBytes(comment) })
+            {
+                writer.Write(part.Length);
+                writer.Write(part);
+            }
+            writer.Write(DateTime.UtcNow.ToFileTimeUtc());
+            writer.Write((byte)signer.Length);
+            writer.Write(signer);
+            writer.Write(signedXml.Length);
+            writer.Write(signedXml);
+            writer.Write(0);
+            int length = (int)trailer.Length;
+            writer.Write(length);
+            writer.Write((byte)1);
+            writer.Write((long)length + 2 * TrailerSize);
+            writer.Flush();
+            return briefcase.Concat(trailer.ToArray()).ToArray();
+        }
+
+        /// <summary>
+        /// A BriefcaseSignature element holding the base-64 SHA-1 hashes of the briefcase, image
+        /// and comment (those given) and an XML signature (RSA-SHA1) of them: one reference, with
+        /// the enveloped-signature transform, to their digest, and the certificate in its key info.
+        /// </summary>
+        private static byte[] SignatureXml(byte[] hash, byte[] imageHash, byte[] commentHash, X509Certificate2 certificate, RSA key)
+        {
+            XElement signature = new XElement("BriefcaseSignature", new XElement("BriefcaseDataHash", Convert.ToBase64String(hash)),
+                imageHash == null ? null : new XElement("BriefcaseImageHash", Convert.ToBase64String(imageHash)),
+                commentHash == null ? null : new XElement("BriefcaseCommentHash", Convert.ToBase64String(commentHash)));
+            SignedInfo info = new SignedInfo { SignatureMethod = SignedXml.XmlDsigRSASHA1Url };
+            Reference reference = new Reference { DigestMethod = SignedXml.XmlDsigSHA1Url };
+            reference.AddTransform(new XmlDsigEnvelopedSignatureTransform());
+            XmlDsigC14NTransform canonical = new XmlDsigC14NTransform();
+            byte[] value;
+            using (SHA1 sha = SHA1.Create())
+            {
+                reference.DigestValue = sha.ComputeHash(Encoding.UTF8.GetBytes(signature.ToString(SaveOptions.DisableFormatting)));
+                info.AddReference(reference);
+                canonical.LoadInput(new MemoryStream(Encoding.UTF8.GetBytes(info.GetXml().OuterXml)));
+                RSAPKCS1SignatureFormatter formatter = new RSAPKCS1SignatureFormatter(key);
+                formatter.SetHashAlgorithm("SHA1");
+                value = formatter.CreateSignature(sha.ComputeHash((Stream)canonical.GetOutput(typeof(Stream))));
+            }
+            KeyInfo keyInfo = new KeyInfo();
+            keyInfo.AddClause(new KeyInfoX509Data(certificate));
+            XNamespace ds = SignedXml.XmlDsigNamespaceUrl;
+            signature.Add(new XElement(ds + "Signature", XElement.Parse(info.GetXml().OuterXml),
+                new XElement(ds + "SignatureValue", Convert.ToBase64String(value)), XElement.Parse(keyInfo.GetXml().OuterXml)));
+            return Encoding.UTF8.GetBytes(signature.ToString(SaveOptions.DisableFormatting));
+        }
+
+        /// <summary>
+        /// A self-signed certificate of the key, written in DER here (version 3, SHA-256 with RSA,
+        /// valid from a day ago for ten years), as Mono has no CertificateRequest.
+        /// </summary>
+        public static X509Certificate2 SelfSignedCertificate(RSA key, string commonName)
+        {
+            RSAParameters rsa = key.ExportParameters(false);
+            byte[] algorithm = Der(0x30, Der(0x06, new byte[] { 0x2A, 0x86, 0x48, 0x86, 0xF7, 0x0D, 0x01, 0x01, 0x0B }), Der(0x05));
+            byte[] name = Der(0x30, Der(0x31, Der(0x30, Der(0x06, new byte[] { 0x55, 0x04, 0x03 }), Der(0x0C, Encoding.UTF8.GetBytes(commonName)))));
+            byte[] publicKey = Der(0x30, Der(0x30, Der(0x06, new byte[] { 0x2A, 0x86, 0x48, 0x86, 0xF7, 0x0D, 0x01, 0x01, 0x01 }), Der(0x05)),
+                Der(0x03, new byte[1], Der(0x30, Integer(rsa.Modulus), Integer(rsa.Exponent))));
+            byte[] serial = Guid.NewGuid().ToByteArray();
+            serial[0] &= 0x7F;
+            DateTime now = DateTime.UtcNow;
+            byte[] tbs = Der(0x30, Der(0xA0, Integer(new byte[] { 2 })), Integer(serial), algorithm, name,
+                Der(0x30, Der(0x17, Encoding.ASCII.GetBytes(now.AddDays(-1).ToString("yyMMddHHmmss", CultureInfo.InvariantCulture) + "Z")),
+                    Der(0x17, Encoding.ASCII.GetBytes(now.AddYears(10).ToString("yyMMddHHmmss", CultureInfo.InvariantCulture) + "Z"))),
+                name, publicKey);
+            RSAPKCS1SignatureFormatter formatter = new RSAPKCS1SignatureFormatter(key);
+            formatter.SetHashAlgorithm("SHA256");
+            using (SHA256 sha = SHA256.Create())
+            {
+                return new X509Certificate2(Der(0x30, tbs, algorithm, Der(0x03, new byte[1], formatter.CreateSignature(sha.ComputeHash(tbs)))));
+            }
+        }
+
+        /// <summary>
+        /// A DER element: the tag, the contents' length (long form from 128 bytes) and the contents.
+        /// </summary>
+        private static byte[] Der(byte tag, params byte[][] contents)
+        {
+            byte[] body = contents.SelectMany(c => c).ToArray();
+            byte[] length = BitConverter.GetBytes(body.Length).Reverse().SkipWhile(b => b == 0).ToArray();
+            byte[] head = body.Length < 0x80 ? new[] { tag, (byte)body.Length } : new[] { tag, (byte)(0x80 | length.Length) }.Concat(length).ToArray();
+            return head.Concat(body).ToArray();
+        }
+
+        /// <summary>
+        /// A DER integer of unsigned big-endian bytes (a zero before a high first bit).
+        /// </summary>
+        private static byte[] Integer(byte[] value)
+        {
+            return Der(0x02, (value[0] & 0x80) != 0 ? new byte[1] : new byte[0], value);
         }
 
         /// <summary>

@@ -1,6 +1,8 @@
 // Stand-in for the repository server's briefcase requests (/+LF/briefcase). XLFBEXPORT answers
-// a briefcase (BriefcaseFile) of the entries and search results the body names, with their
-// fields and templates, in the layout 008's import engine writes; XLFBIMPORT takes a briefcase
+// a briefcase (BriefcaseFile) of the entries, search results and volumes' documents the body
+// names, with their fields and templates, in the layout 008's import engine writes, signed with
+// the server's own certificate (SigningCertificate, made at first use) once per thumbprint of it
+// the body names; XLFBIMPORT takes a briefcase
 // (whole, or in chunks ending with an empty one when X-LF-LongOperation is "T"); XLFBIMPQUERY
 // lists its fields and templates with the ones of the same name proposed as matches; XLFBEXECUTE
 // imports its entries (folders and documents; shortcuts, tags, links and annotations are not
@@ -11,6 +13,8 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Xml.Linq;
 
@@ -51,6 +55,28 @@ namespace Obnevio.Stubs.RepositoryServer
         private const int BriefcaseImportOperation = 8;
 
         private readonly Dictionary<Guid, BriefcaseImport> briefcaseImports = new Dictionary<Guid, BriefcaseImport>();
+        private RSA signingKey;
+        private X509Certificate2 signingCertificate;
+
+        /// <summary>
+        /// The server's own certificate, which signs a briefcase whose export names its
+        /// thumbprint; it and its key are made the first time they are needed.
+        /// </summary>
+        public X509Certificate2 SigningCertificate
+        {
+            get
+            {
+                lock (repository)
+                {
+                    if (signingCertificate == null)
+                    {
+                        signingKey = new RSACryptoServiceProvider(2048);
+                        signingCertificate = BriefcaseFile.SelfSignedCertificate(signingKey, repository.Name + " repository server (stand-in)");
+                    }
+                    return signingCertificate;
+                }
+            }
+        }
 
         private Response BriefcaseRequest(Request request, RepositorySession session)
         {
@@ -72,9 +98,11 @@ namespace Obnevio.Stubs.RepositoryServer
         {
             XNamespace cr = Protocol.Cr;
             XElement body = ParseBody(request);
-            if (body.Elements(cr + "thumbprint").Any() || body.Descendants(cr + "volume").Any())
+            List<string> thumbprints = body.Elements(cr + "thumbprint").Select(t => t.Value).ToList();
+            string unknown = thumbprints.FirstOrDefault(t => !string.Equals(t, SigningCertificate.Thumbprint, StringComparison.OrdinalIgnoreCase));
+            if (unknown != null)
             {
-                throw new RepositoryError(501, ErrorCode.UnrecognizedOperation, "Server signatures and volume sources are not served by this stand-in.");
+                throw RepositoryError.NotFound("Certificate " + unknown);
             }
             // The sources with their depth: 0 the entry alone, 1 with its children, -1 all below.
             List<KeyValuePair<Entry, int>> sources = new List<KeyValuePair<Entry, int>>();
@@ -90,6 +118,12 @@ namespace Obnevio.Stubs.RepositoryServer
                 int depth = (string)source.Element(cr + "recursion") == "infinity" ? -1 : 0;
                 sources.AddRange(run.Hits.Select(hit => new KeyValuePair<Entry, int>(hit, depth)));
             }
+            foreach (XElement source in body.Descendants(cr + "volume"))
+            {
+                string id = (string)source.Element(cr + "volumeid");
+                VolumeDef volume = volumes.FirstOrDefault(v => v.Id.ToString(CultureInfo.InvariantCulture) == id) ?? throw new RepositoryError(404, VolumeNotFound, "Volume " + id + " not found");
+                sources.AddRange(DocumentsOn(volume).Select(document => new KeyValuePair<Entry, int>(document, 0)));
+            }
 
             BriefcaseExport export = new BriefcaseExport { Include = name => (string)body.Element(cr + name) != "F" };
             XElement toc = new XElement(cr + "toc", LfPrefix(), new XAttribute("version", "1.1"),
@@ -104,8 +138,13 @@ namespace Obnevio.Stubs.RepositoryServer
                 new XElement(cr + "name", (string)body.Element(cr + "briefcasename") ?? ""),
                 new XElement(cr + "version", (string)body.Element(cr + "exportversion") ?? ""),
                 new XElement(cr + "description", (string)body.Element(cr + "commenttext") ?? ""),
-                (string)body.Element(cr + "includesignature") == "T" ? new XElement(cr + "LFSignedBriefcase") : null);
+                (string)body.Element(cr + "includesignature") == "T" || thumbprints.Count > 0 ? new XElement(cr + "LFSignedBriefcase") : null);
             byte[] briefcase = BriefcaseFile.Write(manifest, export.Files, body.Elements(cr + "passwd").Select(p => p.Value).ToList());
+            foreach (string thumbprint in thumbprints)
+            {
+                briefcase = BriefcaseFile.Sign(briefcase, SigningCertificate, signingKey, (string)body.Element(cr + "comment") ?? "",
+                    Convert.FromBase64String((string)body.Element(cr + "signatureimage") ?? ""), (string)body.Element(cr + "signatureimagemime") ?? "", Protocol.SidBytes(session.User.Sid));
+            }
 
             VolumeOperation operation = new VolumeOperation { Owner = session, Type = BriefcaseExportOperation, Steps = toc.Descendants().Count(e => e.Name == cr + "folder" || e.Name == cr + "doc") };
             volumeOperations[operation.Id] = operation;

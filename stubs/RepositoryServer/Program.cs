@@ -61,6 +61,7 @@ namespace Obnevio.Stubs.RepositoryServer
             }
             server.Start();
             Console.WriteLine("Repository \"{0}\" (stand-in server) listening on 127.0.0.1:{1}", name, server.Port);
+            Console.WriteLine("Server signing certificate: {0}", server.SigningCertificate.Thumbprint);
             ManualResetEvent stop = new ManualResetEvent(false);
             Console.CancelKeyPress += delegate(object sender, ConsoleCancelEventArgs e)
             {

@@ -1,8 +1,9 @@
 // Stand-in for the repository server's SQL engine: it parses the SELECT statements 004's data
 // classes and Linq pipeline send (tables "LF.x t0", subqueries in FROM, INNER/CROSS JOIN, CROSS
 // APPLY, comparisons, arithmetic, AND/OR/NOT, IS [NOT] NULL, IN, EXISTS, scalar subqueries,
-// COUNT/MIN/MAX/SUM/AVG, GROUP BY, ORDER BY ... DESC, bind variables :name) and evaluates them
-// over tables the server builds from its in-memory repository.
+// COUNT/MIN/MAX/SUM/AVG, GROUP BY, ORDER BY ... DESC, bind variables :name, and CONTEXTHITS(entry
+// id, 'words'), the context hits of the words in the entry's page text) and evaluates them over
+// tables the server builds from its in-memory repository.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -22,6 +23,10 @@ namespace Obnevio.Stubs.RepositoryServer
         Boolean = 4,
         String = 5,
         DateTime = 7,
+        Clob = 11,
+        Edoc = 13,
+        PropBlob = 22,
+        ContextHit = 26,
     }
 
     /// <summary>
@@ -345,6 +350,27 @@ namespace Obnevio.Stubs.RepositoryServer
         }
     }
 
+    /// <summary>
+    /// CONTEXTHITS(entry id, words): what <see cref="QueryEngine.ContextHits"/> finds, or null
+    /// when either argument is null.
+    /// </summary>
+    internal sealed class ContextHitsExpression : QueryExpression
+    {
+        public QueryExpression Entry;
+        public QueryExpression Words;
+
+        public override object Evaluate(QueryScope scope)
+        {
+            object entry = Entry.Evaluate(scope);
+            object words = Words.Evaluate(scope);
+            if (entry == null || words == null)
+            {
+                return null;
+            }
+            return scope.Engine.ContextHits((int)QueryEngine.Number(entry), Convert.ToString(words, CultureInfo.InvariantCulture));
+        }
+    }
+
     internal sealed class AggregateExpression : QueryExpression
     {
         public string Function;
@@ -399,6 +425,10 @@ namespace Obnevio.Stubs.RepositoryServer
 
         public Func<string, QueryTable> Tables;
         public object[] Binds = new object[0];
+        /// <summary>
+        /// The context hits of words in an entry, or null when there are none.
+        /// </summary>
+        public Func<int, string, object> ContextHits;
 
         public QueryTable Run(SelectStatement select, QueryScope outer)
         {
@@ -563,6 +593,10 @@ namespace Obnevio.Stubs.RepositoryServer
             if (column != null)
             {
                 return column.TypeIn(scope);
+            }
+            if (expression is ContextHitsExpression)
+            {
+                return QueryColumnType.ContextHit;
             }
             if (aggregate != null)
             {
@@ -1154,6 +1188,15 @@ namespace Obnevio.Stubs.RepositoryServer
                 aggregate.Argument = Expression();
                 Expect(")");
                 return aggregate;
+            }
+            if (string.Equals(token, "CONTEXTHITS", StringComparison.OrdinalIgnoreCase) && Is("(", 1))
+            {
+                position += 2;
+                ContextHitsExpression hits = new ContextHitsExpression { Entry = Expression() };
+                Expect(",");
+                hits.Words = Expression();
+                Expect(")");
+                return hits;
             }
             string first = Identifier();
             if (Accept("."))

@@ -2,12 +2,19 @@
 // once (SEARCH execute) or parsed first (SEARCH parseex), given its bind variables
 // (bindvariable/{id}) and run (executeex/{id}); its columns (header/{id}) and rows (result/{id})
 // are then read and the operation ended (end/{id}). The tables are built from the in-memory
-// repository: LF.entry and LF.prop_value, and the external tables registered under "lfe"
-// (externaldb), which this stand-in can only point at its own tables ("LF" schema).
+// repository: LF.entry (a row per entry and per kept earlier version of a document, with the
+// electronic document as a BLOB and the page text as a CLOB) and LF.prop_value (a binary field
+// value as a BLOB), and the external tables registered under "lfe" (externaldb; externaldball
+// lists them), which this stand-in can only point at its own tables ("LF" schema). A BLOB or
+// CLOB cell is read by its id (blob/{id}?blobid=, blobinfo, clob/{id}?clobid=), a context-hit
+// cell's hits by its number (contexthits/{id}?cnodeid=). The full-text engine is not rebuilt:
+// CONTEXTHITS(entry id, 'words') finds the words in the entry's stored page text with the
+// stand-in's own search, each word needing a hit (case ignored), and gives no hits otherwise.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Text;
 using System.Xml;
 using System.Xml.Linq;
 
@@ -21,10 +28,42 @@ namespace Obnevio.Stubs.RepositoryServer
     {
         public Guid Id = Guid.NewGuid();
         public RepositorySession Owner;
+        /// <summary>
+        /// When the operation began, for its status.
+        /// </summary>
+        public DateTime Began = DateTime.UtcNow;
         public QueryPlan Plan;
         public object[] Binds;
         public QueryTable Result;
         public int Next;
+        /// <summary>
+        /// The BLOB and CLOB cells of the result by their ids, and its context-hit cells, the
+        /// first numbered 1.
+        /// </summary>
+        public Dictionary<Guid, QueryObject> Objects = new Dictionary<Guid, QueryObject>();
+        public List<ContextHitList> Hits = new List<ContextHitList>();
+    }
+
+    /// <summary>
+    /// A BLOB or CLOB cell: its bytes (a CLOB's text in UTF-16) and what blobinfo tells of it,
+    /// each null when not known.
+    /// </summary>
+    internal sealed class QueryObject
+    {
+        public Guid Id = Guid.NewGuid();
+        public byte[] Data;
+        public string Extension;
+        public string MimeType;
+        public string Type;
+    }
+
+    /// <summary>
+    /// A context-hit cell: its LF:contexthit elements and, once its query has run, its number.
+    /// </summary>
+    internal sealed class ContextHitList
+    {
+        public int Number;
+        public List<XElement> Hits;
     }
 
     internal sealed class ExternalTable
@@ -68,7 +107,7 @@ namespace Obnevio.Stubs.RepositoryServer
                 queries[run.Id] = run;
                 return OperationInfo(run);
             }
-            if (action == "externaldb" || action == "externaldbcol")
+            if (action == "externaldb" || action == "externaldbcol" || action == "externaldball")
             {
                 return ExternalTableRequest(request, action, rest.Skip(1).ToList());
             }
@@ -94,6 +133,27 @@ namespace Obnevio.Stubs.RepositoryServer
                 case "end":
                     queries.Remove(query.Id);
                     return new Response(200);
+                case "blob":
+                case "clob":
+                    QueryObject cell = FindObject(request, query, action + "id");
+                    return new Response(200).WithBody(cell.Data, action == "clob" ? "text/plain; charset=\"utf-16le\""
+                        : string.IsNullOrEmpty(cell.MimeType) ? "application/octet-stream" : cell.MimeType);
+                case "blobinfo":
+                    QueryObject blob = FindObject(request, query, "blobid");
+                    return Xml(202, new XElement(Protocol.Cr + "query-blob-info", LfPrefix(),
+                        blob.Extension == null ? null : new XElement(Protocol.Cr + "extension", blob.Extension),
+                        blob.MimeType == null ? null : new XElement(Protocol.Cr + "edocmime", blob.MimeType),
+                        blob.Type == null ? null : new XElement(Protocol.Cr + "query-blob-type", blob.Type)));
+                case "contexthits":
+                    int number = ParseInt(request.QueryValue("cnodeid"), "context hit id");
+                    if (number < 1 || number > query.Hits.Count)
+                    {
+                        throw RepositoryError.NotFound("Context hits " + number.ToString(CultureInfo.InvariantCulture));
+                    }
+                    List<XElement> hits = query.Hits[number - 1].Hits;
+                    int start = ParseInt(request.QueryValue("start") ?? "0", "start");
+                    int count = ParseInt(request.QueryValue("count") ?? hits.Count.ToString(CultureInfo.InvariantCulture), "count");
+                    return Xml(200, new XElement(Protocol.Cr + "contexthits", LfPrefix(), new XAttribute("total", hits.Count), hits.Skip(start).Take(count)));
             }
             throw new RepositoryError(501, ErrorCode.UnrecognizedOperation, "/+LF/query/" + action + " is not served by this stand-in.");
         }
@@ -109,6 +169,17 @@ namespace Obnevio.Stubs.RepositoryServer
             return run;
         }
 
+        private static QueryObject FindObject(Request request, QueryRun run, string name)
+        {
+            Guid id;
+            QueryObject found;
+            if (!Guid.TryParse(request.QueryValue(name) ?? "", out id) || !run.Objects.TryGetValue(id, out found))
+            {
+                throw RepositoryError.NotFound("Large object " + request.QueryValue(name));
+            }
+            return found;
+        }
+
         private static QueryTable Ran(QueryRun run)
         {
             if (run.Result == null)
@@ -120,9 +191,76 @@ namespace Obnevio.Stubs.RepositoryServer
 
         private void RunQuery(QueryRun run)
         {
-            QueryEngine engine = new QueryEngine { Tables = QueryTableOf, Binds = run.Binds };
+            QueryEngine engine = new QueryEngine { Tables = QueryTableOf, Binds = run.Binds, ContextHits = ContextHitsOf };
             run.Result = engine.Run(run.Plan.Statement, null);
             run.Next = 0;
+            run.Objects.Clear();
+            run.Hits.Clear();
+            foreach (object value in run.Result.Rows.SelectMany(r => r))
+            {
+                QueryObject cell = value as QueryObject;
+                ContextHitList hits = value as ContextHitList;
+                if (cell != null)
+                {
+                    run.Objects[cell.Id] = cell;
+                }
+                else if (hits != null)
+                {
+                    run.Hits.Add(hits);
+                    hits.Number = run.Hits.Count;
+                }
+            }
+        }
+
+        private object ContextHitsOf(int entryId, string words)
+        {
+            Entry entry;
+            List<XElement> hits = repository.Entries.TryGetValue(entryId, out entry)
+                ? PageContextHits(entry, words.Split((char[])null, StringSplitOptions.RemoveEmptyEntries)) : new List<XElement>();
+            return hits.Count == 0 ? null : new ContextHitList { Hits = hits };
+        }
+
+        /// <summary>
+        /// The hits of the words in the entry's page text (case ignored), page by page in the
+        /// order they occur: each an LF:contexthit with its page, its offset there, the text
+        /// around it with the word's place in that text, and the number of hits on its page.
+        /// None unless every word has a hit.
+        /// </summary>
+        internal static List<XElement> PageContextHits(Entry entry, string[] words)
+        {
+            const int around = 40;
+            XNamespace cr = Protocol.Cr;
+            List<XElement> hits = new List<XElement>();
+            HashSet<string> found = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            for (int page = 0; page < entry.Pages.Count; page++)
+            {
+                byte[] part;
+                if (!entry.Pages[page].Parts.TryGetValue("txt", out part))
+                {
+                    continue;
+                }
+                string text = Encoding.Unicode.GetString(part);
+                List<KeyValuePair<int, int>> onPage = new List<KeyValuePair<int, int>>();
+                foreach (string word in words)
+                {
+                    for (int at = text.IndexOf(word, StringComparison.OrdinalIgnoreCase); at >= 0; at = text.IndexOf(word, at + word.Length, StringComparison.OrdinalIgnoreCase))
+                    {
+                        onPage.Add(new KeyValuePair<int, int>(at, word.Length));
+                        found.Add(word);
+                    }
+                }
+                foreach (KeyValuePair<int, int> hit in onPage.OrderBy(h => h.Key))
+                {
+                    int start = Math.Max(0, hit.Key - around);
+                    int end = Math.Min(text.Length, hit.Key + hit.Value + around);
+                    hits.Add(new XElement(cr + "contexthit",
+                        new XElement(cr + "hittype", 0), new XElement(cr + "pagenum", page + 1), new XElement(cr + "pageoffset", hit.Key),
+                        new XElement(cr + "context", text.Substring(start, end - start)),
+                        new XElement(cr + "hl1offset", hit.Key - start), new XElement(cr + "hl1length", hit.Value),
+                        new XElement(cr + "edochitcount", onPage.Count)));
+                }
+            }
+            return words.All(found.Contains) ? hits : new List<XElement>();
         }
 
         private static Response OperationInfo(QueryRun run)
@@ -277,6 +415,13 @@ namespace Obnevio.Stubs.RepositoryServer
                     return new XElement(cr + "colbool", Convert.ToBoolean(value, invariant) ? "1" : "0");
                 case QueryColumnType.DateTime:
                     return new XElement(cr + "coldate", XmlConvert.ToString((DateTime)value, XmlDateTimeSerializationMode.Utc));
+                case QueryColumnType.Clob:
+                    return new XElement(cr + "colclob", ((QueryObject)value).Id);
+                case QueryColumnType.Edoc:
+                case QueryColumnType.PropBlob:
+                    return new XElement(cr + "colblob", ((QueryObject)value).Id);
+                case QueryColumnType.ContextHit:
+                    return new XElement(cr + "colint", ((ContextHitList)value).Number);
                 default:
                     return new XElement(cr + "colstr", Convert.ToString(value, invariant));
             }
@@ -325,33 +470,58 @@ namespace Obnevio.Stubs.RepositoryServer
                 .Column("checked_out_id", QueryColumnType.Int).Column("version", QueryColumnType.Int)
                 .Column("ver_comment", QueryColumnType.String).Column("has_page", QueryColumnType.Boolean)
                 .Column("has_edoc", QueryColumnType.Boolean).Column("has_text_page", QueryColumnType.Boolean)
-                .Column("native_language", QueryColumnType.String).Column("path", QueryColumnType.String);
+                .Column("native_language", QueryColumnType.String).Column("path", QueryColumnType.String)
+                .Column("edoc", QueryColumnType.Edoc).Column("text", QueryColumnType.Clob);
             foreach (Entry e in repository.Entries.Values.OrderBy(e => e.Id))
             {
-                // The entry has no volume number, shortcut target, check-out or version history
-                // here; a current document is version 0, any other entry -1.
-                table.Rows.Add(new object[]
+                table.Rows.Add(EntryRow(e, e, e.IsFolder ? -1 : 0, e.Versions == null || e.Versions.Count == 0 ? null : e.Versions.Last().Comment));
+                foreach (VersionRecord version in (e.Versions ?? new List<VersionRecord>()).Where(v => !v.Deleted))
                 {
-                    e.Id, e.Name, e.Parent == null ? (object)null : e.Parent.Id, null,
-                    e.Created, e.Creator == null ? null : e.Creator.Name,
-                    e.Modified, e.EdocType,
-                    e.Extension, e.IsFolder ? "F" : "D",
-                    e.Pages.Count, null,
-                    e.Volume, e.Template == null ? (object)null : e.Template.Id,
-                    e.Template == null ? null : e.Template.Name, "NotRequired",
-                    false, false,
-                    e.IsNotIndexable, null,
-                    null, e.IsFolder ? -1 : 0,
-                    null, e.Pages.Count > 0,
-                    e.Edoc != null, e.Pages.Any(p => p.Parts.ContainsKey("txt")),
-                    e.Language, e.Path,
-                });
+                    table.Rows.Add(EntryRow(e, version.Content, -version.Number, version.Comment));
+                }
             }
             return table;
         }
 
         /// <summary>
-        /// One row per field value: texts of text and list fields, numbers and dates typed.
+        /// The row of an entry (content is the entry) or of a document's earlier version (content
+        /// is the version's copy): version 0 is a document's current version, -n its version n,
+        /// -1 an entry that is not a document. The OCR engine is not rebuilt: the OCR state is
+        /// "Completed" once each page image has its text.
+        /// </summary>
+        private object[] EntryRow(Entry e, Entry content, int version, string comment)
+        {
+            VolumeDef volume = VolumeOf(e);
+            User checkedOutBy = content == e ? e.CheckedOutBy : null;
+            Trustee checkedOutTrustee = checkedOutBy == null ? null : Trustees.FirstOrDefault(t => t.User == checkedOutBy);
+            List<Page> imaged = content.Pages.Where(p => p.Parts.ContainsKey("img")).ToList();
+            bool hasText = content.Pages.Any(p => p.Parts.ContainsKey("txt"));
+            // The text is the pages' text, a form feed between pages.
+            byte[] formFeed = Encoding.Unicode.GetBytes("\f");
+            byte[] text = content.Pages.SelectMany((p, i) => (i == 0 ? new byte[0] : formFeed).Concat(p.Parts.ContainsKey("txt") ? p.Parts["txt"] : new byte[0])).ToArray();
+            return new object[]
+            {
+                e.Id, e.Name, e.Parent == null ? (object)null : e.Parent.Id, e.Target == null ? -1 : e.Target.Id,
+                e.Created, e.Creator == null ? null : e.Creator.Name,
+                content.Modified, content.EdocType,
+                content.Extension, e.IsFolder ? "F" : "D",
+                content.Pages.Count, volume == null ? (object)null : volume.Id,
+                e.Volume, content.Template == null ? (object)null : content.Template.Id,
+                content.Template == null ? null : content.Template.Name, imaged.Count > 0 && imaged.All(p => p.Parts.ContainsKey("txt")) ? "Completed" : "NotRequired",
+                e.IsIndexed, false,
+                e.IsNotIndexable, checkedOutBy == null ? null : checkedOutBy.Name,
+                checkedOutTrustee == null ? (object)null : checkedOutTrustee.Id, version,
+                comment, content.Pages.Count > 0,
+                content.Edoc != null, hasText,
+                content.Language, e.Path,
+                content.Edoc == null ? null : new QueryObject { Data = content.Edoc, Extension = content.Extension, MimeType = content.EdocType, Type = content.Extension.ToLowerInvariant() },
+                hasText ? new QueryObject { Data = text } : null,
+            };
+        }
+
+        /// <summary>
+        /// One row per field value: texts of text and list fields, numbers and dates typed, binary
+        /// values as BLOBs.
         /// </summary>
         private QueryTable FieldValueTable()
         {
@@ -359,7 +529,8 @@ namespace Obnevio.Stubs.RepositoryServer
                 .Column("entry_id", QueryColumnType.Int).Column("prop_id", QueryColumnType.Int)
                 .Column("prop_name", QueryColumnType.String).Column("prop_type", QueryColumnType.String)
                 .Column("position", QueryColumnType.Int).Column("string_value", QueryColumnType.String)
-                .Column("number_value", QueryColumnType.Decimal).Column("date_value", QueryColumnType.DateTime);
+                .Column("number_value", QueryColumnType.Decimal).Column("date_value", QueryColumnType.DateTime)
+                .Column("binary_value", QueryColumnType.PropBlob);
             foreach (Entry e in repository.Entries.Values.OrderBy(e => e.Id))
             {
                 foreach (KeyValuePair<string, List<string>> values in e.Fields)
@@ -380,6 +551,7 @@ namespace Obnevio.Stubs.RepositoryServer
                         {
                             e.Id, field.Id, field.Name, field.Type, i + 1,
                             value as string, value is string || value is DateTime || value is byte[] ? null : value, value as DateTime?,
+                            value is byte[] ? new QueryObject { Data = (byte[])value } : null,
                         });
                     }
                 }
@@ -398,12 +570,17 @@ namespace Obnevio.Stubs.RepositoryServer
         }
 
         /// <summary>
-        /// externaldb: POST registers a table, GET (by name in the path or ?id=) reads one, DELETE
-        /// (its name in the body) removes it; externaldbcol?id= lists its columns.
+        /// externaldb: POST registers a table, GET (by name in the path or ?id=) reads one, PUT
+        /// there registers it anew as the body gives it, DELETE (its name in the body) removes it;
+        /// externaldbcol?id= lists its columns, externaldball lists every registration.
         /// </summary>
         private Response ExternalTableRequest(Request request, string action, List<string> rest)
         {
             XNamespace cr = Protocol.Cr;
+            if (action == "externaldball")
+            {
+                return Xml(200, new XElement(cr + "external-dbs", LfPrefix(), externalTables.Select(ExternalTableXml)));
+            }
             ExternalTable table;
             if (request.Method == "POST" || request.Method == "DELETE")
             {
@@ -422,15 +599,7 @@ namespace Obnevio.Stubs.RepositoryServer
                 {
                     throw RepositoryError.NameConflict(name);
                 }
-                table = new ExternalTable
-                {
-                    Id = nextExternalTableId++,
-                    Name = name,
-                    Database = (string)body.Element(cr + "ext-dbname"),
-                    Schema = (string)body.Element(cr + "ext-schema") ?? "dbo",
-                    Table = (string)body.Element(cr + "ext-table"),
-                };
-                QueryTableOf(table.Schema + "." + table.Table);
+                table = ReadExternalTable(body, nextExternalTableId++, name);
                 externalTables.Add(table);
             }
             else
@@ -448,15 +617,53 @@ namespace Obnevio.Stubs.RepositoryServer
                     return Xml(200, new XElement(cr + "external-cols", new XAttribute(XNamespace.Xmlns + "LF", Protocol.CrNamespace),
                         QueryTableOf(table.Schema + "." + table.Table).Names.Select(n => new XElement(cr + "external-col", n))));
                 }
+                if (request.Method == "PUT")
+                {
+                    XElement body = ParseBody(request);
+                    string name = (string)body.Element(cr + "lfe-tblname") ?? table.Name;
+                    if (externalTables.Any(t => t != table && string.Equals(t.Name, name, StringComparison.OrdinalIgnoreCase)))
+                    {
+                        throw RepositoryError.NameConflict(name);
+                    }
+                    ExternalTable changed = ReadExternalTable(body, table.Id, name);
+                    externalTables[externalTables.IndexOf(table)] = changed;
+                    table = changed;
+                }
             }
-            XElement xml = new XElement(cr + "external-db", new XAttribute(XNamespace.Xmlns + "LF", Protocol.CrNamespace),
+            XElement xml = ExternalTableXml(table);
+            xml.Add(LfPrefix());
+            return Xml(200, xml);
+        }
+
+        /// <summary>
+        /// A registration as a POST or PUT body gives it, the schema dbo when it names none; the
+        /// table it maps must be one of this stand-in's.
+        /// </summary>
+        private ExternalTable ReadExternalTable(XElement body, int id, string name)
+        {
+            XNamespace cr = Protocol.Cr;
+            ExternalTable table = new ExternalTable
+            {
+                Id = id,
+                Name = name,
+                Database = (string)body.Element(cr + "ext-dbname"),
+                Schema = (string)body.Element(cr + "ext-schema") ?? "dbo",
+                Table = (string)body.Element(cr + "ext-table"),
+            };
+            QueryTableOf(table.Schema + "." + table.Table);
+            return table;
+        }
+
+        private static XElement ExternalTableXml(ExternalTable table)
+        {
+            XElement xml = new XElement(Protocol.Cr + "external-db",
                 new XAttribute("lfe-tblId", table.Id), new XAttribute("lfe-tblname", table.Name),
                 new XAttribute("ext-schema", table.Schema), new XAttribute("ext-table", table.Table));
             if (table.Database != null)
             {
                 xml.Add(new XAttribute("ext-dbname", table.Database));
             }
-            return Xml(200, xml);
+            return xml;
         }
     }
 }

@@ -169,4 +169,41 @@ public class BriefcaseTests : RepositoryServerTest
             Assert.Throws<MalformedDataException>(() => reader.TrailerHash);
         }
     }
+
+    [Fact]
+    public void ExportsTheDocumentsOfAVolume()
+    {
+        VolumeInfo archive = Volume.Create(new VolumeInfo(session) { Name = "Archive", FixedPath = folder, RemovablePath = folder }, session);
+        Document.Create("\\Bills\\old bill", "Archive", EntryNameOption.None, session);
+        string path = Export("archive.bfc", e => { e.ClearSources(); e.AddVolume(archive); });
+
+        FolderInfo target = Import(path, null);
+        Assert.Equal("old bill", Document.GetDocumentInfo(target.Path + "\\old bill", session).Name);
+        Assert.Throws<ObjectNotFoundException>(() => Document.GetDocumentInfo(target.Path + "\\Bills\\inv 1", session));
+    }
+
+    [Fact]
+    public void ExportsABriefcaseSignedWithTheServersCertificate()
+    {
+        string thumbprint = server.SigningCertificate.Thumbprint;
+        string path = Export("released.bfc", e => { e.AddServerSigningCertificate(thumbprint); e.ServerSignatureComments = "Released"; });
+        using (BriefcaseReader reader = new BriefcaseReader())
+        {
+            reader.Open(path);
+            BriefcaseSignature signature = Assert.Single(reader.TrailerSignatures);
+            Assert.Equal("Released", signature.Comments);
+            Assert.Equal(thumbprint, signature.Certificates[0].Thumbprint);
+            Assert.Equal(session.UserIdentity, signature.Signer);
+            Assert.True(reader.Verify(SignatureVerificationFlags.IgnoreKeyValidity));
+        }
+
+        AssertImported(Import(path, null));
+    }
+
+    [Fact]
+    public void RefusesAnUnknownVolumeOrServerCertificate()
+    {
+        Assert.Equal(9006, Assert.ThrowsAny<ObnevioRepositoryException>(() => Export("none.bfc", e => e.AddVolume(999))).ErrorCode);
+        Assert.Throws<ObjectNotFoundException>(() => Export("none.bfc", e => e.AddServerSigningCertificate("00112233")));
+    }
 }

@@ -1,6 +1,8 @@
 using System;
 using System.Data;
+using System.IO;
 using System.Linq;
+using System.Text;
 using Obnevio.RepositoryAccess;
 using Obnevio.RepositoryAccess.Data;
 using Obnevio.RepositoryAccess.Linq;
@@ -144,6 +146,141 @@ public class QueryTests : RepositoryServerTest
                            select new { e.Name, v.Number }).ToList();
             Assert.Equal("b", amounts.Single().Name);
             Assert.Equal(20.0, amounts.Single().Number);
+        }
+    }
+
+    [Fact]
+    public void ReadsTheBlobAndClobCellsAndTheContextHitsOfAQuery()
+    {
+        Field.Create(new FieldInfo(FieldType.Blob) { Name = "Photo" }, false, session);
+        DocumentInfo b = Document.GetDocumentInfo("\\Letters\\b", session);
+        byte[] edoc = Encoding.UTF8.GetBytes("<p>letter b</p>");
+        using (Stream stream = b.WriteEdoc("text/html", edoc.Length))
+        {
+            stream.Write(edoc, 0, edoc.Length);
+        }
+        b.Refresh(false);
+        b.Extension = "HTM";
+        FieldValueCollection values = new FieldValueCollection();
+        values.Add("Photo", new byte[] { 1, 2, 3 });
+        b.SetFieldValues(values);
+        b.Save();
+
+        using (LfConnection connection = new LfConnection(session))
+        {
+            connection.Open();
+            LfCommand command = new LfCommand("SELECT e.edoc, e.text, v.binary_value, CONTEXTHITS(e.entry_id, 'page') FROM LF.entry e INNER JOIN LF.prop_value v ON v.entry_id = e.entry_id WHERE v.prop_name = 'Photo'", connection);
+            using (LfDataReader reader = command.ExecuteReader())
+            {
+                Assert.True(reader.Read());
+                BlobInfo info = reader.GetBlobInfo(0);
+                Assert.Equal(new[] { "HTM", "text/html", "htm" }, new[] { info.Extension, info.MimeType, reader.GetBlobType(0) });
+                using (StreamReader blob = new StreamReader(reader.GetBlob(0)))
+                {
+                    Assert.Equal("<p>letter b</p>", blob.ReadToEnd());
+                }
+                Assert.Equal("page 1\fpage 2\fpage 3", reader.GetClob(1).ReadToEnd());
+                char[] chars = new char[6];
+                Assert.Equal(6, reader.GetChars(1, 7, chars, 0, 6));
+                Assert.Equal("page 2", new string(chars));
+                byte[] bytes = new byte[3];
+                Assert.Equal(3, reader.GetBytes(2, 0, bytes, 0, 3));
+                Assert.Equal(new byte[] { 1, 2, 3 }, bytes);
+                Assert.Null(reader.GetBlobInfo(2).MimeType);
+                ContextHit[] hits = reader.GetContextHits(3, 10).GetRows(1, 3);
+                Assert.Equal(new[] { 1, 2, 3 }, hits.Select(h => h.PageNumber));
+                Assert.Equal("page 2", hits[1].Context);
+                Assert.Equal(new[] { 0, 4 }, new[] { hits[1].Highlight1Offset, hits[1].Highlight1Length });
+                Assert.False(reader.Read());
+            }
+        }
+    }
+
+    [Fact]
+    public void GivesNoContextHitsUnlessEveryWordIsFoundAndNoCellsForNullValues()
+    {
+        using (LfConnection connection = new LfConnection(session))
+        {
+            connection.Open();
+            LfCommand command = new LfCommand("SELECT entry_name, CONTEXTHITS(entry_id, 'PAGE 3'), edoc, text FROM LF.entry WHERE CONTEXTHITS(entry_id, 'page') IS NOT NULL ORDER BY entry_name", connection);
+            using (LfDataReader reader = command.ExecuteReader())
+            {
+                Assert.True(reader.Read());
+                Assert.Equal("a", reader.GetString(0));
+                Assert.Null(reader.GetContextHits(1, 10));
+                Assert.Null(reader.GetBlob(2));
+                Assert.Equal("page 1", reader.GetClob(3).ReadToEnd());
+                Assert.True(reader.Read());
+                Assert.Equal(4, reader.GetContextHits(1, 10).RowCount);
+                Assert.Throws<ObjectNotFoundException>(() => reader.GetBlobById(Guid.NewGuid()).ReadByte());
+                Assert.True(reader.Read());
+                Assert.Equal("c", reader.GetString(0));
+                Assert.False(reader.Read());
+            }
+        }
+    }
+
+    [Fact]
+    public void ListsExternalTablesAndChangesTheirRegistration()
+    {
+        LfExternalTable.Register("Docs", null, "LF", "entry", session);
+        LfExternalTable.Register("Values", "Mirror", "LF", "prop_value", session);
+        using (LfExternalTableInfoReader reader = LfExternalTable.EnumAll(session))
+        {
+            LfExternalTableInfo[] all = reader.ToArray();
+            Assert.Equal(new[] { "Docs", "Values" }, all.Select(t => t.ObnevioName));
+            Assert.Equal(new[] { "Mirror", "LF", "prop_value" }, new[] { all[1].Database, all[1].Schema, all[1].Table });
+        }
+
+        LfExternalTableInfo docs = LfExternalTable.GetInfo("Docs", session);
+        docs.ObnevioName = "Amounts";
+        docs.Table = "prop_value";
+        docs.Save();
+        Assert.Contains("number_value", LfExternalTable.GetInfo(docs.Id, session).GetColumns());
+        LfExternalTable.UpdateRegistration("Values", new LfExternalTableInfo { ObnevioName = "Entries", Schema = "LF", Table = "entry" }, session);
+        Assert.Null(LfExternalTable.GetInfo("Entries", session).Database);
+
+        Assert.Throws<ObjectNotFoundException>(() => LfExternalTable.GetInfo("Docs", session));
+        Assert.ThrowsAny<ObnevioRepositoryException>(() => LfExternalTable.UpdateRegistration(docs.Id, new LfExternalTableInfo { ObnevioName = "Entries", Schema = "LF", Table = "entry" }, session));
+        Assert.Equal(9084, Assert.ThrowsAny<ObnevioRepositoryException>(() => LfExternalTable.UpdateRegistration(docs.Id, new LfExternalTableInfo { Schema = "LF", Table = "nothing" }, session)).ErrorCode);
+    }
+
+    [Fact]
+    public void ReadsFieldValuesThroughLinq()
+    {
+        using (RepositoryContext context = new RepositoryContext(session))
+        {
+            var amounts = context.FieldValues.Where(v => v.FieldName == "Amount").ToList().OrderBy(v => v.Number).ToList();
+            Assert.Equal(new double?[] { 5, 20 }, amounts.Select(v => v.Number));
+            Assert.All(amounts, v => Assert.Null(v.Blob));
+        }
+    }
+
+    [Fact]
+    public void ListsEntryColumnsAndEarlierVersionsFromTheEntries()
+    {
+        int aId = Document.GetDocumentInfo("\\Letters\\a", session).Id;
+        Shortcut.Create("\\Letters\\to a", aId, EntryNameOption.None, session);
+        DocumentInfo b = Document.GetDocumentInfo("\\Letters\\b", session);
+        b.PutUnderVersionControl();
+        b.CheckOut();
+        b.CheckIn();
+        DocumentVersion first = b.GetVersionHistory()[0];
+        first.Comment = "first";
+        first.Save();
+        b.CheckOut();
+
+        using (RepositoryContext context = new RepositoryContext(session))
+        {
+            Assert.Equal(aId, context.Entries.Single(e => e.Name == "to a").LinkTo);
+            var versions = context.Entries.Where(e => e.Name == "b").OrderByDescending(e => e.Version)
+                .Select(e => new { e.Version, e.VersionComment, e.CheckedOutBy, e.CheckedOutById, e.VolumeId, e.LinkTo }).ToList();
+            Assert.Equal(new[] { 0, -1, -2 }, versions.Select(v => v.Version));
+            Assert.Equal(new[] { "", "first", "" }, versions.Select(v => v.VersionComment));
+            Assert.Equal(new[] { "admin", null, null }, versions.Select(v => v.CheckedOutBy));
+            Assert.Equal(Account.GetInfo("admin", session).Id, versions[0].CheckedOutById);
+            Assert.All(versions, v => Assert.Equal(Volume.GetInfo("DEFAULT", session).Id, v.VolumeId));
+            Assert.All(versions, v => Assert.Equal(-1, v.LinkTo));
         }
     }
 }
