@@ -4,8 +4,14 @@
 // the users it was started with, and the client hosts of the open sessions), the open sessions
 // (GET /+LF/sess[?fields=ops]) and ending one (POST /+LF/terminate/{id}), the repository options
 // (GET /+LF/dboption/{name} and /+LF/dboptions, POST /+LF/dboptions; IdleLogoutMinutes is the
-// session timeout) and the search catalog (/+LF/catalog[/attach|/detach|/lang],
-// /+LF/catalogconnstatus), whose folder on this machine holds a catalog.id file.
+// session timeout), the search catalog (/+LF/catalog[/attach|/detach|/lang],
+// /+LF/catalogconnstatus), whose folder on this machine holds a catalog.id file, and what the server
+// tells of its database and machine: /+LF/sqldatabase (the repository is kept in this process's
+// memory, so the "database" is the repository by its name, kept by the Repository class for the
+// process's own account), /+LF/drives and /+LF/dir (this machine's drives and folders),
+// /+LF/extensions and /+LF/indexablefiletype (the extensions of the machine's MIME table
+// /etc/mime.types; those of text types are the indexable ones) and /+LF/timezones (the time
+// zones .NET lists from the machine's tz database; a territory's are those its zone.tab gives).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -321,6 +327,136 @@ namespace Obnevio.Stubs.RepositoryServer
                 new XElement(Cr + "catalog-lfs-port", catalog.Port),
                 new XElement(Cr + "catalog-lfs-err-code", error.Length == 0 ? 0 : IOError),
                 new XElement(Cr + "catalog-lfs-err-msg", error)));
+        }
+
+        private const string MimeTable = "/etc/mime.types";
+        private const string ZoneTable = "/usr/share/zoneinfo/zone.tab";
+
+        /// <summary>
+        /// GET /+LF/sqldatabase, XREPORT /+LF/drives?types=, XREPORT /+LF/dir (LF:folderpath),
+        /// XREPORT /+LF/extensions, GET /+LF/indexablefiletype and GET
+        /// /+LF/timezones[?territory=|locale=session|rawoffset=].
+        /// </summary>
+        private Response MachineRequest(Request request, string area)
+        {
+            RepositorySession session = CurrentSession(request);
+            ReportWriter report = new ReportWriter();
+            report.StartElement("col", Protocol.CrNamespace);
+            switch (area)
+            {
+                case "sqldatabase":
+                    return Xml(200, new XElement(Cr + "sqldatabase", LfPrefix(),
+                        new XElement(Cr + "sqldriver", typeof(Repository).FullName),
+                        new XElement(Cr + "datasource", Environment.MachineName),
+                        new XElement(Cr + "sqldatabasename", repository.Name),
+                        new XElement(Cr + "sqlusername", Environment.UserName),
+                        new XElement(Cr + "sqltrustedauth", "true")));
+                case "drives":
+                    // The filter has the bit 1 << (the drive type's number) for each type asked.
+                    int types = ParseInt(request.QueryValue("types"), "drive types");
+                    foreach (DriveInfo drive in DriveInfo.GetDrives())
+                    {
+                        int type = drive.DriveType == System.IO.DriveType.Removable ? 1 : drive.DriveType == System.IO.DriveType.Fixed ? 2
+                            : drive.DriveType == System.IO.DriveType.Network ? 4 : drive.DriveType == System.IO.DriveType.CDRom ? 8
+                            : drive.DriveType == System.IO.DriveType.Ram ? 16 : 0;
+                        if (((type << 2) & types) != 0)
+                        {
+                            report.StartElement("dir", Protocol.CrNamespace);
+                            report.Attribute("name", drive.Name);
+                            report.Attribute("drivetype", type.ToString(CultureInfo.InvariantCulture));
+                            report.EndElement();
+                        }
+                    }
+                    break;
+                case "dir":
+                    string path = (string)ParseBody(request).Element(Cr + "folderpath");
+                    if (string.IsNullOrEmpty(path) || !Directory.Exists(path))
+                    {
+                        throw RepositoryError.NotFound("Folder \"" + path + "\"");
+                    }
+                    string[] folders;
+                    try
+                    {
+                        folders = Directory.GetDirectories(path);
+                    }
+                    catch (UnauthorizedAccessException)
+                    {
+                        throw new RepositoryError(403, ErrorCode.AccessDenied, "Access denied.");
+                    }
+                    foreach (string name in folders.Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal))
+                    {
+                        report.StartElement("dir", Protocol.CrNamespace);
+                        report.Attribute("name", name);
+                        report.EndElement();
+                    }
+                    break;
+                case "extensions":
+                    foreach (string extension in MimeTypes().Select(t => t.Key).Distinct().OrderBy(e => e, StringComparer.Ordinal))
+                    {
+                        report.StartElement("extension", Protocol.CrNamespace);
+                        report.Attribute("name", extension);
+                        report.EndElement();
+                    }
+                    break;
+                case "indexablefiletype":
+                    return Xml(200, new XElement(Cr + "file-types", LfPrefix(), MimeTypes().Where(t => t.Value.StartsWith("text/", StringComparison.Ordinal))
+                        .Select(t => new XElement(Cr + "file-type", new XElement(Cr + "extension", t.Key), new XElement(Cr + "mime", t.Value)))));
+                case "timezones":
+                    return Xml(200, Collection(TimeZones(request, session).Select(id => new XElement(Cr + "tz", new XAttribute("tzid", id)))));
+            }
+            report.EndElement();
+            return new Response(200).WithBody(report.ToArray(), "application/octet-stream");
+        }
+
+        /// <summary>
+        /// The machine's MIME table: each file name extension with its MIME type, in the table's order.
+        /// </summary>
+        private static List<KeyValuePair<string, string>> MimeTypes()
+        {
+            List<KeyValuePair<string, string>> types = new List<KeyValuePair<string, string>>();
+            foreach (string line in File.Exists(MimeTable) ? File.ReadAllLines(MimeTable) : new string[0])
+            {
+                string[] words = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                if (words.Length > 1 && !words[0].StartsWith("#", StringComparison.Ordinal))
+                {
+                    types.AddRange(words.Skip(1).Select(e => new KeyValuePair<string, string>(e, words[0])));
+                }
+            }
+            return types;
+        }
+
+        /// <summary>
+        /// The time zone ids asked for: all, a territory's (given, or the session locale's), or
+        /// those whose standard offset is rawoffset minutes.
+        /// </summary>
+        private static IEnumerable<string> TimeZones(Request request, RepositorySession session)
+        {
+            IEnumerable<TimeZoneInfo> zones = TimeZoneInfo.GetSystemTimeZones();
+            string territory = request.QueryValue("territory");
+            if (request.QueryValue("locale") == "session")
+            {
+                try
+                {
+                    territory = new RegionInfo(CultureInfo.CreateSpecificCulture(session.Locale["name"].Replace('_', '-')).Name).TwoLetterISORegionName;
+                }
+                catch (ArgumentException)
+                {
+                    throw RepositoryError.BadRequest(ErrorCode.OutOfRange, "No territory for the locale \"" + session.Locale["name"] + "\"");
+                }
+            }
+            if (territory != null)
+            {
+                HashSet<string> ids = new HashSet<string>((File.Exists(ZoneTable) ? File.ReadAllLines(ZoneTable) : new string[0])
+                    .Select(l => l.Split('\t')).Where(f => f.Length > 2 && string.Equals(f[0], territory, StringComparison.OrdinalIgnoreCase)).Select(f => f[2]));
+                zones = zones.Where(z => ids.Contains(z.Id));
+            }
+            string offset = request.QueryValue("rawoffset");
+            if (offset != null)
+            {
+                int minutes = ParseInt(offset, "offset");
+                zones = zones.Where(z => z.BaseUtcOffset.TotalMinutes == minutes);
+            }
+            return zones.Select(z => z.Id).Distinct();
         }
     }
 }

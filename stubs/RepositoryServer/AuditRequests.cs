@@ -2,9 +2,10 @@
 // signature and custom events it carries out in its current audit log, in the binary log format
 // 004's AuditRecordReader reads; a rollover archives the current log and starts a new one. This
 // part answers /+LF/auditlog (list archived logs, read the current log, a named one or a date
-// range, filtered by audit classes and entry ids; roll over; delete) and /+LF/customaudit (custom
-// audit reasons, and POST of a custom event). Reading logs needs the view-audit privilege,
-// rolling over and deleting them the configure-audit privilege.
+// range, filtered by audit classes and entry ids; roll over; delete), /+LF/customaudit (custom
+// audit reasons, and POST of a custom event) and /+LF/auditreason (the reasons a trustee gives for
+// an event type, and POST of an event a client reports, such as printing a document). Reading logs
+// needs the view-audit privilege, rolling over and deleting them the configure-audit privilege.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -26,6 +27,9 @@ namespace Obnevio.Stubs.RepositoryServer
         ChangeGroupMembership = 10,
         ChangePassword = 11,
         WriteVolumeSD = 19,
+        ExportDocument = 32,
+        PrintDocument = 33,
+        ViewDocument = 34,
         WriteEntrySD = 45,
         WriteFieldSD = 49,
         WriteTemplateSD = 57,
@@ -59,6 +63,9 @@ namespace Obnevio.Stubs.RepositoryServer
                 switch (Type)
                 {
                     case AuditEvent.WriteVolumeSD: return 0x40;
+                    case AuditEvent.ExportDocument:
+                    case AuditEvent.PrintDocument: return 0x01000000;
+                    case AuditEvent.ViewDocument: return 0x00400000;
                     case AuditEvent.WriteEntrySD:
                     case AuditEvent.ChangeEntryOwner:
                     case AuditEvent.CreateDocumentSignature:
@@ -72,6 +79,17 @@ namespace Obnevio.Stubs.RepositoryServer
                 }
             }
         }
+    }
+
+    /// <summary>
+    /// A reason a trustee may give for an audit event type.
+    /// </summary>
+    internal sealed class AuditReasonRecord
+    {
+        public int Id;
+        public string Sid;
+        public int EventType;
+        public string Text = "";
     }
 
     internal sealed class AuditLogFile
@@ -94,6 +112,10 @@ namespace Obnevio.Stubs.RepositoryServer
         private int nextArchivedLog = 1;
         private readonly SortedDictionary<int, string> customAuditReasons = new SortedDictionary<int, string>();
         private int nextCustomAuditReasonId = 1;
+        private readonly List<AuditReasonRecord> auditReasons = new List<AuditReasonRecord>();
+        private int nextAuditReasonId = 1;
+        private const int AuditReasonNotFound = 9125;
+        private const int BadAuditReason = 9126;
 
         /// <summary>
         /// Records an event in the current audit log; what names its object, in UTF-16.
@@ -309,6 +331,87 @@ namespace Obnevio.Stubs.RepositoryServer
         private static XElement CustomAuditReasonXml(int id, string name)
         {
             return new XElement(Cr + "customauditreason", new XAttribute("id", id), new XElement(Cr + "id", id), new XElement(Cr + "name", name));
+        }
+
+        /// <summary>
+        /// /+LF/auditreason: GET lists a trustee's reasons for an event type (?sid=&amp;auditevent=)
+        /// or reads one (?id=), PUT creates one for ?sid= (Overwrite: F, 201) or changes its text
+        /// (?id=), DELETE ?id= removes it; POST ?id= records the event the LF:auditreason body
+        /// describes on its entry (LF:tocid) or volume (LF:id), given for that reason (0 for none),
+        /// which must be one for the event's type. The event's data is the reason's text and the
+        /// other values sent, one a line.
+        /// </summary>
+        private Response AuditReasonRequest(Request request)
+        {
+            RepositorySession session = CurrentSession(request);
+            string idText = request.QueryValue("id");
+            int id = idText == null ? 0 : ParseInt(idText, "audit reason id");
+            AuditReasonRecord reason = auditReasons.FirstOrDefault(r => r.Id == id);
+            if (id != 0 && reason == null)
+            {
+                throw new RepositoryError(404, AuditReasonNotFound, "Audit reason " + idText + " not found");
+            }
+            switch (request.Method)
+            {
+                case "GET":
+                    if (reason != null)
+                    {
+                        return Xml(200, WithLfPrefix(AuditReasonXml(reason)));
+                    }
+                    string sid = request.QueryValue("sid");
+                    string type = request.QueryValue("auditevent");
+                    return Xml(200, Collection(auditReasons.Where(r => (sid == null || r.Sid == sid) && (type == null || r.EventType == ParseInt(type, "audit event")))
+                        .Select(AuditReasonXml)));
+                case "PUT":
+                    XElement sent = ParseBody(request);
+                    int status = 200;
+                    if (request.Header("Overwrite") == "F")
+                    {
+                        reason = new AuditReasonRecord
+                        {
+                            Id = nextAuditReasonId++,
+                            Sid = ExistingTrustee(request.QueryValue("sid")).Sid,
+                            EventType = ParseInt((string)sent.Element(Cr + "aetype"), "audit event"),
+                        };
+                        auditReasons.Add(reason);
+                        status = 201;
+                    }
+                    else if (reason == null)
+                    {
+                        throw new RepositoryError(404, AuditReasonNotFound, "No audit reason named");
+                    }
+                    reason.Text = (string)sent.Element(Cr + "reasontext") ?? reason.Text;
+                    return Xml(status, WithLfPrefix(AuditReasonXml(reason)));
+                case "DELETE":
+                    if (reason == null)
+                    {
+                        throw new RepositoryError(404, AuditReasonNotFound, "No audit reason named");
+                    }
+                    auditReasons.Remove(reason);
+                    return new Response(200);
+                case "POST":
+                    XElement reported = ParseBody(request);
+                    int eventType = ParseInt((string)reported.Element(Cr + "aetype"), "audit event");
+                    if (reason != null && reason.EventType != eventType)
+                    {
+                        throw new RepositoryError(409, BadAuditReason, "The reason is not one for this event.");
+                    }
+                    Entry entry = reported.Element(Cr + "tocid") == null ? null : repository.FindEntry(ParseInt((string)reported.Element(Cr + "tocid"), "entry id"));
+                    if (entry == null)
+                    {
+                        ExistingVolume(volumes.FirstOrDefault(v => v.Id == ParseInt((string)reported.Element(Cr + "id"), "volume id")), new List<string>());
+                    }
+                    IEnumerable<string> values = reported.Elements().Where(e => e.Name != Cr + "tocid" && e.Name != Cr + "id" && e.Name != Cr + "aetype").Select(e => e.Value);
+                    Audit(session, (AuditEvent)eventType, string.Join("\n", new[] { reason == null ? "" : reason.Text }.Concat(values).Where(v => v.Length > 0)), entry: entry);
+                    return new Response(200);
+            }
+            throw new RepositoryError(405, ErrorCode.UnrecognizedOperation, request.Method + " on audit reasons");
+        }
+
+        private static XElement AuditReasonXml(AuditReasonRecord reason)
+        {
+            return new XElement(Cr + "auditreason", new XAttribute("id", reason.Id),
+                new XElement(Cr + "sid", reason.Sid), new XElement(Cr + "aetype", reason.EventType), new XElement(Cr + "reasontext", reason.Text));
         }
     }
 }

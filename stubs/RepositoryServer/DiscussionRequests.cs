@@ -4,7 +4,8 @@
 // topics' comments (/+LF/comment?topicid=... or ?tocid=... for a folder's, /+LF/comment/{id}), a
 // folder's comment and alert templates (/+LF/entry/{folder}?ctempl[={id}] and ?atempl[={id}|all])
 // and the watches of discussions and topics (?watch[={sid}]). Lists come as LF:col, ranges of
-// them by 1-based positions bidx..eidx (an end of 0 or less reaches the last one).
+// them by 1-based positions bidx..eidx (an end of 0 or less reaches the last one). The access
+// control of discussions and topics is in SecurityRequests.cs.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -208,6 +209,11 @@ namespace Obnevio.Stubs.RepositoryServer
         {
             DiscussionItem item = new DiscussionItem { Id = nextDiscussionItemId++, Kind = kind, Creator = session.User };
             discussionItems.Add(item);
+            if (kind == "discussion" || kind == "topic")
+            {
+                // A new discussion or topic is owned by its creator and takes the default list.
+                accessLists[item] = new AccessList { OwnerSid = session.User.Sid, Entries = new List<AccessEntry>(AccessListOf(kind + ":default").Entries) };
+            }
             return item;
         }
 

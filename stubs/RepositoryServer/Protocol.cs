@@ -58,7 +58,7 @@ namespace Obnevio.Stubs.RepositoryServer
             new SystemColumn("column_haschildfolders", 18, ColumnType.Bool, e => e.Children.Any(c => c.IsFolder)),
             new SystemColumn("column_parentid", 19, ColumnType.Int, e => e.Parent == null ? (object)null : e.Parent.Id),
             new SystemColumn("column_entrytype", 20, ColumnType.Int, e => (int)e.Kind),
-            new SystemColumn("column_isindexed", 21, ColumnType.Bool, e => false),
+            new SystemColumn("column_isindexed", 21, ColumnType.Bool, e => e.IsIndexed),
             new SystemColumn("column_elecsize", 22, ColumnType.Int8, e => e.Edoc == null ? 0L : e.Edoc.LongLength),
             new SystemColumn("column_displayname", 41, ColumnType.String, e => e.Name),
             new SystemColumn("column_linktype", 52, ColumnType.Int, e => (int)(e.Target ?? e).Kind),

@@ -5,7 +5,8 @@
 // and PROPPATCH of the LF: records properties) and the records verbs on entries: events and
 // trigger dates (XLFSETEVENT, XLFSETTRIGGER, XLFGETALTTRIGGERS), cutoff (XLFCUTOFF, XLFUNCUTOFF),
 // transfer and final disposition (XLFTRANSFER, XLFDISPOSE), the date calculations (XLFCALC*), the
-// eligible records of a record folder and the projected location (/+LF/calclocation).
+// eligible records of a record folder, the projected location (/+LF/calclocation) and the date a
+// transfer falls due (/+LF/xferelig).
 //
 // The rules kept here are plain ones: a record folder (or a record cut off on its own) becomes
 // eligible for cutoff by its cutoff criterion - "T" at the next period of the criterion's calendar
@@ -75,7 +76,7 @@ namespace Obnevio.Stubs.RepositoryServer
         {
             "XLFSETEVENT", "XLFSETTRIGGER", "XLFCUTOFF", "XLFUNCUTOFF", "XLFTRANSFER", "XLFDISPOSE", "XLFCALCREVIEWDATE",
             "XLFCALCDISPELIG", "XLFCALCXFERDATES", "XLFGETALTTRIGGERS", "XLFARERECELIGFORDISP", "XLFGETRECELIGFORDISP",
-            "XLFARERECELIGFORXFER", "XLFGETRECELIGFORXFER", "XLFGETINDEPENDENTREC",
+            "XLFARERECELIGFORXFER", "XLFGETRECELIGFORXFER", "XLFGETINDEPENDENTREC", "XLFCALCCOFFELIG",
         };
 
         /// <summary>
@@ -239,9 +240,9 @@ namespace Obnevio.Stubs.RepositoryServer
 
         /// <summary>
         /// When the holder becomes eligible for cutoff by its cutoff criterion; null while it
-        /// does not.
+        /// does not. Event dates given stand for the ones set on the holder.
         /// </summary>
-        private DateTime? CutoffEligibility(Entry holder)
+        private DateTime? CutoffEligibility(Entry holder, IDictionary<int, DateTime> events = null)
         {
             XElement criterion = cutoffCriteria.Find(RecordIdSetting(holder, "coffcritid"));
             if (criterion == null)
@@ -262,7 +263,7 @@ namespace Obnevio.Stubs.RepositoryServer
             DateTime? byEvent = null;
             if (type == "E" || type == "N" || type == "R")
             {
-                byEvent = EventDate(holder, criterion);
+                byEvent = EventDate(holder, criterion, events);
             }
             if (type == "E")
             {
@@ -279,15 +280,15 @@ namespace Obnevio.Stubs.RepositoryServer
         /// The date the criterion's events were met on the holder: the first one set when any
         /// will do, else the last once all are set.
         /// </summary>
-        private DateTime? EventDate(Entry holder, XElement criterion)
+        private DateTime? EventDate(Entry holder, XElement criterion, IDictionary<int, DateTime> set = null)
         {
             if (criterion == null)
             {
                 return null;
             }
-            RecordState state = RecordStateOf(holder);
+            set = set ?? RecordStateOf(holder).Events;
             List<int> events = criterion.Descendants(Cr + "eventref").Select(e => (int)e.Attribute("id")).ToList();
-            List<DateTime> dates = events.Where(state.Events.ContainsKey).Select(e => state.Events[e]).ToList();
+            List<DateTime> dates = events.Where(set.ContainsKey).Select(e => set[e]).ToList();
             XElement group = criterion.Element(Cr + "eventtypes");
             bool any = group != null && (string)group.Attribute("triggerwithany") == "T";
             if (dates.Count == 0 || (!any && dates.Count < events.Count))
@@ -420,6 +421,14 @@ namespace Obnevio.Stubs.RepositoryServer
                     return Xml(200, new XElement(Cr + "transfers", LfPrefix(), new XAttribute("transfer-count", transfers.Count),
                         transfers.Select((t, i) => new XElement(Cr + "transfer", new XAttribute("id", (int)t.Attribute("id")),
                             new XAttribute("transfernum", i + 1), new XAttribute("transferdate", RfcDate(After(since, t)))))));
+                case "XLFCALCCOFFELIG":
+                    DateTime? eligible = CutoffEligibility(holder, ParseBody(request).Elements(Cr + "eventtype")
+                        .ToDictionary(e => (int)e.Attribute("eventtypeid"), e => ParseProtocolDate((string)e.Attribute("eventdate"))));
+                    if (!eligible.HasValue)
+                    {
+                        throw new RepositoryError(409, ForbiddenRMState, "\"" + holder.Name + "\" does not become eligible for cutoff by those events.");
+                    }
+                    return Xml(200, new XElement(Cr + "cutoffelig", LfPrefix(), RfcDate(eligible)));
                 case "XLFGETALTTRIGGERS":
                     return Xml(200, new XElement(Cr + "settrigger", LfPrefix(), AlternateTriggers(entry, holder)));
                 case "XLFARERECELIGFORDISP":
@@ -506,6 +515,30 @@ namespace Obnevio.Stubs.RepositoryServer
             DateTime? since;
             XElement schedule = ActiveSchedule(entry, holder, out since);
             return schedule == null ? Enumerable.Empty<XElement>() : schedule.Descendants(Cr + "transfer").Where(t => After(since, t) <= DateTime.UtcNow);
+        }
+
+        /// <summary>
+        /// GET /+LF/xferelig?entryID=&amp;xferID=: the date a transfer of the schedule in force
+        /// falls due for the entry, in the X-LF-EligibilityDate header (yyyy-MM-dd).
+        /// </summary>
+        private Response TransferEligibility(Request request)
+        {
+            CurrentSession(request);
+            Entry entry = repository.FindEntry(ParseInt(request.QueryValue("entryID"), "entry id"));
+            int transferId = ParseInt(request.QueryValue("xferID"), "transfer id");
+            Entry holder = RetentionHolder(entry);
+            DateTime? since;
+            XElement schedule = ActiveSchedule(entry, holder, out since);
+            XElement transfer = schedule == null ? null : schedule.Descendants(Cr + "transfer").FirstOrDefault(t => (int)t.Attribute("id") == transferId);
+            if (transfer == null)
+            {
+                throw new RepositoryError(404, RMObjectNotFound, "Transfer " + transferId.ToString(CultureInfo.InvariantCulture) + " is not in the schedule in force.");
+            }
+            if (!since.HasValue)
+            {
+                throw new RepositoryError(409, ForbiddenRMState, "\"" + entry.Name + "\" is not cut off.");
+            }
+            return new Response(204).With("X-LF-EligibilityDate", After(since, transfer).Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
         }
 
         private bool IsEligibleForTransfer(Entry record)

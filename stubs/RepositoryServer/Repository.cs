@@ -83,6 +83,7 @@ namespace Obnevio.Stubs.RepositoryServer
         public string Language = "";
         public string Extension = "";
         public bool IsNotIndexable;
+        public bool IsIndexed;
         public byte[] Edoc;
         public string EdocType = "";
         public DateTime EdocModified;

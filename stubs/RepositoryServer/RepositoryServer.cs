@@ -178,10 +178,14 @@ namespace Obnevio.Stubs.RepositoryServer
                     return DocumentSignatureRequest(request, rest);
                 case "certificates":
                     return CertificateRequest(request, rest);
+                case "timestampauthority":
+                    return TimeStampRequest(request);
                 case "auditlog":
                     return AuditLogRequest(request, rest);
                 case "customaudit":
                     return CustomAuditRequest(request);
+                case "auditreason":
+                    return AuditReasonRequest(request);
                 case "location":
                     return RecordObjectRequest(request, rest, locations);
                 case "event":
@@ -194,6 +198,8 @@ namespace Obnevio.Stubs.RepositoryServer
                     return RecordObjectRequest(request, rest, schedules);
                 case "calclocation":
                     return ProjectedLocation(request);
+                case "xferelig":
+                    return TransferEligibility(request);
                 case "discussion":
                 case "topic":
                 case "comment":
@@ -211,6 +217,19 @@ namespace Obnevio.Stubs.RepositoryServer
                     return CatalogRequest(request, rest);
                 case "catalogconnstatus":
                     return CatalogConnectionStatus(request);
+                case "sqldatabase":
+                case "drives":
+                case "dir":
+                case "extensions":
+                case "indexablefiletype":
+                case "timezones":
+                    return MachineRequest(request, area);
+                case "stopword":
+                case "idxconfig":
+                case "indexstatus":
+                case "indexlength":
+                case "index":
+                    return IndexRequest(request, area, rest);
                 case "vol":
                     return VolumeRequest(request, rest);
                 case "volxmlquery":

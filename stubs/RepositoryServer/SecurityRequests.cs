@@ -1,6 +1,7 @@
-// Stand-in for the repository server's access control: each entry, field, template, volume and
-// tag (and the default lists for new fields, templates and volumes) has an owner and an access
-// control list of allow and deny entries for trustees. An entry also takes the inheritable
+// Stand-in for the repository server's access control: each entry, field, template, volume, tag,
+// discussion and topic (and the default lists for new fields, templates, volumes, discussions and
+// topics; a new discussion or topic starts with a copy of its default list) has an owner and an
+// access control list of allow and deny entries for trustees. An entry also takes the inheritable
 // entries of its folders unless it is protected. A trustee's effective rights are what the lists
 // grant it and its groups, less what they deny; a holder of the privilege that manages the kind
 // of object has all its rights. Reading a list needs read-acl, changing it write-acl, changing
@@ -75,7 +76,16 @@ namespace Obnevio.Stubs.RepositoryServer
             { "template", new[] { D("read"), Lf("modify"), Lf("delete"), D("read-acl"), D("write-acl"), Lf("write-owner") } },
             { "volume", new[] { D("read"), D("write-content"), Lf("append"), Lf("create-document"), Lf("delete"), D("read-acl"), D("write-acl"), Lf("write-owner") } },
             { "tag", new[] { Lf("export"), Lf("print") } },
+            { "discussion", new[] { D("read"), Lf("add-topic"), Lf("moderate"), Lf("add-watch"), Lf("add-any-watch"), Lf("delete"),
+                D("read-acl"), D("write-acl"), Lf("write-owner") } },
+            { "topic", new[] { D("read"), Lf("add-comment"), Lf("edit-comment"), Lf("delete-comment"), Lf("add-attachment"), Lf("add-watch"),
+                Lf("add-any-watch"), Lf("delete"), D("read-acl"), D("write-acl"), Lf("write-owner") } },
         };
+
+        /// <summary>
+        /// The privilege that manages discussions and their topics (004's Privileges.Discussions).
+        /// </summary>
+        private const uint DiscussionsPrivilege = 1u << 29;
 
         /// <summary>
         /// The privilege that gives all rights on each kind of object (entry access, metadata,
@@ -84,7 +94,7 @@ namespace Obnevio.Stubs.RepositoryServer
         private static readonly Dictionary<string, uint> KindPrivilege = new Dictionary<string, uint>
         {
             { "entry", Privilege.EntryAccess }, { "field", Privilege.Metadata }, { "template", Privilege.Metadata },
-            { "volume", Privilege.Volume }, { "tag", Privilege.Tag },
+            { "volume", Privilege.Volume }, { "tag", Privilege.Tag }, { "discussion", DiscussionsPrivilege }, { "topic", DiscussionsPrivilege },
         };
 
         private static readonly Dictionary<string, AuditEvent> KindAuditEvent = new Dictionary<string, AuditEvent>
@@ -173,7 +183,11 @@ namespace Obnevio.Stubs.RepositoryServer
                     {
                         list.Protected = inherits.Value == "0";
                     }
-                    Audit(session, KindAuditEvent[target.Kind], target.Url, entry: target.Entry);
+                    AuditEvent written;
+                    if (KindAuditEvent.TryGetValue(target.Kind, out written))
+                    {
+                        Audit(session, written, target.Url, entry: target.Entry);
+                    }
                     return new Response(200);
                 default:
                     Demand(session, target, rights, Lf("write-owner"));
@@ -186,7 +200,8 @@ namespace Obnevio.Stubs.RepositoryServer
 
         /// <summary>
         /// The object a security request names: an entry by path or id, a field, template, volume
-        /// or tag by name or ?id= ("default" for the list new ones take); null for other areas.
+        /// or tag by name or ?id= ("default" for the list new ones take), a discussion or topic by
+        /// id or "default"; null for other areas.
         /// </summary>
         private Securable SecurableOf(Request request)
         {
@@ -222,6 +237,10 @@ namespace Obnevio.Stubs.RepositoryServer
                     TagDef tag = repository.Tags.FirstOrDefault(t => name != null
                         ? string.Equals(t.Name, name, StringComparison.OrdinalIgnoreCase) : t.Id.ToString(CultureInfo.InvariantCulture) == id);
                     return new Securable { Key = (object)tag ?? ThrowNotFound(ErrorCode.EntryNotFound), Kind = "tag", Url = "/+LF/tag/" + (name ?? id) };
+                case "discussion":
+                case "topic":
+                    object item = name == "default" ? area + ":default" : (object)FindDiscussionItem(area, name ?? "");
+                    return new Securable { Key = item, Kind = area, Url = "/+LF/" + area + "/" + name };
             }
             return null;
         }

@@ -132,7 +132,9 @@ namespace Obnevio.Stubs.RepositoryServer
             return new XElement(Cr + "documentsignature",
                 new XElement(Cr + "id", signature.Id),
                 new XElement(Cr + "tocid", signature.Document.Id),
-                new XElement(Cr + "docversionnumber", 0),
+                // The version signed: the document's last version made before the signature.
+                new XElement(Cr + "docversionnumber", signature.Document.Versions == null ? 0
+                    : signature.Document.Versions.Where(v => v.Created <= signature.Time).Select(v => v.Number).DefaultIfEmpty(0).Max()),
                 new XElement(Cr + "sid", signature.SignerSid),
                 new XElement(Cr + "timestamp", signature.Time.ToString("r", CultureInfo.InvariantCulture)),
                 new XElement(Cr + "iscountersignature", signature.Targets.Count > 0 ? "T" : "F"),

@@ -1,12 +1,14 @@
 // Stand-in for the repository server's volumes (/+LF/vol): GET lists them (?type=, ?sourceid= for
-// a logical volume's physical ones) or answers one (?id=n|default, or its name); PUT creates one by
-// name (Overwrite: F, answered 201 with X-LF-ID) or changes one, with X-LF-LongOperation: T as an
+// a logical volume's physical ones) or answers one (?id=n|default, or its name; with l=2 its
+// statistics, computed from the documents on it); PUT creates one by name (Overwrite: F,
+// answered 201 with X-LF-ID) or changes one, with X-LF-LongOperation: T as an
 // operation; DELETE removes an unused one; POST with LF:volume action="Unlock" (and a password of
 // the volume) or "Relock" opens or closes an encrypted one; XVOLROLLOVER starts a logical volume's next physical
 // volume; XVOLEXPORT writes the volume's documents to a folder of this machine and XVOLATTACH
-// brings such a folder back in as a new volume (/+LF/volxmlquery checks one first); /+LF/volcksum
-// verifies a sample of the volume's files. Export, attach and verification run at once and are
-// answered as finished long operations (/+LF/op/{id}).
+// brings such a folder back in as a new volume (/+LF/volxmlquery checks one first); XMARKINDEXED
+// marks its documents not indexed; /+LF/volcksum verifies a sample of the volume's files, or
+// (?tocid=) a document's. Export, attach and verification run at once and are answered as finished
+// long operations (/+LF/op/{id}).
 //
 // An exported volume is a folder holding volume.xml (the documents: folder path, name, template,
 // field values and their files) and one file per electronic document or page part, each
@@ -83,9 +85,10 @@ namespace Obnevio.Stubs.RepositoryServer
             switch (request.Method)
             {
                 case "GET":
-                    if (volume != null)
+                    if (volume != null || rest.Count > 0)
                     {
-                        return Xml(200, VolumeXml(volume));
+                        volume = ExistingVolume(volume, rest);
+                        return Xml(200, request.QueryValue("l") == "2" ? VolumeStatisticsXml(volume, request.QueryValue("flags")) : VolumeXml(volume));
                     }
                     string source = request.QueryValue("sourceid");
                     IEnumerable<VolumeDef> listed = source != null ? volumes.Where(v => v.SourceId == ParseInt(source, "source id"))
@@ -139,6 +142,12 @@ namespace Obnevio.Stubs.RepositoryServer
                     }
                     NewPhysicalVolume(logical);
                     logical.RolloverDate = DateTime.UtcNow;
+                    return new Response(200);
+                case "XMARKINDEXED":
+                    foreach (Entry document in DocumentsOn(ExistingVolume(volume, rest)))
+                    {
+                        document.IsIndexed = false;
+                    }
                     return new Response(200);
                 case "XVOLEXPORT":
                     return Export(session, ExistingVolume(volume, rest), ParseBody(request));
@@ -337,12 +346,52 @@ namespace Obnevio.Stubs.RepositoryServer
         }
 
         /// <summary>
-        /// The documents whose files a volume (or a logical volume's physical ones) holds.
+        /// The documents whose files a volume (or a logical volume's physical ones) holds, of the
+        /// repository's entries or of those given.
         /// </summary>
-        private List<Entry> DocumentsOn(VolumeDef volume)
+        private List<Entry> DocumentsOn(VolumeDef volume, IEnumerable<Entry> among = null)
         {
-            return repository.Entries.Values.Where(e => e.Kind == EntryKind.Document && (VolumeOf(e) == volume || (VolumeOf(e) != null && VolumeOf(e).SourceId == volume.Id)))
+            return (among ?? repository.Entries.Values).Where(e => e.Kind == EntryKind.Document && (VolumeOf(e) == volume || (VolumeOf(e) != null && VolumeOf(e).SourceId == volume.Id)))
                 .OrderBy(e => e.Id).ToList();
+        }
+
+        /// <summary>
+        /// A volume's statistics (those ?flags= asks for, else all): its documents' files, sizes,
+        /// pages, templates and dates, counting the documents in the recycle bin except in the
+        /// "-live" figures. Every file is on the fixed path, none on the removable one; the disk
+        /// figures are those of the drive holding the fixed path.
+        /// </summary>
+        private XElement VolumeStatisticsXml(VolumeDef volume, string flagsText)
+        {
+            int flags = flagsText == null ? -1 : ParseInt(flagsText, "statistics flags");
+            Func<Entry, IEnumerable<Entry>> tree = null;
+            tree = e => new[] { e }.Concat(e.Children.SelectMany(tree));
+            List<Entry> live = DocumentsOn(volume);
+            List<Entry> all = live.Concat(DocumentsOn(volume, repository.RecycleBin.SelectMany(r => tree(r.Entry)))).ToList();
+            Func<Entry, IEnumerable<byte[]>> files = e => (e.Edoc == null ? new byte[0][] : new[] { e.Edoc }).Concat(e.Pages.SelectMany(p => p.Parts.Values));
+            Func<IEnumerable<DateTime>, object> date = dates => dates.Any() ? dates.First().ToString("r", CultureInfo.InvariantCulture) : null;
+            Func<List<Entry>, object>[] figures =
+            {
+                d => 0, d => d.Sum(e => files(e).Count()), d => 0, d => d.Sum(e => files(e).Sum(f => f.LongLength)), d => d.Count,
+                d => d.Count(e => e.IsIndexed), d => d.Sum(e => e.Pages.Count), d => d.Where(e => e.Template != null).Select(e => e.Template).Distinct().Count(),
+                d => date(d.Select(e => e.Created).OrderBy(t => t)), d => date(d.Select(e => e.Created).OrderByDescending(t => t)),
+                d => date(d.Select(e => e.Modified).OrderByDescending(t => t)),
+            };
+            string[] names = { "remfiles", "fixfiles", "remsize", "fixsize", "doc-count", "indexed-count", "page-count", "pset-count", "oldestdoc", "newestdoc", "lastmodified" };
+            XElement xml = new XElement(Cr + "volume", LfPrefix(), new XAttribute("name", volume.Name));
+            for (int i = 0; i < names.Length; i++)
+            {
+                xml.Add((flags & (1 << i)) == 0 ? null : new XElement(Cr + names[i], figures[i](all)),
+                    (flags & (1 << (i + 12))) == 0 ? null : new XElement(Cr + (names[i] + "-live"), figures[i](live)));
+            }
+            xml.Add((flags & 0x800) == 0 ? null : new XElement(Cr + "dsksize", figures[3](all)));
+            string path = volume.FixedPath.Length == 0 ? null : Path.GetFullPath(volume.FixedPath);
+            DriveInfo drive = path == null ? null : DriveInfo.GetDrives().Where(d => path.StartsWith(d.Name, StringComparison.Ordinal)).OrderByDescending(d => d.Name.Length).FirstOrDefault();
+            if ((flags & 0x800000) != 0 && drive != null)
+            {
+                xml.Add(new XElement(Cr + "dskfree", drive.AvailableFreeSpace), new XElement(Cr + "dsktotal", drive.TotalSize));
+            }
+            return xml;
         }
 
         private Response Export(RepositorySession session, VolumeDef volume, XElement settings)
@@ -619,8 +668,8 @@ namespace Obnevio.Stubs.RepositoryServer
 
         /// <summary>
         /// GET /+LF/volcksum?id=&amp;samplepct= verifies that share of the volume's files and answers
-        /// the operation; ?opid= answers its report. A volume kept without checksums reports its
-        /// files as missing them.
+        /// the operation; ?opid= answers its report; ?tocid= answers the report on a document's
+        /// files. A volume kept without checksums reports its files as missing them.
         /// </summary>
         private Response ChecksumRequest(Request request)
         {
@@ -636,15 +685,18 @@ namespace Obnevio.Stubs.RepositoryServer
                 }
                 return Xml(200, done.Report);
             }
-            VolumeDef volume = ExistingVolume(FindVolume(request, new List<string>()), new List<string>());
-            int percent = ParseInt(request.QueryValue("samplepct"), "sample percent");
+            // ?tocid= verifies all the files of one document and answers the report itself.
+            string tocid = request.QueryValue("tocid");
+            List<Entry> documents = tocid == null ? null : new List<Entry> { repository.FindEntry(ParseInt(tocid, "document id")) };
+            VolumeDef volume = ExistingVolume(documents == null ? FindVolume(request, new List<string>()) : VolumeOf(documents[0]), new List<string>());
+            int percent = documents == null ? ParseInt(request.QueryValue("samplepct"), "sample percent") : 100;
             if (percent < 1 || percent > 100)
             {
                 throw RepositoryError.BadRequest(ErrorCode.OutOfRange, "Bad sample percent");
             }
             List<string> electronic = new List<string>();
             List<string> images = new List<string>();
-            foreach (Entry document in DocumentsOn(volume))
+            foreach (Entry document in documents ?? DocumentsOn(volume))
             {
                 string store = VolumeOf(document).Id.ToString(CultureInfo.InvariantCulture);
                 if (document.Edoc != null)
@@ -662,8 +714,7 @@ namespace Obnevio.Stubs.RepositoryServer
             electronic = electronic.Take((electronic.Count * percent + 99) / 100).ToList();
             images = images.Take((images.Count * percent + 99) / 100).ToList();
             bool checksummed = (volume.Flags & ChecksumsFlag) != 0;
-            VolumeOperation operation = NewVolumeOperation(session, VerifyChecksumsOperation, electronic.Count + images.Count);
-            operation.Report = new XElement(Cr + "volcksumreport", LfPrefix(),
+            XElement report = new XElement(Cr + "volcksumreport", LfPrefix(),
                 new XElement(Cr + "attachtotalchecked", 0),
                 new XElement(Cr + "electotalchecked", electronic.Count),
                 new XElement(Cr + "elecmismatches", ""),
@@ -673,6 +724,12 @@ namespace Obnevio.Stubs.RepositoryServer
                 new XElement(Cr + "imgmismatches", ""),
                 new XElement(Cr + "imgmissingcksums", checksummed ? "" : string.Join(" ", images)),
                 new XElement(Cr + "imgmissingdata", ""));
+            if (documents != null)
+            {
+                return Xml(200, report);
+            }
+            VolumeOperation operation = NewVolumeOperation(session, VerifyChecksumsOperation, electronic.Count + images.Count);
+            operation.Report = report;
             return OperationStarted(operation, 200);
         }
     }

@@ -8,8 +8,9 @@ using Xunit;
 
 /// <summary>
 /// Server and repository administration (server information, repositories, named users and
-/// devices, sessions, repository options, the search catalog) and volumes (create, list, change,
-/// roll over, export, attach, checksums), run from Server and Session against the stand-in.
+/// devices, sessions, repository options, the search catalog, the database and the server's
+/// machine, time zones, stop words, indexing) and volumes (create, list, change, roll over,
+/// export, attach, checksums, statistics), run from Server and Session against the stand-in.
 /// </summary>
 public class AdministrationVolumeTests : RepositoryServerTest
 {
@@ -156,5 +157,125 @@ public class AdministrationVolumeTests : RepositoryServerTest
         Assert.True(report.Refresh());
         Assert.Equal(1, report.ElectronicFilesChecked);
         Assert.Equal(docId, report.ElectronicFilesMissingChecksum.Single().EntryId);
+    }
+
+    [Fact]
+    public void TellsItsDatabaseAndTheMachinesDrivesFoldersAndFileTypes()
+    {
+        Directory.CreateDirectory(Path.Combine(scratch, "b"));
+        Directory.CreateDirectory(Path.Combine(scratch, "a"));
+        DatabaseInfo database = Repository.GetDatabaseInfo(session);
+
+        Assert.Equal("Repository", database.DatabaseName);
+        Assert.Equal(Environment.MachineName, database.DataSource);
+        Assert.Contains(Repository.GetDriveLetters(Obnevio.RepositoryAccess.DriveType.Fixed, session), d => d.Key == "/" && d.Value == Obnevio.RepositoryAccess.DriveType.Fixed);
+        Assert.Equal(new[] { "a", "b" }, Repository.GetDirectoryNames(scratch, session).ToArray());
+        Assert.Throws<ObjectNotFoundException>(() => Repository.GetDirectoryNames(Path.Combine(scratch, "none"), session));
+        Assert.Contains("pdf", Repository.GetAllExtensions(session));
+        Assert.Contains(Repository.GetAllIndexableFileTypes(session), t => t.Extension == "txt" && t.MimeType == "text/plain");
+        Assert.DoesNotContain(Repository.GetAllIndexableFileTypes(session), t => t.Extension == "pdf");
+    }
+
+    [Fact]
+    public void ListsTheTimeZonesOfATerritoryTheSessionLocaleAndAnOffset()
+    {
+        Assert.Contains("Europe/Berlin", Repository.GetAllTimeZones(session));
+        Assert.Equal(new[] { "Europe/Berlin", "Europe/Busingen" }, Repository.GetTimeZonesInTerritory("DE", session).OrderBy(z => z).ToArray());
+        Assert.Contains("America/New_York", Repository.GetTimeZonesOfSessionLocale(session));
+        Assert.DoesNotContain("Europe/Berlin", Repository.GetTimeZonesOfSessionLocale(session));
+        Assert.Contains("Asia/Kolkata", Repository.GetTimeZonesWithOffset(330, session));
+        Assert.DoesNotContain("Europe/Berlin", Repository.GetTimeZonesWithOffset(330, session));
+        Assert.Empty(Repository.GetTimeZonesInTerritory("ZZ", session));
+    }
+
+    [Fact]
+    public void StopwordsAreChangedPerLanguageAndResetToTheDefaults()
+    {
+        StopwordConfiguration english = Repository.GetStopwordConfiguration(session);
+        int defaults = english.StopwordCount;
+        Assert.Contains("the", english.Stopwords);
+        english.ClearStopwords();
+        english.AddStopwords(new[] { "foo", "bar" });
+        english.Save();
+
+        Assert.Equal(new[] { "bar", "foo" }, Repository.GetStopwordConfiguration("en", session).Stopwords.OrderBy(w => w).ToArray());
+        Assert.Contains("und", Repository.GetStopwordConfiguration("de", session).Stopwords);
+        english.ResetToDefault();
+        Assert.Equal(defaults, english.StopwordCount);
+        Assert.Contains("the", Repository.GetStopwordConfiguration(session).Stopwords);
+    }
+
+    [Fact]
+    public void IndexingIsConfiguredQueuedPausedResumedAndCleared()
+    {
+        IndexConfiguration index = Repository.GetIndexConfiguration(session);
+        index.WillAutoIndex = false;
+        index.Save();
+        Assert.False(new IndexConfiguration(session).WillAutoIndex);
+        index.ResetToDefault();
+        Assert.True(new IndexConfiguration(session).WillAutoIndex);
+        int first = Document.Create("\\first", null, EntryNameOption.None, session);
+        int second = Document.Create("\\second", null, EntryNameOption.None, session);
+
+        index.PauseIndexing();
+        Document.GetDocumentInfo(first, session).Index();
+        Assert.Equal(IndexingStatus.Paused, index.GetIndexingStatus());
+        Assert.Equal(1, index.GetIndexQueueLength());
+        index.Reindex(IndexOption.Reindex);
+        Assert.Equal(2, index.GetIndexQueueLength());
+        index.ClearQueue();
+        Assert.Equal(0, index.GetIndexQueueLength());
+        Volume.Index(Volume.GetInfo("DEFAULT", session).Id, IndexOption.IndexAll, session);
+        index.ResumeIndexing();
+        IndexingStatusReport report = index.GetIndexingStatusReport();
+        Assert.Equal(IndexingStatus.Idle, report.Status);
+        Assert.True(report.IsQueueEmpty);
+        Assert.Equal(2, report.RecentDocumentIndexCounts[0]);
+        Assert.Equal(second, report.LastIndexedEntry);
+        index.Reindex(IndexOption.Reindex);
+        Assert.Equal(2, index.GetIndexingStatusReport().RecentDocumentIndexCounts[2]);
+    }
+
+    [Fact]
+    public void VolumeStatisticsAreCountedFromItsDocumentsWhichAreVerifiedAndMarkedNotIndexed()
+    {
+        VolumeInfo volume = Volume.Create(new VolumeInfo(session) { Name = "Mail", FixedPath = scratch, RemovablePath = scratch }, session);
+        int letter = Document.Create("\\letter", "Mail", EntryNameOption.None, session);
+        byte[] edoc = Encoding.UTF8.GetBytes("Dear reader");
+        using (Stream stream = Document.GetDocumentInfo(letter, session).WriteEdoc("text/plain", edoc.Length))
+        {
+            stream.Write(edoc, 0, edoc.Length);
+        }
+        Document.GetDocumentInfo(Document.Create("\\note", "Mail", EntryNameOption.None, session), session).AppendPage();
+        Entry.Delete(Document.Create("\\old", "Mail", EntryNameOption.None, session), session);
+        volume.Index(IndexOption.IndexAll);
+
+        VolumeStatistics statistics = volume.GetStatistics();
+        Assert.Equal(3, statistics.DocumentCount);
+        Assert.Equal(2, statistics.LiveDocumentCount);
+        Assert.Equal(2, statistics.LiveIndexedDocumentCount);
+        Assert.Equal(1, statistics.LivePageCount);
+        Assert.Equal(1, statistics.LiveFixedFileCount);
+        Assert.Equal(edoc.Length, statistics.LiveFixedFileSize);
+        Assert.True(statistics.FreeDiskSpace > 0);
+        VolumeStatistics counted = Volume.GetVolumeStatistics("Mail", VolumeStatistics.Flags.DocumentCount, session);
+        Assert.Equal(3, counted.DocumentCount);
+        Assert.Equal(-1, counted.LiveFixedFileSize);
+        volume.MarkAllNotIndexed();
+        Assert.Equal(0, volume.GetStatistics().LiveIndexedDocumentCount);
+        DocumentChecksumReport report = Document.GetDocumentInfo(letter, session).VerifyChecksums();
+        Assert.Equal(1, report.ElectronicFilesChecked);
+        Assert.Equal(letter, report.ElectronicFilesMissingChecksum.Single().EntryId);
+    }
+
+    [Fact]
+    public void AVolumeNeverMadeOrDeletedIsNotFound()
+    {
+        VolumeInfo gone = Volume.Create(new VolumeInfo(session) { Name = "Gone", FixedPath = scratch, RemovablePath = scratch }, session);
+        Volume.Delete(gone.Id, session);
+
+        Assert.Throws<ObjectNotFoundException>(() => Volume.GetInfo("Gone", session));
+        Assert.Throws<ObjectNotFoundException>(() => Volume.GetInfo("Never", session));
+        Assert.Throws<ObjectNotFoundException>(() => Volume.GetInfo(gone.Id, session));
     }
 }

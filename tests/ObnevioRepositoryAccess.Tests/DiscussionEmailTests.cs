@@ -3,6 +3,8 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.AccessControl;
+using System.Security.Principal;
 using System.Threading.Tasks;
 using Obnevio.RepositoryAccess;
 using Obnevio.RepositoryAccess.Discussions;
@@ -10,8 +12,9 @@ using Obnevio.RepositoryAccess.Email;
 using Xunit;
 
 /// <summary>
-/// Discussions (topics, comments, templates, watches) and the e-mail settings (server profiles
-/// and their test message, notifications), run from Session against the stand-in server.
+/// Discussions (topics, comments, templates, watches, access control) and the e-mail settings
+/// (server profiles and their test message, notifications), run from Session against the stand-in
+/// server.
 /// </summary>
 public class DiscussionEmailTests : RepositoryServerTest
 {
@@ -72,6 +75,37 @@ public class DiscussionEmailTests : RepositoryServerTest
         Assert.Throws<ObjectNotFoundException>(() => Discussion.RemoveWatch(discussion.Id, session.UserIdentity, session));
         CommentTemplate.Delete(folder.Id, template.Id, session);
         Assert.Throws<ObjectNotFoundException>(() => CommentTemplate.GetInfo(folder.Id, template.Id, session));
+    }
+
+    [Fact]
+    public void DiscussionsAndTopicsStartWithTheDefaultAccessControlAndKeepTheirOwn()
+    {
+        TrusteeInfo admin = Trustee.GetInfo(session.UserIdentity, session);
+        admin.Privileges |= Privileges.Discussions;
+        admin.Save();
+        AccountReference clerkRef = new AccountReference("clerk", session);
+        DiscussionSecurity defaults = Discussion.GetDefaultAccessControl(session);
+        defaults.AddAccessRule(new DiscussionAccessRule(clerkRef, DiscussionRights.Read | DiscussionRights.AddTopic, AccessControlType.Allow));
+        Discussion.SetDefaultAccessControl(defaults, session);
+        TopicSecurity topicDefaults = Topic.GetDefaultAccessControl(session);
+        topicDefaults.AddAccessRule(new TopicAccessRule(clerkRef, TopicRights.Read | TopicRights.AddComment, AccessControlType.Allow));
+        Topic.SetDefaultAccessControl(topicDefaults, session);
+        DiscussionInfo discussion = Discussion.Create(new DiscussionInfo(Folder.GetRootFolder(session)) { Title = "Plans" }, session);
+        TopicInfo topic = Topic.Create(new TopicInfo(discussion.Id, "First", null, session) { Title = "Start" }, session);
+        Session clerk = LogIn("clerk", "s3cret");
+
+        Assert.Equal(DiscussionRights.Read | DiscussionRights.AddTopic, Discussion.GetEffectiveRights(discussion.Id, clerk));
+        Assert.Equal(TopicRights.Read | TopicRights.AddComment, Topic.GetAclDisplayRights(topic.Id, clerkRef, session));
+        Assert.Equal(DiscussionRights.FullControl, Discussion.GetDefaultEffectiveRights(session));
+        Assert.Throws<AccessDeniedException>(() => Discussion.GetAccessControl(discussion.Id, clerk));
+        DiscussionSecurity own = Discussion.GetAccessControl(discussion.Id, session);
+        own.AddAccessRule(new DiscussionAccessRule(clerkRef, DiscussionRights.Moderate, AccessControlType.Allow));
+        own.SetOwner(clerkRef.ToSecurityIdentifier());
+        Discussion.SetAccessControl(discussion.Id, own, session);
+        Assert.Equal(DiscussionRights.Read | DiscussionRights.AddTopic | DiscussionRights.Moderate, Discussion.GetEffectiveRights(discussion.Id, clerkRef, session));
+        Assert.Equal(clerkRef.ToSecurityIdentifier(), Discussion.GetAccessControl(discussion.Id, session).GetOwner(typeof(SecurityIdentifier)));
+        Assert.Equal(DiscussionRights.Read | DiscussionRights.AddTopic, Discussion.GetDefaultAclDisplayRights(clerkRef, session));
+        Assert.Throws<ObjectNotFoundException>(() => Topic.GetEffectiveRights(topic.Id + 100, session));
     }
 
     [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Obnevio.RepositoryAccess;
 using Obnevio.RepositoryAccess.Common;
@@ -8,7 +9,7 @@ using Xunit;
 /// <summary>
 /// Records management run from Session against the stand-in repository server: locations, event
 /// types, calendar cycles, cutoff criteria and disposition schedules, record series and their
-/// record folders and records, cutoff and final disposition.
+/// record folders and records, cutoff and final disposition, and the dates they fall due.
 /// </summary>
 public class RecordsManagementTests : RepositoryServerTest
 {
@@ -160,5 +161,34 @@ public class RecordsManagementTests : RepositoryServerTest
         Assert.Equal(new DateTime(2023, 1, 10), folder.CalculateDispositionEligibilityDate(cutoff).ToUniversalTime().Date);
         Assert.Equal(new DateTime(2021, 7, 10), folder.CalculateTransferDates(cutoff).Single().Date.ToUniversalTime().Date);
         Assert.Equal(0, folder.CalculateProjectedLocation(DateTime.UtcNow));
+    }
+
+    [Fact]
+    public void CutoffAndTransferEligibilityAreCalculatedFromTheEventsAndTheCutoff()
+    {
+        EventInfo closing = Event.Create(new EventInfo { Name = "Closed" }, false, session);
+        CutoffCriterionInfo criterion = new CutoffCriterionInfo { Name = "On closing", RetentionType = RetentionType.Event };
+        criterion.AddEvent(closing.Id);
+        criterion = CutoffCriterion.Create(criterion, false, session);
+        DispositionScheduleInfo schedule = new DispositionScheduleInfo { Name = "Year", Code = "Y", RetentionMonths = 12 };
+        schedule.AddTransfer(Location.Create(new LocationInfo { Name = "Archive" }, false, session).Id, 6, RetentionInstructions.RetainAll, "");
+        schedule = DispositionSchedule.Create(schedule, false, session);
+        int transferId = schedule.GetTransfer(1).Id;
+        int seriesId = Folder.CreateRecordSeries(Folder.GetRootFolder(session), "Cases", "CAS", EntryNameOption.None, session);
+        FolderInfo folder = Folder.GetFolderInfo(Folder.Create(Folder.GetRecordSeriesInfo(seriesId, session), "Case 1", EntryNameOption.None, session), session);
+        RecordFolderProperties properties = folder.GetRFProperties();
+        properties.CutoffCriterionId = criterion.Id;
+        properties.DispositionScheduleId = schedule.Id;
+        properties.Save();
+        DateTime closedOn = new DateTime(2020, 3, 1, 0, 0, 0, DateTimeKind.Utc);
+
+        Assert.Equal(closedOn, folder.CalculateCutoffEligibility(new[] { new KeyValuePair<int, DateTime>(closing.Id, closedOn) }).ToUniversalTime());
+        Assert.Equal(9115, Assert.ThrowsAny<ObnevioRepositoryException>(() => folder.CalculateCutoffEligibility(new[] { new KeyValuePair<int, DateTime>(closing.Id + 1, closedOn) })).ErrorCode);
+        Assert.Equal(9115, Assert.ThrowsAny<ObnevioRepositoryException>(() => folder.CalculateTransferEligibility(transferId)).ErrorCode);
+        properties.SetEventDate(closing.Id, closedOn);
+        properties.Save();
+        folder.Cutoff();
+        Assert.Equal(folder.GetRFProperties().CutoffDate.ToUniversalTime().AddMonths(6).Date, folder.CalculateTransferEligibility(transferId));
+        Assert.Throws<ObjectNotFoundException>(() => folder.CalculateTransferEligibility(transferId + 1));
     }
 }

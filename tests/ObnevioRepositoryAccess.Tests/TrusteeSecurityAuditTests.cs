@@ -1,7 +1,9 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Security.AccessControl;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Obnevio.RepositoryAccess;
@@ -9,9 +11,9 @@ using Obnevio.RepositoryAccess.Audit;
 using Xunit;
 
 /// <summary>
-/// Trustees and accounts, access control, directory accounts, document signatures and the audit
-/// trail, run from Session against the stand-in repository server. "admin", the first user, is
-/// the repository's administrator; "clerk" holds no privileges.
+/// Trustees and accounts, access control, directory accounts, document signatures and their time
+/// stamps, and the audit trail with its reasons, run from Session against the stand-in repository
+/// server. "admin", the first user, is the repository's administrator; "clerk" holds no privileges.
 /// </summary>
 public class TrusteeSecurityAuditTests : RepositoryServerTest
 {
@@ -316,5 +318,118 @@ public class TrusteeSecurityAuditTests : RepositoryServerTest
         Assert.Empty(Auditing.EnumArchivedAuditLogs(admin));
         Assert.Equal(new[] { "Inspection" }, new CustomAuditReasonReader(admin).Select(r => r.EventName).ToArray());
         Assert.Throws<AccessDeniedException>(() => Auditing.GetCurrentLogContents(LogIn("clerk", "s3cret")));
+    }
+
+    [Fact]
+    public void ASignatureTellsTheVersionItSigned()
+    {
+        int docId = Document.Create("\\minutes", null, EntryNameOption.None, admin);
+        DocumentInfo document = Document.GetDocumentInfo(docId, admin);
+        document.PutUnderVersionControl();
+        document.CheckOut();
+        document.CheckIn();
+        new DocumentSignatureInfo(docId, admin) { Certificate = TestCertificate(), Method = DocumentSignature.RSA_SHA256 }.Save();
+        document.CheckOut();
+        document.CheckIn();
+
+        Assert.Equal(2, DocumentSignature.GetSignatures(docId, admin).Single().Version);
+    }
+
+    /// <summary>
+    /// An RFC 3161 time-stamp token over the data, made with openssl ts by a throw-away authority.
+    /// </summary>
+    private static byte[] TimeStampToken(byte[] data)
+    {
+        string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        try
+        {
+            File.WriteAllBytes(Path.Combine(folder, "data"), data);
+            File.WriteAllText(Path.Combine(folder, "serial"), "01\n");
+            File.WriteAllText(Path.Combine(folder, "tsa.cnf"), "[tsa]\ndefault_tsa = t\n[t]\nserial = serial\ndefault_policy = 1.2.3.4.1\ndigests = sha256\nsigner_digest = sha256\n");
+            foreach (string arguments in new[]
+            {
+                "req -x509 -newkey rsa:2048 -nodes -keyout tsa.key -out tsa.pem -days 30 -subj /CN=TSA -addext extendedKeyUsage=critical,timeStamping",
+                "ts -query -data data -sha256 -cert -no_nonce -out request.tsq",
+                "ts -reply -config tsa.cnf -queryfile request.tsq -signer tsa.pem -inkey tsa.key -token_out -out token.der",
+            })
+            {
+                using (Process openssl = Process.Start(new ProcessStartInfo("openssl", arguments) { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardError = true }))
+                {
+                    openssl.StandardError.ReadToEnd();
+                    openssl.WaitForExit();
+                    Assert.Equal(0, openssl.ExitCode);
+                }
+            }
+            return File.ReadAllBytes(Path.Combine(folder, "token.der"));
+        }
+        finally
+        {
+            Directory.Delete(folder, true);
+        }
+    }
+
+    [Fact]
+    public void VerifiesASignaturesTimeStampAgainstTheSignatureValue()
+    {
+        X509Certificate2 certificate = TestCertificate();
+        int docId = SignedDocument(certificate);
+        DocumentSignatureInfo stamped = new DocumentSignatureInfo(docId, admin) { Certificate = certificate, Method = DocumentSignature.RSA_SHA256 };
+        string method;
+        byte[] hash = stamped.ComputeHash(out method);
+        RSAPKCS1SignatureFormatter formatter = new RSAPKCS1SignatureFormatter(certificate.PrivateKey);
+        formatter.SetHashAlgorithm(method);
+        stamped.Value = formatter.CreateSignature(hash);
+        stamped.DigitalTimestamp = TimeStampToken(stamped.Value);
+        stamped.Save();
+        DocumentSignatureInfo misstamped = new DocumentSignatureInfo(docId, admin) { Certificate = certificate, Method = DocumentSignature.RSA_SHA256, DigitalTimestamp = TimeStampToken(hash) };
+        misstamped.Save();
+        ServerTimeStampAuthority authority = new ServerTimeStampAuthority(new Server("127.0.0.1", server.Port));
+
+        Assert.True(stamped.VerifyTimestamp(authority));
+        Assert.Equal(9000, Assert.ThrowsAny<ObnevioRepositoryException>(() => misstamped.VerifyTimestamp(authority)).ErrorCode);
+        Assert.Equal(9028, Assert.ThrowsAny<ObnevioRepositoryException>(() => DocumentSignature.GetSignatures(docId, admin).First().VerifyTimestamp(authority)).ErrorCode);
+    }
+
+    [Fact]
+    public void KeepsAuditReasonsAndRecordsAReportedEventWithItsReason()
+    {
+        AccountReference clerkRef = new AccountReference("clerk", admin);
+        AuditReason printing = Auditing.CreateAuditReason(clerkRef, AuditEventType.PrintDocument, admin);
+        printing.ReasonText = "For the file";
+        printing.Save();
+        AuditReason viewing = Auditing.CreateAuditReason(clerkRef, AuditEventType.ViewDocument, admin);
+        viewing.ReasonText = "To check";
+        viewing.Save();
+        printing.ReasonText = "For the records";
+        printing.Save();
+        int docId = Document.Create("\\report", null, EntryNameOption.None, admin);
+        Session clerk = LogIn("clerk", "s3cret");
+        new AuditEvent(AuditEventType.PrintDocument, clerk) { EntryId = docId, AuditReasonId = printing.Id, Comment = "2 copies" }.ReportAuditEvent();
+
+        Assert.Equal(new[] { "For the records" }, Auditing.GetAuditReasons("clerk", AuditEventType.PrintDocument, admin).Select(r => r.ReasonText).ToArray());
+        AuditReason read = new AuditReason(viewing.Id, admin);
+        read.Refresh(false);
+        Assert.Equal(AuditEventType.ViewDocument, read.AuditEventType);
+        Assert.Equal(clerkRef.ToSecurityIdentifier(), read.Trustee);
+        Assert.Equal(9126, Assert.ThrowsAny<ObnevioRepositoryException>(() =>
+            new AuditEvent(AuditEventType.ExportDocument, clerk) { EntryId = docId, AuditReasonId = printing.Id }.ReportAuditEvent()).ErrorCode);
+        read.Delete();
+        read.Save();
+        Assert.Throws<ObjectNotFoundException>(() => new AuditReason(viewing.Id, admin).Refresh(false));
+        string path = Path.GetTempFileName();
+        using (Stream contents = Auditing.GetLogContents(new AuditLogOptions { AuditFilterMask = AuditClasses.Export, EntryIds = new[] { docId }, MaxLogFormatVersion = 1 }, admin))
+        using (FileStream file = File.Create(path))
+        {
+            contents.CopyTo(file);
+        }
+        using (AuditRecordReader reader = new AuditRecordReader(path))
+        {
+            AuditRecordHeader header;
+            Assert.Equal("For the records\n2 copies", Encoding.Unicode.GetString(reader.ReadAuditEvent(out header)));
+            Assert.Equal(AuditEventType.PrintDocument, header.EventType);
+            Assert.Equal("clerk", header.UserName);
+        }
+        File.Delete(path);
     }
 }
