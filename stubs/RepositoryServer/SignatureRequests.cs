@@ -78,7 +78,7 @@ namespace Obnevio.Stubs.RepositoryServer
             {
                 Id = nextSignatureId++,
                 Document = document,
-                Version = version == null ? 0 : version.Number,
+                Version = version != null ? version.Number : document.Versions == null ? 0 : document.Versions.Count,
                 SignerSid = session.User.Sid,
                 Time = DateTime.UtcNow,
                 Targets = targets.Select(t => t.Id).ToList(),
