@@ -53,7 +53,12 @@ namespace Obnevio.HttpClient
 			num = (uint)sizeof(void*);
 			if (Module1.WinHttpQueryOption(hRequest, 78u, &ptr, &num) != 0)
 			{
-				using (X509Certificate2 x509Certificate = new X509Certificate2((IntPtr)ptr))
+				// The certificate is built from the context's encoded bytes: Mono does not take
+				// a CERT_CONTEXT handle (X509Certificate2(IntPtr) throws there).
+				CERT_CONTEXT* context = (CERT_CONTEXT*)ptr;
+				byte[] encoded = new byte[context->cbCertEncoded];
+				Marshal.Copy(context->pbCertEncoded, encoded, 0, encoded.Length);
+				using (X509Certificate2 x509Certificate = new X509Certificate2(encoded))
 				{
 					this.thumbprint = x509Certificate.Thumbprint;
 				}

@@ -127,4 +127,21 @@ namespace Obnevio.HttpClient
 
 		internal uint dwKeySize;
 	}
+
+	/// <summary>
+	/// CERT_CONTEXT, as WINHTTP_OPTION_SERVER_CERT_CONTEXT hands it out; freed with
+	/// CertFreeCertificateContext.
+	/// </summary>
+	internal struct CERT_CONTEXT
+	{
+		internal uint dwCertEncodingType;
+
+		internal IntPtr pbCertEncoded;
+
+		internal uint cbCertEncoded;
+
+		internal IntPtr pCertInfo;
+
+		internal IntPtr hCertStore;
+	}
 }

@@ -2,13 +2,17 @@
 // 004_ObnevioRepositoryAccess talks to. A plain HTTP/1.1 loop over TcpListener on 127.0.0.1: it
 // reads one request per connection (any verb, including the WebDAV-style ones; a body by
 // Content-Length or chunked, on any verb, GET included), hands it to the repository and writes
-// the answer with a Content-Length, then closes the connection.
+// the answer with a Content-Length, then closes the connection. Given a certificate, it also
+// listens for TLS on a second port (Mono's SslStream) and serves the same requests there.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Authentication;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 
@@ -92,7 +96,8 @@ namespace Obnevio.Stubs.RepositoryServer
     }
 
     /// <summary>
-    /// Accepts connections on 127.0.0.1 and serves each on a pool thread.
+    /// Accepts connections on 127.0.0.1 (and TLS connections on a second port, if asked) and
+    /// serves each on a pool thread.
     /// </summary>
     internal sealed class HttpServer
     {
@@ -100,6 +105,8 @@ namespace Obnevio.Stubs.RepositoryServer
         private readonly Func<Request, Response> handler;
         private Thread acceptThread;
         private volatile bool stopping;
+        private TcpListener tlsListener;
+        private X509Certificate2 certificate;
 
         public HttpServer(int port, Func<Request, Response> handler)
         {
@@ -112,20 +119,47 @@ namespace Obnevio.Stubs.RepositoryServer
             get { return ((IPEndPoint)listener.LocalEndpoint).Port; }
         }
 
+        /// <summary>
+        /// The TLS port once started, or 0 when the server does not listen for TLS.
+        /// </summary>
+        public int SecurePort
+        {
+            get { return tlsListener != null ? ((IPEndPoint)tlsListener.LocalEndpoint).Port : 0; }
+        }
+
+        /// <summary>
+        /// Listens for TLS as well, on the given port (0 picks a free one), showing the given
+        /// certificate, which holds its private key; called before Start.
+        /// </summary>
+        public void ListenTls(int port, X509Certificate2 certificate)
+        {
+            this.tlsListener = new TcpListener(IPAddress.Loopback, port);
+            this.certificate = certificate;
+        }
+
         public void Start()
         {
             listener.Start();
-            acceptThread = new Thread(AcceptLoop) { IsBackground = true, Name = "RepositoryServer" };
+            acceptThread = new Thread(() => AcceptLoop(listener, false)) { IsBackground = true, Name = "RepositoryServer" };
             acceptThread.Start();
+            if (tlsListener != null)
+            {
+                tlsListener.Start();
+                new Thread(() => AcceptLoop(tlsListener, true)) { IsBackground = true, Name = "RepositoryServer TLS" }.Start();
+            }
         }
 
         public void Stop()
         {
             stopping = true;
             listener.Stop();
+            if (tlsListener != null)
+            {
+                tlsListener.Stop();
+            }
         }
 
-        private void AcceptLoop()
+        private void AcceptLoop(TcpListener listener, bool secure)
         {
             while (!stopping)
             {
@@ -142,17 +176,23 @@ namespace Obnevio.Stubs.RepositoryServer
                 {
                     return;
                 }
-                ThreadPool.QueueUserWorkItem(delegate { Serve(client); });
+                ThreadPool.QueueUserWorkItem(delegate { Serve(client, secure); });
             }
         }
 
-        private void Serve(TcpClient client)
+        private void Serve(TcpClient client, bool secure)
         {
             using (client)
             {
                 try
                 {
-                    NetworkStream stream = client.GetStream();
+                    Stream stream = client.GetStream();
+                    if (secure)
+                    {
+                        SslStream tls = new SslStream(stream);
+                        tls.AuthenticateAsServer(certificate, false, SslProtocols.Tls12, false);
+                        stream = tls;
+                    }
                     Request request = ReadRequest(stream);
                     if (request == null)
                     {
@@ -173,6 +213,10 @@ namespace Obnevio.Stubs.RepositoryServer
                 catch (IOException)
                 {
                     // The client went away; nothing to answer.
+                }
+                catch (AuthenticationException)
+                {
+                    // The client refused the certificate or spoke no TLS.
                 }
             }
         }

@@ -1,14 +1,16 @@
 // Stand-in for the document repository server program that 004_ObnevioRepositoryAccess connects
 // to. It serves one repository, kept in memory, on 127.0.0.1:
 //   RepositoryServer <port> <user:password>... [--repository <name>] [--session-timeout <seconds>]
-//                    [--ldif <file>]
+//                    [--ldif <file>] [--tls <port> <file.pfx>]
 // The repository name (default "Repository") is what clients log in to; sessions idle longer than
 // the timeout (default 900 seconds) expire. The first user is the repository's administrator. The
-// LDIF file holds the directory its LDAP server profiles search. It runs until it is stopped
-// (Ctrl+C).
+// LDIF file holds the directory its LDAP server profiles search. With --tls it also listens for
+// TLS on the second port, showing the certificate (with its private key, no password) of the
+// PKCS#12 file, and reports that port as its secure port. It runs until it is stopped (Ctrl+C).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 
 namespace Obnevio.Stubs.RepositoryServer
@@ -22,6 +24,8 @@ namespace Obnevio.Stubs.RepositoryServer
             string name = "Repository";
             int timeout = 900;
             string ldif = null;
+            int tlsPort = -1;
+            string tlsCertificate = null;
             if (args.Length < 2 || !int.TryParse(args[0], NumberStyles.None, CultureInfo.InvariantCulture, out port))
             {
                 return Usage();
@@ -39,6 +43,11 @@ namespace Obnevio.Stubs.RepositoryServer
                 else if (args[i] == "--ldif" && i + 1 < args.Length)
                 {
                     ldif = args[++i];
+                }
+                else if (args[i] == "--tls" && i + 2 < args.Length && int.TryParse(args[i + 1], NumberStyles.None, CultureInfo.InvariantCulture, out tlsPort))
+                {
+                    tlsCertificate = args[i + 2];
+                    i += 2;
                 }
                 else if (args[i].IndexOf(':') > 0)
                 {
@@ -59,8 +68,16 @@ namespace Obnevio.Stubs.RepositoryServer
             {
                 server.LoadDirectory(ldif);
             }
+            if (tlsCertificate != null)
+            {
+                server.ListenTls(tlsPort, new X509Certificate2(tlsCertificate, ""));
+            }
             server.Start();
             Console.WriteLine("Repository \"{0}\" (stand-in server) listening on 127.0.0.1:{1}", name, server.Port);
+            if (tlsCertificate != null)
+            {
+                Console.WriteLine("TLS on 127.0.0.1:{0}", server.SecurePort);
+            }
             ManualResetEvent stop = new ManualResetEvent(false);
             Console.CancelKeyPress += delegate(object sender, ConsoleCancelEventArgs e)
             {
@@ -74,7 +91,7 @@ namespace Obnevio.Stubs.RepositoryServer
 
         private static int Usage()
         {
-            Console.Error.WriteLine("usage: RepositoryServer <port> <user:password>... [--repository <name>] [--session-timeout <seconds>] [--ldif <file>]");
+            Console.Error.WriteLine("usage: RepositoryServer <port> <user:password>... [--repository <name>] [--session-timeout <seconds>] [--ldif <file>] [--tls <port> <file.pfx>]");
             return 1;
         }
     }

@@ -50,6 +50,23 @@ namespace Obnevio.Stubs.RepositoryServer
             get { return http.Port; }
         }
 
+        /// <summary>
+        /// The TLS port, reported as the server's secure port; 0 when it does not listen for TLS.
+        /// </summary>
+        public int SecurePort
+        {
+            get { return http.SecurePort; }
+        }
+
+        /// <summary>
+        /// Listens for TLS as well, on the given port of 127.0.0.1 (0 picks a free one), with the
+        /// certificate and its private key; called before Start.
+        /// </summary>
+        public void ListenTls(int port, System.Security.Cryptography.X509Certificates.X509Certificate2 certificate)
+        {
+            http.ListenTls(port, certificate);
+        }
+
         public void Start()
         {
             http.Start();
@@ -384,7 +401,7 @@ namespace Obnevio.Stubs.RepositoryServer
             ReportWriter report = new ReportWriter();
             report.StartElement("server", Protocol.CrNamespace);
             report.Attribute("listenport", Port.ToString(CultureInfo.InvariantCulture));
-            report.Attribute("sslport", "443");
+            report.Attribute("sslport", SecurePort.ToString(CultureInfo.InvariantCulture));
             report.Attribute("notificationport", NotificationPort.ToString(CultureInfo.InvariantCulture));
             report.Attribute("lfapiport", "1888");
             report.Attribute("version", Version);

@@ -3,15 +3,25 @@
  * on Linux. The build of 007 compiles it to libwinhttp.so beside the assembly, where Mono finds
  * it for DllImport("winhttp.dll").
  *
- * It holds only the WinHttp* functions 007 calls and speaks plain HTTP/1.1 over TCP: one
- * connection per request, no TLS (a secure request fails with ERROR_WINHTTP_SECURE_FAILURE), no
- * authentication of its own (007 writes its Authorization header itself), no decompression.
+ * It holds only the WinHttp* functions 007 calls and speaks HTTP/1.1 over TCP: one connection
+ * per request, no authentication of its own (007 writes its Authorization header itself), no
+ * decompression. A request opened with WINHTTP_FLAG_SECURE goes over TLS, handed on to OpenSSL
+ * (straight to the server: no caller sets a proxy, so no CONNECT tunnel is made). The server certificate is checked as WinHTTP does when
+ * no SECURITY_FLAG_IGNORE_* option is set (007 sets none): its chain must lead to a trusted root
+ * of OpenSSL's default store (which the SSL_CERT_FILE and SSL_CERT_DIR environment variables
+ * point elsewhere), and it must name the server (DNS name or IP address); otherwise sending fails
+ * with ERROR_WINHTTP_SECURE_FAILURE. WinHttpQueryOption answers the server certificate's
+ * WINHTTP_CERTIFICATE_INFO (option 32) and its CERT_CONTEXT (option 78, freed by the
+ * CertFreeCertificateContext of the crypt32 stand-in).
  * Strings come in as UTF-16 like on Windows and go on the wire one byte per character. A failed
  * call returns FALSE or NULL and leaves the WinHTTP error code in errno, which Mono hands back as
  * the last Win32 error (DllImport SetLastError).
  */
 #include <errno.h>
 #include <netdb.h>
+#include <openssl/err.h>
+#include <openssl/ssl.h>
+#include <openssl/x509v3.h>
 #include <poll.h>
 #include <pthread.h>
 #include <stdint.h>
@@ -21,6 +31,7 @@
 #include <strings.h>
 #include <sys/socket.h>
 #include <sys/time.h>
+#include <time.h>
 #include <unistd.h>
 
 typedef int BOOL;
@@ -32,6 +43,7 @@ typedef void *HINTERNET;
 #define ERROR_INVALID_PARAMETER 87
 #define ERROR_INSUFFICIENT_BUFFER 122
 #define ERROR_WINHTTP_TIMEOUT 12002
+#define ERROR_WINHTTP_INVALID_OPTION 12009
 #define ERROR_WINHTTP_NAME_NOT_RESOLVED 12007
 #define ERROR_WINHTTP_INCORRECT_HANDLE_TYPE 12018
 #define ERROR_WINHTTP_INCORRECT_HANDLE_STATE 12019
@@ -43,6 +55,35 @@ typedef void *HINTERNET;
 #define WINHTTP_ACCESS_TYPE_NAMED_PROXY 3
 #define WINHTTP_FLAG_SECURE 0x00800000
 #define WINHTTP_QUERY_RAW_HEADERS_CRLF 22
+#define WINHTTP_OPTION_SECURITY_CERTIFICATE_STRUCT 32
+#define WINHTTP_OPTION_SERVER_CERT_CONTEXT 78
+#define X509_ASN_ENCODING 1
+#define PKCS_7_ASN_ENCODING 0x10000
+
+/* WINHTTP_CERTIFICATE_INFO: FILETIMEs, then strings the caller frees with LocalFree (free()
+   under Mono, whose Marshal.FreeHGlobal is g_free). */
+typedef struct
+{
+	uint64_t ftExpiry;
+	uint64_t ftStart;
+	WCHAR *lpszSubjectInfo;
+	WCHAR *lpszIssuerInfo;
+	WCHAR *lpszProtocolName;
+	WCHAR *lpszSignatureAlgName;
+	WCHAR *lpszEncryptionAlgName;
+	DWORD dwKeySize;
+} CertificateInfo;
+
+/* CERT_CONTEXT; handed out as one block with the encoded certificate after it, so that
+   CertFreeCertificateContext frees it with one free(). */
+typedef struct
+{
+	DWORD dwCertEncodingType;
+	unsigned char *pbCertEncoded;
+	DWORD cbCertEncoded;
+	void *pCertInfo;
+	void *hCertStore;
+} CertContext;
 
 enum { KIND_SESSION = 1, KIND_CONNECT, KIND_REQUEST };
 
@@ -58,6 +99,7 @@ typedef struct Handle
 	char *verb, *path, *version, *referrer, *accept;
 	int secure;
 	int fd;
+	SSL *ssl;            /* the TLS connection of a secure request, once sent */
 	char *raw;           /* status line and headers of the response, CRLF separated */
 	int head;            /* the response has no body */
 	int chunked, inchunk, done;
@@ -331,8 +373,13 @@ static int send_all(Handle *r, const char *data, size_t length)
 {
 	while (length > 0)
 	{
-		ssize_t n = send(r->fd, data, length, MSG_NOSIGNAL);
-		if (n < 0)
+		ssize_t n;
+		errno = 0;
+		if (r->ssl != NULL)
+			n = SSL_write(r->ssl, data, length > 65536 ? 65536 : (int)length);
+		else
+			n = send(r->fd, data, length, MSG_NOSIGNAL);
+		if (n <= 0)
 		{
 			if (errno == EINTR)
 				continue;
@@ -360,8 +407,46 @@ static int has_header(const char *headers, const char *name)
 	return 0;
 }
 
+/* Starts TLS on the connected socket and checks the server certificate: 0, or the WinHTTP error. */
+static int start_tls(Handle *r)
+{
+	SSL_CTX *context = SSL_CTX_new(TLS_client_method());
+	int result;
+	if (context == NULL)
+		return ERROR_WINHTTP_SECURE_FAILURE;
+	/* The store is read for each connection, so SSL_CERT_FILE as it is now counts. */
+	SSL_CTX_set_default_verify_paths(context);
+	SSL_CTX_set_verify(context, SSL_VERIFY_PEER, NULL);
+	/* A server may close without close_notify: that ends a body read up to the close. */
+	SSL_CTX_set_options(context, SSL_OP_IGNORE_UNEXPECTED_EOF);
+	r->ssl = SSL_new(context);
+	SSL_CTX_free(context);
+	if (r->ssl == NULL)
+		return ERROR_WINHTTP_SECURE_FAILURE;
+	/* The certificate must name the server: an IP address as an IP address, else as a DNS name. */
+	if (!X509_VERIFY_PARAM_set1_ip_asc(SSL_get0_param(r->ssl), r->server))
+	{
+		SSL_set_tlsext_host_name(r->ssl, r->server);
+		SSL_set1_host(r->ssl, r->server);
+	}
+	SSL_set_fd(r->ssl, r->fd);
+	do
+	{
+		errno = 0;
+		result = SSL_connect(r->ssl);
+	}
+	while (result <= 0 && errno == EINTR);
+	ERR_clear_error();
+	if (result == 1)
+		return 0;
+	return (errno == EAGAIN || errno == EWOULDBLOCK) ? ERROR_WINHTTP_TIMEOUT : ERROR_WINHTTP_SECURE_FAILURE;
+}
+
 static void reset_response(Handle *r)
 {
+	if (r->ssl != NULL)
+		SSL_free(r->ssl);
+	r->ssl = NULL;
 	if (r->fd >= 0)
 		close(r->fd);
 	r->fd = -1;
@@ -381,12 +466,15 @@ BOOL WinHttpSendRequest(HINTERNET hRequest, const WCHAR *lpszHeaders, DWORD dwHe
 	int error;
 	if (r == NULL)
 		return 0;
-	if (r->secure)
-		return fail(ERROR_WINHTTP_SECURE_FAILURE);
 	reset_response(r);
 	error = open_socket(r);
+	if (error == 0 && r->secure)
+		error = start_tls(r);
 	if (error != 0)
+	{
+		reset_response(r);
 		return fail(error);
+	}
 	headers = lpszHeaders != NULL ? narrow(lpszHeaders, dwHeadersLength == (DWORD)-1 ? -1 : (long)dwHeadersLength) : strdup("");
 	length = dwTotalLength > dwOptionalLength ? dwTotalLength : dwOptionalLength;
 	size = strlen(headers) + strlen(r->verb) + strlen(r->path) + strlen(r->server) + 512
@@ -399,7 +487,7 @@ BOOL WinHttpSendRequest(HINTERNET hRequest, const WCHAR *lpszHeaders, DWORD dwHe
 		n += sprintf(text + n, "%s %s %s\r\n", r->verb, r->path, r->version);
 	/* A header the caller gives is sent as given and not a second time. */
 	if (!has_header(headers, "Host"))
-		n += sprintf(text + n, r->port == 80 ? "Host: %s\r\n" : "Host: %s:%d\r\n", r->server, r->port);
+		n += sprintf(text + n, r->port == (r->secure ? 443 : 80) ? "Host: %s\r\n" : "Host: %s:%d\r\n", r->server, r->port);
 	if (r->agent != NULL && r->agent[0] != 0 && !has_header(headers, "User-Agent"))
 		n += sprintf(text + n, "User-Agent: %s\r\n", r->agent);
 	if (r->referrer != NULL && !has_header(headers, "Referer"))
@@ -450,7 +538,13 @@ static int fill(Handle *r)
 	if (r->bufpos < r->buflen)
 		return 1;
 	do
-		n = recv(r->fd, r->buf, sizeof(r->buf), 0);
+	{
+		errno = 0;
+		if (r->ssl == NULL)
+			n = recv(r->fd, r->buf, sizeof(r->buf), 0);
+		else if ((n = SSL_read(r->ssl, r->buf, sizeof(r->buf))) <= 0)
+			n = SSL_get_error(r->ssl, (int)n) == SSL_ERROR_ZERO_RETURN ? 0 : -1;
+	}
 	while (n < 0 && errno == EINTR);
 	if (n < 0)
 	{
@@ -619,6 +713,112 @@ BOOL WinHttpReadData(HINTERNET hRequest, void *lpBuffer, DWORD dwNumberOfBytesTo
 			r->done = 1;
 	}
 	*lpdwNumberOfBytesRead = (DWORD)take;
+	return 1;
+}
+
+/* A UTF-16 copy of UTF-8 text, allocated with malloc. */
+static WCHAR *widen(const char *s, size_t length)
+{
+	WCHAR *w = malloc((length + 1) * sizeof(WCHAR)), *p = w;
+	size_t i = 0;
+	while (i < length)
+	{
+		unsigned char c = (unsigned char)s[i++];
+		int extra = c >= 0xF0 ? 3 : c >= 0xE0 ? 2 : c >= 0xC0 ? 1 : 0;
+		uint32_t u = extra == 0 ? c : c & (0x3F >> extra);
+		for (; extra > 0 && i < length; extra--)
+			u = (u << 6) | (s[i++] & 0x3F);
+		if (u >= 0x10000)
+		{
+			*p++ = (WCHAR)(0xD800 + ((u - 0x10000) >> 10));
+			*p++ = (WCHAR)(0xDC00 + ((u - 0x10000) & 0x3FF));
+		}
+		else
+			*p++ = (WCHAR)u;
+	}
+	*p = 0;
+	return w;
+}
+
+static WCHAR *widen_text(const char *s)
+{
+	return s == NULL ? widen("", 0) : widen(s, strlen(s));
+}
+
+/* A distinguished name as .NET's X509Certificate.Subject writes one: "CN=name, O=org". */
+static WCHAR *name_text(const X509_NAME *name)
+{
+	BIO *bio = BIO_new(BIO_s_mem());
+	char *text;
+	long length;
+	WCHAR *w;
+	X509_NAME_print_ex(bio, name, 0, (XN_FLAG_RFC2253 & ~XN_FLAG_SEP_MASK & ~ASN1_STRFLGS_ESC_MSB) | XN_FLAG_SEP_CPLUS_SPC);
+	length = BIO_get_mem_data(bio, &text);
+	w = widen(text, (size_t)length);
+	BIO_free(bio);
+	return w;
+}
+
+/* A certificate time as a FILETIME: 100-nanosecond steps since 1601, UTC. */
+static uint64_t filetime(const ASN1_TIME *t)
+{
+	struct tm tm;
+	memset(&tm, 0, sizeof(tm));
+	ASN1_TIME_to_tm(t, &tm);
+	return (uint64_t)(((int64_t)timegm(&tm) + 11644473600LL) * 10000000LL);
+}
+
+/* Answers the two options 007 reads: the server certificate of a secure request once sent. */
+BOOL WinHttpQueryOption(HINTERNET hInternet, DWORD dwOption, void *lpBuffer, DWORD *lpdwBufferLength)
+{
+	Handle *r = get_handle(hInternet, 0);
+	DWORD size;
+	X509 *cert;
+	if (r == NULL)
+		return 0;
+	if (lpdwBufferLength == NULL)
+		return fail(ERROR_INVALID_PARAMETER);
+	if (dwOption == WINHTTP_OPTION_SECURITY_CERTIFICATE_STRUCT)
+		size = sizeof(CertificateInfo);
+	else if (dwOption == WINHTTP_OPTION_SERVER_CERT_CONTEXT)
+		size = sizeof(CertContext *);
+	else
+		return fail(ERROR_WINHTTP_INVALID_OPTION);
+	if (r->kind != KIND_REQUEST)
+		return fail(ERROR_WINHTTP_INCORRECT_HANDLE_TYPE);
+	if (lpBuffer == NULL || *lpdwBufferLength < size)
+	{
+		*lpdwBufferLength = size;
+		return fail(ERROR_INSUFFICIENT_BUFFER);
+	}
+	cert = r->ssl != NULL ? SSL_get1_peer_certificate(r->ssl) : NULL;
+	if (cert == NULL)
+		return fail(ERROR_WINHTTP_INCORRECT_HANDLE_STATE);
+	if (dwOption == WINHTTP_OPTION_SECURITY_CERTIFICATE_STRUCT)
+	{
+		CertificateInfo *info = lpBuffer;
+		const SSL_CIPHER *cipher = SSL_get_current_cipher(r->ssl);
+		info->ftExpiry = filetime(X509_get0_notAfter(cert));
+		info->ftStart = filetime(X509_get0_notBefore(cert));
+		info->lpszSubjectInfo = name_text(X509_get_subject_name(cert));
+		info->lpszIssuerInfo = name_text(X509_get_issuer_name(cert));
+		info->lpszProtocolName = widen_text(SSL_get_version(r->ssl));
+		info->lpszSignatureAlgName = widen_text(OBJ_nid2ln(X509_get_signature_nid(cert)));
+		info->lpszEncryptionAlgName = widen_text(OBJ_nid2ln(SSL_CIPHER_get_cipher_nid(cipher)));
+		info->dwKeySize = (DWORD)SSL_CIPHER_get_bits(cipher, NULL);
+	}
+	else
+	{
+		int length = i2d_X509(cert, NULL);
+		CertContext *context = calloc(1, sizeof(CertContext) + (length > 0 ? length : 0));
+		unsigned char *p = (unsigned char *)(context + 1);
+		context->dwCertEncodingType = X509_ASN_ENCODING | PKCS_7_ASN_ENCODING;
+		context->pbCertEncoded = p;
+		context->cbCertEncoded = (DWORD)i2d_X509(cert, &p);
+		*(CertContext **)lpBuffer = context;
+	}
+	X509_free(cert);
+	*lpdwBufferLength = size;
 	return 1;
 }
 

@@ -1,11 +1,15 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Authentication;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading.Tasks;
 using Obnevio.HttpClient;
@@ -31,16 +35,22 @@ public class HttpClientTests
     }
 
     /// <summary>
-    /// Accepts one connection, reads one request (body by Content-Length or chunked) and writes
-    /// the response.
+    /// Accepts one connection (over TLS when given a certificate), reads one request (body by
+    /// Content-Length or chunked) and writes the response.
     /// </summary>
-    private static Task<ReceivedRequest> Serve(TcpListener listener, byte[] response)
+    private static Task<ReceivedRequest> Serve(TcpListener listener, byte[] response, X509Certificate2 certificate = null)
     {
         return Task.Run(() =>
         {
             using (TcpClient client = listener.AcceptTcpClient())
             {
-                NetworkStream stream = client.GetStream();
+                Stream stream = client.GetStream();
+                if (certificate != null)
+                {
+                    var tls = new SslStream(stream);
+                    tls.AuthenticateAsServer(certificate, false, SslProtocols.Tls12, false);
+                    stream = tls;
+                }
                 var request = new ReceivedRequest { RequestLine = ReadLine(stream) };
                 for (string line = ReadLine(stream); line.Length > 0; line = ReadLine(stream))
                 {
@@ -122,6 +132,28 @@ public class HttpClientTests
         uint adler = (b << 16) | a;
         output.Write(new[] { (byte)(adler >> 24), (byte)(adler >> 16), (byte)(adler >> 8), (byte)adler }, 0, 4);
         return output.ToArray();
+    }
+
+    /// <summary>
+    /// A self-signed certificate for 127.0.0.1 (common name and subjectAltName) with its private
+    /// key, made with openssl in the folder, which keeps it as cert.pem.
+    /// </summary>
+    private static X509Certificate2 ServerCertificate(string folder)
+    {
+        foreach (string arguments in new[]
+        {
+            "req -x509 -newkey rsa:2048 -nodes -keyout key.pem -out cert.pem -days 30 -subj /CN=127.0.0.1 -addext subjectAltName=IP:127.0.0.1",
+            "pkcs12 -export -inkey key.pem -in cert.pem -out cert.pfx -passout pass:pw -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1",
+        })
+        {
+            using (Process openssl = Process.Start(new ProcessStartInfo("openssl", arguments) { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardError = true }))
+            {
+                openssl.StandardError.ReadToEnd();
+                openssl.WaitForExit();
+                Assert.Equal(0, openssl.ExitCode);
+            }
+        }
+        return new X509Certificate2(Path.Combine(folder, "cert.pfx"), "pw");
     }
 
     private static string ReadAll(HttpResponse response)
@@ -263,6 +295,48 @@ public class HttpClientTests
             request.Method = "OPTIONS";
             HttpException error = Assert.Throws<HttpException>(() => request.SendRequest());
             Assert.Equal(12029, Assert.IsType<Win32Exception>(error.InnerException).NativeErrorCode);
+        }
+    }
+
+    /// <summary>
+    /// A secure request goes over TLS to a server whose certificate the client trusts through
+    /// SSL_CERT_FILE (OpenSSL's trust store, under the winhttp stand-in), and the request reports
+    /// that certificate.
+    /// </summary>
+    [Fact]
+    public void SecureRequestGoesOverTlsAndReportsTheServerCertificate()
+    {
+        string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        TcpListener listener = StartListener();
+        try
+        {
+            X509Certificate2 certificate = ServerCertificate(folder);
+            Environment.SetEnvironmentVariable("SSL_CERT_FILE", Path.Combine(folder, "cert.pem"));
+            Task<ReceivedRequest> served = Serve(listener, Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 6\r\n\r\nsecure"), certificate);
+
+            using (var connection = new HttpConnection("127.0.0.1", PortOf(listener)) { IsSecure = true })
+            using (HttpRequest request = connection.CreateRequest(new Uri("/+LF/sess/cur", UriKind.Relative)))
+            using (HttpResponse response = request.SendRequest())
+            {
+                Assert.Equal("GET /+LF/sess/cur HTTP/1.1", served.Result.RequestLine);
+                Assert.Equal("secure", ReadAll(response));
+                HttpCertificateInfo info = request.CertificateInfo;
+                Assert.Equal("CN=127.0.0.1", info.Subject);
+                Assert.Equal("CN=127.0.0.1", info.Issuer);
+                Assert.Equal(certificate.NotBefore, info.ValidFrom);
+                Assert.Equal(certificate.NotAfter, info.Expiry);
+                Assert.Equal(certificate.Thumbprint, info.Thumbprint);
+                Assert.StartsWith("TLS", info.ProtocolName);
+                Assert.NotEmpty(info.EncryptionAlgorithmName);
+                Assert.True(info.KeySize >= 128);
+            }
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("SSL_CERT_FILE", null);
+            listener.Stop();
+            Directory.Delete(folder, true);
         }
     }
 }

@@ -44,9 +44,10 @@ public abstract class RepositoryServerTest : IDisposable
     }
 
     /// <summary>
-    /// A self-signed RSA certificate with its private key, made with openssl.
+    /// A self-signed RSA certificate with its private key, made with openssl; a server's names
+    /// 127.0.0.1 (common name and subjectAltName), as a TLS client checks.
     /// </summary>
-    protected static X509Certificate2 TestCertificate()
+    protected static X509Certificate2 TestCertificate(bool server = false)
     {
         string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(folder);
@@ -54,7 +55,7 @@ public abstract class RepositoryServerTest : IDisposable
         {
             foreach (string arguments in new[]
             {
-                "req -x509 -newkey rsa:2048 -nodes -keyout key.pem -out cert.pem -days 30 -subj /CN=TestSigner",
+                "req -x509 -newkey rsa:2048 -nodes -keyout key.pem -out cert.pem -days 30 " + (server ? "-subj /CN=127.0.0.1 -addext subjectAltName=IP:127.0.0.1" : "-subj /CN=TestSigner"),
                 "pkcs12 -export -inkey key.pem -in cert.pem -out cert.pfx -passout pass:pw -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1",
             })
             {
