@@ -891,9 +891,12 @@ namespace Obnevio.RepositoryAccess.Data
         /// <summary>
         /// Disposes of this command.  Equivalent to calling <see cref="LfCommand.Close"/>.
         /// </summary>
-        /// <param name="disposing">Always <b>true</b>.</param>
+        /// <param name="disposing"><b>false</b> from the finalizer, which leaves the operation to
+        /// the reader that may still read it.</param>
         protected override void Dispose(bool disposing) {
-            Close();
+            if (disposing) {
+                Close();
+            }
             base.Dispose(disposing);
         }
     }
