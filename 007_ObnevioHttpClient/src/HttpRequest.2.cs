@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.IO;
+using System.Net;
 using System.Runtime.InteropServices;
 
 namespace Obnevio.HttpClient
@@ -107,7 +108,9 @@ namespace Obnevio.HttpClient
 
 		/// <summary>
 		/// Sends the request (or ends the body already being written) and waits for the response.
-		/// A request sent before is opened and sent anew.
+		/// A request sent before is opened and sent anew. With Negotiate the request carries the
+		/// token of a context of its own, and is sent again with the next token for as long as the
+		/// server answers 401 with a token of its own and the context asks for it.
 		/// </summary>
 		private unsafe HttpResponse InternalSendRequest([MarshalAs(UnmanagedType.U1)] bool useServerPrincipal, [MarshalAs(UnmanagedType.U1)] bool negotiate)
 		{
@@ -115,32 +118,181 @@ namespace Obnevio.HttpClient
 			{
 				throw new ObjectDisposedException("HttpRequest");
 			}
-			if (negotiate)
+			try
 			{
-				// Negotiate needs Windows sign-in (SSPI), which is not rebuilt here:
-				// SEC_E_SECPKG_NOT_FOUND.
-				throw new HttpException("Negotiate authentication failed.", new Win32Exception(-2146893051));
+				if (negotiate)
+				{
+					this.BeginNegotiate(useServerPrincipal);
+				}
+				WinHttpRequestStream winHttpRequestStream = this.requestStream as WinHttpRequestStream;
+				if (winHttpRequestStream != null)
+				{
+					// Closing ends a chunked body with its last, empty chunk.
+					winHttpRequestStream.Close();
+				}
+				else
+				{
+					this.CloseHandles();
+					this.DoSendRequest();
+				}
+				for (;;)
+				{
+					if (Module1.WinHttpReceiveResponse(this.hRequest, null) == 0)
+					{
+						throw new HttpException("HTTP receive failed.", new Win32Exception());
+					}
+					if (this.httpConnection.IsSecure)
+					{
+						this.certInfo = new HttpCertificateInfo(this.hRequest);
+					}
+					HttpResponse response = new HttpResponse(this.hRequest);
+					if (!negotiate || !this.ContinueNegotiate(response, useServerPrincipal))
+					{
+						return response;
+					}
+					response.Close();
+					this.CloseHandles();
+					this.DoSendRequest();
+				}
 			}
-			WinHttpRequestStream winHttpRequestStream = this.requestStream as WinHttpRequestStream;
-			if (winHttpRequestStream != null)
+			finally
 			{
-				// Closing ends a chunked body with its last, empty chunk.
-				winHttpRequestStream.Close();
+				if (negotiate)
+				{
+					this.EndNegotiate();
+				}
 			}
-			else
+		}
+
+		/// <summary>
+		/// Starts the Negotiate exchange: the function table (loaded once), the signed-in user's
+		/// credentials and the first token of a new context.
+		/// </summary>
+		private unsafe void BeginNegotiate(bool useServerPrincipal)
+		{
+			if (HttpRequest.secfun == null)
 			{
-				this.CloseHandles();
-				this.DoSendRequest();
+				HttpRequest.secfun = Module1.InitSecurityInterfaceW();
+				if (HttpRequest.secfun == null)
+				{
+					throw new HttpException("Negotiate authentication failed.", new Win32Exception(-2146893051));
+				}
 			}
-			if (Module1.WinHttpReceiveResponse(this.hRequest, null) == 0)
+			if (this.ctxProxy == null)
 			{
-				throw new HttpException("HTTP receive failed.", new Win32Exception());
+				this.ctxProxy = (HttpContextProxy*)Module1.gx((ulong)sizeof(HttpContextProxy));
 			}
-			if (this.httpConnection.IsSecure)
+			*this.ctxProxy = default(HttpContextProxy);
+			long expiry;
+			// No principal and no authentication data: the credentials of the signed-in user, for
+			// outbound use (SECPKG_CRED_OUTBOUND).
+			int status = Marshal.GetDelegateForFunctionPointer<ACQUIRE_CREDENTIALS_HANDLE_FN_W>((IntPtr)HttpRequest.secfun->AcquireCredentialsHandleW)(null, "Negotiate", 2u, null, null, null, null, &this.ctxProxy->hCredentials, &expiry);
+			if (status != 0)
 			{
-				this.certInfo = new HttpCertificateInfo(this.hRequest);
+				throw new HttpException("Negotiate authentication failed.", new Win32Exception(status));
 			}
-			return new HttpResponse(this.hRequest);
+			this.ctxProxy->hasCredentials = true;
+			this.InitializeContext(useServerPrincipal, null);
+		}
+
+		/// <summary>
+		/// One step of the context, aimed at the server principal HTTP/&lt;host&gt; when that is
+		/// used: the first without input, a later one with the server's token. The token it gives
+		/// is what GetAuthorizationHeader sends.
+		/// </summary>
+		private unsafe void InitializeContext(bool useServerPrincipal, byte[] serverToken)
+		{
+			HttpContextProxy* ctx = this.ctxProxy;
+			string target = useServerPrincipal ? "HTTP/" + this.httpConnection.Server : null;
+			_SecBuffer output = new _SecBuffer { BufferType = 2u };
+			_SecBufferDesc outputDesc = new _SecBufferDesc { cBuffers = 1u, pBuffers = &output };
+			uint attributes;
+			long expiry;
+			int status;
+			fixed (byte* data = serverToken)
+			{
+				_SecBuffer input = new _SecBuffer { cbBuffer = (serverToken != null) ? ((uint)serverToken.Length) : 0u, BufferType = 2u, pvBuffer = data };
+				_SecBufferDesc inputDesc = new _SecBufferDesc { cBuffers = 1u, pBuffers = &input };
+				// ISC_REQ_MUTUAL_AUTH | ISC_REQ_ALLOCATE_MEMORY | ISC_REQ_CONNECTION, native data
+				// representation; the package allocates the output token.
+				status = Marshal.GetDelegateForFunctionPointer<INIT_SECURITY_CONTEXT_FN_W>((IntPtr)HttpRequest.secfun->InitializeSecurityContextW)(&ctx->hCredentials, ctx->hasContext ? &ctx->hContext : null, target, 2306u, 0u, 16u, (serverToken != null) ? &inputDesc : null, 0u, &ctx->hContext, &outputDesc, &attributes, &expiry);
+			}
+			if (status < 0)
+			{
+				throw new HttpException("Negotiate authentication failed.", new Win32Exception(status));
+			}
+			ctx->hasContext = true;
+			ctx->status = status;
+			byte[] token = new byte[output.cbBuffer];
+			if (output.pvBuffer != null)
+			{
+				Marshal.Copy((IntPtr)output.pvBuffer, token, 0, token.Length);
+				Marshal.GetDelegateForFunctionPointer<FREE_CONTEXT_BUFFER_FN>((IntPtr)HttpRequest.secfun->FreeContextBuffer)(output.pvBuffer);
+			}
+			this.negoToken = Convert.ToBase64String(token);
+		}
+
+		/// <summary>
+		/// Takes the server's token ("WWW-Authenticate: Negotiate &lt;token&gt;") into the context
+		/// while it waits for one (SEC_I_CONTINUE_NEEDED); true when the answer was 401, so the
+		/// request goes again with the next token.
+		/// </summary>
+		private unsafe bool ContinueNegotiate(HttpResponse response, bool useServerPrincipal)
+		{
+			string header = response.GetResponseHeader("WWW-Authenticate");
+			if (this.ctxProxy->status != 590610 || header == null)
+			{
+				return false;
+			}
+			string serverToken = null;
+			// Repeated headers arrive joined with ", "; a Base64 token holds no comma or space.
+			foreach (string challenge in header.Split(','))
+			{
+				string text = challenge.Trim();
+				if (text.StartsWith("Negotiate ", StringComparison.OrdinalIgnoreCase) && text.Length > 10)
+				{
+					serverToken = text.Substring(10).Trim();
+				}
+			}
+			if (serverToken == null)
+			{
+				return false;
+			}
+			byte[] data;
+			try
+			{
+				data = Convert.FromBase64String(serverToken);
+			}
+			catch (FormatException)
+			{
+				// SEC_E_INVALID_TOKEN
+				throw new HttpException("Negotiate authentication failed.", new Win32Exception(-2146893048));
+			}
+			this.InitializeContext(useServerPrincipal, data);
+			return response.StatusCode == HttpStatusCode.Unauthorized;
+		}
+
+		/// <summary>
+		/// Ends the exchange: its context and credentials are given back; the proxy itself is
+		/// freed by ReleaseResources.
+		/// </summary>
+		private unsafe void EndNegotiate()
+		{
+			HttpContextProxy* ctx = this.ctxProxy;
+			if (ctx == null)
+			{
+				return;
+			}
+			if (ctx->hasContext)
+			{
+				Marshal.GetDelegateForFunctionPointer<DELETE_SECURITY_CONTEXT_FN>((IntPtr)HttpRequest.secfun->DeleteSecurityContext)(&ctx->hContext);
+				ctx->hasContext = false;
+			}
+			if (ctx->hasCredentials)
+			{
+				Marshal.GetDelegateForFunctionPointer<FREE_CREDENTIALS_HANDLE_FN>((IntPtr)HttpRequest.secfun->FreeCredentialsHandle)(&ctx->hCredentials);
+				ctx->hasCredentials = false;
+			}
 		}
 	}
 }

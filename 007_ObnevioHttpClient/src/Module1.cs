@@ -5,8 +5,9 @@ using System.Text;
 namespace Obnevio.HttpClient
 {
 	/// <summary>
-	/// The native side of the library: the WinHTTP functions it calls and the small memory
-	/// helpers the classes share. On Linux winhttp.dll is the stand-in in stubs/winhttp.
+	/// The native side of the library: the WinHTTP functions it calls, the SSPI function table of
+	/// Negotiate and the small memory helpers the classes share. On Linux winhttp.dll and
+	/// secur32.dll are the stand-ins in stubs/winhttp and stubs/secur32.
 	/// </summary>
 	internal static class Module1
 	{
@@ -48,6 +49,9 @@ namespace Obnevio.HttpClient
 
 		[DllImport("crypt32.dll", SetLastError = true)]
 		internal static extern unsafe int CertFreeCertificateContext(void* pCertContext);
+
+		[DllImport("secur32.dll")]
+		internal static extern unsafe _SECURITY_FUNCTION_TABLE_W* InitSecurityInterfaceW();
 
 		/// <summary>
 		/// Tears an HSessProxy down: its session handle is closed and cleared.
@@ -92,19 +96,108 @@ namespace Obnevio.HttpClient
 	}
 
 	/// <summary>
-	/// The SSPI security context of a Negotiate exchange. Negotiate is Windows sign-in and is not
-	/// carried out here, so the context holds nothing.
+	/// The SSPI side of one Negotiate exchange: the signed-in user's credentials, the security
+	/// context made with them, and the status the context's last step gave.
 	/// </summary>
 	internal struct HttpContextProxy
 	{
+		internal _SecHandle hCredentials;
+
+		internal _SecHandle hContext;
+
+		internal bool hasCredentials;
+
+		internal bool hasContext;
+
+		/// <summary>
+		/// SEC_I_CONTINUE_NEEDED while the context waits for the server's next token.
+		/// </summary>
+		internal int status;
 	}
 
 	/// <summary>
-	/// The SSPI function table (secur32.dll); not loaded here, as Negotiate is not carried out.
+	/// SecHandle, as CredHandle and CtxtHandle.
+	/// </summary>
+	internal struct _SecHandle
+	{
+		internal UIntPtr dwLower;
+
+		internal UIntPtr dwUpper;
+	}
+
+	internal struct _SecBuffer
+	{
+		internal uint cbBuffer;
+
+		internal uint BufferType;
+
+		internal unsafe void* pvBuffer;
+	}
+
+	internal struct _SecBufferDesc
+	{
+		internal uint ulVersion;
+
+		internal uint cBuffers;
+
+		internal unsafe _SecBuffer* pBuffers;
+	}
+
+	/// <summary>
+	/// The SSPI function table InitSecurityInterfaceW gives (secur32.dll), as far as the last
+	/// entry called, FreeContextBuffer; each entry is called through its delegate below.
 	/// </summary>
 	internal struct _SECURITY_FUNCTION_TABLE_W
 	{
+		internal uint dwVersion;
+
+		internal unsafe void* EnumerateSecurityPackagesW;
+
+		internal unsafe void* QueryCredentialsAttributesW;
+
+		internal unsafe void* AcquireCredentialsHandleW;
+
+		internal unsafe void* FreeCredentialsHandle;
+
+		internal unsafe void* Reserved2;
+
+		internal unsafe void* InitializeSecurityContextW;
+
+		internal unsafe void* AcceptSecurityContext;
+
+		internal unsafe void* CompleteAuthToken;
+
+		internal unsafe void* DeleteSecurityContext;
+
+		internal unsafe void* ApplyControlToken;
+
+		internal unsafe void* QueryContextAttributesW;
+
+		internal unsafe void* ImpersonateSecurityContext;
+
+		internal unsafe void* RevertSecurityContext;
+
+		internal unsafe void* MakeSignature;
+
+		internal unsafe void* VerifySignature;
+
+		internal unsafe void* FreeContextBuffer;
 	}
+
+	[UnmanagedFunctionPointer(CallingConvention.StdCall, CharSet = CharSet.Unicode)]
+	internal unsafe delegate int ACQUIRE_CREDENTIALS_HANDLE_FN_W(string pszPrincipal, string pszPackage, uint fCredentialUse, void* pvLogonId, void* pAuthData, void* pGetKeyFn, void* pvGetKeyArgument, _SecHandle* phCredential, long* ptsExpiry);
+
+	[UnmanagedFunctionPointer(CallingConvention.StdCall)]
+	internal unsafe delegate int FREE_CREDENTIALS_HANDLE_FN(_SecHandle* phCredential);
+
+	[UnmanagedFunctionPointer(CallingConvention.StdCall, CharSet = CharSet.Unicode)]
+	internal unsafe delegate int INIT_SECURITY_CONTEXT_FN_W(_SecHandle* phCredential, _SecHandle* phContext, string pszTargetName, uint fContextReq, uint Reserved1, uint TargetDataRep, _SecBufferDesc* pInput, uint Reserved2, _SecHandle* phNewContext, _SecBufferDesc* pOutput, uint* pfContextAttr, long* ptsExpiry);
+
+	[UnmanagedFunctionPointer(CallingConvention.StdCall)]
+	internal unsafe delegate int DELETE_SECURITY_CONTEXT_FN(_SecHandle* phContext);
+
+	[UnmanagedFunctionPointer(CallingConvention.StdCall)]
+	internal unsafe delegate int FREE_CONTEXT_BUFFER_FN(void* pvContextBuffer);
 
 	/// <summary>
 	/// WINHTTP_CERTIFICATE_INFO, as WinHttpQueryOption fills it; the strings are LocalAlloc'ed.

@@ -68,9 +68,12 @@ namespace Obnevio.Stubs.RepositoryServer
         {
             ReportWriter report = new ReportWriter();
             report.StartElement("col", Protocol.CrNamespace);
-            report.StartElement("repository", Protocol.CrNamespace);
-            report.Attribute("name", repository.Name);
-            report.EndElement();
+            foreach (string name in ListedRepositories())
+            {
+                report.StartElement("repository", Protocol.CrNamespace);
+                report.Attribute("name", name);
+                report.EndElement();
+            }
             report.EndElement();
             return new Response(200).WithBody(report.ToArray(), "application/octet-stream");
         }
@@ -143,7 +146,7 @@ namespace Obnevio.Stubs.RepositoryServer
             return Xml(200, new XElement(Cr + "col", LfPrefix(), repository.Sessions.Values.OrderBy(s => s.Id).Select(s =>
             {
                 XElement xml = SessionXml(s);
-                xml.Add(new XElement(Cr + "repositoryname", repository.Name), new XElement(Cr + "hostname", s.HostName),
+                xml.Add(new XElement(Cr + "repositoryname", serverSessions.Contains(s) ? "" : repository.Name), new XElement(Cr + "hostname", s.HostName),
                     new XElement(Cr + "useragent", s.UserAgent), new XElement(Cr + "lastact", s.LastActivity.ToString("r", CultureInfo.InvariantCulture)));
                 if (operations)
                 {

@@ -2,7 +2,8 @@
 // (/+LF/emailserverprofile: GET lists them or answers one by ?id= or name, PUT with Overwrite: F
 // creates one by name, PUT with Overwrite: T changes the elements sent, DELETE removes, XTEST sends
 // a test message through the profile's SMTP server) and the e-mail notifications of the repository
-// (/+LF/emailnotification?class=repository[&type=n]: GET, PUT of the parts sent). The clients write
+// (/+LF/emailnotification?class=repository[&type=n]: GET, PUT of the parts sent; class=server for a
+// server session, see ServerRequests.cs). The clients write
 // isssl as T/F and a notification's state as LF:enabled, and read isssl as 1/0 and LF:enable; the
 // server takes the one and answers the other.
 using System;
@@ -151,17 +152,14 @@ namespace Obnevio.Stubs.RepositoryServer
         private Response EmailNotificationRequest(Request request)
         {
             CurrentSession(request);
-            if (request.QueryValue("class") != "repository")
-            {
-                throw RepositoryError.NotFound("Notifications of class " + request.QueryValue("class"));
-            }
+            List<int> types = NotificationTypes(request).ToList();
             string type = request.QueryValue("type");
             if (type == null)
             {
-                return Xml(200, new XElement(Cr + "col", LfPrefix(), Enumerable.Range(1, RepositoryNotificationTypes).Select(t => NotificationXml(Notification(t)))));
+                return Xml(200, new XElement(Cr + "col", LfPrefix(), types.Select(t => NotificationXml(Notification(t)))));
             }
             int number = ParseInt(type, "notification type");
-            if (number < 1 || number > RepositoryNotificationTypes)
+            if (!types.Contains(number))
             {
                 throw RepositoryError.NotFound("Notification " + type);
             }

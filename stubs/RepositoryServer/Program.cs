@@ -1,11 +1,12 @@
 // Stand-in for the document repository server program that 004_ObnevioRepositoryAccess connects
 // to. It serves one repository, kept in memory, on 127.0.0.1:
-//   RepositoryServer <port> <user:password>... [--repository <name>] [--session-timeout <seconds>]
-//                    [--ldif <file>]
+//   RepositoryServer <port> <user:password>... [--windows-user <name>]... [--repository <name>]
+//                    [--session-timeout <seconds>] [--ldif <file>]
 // The repository name (default "Repository") is what clients log in to; sessions idle longer than
 // the timeout (default 900 seconds) expire. The first user is the repository's administrator. The
-// LDIF file holds the directory its LDAP server profiles search. It runs until it is stopped
-// (Ctrl+C).
+// Windows accounts sign in with Negotiate (Windows sign-in is not rebuilt; see stubs/secur32), to
+// the repository or to a server session; the first one is a server administrator. The LDIF file
+// holds the directory its LDAP server profiles search. It runs until it is stopped (Ctrl+C).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -19,6 +20,7 @@ namespace Obnevio.Stubs.RepositoryServer
         {
             int port;
             List<string> users = new List<string>();
+            List<string> windowsUsers = new List<string>();
             string name = "Repository";
             int timeout = 900;
             string ldif = null;
@@ -36,6 +38,10 @@ namespace Obnevio.Stubs.RepositoryServer
                 {
                     i++;
                 }
+                else if (args[i] == "--windows-user" && i + 1 < args.Length)
+                {
+                    windowsUsers.Add(args[++i]);
+                }
                 else if (args[i] == "--ldif" && i + 1 < args.Length)
                 {
                     ldif = args[++i];
@@ -49,12 +55,16 @@ namespace Obnevio.Stubs.RepositoryServer
                     return Usage();
                 }
             }
-            if (users.Count == 0)
+            if (users.Count + windowsUsers.Count == 0)
             {
                 return Usage();
             }
 
             RepositoryServer server = new RepositoryServer(port, users, name, TimeSpan.FromSeconds(timeout));
+            foreach (string windowsUser in windowsUsers)
+            {
+                server.AddWindowsUser(windowsUser);
+            }
             if (ldif != null)
             {
                 server.LoadDirectory(ldif);
@@ -74,7 +84,7 @@ namespace Obnevio.Stubs.RepositoryServer
 
         private static int Usage()
         {
-            Console.Error.WriteLine("usage: RepositoryServer <port> <user:password>... [--repository <name>] [--session-timeout <seconds>] [--ldif <file>]");
+            Console.Error.WriteLine("usage: RepositoryServer <port> <user:password>... [--windows-user <name>]... [--repository <name>] [--session-timeout <seconds>] [--ldif <file>]");
             return 1;
         }
     }

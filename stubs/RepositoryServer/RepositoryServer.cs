@@ -1,8 +1,9 @@
 // Stand-in for the document repository server that 004_ObnevioRepositoryAccess is the client
 // of. This part routes each request (the URL under /lf, the verb, the X-LF-* headers) to its
 // handler and answers the session requests: connect and ping (OPTIONS with X-LF-Session), log in
-// with Basic credentials (GET /+LF/sess/cur, answered with the sesstoken cookie and the session's
-// XML), log out, the session locale and the server information report.
+// with Basic credentials or, for the Windows accounts it was started with, Negotiate (GET
+// /+LF/sess/cur, answered with the sesstoken cookie and the session's XML), log out, the session
+// locale and the server information report. Server sessions are in ServerRequests.cs.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -95,6 +96,11 @@ namespace Obnevio.Stubs.RepositoryServer
             bool lf = segments.Count >= 2 && segments[1] == "+LF";
             string area = lf && segments.Count > 2 ? segments[2] : "";
             List<string> rest = segments.Skip(3).ToList();
+            Response server = request.Header("X-LF-NoRepository") == "T" ? ServerRequest(request, area, rest) : null;
+            if (server != null)
+            {
+                return server;
+            }
             if (area == "sess")
             {
                 return SessionRequest(request, rest);
@@ -240,6 +246,10 @@ namespace Obnevio.Stubs.RepositoryServer
         private Response Options(Request request)
         {
             string mode = request.Header("X-LF-Session");
+            if (mode == null && request.Header("X-LF-NoRepository") == "T" && request.Header("Authorization") != null)
+            {
+                return ServerLogIn(request);
+            }
             if (mode == "Init")
             {
                 CheckRepositoryName(request);
@@ -315,6 +325,10 @@ namespace Obnevio.Stubs.RepositoryServer
                     user = known;
                 }
             }
+            else if (authorization.StartsWith("Negotiate ", StringComparison.OrdinalIgnoreCase))
+            {
+                user = WindowsUser(authorization);
+            }
             if (user == null)
             {
                 throw new RepositoryError(401, ErrorCode.BadCredentials, "Wrong user name or password.");
@@ -347,6 +361,7 @@ namespace Obnevio.Stubs.RepositoryServer
             return new XElement(Protocol.Cr + "sess", new XAttribute(XNamespace.Xmlns + "LF", Protocol.CrNamespace),
                 new XElement(Protocol.Cr + "sessid", session.Id),
                 new XElement(Protocol.Cr + "username", session.User.Name),
+                session.User.Sid.StartsWith(WindowsSidPrefix, StringComparison.Ordinal) ? new XElement(Protocol.Cr + "osusername", session.User.Name) : null,
                 new XElement(Protocol.Cr + "readonly", session.ReadOnly ? "T" : "F"),
                 new XElement(Protocol.Cr + "sid", session.User.Sid),
                 new XElement(Protocol.Cr + "priv", 0),
@@ -389,19 +404,20 @@ namespace Obnevio.Stubs.RepositoryServer
         {
             ReportWriter report = new ReportWriter();
             report.StartElement("server", Protocol.CrNamespace);
-            report.Attribute("listenport", Port.ToString(CultureInfo.InvariantCulture));
-            report.Attribute("sslport", "443");
-            report.Attribute("notificationport", NotificationPort.ToString(CultureInfo.InvariantCulture));
-            report.Attribute("lfapiport", "1888");
+            report.Attribute("listenport", ServerSetting("listenport", Port.ToString(CultureInfo.InvariantCulture)));
+            report.Attribute("sslport", ServerSetting("sslport", "443"));
+            report.Attribute("notificationport", ServerSetting("notificationport", NotificationPort.ToString(CultureInfo.InvariantCulture)));
+            report.Attribute("lfapiport", ServerSetting("lfapiport", "1888"));
             report.Attribute("version", Version);
             report.Attribute("company", "");
             report.Attribute("serial", "");
             report.Attribute("user", "");
             report.Attribute("productid", "0");
-            report.Attribute("flexiblelic", "false");
-            report.Attribute("defaultrepository", repository.Name);
-            report.Attribute("accesslogpath", "");
-            report.Attribute("accesslogformat", "");
+            report.Attribute("flexiblelic", ServerSetting("flexiblelic", "false"));
+            report.Attribute("defaultrepository", ServerSetting("defaultrepository", repository.Name));
+            report.Attribute("accesslogpath", ServerSetting("accesslogpath", ""));
+            report.Attribute("accesslogformat", ServerSetting("accesslogformat", ""));
+            report.Attribute("tsapath", ServerSetting("tsapath", ""));
             report.Attribute("rwsessions", repository.Sessions.Values.Count(s => !s.ReadOnly).ToString(CultureInfo.InvariantCulture));
             report.Attribute("rosessions", repository.Sessions.Values.Count(s => s.ReadOnly).ToString(CultureInfo.InvariantCulture));
             report.EndElement();

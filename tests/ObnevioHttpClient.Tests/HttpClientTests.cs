@@ -250,6 +250,56 @@ public class HttpClientTests
         }
     }
 
+    /// <summary>
+    /// Negotiate through the secur32 stand-in (stubs/secur32), whose tokens are the signed-in
+    /// user's name and the target: the first token goes to HTTP/&lt;host&gt;, the server's 401
+    /// with a token of its own gets the request sent again with the next token (which carries
+    /// the server's), and a 401 without a token is the answer.
+    /// </summary>
+    [Fact]
+    public void NegotiateSendsTheSignedInUsersTokenAndAnswersTheServersNextRound()
+    {
+        TcpListener listener = StartListener();
+        try
+        {
+            byte[] challenge = Encoding.ASCII.GetBytes("HTTP/1.1 401 Unauthorized\r\nWWW-Authenticate: Basic realm=\"r\", Negotiate " + Convert.ToBase64String(Encoding.UTF8.GetBytes("server says"))
+                + "\r\nContent-Length: 0\r\n\r\n");
+            byte[] accepted = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 2\r\n\r\nok");
+            byte[] refused = Encoding.ASCII.GetBytes("HTTP/1.1 401 Unauthorized\r\nWWW-Authenticate: Negotiate\r\nContent-Length: 0\r\n\r\n");
+            Task<ReceivedRequest[]> served = Task.Run(() => new[] { Serve(listener, challenge).Result, Serve(listener, accepted).Result, Serve(listener, refused).Result });
+            string first = Environment.UserName + "\nHTTP/127.0.0.1";
+
+            using (var connection = new HttpConnection("127.0.0.1", PortOf(listener)))
+            {
+                using (HttpRequest request = connection.CreateRequest())
+                {
+                    request.Method = "OPTIONS";
+                    request.Credentials = new HttpCredential { Scheme = HttpAuthenticationScheme.Negotiate };
+                    using (HttpResponse response = request.SendRequest())
+                    {
+                        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+                        Assert.Equal("ok", ReadAll(response));
+                    }
+                }
+                using (HttpRequest request = connection.CreateRequest())
+                {
+                    request.Credentials = new HttpCredential { Scheme = HttpAuthenticationScheme.InheritedCredentials };
+                    using (HttpResponse response = request.SendRequest())
+                    {
+                        Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
+                        Assert.Equal(HttpAuthenticationScheme.Negotiate, response.PreferredAuthScheme);
+                    }
+                }
+            }
+            string[] tokens = served.Result.Select(r => Encoding.UTF8.GetString(Convert.FromBase64String(r.Header("Authorization").Single().Substring("Negotiate ".Length)))).ToArray();
+            Assert.Equal(new[] { first, first + "\nserver says", first }, tokens);
+        }
+        finally
+        {
+            listener.Stop();
+        }
+    }
+
     [Fact]
     public void RefusedConnectionRaisesHttpException()
     {
