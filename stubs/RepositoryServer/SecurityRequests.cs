@@ -83,18 +83,13 @@ namespace Obnevio.Stubs.RepositoryServer
         };
 
         /// <summary>
-        /// The privilege that manages discussions and their topics (004's Privileges.Discussions).
-        /// </summary>
-        private const uint DiscussionsPrivilege = 1u << 29;
-
-        /// <summary>
         /// The privilege that gives all rights on each kind of object (entry access, metadata,
         /// volume and tag management).
         /// </summary>
         private static readonly Dictionary<string, uint> KindPrivilege = new Dictionary<string, uint>
         {
             { "entry", Privilege.EntryAccess }, { "field", Privilege.Metadata }, { "template", Privilege.Metadata },
-            { "volume", Privilege.Volume }, { "tag", Privilege.Tag }, { "discussion", DiscussionsPrivilege }, { "topic", DiscussionsPrivilege },
+            { "volume", Privilege.Volume }, { "tag", Privilege.Tag }, { "discussion", Privilege.Discussions }, { "topic", Privilege.Discussions },
         };
 
         private static readonly Dictionary<string, AuditEvent> KindAuditEvent = new Dictionary<string, AuditEvent>

@@ -46,7 +46,8 @@ namespace Obnevio.Stubs.RepositoryServer
         public const uint SetPrivileges = 1 << 12;
         public const uint ClassificationLevels = 1 << 19;
         public const uint Tag = 1 << 22;
-        public const uint All = 0x7FFFFF;
+        public const uint Discussions = 1 << 29;
+        public const uint All = 0x3FFFFFFF;
     }
 
     internal sealed class Trustee

@@ -234,6 +234,9 @@ public class AdministrationVolumeTests : RepositoryServerTest
         Assert.Equal(second, report.LastIndexedEntry);
         index.Reindex(IndexOption.Reindex);
         Assert.Equal(2, index.GetIndexingStatusReport().RecentDocumentIndexCounts[2]);
+        Assert.True(Document.GetDocumentInfo(first, session).IsIndexed);
+        index.MarkAllNotIndexed();
+        Assert.False(Document.GetDocumentInfo(first, session).IsIndexed);
     }
 
     [Fact]

@@ -80,9 +80,6 @@ public class DiscussionEmailTests : RepositoryServerTest
     [Fact]
     public void DiscussionsAndTopicsStartWithTheDefaultAccessControlAndKeepTheirOwn()
     {
-        TrusteeInfo admin = Trustee.GetInfo(session.UserIdentity, session);
-        admin.Privileges |= Privileges.Discussions;
-        admin.Save();
         AccountReference clerkRef = new AccountReference("clerk", session);
         DiscussionSecurity defaults = Discussion.GetDefaultAccessControl(session);
         defaults.AddAccessRule(new DiscussionAccessRule(clerkRef, DiscussionRights.Read | DiscussionRights.AddTopic, AccessControlType.Allow));
