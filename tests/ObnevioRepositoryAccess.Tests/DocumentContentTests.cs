@@ -32,14 +32,6 @@ public class DocumentContentTests : RepositoryServerTest
         }
     }
 
-    private static string ReadAll(Stream stream)
-    {
-        using (StreamReader reader = new StreamReader(stream))
-        {
-            return reader.ReadToEnd();
-        }
-    }
-
     private static List<AlternateEdoc> ReadAll(AlternateEdocReader reader)
     {
         List<AlternateEdoc> all = new List<AlternateEdoc>();

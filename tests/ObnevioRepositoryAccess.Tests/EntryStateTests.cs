@@ -21,23 +21,6 @@ public class EntryStateTests : RepositoryServerTest
         admin = LogIn("admin", "secret");
     }
 
-    private static void WriteEdoc(DocumentInfo doc, string text)
-    {
-        byte[] data = Encoding.UTF8.GetBytes(text);
-        using (Stream stream = doc.WriteEdoc("text/plain", data.Length))
-        {
-            stream.Write(data, 0, data.Length);
-        }
-    }
-
-    private static string ReadAll(Stream stream)
-    {
-        using (stream)
-        {
-            return new StreamReader(stream).ReadToEnd();
-        }
-    }
-
     [Fact]
     public void ChecksInADocumentLabelsAVersionAndReadsTheOlderVersionFromTheHistory()
     {

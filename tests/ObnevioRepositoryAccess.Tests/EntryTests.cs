@@ -22,15 +22,6 @@ public class EntryTests : RepositoryServerTest
         admin = LogIn("admin", "secret");
     }
 
-    private static void WriteEdoc(DocumentInfo doc, string text)
-    {
-        byte[] data = Encoding.UTF8.GetBytes(text);
-        using (Stream stream = doc.WriteEdoc("text/plain", data.Length))
-        {
-            stream.Write(data, 0, data.Length);
-        }
-    }
-
     private static List<string> Names(FolderListing listing)
     {
         return Enumerable.Range(1, listing.RowCount).Select(row => (string)listing.GetDatum(row, SystemColumn.Name)).ToList();

@@ -1,7 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
+using System.Text;
 using Obnevio.RepositoryAccess;
 using Obnevio.Stubs.RepositoryServer;
 using Xunit;
@@ -49,15 +51,23 @@ public abstract class RepositoryServerTest : IDisposable
     /// </summary>
     protected static X509Certificate2 TestCertificate(bool server = false)
     {
+        return OpenSsl(folder => { }, folder => new X509Certificate2(File.ReadAllBytes(Path.Combine(folder, "cert.pfx")), "pw", X509KeyStorageFlags.Exportable),
+            "req -x509 -newkey rsa:2048 -nodes -keyout key.pem -out cert.pem -days 30 " + (server ? "-subj /CN=127.0.0.1 -addext subjectAltName=IP:127.0.0.1" : "-subj /CN=TestSigner"),
+            "pkcs12 -export -inkey key.pem -in cert.pem -out cert.pfx -passout pass:pw -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1");
+    }
+
+    /// <summary>
+    /// Runs openssl with each of the commands in a new temporary folder that write fills first,
+    /// and gives what read takes from the folder before it is deleted.
+    /// </summary>
+    protected static T OpenSsl<T>(Action<string> write, Func<string, T> read, params string[] commands)
+    {
         string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(folder);
         try
         {
-            foreach (string arguments in new[]
-            {
-                "req -x509 -newkey rsa:2048 -nodes -keyout key.pem -out cert.pem -days 30 " + (server ? "-subj /CN=127.0.0.1 -addext subjectAltName=IP:127.0.0.1" : "-subj /CN=TestSigner"),
-                "pkcs12 -export -inkey key.pem -in cert.pem -out cert.pfx -passout pass:pw -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1",
-            })
+            write(folder);
+            foreach (string arguments in commands)
             {
                 using (Process openssl = Process.Start(new ProcessStartInfo("openssl", arguments) { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardError = true }))
                 {
@@ -66,11 +76,56 @@ public abstract class RepositoryServerTest : IDisposable
                     Assert.Equal(0, openssl.ExitCode);
                 }
             }
-            return new X509Certificate2(File.ReadAllBytes(Path.Combine(folder, "cert.pfx")), "pw", X509KeyStorageFlags.Exportable);
+            return read(folder);
         }
         finally
         {
             Directory.Delete(folder, true);
+        }
+    }
+
+    protected static void WriteEdoc(DocumentInfo doc, string text)
+    {
+        byte[] data = Encoding.UTF8.GetBytes(text);
+        using (Stream stream = doc.WriteEdoc("text/plain", data.Length))
+        {
+            stream.Write(data, 0, data.Length);
+        }
+    }
+
+    protected static string ReadAll(Stream stream)
+    {
+        using (StreamReader reader = new StreamReader(stream))
+        {
+            return reader.ReadToEnd();
+        }
+    }
+
+    /// <summary>
+    /// The SMTP side of one message, its commands as one text.
+    /// </summary>
+    protected static string ReceiveOneMessage(TcpListener listener)
+    {
+        using (TcpClient client = listener.AcceptTcpClient())
+        using (StreamReader reader = new StreamReader(client.GetStream()))
+        using (StreamWriter writer = new StreamWriter(client.GetStream()) { AutoFlush = true, NewLine = "\r\n" })
+        {
+            string commands = "";
+            writer.WriteLine("220 test");
+            for (string line = reader.ReadLine(); line != null && !line.StartsWith("QUIT"); line = reader.ReadLine())
+            {
+                commands += line + "\n";
+                if (line == "DATA")
+                {
+                    writer.WriteLine("354 go on");
+                    while (reader.ReadLine() != ".")
+                    {
+                    }
+                }
+                writer.WriteLine("250 ok");
+            }
+            writer.WriteLine("221 bye");
+            return commands;
         }
     }
 }

@@ -226,32 +226,4 @@ public class ServerAdministrationTests : RepositoryServerTest
         Assert.Throws<AccessDeniedException>(() => admin.EnumSessions());
         Assert.Throws<AccessDeniedException>(() => admin.GetAllTimeStampAuthorities());
     }
-
-    /// <summary>
-    /// The SMTP side of one message, its commands as one text.
-    /// </summary>
-    private static string ReceiveOneMessage(TcpListener listener)
-    {
-        using (TcpClient client = listener.AcceptTcpClient())
-        using (StreamReader reader = new StreamReader(client.GetStream()))
-        using (StreamWriter writer = new StreamWriter(client.GetStream()) { AutoFlush = true, NewLine = "\r\n" })
-        {
-            string commands = "";
-            writer.WriteLine("220 test");
-            for (string line = reader.ReadLine(); line != null && !line.StartsWith("QUIT"); line = reader.ReadLine())
-            {
-                commands += line + "\n";
-                if (line == "DATA")
-                {
-                    writer.WriteLine("354 go on");
-                    while (reader.ReadLine() != ".")
-                    {
-                    }
-                }
-                writer.WriteLine("250 ok");
-            }
-            writer.WriteLine("221 bye");
-            return commands;
-        }
-    }
 }

@@ -340,33 +340,15 @@ public class TrusteeSecurityAuditTests : RepositoryServerTest
     /// </summary>
     private static byte[] TimeStampToken(byte[] data)
     {
-        string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
-        try
+        return OpenSsl(folder =>
         {
             File.WriteAllBytes(Path.Combine(folder, "data"), data);
             File.WriteAllText(Path.Combine(folder, "serial"), "01\n");
             File.WriteAllText(Path.Combine(folder, "tsa.cnf"), "[tsa]\ndefault_tsa = t\n[t]\nserial = serial\ndefault_policy = 1.2.3.4.1\ndigests = sha256\nsigner_digest = sha256\n");
-            foreach (string arguments in new[]
-            {
-                "req -x509 -newkey rsa:2048 -nodes -keyout tsa.key -out tsa.pem -days 30 -subj /CN=TSA -addext extendedKeyUsage=critical,timeStamping",
-                "ts -query -data data -sha256 -cert -no_nonce -out request.tsq",
-                "ts -reply -config tsa.cnf -queryfile request.tsq -signer tsa.pem -inkey tsa.key -token_out -out token.der",
-            })
-            {
-                using (Process openssl = Process.Start(new ProcessStartInfo("openssl", arguments) { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardError = true }))
-                {
-                    openssl.StandardError.ReadToEnd();
-                    openssl.WaitForExit();
-                    Assert.Equal(0, openssl.ExitCode);
-                }
-            }
-            return File.ReadAllBytes(Path.Combine(folder, "token.der"));
-        }
-        finally
-        {
-            Directory.Delete(folder, true);
-        }
+        }, folder => File.ReadAllBytes(Path.Combine(folder, "token.der")),
+            "req -x509 -newkey rsa:2048 -nodes -keyout tsa.key -out tsa.pem -days 30 -subj /CN=TSA -addext extendedKeyUsage=critical,timeStamping",
+            "ts -query -data data -sha256 -cert -no_nonce -out request.tsq",
+            "ts -reply -config tsa.cnf -queryfile request.tsq -signer tsa.pem -inkey tsa.key -token_out -out token.der");
     }
 
     [Fact]

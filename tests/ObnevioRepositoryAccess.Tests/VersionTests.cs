@@ -59,15 +59,6 @@ public class VersionTests : RepositoryServerTest
         doc.Save();
     }
 
-    private static void WriteEdoc(DocumentInfo doc, string text)
-    {
-        byte[] data = Encoding.UTF8.GetBytes(text);
-        using (Stream stream = doc.WriteEdoc("text/plain", data.Length))
-        {
-            stream.Write(data, 0, data.Length);
-        }
-    }
-
     private string PageText(int entryId, int page)
     {
         using (StreamReader text = Document.ReadTextPagePart(entryId, page, session))
