@@ -103,9 +103,10 @@ namespace Obnevio.Stubs.RepositoryServer
         }
 
         /// <summary>
-        /// XCOPYPAGE or XMOVEPAGE ?pg=: the pages go before the page that the Destination's ?pg=
-        /// numbers (after the last one for the page count + 1) in the document its path names,
-        /// which for a move may be the same document. Copies are new pages, with copies of the
+        /// XCOPYPAGE or XMOVEPAGE ?pg= (of a document, or XCOPYPAGE of a version's content): the
+        /// pages go before the page that the Destination's ?pg= numbers (after the last one for the
+        /// page count + 1) in the document its path names, which for a move may be the same
+        /// document. Copies are new pages, with copies of the
         /// annotations unless X-LF-CopyAnn is "F"; moved pages keep their annotations.
         /// </summary>
         private Response CopyOrMovePages(Request request, Entry entry, RepositorySession session, bool move)

@@ -109,7 +109,7 @@ namespace Obnevio.Stubs.RepositoryServer
                 case "COPY":
                     return CopyOrMove(request, version.Content, session, false);
                 case "XCOPYPAGE":
-                    return CopyVersionPages(request, version, session);
+                    return CopyOrMovePages(request, version.Content, session, false);
                 case "GET":
                 case "XREPORT":
                     return EntryRequest(request, session, version.Content, null);
@@ -171,36 +171,6 @@ namespace Obnevio.Stubs.RepositoryServer
                 throw new RepositoryError(404, ErrorCode.LabelNotFound, "Label \"" + label + "\" not found");
             }
             return DocumentVersionAnswer(entry, version);
-        }
-
-        /// <summary>
-        /// XCOPYPAGE ?pg= on a version: copies the version's pages, with their annotations unless
-        /// X-LF-CopyAnn is F, into the Destination document before its page ?pg=.
-        /// </summary>
-        private Response CopyVersionPages(Request request, VersionRecord version, RepositorySession session)
-        {
-            List<Page> pages = PagesOf(version.Content, request.QueryValue("pg"));
-            string[] destination = (request.Header("Destination") ?? "").Split('?');
-            List<string> names = HttpServer.SplitPath(destination[0]).Select(s => s.Replace('\\', '/')).ToList();
-            Entry target = Document(Existing(repository.FindPath(names), names));
-            CheckLock(request, target, session);
-            string at = destination.Length < 2 ? null : destination[1].Split('&').Where(q => q.StartsWith("pg=", StringComparison.Ordinal)).Select(q => q.Substring(3)).FirstOrDefault();
-            int number = ParseInt(at, "page number");
-            if (number < 1 || number > target.Pages.Count + 1)
-            {
-                throw RepositoryError.BadRequest(ErrorCode.OutOfRange, "Page " + at + " is out of range.");
-            }
-            bool annotations = request.Header("X-LF-CopyAnn") != "F";
-            target.Pages.InsertRange(number - 1, pages.Select(page =>
-            {
-                Page copy = page.Copy();
-                copy.Id = repository.NewPage().Id;
-                copy.Annotations = annotations ? copy.Annotations : new List<PageAnnotation>();
-                copy.Annotations.ForEach(a => a.Id = repository.NextAnnotationId++);
-                return copy;
-            }).ToList());
-            target.Touch();
-            return new Response(200);
         }
 
         /// <summary>
