@@ -22,9 +22,9 @@
 // repository, so the ForceUnmount options change nothing.
 //
 // A time-stamp authority is an outside service, and the stand-in calls none: it accepts a time
-// stamp sent for verification when the profile named exists and is enabled, and the stamp
-// carries the signed value, the time-stamp data and a cutoff time; the time-stamp token itself is
-// not checked.
+// stamp sent for verification when the profile named exists and is enabled, the stamp carries a
+// cutoff time, and its time-stamp token stamps the signed value (checked as in
+// TimeStampRequests.cs; whether the authority's certificate is trusted is not checked).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -431,8 +431,9 @@ namespace Obnevio.Stubs.RepositoryServer
         }
 
         /// <summary>
-        /// The authority is not asked (see the top of the file): the profile has to be enabled and
-        /// the stamp to carry its signed value, its data and a cutoff time.
+        /// The authority is not asked (see the top of the file): the profile has to be enabled,
+        /// the stamp to carry a cutoff time, and its token to stamp its signed value, as
+        /// TimeStampMatches checks it.
         /// </summary>
         private static void VerifyTimeStamp(XElement profile, XElement stamp)
         {
@@ -441,22 +442,21 @@ namespace Obnevio.Stubs.RepositoryServer
                 throw new RepositoryError(409, ErrorCode.InvalidOperation, "The time-stamp authority \"" + (string)profile.Attribute("name") + "\" is disabled.");
             }
             DateTime cutoff;
-            Func<string, bool> present = name =>
-            {
-                try
-                {
-                    return Convert.FromBase64String((string)stamp.Element(Cr + name) ?? "").Length > 0;
-                }
-                catch (FormatException)
-                {
-                    return false;
-                }
-            };
-            if (!present("signaturevalue") || !present("digitaltimestampdata")
-                || !DateTime.TryParseExact((string)stamp.Element(Cr + "cutofftime"), "r", CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out cutoff))
+            if (!DateTime.TryParseExact((string)stamp.Element(Cr + "cutofftime"), "r", CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out cutoff))
             {
                 throw RepositoryError.BadRequest(ErrorCode.BadXml, "The time stamp is incomplete.");
             }
+            try
+            {
+                if (TimeStampMatches(Convert.FromBase64String((string)stamp.Element(Cr + "digitaltimestampdata") ?? ""), Convert.FromBase64String((string)stamp.Element(Cr + "signaturevalue") ?? "")))
+                {
+                    return;
+                }
+            }
+            catch (FormatException)
+            {
+            }
+            throw new RepositoryError(409, ErrorCode.InvalidOperation, "The time stamp does not verify for the signed value.");
         }
 
         /// <summary>

@@ -1,7 +1,8 @@
 // Stand-in for the repository server's check of a document signature's time stamp:
 // XLFVERIFYTIMESTAMP on /+LF/timestampauthority[/{name}] over a repository session, with an
 // LF:documentsignature naming the signature by LF:id. A time-stamp authority is an outside service
-// that this stand-in does not call (nor keep the profiles of, so the name is not consulted).
+// that this stand-in does not call, and the name in the path is not consulted here (the profiles
+// are kept for server sessions, ServerRequests.cs).
 // Instead it checks the time stamp the signature was stored with (LF:digitaltimestampdata, an
 // RFC 3161 time-stamp token) against what was stamped: the token's own signature must verify with
 // the certificate it carries, and its message imprint must be the hash of the signature's value.

@@ -57,6 +57,22 @@ public abstract class RepositoryServerTest : IDisposable
     }
 
     /// <summary>
+    /// An RFC 3161 time-stamp token over the data, made with openssl ts by a throw-away authority.
+    /// </summary>
+    protected static byte[] TimeStampToken(byte[] data)
+    {
+        return OpenSsl(folder =>
+        {
+            File.WriteAllBytes(Path.Combine(folder, "data"), data);
+            File.WriteAllText(Path.Combine(folder, "serial"), "01\n");
+            File.WriteAllText(Path.Combine(folder, "tsa.cnf"), "[tsa]\ndefault_tsa = t\n[t]\nserial = serial\ndefault_policy = 1.2.3.4.1\ndigests = sha256\nsigner_digest = sha256\n");
+        }, folder => File.ReadAllBytes(Path.Combine(folder, "token.der")),
+            "req -x509 -newkey rsa:2048 -nodes -keyout tsa.key -out tsa.pem -days 30 -subj /CN=TSA -addext extendedKeyUsage=critical,timeStamping",
+            "ts -query -data data -sha256 -cert -no_nonce -out request.tsq",
+            "ts -reply -config tsa.cnf -queryfile request.tsq -signer tsa.pem -inkey tsa.key -token_out -out token.der");
+    }
+
+    /// <summary>
     /// Runs openssl with each of the commands in a new temporary folder that write fills first,
     /// and gives what read takes from the folder before it is deleted.
     /// </summary>

@@ -154,8 +154,10 @@ public class ServerAdministrationTests : RepositoryServerTest
 
         ServerTimeStampAuthority read = admin.GetAllTimeStampAuthorities().Cast<ServerTimeStampAuthority>().Single();
         Assert.Equal(new object[] { "Clock", "http://tsa.example.org", 60, true }, new object[] { read.Name, read.TSAPath, read.Timeout, read.IsEnabled });
-        BriefcaseSignature stamp = new BriefcaseSignature { Value = new byte[] { 1, 2 }, DigitalTimestamp = new byte[] { 3 } };
+        byte[] value = { 1, 2 };
+        BriefcaseSignature stamp = new BriefcaseSignature { Value = value, DigitalTimestamp = TimeStampToken(value) };
         Assert.True(read.VerifyTimestamp(stamp, DateTime.UtcNow));
+        Assert.Throws<ObnevioRepositoryException>(() => read.VerifyTimestamp(new BriefcaseSignature { Value = new byte[] { 9 }, DigitalTimestamp = stamp.DigitalTimestamp }, DateTime.UtcNow));
         read.IsEnabled = false;
         read.Save();
         clock.Refresh(false);

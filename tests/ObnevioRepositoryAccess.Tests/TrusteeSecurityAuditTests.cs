@@ -335,22 +335,6 @@ public class TrusteeSecurityAuditTests : RepositoryServerTest
         Assert.Equal(2, DocumentSignature.GetSignatures(docId, admin).Single().Version);
     }
 
-    /// <summary>
-    /// An RFC 3161 time-stamp token over the data, made with openssl ts by a throw-away authority.
-    /// </summary>
-    private static byte[] TimeStampToken(byte[] data)
-    {
-        return OpenSsl(folder =>
-        {
-            File.WriteAllBytes(Path.Combine(folder, "data"), data);
-            File.WriteAllText(Path.Combine(folder, "serial"), "01\n");
-            File.WriteAllText(Path.Combine(folder, "tsa.cnf"), "[tsa]\ndefault_tsa = t\n[t]\nserial = serial\ndefault_policy = 1.2.3.4.1\ndigests = sha256\nsigner_digest = sha256\n");
-        }, folder => File.ReadAllBytes(Path.Combine(folder, "token.der")),
-            "req -x509 -newkey rsa:2048 -nodes -keyout tsa.key -out tsa.pem -days 30 -subj /CN=TSA -addext extendedKeyUsage=critical,timeStamping",
-            "ts -query -data data -sha256 -cert -no_nonce -out request.tsq",
-            "ts -reply -config tsa.cnf -queryfile request.tsq -signer tsa.pem -inkey tsa.key -token_out -out token.der");
-    }
-
     [Fact]
     public void VerifiesASignaturesTimeStampAgainstTheSignatureValue()
     {
