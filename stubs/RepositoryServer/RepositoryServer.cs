@@ -230,7 +230,7 @@ namespace Obnevio.Stubs.RepositoryServer
                 case "certificates":
                     return CertificateRequest(request, rest);
                 case "timestampauthority":
-                    return TimeStampRequest(request);
+                    return TimeStampRequest(request, rest);
                 case "auditlog":
                     return AuditLogRequest(request, rest);
                 case "customaudit":
@@ -392,6 +392,10 @@ namespace Obnevio.Stubs.RepositoryServer
             else if (authorization.StartsWith("Negotiate ", StringComparison.OrdinalIgnoreCase))
             {
                 user = WindowsUser(authorization);
+                if (user != null && Trustees.First(t => t.User == user).LogOnDenied)
+                {
+                    throw new RepositoryError(403, ErrorCode.AccessDenied, "The Windows account is denied log-on access.");
+                }
             }
             if (user == null)
             {
@@ -431,7 +435,7 @@ namespace Obnevio.Stubs.RepositoryServer
                 new XElement(Protocol.Cr + "sid", session.User.Sid),
                 new XElement(Protocol.Cr + "priv", trustee.Privileges),
                 new XElement(Protocol.Cr + "uif", trustee.FeatureRights),
-                new XElement(Protocol.Cr + "auditmask", 0),
+                new XElement(Protocol.Cr + "auditmask", trustee.AuditMask),
                 new XElement(Protocol.Cr + "logintime", session.LoginTime.ToString("r", CultureInfo.InvariantCulture)),
                 new XElement(Protocol.Cr + "passwdexp", 0));
         }

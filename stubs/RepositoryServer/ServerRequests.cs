@@ -461,13 +461,18 @@ namespace Obnevio.Stubs.RepositoryServer
 
         /// <summary>
         /// The notification types of a class: the repository's (1 to 8), or the server's (100 to
-        /// 102) to a server session.
+        /// 102) to a server administrator's server session.
         /// </summary>
         private IEnumerable<int> NotificationTypes(Request request)
         {
             string kind = request.QueryValue("class");
-            if (kind == "server" && serverSessions.Contains(CurrentSession(request)))
+            RepositorySession session = CurrentSession(request);
+            if (kind == "server" && serverSessions.Contains(session))
             {
+                if (!serverAdmins.Contains(session.User))
+                {
+                    throw new RepositoryError(403, ErrorCode.AccessDenied, "Only a server administrator's server session does this.");
+                }
                 return Enumerable.Range(FirstServerNotificationType, ServerNotificationTypes);
             }
             if (kind == "repository")

@@ -1,8 +1,8 @@
 // Stand-in for the repository server's check of a document signature's time stamp:
 // XLFVERIFYTIMESTAMP on /+LF/timestampauthority[/{name}] over a repository session, with an
 // LF:documentsignature naming the signature by LF:id. A time-stamp authority is an outside service
-// that this stand-in does not call, and the name in the path is not consulted here (the profiles
-// are kept for server sessions, ServerRequests.cs).
+// that this stand-in does not call; a profile the path names (the profiles are kept for server
+// sessions, ServerRequests.cs) has to exist and be enabled, as over a server session.
 // Instead it checks the time stamp the signature was stored with (LF:digitaltimestampdata, an
 // RFC 3161 time-stamp token) against what was stamped: the token's own signature must verify with
 // the certificate it carries, and its message imprint must be the hash of the signature's value.
@@ -22,12 +22,17 @@ namespace Obnevio.Stubs.RepositoryServer
     {
         private const int MissingData = 9028;
 
-        private Response TimeStampRequest(Request request)
+        private Response TimeStampRequest(Request request, List<string> rest)
         {
             CurrentSession(request);
             if (request.Method != "XLFVERIFYTIMESTAMP")
             {
                 throw new RepositoryError(405, ErrorCode.UnrecognizedOperation, request.Method + " on time-stamp authorities");
+            }
+            XElement profile = timeStampAuthorities.Find(request, rest);
+            if (profile != null && (string)profile.Element(Cr + "enabled") != "1")
+            {
+                throw new RepositoryError(409, ErrorCode.InvalidOperation, "The time-stamp authority \"" + (string)profile.Attribute("name") + "\" is disabled.");
             }
             string id = (string)ParseBody(request).Element(Cr + "id");
             DocumentSignatureRecord signature = signatures.FirstOrDefault(s => s.Id == ParseInt(id, "signature id"));

@@ -4,8 +4,9 @@
 // answers /+LF/trustee (list, read, create, change, delete), /+LF/addmembers and
 // /+LF/delmembers, /+LF/changepasswd, /+LF/ldapacct and /+LF/setacctsec. The first user the
 // server was started with is the repository's administrator and holds every privilege.
-// Windows accounts are trustees known by their SID alone, kept like the directory accounts (the
-// stand-in reaches no Windows domain; signing in with one is not served here). Any trustee has
+// Windows accounts are trustees known by their SID alone, kept like the directory accounts once
+// given something (the stand-in reaches no Windows domain); one the server was started with to
+// sign in with Negotiate (ServerRequests.cs) is its user's trustee. Any trustee has
 // attributes (PROPFIND/PROPPATCH ?sid= LF:lfprops on /+LF/trustee, /+LF/ldapacct and
 // /+LF/winacct), watermarks (/+LF/watermark, /+LF/addwatermark, /+LF/delwatermark) and assigned
 // tags (/+LF/assigntag, /+LF/unassigntag); /+LF/delacctsec clears what a Windows or directory
@@ -579,7 +580,7 @@ namespace Obnevio.Stubs.RepositoryServer
             {
                 return Xml(200, Collection(OfListType(windowsAccounts, request.QueryValue("type")).Select(t => TrusteeXml(t, fields))));
             }
-            Trustee trustee = AccountOfSid(sid);
+            Trustee trustee = AccountOfSid(sid, request.Method == "PROPPATCH");
             if (request.Method == "PROPFIND" || request.Method == "PROPPATCH")
             {
                 return AttributeRequest(request, session, trustee);
@@ -622,19 +623,25 @@ namespace Obnevio.Stubs.RepositoryServer
         }
 
         /// <summary>
-        /// The Windows account of a SID, kept from when it is first named.
+        /// The Windows account of a SID: the trustee of a Windows user the server was started
+        /// with, else one kept from when it is first named by a change (keep); a SID only read is
+        /// answered without being kept.
         /// </summary>
-        private Trustee WindowsAccount(string sid)
+        private Trustee WindowsAccount(string sid, bool keep = true)
         {
             if (!IsWindowsSid(sid))
             {
                 throw new RepositoryError(404, ErrorCode.TrusteeNotFound, "\"" + sid + "\" is no Windows account.");
             }
-            Trustee trustee = windowsAccounts.FirstOrDefault(t => string.Equals(t.Sid, sid, StringComparison.OrdinalIgnoreCase));
+            Trustee trustee = Trustees.Where(t => t.User != null && windowsUsers.Contains(t.Name)).Concat(windowsAccounts)
+                .FirstOrDefault(t => string.Equals(t.Sid, sid, StringComparison.OrdinalIgnoreCase));
             if (trustee == null)
             {
                 trustee = new Trustee { Kind = TrusteeKind.Windows, Name = sid, Sid = sid, IsSecured = false };
-                windowsAccounts.Add(trustee);
+                if (keep)
+                {
+                    windowsAccounts.Add(trustee);
+                }
             }
             return trustee;
         }
@@ -642,9 +649,9 @@ namespace Obnevio.Stubs.RepositoryServer
         /// <summary>
         /// The trustee of a SID: a repository or directory account, else a Windows account.
         /// </summary>
-        private Trustee AccountOfSid(string sid)
+        private Trustee AccountOfSid(string sid, bool keep = true)
         {
-            return (sid == null ? null : FindTrustee(sid)) ?? WindowsAccount(sid);
+            return (sid == null ? null : FindTrustee(sid)) ?? WindowsAccount(sid, keep);
         }
 
         /// <summary>
@@ -734,7 +741,7 @@ namespace Obnevio.Stubs.RepositoryServer
         private Response WatermarkRequest(Request request, string area)
         {
             RepositorySession session = CurrentSession(request);
-            Trustee trustee = AccountOfSid(request.QueryValue("sid"));
+            Trustee trustee = AccountOfSid(request.QueryValue("sid"), area != "watermark");
             if (area == "watermark")
             {
                 return Xml(200, Collection(trustee.Watermarks.Select(w => new XElement(Cr + "watermark", new XAttribute("text", w)))));
@@ -780,8 +787,8 @@ namespace Obnevio.Stubs.RepositoryServer
 
         /// <summary>
         /// POST /+LF/delacctsec: clears what the Windows or directory accounts of the collection
-        /// were given: their security settings, tags and watermarks, as the query asks (audit
-        /// reasons are not kept for trustees here).
+        /// were given: their audit reasons, security settings, tags and watermarks, as the query
+        /// asks.
         /// </summary>
         private Response DeleteAccountSecurity(Request request)
         {
@@ -790,9 +797,13 @@ namespace Obnevio.Stubs.RepositoryServer
             foreach (XElement account in ParseBody(request).Elements().Where(e => e.Name == Cr + "ldapacct" || e.Name == Cr + "winacct"))
             {
                 Trustee trustee = AccountOfSid((string)account.Attribute("sid"));
-                if (trustee.Kind != TrusteeKind.Ldap && trustee.Kind != TrusteeKind.Windows)
+                if (trustee.Kind != TrusteeKind.Ldap && !IsWindowsSid(trustee.Sid))
                 {
                     throw RepositoryError.BadRequest(ErrorCode.InvalidOperation, "Only a Windows or directory account's security is deleted.");
+                }
+                if (request.QueryValue("auditreasons") == "1")
+                {
+                    auditReasons.RemoveAll(r => r.Sid == trustee.Sid);
                 }
                 if (request.QueryValue("security") == "1")
                 {
@@ -859,7 +870,7 @@ namespace Obnevio.Stubs.RepositoryServer
             {
                 string name = (string)account.Attribute("name");
                 Trustee trustee = ldap ? ExistingTrustee(name) : WindowsAccount(name);
-                if (trustee.Kind != (ldap ? TrusteeKind.Ldap : TrusteeKind.Windows))
+                if (ldap && trustee.Kind != TrusteeKind.Ldap)
                 {
                     throw new RepositoryError(404, ErrorCode.TrusteeNotFound, "\"" + name + "\" is no directory account.");
                 }

@@ -53,6 +53,13 @@ public class ServerAdministrationTests : RepositoryServerTest
         FolderInfo folder = Folder.GetFolderInfo(Folder.Create(Folder.GetRootFolder(session), "Mine", EntryNameOption.None, session), session);
         Assert.Equal("\\Mine", folder.Path);
         Assert.Equal(Me, folder.Creator);
+
+        // Log-on access given to the account's SID is the signing-in account's.
+        Session basic = LogIn("admin", "secret");
+        Repository.DenyLogOnAccess(new[] { session.UserIdentity }, basic);
+        Assert.Throws<AccessDeniedException>(() => Session.Create(Registration));
+        Repository.GrantLogOnAccess(new[] { session.UserIdentity }, basic);
+        Session.Create(Registration).LogOut();
     }
 
     [Fact]

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Security.Principal;
 using Obnevio.RepositoryAccess;
 using Obnevio.RepositoryAccess.Admin;
+using Obnevio.RepositoryAccess.Audit;
 using Xunit;
 
 /// <summary>
@@ -172,6 +173,7 @@ public class TrusteeAccountTests : RepositoryServerTest
         Assert.False(info.IsSecured);
         info.FeatureRights = FeatureRights.Print;
         info.Save();
+        Auditing.CreateAuditReason(jane, AuditEventType.PrintDocument, admin).Save();
         Assert.Equal(new[] { jane.AccountName }, Trustee.EnumSecuredLdapAccounts(admin).Select(t => t.LdapDistinguishedName).ToArray());
         TrusteeAttributeCollection attributes = Trustee.GetAttributes(jane, admin);
         attributes["Office"] = "Oslo";
@@ -187,5 +189,9 @@ public class TrusteeAccountTests : RepositoryServerTest
         Assert.Empty(Trustee.EnumGrantedLdapAccounts(admin));
         Assert.Empty(Trustee.EnumDeniedLdapAccounts(admin));
         Assert.Throws<AccessDeniedException>(() => Repository.DenyLogOnAccess(jane, LogIn("clerk", "s3cret")));
+
+        Trustee.DeleteSecurity(jane, admin);
+        Assert.Empty(Trustee.EnumSecuredLdapAccounts(admin));
+        Assert.Empty(Auditing.GetAuditReasons(jane, AuditEventType.PrintDocument, admin));
     }
 }

@@ -80,12 +80,17 @@ public class TrusteeSecurityAuditTests : RepositoryServerTest
 
         clerk.FeatureRights = FeatureRights.Export | FeatureRights.Print;
         clerk.Privileges = Privileges.ViewAudit;
+        clerk.AuditMaskAssigned = true;
+        clerk.SuccessAuditMask = AuditClasses.Export;
+        clerk.FailureAuditMask = AuditClasses.Session;
         clerk.Save();
 
         TrusteeInfo read = Trustee.GetInfo("clerk", admin);
         Assert.True(read.HasAllFeatureRights(FeatureRights.Export | FeatureRights.Print));
         Assert.False(read.HasAnyFeatureRights(FeatureRights.Delete));
         Assert.Equal(Privileges.ViewAudit, read.Privileges);
+        Session signedIn = LogIn("clerk", "s3cret");
+        Assert.Equal(new[] { AuditClasses.Export, AuditClasses.Session }, new[] { signedIn.SuccessAuditMask, signedIn.FailureAuditMask });
     }
 
     [Fact]
@@ -355,6 +360,22 @@ public class TrusteeSecurityAuditTests : RepositoryServerTest
         Assert.True(stamped.VerifyTimestamp(authority));
         Assert.Equal(9000, Assert.ThrowsAny<ObnevioRepositoryException>(() => misstamped.VerifyTimestamp(authority)).ErrorCode);
         Assert.Equal(9028, Assert.ThrowsAny<ObnevioRepositoryException>(() => DocumentSignature.GetSignatures(docId, admin).First().VerifyTimestamp(authority)).ErrorCode);
+
+        // A profile named in the path has to exist and be enabled.
+        server.AddWindowsUser(Environment.UserName);
+        using (Server windows = new Server("127.0.0.1", server.Port))
+        {
+            ServerTimeStampAuthority clock = new ServerTimeStampAuthority(windows) { Name = "Clock", TSAPath = "http://tsa.example.org" };
+            clock.Save();
+            Assert.Equal(9000, Assert.ThrowsAny<ObnevioRepositoryException>(() => stamped.VerifyTimestamp(clock)).ErrorCode);
+            clock.IsEnabled = true;
+            clock.Save();
+            Assert.True(stamped.VerifyTimestamp(clock));
+            ServerTimeStampAuthority gone = windows.GetAllTimeStampAuthorities().Cast<ServerTimeStampAuthority>().Single();
+            gone.Delete();
+            gone.Save();
+            Assert.Throws<ObjectNotFoundException>(() => stamped.VerifyTimestamp(clock));
+        }
     }
 
     [Fact]
