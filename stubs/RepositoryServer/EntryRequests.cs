@@ -390,7 +390,7 @@ namespace Obnevio.Stubs.RepositoryServer
         /// PUT of the electronic document. A last-modified time the client gave for it before
         /// (PROPPATCH LF:edoclastmod) stays instead of the upload's time.
         /// </summary>
-        private static Response WriteEdocKeepingGivenTime(Request request, Entry entry)
+        private Response WriteEdocKeepingGivenTime(Request request, Entry entry)
         {
             DateTime given = entry.EdocModified;
             Response written = WriteEdoc(request, entry);
@@ -462,6 +462,7 @@ namespace Obnevio.Stubs.RepositoryServer
                 Entry document = Document(entry);
                 return EntryProps(document, new XElement(Dav + "getcontentlength", document.Edoc == null ? 0 : document.Edoc.LongLength),
                     new XElement(Cr + "doc-stats", new XAttribute("page-count", document.Pages.Count),
+                        new XAttribute("deleted-page-count", repository.RecycleBin.Count(r => r.Kind == 1 && r.Entry == document)),
                         PartNames.Select(part => new XAttribute(part + "-count", document.Pages.Count(p => p.Parts.ContainsKey(part))))));
             }
             return FieldValues(entry);

@@ -3,7 +3,9 @@
 // below), whether new documents are indexed on their own (/+LF/idxconfig), the indexing status
 // and queue (/+LF/indexstatus: read it, pause or resume indexing, clear the queue;
 // /+LF/indexlength) and the requests to index the repository, a document or a volume
-// (POST /+LF/index/rep?indexall=, /+LF/index/doc?id=, /+LF/index/vol?id=&indexall=).
+// (POST /+LF/index/rep?indexall=, /+LF/index/doc?id=, /+LF/index/vol?id=&indexall=). A document
+// whose pages or electronic document change is no longer indexed and, while new documents are
+// indexed on their own, goes in the queue.
 //
 // The index engine itself is not rebuilt: a request to index puts the documents in the queue (all
 // of them, or with indexall=0 those not yet indexed; documents marked not indexable are left
@@ -114,6 +116,21 @@ namespace Obnevio.Stubs.RepositoryServer
                     return new Response(200);
             }
             throw new RepositoryError(405, ErrorCode.UnrecognizedOperation, request.Method + " on /+LF/" + area);
+        }
+
+        /// <summary>
+        /// Records a change of a document's pages or electronic document: it is no longer indexed
+        /// and, with auto-index on, is queued (unless it is not indexable).
+        /// </summary>
+        private void ContentChanged(Entry document)
+        {
+            document.Touch();
+            document.IsIndexed = false;
+            if (autoIndex && !document.IsNotIndexable && !indexQueue.Contains(document.Id))
+            {
+                indexQueue.Add(document.Id);
+                RunIndexQueue();
+            }
         }
 
         /// <summary>

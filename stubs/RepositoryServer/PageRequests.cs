@@ -39,7 +39,7 @@ namespace Obnevio.Stubs.RepositoryServer
             return Content(request, entry.Edoc, string.IsNullOrEmpty(entry.EdocType) ? "application/octet-stream" : entry.EdocType);
         }
 
-        private static Response WriteEdoc(Request request, Entry entry)
+        private Response WriteEdoc(Request request, Entry entry)
         {
             if (request.Header("Range") != null)
             {
@@ -49,7 +49,7 @@ namespace Obnevio.Stubs.RepositoryServer
             entry.Edoc = request.Body;
             entry.EdocType = ContentType(request);
             entry.EdocModified = DateTime.UtcNow;
-            entry.Touch();
+            ContentChanged(entry);
             return new Response(created ? 201 : 200);
         }
 
@@ -60,13 +60,13 @@ namespace Obnevio.Stubs.RepositoryServer
                 repository.RecycleBin.Add(new RecycledEntry
                 {
                     Entry = entry, ParentPath = entry.Parent.ProtocolPath, Deleted = DateTime.UtcNow, Deleter = session.User,
-                    Edoc = entry.Edoc, EdocType = entry.EdocType, EdocExtension = entry.Extension, StoreId = nextStoreId++,
+                    Edoc = entry.Edoc, EdocType = entry.EdocType, EdocExtension = entry.Extension, EdocModified = entry.EdocModified, StoreId = nextStoreId++,
                 });
             }
             entry.Edoc = null;
             entry.EdocType = "";
             entry.Extension = "";
-            entry.Touch();
+            ContentChanged(entry);
             return new Response(200);
         }
 
@@ -82,7 +82,7 @@ namespace Obnevio.Stubs.RepositoryServer
             }
             Page page = repository.NewPage();
             entry.Pages.Insert(number - 1, page);
-            entry.Touch();
+            ContentChanged(entry);
             return new Response(201).With("X-LF-PageID", page.Id.ToString(CultureInfo.InvariantCulture));
         }
 
@@ -98,7 +98,7 @@ namespace Obnevio.Stubs.RepositoryServer
                 });
             }
             entry.Pages.RemoveAll(pages.Contains);
-            entry.Touch();
+            ContentChanged(entry);
             return new Response(204);
         }
 
@@ -107,11 +107,13 @@ namespace Obnevio.Stubs.RepositoryServer
         /// pages go before the page that the Destination's ?pg= numbers (after the last one for the
         /// page count + 1) in the document its path names, which for a move may be the same
         /// document. Copies are new pages, with copies of the
-        /// annotations unless X-LF-CopyAnn is "F"; moved pages keep their annotations.
+        /// annotations unless X-LF-CopyAnn is "F"; moved pages keep their annotations. Reading the
+        /// pages needs the Read right on their document.
         /// </summary>
         private Response CopyOrMovePages(Request request, Entry entry, RepositorySession session, bool move)
         {
-            List<Page> pages = PagesOf(Document(entry), request.QueryValue("pg"));
+            DemandRead(session, Document(entry));
+            List<Page> pages = PagesOf(entry, request.QueryValue("pg"));
             string destination = request.Header("Destination") ?? "";
             int question = destination.IndexOf('?');
             List<string> names = HttpServer.SplitPath(question < 0 ? destination : destination.Substring(0, question)).Select(s => s.Replace('\\', '/')).ToList();
@@ -140,14 +142,14 @@ namespace Obnevio.Stubs.RepositoryServer
             if (move)
             {
                 entry.Pages.RemoveAll(pages.Contains);
-                entry.Touch();
+                ContentChanged(entry);
             }
             else
             {
                 placed = pages.Select(p => CopyPage(p, request.Header("X-LF-CopyAnn") != "F")).ToList();
             }
             target.Pages.InsertRange(before == null ? target.Pages.Count : target.Pages.IndexOf(before), placed);
-            target.Touch();
+            ContentChanged(target);
             return new Response(200);
         }
 
@@ -228,21 +230,21 @@ namespace Obnevio.Stubs.RepositoryServer
             return Content(request, data, PartContentType(part));
         }
 
-        private static Response WritePagePart(Request request, Entry entry)
+        private Response WritePagePart(Request request, Entry entry)
         {
             Page page = AddressedPage(request, entry);
             string part = PartName(request);
             bool created = !page.Parts.ContainsKey(part);
             page.Parts[part] = request.Body;
-            entry.Touch();
+            ContentChanged(entry);
             return new Response(created ? 201 : 200);
         }
 
-        private static Response ClearPagePart(Request request, Entry entry)
+        private Response ClearPagePart(Request request, Entry entry)
         {
             Page page = AddressedPage(request, entry);
             page.Parts.Remove(PartName(request));
-            entry.Touch();
+            ContentChanged(entry);
             return new Response(200);
         }
 

@@ -7,7 +7,8 @@
 // value as a BLOB), and the external tables registered under "lfe" (externaldb; externaldball
 // lists them), which this stand-in can only point at its own tables ("LF" schema). A BLOB or
 // CLOB cell is read by its id (blob/{id}?blobid=, blobinfo, clob/{id}?clobid=), a context-hit
-// cell's hits by its number (contexthits/{id}?cnodeid=). The full-text engine is not rebuilt:
+// cell's hits by its number (contexthits/{id}?cnodeid=); reading a document's electronic document,
+// page text or context hits needs the Read right on it. The full-text engine is not rebuilt:
 // CONTEXTHITS(entry id, 'words') finds the words in the entry's stored page text with the
 // stand-in's own search, each word needing a hit (case ignored), and gives no hits otherwise.
 using System;
@@ -55,15 +56,22 @@ namespace Obnevio.Stubs.RepositoryServer
         public string Extension;
         public string MimeType;
         public string Type;
+        /// <summary>
+        /// The document whose content the cell holds (electronic document or page text), which
+        /// reading it needs the Read right on; null for other cells.
+        /// </summary>
+        public Entry Document;
     }
 
     /// <summary>
-    /// A context-hit cell: its LF:contexthit elements and, once its query has run, its number.
+    /// A context-hit cell: its LF:contexthit elements, the document they are in and, once its
+    /// query has run, its number.
     /// </summary>
     internal sealed class ContextHitList
     {
         public int Number;
         public List<XElement> Hits;
+        public Entry Document;
     }
 
     internal sealed class ExternalTable
@@ -136,6 +144,10 @@ namespace Obnevio.Stubs.RepositoryServer
                 case "blob":
                 case "clob":
                     QueryObject cell = FindObject(request, query, action + "id");
+                    if (cell.Document != null)
+                    {
+                        DemandRead(session, cell.Document);
+                    }
                     return new Response(200).WithBody(cell.Data, action == "clob" ? "text/plain; charset=\"utf-16le\""
                         : string.IsNullOrEmpty(cell.MimeType) ? "application/octet-stream" : cell.MimeType);
                 case "blobinfo":
@@ -150,6 +162,7 @@ namespace Obnevio.Stubs.RepositoryServer
                     {
                         throw RepositoryError.NotFound("Context hits " + number.ToString(CultureInfo.InvariantCulture));
                     }
+                    DemandRead(session, query.Hits[number - 1].Document);
                     List<XElement> hits = query.Hits[number - 1].Hits;
                     int start = ParseInt(request.QueryValue("start") ?? "0", "start");
                     int count = ParseInt(request.QueryValue("count") ?? hits.Count.ToString(CultureInfo.InvariantCulture), "count");
@@ -217,7 +230,7 @@ namespace Obnevio.Stubs.RepositoryServer
             Entry entry;
             List<XElement> hits = repository.Entries.TryGetValue(entryId, out entry)
                 ? PageContextHits(entry, words.Split((char[])null, StringSplitOptions.RemoveEmptyEntries)) : new List<XElement>();
-            return hits.Count == 0 ? null : new ContextHitList { Hits = hits };
+            return hits.Count == 0 ? null : new ContextHitList { Hits = hits, Document = entry };
         }
 
         /// <summary>
@@ -487,7 +500,8 @@ namespace Obnevio.Stubs.RepositoryServer
         /// The row of an entry (content is the entry) or of a document's earlier version (content
         /// is the version's copy): version 0 is a document's current version, -n its version n,
         /// -1 an entry that is not a document. The OCR engine is not rebuilt: the OCR state is
-        /// "Completed" once each page image has its text.
+        /// "Completed" once each page image has its text. A document needs indexing when it is
+        /// neither indexed nor marked not indexable, or when it is in the index queue.
         /// </summary>
         private object[] EntryRow(Entry e, Entry content, int version, string comment)
         {
@@ -508,14 +522,14 @@ namespace Obnevio.Stubs.RepositoryServer
                 content.Pages.Count, volume == null ? (object)null : volume.Id,
                 e.Volume, content.Template == null ? (object)null : content.Template.Id,
                 content.Template == null ? null : content.Template.Name, imaged.Count > 0 && imaged.All(p => p.Parts.ContainsKey("txt")) ? "Completed" : "NotRequired",
-                e.IsIndexed, false,
+                e.IsIndexed, e.Kind == EntryKind.Document && (!e.IsIndexed && !e.IsNotIndexable || indexQueue.Contains(e.Id)),
                 e.IsNotIndexable, checkedOutBy == null ? null : checkedOutBy.Name,
                 checkedOutTrustee == null ? (object)null : checkedOutTrustee.Id, version,
                 comment, content.Pages.Count > 0,
                 content.Edoc != null, hasText,
                 content.Language, e.Path,
-                content.Edoc == null ? null : new QueryObject { Data = content.Edoc, Extension = content.Extension, MimeType = content.EdocType, Type = content.Extension.ToLowerInvariant() },
-                hasText ? new QueryObject { Data = text } : null,
+                content.Edoc == null ? null : new QueryObject { Document = e, Data = content.Edoc, Extension = content.Extension, MimeType = content.EdocType, Type = content.Extension.ToLowerInvariant() },
+                hasText ? new QueryObject { Document = e, Data = text } : null,
             };
         }
 

@@ -27,6 +27,7 @@ namespace Obnevio.Stubs.RepositoryServer
         public byte[] Edoc;
         public string EdocType = "";
         public string EdocExtension = "";
+        public DateTime EdocModified;
         /// <summary>
         /// The id a page or electronic document row is named by: the page's id, or one of its own.
         /// </summary>
@@ -154,7 +155,7 @@ namespace Obnevio.Stubs.RepositoryServer
                 document.Edoc = recycled.Edoc;
                 document.EdocType = recycled.EdocType;
                 document.Extension = recycled.EdocExtension;
-                document.EdocModified = DateTime.UtcNow;
+                document.EdocModified = recycled.EdocModified;
             }
             else
             {
@@ -174,7 +175,7 @@ namespace Obnevio.Stubs.RepositoryServer
                 }
                 document.Pages.Insert(index, recycled.Page);
             }
-            document.Touch();
+            ContentChanged(document);
             repository.RecycleBin.Remove(recycled);
         }
 
@@ -250,7 +251,7 @@ namespace Obnevio.Stubs.RepositoryServer
                     new XAttribute("doctype", r.Kind),
                     new XAttribute("pagenum", r.PageNumber),
                     new XAttribute("edocid", r.StoreId),
-                    new XAttribute("page-count", r.Kind == 1 ? 1 : r.Entry.Pages.Count),
+                    new XAttribute("page-count", r.Kind == 1 ? 1 : r.Kind == 2 ? 0 : r.Entry.Pages.Count),
                     new XAttribute("size", RecycledSize(r))))));
         }
 

@@ -517,7 +517,7 @@ namespace Obnevio.Stubs.RepositoryServer
             report.Attribute("listenport", ServerSetting("listenport", Port.ToString(CultureInfo.InvariantCulture)));
             report.Attribute("sslport", ServerSetting("sslport", SecurePort.ToString(CultureInfo.InvariantCulture)));
             report.Attribute("notificationport", ServerSetting("notificationport", NotificationPort.ToString(CultureInfo.InvariantCulture)));
-            report.Attribute("lfapiport", ServerSetting("lfapiport", "1888"));
+            report.Attribute("lfapiport", ServerSetting("lfapiport", "0"));
             report.Attribute("version", Version);
             report.Attribute("company", "");
             report.Attribute("serial", "");

@@ -5,9 +5,10 @@
 // the hits like a folder listing, with their hit counts and relevance; GET /+LF/search/hitcount/{id}
 // counts them; the hits in one document are read as field ids (prophit), context hits
 // (contexthits), the next or previous page holding hits (contexthitpage) and the hit words of a
-// page (words); statsex sums up the hits, hasmoreftsresult tells whether the full-text result
-// limit cut them off, and executionplan and estimatedexecutionplan tell how the query runs, term by
-// term; POST /+LF/search/end/{id} ends the search. GET /+LF/op lists the session's operations
+// page (words), context hits and hit words needing the Read right on the document; statsex sums
+// up the hits, hasmoreftsresult tells whether the full-text result limit cut them off, and
+// executionplan and estimatedexecutionplan tell how the query runs, term by term; POST
+// /+LF/search/end/{id} ends the search. GET /+LF/op lists the session's operations
 // (searches, SQL queries, volume and briefcase operations); GET and DELETE /+LF/op/{id} read and
 // close one (LF:opstatus); POST /+LF/cancelop/{id} cancels one, which then reports error 9052; GET
 // /+LF/log/{id} reads its log, written from what it did.
@@ -312,7 +313,9 @@ namespace Obnevio.Stubs.RepositoryServer
         /// </summary>
         private Response ContextHits(Request request, SearchRun run)
         {
-            List<Hit> hits = HitsOf(run, HitDocument(request, run));
+            Entry document = HitDocument(request, run);
+            DemandRead(run.Owner, document);
+            List<Hit> hits = HitsOf(run, document);
             int edocHits = hits.Count(h => h.Page == 0 && h.Field == null);
             int fieldHits = hits.Count(h => h.Field != null);
             XElement list = new XElement(Cr + "contexthits", LfPrefix(), new XAttribute("total", hits.Count));
@@ -345,6 +348,7 @@ namespace Obnevio.Stubs.RepositoryServer
         private Response HitWords(Request request, SearchRun run)
         {
             Entry entry = HitDocument(request, run);
+            DemandRead(run.Owner, entry);
             int pageNumber = ParseInt(request.QueryValue("pagenum"), "page number");
             if (pageNumber < 1 || pageNumber > entry.Pages.Count)
             {
@@ -584,7 +588,7 @@ namespace Obnevio.Stubs.RepositoryServer
                     new XElement(Cr + "percent", ran ? 100 : 0),
                     new XElement(Cr + "errorcode", 0),
                     new XElement(Cr + "timebegan", XmlConvert.ToString(search.Began, XmlDateTimeSerializationMode.Utc)),
-                    new XElement(Cr + "elapsed", 0),
+                    new XElement(Cr + "elapsed", (int)(DateTime.UtcNow - search.Began).TotalSeconds),
                     new XElement(Cr + "totalsteps", ran ? search.Hits.Count : search.Scope.Count),
                     new XElement(Cr + "stepscompleted", ran ? search.Hits.Count : 0));
             }
@@ -596,6 +600,8 @@ namespace Obnevio.Stubs.RepositoryServer
                     new XElement(Cr + "optype", QueryOperationType),
                     new XElement(Cr + "percent", query.Result == null ? 0 : 100),
                     new XElement(Cr + "errorcode", 0),
+                    new XElement(Cr + "timebegan", XmlConvert.ToString(query.Began, XmlDateTimeSerializationMode.Utc)),
+                    new XElement(Cr + "elapsed", (int)(DateTime.UtcNow - query.Began).TotalSeconds),
                     new XElement(Cr + "totalsteps", rows),
                     new XElement(Cr + "stepscompleted", rows));
             }

@@ -17,7 +17,7 @@ namespace Obnevio.Stubs.RepositoryServer
 {
     public sealed partial class RepositoryServer
     {
-        private static Response VersionControl(Request request, Entry entry, RepositorySession session)
+        private Response VersionControl(Request request, Entry entry, RepositorySession session)
         {
             Document(entry);
             if (request.Method == "VERSION-CONTROL")
@@ -58,7 +58,7 @@ namespace Obnevio.Stubs.RepositoryServer
             }
             // UNCHECKOUT drops the changes made since the last version.
             entry.TakeContent(entry.Versions.Last().Content);
-            entry.Touch();
+            ContentChanged(entry);
             entry.CheckedOutBy = null;
             return new Response(200);
         }
@@ -133,7 +133,7 @@ namespace Obnevio.Stubs.RepositoryServer
                     else
                     {
                         entry.TakeContent(version.Content);
-                        entry.Touch();
+                        ContentChanged(entry);
                         entry.CheckedOutBy = session.User;
                     }
                     return new Response(200);

@@ -340,7 +340,7 @@ namespace Obnevio.Stubs.RepositoryServer
                 new XElement(Cr + "percent", 100),
                 new XElement(Cr + "errorcode", 0),
                 new XElement(Cr + "timebegan", System.Xml.XmlConvert.ToString(operation.Began, System.Xml.XmlDateTimeSerializationMode.Utc)),
-                new XElement(Cr + "elapsed", 0),
+                new XElement(Cr + "elapsed", (int)(DateTime.UtcNow - operation.Began).TotalSeconds),
                 new XElement(Cr + "totalsteps", operation.Steps),
                 new XElement(Cr + "stepscompleted", operation.Steps));
         }

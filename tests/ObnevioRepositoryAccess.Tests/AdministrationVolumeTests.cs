@@ -237,6 +237,13 @@ public class AdministrationVolumeTests : RepositoryServerTest
         Assert.True(Document.GetDocumentInfo(first, session).IsIndexed);
         index.MarkAllNotIndexed();
         Assert.False(Document.GetDocumentInfo(first, session).IsIndexed);
+        // A content change is indexed at once with auto-index on, and waits in the queue while paused.
+        Document.GetDocumentInfo(first, session).AppendPage();
+        Assert.True(Document.GetDocumentInfo(first, session).IsIndexed);
+        index.PauseIndexing();
+        Document.GetDocumentInfo(first, session).AppendPage();
+        Assert.False(Document.GetDocumentInfo(first, session).IsIndexed);
+        Assert.Equal(1, index.GetIndexQueueLength());
     }
 
     [Fact]

@@ -162,6 +162,8 @@ public class DocumentContentTests : RepositoryServerTest
         Assert.Throws<AccessDeniedException>(() => Document.ReadEdoc(doc.Id, out contentType, clerk));
         Assert.Throws<AccessDeniedException>(() => Document.ReadTextPagePart(doc.Id, 1, clerk));
         Assert.Throws<AccessDeniedException>(() => Document.GetAlternateEdoc(doc.Id, "copy.txt", clerk).ReadContent());
+        DocumentInfo clerks = Document.GetDocumentInfo(Document.Create("\\clerks", null, EntryNameOption.None, clerk), clerk);
+        Assert.Throws<AccessDeniedException>(() => Document.GetDocumentInfo(doc.Id, clerk).CopyPagesTo(new PageRange(1, 1), clerks, 1));
 
         EntrySecurity security = doc.GetAccessControl();
         security.AddAccessRule(new EntryAccessRule(new AccountReference("clerk", admin), EntryRights.Browse | EntryRights.Read,
@@ -197,6 +199,9 @@ public class DocumentContentTests : RepositoryServerTest
     public void RestoresAndPurgesDeletedPagesAndEdocsAndListsWhoDeletedThem()
     {
         DocumentInfo doc = DocumentWithPages("\\Inbox\\letter", "p1", "p2", "p3");
+        DateTime written = new DateTime(2020, 3, 31, 17, 0, 0, DateTimeKind.Utc);
+        doc.ElecDocumentLastModifiedUtc = written;
+        doc.Save();
         Write(doc.WriteEdoc("text/plain", 4), "body");
         doc.DeletePage(2);
         Session clerk = LogIn("clerk", "s3cret");
@@ -211,6 +216,7 @@ public class DocumentContentTests : RepositoryServerTest
         Assert.All(rows, r => Assert.Equal("\\Inbox", r.ParentPath));
         Assert.Equal(new[] { 2, 2 }, rows.Take(2).Select(r => r.PageNumber).ToArray());
         Assert.Equal(4, rows[2].FileSize);
+        Assert.Equal(new[] { 1, 1, 0 }, rows.Select(r => r.PageCount).ToArray());
         RecycleBinTrusteeCollection trustees = RecycleBin.GetTrustees(admin);
         Assert.Equal(new[] { admin.UserIdentity, clerk.UserIdentity }, trustees.ToArray());
         Assert.Equal("clerk", trustees.GetRecycleBin(1).GetRecycleBinRow(1).DeleterName);
@@ -224,6 +230,7 @@ public class DocumentContentTests : RepositoryServerTest
         rows[2].Restore();
         string contentType;
         Assert.Equal("body", ReadAll(Document.ReadEdoc(doc.Id, out contentType, admin)));
+        Assert.Equal(written, Document.GetDocumentInfo(doc.Id, admin).ElecDocumentLastModifiedUtc);
         Assert.Throws<ObjectNotFoundException>(() => rows[0].Restore());
 
         doc.DeletePage(1);

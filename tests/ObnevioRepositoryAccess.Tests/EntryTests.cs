@@ -148,6 +148,8 @@ public class EntryTests : RepositoryServerTest
         Assert.Equal(22, children.TextFileSize);
         Assert.Equal(12, children.ElectronicFileSize);
         Assert.Equal(2, Folder.GetStatistics(folderId, admin).DocumentCount);
+        doc.DeletePage(3);
+        Assert.Equal(1, Document.GetDocumentInfo(docId, admin).GetStatistics().RecycledPageCount);
     }
 
     [Fact]

@@ -22,7 +22,7 @@ public class QueryTests : RepositoryServerTest
     /// </summary>
     public QueryTests()
     {
-        Start(TimeSpan.FromMinutes(15), "admin:secret");
+        Start(TimeSpan.FromMinutes(15), "admin:secret", "clerk:s3cret");
         session = LogIn("admin", "secret");
         Field.Create(new FieldInfo(FieldType.Number) { Name = "Amount" }, false, session);
         folderId = Folder.Create(Folder.GetRootFolder(session), "Letters", EntryNameOption.None, session);
@@ -165,11 +165,12 @@ public class QueryTests : RepositoryServerTest
         values.Add("Photo", new byte[] { 1, 2, 3 });
         b.SetFieldValues(values);
         b.Save();
+        string text = "SELECT e.edoc, e.text, v.binary_value, CONTEXTHITS(e.entry_id, 'page') FROM LF.entry e INNER JOIN LF.prop_value v ON v.entry_id = e.entry_id WHERE v.prop_name = 'Photo'";
 
         using (LfConnection connection = new LfConnection(session))
         {
             connection.Open();
-            LfCommand command = new LfCommand("SELECT e.edoc, e.text, v.binary_value, CONTEXTHITS(e.entry_id, 'page') FROM LF.entry e INNER JOIN LF.prop_value v ON v.entry_id = e.entry_id WHERE v.prop_name = 'Photo'", connection);
+            LfCommand command = new LfCommand(text, connection);
             using (LfDataReader reader = command.ExecuteReader())
             {
                 Assert.True(reader.Read());
@@ -192,6 +193,19 @@ public class QueryTests : RepositoryServerTest
                 Assert.Equal("page 2", hits[1].Context);
                 Assert.Equal(new[] { 0, 4 }, new[] { hits[1].Highlight1Offset, hits[1].Highlight1Length });
                 Assert.False(reader.Read());
+            }
+        }
+        // Another session's query gives a document's content only with the Read right on it.
+        using (LfConnection connection = new LfConnection(LogIn("clerk", "s3cret")))
+        {
+            connection.Open();
+            using (LfDataReader reader = new LfCommand(text, connection).ExecuteReader())
+            {
+                Assert.True(reader.Read());
+                Assert.Throws<AccessDeniedException>(() => reader.GetBlob(0).ReadByte());
+                Assert.Throws<AccessDeniedException>(() => reader.GetClob(1).ReadToEnd());
+                Assert.Equal(3, reader.GetBytes(2, 0, new byte[3], 0, 3));
+                Assert.Throws<AccessDeniedException>(() => reader.GetContextHits(3, 10));
             }
         }
     }
@@ -269,10 +283,13 @@ public class QueryTests : RepositoryServerTest
         first.Comment = "first";
         first.Save();
         b.CheckOut();
+        Document.Create("\\Letters\\new", null, EntryNameOption.None, session);
 
         using (RepositoryContext context = new RepositoryContext(session))
         {
             Assert.Equal(aId, context.Entries.Single(e => e.Name == "to a").LinkTo);
+            // Documents whose content was written are indexed at once; one never indexed needs it.
+            Assert.Equal(new[] { "new" }, context.Entries.Where(e => e.NeedsIndexing).Select(e => e.Name));
             var versions = context.Entries.Where(e => e.Name == "b").OrderByDescending(e => e.Version)
                 .Select(e => new { e.Version, e.VersionComment, e.CheckedOutBy, e.CheckedOutById, e.VolumeId, e.LinkTo }).ToList();
             Assert.Equal(new[] { 0, -1, -2 }, versions.Select(v => v.Version));

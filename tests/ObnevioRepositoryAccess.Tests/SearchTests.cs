@@ -25,7 +25,7 @@ public class SearchTests : RepositoryServerTest
     /// </summary>
     public SearchTests()
     {
-        Start(TimeSpan.FromMinutes(15), "admin:secret");
+        Start(TimeSpan.FromMinutes(15), "admin:secret", "clerk:s3cret");
         session = LogIn("admin", "secret");
         vendorId = Field.Create(new FieldInfo(FieldType.String) { Name = "Vendor" }, false, session).Id;
         Folder.Create("\\Letters", null, EntryNameOption.None, session);
@@ -169,6 +169,7 @@ public class SearchTests : RepositoryServerTest
                 LongOperation query = operations[2];
                 query.Refresh();
                 Assert.Equal(3, query.TotalSteps);
+                Assert.True((DateTime.UtcNow - query.OperationBegan).TotalMinutes < 5);
                 Assert.Contains("3 rows", Log(query));
             }
         }
@@ -222,6 +223,10 @@ public class SearchTests : RepositoryServerTest
         Assert.Throws<ObjectNotFoundException>(() => search.GetHitHighlights(invoiceId, 4));
         Assert.Empty(search.GetAllFieldHits(invoiceId));
         Assert.Throws<ObnevioRepositoryException>(() => new Search(session, "nonsense").GetEstimatedExecutionPlan());
+        Search clerks = new Search(LogIn("clerk", "s3cret"), "name:inv-*");
+        clerks.Run();
+        Assert.Throws<AccessDeniedException>(() => clerks.GetContextHitListing(invoiceId));
+        Assert.Throws<AccessDeniedException>(() => clerks.GetHitHighlights(invoiceId, 1));
         search.Close();
         Assert.Throws<InvalidOperationException>(() => search.GetSummaryStats());
     }

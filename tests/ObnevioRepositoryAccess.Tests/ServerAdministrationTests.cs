@@ -71,6 +71,7 @@ public class ServerAdministrationTests : RepositoryServerTest
         Assert.Equal("/var/log/repository", admin.AccessLogPath);
         Assert.Equal("/var/tsa", admin.TSAPath);
         Assert.Equal(server.Port, admin.Port);
+        Assert.Equal(0, admin.LfapiPort);
     }
 
     [Fact]
