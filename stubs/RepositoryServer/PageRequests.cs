@@ -142,7 +142,10 @@ namespace Obnevio.Stubs.RepositoryServer
             if (move)
             {
                 entry.Pages.RemoveAll(pages.Contains);
-                ContentChanged(entry);
+                if (target != entry)
+                {
+                    ContentChanged(entry);
+                }
             }
             else
             {
