@@ -127,11 +127,7 @@ public class AdministrationVolumeTests : RepositoryServerTest
     {
         VolumeInfo volume = Volume.Create(new VolumeInfo(session) { Name = "Mail", FixedPath = scratch, RemovablePath = scratch }, session);
         int docId = Document.Create("\\Inbox\\letter", "Mail", EntryNameOption.None, session);
-        byte[] edoc = Encoding.UTF8.GetBytes("Dear reader");
-        using (Stream stream = Document.GetDocumentInfo(docId, session).WriteEdoc("text/plain", edoc.Length))
-        {
-            stream.Write(edoc, 0, edoc.Length);
-        }
+        WriteEdoc(Document.GetDocumentInfo(docId, session), "Dear reader");
         string exported = Path.Combine(scratch, "export");
         LongOperation export = Volume.Export(volume.Id, new VolumeExportSettings { Path = exported, CopyFiles = true, CompressFiles = true, EncryptFiles = true, Password = "pw" }, session);
         export.Refresh();

@@ -32,11 +32,7 @@ public class BriefcaseTests : RepositoryServerTest
         values.Add("Amount", 12.5m);
         doc.SetTemplate("Invoice", values);
         doc.Save();
-        byte[] edoc = Encoding.UTF8.GetBytes("invoice text");
-        using (Stream stream = doc.WriteEdoc("text/plain", edoc.Length))
-        {
-            stream.Write(edoc, 0, edoc.Length);
-        }
+        WriteEdoc(doc, "invoice text");
         doc.AppendPage().WriteTextPagePart("page one");
     }
 

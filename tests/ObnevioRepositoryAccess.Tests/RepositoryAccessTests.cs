@@ -139,11 +139,7 @@ public class RepositoryAccessTests : RepositoryServerTest
         Session s = LogIn();
         int docId = Document.Create("\\scan", null, EntryNameOption.None, s);
         DocumentInfo doc = Document.GetDocumentInfo(docId, s);
-        byte[] edoc = Encoding.UTF8.GetBytes("electronic content");
-        using (Stream stream = doc.WriteEdoc("text/plain", edoc.Length))
-        {
-            stream.Write(edoc, 0, edoc.Length);
-        }
+        WriteEdoc(doc, "electronic content");
         string contentType;
         using (ObnevioReadStream stream = Document.ReadEdoc(docId, out contentType, s))
         {

@@ -38,11 +38,7 @@ public class SearchTests : RepositoryServerTest
                 locations.Write(new LfRectangle(100 * word, 50, 80, 12));
             }
         }
-        byte[] edoc = Encoding.UTF8.GetBytes("ACME copy");
-        using (Stream stream = invoice.WriteEdoc("text/plain", edoc.Length))
-        {
-            stream.Write(edoc, 0, edoc.Length);
-        }
+        WriteEdoc(invoice, "ACME copy");
         AddDocument("inv-2", "Other", "invoice from Other");
         AddDocument("memo", null, "memo about acme");
     }

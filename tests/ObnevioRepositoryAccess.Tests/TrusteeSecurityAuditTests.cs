@@ -230,11 +230,7 @@ public class TrusteeSecurityAuditTests : RepositoryServerTest
     private int SignedDocument(X509Certificate2 certificate)
     {
         int docId = Document.Create("\\contract", null, EntryNameOption.None, admin);
-        byte[] text = Encoding.UTF8.GetBytes("terms");
-        using (Stream stream = Document.GetDocumentInfo(docId, admin).WriteEdoc("text/plain", text.Length))
-        {
-            stream.Write(text, 0, text.Length);
-        }
+        WriteEdoc(Document.GetDocumentInfo(docId, admin), "terms");
         DocumentSignatureInfo signature = new DocumentSignatureInfo(docId, admin)
         {
             Certificate = certificate, Method = DocumentSignature.RSA_SHA256, Comments = "Approved",
@@ -262,11 +258,7 @@ public class TrusteeSecurityAuditTests : RepositoryServerTest
     public void ASignatureOfAChangedDocumentIsInvalid()
     {
         int docId = SignedDocument(TestCertificate());
-        byte[] text = Encoding.UTF8.GetBytes("other terms");
-        using (Stream stream = Document.GetDocumentInfo(docId, admin).WriteEdoc("text/plain", text.Length))
-        {
-            stream.Write(text, 0, text.Length);
-        }
+        WriteEdoc(Document.GetDocumentInfo(docId, admin), "other terms");
 
         DocumentSignatureInfo signature = DocumentSignature.GetSignatures(docId, admin).Single();
         Assert.Equal(VerificationStatus.Invalid, signature.Verify(new SignatureVerificationOptions { VerificationFlags = SignatureVerificationFlags.IgnoreKeyValidity }));
