@@ -370,7 +370,7 @@ namespace Obnevio.Stubs.RepositoryServer
                         reason = new AuditReasonRecord
                         {
                             Id = nextAuditReasonId++,
-                            Sid = ExistingTrustee(request.QueryValue("sid")).Sid,
+                            Sid = AccountOfSid(request.QueryValue("sid")).Sid,
                             EventType = ParseInt((string)sent.Element(Cr + "aetype"), "audit event"),
                         };
                         auditReasons.Add(reason);

@@ -4,10 +4,10 @@
 // access control list of allow and deny entries for trustees. An entry also takes the inheritable
 // entries of its folders unless it is protected. A trustee's effective rights are what the lists
 // grant it and its groups, less what they deny; a holder of the privilege that manages the kind
-// of object has all its rights. Reading a list needs read-acl, changing it write-acl, changing
-// the owner write-owner. This part answers PROPFIND of D:owner, D:acl and
-// D:current-user-privilege-set, ACL, XCALCACCESS and PROPPATCH of D:owner on those objects, and
-// /+LF/classlevel (the classification levels).
+// of object has all its rights (its ACL display rights are what the lists grant alone). Reading a
+// list needs read-acl, changing it write-acl, changing the owner write-owner. This part answers
+// PROPFIND of D:owner, D:acl and D:current-user-privilege-set, ACL, XCALCACCESS and PROPPATCH of
+// D:owner on those objects, and /+LF/classlevel (the classification levels).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -169,8 +169,11 @@ namespace Obnevio.Stubs.RepositoryServer
                     }
                     return MultiStatus(target, props);
                 case "XCALCACCESS":
-                    Trustee other = ExistingTrustee(request.Header("X-LF-Trustee"));
-                    return MultiStatus(target, new XElement(D("prop"), RightsXml(Lf("user-privilege-set"), EffectiveRights(other, target))));
+                    // The trustee is named by its name or SID; X-LF-AclDisplayRightsOnly asks for
+                    // what the lists grant it, leaving its privileges aside.
+                    Trustee other = AccountOfSid(request.Header("X-LF-Trustee"), false);
+                    return MultiStatus(target, new XElement(D("prop"), RightsXml(Lf("user-privilege-set"),
+                        EffectiveRights(other, target, request.Header("X-LF-AclDisplayRightsOnly") == "T"))));
                 case "ACL":
                     Demand(session, target, rights, D("write-acl"));
                     XElement acl = ParseBody(request);
@@ -271,9 +274,13 @@ namespace Obnevio.Stubs.RepositoryServer
             return all;
         }
 
-        private HashSet<XName> EffectiveRights(Trustee trustee, Securable target)
+        /// <summary>
+        /// A trustee's rights on an object; with aclOnly those its lists grant, without the
+        /// privilege that manages the kind of object.
+        /// </summary>
+        private HashSet<XName> EffectiveRights(Trustee trustee, Securable target, bool aclOnly = false)
         {
-            if ((trustee.Privileges & KindPrivilege[target.Kind]) != 0)
+            if (!aclOnly && (trustee.Privileges & KindPrivilege[target.Kind]) != 0)
             {
                 return new HashSet<XName>(KindRights[target.Kind]);
             }

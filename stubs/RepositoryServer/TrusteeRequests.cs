@@ -264,9 +264,10 @@ namespace Obnevio.Stubs.RepositoryServer
 
         /// <summary>
         /// A trustee as the server lists it: the name, id and SID always, the other fields asked
-        /// for (all of them when none are named). A directory account is an ldapacct element.
+        /// for (all of them when none are named). A directory account is an ldapacct element, a
+        /// Windows account (or, listed as one, a Windows user's) a winacct element.
         /// </summary>
-        private XElement TrusteeXml(Trustee trustee, ICollection<string> fields)
+        private XElement TrusteeXml(Trustee trustee, ICollection<string> fields, bool windows = false)
         {
             bool all = fields.All(string.IsNullOrEmpty);
             Func<string, bool> wanted = f => all || fields.Contains(f);
@@ -275,7 +276,7 @@ namespace Obnevio.Stubs.RepositoryServer
             {
                 xml = LdapAccountXml(trustee);
             }
-            else if (trustee.Kind == TrusteeKind.Windows)
+            else if (trustee.Kind == TrusteeKind.Windows || windows)
             {
                 xml = WindowsAccountXml(trustee.Sid);
             }
@@ -569,7 +570,8 @@ namespace Obnevio.Stubs.RepositoryServer
 
         /// <summary>
         /// GET /+LF/winacct?sid= reads a Windows account (or a directory account), PROPFIND and
-        /// PROPPATCH its attributes; ?type= lists Windows accounts.
+        /// PROPPATCH its attributes; ?type= lists Windows accounts, the Windows users the server
+        /// was started with among them.
         /// </summary>
         private Response WindowsAccountRequest(Request request)
         {
@@ -578,7 +580,7 @@ namespace Obnevio.Stubs.RepositoryServer
             string sid = request.QueryValue("sid");
             if (sid == null)
             {
-                return Xml(200, Collection(OfListType(windowsAccounts, request.QueryValue("type")).Select(t => TrusteeXml(t, fields))));
+                return Xml(200, Collection(OfListType(WindowsAccounts, request.QueryValue("type")).Select(t => TrusteeXml(t, fields, true))));
             }
             Trustee trustee = AccountOfSid(sid, request.Method == "PROPPATCH");
             if (request.Method == "PROPFIND" || request.Method == "PROPPATCH")
@@ -633,8 +635,7 @@ namespace Obnevio.Stubs.RepositoryServer
             {
                 throw new RepositoryError(404, ErrorCode.TrusteeNotFound, "\"" + sid + "\" is no Windows account.");
             }
-            Trustee trustee = Trustees.Where(t => t.User != null && windowsUsers.Contains(t.Name)).Concat(windowsAccounts)
-                .FirstOrDefault(t => string.Equals(t.Sid, sid, StringComparison.OrdinalIgnoreCase));
+            Trustee trustee = WindowsAccounts.FirstOrDefault(t => string.Equals(t.Sid, sid, StringComparison.OrdinalIgnoreCase));
             if (trustee == null)
             {
                 trustee = new Trustee { Kind = TrusteeKind.Windows, Name = sid, Sid = sid, IsSecured = false };
@@ -644,6 +645,15 @@ namespace Obnevio.Stubs.RepositoryServer
                 }
             }
             return trustee;
+        }
+
+        /// <summary>
+        /// The Windows accounts known: the trustees of the Windows users the server was started
+        /// with, then those kept.
+        /// </summary>
+        private IEnumerable<Trustee> WindowsAccounts
+        {
+            get { return Trustees.Where(t => t.User != null && windowsUsers.Contains(t.Name)).Concat(windowsAccounts); }
         }
 
         /// <summary>

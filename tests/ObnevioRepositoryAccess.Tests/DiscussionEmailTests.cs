@@ -102,6 +102,12 @@ public class DiscussionEmailTests : RepositoryServerTest
         Assert.Equal(DiscussionRights.Read | DiscussionRights.AddTopic | DiscussionRights.Moderate, Discussion.GetEffectiveRights(discussion.Id, clerkRef, session));
         Assert.Equal(clerkRef.ToSecurityIdentifier(), Discussion.GetAccessControl(discussion.Id, session).GetOwner(typeof(SecurityIdentifier)));
         Assert.Equal(DiscussionRights.Read | DiscussionRights.AddTopic, Discussion.GetDefaultAclDisplayRights(clerkRef, session));
+        Assert.Equal((DiscussionRights)0, Discussion.GetAclDisplayRights(discussion.Id, new AccountReference("admin", session), session));
+        SecurityIdentifier windows = new SecurityIdentifier("S-1-5-21-100-200-300-1001");
+        own.AddAccessRule(new DiscussionAccessRule(windows, DiscussionRights.Read, AccessControlType.Allow));
+        Discussion.SetAccessControl(discussion.Id, own, session);
+        Assert.Equal(DiscussionRights.Read, Discussion.GetEffectiveRights(discussion.Id, windows, session));
+        Assert.Equal((TopicRights)0, Topic.GetEffectiveRights(topic.Id, windows, session));
         Assert.Throws<ObjectNotFoundException>(() => Topic.GetEffectiveRights(topic.Id + 100, session));
     }
 

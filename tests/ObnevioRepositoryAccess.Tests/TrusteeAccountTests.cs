@@ -143,6 +143,11 @@ public class TrusteeAccountTests : RepositoryServerTest
         Assert.Equal(new[] { Bob }, Trustee.EnumDeniedWindowsAccounts(admin).Select(t => t.Sid).ToArray());
         Repository.RevokeLogOnAccess(new[] { Bob }, admin);
         Assert.Empty(Trustee.EnumDeniedWindowsAccounts(admin));
+        server.AddWindowsUser(Environment.UserName);
+        Session windows = Session.Create(Registration);
+        Repository.DenyLogOnAccess(new[] { windows.UserIdentity }, admin);
+        Assert.Throws<AccessDeniedException>(() => Session.Create(Registration));
+        Assert.Equal(new[] { windows.UserIdentity }, Trustee.EnumDeniedWindowsAccounts(admin).Select(t => t.Sid).ToArray());
         Assert.Throws<AccessDeniedException>(() => Repository.GrantLogOnAccess(new[] { Bob }, LogIn("clerk", "s3cret")));
 
         AccountInfo clerk = Account.GetInfo("clerk", admin);

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Security.AccessControl;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Security.Principal;
 using System.Text;
 using Obnevio.RepositoryAccess;
 using Obnevio.RepositoryAccess.Audit;
@@ -387,6 +388,9 @@ public class TrusteeSecurityAuditTests : RepositoryServerTest
         new AuditEvent(AuditEventType.PrintDocument, clerk) { EntryId = docId, AuditReasonId = printing.Id, Comment = "2 copies" }.ReportAuditEvent();
 
         Assert.Equal(new[] { "For the records" }, Auditing.GetAuditReasons("clerk", AuditEventType.PrintDocument, admin).Select(r => r.ReasonText).ToArray());
+        SecurityIdentifier windows = new SecurityIdentifier("S-1-5-21-100-200-300-1001");
+        Auditing.CreateAuditReason(windows, AuditEventType.PrintDocument, admin);
+        Assert.Equal(new[] { windows }, Auditing.GetAuditReasons(windows, AuditEventType.PrintDocument, admin).Select(r => r.Trustee).ToArray());
         AuditReason read = new AuditReason(viewing.Id, admin);
         read.Refresh(false);
         Assert.Equal(AuditEventType.ViewDocument, read.AuditEventType);
