@@ -176,9 +176,9 @@ namespace Obnevio.Stubs.RepositoryServer
         /// <summary>
         /// GET /+LF/versiondiff/{id}?v1=&amp;v2=: how version v2 of a document differs from v1:
         /// pages (told apart by their ids) added, deleted and with a changed image or text, the
-        /// electronic document, the template, field values and annotations on the pages both
-        /// hold. With ?pagenum= (a page of the current document) or ?pgid1=&amp;pgid2= (a page of
-        /// each version) the same for one page.
+        /// electronic document and the alternate ones, the template, field values and annotations
+        /// on the pages both hold. With ?pagenum= (a page of the current document) or
+        /// ?pgid1=&amp;pgid2= (a page of each version) the same for one page.
         /// </summary>
         private Response VersionDifferenceRequest(Request request, List<string> rest)
         {
@@ -221,6 +221,7 @@ namespace Obnevio.Stubs.RepositoryServer
                 new XElement(Cr + "pages-img-changed", kept.Count(pair => PartChanged(pair[0], pair[1], "img"))),
                 new XElement(Cr + "pages-txt-changed", kept.Count(pair => PartChanged(pair[0], pair[1], "txt"))),
                 new XElement(Cr + "edoc-changed", first.EdocType != second.EdocType || !Same(first.Edoc, second.Edoc) ? "T" : "F"),
+                new XElement(Cr + "altedoc-changed", AlternateEdocsChanged(first, second) ? "T" : "F"),
                 new XElement(Cr + "fields-added", fields2.Count(f => !first.Fields.ContainsKey(f))),
                 new XElement(Cr + "fields-del", fields1.Count(f => !second.Fields.ContainsKey(f))),
                 new XElement(Cr + "fields-changed", fields1.Count(f => second.Fields.ContainsKey(f) && !first.Fields[f].SequenceEqual(second.Fields[f]))),
@@ -233,6 +234,17 @@ namespace Obnevio.Stubs.RepositoryServer
         private static bool Same(byte[] first, byte[] second)
         {
             return first == null || second == null ? first == second : first.SequenceEqual(second);
+        }
+
+        /// <summary>
+        /// Whether an alternate electronic document was added, deleted or given other content or
+        /// another MIME type from one version to another.
+        /// </summary>
+        private static bool AlternateEdocsChanged(Entry first, Entry second)
+        {
+            AlternateEdocRecord other;
+            return first.AltEdocs.Count != second.AltEdocs.Count || first.AltEdocs.Values.Any(a => !second.AltEdocs.TryGetValue(a.Name, out other)
+                || a.MimeType != other.MimeType || !Same(a.Content, other.Content));
         }
 
         private static bool PartChanged(Page first, Page second, string part)

@@ -11,8 +11,9 @@
 // long operations (/+LF/op/{id}).
 //
 // An exported volume is a folder holding volume.xml (the documents: folder path, name, template,
-// field values and their files) and one file per electronic document or page part, each
-// compressed with gzip and encrypted with AES under the export password when those were asked.
+// field values and their files with the checksum of each as it was written) and one file per
+// electronic document or page part, each compressed with gzip and encrypted with AES under the
+// export password when those were asked.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -47,6 +48,27 @@ namespace Obnevio.Stubs.RepositoryServer
     }
 
     /// <summary>
+    /// A file of a document brought in by attaching an exported volume, and the checksum the
+    /// volume recorded for it (null for none); no data when the folder no longer held the file.
+    /// </summary>
+    internal sealed class RecordedFile
+    {
+        public byte[] Data;
+        public string Checksum;
+    }
+
+    internal sealed partial class Entry
+    {
+        /// <summary>
+        /// The files attaching an exported volume brought in, by part ("edoc", or the page part's
+        /// name and the page id as "img.7"). Any other file, and one written again since, was
+        /// written through a request, which on a volume kept with checksums recorded the checksum
+        /// of the bytes it wrote; the stand-in never changes stored bytes, so that is their own.
+        /// </summary>
+        public Dictionary<string, RecordedFile> RecordedFiles = new Dictionary<string, RecordedFile>();
+    }
+
+    /// <summary>
     /// A finished volume operation and what it reports.
     /// </summary>
     internal sealed class VolumeOperation
@@ -63,6 +85,9 @@ namespace Obnevio.Stubs.RepositoryServer
     {
         internal const int LogicalFlag = 0x0080;
         private const int ReadOnlyFlag = 0x0001;
+        private const int ImageFixedFlag = 0x0002;
+        private const int TextFixedFlag = 0x0004;
+        private const int EdocFixedFlag = 0x0020;
         private const int ChecksumsFlag = 0x0100;
         private const int EncryptFlag = 0x0400;
         private const int VolumeNotFound = 9006;
@@ -358,8 +383,9 @@ namespace Obnevio.Stubs.RepositoryServer
         /// <summary>
         /// A volume's statistics (those ?flags= asks for, else all): its documents' files, sizes,
         /// pages, templates and dates, counting the documents in the recycle bin except in the
-        /// "-live" figures. Every file is on the fixed path, none on the removable one; the disk
-        /// figures are those of the drive holding the fixed path.
+        /// "-live" figures. A file is on the fixed path when its volume keeps its kind fixed
+        /// (electronic documents; page images and thumbnails; page text and word locations), else
+        /// on the removable one; the disk figures are those of the drive holding the fixed path.
         /// </summary>
         private XElement VolumeStatisticsXml(VolumeDef volume, string flagsText)
         {
@@ -368,11 +394,13 @@ namespace Obnevio.Stubs.RepositoryServer
             tree = e => new[] { e }.Concat(e.Children.SelectMany(tree));
             List<Entry> live = DocumentsOn(volume);
             List<Entry> all = live.Concat(DocumentsOn(volume, repository.RecycleBin.SelectMany(r => tree(r.Entry)))).ToList();
-            Func<Entry, IEnumerable<byte[]>> files = e => (e.Edoc == null ? new byte[0][] : new[] { e.Edoc }).Concat(e.Pages.SelectMany(p => p.Parts.Values));
+            Func<Entry, bool, IEnumerable<byte[]>> files = (e, onFixed) => (e.Edoc == null || KeptFixed(VolumeOf(e), "edoc") != onFixed ? new byte[0][] : new[] { e.Edoc })
+                .Concat(e.Pages.SelectMany(p => p.Parts.Where(part => KeptFixed(VolumeOf(e), part.Key) == onFixed).Select(part => part.Value)));
             Func<IEnumerable<DateTime>, object> date = dates => dates.Any() ? dates.First().ToString("r", CultureInfo.InvariantCulture) : null;
             Func<List<Entry>, object>[] figures =
             {
-                d => 0, d => d.Sum(e => files(e).Count()), d => 0, d => d.Sum(e => files(e).Sum(f => f.LongLength)), d => d.Count,
+                d => d.Sum(e => files(e, false).Count()), d => d.Sum(e => files(e, true).Count()),
+                d => d.Sum(e => files(e, false).Sum(f => f.LongLength)), d => d.Sum(e => files(e, true).Sum(f => f.LongLength)), d => d.Count,
                 d => d.Count(e => e.IsIndexed), d => d.Sum(e => e.Pages.Count), d => d.Where(e => e.Template != null).Select(e => e.Template).Distinct().Count(),
                 d => date(d.Select(e => e.Created).OrderBy(t => t)), d => date(d.Select(e => e.Created).OrderByDescending(t => t)),
                 d => date(d.Select(e => e.Modified).OrderByDescending(t => t)),
@@ -392,6 +420,16 @@ namespace Obnevio.Stubs.RepositoryServer
                 xml.Add(new XElement(Cr + "dskfree", drive.AvailableFreeSpace), new XElement(Cr + "dsktotal", drive.TotalSize));
             }
             return xml;
+        }
+
+        /// <summary>
+        /// Whether a volume keeps a document's file of the given part ("edoc" or a page part) on
+        /// its fixed path.
+        /// </summary>
+        private static bool KeptFixed(VolumeDef volume, string part)
+        {
+            int flag = part == "edoc" ? EdocFixedFlag : part == "txt" || part == "loc" ? TextFixedFlag : ImageFixedFlag;
+            return (volume.Flags & flag) != 0;
         }
 
         private Response Export(RepositorySession session, VolumeDef volume, XElement settings)
@@ -431,7 +469,7 @@ namespace Obnevio.Stubs.RepositoryServer
                     {
                         string name = document.Id.ToString(CultureInfo.InvariantCulture) + "." + file.Key;
                         File.WriteAllBytes(Path.Combine(path, name), Pack(file.Value, compress, password, salt));
-                        item.Add(new XElement(Cr + "file", new XAttribute("part", file.Key), new XAttribute("name", name)));
+                        item.Add(new XElement(Cr + "file", new XAttribute("part", file.Key), new XAttribute("name", name), new XAttribute("cksum", FileChecksum(file.Value))));
                     }
                     manifest.Add(item);
                 }
@@ -553,10 +591,13 @@ namespace Obnevio.Stubs.RepositoryServer
                 {
                     document.Pages.Add(repository.NewPage());
                 }
+                // A file the folder no longer holds is kept with its checksum but no data.
                 foreach (XElement file in item.Elements(Cr + "file"))
                 {
-                    byte[] data = Unpack(File.ReadAllBytes(Path.Combine(path, (string)file.Attribute("name"))), compressed, password, salt);
+                    string stored = Path.Combine(path, (string)file.Attribute("name"));
+                    byte[] data = File.Exists(stored) ? Unpack(File.ReadAllBytes(stored), compressed, password, salt) : null;
                     string[] part = ((string)file.Attribute("part")).Split('.');
+                    string key = part[0];
                     if (part[0] == "edoc")
                     {
                         document.Edoc = data;
@@ -564,8 +605,14 @@ namespace Obnevio.Stubs.RepositoryServer
                     }
                     else
                     {
-                        document.Pages[int.Parse(part[1], CultureInfo.InvariantCulture)].Parts[part[0]] = data;
+                        Page page = document.Pages[int.Parse(part[1], CultureInfo.InvariantCulture)];
+                        key += "." + page.Id.ToString(CultureInfo.InvariantCulture);
+                        if (data != null)
+                        {
+                            page.Parts[part[0]] = data;
+                        }
                     }
+                    document.RecordedFiles[key] = new RecordedFile { Data = data, Checksum = (string)file.Attribute("cksum") };
                 }
                 brought.Add(document);
             }
@@ -669,7 +716,11 @@ namespace Obnevio.Stubs.RepositoryServer
         /// <summary>
         /// GET /+LF/volcksum?id=&amp;samplepct= verifies that share of the volume's files and answers
         /// the operation; ?opid= answers its report; ?tocid= answers the report on a document's
-        /// files. A volume kept without checksums reports its files as missing them.
+        /// files. Verified are the electronic documents, page images and attachment annotations'
+        /// files: a file whose bytes do not give the checksum recorded for it is a mismatch, one
+        /// recorded without data (an attached volume's file its folder lost, an attachment
+        /// annotation whose file was never written) is missing data. A volume kept without
+        /// checksums reports the files written to it as missing them.
         /// </summary>
         private Response ChecksumRequest(Request request)
         {
@@ -694,43 +745,92 @@ namespace Obnevio.Stubs.RepositoryServer
             {
                 throw RepositoryError.BadRequest(ErrorCode.OutOfRange, "Bad sample percent");
             }
-            List<string> electronic = new List<string>();
-            List<string> images = new List<string>();
+            bool checksummed = (volume.Flags & ChecksumsFlag) != 0;
+            List<VerifiedFile> attachments = new List<VerifiedFile>(), electronic = new List<VerifiedFile>(), images = new List<VerifiedFile>();
             foreach (Entry document in documents ?? DocumentsOn(volume))
             {
                 string store = VolumeOf(document).Id.ToString(CultureInfo.InvariantCulture);
-                if (document.Edoc != null)
-                {
-                    electronic.Add(document.Id.ToString(CultureInfo.InvariantCulture) + ",0," + store);
-                }
+                AddVerifiedFile(electronic, document, "edoc", document.Edoc, checksummed, document.Id.ToString(CultureInfo.InvariantCulture) + ",0," + store);
                 for (int i = 0; i < document.Pages.Count; i++)
                 {
-                    if (document.Pages[i].Parts.ContainsKey("img"))
+                    Page page = document.Pages[i];
+                    byte[] image;
+                    page.Parts.TryGetValue("img", out image);
+                    AddVerifiedFile(images, document, "img." + page.Id.ToString(CultureInfo.InvariantCulture), image, checksummed,
+                        string.Format(CultureInfo.InvariantCulture, "{0},0,{1},{2}", document.Id, i, store));
+                    // An attachment annotation records its file, written or not.
+                    attachments.AddRange(page.Annotations.Where(a => (int?)a.Xml.Attribute("anntype") == AttachmentAnnotationType).Select(a => new VerifiedFile
                     {
-                        images.Add(string.Format(CultureInfo.InvariantCulture, "{0},0,{1},{2}", document.Id, i, store));
-                    }
+                        Id = string.Format(CultureInfo.InvariantCulture, "{0},0,{1},{2},{3}", document.Id, i, a.Id, store),
+                        Data = a.Attachment,
+                        Checksum = a.Attachment != null && checksummed ? FileChecksum(a.Attachment) : null,
+                    }));
                 }
             }
+            attachments = attachments.Take((attachments.Count * percent + 99) / 100).ToList();
             electronic = electronic.Take((electronic.Count * percent + 99) / 100).ToList();
             images = images.Take((images.Count * percent + 99) / 100).ToList();
-            bool checksummed = (volume.Flags & ChecksumsFlag) != 0;
             XElement report = new XElement(Cr + "volcksumreport", LfPrefix(),
-                new XElement(Cr + "attachtotalchecked", 0),
-                new XElement(Cr + "electotalchecked", electronic.Count),
-                new XElement(Cr + "elecmismatches", ""),
-                new XElement(Cr + "elecmissingcksums", checksummed ? "" : string.Join(" ", electronic)),
-                new XElement(Cr + "elecmissingdata", ""),
-                new XElement(Cr + "imgtotalchecked", images.Count),
-                new XElement(Cr + "imgmismatches", ""),
-                new XElement(Cr + "imgmissingcksums", checksummed ? "" : string.Join(" ", images)),
-                new XElement(Cr + "imgmissingdata", ""));
+                VerificationXml("attach", attachments), VerificationXml("elec", electronic), VerificationXml("img", images));
             if (documents != null)
             {
                 return Xml(200, report);
             }
-            VolumeOperation operation = NewVolumeOperation(session, VerifyChecksumsOperation, electronic.Count + images.Count);
+            VolumeOperation operation = NewVolumeOperation(session, VerifyChecksumsOperation, attachments.Count + electronic.Count + images.Count);
             operation.Report = report;
             return OperationStarted(operation, 200);
+        }
+
+        /// <summary>
+        /// A file being verified: its id in the report, its data (null when missing) and the
+        /// checksum recorded for it (null for none).
+        /// </summary>
+        private sealed class VerifiedFile
+        {
+            public string Id;
+            public byte[] Data;
+            public string Checksum;
+        }
+
+        /// <summary>
+        /// Adds a document's file to those verified when it has data or was recorded by attaching
+        /// a volume (with the checksum recorded then, unless it was written again since).
+        /// </summary>
+        private static void AddVerifiedFile(List<VerifiedFile> files, Entry document, string key, byte[] data, bool checksummed, string id)
+        {
+            RecordedFile recorded;
+            if (document.RecordedFiles.TryGetValue(key, out recorded) && recorded.Data == data)
+            {
+                files.Add(new VerifiedFile { Id = id, Data = data, Checksum = recorded.Checksum });
+            }
+            else if (data != null)
+            {
+                files.Add(new VerifiedFile { Id = id, Data = data, Checksum = checksummed ? FileChecksum(data) : null });
+            }
+        }
+
+        /// <summary>
+        /// The count of the files of one kind ("attach", "elec" or "img") verified, and the ids of
+        /// those mismatching, missing their checksum and missing their data.
+        /// </summary>
+        private static XElement[] VerificationXml(string kind, List<VerifiedFile> files)
+        {
+            Func<Func<VerifiedFile, bool>, string> ids = test => string.Join(" ", files.Where(test).Select(f => f.Id));
+            return new[]
+            {
+                new XElement(Cr + (kind + "totalchecked"), files.Count),
+                new XElement(Cr + (kind + "mismatches"), ids(f => f.Data != null && f.Checksum != null && f.Checksum != FileChecksum(f.Data))),
+                new XElement(Cr + (kind + "missingcksums"), ids(f => f.Data != null && f.Checksum == null)),
+                new XElement(Cr + (kind + "missingdata"), ids(f => f.Data == null)),
+            };
+        }
+
+        private static string FileChecksum(byte[] data)
+        {
+            using (SHA256 sha = SHA256.Create())
+            {
+                return Convert.ToBase64String(sha.ComputeHash(data));
+            }
         }
     }
 }

@@ -128,6 +128,10 @@ public class AdministrationVolumeTests : RepositoryServerTest
         VolumeInfo volume = Volume.Create(new VolumeInfo(session) { Name = "Mail", FixedPath = scratch, RemovablePath = scratch }, session);
         int docId = Document.Create("\\Inbox\\letter", "Mail", EntryNameOption.None, session);
         WriteEdoc(Document.GetDocumentInfo(docId, session), "Dear reader");
+        using (Stream stream = Document.GetDocumentInfo(docId, session).AppendPage().WritePagePart(PagePart.Image, 3))
+        {
+            stream.Write(new byte[] { 1, 2, 3 }, 0, 3);
+        }
         string exported = Path.Combine(scratch, "export");
         LongOperation export = Volume.Export(volume.Id, new VolumeExportSettings { Path = exported, CopyFiles = true, CompressFiles = true, EncryptFiles = true, Password = "pw" }, session);
         export.Refresh();
@@ -153,6 +157,17 @@ public class AdministrationVolumeTests : RepositoryServerTest
         Assert.True(report.Refresh());
         Assert.Equal(1, report.ElectronicFilesChecked);
         Assert.Equal(docId, report.ElectronicFilesMissingChecksum.Single().EntryId);
+
+        // Attached again after the page image's file took the e-document's place in the folder and
+        // was lost: the e-document no longer gives the checksum recorded at export, the image has no data.
+        File.Copy(Directory.GetFiles(exported, "*.img.0").Single(), Directory.GetFiles(exported, "*.edoc").Single(), true);
+        File.Delete(Directory.GetFiles(exported, "*.img.0").Single());
+        Folder.Create("\\Again", null, EntryNameOption.None, session);
+        Volume.Attach("Again", new VolumeAttachSettings { ExternalPath = exported, ImportPath = "\\Again", FixedPath = scratch, RemovablePath = scratch, Password = "pw" }, session).Refresh();
+        DocumentInfo again = Document.GetDocumentInfo("\\Again\\Inbox\\letter", session);
+        DocumentChecksumReport damaged = again.VerifyChecksums();
+        Assert.Equal(again.Id, damaged.ElectronicFileMismatches.Single().EntryId);
+        Assert.Equal(1, damaged.ImageFilesMissingData.Single().PageNumber);
     }
 
     [Fact]
@@ -245,14 +260,23 @@ public class AdministrationVolumeTests : RepositoryServerTest
     [Fact]
     public void VolumeStatisticsAreCountedFromItsDocumentsWhichAreVerifiedAndMarkedNotIndexed()
     {
-        VolumeInfo volume = Volume.Create(new VolumeInfo(session) { Name = "Mail", FixedPath = scratch, RemovablePath = scratch }, session);
+        VolumeInfo volume = Volume.Create(new VolumeInfo(session) { Name = "Mail", FixedPath = scratch, RemovablePath = scratch, IsImageFixed = false }, session);
         int letter = Document.Create("\\letter", "Mail", EntryNameOption.None, session);
         byte[] edoc = Encoding.UTF8.GetBytes("Dear reader");
         using (Stream stream = Document.GetDocumentInfo(letter, session).WriteEdoc("text/plain", edoc.Length))
         {
             stream.Write(edoc, 0, edoc.Length);
         }
-        Document.GetDocumentInfo(Document.Create("\\note", "Mail", EntryNameOption.None, session), session).AppendPage();
+        int note = Document.Create("\\note", "Mail", EntryNameOption.None, session);
+        PageInfo page = Document.GetDocumentInfo(note, session).AppendPage();
+        byte[] image = { 1, 2, 3 };
+        using (Stream stream = page.WritePagePart(PagePart.Image, image.Length))
+        {
+            stream.Write(image, 0, image.Length);
+        }
+        // An attachment annotation whose file was never written.
+        AttachmentAnnotation attachment = new AttachmentAnnotation(note, page.PageId, session) { FileName = "notes.txt", MimeType = "text/plain" };
+        attachment.Save();
         Entry.Delete(Document.Create("\\old", "Mail", EntryNameOption.None, session), session);
         volume.Index(IndexOption.IndexAll);
 
@@ -263,6 +287,8 @@ public class AdministrationVolumeTests : RepositoryServerTest
         Assert.Equal(1, statistics.LivePageCount);
         Assert.Equal(1, statistics.LiveFixedFileCount);
         Assert.Equal(edoc.Length, statistics.LiveFixedFileSize);
+        Assert.Equal(1, statistics.LiveRemovableFileCount);
+        Assert.Equal(image.Length, statistics.RemovableSize);
         Assert.True(statistics.FreeDiskSpace > 0);
         VolumeStatistics counted = Volume.GetVolumeStatistics("Mail", VolumeStatistics.Flags.DocumentCount, session);
         Assert.Equal(3, counted.DocumentCount);
@@ -272,6 +298,9 @@ public class AdministrationVolumeTests : RepositoryServerTest
         DocumentChecksumReport report = Document.GetDocumentInfo(letter, session).VerifyChecksums();
         Assert.Equal(1, report.ElectronicFilesChecked);
         Assert.Equal(letter, report.ElectronicFilesMissingChecksum.Single().EntryId);
+        DocumentChecksumReport noteReport = Document.GetDocumentInfo(note, session).VerifyChecksums();
+        Assert.Equal(new[] { 1, 1 }, new[] { noteReport.ImageFilesChecked, noteReport.AttachmentFilesChecked });
+        Assert.Equal(attachment.ItemId, noteReport.AttachmentFilesMissingData.Single().ItemId);
     }
 
     [Fact]

@@ -11,9 +11,10 @@ using Xunit;
 /// <summary>
 /// Versions of a document copied, page by page or whole, signed and compared, run from Session
 /// against the stand-in repository server. Each test starts with "\contract" in two versions:
-/// 1 with the e-doc "first draft", field Vendor ACME and one page with text and a note; 2 with
-/// the e-doc "second draft", Vendor ACME Ltd and Status final, page one's text revised, its note
-/// changed and a highlight added, and a second page.
+/// 1 with the e-doc "first draft", the alternate e-doc "scan.txt" "first scan", field Vendor ACME
+/// and one page with text and a note; 2 with the e-doc "second draft", "scan.txt" rewritten as
+/// "second scan", Vendor ACME Ltd and Status final, page one's text revised, its note changed and
+/// a highlight added, and a second page.
 /// </summary>
 public class VersionTests : RepositoryServerTest
 {
@@ -30,6 +31,8 @@ public class VersionTests : RepositoryServerTest
         DocumentInfo doc = Document.GetDocumentInfo(docId, session);
         SetFields(doc, "Vendor", "ACME");
         WriteEdoc(doc, "first draft");
+        AlternateEdoc scan = doc.CreateAlternateEdoc("scan.txt");
+        WriteAlternateEdoc(scan, "first scan");
         PageInfo page = doc.AppendPage();
         pageId = page.PageId;
         page.WriteTextPagePart("page one");
@@ -39,6 +42,7 @@ public class VersionTests : RepositoryServerTest
 
         doc.CheckOut();
         WriteEdoc(doc, "second draft");
+        WriteAlternateEdoc(scan, "second scan");
         SetFields(doc, "Vendor", "ACME Ltd", "Status", "final");
         page.WriteTextPagePart("page one, revised");
         note.Text = "changed";
@@ -46,6 +50,15 @@ public class VersionTests : RepositoryServerTest
         new HighlightAnnotation(docId, pageId, session) { ImageRectangles = new[] { new LfRectangle(1, 2, 3, 4) } }.Save();
         doc.AppendPage().WriteTextPagePart("page two");
         doc.CheckIn();
+    }
+
+    private static void WriteAlternateEdoc(AlternateEdoc alternate, string text)
+    {
+        byte[] data = Encoding.UTF8.GetBytes(text);
+        using (Stream stream = alternate.WriteContent("text/plain", data.Length))
+        {
+            stream.Write(data, 0, data.Length);
+        }
     }
 
     private static void SetFields(DocumentInfo doc, params string[] pairs)
@@ -121,6 +134,8 @@ public class VersionTests : RepositoryServerTest
         DocumentDifferenceReport report = doc.GetVersionDifferences(1, 2);
         Assert.Equal(new[] { 1, 0, 0, 1 }, new[] { report.PagesAdded, report.PagesDeleted, report.ImagePageChangedCount, report.TextPageChangedCount });
         Assert.True(report.EdocChanged);
+        Assert.True(report.AlternateEdocsChanged);
+        Assert.False(doc.GetVersionDifferences(2, 2).AlternateEdocsChanged);
         Assert.False(report.TemplateChanged);
         Assert.Equal(new[] { 1, 0, 1 }, new[] { report.FieldAddedCount, report.FieldDeletedCount, report.FieldChangedCount });
         Assert.Equal(new[] { 1, 0, 1 }, new[] { report.AnnotationAddedCount, report.AnnotationDeletedCount, report.AnnotationChangedCount });
