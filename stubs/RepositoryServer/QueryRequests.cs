@@ -3,12 +3,17 @@
 // (bindvariable/{id}) and run (executeex/{id}); its columns (header/{id}) and rows (result/{id})
 // are then read and the operation ended (end/{id}). The tables are built from the in-memory
 // repository: LF.entry (a row per entry and per kept earlier version of a document, with the
-// electronic document as a BLOB and the page text as a CLOB) and LF.prop_value (a binary field
-// value as a BLOB), and the external tables registered under "lfe" (externaldb; externaldball
-// lists them), which this stand-in can only point at its own tables ("LF" schema). A BLOB or
-// CLOB cell is read by its id (blob/{id}?blobid=, blobinfo, clob/{id}?clobid=), a context-hit
-// cell's hits by its number (contexthits/{id}?cnodeid=); reading a document's electronic document,
-// page text or context hits needs the Read right on it. The full-text engine is not rebuilt:
+// electronic document as a BLOB and the page text as a CLOB), LF.prop_value (a binary field value
+// as a BLOB), the tables of pages, the recycle bin, volumes, templates, fields (prop_def), entry
+// link types and links, tags and assigned tags, annotations, trustees (the repository's accounts,
+// their attributes and groups, and the groups of Windows and directory accounts), electronic
+// document types (those of the machine's MIME table), LDAP log-on access and server profiles, and
+// of documents' earlier versions (Version_entry, _label, _page, _prop_value), all listed to any
+// session as LF.entry is; and the external tables registered under "lfe" (externaldb; externaldball
+// lists them), which this stand-in can only point at its own tables ("LF" schema). A BLOB or CLOB
+// cell is read by its id (blob/{id}?blobid=, blobinfo, clob/{id}?clobid=), a context-hit cell's
+// hits by its number (contexthits/{id}?cnodeid=); reading a document's electronic document, page
+// text or context hits needs the Read right on it. The full-text engine is not rebuilt:
 // CONTEXTHITS(entry id, 'words') finds the words in the entry's stored page text with the
 // stand-in's own search, each word needing a hit (case ignored), and gives no hits otherwise.
 using System;
@@ -88,6 +93,11 @@ namespace Obnevio.Stubs.RepositoryServer
         private readonly Dictionary<Guid, QueryRun> queries = new Dictionary<Guid, QueryRun>();
         private readonly List<ExternalTable> externalTables = new List<ExternalTable>();
         private int nextExternalTableId = 1;
+
+        /// <summary>
+        /// The names of the annotation types by their numbers.
+        /// </summary>
+        private static readonly string[] AnnotationTypeNames = "highlight,,redaction,,strikeout,,underline,,note,attachment,rich_text,bitmap,line,rect,poly_line,callout,stamp,freehand".Split(',');
 
         private Response QueryRequest(Request request, RepositorySession session, List<string> rest)
         {
@@ -453,16 +463,10 @@ namespace Obnevio.Stubs.RepositoryServer
                 ExternalTable external = FindExternalTable(table);
                 return QueryTableOf(external.Schema + "." + external.Table);
             }
-            if (string.Equals(schema, "LF", StringComparison.OrdinalIgnoreCase))
+            QueryTable found = string.Equals(schema, "LF", StringComparison.OrdinalIgnoreCase) ? RepositoryTable(table.ToLowerInvariant()) : null;
+            if (found != null)
             {
-                if (string.Equals(table, "entry", StringComparison.OrdinalIgnoreCase))
-                {
-                    return EntryTable();
-                }
-                if (string.Equals(table, "prop_value", StringComparison.OrdinalIgnoreCase))
-                {
-                    return FieldValueTable();
-                }
+                return found;
             }
             throw RepositoryError.BadRequest(ErrorCode.BadSyntax, "Unknown table " + name);
         }
@@ -534,43 +538,204 @@ namespace Obnevio.Stubs.RepositoryServer
         }
 
         /// <summary>
-        /// One row per field value: texts of text and list fields, numbers and dates typed, binary
-        /// values as BLOBs.
+        /// An "LF" table other than LF.entry by its name in lower case, built from what the
+        /// repository stores; null for a name it has no table of. A document's earlier versions
+        /// are those kept and not deleted, numbered as its version history numbers them.
         /// </summary>
-        private QueryTable FieldValueTable()
+        private QueryTable RepositoryTable(string name)
         {
-            QueryTable table = new QueryTable()
-                .Column("entry_id", QueryColumnType.Int).Column("prop_id", QueryColumnType.Int)
-                .Column("prop_name", QueryColumnType.String).Column("prop_type", QueryColumnType.String)
-                .Column("position", QueryColumnType.Int).Column("string_value", QueryColumnType.String)
-                .Column("number_value", QueryColumnType.Decimal).Column("date_value", QueryColumnType.DateTime)
-                .Column("binary_value", QueryColumnType.PropBlob);
-            foreach (Entry e in repository.Entries.Values.OrderBy(e => e.Id))
+            const string pageColumns = " page_num:Int has_text:Boolean has_image:Boolean has_thumbnail:Boolean has_location:Boolean native_language:String";
+            const string valueColumns = " prop_id:Int prop_name:String prop_type:String position:Int string_value:String number_value:Decimal date_value:DateTime binary_value:PropBlob";
+            List<Entry> entries = repository.Entries.Values.OrderBy(e => e.Id).ToList();
+            var versions = entries.SelectMany(e => (e.Versions ?? new List<VersionRecord>()).Where(v => !v.Deleted).Select(v => new { Entry = e, Version = v, v.Content }));
+            switch (name)
             {
-                foreach (KeyValuePair<string, List<string>> values in e.Fields)
+                case "entry":
+                    return EntryTable();
+                case "prop_value":
+                    return Table("entry_id:Int" + valueColumns, entries.SelectMany(e => FieldValueCells(e, e.Id)));
+                case "page":
+                    return Table("entry_id:Int" + pageColumns, entries.SelectMany(e => PageCells(e, e.Id)));
+                case "recycle_bin":
+                    return Table("entry_id:Int orig_parent:String orig_name:String deleted:DateTime deleter:String",
+                        repository.RecycleBin.Where(r => r.Kind == 0).Select(r => new object[] { r.Entry.Id, Repository.ToProtocolPath(r.ParentPath), r.Entry.Name, r.Deleted, r.Deleter.Name }));
+                case "volume":
+                    // The size is that of the files (electronic documents and page parts) of the
+                    // documents on the volume; a logical volume's current physical volume is its
+                    // latest one.
+                    return Table("volume_id:Int volume_name:String vol_cursize:Int64 vol_maxsize:Int64 is_logical:Boolean source_vol:Int cur_physical_vol:Int next_vol_num:Int",
+                        volumes.Select(v => new { Volume = v, Physical = volumes.Where(p => p.SourceId == v.Id).ToList() }).Select(v => new object[]
+                        {
+                            v.Volume.Id, v.Volume.Name, DocumentsOn(v.Volume).Sum(d => (d.Edoc == null ? 0 : d.Edoc.LongLength) + d.Pages.Sum(p => p.Parts.Values.Sum(f => f.LongLength))),
+                            v.Volume.MaxSize, v.Volume.IsLogical, v.Volume.SourceId == 0 ? null : (object)v.Volume.SourceId,
+                            !v.Volume.IsLogical ? v.Volume.Id : v.Physical.Count == 0 ? null : (object)v.Physical.Last().Id, v.Volume.IsLogical ? (object)(v.Physical.Count + 1) : null,
+                        }));
+                case "pset":
+                    return Table("pset_id:Int pset_name:String pset_descrip:String pset_color:Int",
+                        repository.Templates.Select(t => new object[] { t.Id, t.Name, t.Description, t.Color }));
+                case "prop_def":
+                    // The default value (if any) is typed as the field's values are; the length
+                    // is that of a text or list field.
+                    return Table("prop_id:Int prop_name:String prop_type:String prop_len:Int prop_descrip:String default_str:String default_num:Decimal default_date:DateTime default_bin:PropBlob"
+                        + " condition:String condition_err:String prop_format:Int prop_currency:String prop_pattern:String",
+                        repository.FieldDefs.Select(f => new object[] { f.Id, f.Name, f.Type, f.Type == "S" || f.Type == "L" ? (object)f.Length : null, f.Description }
+                            .Concat((f.Default.Length == 0 ? null : TypedCells(f, f.Default)) ?? new object[4]).Concat(new object[] { f.Constraint, f.ConstraintError, f.Format, f.Currency, f.Pattern }).ToArray()));
+                case "link_def":
+                    return Table("link_id:Int src_label:String trg_label:String link_descrip:String",
+                        repository.LinkTypes.Select(t => new object[] { t.Id, t.SourceLabel, t.TargetLabel, t.Description }));
+                case "entry_link":
+                    return Table("link_id:Int src_id:Int trg_id:Int elink_descrip:String",
+                        repository.Links.Select(l => new object[] { l.Type.Id, l.Source.Id, l.Target.Id, l.Comment }));
+                case "tag_def":
+                    return Table("tag_id:Int tag_name:String tag_descrip:String is_secure:Boolean",
+                        repository.Tags.Select(t => new object[] { t.Id, t.Name, t.Description, t.IsSecure }));
+                case "entry_tag":
+                    return Table("entry_id:Int tag_id:Int et_descrip:String", entries.SelectMany(e => e.Tags.Select(t => new object[] { e.Id, t.Key, t.Value })));
+                case "annotation":
+                    return Table("entry_id:Int ann_page:Int ann_color1:Int ann_color2:Int ann_color3:Int pos1:Int pos2:Int pos3:Int pos4:Int pos5:Int pos6:Int rotation:Int"
+                        + " style1:Int style2:Int style3:Int thickness:Int opacity:Int ann_create_date:DateTime ann_last_modified:DateTime ann_creator:String ann_comment:String"
+                        + " ann_type:String ann_stamp_name:String ann_text:String ann_textsize:Int",
+                        entries.SelectMany(e => e.Pages.SelectMany((p, i) => p.Annotations.Select(a => AnnotationCells(e.Id, i + 1, a)))));
+                case "trustee":
+                    // The repository's own accounts, users and groups.
+                    return Table("trustee_id:Int trustee_name:String descrip:String sid:String type:String",
+                        Trustees.Where(t => t.Kind == TrusteeKind.User || t.Kind == TrusteeKind.Group)
+                            .Select(t => new object[] { t.Id, t.Name, t.Description, t.Sid, t.Kind == TrusteeKind.User ? "user" : "group" }));
+                case "trustee_attr":
+                    return Table("trustee_name:String attr_name:String attr_val:String sid:String",
+                        Trustees.Concat(windowsAccounts).SelectMany(t => t.Attributes.Select(a => new object[] { t.Name, a.Key, a.Value, t.Sid })));
+                case "trustee_grp_list":
+                    // The groups of the repository's accounts; those of Windows and directory
+                    // accounts are in trusted_group_list.
+                    return Table("trustee_id:Int group_id:Int", Trustees.Where(g => g.Kind == TrusteeKind.Group)
+                        .SelectMany(g => g.Members.Where(m => m.Kind == TrusteeKind.User || m.Kind == TrusteeKind.Group).Select(m => new object[] { m.Id, g.Id })));
+                case "trusted_group_list":
+                    return Table("sid:String group_id:Int", Trustees.Where(g => g.Kind == TrusteeKind.Group)
+                        .SelectMany(g => g.Members.Where(m => m.Kind == TrusteeKind.Windows || m.Kind == TrusteeKind.Ldap).Select(m => new object[] { m.Sid, g.Id })));
+                case "elect_type":
+                    // The electronic document types are those of the machine's MIME table.
+                    return Table("mime_type:String extension:String", MimeTypes().Select(t => new object[] { t.Value, t.Key }));
+                case "ldap_allow":
+                case "ldap_deny":
+                    return Table("sid:String", Trustees.Where(t => t.Kind == TrusteeKind.Ldap && (name == "ldap_allow" ? t.LogOnGranted : t.LogOnDenied)).Select(t => new object[] { t.Sid }));
+                case "ldap_server_profiles":
+                    return Table("profile_id:Int profile_name:String server_name:String dn_base:String is_ssl:Boolean port:Int schema_type:Int auth_type:Int lfs_username:String",
+                        ldapProfiles.Select(p => new object[] { p.Id, p.Name, p.ServerName, p.DnBase, p.IsSsl, p.Port, p.SchemaType, p.AuthType, p.UserName }));
+                case "version_entry":
+                    return Table("entry_id:Int version:Int modified_by:String version_comment:String checked_in:DateTime native_language:String pset_name:String extension:String mime_type:String",
+                        versions.Select(v => new object[]
+                        {
+                            v.Entry.Id, v.Version.Number, v.Version.Creator == null ? null : v.Version.Creator.Name, v.Version.Comment, v.Version.Created,
+                            v.Content.Language, v.Content.Template == null ? null : v.Content.Template.Name, v.Content.Extension, v.Content.EdocType,
+                        }));
+                case "version_label":
+                    return Table("entry_id:Int version:Int label:String", versions.SelectMany(v => v.Version.Labels.Select(l => new object[] { v.Entry.Id, v.Version.Number, l })));
+                case "version_page":
+                    return Table("entry_id:Int version:Int" + pageColumns, versions.SelectMany(v => PageCells(v.Content, v.Entry.Id, v.Version.Number)));
+                case "version_prop_value":
+                    return Table("entry_id:Int version:Int" + valueColumns, versions.SelectMany(v => FieldValueCells(v.Content, v.Entry.Id, v.Version.Number)));
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// A table of the columns given as "name:Type" words (Type a QueryColumnType) and the rows.
+        /// </summary>
+        private static QueryTable Table(string columns, IEnumerable<object[]> rows)
+        {
+            QueryTable table = new QueryTable();
+            foreach (string[] column in columns.Split(' ').Select(c => c.Split(':')))
+            {
+                table.Column(column[0], (QueryColumnType)Enum.Parse(typeof(QueryColumnType), column[1]));
+            }
+            table.Rows.AddRange(rows);
+            return table;
+        }
+
+        /// <summary>
+        /// A row per page of the content (an entry or a version's copy), after the key cells:
+        /// its number (from 1), which parts it has (text, image, thumbnail, word locations) and
+        /// its language.
+        /// </summary>
+        private static IEnumerable<object[]> PageCells(Entry content, params object[] key)
+        {
+            return content.Pages.Select((p, i) => key.Concat(new object[]
+            {
+                i + 1, p.Parts.ContainsKey("txt"), p.Parts.ContainsKey("img"), p.Parts.ContainsKey("lft"), p.Parts.ContainsKey("loc"), p.Language,
+            }).ToArray());
+        }
+
+        /// <summary>
+        /// A row per field value of the content (an entry or a version's copy), after the key
+        /// cells: the field, the value's position (from 1) and the value typed.
+        /// </summary>
+        private IEnumerable<object[]> FieldValueCells(Entry content, params object[] key)
+        {
+            foreach (KeyValuePair<string, List<string>> values in content.Fields)
+            {
+                FieldDef field = repository.FindField(values.Key);
+                if (field == null)
                 {
-                    FieldDef field = repository.FindField(values.Key);
-                    if (field == null)
+                    continue;
+                }
+                for (int i = 0; i < values.Value.Count; i++)
+                {
+                    object[] value = TypedCells(field, values.Value[i]);
+                    if (value != null)
                     {
-                        continue;
-                    }
-                    for (int i = 0; i < values.Value.Count; i++)
-                    {
-                        object value;
-                        if (!FieldText.TryParse(field, values.Value[i], out value))
-                        {
-                            continue;
-                        }
-                        table.Rows.Add(new object[]
-                        {
-                            e.Id, field.Id, field.Name, field.Type, i + 1,
-                            value as string, value is string || value is DateTime || value is byte[] ? null : value, value as DateTime?,
-                            value is byte[] ? new QueryObject { Data = (byte[])value } : null,
-                        });
+                        yield return key.Concat(new object[] { field.Id, field.Name, field.Type, i + 1 }).Concat(value).ToArray();
                     }
                 }
             }
-            return table;
+        }
+
+        /// <summary>
+        /// A field's text as the string, number, date and binary cells of a value: texts of text
+        /// and list fields, numbers and dates typed, binary values as BLOBs; null for a text that
+        /// is no value of the field.
+        /// </summary>
+        private static object[] TypedCells(FieldDef field, string text)
+        {
+            object value;
+            if (!FieldText.TryParse(field, text, out value))
+            {
+                return null;
+            }
+            return new object[]
+            {
+                value as string, value is string || value is DateTime || value is byte[] ? null : value, value as DateTime?,
+                value is byte[] ? new QueryObject { Data = (byte[])value } : null,
+            };
+        }
+
+        /// <summary>
+        /// An annotation's row: each cell from the first of the attributes named that the client
+        /// stored it with (colours as the client's BGR numbers, positions as its coordinates),
+        /// the creator by the SID kept with it and a stamp by its id. No annotation keeps a third
+        /// colour or style: those cells are null.
+        /// </summary>
+        private object[] AnnotationCells(int entryId, int page, PageAnnotation annotation)
+        {
+            CultureInfo invariant = CultureInfo.InvariantCulture;
+            Func<string, string> text = names => names.Split(' ').Select(n => annotation.Xml.Attributes().FirstOrDefault(a => a.Name.LocalName == n))
+                .Where(a => a != null).Select(a => a.Value).FirstOrDefault();
+            Func<string, int?> number = names =>
+            {
+                string value = text(names);
+                return value == null ? (int?)null : value.StartsWith("0x", StringComparison.OrdinalIgnoreCase)
+                    ? unchecked((int)uint.Parse(value.Substring(2), NumberStyles.HexNumber, invariant)) : (int)double.Parse(value, invariant);
+            };
+            int type = number("anntype") ?? -1;
+            User creator = repository.Users.Values.FirstOrDefault(u => u.Sid == text("sid"));
+            StampDef stamp = type == StampAnnotationType ? repository.Stamps.FirstOrDefault(s => s.Id == number("stampid")) : null;
+            return new object[]
+            {
+                entryId, page, number("color linecolor"), number("fillcolor endcolor"), null,
+                number("x1 startx x"), number("y1 starty y"), number("x2 endx"), number("y2 endy"), number("focusx"), number("focusy"),
+                number("rotation"), number("linestyle boxstyle"), number("endstyle beginstyle focusstyle"), null, number("thickness"), number("opacity"),
+                ParseProtocolDate(text("created")), ParseProtocolDate(text("lastmodified")), creator == null ? null : creator.Name, text("comment"),
+                type >= 0 && type < AnnotationTypeNames.Length ? AnnotationTypeNames[type] : null, stamp == null ? null : stamp.Name, text("text"), number("textsize"),
+            };
         }
 
         private ExternalTable FindExternalTable(string name)

@@ -271,6 +271,43 @@ public class QueryTests : RepositoryServerTest
     }
 
     [Fact]
+    public void ReadsPagesVolumesTagsVersionsAndBinaryFieldValuesThroughLinq()
+    {
+        Field.Create(new FieldInfo(FieldType.Blob) { Name = "Photo" }, false, session);
+        DocumentInfo b = Document.GetDocumentInfo("\\Letters\\b", session);
+        FieldValueCollection values = new FieldValueCollection();
+        values.Add("Photo", new byte[] { 7, 8, 9 });
+        b.SetFieldValues(values);
+        b.Save();
+        b.AssignTag(Tag.Create(new TagInfo { Name = "Draft" }, false, session), "to check");
+        b.PutUnderVersionControl();
+        b.CheckOut();
+        b.CheckIn();
+        DocumentVersion first = b.GetVersionHistory()[0];
+        first.AddLabel("sent", LabelConflictStrategy.Add);
+        first.Save();
+
+        using (RepositoryContext context = new RepositoryContext(session))
+        {
+            Assert.Equal(6, context.Pages.Count());
+            Assert.Equal(new[] { 1, 2, 3 }, context.Pages.Where(p => p.EntryId == b.Id && p.HasText).OrderBy(p => p.PageNumber).Select(p => p.PageNumber));
+            Assert.Contains("DEFAULT", context.Volumes.Select(v => v.Name));
+            var tagged = (from t in context.Tags
+                          join et in context.EntryTags on t.Id equals et.TagId
+                          join e in context.Entries on et.EntryId equals e.Id
+                          select new { Tag = t.Name, Entry = e.Name, et.Description }).Single();
+            Assert.Equal(new[] { "Draft", "b", "to check" }, new[] { tagged.Tag, tagged.Entry, tagged.Description });
+            var labelled = (from v in context.DocumentVersions
+                            from l in context.VersionLabels
+                            where l.EntryId == v.EntryId && l.Version == v.Version
+                            select new { v.EntryId, v.Version, v.Creator, l.Label }).Single();
+            Assert.Equal(new { EntryId = b.Id, Version = 1, Creator = "admin", Label = "sent" }, labelled);
+            Assert.Equal(new byte[] { 7, 8, 9 }, context.FieldValues.Single(v => v.FieldName == "Photo").Blob);
+            Assert.Equal(new[] { 1, 2 }, context.VersionFieldValues.Where(v => v.FieldName == "Photo").ToList().Where(v => v.Blob.SequenceEqual(new byte[] { 7, 8, 9 })).Select(v => v.Version).OrderBy(n => n));
+        }
+    }
+
+    [Fact]
     public void ListsEntryColumnsAndEarlierVersionsFromTheEntries()
     {
         int aId = Document.GetDocumentInfo("\\Letters\\a", session).Id;

@@ -258,6 +258,8 @@ namespace Obnevio.RepositoryAccess.Linq
                     return Expression.Condition(
                         Expression.Call(lfDataReaderParam, "IsDbNull", null, Expression.Constant(index)),
                         defaultValue,
+                        // GetValue gives a large-object column's Guid id, so a byte[] column reads its blob.
+                        c.Type == typeof(byte[]) ? (Expression)Expression.Call(typeof(ProjectionBuilder), "ReadBytes", null, lfDataReaderParam, Expression.Constant(index)) :
                         // Convert(reader.GetValue(0), type);
                         Expression.Convert(
                             Expression.Call(
@@ -269,6 +271,13 @@ namespace Obnevio.RepositoryAccess.Linq
                         c.Type));                            
                 }
                 return c;
+            }
+
+            private static byte[] ReadBytes(LfDataReader reader, int ordinal)
+            {
+                System.IO.MemoryStream bytes = new System.IO.MemoryStream();
+                reader.GetBlob(ordinal).CopyTo(bytes);
+                return bytes.ToArray();
             }
 
             /// <summary>
