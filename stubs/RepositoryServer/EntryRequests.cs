@@ -6,8 +6,9 @@
 // document's statistics; DELETE puts an entry in the recycle bin. GET <folder>/<name>?op=suggestname
 // suggests a free name; XMIGRATE puts entries on another volume and XMARKINDEXED /+LF/entry/all
 // sets every entry's indexed flag: the stand-in keeps no volume files and runs no index engine, so
-// an entry's volume name and indexed flag are all that change. Electronic documents and pages are in
-// PageRequests.cs.
+// an entry's volume name and indexed flag are all that change. A request that changes the entry it
+// addresses makes the session's user the entry's last modifier. Electronic documents and pages are
+// in PageRequests.cs.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -32,6 +33,10 @@ namespace Obnevio.Stubs.RepositoryServer
         /// follows keeps it.
         /// </summary>
         public bool EdocModifiedGiven;
+        /// <summary>
+        /// The user whose request last changed the entry; null while none has since it was made.
+        /// </summary>
+        public User Modifier;
     }
 
     public sealed partial class RepositoryServer
@@ -58,9 +63,24 @@ namespace Obnevio.Stubs.RepositoryServer
             return repository.FindEntry(ParseInt(rest[0], "entry id"));
         }
 
+        /// <summary>
+        /// Answers a request on an entry; one that changed the entry addressed (its ETag) makes the
+        /// session's user its last modifier.
+        /// </summary>
         /// <param name="entry">The entry addressed, or null when a path names none.</param>
         /// <param name="names">The path's names when the entry was addressed by path, else null.</param>
         private Response EntryRequest(Request request, RepositorySession session, Entry entry, List<string> names)
+        {
+            long etag = entry == null ? 0 : entry.ETag;
+            Response response = AnswerEntryRequest(request, session, entry, names);
+            if (entry != null && entry.ETag != etag)
+            {
+                entry.Modifier = session.User;
+            }
+            return response;
+        }
+
+        private Response AnswerEntryRequest(Request request, RepositorySession session, Entry entry, List<string> names)
         {
             Response extended = EntryStateRequest(request, entry, names, session) ?? RecordsEntryRequest(request, entry, names) ?? DiscussionEntryRequest(request, entry, names);
             if (extended != null)
@@ -79,7 +99,7 @@ namespace Obnevio.Stubs.RepositoryServer
                     {
                         return PageReport(request, Existing(entry, names));
                     }
-                    return Browse(request, Existing(entry, names));
+                    return Browse(request, Existing(entry, names), session);
                 case "PROPFIND":
                     return EntryPropFind(request, Existing(entry, names));
                 case "PROPPATCH":
@@ -498,7 +518,7 @@ namespace Obnevio.Stubs.RepositoryServer
         /// Answers an LF:browse report: the entry itself (depth 0), its children (depth 1) or
         /// everything below it (depth 2), filtered, sorted and windowed as asked.
         /// </summary>
-        private Response Browse(Request request, Entry entry)
+        private Response Browse(Request request, Entry entry, RepositorySession session)
         {
             XElement browse = ParseBody(request);
             int depth = ParseInt((string)browse.Element(Protocol.Cr + "depth") ?? "0", "depth");
@@ -528,17 +548,25 @@ namespace Obnevio.Stubs.RepositoryServer
                 {
                     rows.RemoveAll(e => e.Kind == EntryKind.Shortcut);
                 }
-                // An old version is a document of a version group that holds a later one.
                 if ((string)browse.Element(Protocol.Cr + "omitoldversions") == "T")
                 {
-                    rows.RemoveAll(e => e.GroupId != 0 && repository.Entries.Values.Any(o => o.GroupId == e.GroupId && o.GroupVersion > e.GroupVersion));
+                    rows.RemoveAll(IsOldVersion);
                 }
                 if (follow)
                 {
                     rows = rows.Select(e => e.Kind == EntryKind.Shortcut ? LiveTarget(e) ?? e : e).ToList();
                 }
             }
-            return Listing(browse, rows).With("X-LF-Realname", entry.UrlPath);
+            return Listing(session, browse, rows).With("X-LF-Realname", entry.UrlPath);
+        }
+
+        /// <summary>
+        /// Whether the entry is an old version: a document of a version group that holds a later
+        /// one.
+        /// </summary>
+        internal bool IsOldVersion(Entry entry)
+        {
+            return entry.GroupId != 0 && repository.Entries.Values.Any(o => o.GroupId == entry.GroupId && o.GroupVersion > entry.GroupVersion);
         }
 
         /// <summary>
@@ -581,10 +609,11 @@ namespace Obnevio.Stubs.RepositoryServer
         }
 
         /// <summary>
-        /// Writes rows as an entry list with the browse request's columns, sort and window. The
-        /// listing size in the header is the number of rows before windowing.
+        /// Writes rows as an entry list with the browse request's columns, sort and window, as
+        /// listed to the session. The listing size in the header is the number of rows before
+        /// windowing.
         /// </summary>
-        private Response Listing(XElement browse, List<Entry> rows)
+        private Response Listing(RepositorySession session, XElement browse, List<Entry> rows)
         {
             List<ListColumn> columns = new List<ListColumn>();
             List<Func<Entry, object>> readers = new List<Func<Entry, object>>();
@@ -592,7 +621,7 @@ namespace Obnevio.Stubs.RepositoryServer
             foreach (XElement element in columnList == null ? Enumerable.Empty<XElement>() : columnList.Elements())
             {
                 Func<Entry, object> reader;
-                ListColumn column = Column(element, out reader);
+                ListColumn column = Column(element, session, out reader);
                 if (column != null)
                 {
                     columns.Add(column);
@@ -620,7 +649,7 @@ namespace Obnevio.Stubs.RepositoryServer
             foreach (XElement element in sortColumns)
             {
                 Func<Entry, object> reader;
-                if (Column(element, out reader) == null)
+                if (Column(element, session, out reader) == null)
                 {
                     continue;
                 }
@@ -654,7 +683,7 @@ namespace Obnevio.Stubs.RepositoryServer
         /// The column an element of a browse request names: an LF:column_* element or a template
         /// field in the fields namespace; null for one this stand-in does not know.
         /// </summary>
-        private ListColumn Column(XElement element, out Func<Entry, object> reader)
+        private ListColumn Column(XElement element, RepositorySession session, out Func<Entry, object> reader)
         {
             reader = null;
             if (element.Name.Namespace == Protocol.Cr)
@@ -664,7 +693,7 @@ namespace Obnevio.Stubs.RepositoryServer
                 {
                     return null;
                 }
-                reader = system.Value;
+                reader = e => system.Value(this, session, e);
                 return new ListColumn { Id = system.Id, Type = system.Type };
             }
             if (element.Name.Namespace == Protocol.Fields)
@@ -678,6 +707,151 @@ namespace Obnevio.Stubs.RepositoryServer
                 return new ListColumn { Id = ListColumn.PropertyId, Type = Protocol.FieldColumnType(field), Field = field };
             }
             return null;
+        }
+
+        /// <summary>
+        /// The SID of the entry's owner: the one its access list holds, else its creator's.
+        /// </summary>
+        internal string OwnerSid(Entry entry)
+        {
+            AccessList list;
+            return accessLists.TryGetValue(entry, out list) ? list.OwnerSid : entry.Creator == null ? null : entry.Creator.Sid;
+        }
+
+        /// <summary>
+        /// The name of the account of a SID, the SID itself for an unknown one, "" for none.
+        /// </summary>
+        internal string AccountName(string sid)
+        {
+            Trustee trustee = sid == null ? null : FindTrustee(sid);
+            return trustee != null ? trustee.Name : sid ?? "";
+        }
+
+        internal object VolumeId(Entry entry)
+        {
+            VolumeDef volume = VolumeOf(entry);
+            return volume == null ? null : (object)volume.Id;
+        }
+
+        /// <summary>
+        /// The user's rights to the entry: bit n for the n-th right of an entry (KindRights), as
+        /// EntryRights numbers them.
+        /// </summary>
+        internal int EntryRightsOf(RepositorySession session, Entry entry)
+        {
+            HashSet<XName> rights = EffectiveRights(TrusteeOf(session), new Securable { Key = entry, Kind = "entry", Entry = entry, Url = entry.UrlPath });
+            XName[] all = KindRights["entry"];
+            return Enumerable.Range(0, all.Length).Where(i => rights.Contains(all[i])).Sum(i => 1 << i);
+        }
+
+        /// <summary>
+        /// The user's feature rights less export (bit 1) and print (bit 2) where a secure tag of the
+        /// entry does not grant them to the user.
+        /// </summary>
+        internal int FeatureRightsOn(RepositorySession session, Entry entry)
+        {
+            Trustee trustee = TrusteeOf(session);
+            uint rights = trustee.FeatureRights;
+            foreach (TagDef tag in repository.Tags.Where(t => t.IsSecure && entry.Tags.ContainsKey(t.Id)))
+            {
+                HashSet<XName> granted = EffectiveRights(trustee, new Securable { Key = tag, Kind = "tag" });
+                rights &= ~((granted.Contains(Lf("export")) ? 0u : 2u) | (granted.Contains(Lf("print")) ? 0u : 4u));
+            }
+            return (int)rights;
+        }
+
+        /// <summary>
+        /// The names of the entry's tags in name order, separated by "; ".
+        /// </summary>
+        internal string TagNames(Entry entry)
+        {
+            return string.Join("; ", repository.Tags.Where(t => entry.Tags.ContainsKey(t.Id)).Select(t => t.Name).OrderBy(n => n, StringComparer.OrdinalIgnoreCase));
+        }
+
+        /// <summary>
+        /// The names of the entries linked to or from the entry in name order, separated by "; ".
+        /// </summary>
+        internal string LinkedNames(Entry entry)
+        {
+            return string.Join("; ", repository.Links.Where(l => l.Source == entry || l.Target == entry).Select(l => l.Source == entry ? l.Target.Name : l.Source.Name)
+                .OrderBy(n => n, StringComparer.OrdinalIgnoreCase));
+        }
+
+        /// <summary>
+        /// The entry's lock (only a persistent one when asked), or null.
+        /// </summary>
+        internal static LockRecord ListedLock(Entry entry, bool persistent)
+        {
+            LockRecord held = ActiveLock(entry);
+            return held != null && (held.IsPersistent || !persistent) ? held : null;
+        }
+
+        internal string ClassLevelName(Entry entry)
+        {
+            ClassLevel level;
+            return classLevels.TryGetValue(entry.ClassLevel, out level) ? level.Name : null;
+        }
+
+        /// <summary>
+        /// The signatures of the document itself (not of its versions).
+        /// </summary>
+        internal int SignatureCount(Entry entry)
+        {
+            return signatures.Count(s => s.Document == entry && s.Version == 0);
+        }
+
+        /// <summary>
+        /// A records column of an entry in a record series: the records property (dates as
+        /// times, "T" as true), or the name of the schedule (dispschedid), cutoff criterion
+        /// (coffcritid), review cycle (reviewcycleid), cutoff criterion's cycle (cutoffcycle) or
+        /// location (locationname) it has, or its schedule's final disposition type and action
+        /// (disptype, dispaction); null outside record series and where it has none.
+        /// </summary>
+        internal object RecordColumn(Entry entry, string property, ColumnType type)
+        {
+            if (entry.Kind != EntryKind.RecordSeries && RecordFolderId(entry) == 0)
+            {
+                return null;
+            }
+            XElement schedule = schedules.Find(RecordIdSetting(entry, "dispschedid"));
+            XElement criterion = cutoffCriteria.Find(RecordIdSetting(entry, "coffcritid"));
+            XElement named;
+            switch (property)
+            {
+                case "dispschedid":
+                    return schedule == null ? null : schedules.Name(schedule);
+                case "coffcritid":
+                    return criterion == null ? null : cutoffCriteria.Name(criterion);
+                case "reviewcycleid":
+                    named = calendarCycles.Find(RecordIdSetting(entry, property));
+                    return named == null ? null : calendarCycles.Name(named);
+                case "cutoffcycle":
+                    named = criterion == null ? null : calendarCycles.Find((int?)criterion.Attribute("cycle") ?? 0);
+                    return named == null ? null : calendarCycles.Name(named);
+                case "locationname":
+                    object location = RecordColumn(entry, "locationid", ColumnType.Int);
+                    named = location == null ? null : locations.Find((int)location);
+                    return named == null ? null : locations.Name(named);
+                case "disptype":
+                case "dispaction":
+                    XElement final = schedule == null ? null : schedule.Element(Cr + "finaldisp");
+                    return final == null ? null : (string)final.Attribute(property);
+            }
+            string text = Convert.ToString(RecordProperty(entry, property), CultureInfo.InvariantCulture);
+            if (text.Length == 0)
+            {
+                return null;
+            }
+            switch (type)
+            {
+                case ColumnType.DateTime:
+                    return ParseProtocolDate(text);
+                case ColumnType.Bool:
+                    return text == "T";
+                case ColumnType.Int:
+                    return ParseInt(text, property);
+            }
+            return text;
         }
 
         /// <summary>

@@ -310,7 +310,7 @@ namespace Obnevio.Stubs.RepositoryServer
                     return new Response(204);
                 case "XREPORT":
                     List<Entry> entries = area.EntryIds.Where(repository.Entries.ContainsKey).Select(e => repository.Entries[e]).ToList();
-                    return Listing(ParseBody(request), entries);
+                    return Listing(session, ParseBody(request), entries);
             }
             throw new RepositoryError(405, ErrorCode.UnrecognizedOperation, request.Method + " on a user area");
         }

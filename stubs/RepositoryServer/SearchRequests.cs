@@ -115,7 +115,7 @@ namespace Obnevio.Stubs.RepositoryServer
                     listedHitCounts = run.Hits.ToDictionary(e => e, e => HitsOf(run, e).Count);
                     try
                     {
-                        return Listing(ParseBody(request), run.Hits);
+                        return Listing(session, ParseBody(request), run.Hits);
                     }
                     finally
                     {

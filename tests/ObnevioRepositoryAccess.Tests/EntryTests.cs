@@ -116,6 +116,27 @@ public class EntryTests : RepositoryServerTest
         settings.IncludeShortcuts = false;
         settings.OmitOldVersions = true;
         Assert.Equal(new[] { "report v2" }, Names(reports.OpenFolderListing(settings)));
+
+        new ClassificationLevelInfo(admin) { LevelNumber = 2, Name = "Internal" }.Save();
+        DocumentInfo final = Document.GetDocumentInfo(v2, admin);
+        final.ClassificationLevel = 2;
+        final.Save();
+        final.AppendPage();
+        final.AppendPage();
+        final.Sign(new DocumentSignatureInfo(v2, admin) { Certificate = TestCertificate(), Method = DocumentSignature.RSA_SHA256 });
+        TrusteeInfo clerk = Trustee.GetInfo("clerk", admin);
+        clerk.Privileges = Privileges.EntryAccess;
+        clerk.Save();
+        DocumentInfo checkedByClerk = Document.GetDocumentInfo(v2, LogIn("clerk", "s3cret"));
+        checkedByClerk.Comment = "checked";
+        checkedByClerk.Save();
+        SystemColumn[] columns = { SystemColumn.VolumeId, SystemColumn.Version, SystemColumn.IsLatestVersion, SystemColumn.ModifierName,
+            SystemColumn.ClassificationLevelName, SystemColumn.HighestPage, SystemColumn.DocSignatureCount };
+        settings = new EntryListingSettings();
+        settings.AddColumns(columns);
+        FolderListing listing = reports.OpenFolderListing(settings);
+        Assert.Equal(new object[] { 1, 1, false, "admin", null, 0, 0 }, columns.Select(c => listing.GetDatum(2, c)).ToArray());
+        Assert.Equal(new object[] { 1, 2, true, "clerk", "Internal", 2, 1 }, columns.Select(c => listing.GetDatum(3, c)).ToArray());
     }
 
     [Fact]
@@ -179,6 +200,8 @@ public class EntryTests : RepositoryServerTest
         doc.Save();
         Assert.Equal("to check", Document.GetDocumentInfo(docId, admin).Comment);
         Assert.Equal(clerk, Entry.GetAccessControl(docId, admin).GetOwner(typeof(SecurityIdentifier)));
+        Assert.Equal(clerk, Document.GetDocumentInfo(docId, admin).OwnerSid);
+        Assert.Equal("clerk", Document.GetDocumentInfo(docId, admin).Owner);
 
         // A time given before the upload stays; a later upload sets its own.
         DateTime written = new DateTime(2020, 3, 31, 17, 0, 0, DateTimeKind.Utc);
