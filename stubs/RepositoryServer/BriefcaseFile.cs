@@ -1,18 +1,20 @@
 // Stand-in for the briefcase files the repository server writes on export and reads on import.
-// A briefcase is a gzip-compressed ustar archive: "manifest.xml" first (an LF:manifest, holding
-// LF:LFSignedBriefcase when the briefcase is prepared for signing), then the files 008's import
-// engine writes: "prop.xml" (the fields and templates), "toc.xml" (the folders and documents with
-// their field values, electronic documents and pages), each electronic document under its store
-// path (e00\00\00\00000001) and each page part under its page's store path and extension
-// (00\00\00\00000001.TXT). 008's import engine streams the archive uncompressed and without a
-// manifest; that is read as well. With passwords the archive is encrypted: a header (magic
-// 1111903326, version 1.0, the IV, the length of the key XML), the key XML (an LFBriefcaseHeader
-// whose "Obnevio Encrypted Briefcase" key is sealed once per password) and the AES-128-CBC
-// ciphertext. A briefcase prepared for signing ends with a hash trailer: the SHA-1 of all bytes
-// before it, the trailer's length (4 bytes), its type (0) and a zero (8 bytes); clients append
-// signature trailers (type 1) after it, and so does the server when it signs a briefcase with its
-// own certificate (a self-signed one written here). The time-stamp authority is not rebuilt: a
-// server signature carries no time stamp.
+// A briefcase is a gzip-compressed ustar archive (at compression level 0 in stored deflate
+// blocks; any other level compresses at the one level Mono's gzip has): "manifest.xml" first (an
+// LF:manifest, holding LF:LFSignedBriefcase when the briefcase is prepared for signing), then the
+// files 008's import engine writes: "prop.xml" (the fields and templates), "toc.xml" (the
+// folders, documents and shortcuts with their field values, electronic documents and pages, a
+// page's annotations under LF:annotations), each electronic document and attachment annotation's
+// file under its store path (e00\00\00\00000001) and each page part under its page's store path
+// and extension (00\00\00\00000001.TXT). 008's import engine streams the archive uncompressed
+// and without a manifest; that is read as well. With passwords the archive is encrypted: a header
+// (magic 1111903326, version 1.0, the IV, the length of the key XML), the key XML (an
+// LFBriefcaseHeader whose "Obnevio Encrypted Briefcase" key is sealed once per password) and the
+// AES-128-CBC ciphertext. A briefcase prepared for signing ends with a hash trailer: the SHA-1 of
+// all bytes before it, the trailer's length (4 bytes), its type (0) and a zero (8 bytes); clients
+// append signature trailers (type 1) after it, and so does the server when it signs a briefcase
+// with its own certificate (a self-signed one written here). The time-stamp authority is not
+// rebuilt: a server signature carries no time stamp.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -62,11 +64,11 @@ namespace Obnevio.Stubs.RepositoryServer
             return "e" + PagePath(storeId);
         }
 
-        public static byte[] Write(XElement manifest, IEnumerable<KeyValuePair<string, byte[]>> files, IList<string> passwords)
+        public static byte[] Write(XElement manifest, IEnumerable<KeyValuePair<string, byte[]>> files, IList<string> passwords, int compressionLevel)
         {
             bool signable = manifest.Element(Protocol.Cr + "LFSignedBriefcase") != null;
             MemoryStream file = new MemoryStream();
-            byte[] archive = Compress(manifest, files);
+            byte[] archive = Compress(manifest, files, compressionLevel);
             if (passwords.Count == 0)
             {
                 file.Write(archive, 0, archive.Length);
@@ -403,18 +405,50 @@ namespace Obnevio.Stubs.RepositoryServer
             return Enumerable.Range(0, (text.Length - 2) / 2).Select(i => Convert.ToByte(text.Substring(2 + 2 * i, 2), 16)).ToArray();
         }
 
-        private static byte[] Compress(XElement manifest, IEnumerable<KeyValuePair<string, byte[]>> files)
+        /// <summary>
+        /// The archive gzip-compressed; at level 0 in stored (uncompressed) deflate blocks, which
+        /// are written here, as Mono's GZipStream compresses at its one level whatever it is asked.
+        /// </summary>
+        private static byte[] Compress(XElement manifest, IEnumerable<KeyValuePair<string, byte[]>> files, int level)
         {
-            MemoryStream archive = new MemoryStream();
-            using (GZipStream gzip = new GZipStream(archive, CompressionMode.Compress, true))
+            MemoryStream tar = new MemoryStream();
+            WriteTarEntry(tar, "manifest.xml", Encoding.UTF8.GetBytes(manifest.ToString(SaveOptions.DisableFormatting)));
+            foreach (KeyValuePair<string, byte[]> file in files)
             {
-                WriteTarEntry(gzip, "manifest.xml", Encoding.UTF8.GetBytes(manifest.ToString(SaveOptions.DisableFormatting)));
-                foreach (KeyValuePair<string, byte[]> file in files)
-                {
-                    WriteTarEntry(gzip, file.Key, file.Value);
-                }
-                gzip.Write(new byte[1024], 0, 1024);
+                WriteTarEntry(tar, file.Key, file.Value);
             }
+            tar.Write(new byte[1024], 0, 1024);
+            MemoryStream archive = new MemoryStream();
+            if (level != 0)
+            {
+                using (GZipStream gzip = new GZipStream(archive, CompressionMode.Compress, true))
+                {
+                    tar.WriteTo(gzip);
+                }
+                return archive.ToArray();
+            }
+            byte[] data = tar.ToArray();
+            BinaryWriter writer = new BinaryWriter(archive);
+            writer.Write(new byte[] { 0x1F, 0x8B, 8, 0, 0, 0, 0, 0, 0, 0xFF });
+            for (int at = 0; at < data.Length; at += 0xFFFF)
+            {
+                ushort length = (ushort)Math.Min(0xFFFF, data.Length - at);
+                writer.Write((byte)(at + length == data.Length ? 1 : 0));
+                writer.Write(length);
+                writer.Write((ushort)~length);
+                writer.Write(data, at, length);
+            }
+            uint crc = 0xFFFFFFFF;
+            foreach (byte b in data)
+            {
+                crc ^= b;
+                for (int bit = 0; bit < 8; bit++)
+                {
+                    crc = (crc >> 1) ^ (0xEDB88320 & (0 - (crc & 1)));
+                }
+            }
+            writer.Write(~crc);
+            writer.Write(data.Length);
             return archive.ToArray();
         }
 

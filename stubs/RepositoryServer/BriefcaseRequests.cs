@@ -1,13 +1,19 @@
 // Stand-in for the repository server's briefcase requests (/+LF/briefcase). XLFBEXPORT answers
 // a briefcase (BriefcaseFile) of the entries, search results and volumes' documents the body
-// names, with their fields and templates, in the layout 008's import engine writes, signed with
-// the server's own certificate (SigningCertificate, made at first use) once per thumbprint of it
-// the body names; XLFBIMPORT takes a briefcase
-// (whole, or in chunks ending with an empty one when X-LF-LongOperation is "T"); XLFBIMPQUERY
-// lists its fields and templates with the ones of the same name proposed as matches; XLFBEXECUTE
-// imports its entries (folders and documents; shortcuts, tags, links and annotations are not
-// taken) into a folder as the body's mappings and conflict rules say. Each answers under a long
-// operation (X-LF-OperationID) whose status /+LF/op/{id} serves.
+// names (with includeheirarchy below the folders above them), with their fields and templates,
+// in the layout 008's import engine writes, holding what the body's options let in: electronic
+// documents, page images, text and thumbnails, annotations (with a note's history and an
+// attachment's file), shortcuts (includelinks), creators' names (includeusernames), version
+// history, document signatures, records management data and the entries' audit events. With
+// redactfiles the text a redaction covers is blanked; page images are not rendered here, so
+// nothing is burnt into them. compressionlevel 0 leaves the archive uncompressed. The briefcase
+// is signed with the server's own certificate (SigningCertificate, made at first use) once per
+// thumbprint of it the body names; XLFBIMPORT takes a briefcase (whole, or in chunks ending with
+// an empty one when X-LF-LongOperation is "T"); XLFBIMPQUERY lists its fields and templates with
+// the ones of the same name proposed as matches; XLFBEXECUTE imports its entries with all the
+// briefcase holds of them (tags and entry links are neither written nor taken) into a folder as
+// the body's mappings and conflict rules say. Each answers under a long operation
+// (X-LF-OperationID) whose status /+LF/op/{id} serves.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -36,23 +42,34 @@ namespace Obnevio.Stubs.RepositoryServer
     }
 
     /// <summary>
-    /// A briefcase being written: what the include flags let in, the fields and templates its
-    /// entries use and its files, with the store ids given so far.
+    /// A briefcase being written: the export's options, the fields and templates its entries use
+    /// and its files, with the store ids given and the entries written so far.
     /// </summary>
     internal sealed class BriefcaseExport
     {
-        public Func<string, bool> Include;
+        public XElement Options;
         public List<FieldDef> Fields = new List<FieldDef>();
         public List<TemplateDef> Templates = new List<TemplateDef>();
         public List<KeyValuePair<string, byte[]>> Files = new List<KeyValuePair<string, byte[]>>();
         public int Edocs;
         public int Pages;
+        public int Entries;
+
+        /// <summary>
+        /// Whether an option lets a part in: unless it is "F", or with asked only when it is "T".
+        /// </summary>
+        public bool Include(string option, bool asked = false)
+        {
+            string value = (string)Options.Element(Protocol.Cr + option);
+            return asked ? value == "T" : value != "F";
+        }
     }
 
     public sealed partial class RepositoryServer
     {
         private const int BriefcaseExportOperation = 7;
         private const int BriefcaseImportOperation = 8;
+        private const int RedactionAnnotationType = 2;
 
         private readonly Dictionary<Guid, BriefcaseImport> briefcaseImports = new Dictionary<Guid, BriefcaseImport>();
         private RSA signingKey;
@@ -125,9 +142,16 @@ namespace Obnevio.Stubs.RepositoryServer
                 sources.AddRange(DocumentsOn(volume).Select(document => new KeyValuePair<Entry, int>(document, 0)));
             }
 
-            BriefcaseExport export = new BriefcaseExport { Include = name => (string)body.Element(cr + name) != "F" };
-            XElement toc = new XElement(cr + "toc", LfPrefix(), new XAttribute("version", "1.1"),
-                sources.Select(s => BriefcaseEntry(s.Key, s.Value, export)).Where(e => e != null).ToList());
+            BriefcaseExport export = new BriefcaseExport { Options = body };
+            XElement toc = new XElement(cr + "toc", LfPrefix(), new XAttribute("version", "1.1"));
+            foreach (KeyValuePair<Entry, int> source in sources)
+            {
+                XElement xml = BriefcaseEntry(source.Key, source.Value, export);
+                if (xml != null)
+                {
+                    BriefcasePlace(source.Key, toc, export).Add(xml);
+                }
+            }
             XElement props = new XElement(cr + "props", LfPrefix(), new XAttribute("version", "1.0"),
                 export.Fields.Select(PropXml),
                 export.Templates.Select(t => new XElement(cr + "pset", new XAttribute("name", t.Name), new XAttribute("description", t.Description),
@@ -139,14 +163,14 @@ namespace Obnevio.Stubs.RepositoryServer
                 new XElement(cr + "version", (string)body.Element(cr + "exportversion") ?? ""),
                 new XElement(cr + "description", (string)body.Element(cr + "commenttext") ?? ""),
                 (string)body.Element(cr + "includesignature") == "T" || thumbprints.Count > 0 ? new XElement(cr + "LFSignedBriefcase") : null);
-            byte[] briefcase = BriefcaseFile.Write(manifest, export.Files, body.Elements(cr + "passwd").Select(p => p.Value).ToList());
+            byte[] briefcase = BriefcaseFile.Write(manifest, export.Files, body.Elements(cr + "passwd").Select(p => p.Value).ToList(), (int?)body.Element(cr + "compressionlevel") ?? 9);
             foreach (string thumbprint in thumbprints)
             {
                 briefcase = BriefcaseFile.Sign(briefcase, SigningCertificate, signingKey, (string)body.Element(cr + "comment") ?? "",
                     Convert.FromBase64String((string)body.Element(cr + "signatureimage") ?? ""), (string)body.Element(cr + "signatureimagemime") ?? "", Protocol.SidBytes(session.User.Sid));
             }
 
-            VolumeOperation operation = new VolumeOperation { Owner = session, Type = BriefcaseExportOperation, Steps = toc.Descendants().Count(e => e.Name == cr + "folder" || e.Name == cr + "doc") };
+            VolumeOperation operation = new VolumeOperation { Owner = session, Type = BriefcaseExportOperation, Steps = export.Entries };
             volumeOperations[operation.Id] = operation;
             return new Response(200).WithBody(briefcase, "application/octet-stream").With("X-LF-OperationID", operation.Id.ToString());
         }
@@ -208,19 +232,104 @@ namespace Obnevio.Stubs.RepositoryServer
         }
 
         /// <summary>
-        /// An entry (LF:folder or LF:doc) with its template, field values, electronic document
-        /// and pages as far as the include flags let them in, their files added to the briefcase,
-        /// and its children down to the depth; null for a document when documents are left out.
+        /// Where an exported entry goes in toc.xml: at its top, or with includeheirarchy below the
+        /// folders above it (each written once, without the rest of what it holds).
+        /// </summary>
+        private XElement BriefcasePlace(Entry entry, XElement toc, BriefcaseExport export)
+        {
+            XElement place = toc;
+            List<Entry> folders = new List<Entry>();
+            for (Entry folder = entry.Parent; export.Include("includeheirarchy", true) && folder != null && folder.Parent != null; folder = folder.Parent)
+            {
+                folders.Insert(0, folder);
+            }
+            foreach (Entry folder in folders)
+            {
+                XElement xml = place.Elements().FirstOrDefault(e => (string)e.Attribute("id") == folder.Uuid.ToString());
+                if (xml == null)
+                {
+                    place.Add(xml = BriefcaseEntry(folder, 0, export));
+                }
+                place = xml.Element(Protocol.Cr + "childentries") ?? new XElement(Protocol.Cr + "childentries");
+                if (place.Parent == null)
+                {
+                    xml.Add(place);
+                }
+            }
+            return place;
+        }
+
+        /// <summary>
+        /// An entry (LF:folder, LF:doc or LF:shortcut linking to its target's id) with its content,
+        /// its creator's name (includeusernames), versions (includevhist), signatures
+        /// (includedocsignatures), records data (includermdata) and audit events
+        /// (includeauditdata), and its children down to the depth; null for a document when
+        /// documents are left out and for a shortcut when shortcuts are (includelinks).
         /// </summary>
         private XElement BriefcaseEntry(Entry entry, int depth, BriefcaseExport export)
         {
             XNamespace cr = Protocol.Cr;
-            if (!entry.IsFolder && !export.Include("includedocuments"))
+            if (entry.Kind == EntryKind.Shortcut ? !export.Include("includelinks") : entry.Kind == EntryKind.Document && !export.Include("includedocuments"))
             {
                 return null;
             }
-            XElement xml = new XElement(cr + (entry.IsFolder ? "folder" : "doc"), new XAttribute("name", entry.Name), new XAttribute("id", entry.Uuid),
-                new XAttribute("comment", entry.Comment), new XAttribute("language", entry.Language), new XAttribute("pset", entry.Template == null ? "" : entry.Template.Name));
+            export.Entries++;
+            bool names = export.Include("includeusernames");
+            XElement xml = BriefcaseContent(entry, export);
+            xml.Add(names && entry.Creator != null ? new XAttribute("creator", entry.Creator.Name) : null,
+                entry.Target == null ? null : new XAttribute("linkto", entry.Target.Uuid));
+            if (entry.Versions != null && export.Include("includevhist", true))
+            {
+                xml.Add(new XElement(cr + "versions", entry.Versions.Select(v => new XElement(cr + "version", new XAttribute("number", v.Number),
+                    new XAttribute("comment", v.Comment), new XAttribute("created", v.Created), new XAttribute("deleted", v.Deleted ? 1 : 0),
+                    names && v.Creator != null ? new XAttribute("creator", v.Creator.Name) : null,
+                    v.Labels.Select(l => new XElement(cr + "label", l)), BriefcaseContent(v.Content, export)))));
+            }
+            if (export.Include("includedocsignatures", true))
+            {
+                xml.Add(signatures.Where(s => s.Document == entry).Select(s => new XElement(cr + "documentsignature",
+                    new XAttribute("time", s.Time), new XAttribute("targets", string.Join(",", s.Targets)), SignatureXml(s).Elements())));
+            }
+            RecordState state;
+            if (export.Include("includermdata", true) && (recordStates.TryGetValue(entry.Id, out state) || entry.Kind == EntryKind.RecordSeries))
+            {
+                state = state ?? new RecordState();
+                Func<string, DateTime?, XAttribute> date = (name, value) => value == null ? null : new XAttribute(name, value.Value);
+                xml.Add(new XElement(cr + "rmdata", entry.Kind == EntryKind.RecordSeries ? new XAttribute("code", entry.Code) : null,
+                    date("triggerdate", state.TriggerDate), date("cutoffdate", state.CutoffDate), date("dispositiondate", state.DispositionDate),
+                    new XAttribute("reviewer", names ? state.Reviewer : ""),
+                    state.Props.Select(p => new XElement(cr + "prop", new XAttribute("name", p.Key), p.Value)),
+                    state.Events.Select(e => new XElement(cr + "event", new XAttribute("id", e.Key), e.Value)),
+                    state.Transfers.Select(t => new XElement(cr + "transfer", new XAttribute("id", t.Key), t.Value))));
+            }
+            if (export.Include("includeauditdata", true))
+            {
+                xml.Add(archivedAuditLogs.Concat(new[] { currentAuditLog }).SelectMany(l => l.Records).Where(r => r.EntryId == entry.Id)
+                    .Select(r => new XElement(cr + "auditevent", new XAttribute("type", (int)r.Type), new XAttribute("success", r.Success ? 1 : 0),
+                        new XAttribute("time", r.Time), new XAttribute("session", r.SessionId), new XAttribute("user", names ? r.UserName : ""),
+                        new XAttribute("sid", r.Sid), Convert.ToBase64String(r.Data))));
+            }
+            if (depth != 0 && entry.IsFolder)
+            {
+                xml.Add(new XElement(cr + "childentries", entry.Children.Select(c => BriefcaseEntry(c, depth - 1, export)).Where(c => c != null).ToList()));
+            }
+            return xml;
+        }
+
+        /// <summary>
+        /// An entry's or version's content with its template, field values, electronic document
+        /// and pages (by their ids) as far as the options let them in, their files added to the
+        /// briefcase: the thumbnail parts with includethumbnails, the annotations (LF:annotations,
+        /// each with its id, a note's history and an attachment's store id) unless
+        /// includeannotations is "F", and the text of a page with redactfiles blanked where its
+        /// redactions cover it.
+        /// </summary>
+        private XElement BriefcaseContent(Entry entry, BriefcaseExport export)
+        {
+            XNamespace cr = Protocol.Cr;
+            XElement xml = new XElement(cr + (entry.Kind == EntryKind.Document ? "doc" : entry.Kind == EntryKind.Shortcut ? "shortcut" : "folder"),
+                new XAttribute("name", entry.Name), new XAttribute("id", entry.Uuid), new XAttribute("comment", entry.Comment),
+                new XAttribute("language", entry.Language), new XAttribute("pset", entry.Template == null ? "" : entry.Template.Name));
             if (entry.Template != null && !export.Templates.Contains(entry.Template))
             {
                 export.Templates.Add(entry.Template);
@@ -247,30 +356,60 @@ namespace Obnevio.Stubs.RepositoryServer
                 xml.Add(new XElement(cr + "edoc", new XAttribute("contenttype", entry.EdocType), new XAttribute("ext", entry.Extension), new XAttribute("storeid", storeId)));
                 export.Files.Add(new KeyValuePair<string, byte[]>(BriefcaseFile.EdocPath(storeId), entry.Edoc));
             }
-            if (!entry.IsFolder)
+            if (entry.Kind == EntryKind.Document)
             {
                 XElement pages = new XElement(cr + "pages");
                 foreach (Page page in entry.Pages)
                 {
                     int storeId = ++export.Pages;
                     // The low two bits of the page flags are the rotation: rotated and flipped.
-                    pages.Add(new XElement(cr + "pg", new XAttribute("rotated", (page.Flags >> 1) & 1), new XAttribute("flipped", page.Flags & 1),
-                        new XAttribute("storeid", storeId), new XAttribute("id", storeId), new XAttribute("language", page.Language)));
+                    XElement pg = new XElement(cr + "pg", new XAttribute("rotated", (page.Flags >> 1) & 1), new XAttribute("flipped", page.Flags & 1),
+                        new XAttribute("storeid", storeId), new XAttribute("id", page.Id), new XAttribute("language", page.Language));
                     foreach (KeyValuePair<string, byte[]> part in page.Parts)
                     {
-                        if (part.Key == "img" ? export.Include("includeimages") : part.Key == "txt" || part.Key == "loc" ? export.Include("includetext") : true)
+                        if (part.Key == "img" ? export.Include("includeimages") : part.Key == "lft" ? export.Include("includethumbnails", true) : export.Include("includetext"))
                         {
-                            export.Files.Add(new KeyValuePair<string, byte[]>(BriefcaseFile.PagePath(storeId) + "." + BriefcaseFile.PartExtensions[part.Key], part.Value));
+                            export.Files.Add(new KeyValuePair<string, byte[]>(BriefcaseFile.PagePath(storeId) + "." + BriefcaseFile.PartExtensions[part.Key],
+                                part.Key == "txt" && export.Include("redactfiles", true) ? Redacted(page, part.Value) : part.Value));
                         }
                     }
+                    if (export.Include("includeannotations"))
+                    {
+                        pg.Add(new XElement(cr + "annotations", page.Annotations.Select(a =>
+                        {
+                            XElement ann = new XElement(a.Xml);
+                            ann.SetAttributeValue("id", a.Id);
+                            ann.Add(new XElement(cr + "history", a.History));
+                            if (a.Attachment != null)
+                            {
+                                ann.SetAttributeValue("attach_storeid", ++export.Edocs);
+                                export.Files.Add(new KeyValuePair<string, byte[]>(BriefcaseFile.EdocPath(export.Edocs), a.Attachment));
+                            }
+                            return ann;
+                        })));
+                    }
+                    pages.Add(pg);
                 }
                 xml.Add(pages);
             }
-            if (depth != 0 && entry.IsFolder)
-            {
-                xml.Add(new XElement(cr + "childentries", entry.Children.Select(c => BriefcaseEntry(c, depth - 1, export)).Where(c => c != null).ToList()));
-            }
             return xml;
+        }
+
+        /// <summary>
+        /// A page's text (UTF-16) with the characters its redactions cover, from startpos to
+        /// endpos, blanked.
+        /// </summary>
+        private static byte[] Redacted(Page page, byte[] text)
+        {
+            char[] chars = Encoding.Unicode.GetChars(text);
+            foreach (XElement redaction in page.Annotations.Select(a => a.Xml).Where(x => (int?)x.Attribute("anntype") == RedactionAnnotationType))
+            {
+                for (int i = Math.Max((int?)redaction.Attribute("startpos") ?? 0, 0); i <= Math.Min((int?)redaction.Attribute("endpos") ?? -1, chars.Length - 1); i++)
+                {
+                    chars[i] = ' ';
+                }
+            }
+            return Encoding.Unicode.GetBytes(chars);
         }
 
         private Response ReceiveBriefcase(Request request, RepositorySession session)
@@ -338,7 +477,7 @@ namespace Obnevio.Stubs.RepositoryServer
 
         private static bool IsBriefcaseEntry(XElement xml)
         {
-            return xml.Name == Protocol.Cr + "folder" || xml.Name == Protocol.Cr + "doc";
+            return xml.Name == Protocol.Cr + "folder" || xml.Name == Protocol.Cr + "doc" || xml.Name == Protocol.Cr + "shortcut";
         }
 
         /// <summary>
@@ -472,6 +611,17 @@ namespace Obnevio.Stubs.RepositoryServer
             {
                 ImportBriefcaseEntry(entry, folder, target);
             }
+            // A shortcut points to the entry imported from its target, else to its target here;
+            // one with neither is not kept.
+            foreach (KeyValuePair<Entry, string> shortcut in target.Shortcuts)
+            {
+                Entry to;
+                shortcut.Key.Target = target.Imported.TryGetValue(shortcut.Value, out to) ? to : repository.Entries.Values.FirstOrDefault(e => e.Uuid.ToString() == shortcut.Value);
+                if (shortcut.Key.Target == null)
+                {
+                    repository.Delete(shortcut.Key);
+                }
+            }
             import.Operation.Steps = target.Count;
             briefcaseImports.Remove(import.Operation.Id);
             return new Response(200);
@@ -497,8 +647,19 @@ namespace Obnevio.Stubs.RepositoryServer
             public HashSet<string> LeaveOut;
             public Dictionary<string, byte[]> Files;
             public int Count;
+            /// <summary>
+            /// The entries imported by their ids in the briefcase, and the shortcuts with their
+            /// targets' ids.
+            /// </summary>
+            public Dictionary<string, Entry> Imported = new Dictionary<string, Entry>();
+            public Dictionary<Entry, string> Shortcuts = new Dictionary<Entry, string>();
         }
 
+        /// <summary>
+        /// Imports an entry, with what the briefcase holds of it: its creator (by name, else the
+        /// importing user), content, versions, signatures, records data and audit events, and
+        /// what it holds.
+        /// </summary>
         private void ImportBriefcaseEntry(XElement xml, Entry folder, BriefcaseTarget target)
         {
             XNamespace cr = Protocol.Cr;
@@ -539,54 +700,170 @@ namespace Obnevio.Stubs.RepositoryServer
             }
             if (entry == null)
             {
-                entry = repository.NewEntry(folder, name, isFolder ? EntryKind.Folder : EntryKind.Document, target.Session.User);
+                entry = repository.NewEntry(folder, name, isFolder ? EntryKind.Folder : xml.Name == cr + "shortcut" ? EntryKind.Shortcut : EntryKind.Document, BriefcaseUser(xml, target));
                 entry.Volume = string.IsNullOrEmpty(target.Volume) ? folder.Volume : target.Volume;
-                entry.Comment = (string)xml.Attribute("comment") ?? "";
-                entry.Language = (string)xml.Attribute("language") ?? "";
-                TemplateDef template;
-                if (target.Templates.TryGetValue(pset, out template))
+                // The document and its versions share page and annotation ids, as they did where
+                // they were exported.
+                Dictionary<string, long> ids = new Dictionary<string, long>();
+                XElement versions = xml.Element(cr + "versions");
+                if (versions != null)
                 {
-                    SetTemplate(entry, template);
-                }
-                foreach (IGrouping<string, XElement> field in values.GroupBy(v => (string)v.Attribute("name"), StringComparer.OrdinalIgnoreCase))
-                {
-                    FieldDef def;
-                    if (target.Fields.TryGetValue(field.Key, out def) && def != null)
+                    entry.Versions = versions.Elements(cr + "version").Select(v => new VersionRecord
                     {
-                        entry.Fields[def.Name] = field.OrderBy(v => (int?)v.Attribute("pos") ?? 0).Select(v => v.Value).ToList();
-                    }
+                        Number = (int)v.Attribute("number"),
+                        Comment = (string)v.Attribute("comment") ?? "",
+                        Created = (DateTime)v.Attribute("created"),
+                        Creator = BriefcaseUser(v, target),
+                        Deleted = (string)v.Attribute("deleted") == "1",
+                        Labels = v.Elements(cr + "label").Select(l => l.Value).ToList(),
+                        Content = ReadBriefcaseContent(v.Element(cr + "doc"), entry.Snapshot(), target, ids),
+                    }).ToList();
                 }
-                XElement edoc = xml.Element(cr + "edoc");
-                byte[] data;
-                if (edoc != null && target.Files.TryGetValue(BriefcaseFile.EdocPath((int)edoc.Attribute("storeid")), out data))
+                ReadBriefcaseContent(xml, entry, target, ids);
+                Dictionary<string, int> signatureIds = new Dictionary<string, int>();
+                foreach (XElement signature in xml.Elements(cr + "documentsignature"))
                 {
-                    entry.Edoc = data;
-                    entry.EdocType = (string)edoc.Attribute("contenttype") ?? "";
-                    entry.Extension = (string)edoc.Attribute("ext") ?? "";
-                    entry.EdocModified = DateTime.UtcNow;
-                }
-                foreach (XElement pg in xml.Elements(cr + "pages").Elements(cr + "pg"))
-                {
-                    Page page = repository.NewPage();
-                    page.Flags = ((string)pg.Attribute("rotated") == "1" ? 2 : 0) | ((string)pg.Attribute("flipped") == "1" ? 1 : 0);
-                    page.Language = (string)pg.Attribute("language") ?? "";
-                    string store = BriefcaseFile.PagePath((int)pg.Attribute("storeid"));
-                    foreach (KeyValuePair<string, string> part in BriefcaseFile.PartExtensions)
+                    signatures.Add(new DocumentSignatureRecord
                     {
-                        if (target.Files.TryGetValue(store + "." + part.Value, out data))
-                        {
-                            page.Parts[part.Key] = data;
-                        }
+                        Id = signatureIds[(string)signature.Element(cr + "id")] = nextSignatureId++,
+                        Document = entry,
+                        Version = (int)signature.Element(cr + "docversionnumber"),
+                        SignerSid = (string)signature.Element(cr + "sid"),
+                        Time = (DateTime)signature.Attribute("time"),
+                        Targets = ((string)signature.Attribute("targets")).Split(',').Where(signatureIds.ContainsKey).Select(t => signatureIds[t]).ToList(),
+                        Properties = signature.Elements().Where(e => SignatureProperties.Contains(e.Name.LocalName)).ToList(),
+                    });
+                }
+                XElement records = xml.Element(cr + "rmdata");
+                if (records != null)
+                {
+                    if (records.Attribute("code") != null)
+                    {
+                        entry.Kind = EntryKind.RecordSeries;
+                        entry.Code = (string)records.Attribute("code");
                     }
-                    entry.Pages.Add(page);
+                    RecordState state = RecordStateOf(entry);
+                    state.TriggerDate = (DateTime?)records.Attribute("triggerdate");
+                    state.CutoffDate = (DateTime?)records.Attribute("cutoffdate");
+                    state.DispositionDate = (DateTime?)records.Attribute("dispositiondate");
+                    state.Reviewer = (string)records.Attribute("reviewer") ?? "";
+                    state.Props = records.Elements(cr + "prop").ToDictionary(p => (string)p.Attribute("name"), p => p.Value);
+                    state.Events = new SortedDictionary<int, DateTime>(records.Elements(cr + "event").ToDictionary(e => (int)e.Attribute("id"), e => (DateTime)e));
+                    state.Transfers = records.Elements(cr + "transfer").ToDictionary(t => (int)t.Attribute("id"), t => (DateTime)t);
+                }
+                currentAuditLog.Records.AddRange(xml.Elements(cr + "auditevent").Select(a => new AuditRecord
+                {
+                    Id = nextAuditEventId++,
+                    Type = (AuditEvent)(int)a.Attribute("type"),
+                    Success = (string)a.Attribute("success") == "1",
+                    Time = (DateTime)a.Attribute("time"),
+                    SessionId = (int)a.Attribute("session"),
+                    UserName = (string)a.Attribute("user"),
+                    Sid = (string)a.Attribute("sid"),
+                    EntryId = entry.Id,
+                    Data = Convert.FromBase64String(a.Value),
+                }).ToList());
+                if (entry.Kind == EntryKind.Shortcut)
+                {
+                    target.Shortcuts[entry] = (string)xml.Attribute("linkto");
                 }
                 target.Count++;
                 Notify(target.Session, "CREATE", entry);
             }
+            target.Imported[(string)xml.Attribute("id") ?? ""] = entry;
             foreach (XElement child in xml.Elements(cr + "childentries").Elements().Where(IsBriefcaseEntry))
             {
                 ImportBriefcaseEntry(child, entry, target);
             }
+        }
+
+        /// <summary>
+        /// The user an entry's or version's creator attribute names, else the importing user.
+        /// </summary>
+        private User BriefcaseUser(XElement xml, BriefcaseTarget target)
+        {
+            User user;
+            return repository.Users.TryGetValue((string)xml.Attribute("creator") ?? "", out user) ? user : target.Session.User;
+        }
+
+        /// <summary>
+        /// Reads an entry's or version's content into it: comment, language, template, field
+        /// values, electronic document and pages with their annotations (an attachment's file
+        /// from its store id).
+        /// </summary>
+        private Entry ReadBriefcaseContent(XElement xml, Entry entry, BriefcaseTarget target, Dictionary<string, long> ids)
+        {
+            XNamespace cr = Protocol.Cr;
+            entry.Comment = (string)xml.Attribute("comment") ?? "";
+            entry.Language = (string)xml.Attribute("language") ?? "";
+            TemplateDef template;
+            if (target.Templates.TryGetValue((string)xml.Attribute("pset") ?? "", out template))
+            {
+                SetTemplate(entry, template);
+            }
+            foreach (IGrouping<string, XElement> field in xml.Elements(cr + "propvals").Elements(cr + "pv").GroupBy(v => (string)v.Attribute("name"), StringComparer.OrdinalIgnoreCase))
+            {
+                FieldDef def;
+                if (target.Fields.TryGetValue(field.Key, out def) && def != null)
+                {
+                    entry.Fields[def.Name] = field.OrderBy(v => (int?)v.Attribute("pos") ?? 0).Select(v => v.Value).ToList();
+                }
+            }
+            XElement edoc = xml.Element(cr + "edoc");
+            byte[] data;
+            if (edoc != null && target.Files.TryGetValue(BriefcaseFile.EdocPath((int)edoc.Attribute("storeid")), out data))
+            {
+                entry.Edoc = data;
+                entry.EdocType = (string)edoc.Attribute("contenttype") ?? "";
+                entry.Extension = (string)edoc.Attribute("ext") ?? "";
+                entry.EdocModified = DateTime.UtcNow;
+            }
+            foreach (XElement pg in xml.Elements(cr + "pages").Elements(cr + "pg"))
+            {
+                Page page = new Page { Id = ImportedId(ids, "pg", pg, () => repository.NewPage().Id) };
+                page.Flags = ((string)pg.Attribute("rotated") == "1" ? 2 : 0) | ((string)pg.Attribute("flipped") == "1" ? 1 : 0);
+                page.Language = (string)pg.Attribute("language") ?? "";
+                string store = BriefcaseFile.PagePath((int)pg.Attribute("storeid"));
+                foreach (KeyValuePair<string, string> part in BriefcaseFile.PartExtensions)
+                {
+                    if (target.Files.TryGetValue(store + "." + part.Value, out data))
+                    {
+                        page.Parts[part.Key] = data;
+                    }
+                }
+                foreach (XElement ann in pg.Elements(cr + "annotations").Elements(cr + "ann"))
+                {
+                    XElement stored = new XElement(ann);
+                    stored.Elements(cr + "history").Remove();
+                    stored.SetAttributeValue("id", null);
+                    stored.SetAttributeValue("attach_storeid", null);
+                    int? attachment = (int?)ann.Attribute("attach_storeid");
+                    page.Annotations.Add(new PageAnnotation
+                    {
+                        Id = (int)ImportedId(ids, "ann", ann, () => repository.NextAnnotationId++),
+                        Xml = stored,
+                        Attachment = attachment != null && target.Files.TryGetValue(BriefcaseFile.EdocPath(attachment.Value), out data) ? data : null,
+                        History = ann.Elements(cr + "history").Elements().ToList(),
+                    });
+                }
+                entry.Pages.Add(page);
+            }
+            return entry;
+        }
+
+        /// <summary>
+        /// The id here of a page or annotation by its id in the briefcase: the same for the same
+        /// id within one document and its versions, else (and without an id) a new one.
+        /// </summary>
+        private static long ImportedId(Dictionary<string, long> ids, string kind, XElement xml, Func<long> next)
+        {
+            string key = kind + (string)xml.Attribute("id");
+            long id;
+            if (xml.Attribute("id") == null || !ids.TryGetValue(key, out id))
+            {
+                ids[key] = id = next();
+            }
+            return id;
         }
     }
 }

@@ -404,8 +404,8 @@ namespace Obnevio.Stubs.RepositoryServer
         }
 
         /// <summary>
-        /// Copies an entry (a folder with all it holds, or with only the folders it holds) under
-        /// another folder with a new name.
+        /// Copies an entry (a folder with all it holds, or with only the folders it holds; a
+        /// document with its pages and their annotations) under another folder with a new name.
         /// </summary>
         public Entry Copy(Entry source, Entry folder, string name, User user, bool foldersOnly = false)
         {
@@ -427,13 +427,9 @@ namespace Obnevio.Stubs.RepositoryServer
             copy.AltEdocs = source.AltEdocs.ToDictionary(a => a.Key, a => a.Value.Copy(), StringComparer.OrdinalIgnoreCase);
             foreach (Page page in source.Pages)
             {
-                Page pageCopy = NewPage();
-                pageCopy.Flags = page.Flags;
-                pageCopy.Language = page.Language;
-                foreach (KeyValuePair<string, byte[]> part in page.Parts)
-                {
-                    pageCopy.Parts[part.Key] = part.Value;
-                }
+                Page pageCopy = page.Copy();
+                pageCopy.Id = nextPageId++;
+                pageCopy.Annotations.ForEach(a => a.Id = NextAnnotationId++);
                 copy.Pages.Add(pageCopy);
             }
             foreach (Entry child in source.Children.Where(c => c.IsFolder || !foldersOnly).ToList())

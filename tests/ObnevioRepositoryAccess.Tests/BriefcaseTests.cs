@@ -3,11 +3,15 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using Obnevio.RepositoryAccess;
+using Obnevio.RepositoryAccess.Audit;
+using Obnevio.RepositoryAccess.Common;
+using Obnevio.RepositoryAccess.Records;
 using Xunit;
 
 /// <summary>
 /// Briefcases: BriefcaseExporter has the stand-in server write one, BriefcaseReader opens, signs
-/// and verifies it, BriefcaseImporter brings its entries back in (plain, encrypted and signed).
+/// and verifies it, BriefcaseImporter brings its entries back in (plain, encrypted and signed),
+/// with what the export options let in.
 /// </summary>
 public class BriefcaseTests : RepositoryServerTest
 {
@@ -20,7 +24,7 @@ public class BriefcaseTests : RepositoryServerTest
     public BriefcaseTests()
     {
         Directory.CreateDirectory(folder);
-        Start(TimeSpan.FromMinutes(15), "admin:secret");
+        Start(TimeSpan.FromMinutes(15), "admin:secret", "clerk:s3cret");
         session = LogIn("admin", "secret");
         Field.Create(new FieldInfo(FieldType.Number) { Name = "Amount" }, false, session);
         TemplateInfo template = new TemplateInfo(session) { Name = "Invoice" };
@@ -194,6 +198,85 @@ public class BriefcaseTests : RepositoryServerTest
         }
 
         AssertImported(Import(path, null));
+    }
+
+    [Fact]
+    public void CarriesAnnotationsThumbnailsVersionsSignaturesShortcutsAndAuditDataAsAsked()
+    {
+        DocumentInfo doc = Document.GetDocumentInfo("\\Bills\\inv 1", session);
+        new NoteAnnotation(doc.Id, doc.GetPageInfo(1).PageId, session) { Text = "paid" }.Save();
+        using (Stream stream = doc.GetPageInfo(1).WritePagePart(PagePart.Thumbnail, 17))
+        {
+            stream.Write(new byte[17], 0, 17);
+        }
+        doc.PutUnderVersionControl();
+        doc.Sign(new DocumentSignatureInfo(doc.Id, session) { Certificate = TestCertificate(), Method = DocumentSignature.RSA_SHA256 });
+        Shortcut.Create(Folder.GetFolderInfo(billsId, session), "to inv 1", doc, EntryNameOption.None, session);
+
+        FolderInfo all = Import(Export("all.bfc", e => { e.ExcludeThumbnails = false; e.IncludeVersionHistory = true; e.IncludeDocumentSignatures = true; e.IncludeAuditData = true; }), null);
+        DocumentInfo copy = Document.GetDocumentInfo(all.Path + "\\Bills\\inv 1", session);
+        Assert.Equal("paid", ((NoteAnnotation)Annotation.GetForDocument(copy.Id, session).Single()).Text);
+        Assert.True(copy.GetPageInfo(1).HasThumbnail);
+        Assert.Equal(1, copy.GetVersionHistory().Count);
+        Assert.Single(copy.GetSignatures());
+        Assert.Equal(copy.Id, Entry.GetShortcutTarget(all.Path + "\\Bills\\to inv 1", session).Id);
+        string log = Path.Combine(folder, "audit.log");
+        using (Stream contents = Auditing.GetLogContents(new AuditLogOptions { AuditFilterMask = AuditClasses.Entry, EntryIds = new[] { copy.Id } }, session))
+        using (FileStream file = File.Create(log))
+        {
+            contents.CopyTo(file);
+        }
+        using (AuditRecordReader reader = new AuditRecordReader(log))
+        {
+            AuditRecordHeader header;
+            Assert.NotNull(reader.ReadAuditEvent(out header));
+            Assert.Equal(AuditEventType.CreateDocumentSignature, header.EventType);
+        }
+
+        FolderInfo none = Import(Export("none.bfc", e => { e.ExcludeAnnotations = true; e.ExcludeShortcuts = true; }), null);
+        DocumentInfo bare = Document.GetDocumentInfo(none.Path + "\\Bills\\inv 1", session);
+        Assert.Empty(Annotation.GetForDocument(bare.Id, session));
+        Assert.False(bare.GetPageInfo(1).HasThumbnail);
+        Assert.False(bare.IsUnderVersionControl);
+        Assert.Empty(bare.GetSignatures());
+        Assert.Throws<ObjectNotFoundException>(() => Entry.GetEntryInfo(none.Path + "\\Bills\\to inv 1", session));
+    }
+
+    [Fact]
+    public void KeepsFolderPathsCreatorsAndRecordsDataRedactsTextAndLeavesUncompressedAsAsked()
+    {
+        Session clerk = LogIn("clerk", "s3cret");
+        int memoId = Document.Create("\\Bills\\memo", null, EntryNameOption.None, clerk);
+        clerk.LogOut();
+        DocumentInfo doc = Document.GetDocumentInfo("\\Bills\\inv 1", session);
+        new RedactionAnnotation(doc.Id, doc.GetPageInfo(1).PageId, session) { ImageRectangles = new[] { new LfRectangle(1, 2, 3, 4) }, TextStart = 5, TextEnd = 7 }.Save();
+        int seriesId = Folder.CreateRecordSeries(Folder.GetRootFolder(session), "Contracts", "CON", EntryNameOption.None, session);
+        Folder.Create(Folder.GetRecordSeriesInfo(seriesId, session), "Acme", EntryNameOption.None, session);
+        RecordSeriesProperties properties = Folder.GetRecordSeriesInfo(seriesId, session).GetSeriesProperties();
+        properties.DispositionAuthority = "Records act";
+        properties.SaveCascading();
+        Action<BriefcaseExporter> sources = e => { e.ClearSources(); e.AddEntry(doc.Id); e.AddEntry(memoId); e.AddEntry(seriesId, BriefcaseSourceOptions.RecurseFolders); };
+
+        Func<string, string> pageText = path =>
+        {
+            using (StreamReader text = Document.ReadTextPagePart(Document.GetDocumentInfo(path, session).Id, 1, session))
+            {
+                return text.ReadToEnd();
+            }
+        };
+
+        string keptPath = Export("kept.bfc", e => { sources(e); e.PreserveFolderStructure = true; e.ExcludeRecordsManagementData = false; e.RedactDocuments = true; e.CompressionLevel = 0; });
+        FolderInfo kept = Import(keptPath, null);
+        Assert.Equal("page    ", pageText(kept.Path + "\\Bills\\inv 1"));
+        Assert.Equal("clerk", Entry.GetEntryInfo(kept.Path + "\\Bills\\memo", session).Creator);
+        Assert.Equal("Records act", Folder.GetFolderInfo(kept.Path + "\\Contracts\\Acme", session).GetRFProperties().DispositionAuthority);
+
+        string plainPath = Export("plain.bfc", e => { sources(e); e.ExcludeUserNames = true; });
+        FolderInfo plain = Import(plainPath, null);
+        Assert.Equal("page one", pageText(plain.Path + "\\inv 1"));
+        Assert.Equal("admin", Entry.GetEntryInfo(plain.Path + "\\memo", session).Creator);
+        Assert.False(Folder.GetFolderInfo(plain.Path + "\\Contracts\\Acme", session).IsRecordFolder);
+        Assert.True(new FileInfo(keptPath).Length > 2 * new FileInfo(plainPath).Length);
     }
 
     [Fact]

@@ -140,6 +140,7 @@ public class DocumentContentTests : RepositoryServerTest
         source.CopyPagesTo(new PageRange(1, 2), target, 2);
         Assert.Equal(new[] { "x", "a", "b" }, PageTexts(target));
         Assert.Equal("on a", ((NoteAnnotation)Annotation.GetForPage(target.Id, target.GetPageInfo(2).PageId, admin).Single()).Text);
+        Assert.Equal("on a", ((NoteAnnotation)Annotation.GetForDocument(source.CopyTo("\\source copy"), admin).Single()).Text);
         source.CopyPagesTo(new PageRange(1, 1), target, 1, false);
         Assert.Empty(Annotation.GetForPage(target.Id, target.GetPageInfo(1).PageId, admin));
         Assert.Equal(new[] { "a", "b", "c" }, PageTexts(source));

@@ -81,6 +81,7 @@ public class VersionTests : RepositoryServerTest
         Assert.Equal("ACME", Document.GetDocumentInfo(copyId, session).GetFieldValue("Vendor"));
         Assert.Equal(1, Document.GetDocumentInfo(copyId, session).PageCount);
         Assert.Equal("page one", PageText(copyId, 1));
+        Assert.Equal("see me", ((NoteAnnotation)Annotation.GetForDocument(copyId, session).Single()).Text);
 
         DocumentInfo binder = Document.GetDocumentInfo(Document.Create("\\binder", null, EntryNameOption.None, session), session);
         binder.AppendPage().WriteTextPagePart("cover");
