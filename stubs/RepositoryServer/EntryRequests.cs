@@ -710,12 +710,11 @@ namespace Obnevio.Stubs.RepositoryServer
         }
 
         /// <summary>
-        /// The SID of the entry's owner: the one its access list holds, else its creator's.
+        /// The SID of the entry's owner, as its access list holds it (at first its creator's).
         /// </summary>
         internal string OwnerSid(Entry entry)
         {
-            AccessList list;
-            return accessLists.TryGetValue(entry, out list) ? list.OwnerSid : entry.Creator == null ? null : entry.Creator.Sid;
+            return AccessListOf(entry).OwnerSid;
         }
 
         /// <summary>

@@ -149,26 +149,11 @@ namespace Obnevio.Stubs.RepositoryServer
             }
             else
             {
-                placed = pages.Select(p => CopyPage(p, request.Header("X-LF-CopyAnn") != "F")).ToList();
+                placed = pages.Select(p => repository.CopyPage(p, request.Header("X-LF-CopyAnn") != "F")).ToList();
             }
             target.Pages.InsertRange(before == null ? target.Pages.Count : target.Pages.IndexOf(before), placed);
             ContentChanged(target);
             return new Response(200);
-        }
-
-        private Page CopyPage(Page page, bool annotations)
-        {
-            Page copy = page.Copy();
-            copy.Id = repository.NewPage().Id;
-            if (!annotations)
-            {
-                copy.Annotations.Clear();
-            }
-            foreach (PageAnnotation annotation in copy.Annotations)
-            {
-                annotation.Id = repository.NextAnnotationId++;
-            }
-            return copy;
         }
 
         /// <summary>

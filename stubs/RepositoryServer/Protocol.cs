@@ -185,7 +185,7 @@ namespace Obnevio.Stubs.RepositoryServer
             return bytes;
         }
 
-        private static long TotalSize(Entry entry)
+        internal static long TotalSize(Entry entry)
         {
             long size = entry.Edoc == null ? 0 : entry.Edoc.LongLength;
             foreach (Page page in entry.Pages)

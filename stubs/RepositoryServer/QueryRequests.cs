@@ -566,7 +566,7 @@ namespace Obnevio.Stubs.RepositoryServer
                     return Table("volume_id:Int volume_name:String vol_cursize:Int64 vol_maxsize:Int64 is_logical:Boolean source_vol:Int cur_physical_vol:Int next_vol_num:Int",
                         volumes.Select(v => new { Volume = v, Physical = volumes.Where(p => p.SourceId == v.Id).ToList() }).Select(v => new object[]
                         {
-                            v.Volume.Id, v.Volume.Name, DocumentsOn(v.Volume).Sum(d => (d.Edoc == null ? 0 : d.Edoc.LongLength) + d.Pages.Sum(p => p.Parts.Values.Sum(f => f.LongLength))),
+                            v.Volume.Id, v.Volume.Name, DocumentsOn(v.Volume).Sum(Protocol.TotalSize),
                             v.Volume.MaxSize, v.Volume.IsLogical, v.Volume.SourceId == 0 ? null : (object)v.Volume.SourceId,
                             !v.Volume.IsLogical ? v.Volume.Id : v.Physical.Count == 0 ? null : (object)v.Physical.Last().Id, v.Volume.IsLogical ? (object)(v.Physical.Count + 1) : null,
                         }));

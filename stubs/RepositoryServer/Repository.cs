@@ -425,13 +425,7 @@ namespace Obnevio.Stubs.RepositoryServer
             copy.EdocType = source.EdocType;
             copy.EdocModified = source.EdocModified;
             copy.AltEdocs = source.AltEdocs.ToDictionary(a => a.Key, a => a.Value.Copy(), StringComparer.OrdinalIgnoreCase);
-            foreach (Page page in source.Pages)
-            {
-                Page pageCopy = page.Copy();
-                pageCopy.Id = nextPageId++;
-                pageCopy.Annotations.ForEach(a => a.Id = NextAnnotationId++);
-                copy.Pages.Add(pageCopy);
-            }
+            copy.Pages.AddRange(source.Pages.Select(p => CopyPage(p, true)));
             foreach (Entry child in source.Children.Where(c => c.IsFolder || !foldersOnly).ToList())
             {
                 Copy(child, copy, child.Name, user, foldersOnly);
@@ -442,6 +436,25 @@ namespace Obnevio.Stubs.RepositoryServer
         public Page NewPage()
         {
             return new Page { Id = nextPageId++ };
+        }
+
+        /// <summary>
+        /// A copy of a page under a new id, with copies of its annotations under new ids, or
+        /// without them.
+        /// </summary>
+        public Page CopyPage(Page page, bool annotations)
+        {
+            Page copy = page.Copy();
+            copy.Id = nextPageId++;
+            if (!annotations)
+            {
+                copy.Annotations.Clear();
+            }
+            foreach (PageAnnotation annotation in copy.Annotations)
+            {
+                annotation.Id = NextAnnotationId++;
+            }
+            return copy;
         }
 
         public FieldDef FindField(string name)
