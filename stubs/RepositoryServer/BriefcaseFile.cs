@@ -2,10 +2,11 @@
 // A briefcase is a gzip-compressed ustar archive (at compression level 0 in stored deflate
 // blocks; any other level compresses at the one level Mono's gzip has): "manifest.xml" first (an
 // LF:manifest, holding LF:LFSignedBriefcase when the briefcase is prepared for signing), then the
-// files 008's import engine writes: "prop.xml" (the fields and templates), "toc.xml" (the
-// folders, documents and shortcuts with their field values, electronic documents and pages, a
-// page's annotations under LF:annotations), each electronic document and attachment annotation's
-// file under its store path (e00\00\00\00000001) and each page part under its page's store path
+// files 008's import engine writes: "prop.xml" (the fields and templates), "tag.xml" (the tags),
+// "link.xml" (the entry link types), "toc.xml" (the folders, documents and shortcuts with their
+// tags, links, field values, electronic documents, alternate ones and pages, a page's
+// annotations under LF:annotations), each electronic document, alternate and attachment
+// annotation's file under its store path (e00\00\00\00000001) and each page part under its page's store path
 // and extension (00\00\00\00000001.TXT). 008's import engine streams the archive uncompressed
 // and without a manifest; that is read as well. With passwords the archive is encrypted: a header
 // (magic 1111903326, version 1.0, the IV, the length of the key XML), the key XML (an

@@ -4,16 +4,18 @@
 // in the layout 008's import engine writes, holding what the body's options let in: electronic
 // documents, page images, text and thumbnails, annotations (with a note's history and an
 // attachment's file), shortcuts (includelinks), creators' names (includeusernames), version
-// history, document signatures, records management data and the entries' audit events. With
-// redactfiles the text a redaction covers is blanked; page images are not rendered here, so
-// nothing is burnt into them. compressionlevel 0 leaves the archive uncompressed. The briefcase
-// is signed with the server's own certificate (SigningCertificate, made at first use) once per
-// thumbprint of it the body names; XLFBIMPORT takes a briefcase (whole, or in chunks ending with
-// an empty one when X-LF-LongOperation is "T"); XLFBIMPQUERY lists its fields and templates with
-// the ones of the same name proposed as matches; XLFBEXECUTE imports its entries with all the
-// briefcase holds of them (tags and entry links are neither written nor taken) into a folder as
-// the body's mappings and conflict rules say. Each answers under a long operation
-// (X-LF-OperationID) whose status /+LF/op/{id} serves.
+// history, document signatures, records management data and the entries' audit events, and
+// always their tags (tag.xml) and the links between them (link.xml); alternate electronic
+// documents go with the electronic documents. With redactfiles the text a redaction covers is
+// blanked; page images are not rendered here, so nothing is burnt into them. compressionlevel 0
+// leaves the archive uncompressed. The briefcase is signed with the server's own certificate
+// (SigningCertificate, made at first use) once per thumbprint of it the body names; XLFBIMPORT
+// takes a briefcase (whole, or in chunks ending with an empty one when X-LF-LongOperation is
+// "T"); XLFBIMPQUERY lists its fields and templates with the ones of the same name proposed as
+// matches; XLFBEXECUTE imports its entries with all the briefcase holds of them into a folder as
+// the body's mappings and conflict rules say, a tag and a link type matched by name (one not
+// found here is left out). Each answers under a long operation (X-LF-OperationID) whose status
+// /+LF/op/{id} serves.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -28,7 +30,8 @@ namespace Obnevio.Stubs.RepositoryServer
 {
     /// <summary>
     /// A briefcase being imported: the bytes received so far and, once complete, its files with
-    /// its fields and templates (prop.xml) and entries (toc.xml).
+    /// its fields and templates (prop.xml), entries (toc.xml), tags (tag.xml) and link types
+    /// (link.xml).
     /// </summary>
     internal sealed class BriefcaseImport
     {
@@ -39,17 +42,21 @@ namespace Obnevio.Stubs.RepositoryServer
         public Dictionary<string, byte[]> Files;
         public XElement Props;
         public XElement Toc;
+        public XElement Tags;
+        public XElement LinkTypes;
     }
 
     /// <summary>
-    /// A briefcase being written: the export's options, the fields and templates its entries use
-    /// and its files, with the store ids given and the entries written so far.
+    /// A briefcase being written: the export's options, the fields, templates and tags its
+    /// entries use and its files, with the store ids given and the entries written so far.
     /// </summary>
     internal sealed class BriefcaseExport
     {
         public XElement Options;
         public List<FieldDef> Fields = new List<FieldDef>();
         public List<TemplateDef> Templates = new List<TemplateDef>();
+        public HashSet<TagDef> Tags = new HashSet<TagDef>();
+        public Dictionary<Entry, XElement> Written = new Dictionary<Entry, XElement>();
         public List<KeyValuePair<string, byte[]>> Files = new List<KeyValuePair<string, byte[]>>();
         public int Edocs;
         public int Pages;
@@ -152,12 +159,25 @@ namespace Obnevio.Stubs.RepositoryServer
                     BriefcasePlace(source.Key, toc, export).Add(xml);
                 }
             }
+            // The links between written entries, each in its source's LF:entrylinks.
+            List<LinkRecord> links = repository.Links.Where(l => export.Written.ContainsKey(l.Source) && export.Written.ContainsKey(l.Target)).ToList();
+            foreach (LinkRecord link in links)
+            {
+                export.Written[link.Source].Element(cr + "entrylinks").Add(new XElement(cr + "el", new XAttribute("id", link.Type.Id),
+                    new XAttribute("target", link.Target.Uuid), new XAttribute("notes", link.Comment)));
+            }
             XElement props = new XElement(cr + "props", LfPrefix(), new XAttribute("version", "1.0"),
                 export.Fields.Select(PropXml),
                 export.Templates.Select(t => new XElement(cr + "pset", new XAttribute("name", t.Name), new XAttribute("description", t.Description),
                     t.Fields.Select(f => new XElement(cr + "prop", f.Name)))));
             export.Files.Add(new KeyValuePair<string, byte[]>("prop.xml", Encoding.UTF8.GetBytes(props.ToString(SaveOptions.DisableFormatting))));
             export.Files.Add(new KeyValuePair<string, byte[]>("toc.xml", Encoding.UTF8.GetBytes(toc.ToString(SaveOptions.DisableFormatting))));
+            XElement tags = new XElement(cr + "tags", LfPrefix(), new XAttribute("version", "1.0"), export.Tags.Select(t => new XElement(cr + "tag",
+                new XAttribute("tag_id", t.Id), new XAttribute("tag_name", t.Name), new XAttribute("tag_descrip", t.Description), new XAttribute("is_secure", t.IsSecure ? "1" : "0"))));
+            export.Files.Add(new KeyValuePair<string, byte[]>("tag.xml", Encoding.UTF8.GetBytes(tags.ToString(SaveOptions.DisableFormatting))));
+            XElement linkTypes = new XElement(cr + "entrylinktypes", LfPrefix(), new XAttribute("version", "1.0"), links.Select(l => l.Type).Distinct().Select(t => new XElement(cr + "linktype",
+                new XAttribute("id", t.Id), new XAttribute("desc", t.Description), new XAttribute("src", t.SourceLabel), new XAttribute("dest", t.TargetLabel))));
+            export.Files.Add(new KeyValuePair<string, byte[]>("link.xml", Encoding.UTF8.GetBytes(linkTypes.ToString(SaveOptions.DisableFormatting))));
             XElement manifest = new XElement(cr + "manifest", LfPrefix(),
                 new XElement(cr + "name", (string)body.Element(cr + "briefcasename") ?? ""),
                 new XElement(cr + "version", (string)body.Element(cr + "exportversion") ?? ""),
@@ -261,10 +281,12 @@ namespace Obnevio.Stubs.RepositoryServer
 
         /// <summary>
         /// An entry (LF:folder, LF:doc or LF:shortcut linking to its target's id) with its content,
-        /// its creator's name (includeusernames), versions (includevhist), signatures
-        /// (includedocsignatures), records data (includermdata) and audit events
-        /// (includeauditdata), and its children down to the depth; null for a document when
-        /// documents are left out and for a shortcut when shortcuts are (includelinks).
+        /// its tags (LF:entrytags, each with its comment), the links from it (LF:entrylinks, filled
+        /// once all entries are written), its creator's name (includeusernames), versions
+        /// (includevhist), signatures (includedocsignatures), records data (includermdata) and
+        /// audit events (includeauditdata), and its children down to the depth; null for a
+        /// document when documents are left out and for a shortcut when shortcuts are
+        /// (includelinks).
         /// </summary>
         private XElement BriefcaseEntry(Entry entry, int depth, BriefcaseExport export)
         {
@@ -277,7 +299,11 @@ namespace Obnevio.Stubs.RepositoryServer
             bool names = export.Include("includeusernames");
             XElement xml = BriefcaseContent(entry, export);
             xml.Add(names && entry.Creator != null ? new XAttribute("creator", entry.Creator.Name) : null,
-                entry.Target == null ? null : new XAttribute("linkto", entry.Target.Uuid));
+                entry.Target == null ? null : new XAttribute("linkto", entry.Target.Uuid),
+                new XElement(cr + "entrytags", entry.Tags.Select(t => new XElement(cr + "ta", new XAttribute("id", t.Key), new XAttribute("description", t.Value)))),
+                new XElement(cr + "entrylinks"));
+            export.Tags.UnionWith(repository.Tags.Where(t => entry.Tags.ContainsKey(t.Id)));
+            export.Written[entry] = xml;
             if (entry.Versions != null && export.Include("includevhist", true))
             {
                 xml.Add(new XElement(cr + "versions", entry.Versions.Select(v => new XElement(cr + "version", new XAttribute("number", v.Number),
@@ -317,12 +343,12 @@ namespace Obnevio.Stubs.RepositoryServer
         }
 
         /// <summary>
-        /// An entry's or version's content with its template, field values, electronic document
-        /// and pages (by their ids) as far as the options let them in, their files added to the
-        /// briefcase: the thumbnail parts with includethumbnails, the annotations (LF:annotations,
-        /// each with its id, a note's history and an attachment's store id) unless
-        /// includeannotations is "F", and the text of a page with redactfiles blanked where its
-        /// redactions cover it.
+        /// An entry's or version's content with its template, field values, electronic and
+        /// alternate electronic documents and pages (by their ids) as far as the options let them
+        /// in, their files added to the briefcase: the thumbnail parts with includethumbnails, the
+        /// annotations (LF:annotations, each with its id, a note's history and an attachment's
+        /// store id) unless includeannotations is "F", and the text of a page with redactfiles
+        /// blanked where its redactions cover it.
         /// </summary>
         private XElement BriefcaseContent(Entry entry, BriefcaseExport export)
         {
@@ -355,6 +381,14 @@ namespace Obnevio.Stubs.RepositoryServer
                 int storeId = ++export.Edocs;
                 xml.Add(new XElement(cr + "edoc", new XAttribute("contenttype", entry.EdocType), new XAttribute("ext", entry.Extension), new XAttribute("storeid", storeId)));
                 export.Files.Add(new KeyValuePair<string, byte[]>(BriefcaseFile.EdocPath(storeId), entry.Edoc));
+            }
+            if (entry.AltEdocs.Count > 0 && export.Include("includeelecfiles"))
+            {
+                xml.Add(new XElement(cr + "altedocs", entry.AltEdocs.Values.Select(a =>
+                {
+                    export.Files.Add(new KeyValuePair<string, byte[]>(BriefcaseFile.EdocPath(++export.Edocs), a.Content));
+                    return new XElement(cr + "altedoc", new XAttribute("contenttype", a.MimeType), new XAttribute("name", a.Name), new XAttribute("storeid", export.Edocs));
+                })));
             }
             if (entry.Kind == EntryKind.Document)
             {
@@ -439,6 +473,8 @@ namespace Obnevio.Stubs.RepositoryServer
                     import.Files = BriefcaseFile.Read(import.Data.ToArray(), import.Password);
                     import.Props = BriefcaseFile.Table(import.Files, "prop.xml");
                     import.Toc = BriefcaseFile.Table(import.Files, "toc.xml");
+                    import.Tags = BriefcaseFile.Table(import.Files, "tag.xml");
+                    import.LinkTypes = BriefcaseFile.Table(import.Files, "link.xml");
                 }
                 catch (RepositoryError)
                 {
@@ -606,6 +642,14 @@ namespace Obnevio.Stubs.RepositoryServer
                 Templates = templates,
                 LeaveOut = leaveOut,
                 Files = import.Files,
+                // A tag and a link type by their ids in the briefcase: the one of the same name here.
+                Tags = import.Tags.Elements(cr + "tag").Select(t => new { Id = (string)t.Attribute("tag_id"),
+                    Tag = repository.Tags.FirstOrDefault(d => string.Equals(d.Name, (string)t.Attribute("tag_name"), StringComparison.OrdinalIgnoreCase)) })
+                    .Where(t => t.Tag != null).ToDictionary(t => t.Id, t => t.Tag),
+                LinkTypes = import.LinkTypes.Elements(cr + "linktype").Select(t => new { Id = (string)t.Attribute("id"),
+                    Type = repository.LinkTypes.FirstOrDefault(d => string.Equals(d.SourceLabel, (string)t.Attribute("src"), StringComparison.OrdinalIgnoreCase)
+                        && string.Equals(d.TargetLabel, (string)t.Attribute("dest"), StringComparison.OrdinalIgnoreCase)) })
+                    .Where(t => t.Type != null).ToDictionary(t => t.Id, t => t.Type),
             };
             foreach (XElement entry in import.Toc.Elements().Where(IsBriefcaseEntry))
             {
@@ -620,6 +664,16 @@ namespace Obnevio.Stubs.RepositoryServer
                 if (shortcut.Key.Target == null)
                 {
                     repository.Delete(shortcut.Key);
+                }
+            }
+            // A link is kept between the imported entries.
+            foreach (KeyValuePair<Entry, XElement> link in target.Links)
+            {
+                Entry to;
+                LinkTypeDef type;
+                if (target.Imported.TryGetValue((string)link.Value.Attribute("target") ?? "", out to) && target.LinkTypes.TryGetValue((string)link.Value.Attribute("id") ?? "", out type))
+                {
+                    repository.Links.Add(new LinkRecord { Source = link.Key, Target = to, Type = type, Comment = (string)link.Value.Attribute("notes") ?? "" });
                 }
             }
             import.Operation.Steps = target.Count;
@@ -646,19 +700,22 @@ namespace Obnevio.Stubs.RepositoryServer
             public Dictionary<string, TemplateDef> Templates;
             public HashSet<string> LeaveOut;
             public Dictionary<string, byte[]> Files;
+            public Dictionary<string, TagDef> Tags;
+            public Dictionary<string, LinkTypeDef> LinkTypes;
             public int Count;
             /// <summary>
-            /// The entries imported by their ids in the briefcase, and the shortcuts with their
-            /// targets' ids.
+            /// The entries imported by their ids in the briefcase, the shortcuts with their
+            /// targets' ids and the links (LF:el) from the entries imported.
             /// </summary>
             public Dictionary<string, Entry> Imported = new Dictionary<string, Entry>();
             public Dictionary<Entry, string> Shortcuts = new Dictionary<Entry, string>();
+            public List<KeyValuePair<Entry, XElement>> Links = new List<KeyValuePair<Entry, XElement>>();
         }
 
         /// <summary>
         /// Imports an entry, with what the briefcase holds of it: its creator (by name, else the
-        /// importing user), content, versions, signatures, records data and audit events, and
-        /// what it holds.
+        /// importing user), content, versions, tags, links, signatures, records data and audit
+        /// events, and what it holds.
         /// </summary>
         private void ImportBriefcaseEntry(XElement xml, Entry folder, BriefcaseTarget target)
         {
@@ -720,6 +777,11 @@ namespace Obnevio.Stubs.RepositoryServer
                     }).ToList();
                 }
                 ReadBriefcaseContent(xml, entry, target, ids);
+                foreach (XElement tag in xml.Elements(cr + "entrytags").Elements(cr + "ta").Where(t => target.Tags.ContainsKey((string)t.Attribute("id"))))
+                {
+                    entry.Tags[target.Tags[(string)tag.Attribute("id")].Id] = (string)tag.Attribute("description") ?? "";
+                }
+                target.Links.AddRange(xml.Elements(cr + "entrylinks").Elements(cr + "el").Select(l => new KeyValuePair<Entry, XElement>(entry, l)));
                 Dictionary<string, int> signatureIds = new Dictionary<string, int>();
                 foreach (XElement signature in xml.Elements(cr + "documentsignature"))
                 {
@@ -788,8 +850,8 @@ namespace Obnevio.Stubs.RepositoryServer
 
         /// <summary>
         /// Reads an entry's or version's content into it: comment, language, template, field
-        /// values, electronic document and pages with their annotations (an attachment's file
-        /// from its store id).
+        /// values, electronic and alternate electronic documents and pages with their annotations
+        /// (an attachment's file from its store id).
         /// </summary>
         private Entry ReadBriefcaseContent(XElement xml, Entry entry, BriefcaseTarget target, Dictionary<string, long> ids)
         {
@@ -817,6 +879,15 @@ namespace Obnevio.Stubs.RepositoryServer
                 entry.EdocType = (string)edoc.Attribute("contenttype") ?? "";
                 entry.Extension = (string)edoc.Attribute("ext") ?? "";
                 entry.EdocModified = DateTime.UtcNow;
+            }
+            foreach (XElement alt in xml.Elements(cr + "altedocs").Elements(cr + "altedoc"))
+            {
+                entry.AltEdocs[(string)alt.Attribute("name")] = new AlternateEdocRecord
+                {
+                    Name = (string)alt.Attribute("name"),
+                    MimeType = (string)alt.Attribute("contenttype") ?? "",
+                    Content = target.Files.TryGetValue(BriefcaseFile.EdocPath((int)alt.Attribute("storeid")), out data) ? data : new byte[0],
+                };
             }
             foreach (XElement pg in xml.Elements(cr + "pages").Elements(cr + "pg"))
             {

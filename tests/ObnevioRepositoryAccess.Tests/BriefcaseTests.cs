@@ -94,9 +94,31 @@ public class BriefcaseTests : RepositoryServerTest
     [Fact]
     public void ExportsAFolderToABriefcaseAndImportsItBack()
     {
+        DocumentInfo doc = Document.GetDocumentInfo("\\Bills\\inv 1", session);
+        TagInfo paid = Tag.Create(new TagInfo { Name = "Paid" }, false, session);
+        doc.AssignTag(paid, "in full");
+        using (Stream scan = doc.CreateAlternateEdoc("scan.txt").WriteContent("text/plain", 7))
+        {
+            scan.Write(Encoding.UTF8.GetBytes("scanned"), 0, 7);
+        }
+        EntryLinkTypeInfo settles = EntryLinkType.Create(new EntryLinkTypeInfo { SourceLabel = "Settles", TargetLabel = "Settled by" }, false, session);
+        int receiptId = Document.Create("\\Bills\\receipt", null, EntryNameOption.None, session);
+        EntryLink.Create(Entry.GetEntryInfo(receiptId, session), doc, settles.Id, "see it", session);
         string path = Export("bills.bfc", e => { });
 
-        AssertImported(Import(path, null));
+        FolderInfo target = Import(path, null);
+        AssertImported(target);
+        DocumentInfo imported = Document.GetDocumentInfo(target.Path + "\\Bills\\inv 1", session);
+        EntryTag tag = imported.GetAssignedTags().Single();
+        Assert.Equal(paid.Id, tag.TagId);
+        Assert.Equal("in full", tag.Comment);
+        AlternateEdoc alternate = imported.GetAlternateEdoc("scan.txt");
+        Assert.Equal("text/plain", alternate.MimeType);
+        Assert.Equal("scanned", ReadAll(alternate.ReadContent()));
+        EntryLinkInfo link = EntryLink.GetEntryLinks(imported.Id, session).Single();
+        Assert.Equal(target.Path + "\\Bills\\receipt", link.SourcePath);
+        Assert.Equal(settles.Id, link.EntryLinkTypeId);
+        Assert.Equal("see it", link.Description);
     }
 
     [Fact]
