@@ -47,15 +47,14 @@ namespace Obnevio.Stubs.RepositoryServer
     }
 
     /// <summary>
-    /// A briefcase being written: the export's options, the fields, templates and tags its
-    /// entries use and its files, with the store ids given and the entries written so far.
+    /// A briefcase being written: the export's options, the fields and templates its entries use
+    /// and its files, with the store ids given and the entries written so far.
     /// </summary>
     internal sealed class BriefcaseExport
     {
         public XElement Options;
         public List<FieldDef> Fields = new List<FieldDef>();
         public List<TemplateDef> Templates = new List<TemplateDef>();
-        public HashSet<TagDef> Tags = new HashSet<TagDef>();
         public Dictionary<Entry, XElement> Written = new Dictionary<Entry, XElement>();
         public List<KeyValuePair<string, byte[]>> Files = new List<KeyValuePair<string, byte[]>>();
         public int Edocs;
@@ -172,7 +171,8 @@ namespace Obnevio.Stubs.RepositoryServer
                     t.Fields.Select(f => new XElement(cr + "prop", f.Name)))));
             export.Files.Add(new KeyValuePair<string, byte[]>("prop.xml", Encoding.UTF8.GetBytes(props.ToString(SaveOptions.DisableFormatting))));
             export.Files.Add(new KeyValuePair<string, byte[]>("toc.xml", Encoding.UTF8.GetBytes(toc.ToString(SaveOptions.DisableFormatting))));
-            XElement tags = new XElement(cr + "tags", LfPrefix(), new XAttribute("version", "1.0"), export.Tags.Select(t => new XElement(cr + "tag",
+            XElement tags = new XElement(cr + "tags", LfPrefix(), new XAttribute("version", "1.0"),
+                repository.Tags.Where(t => export.Written.Keys.Any(e => e.Tags.ContainsKey(t.Id))).Select(t => new XElement(cr + "tag",
                 new XAttribute("tag_id", t.Id), new XAttribute("tag_name", t.Name), new XAttribute("tag_descrip", t.Description), new XAttribute("is_secure", t.IsSecure ? "1" : "0"))));
             export.Files.Add(new KeyValuePair<string, byte[]>("tag.xml", Encoding.UTF8.GetBytes(tags.ToString(SaveOptions.DisableFormatting))));
             XElement linkTypes = new XElement(cr + "entrylinktypes", LfPrefix(), new XAttribute("version", "1.0"), links.Select(l => l.Type).Distinct().Select(t => new XElement(cr + "linktype",
@@ -302,7 +302,6 @@ namespace Obnevio.Stubs.RepositoryServer
                 entry.Target == null ? null : new XAttribute("linkto", entry.Target.Uuid),
                 new XElement(cr + "entrytags", entry.Tags.Select(t => new XElement(cr + "ta", new XAttribute("id", t.Key), new XAttribute("description", t.Value)))),
                 new XElement(cr + "entrylinks"));
-            export.Tags.UnionWith(repository.Tags.Where(t => entry.Tags.ContainsKey(t.Id)));
             export.Written[entry] = xml;
             if (entry.Versions != null && export.Include("includevhist", true))
             {
