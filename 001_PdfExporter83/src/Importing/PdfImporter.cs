@@ -54,8 +54,8 @@ namespace PdfExporter83.Importing
                 PdfArray kids = (PdfArray)pagesDict.Get(PdfName.KIDS);
                 for (int pageCounter = 0; pageCounter < reader.NumberOfPages; pageCounter++)
                 {
-                    // Walks only the root Kids array, so nested page trees are not followed.
-                    PdfDictionary page = (PdfDictionary)PdfReader.GetPdfObject((PdfObject)kids.ArrayList[pageCounter]);
+                    // The reader resolves the full page tree, including nested nodes.
+                    PdfDictionary page = reader.GetPageN(pageCounter + 1);
                     List<MemoryStream> imageStreams = ContentParser.ExtractBitmapStreams(page);
                     if (imageStreams.Count != 1)
                     {
@@ -111,7 +111,7 @@ namespace PdfExporter83.Importing
                 // px; on a 3300 px page the bottom is row 300.
                 rect.Bottom = Math.Max(((int)pageImg.Height) - (int)(text.Y * dpi / 72f), 0);
                 rect.Left = Math.Max((int)(text.X * dpi / 72f), 0);
-                rect.Top = Math.Max(rect.Bottom - (int)text.FontSize, 0);
+                rect.Top = Math.Max(rect.Bottom - (int)(text.FontSize * dpi / 72f), 0);
                 // The right edge is set equal to the left, so word boxes have zero width.
                 rect.Right = Math.Max(rect.Left, 0);
                 wordLoc.AppendLocation(rect);
