@@ -74,7 +74,7 @@ namespace PdfExporter83.Util
                 if (rByte == -1) 
                     break;
 
-                iTextSharp.text.Color newColor = new iTextSharp.text.Color(rByte, gByte, aByte);
+                iTextSharp.text.Color newColor = new iTextSharp.text.Color(aByte, gByte, rByte);
                 if (!colors.ContainsKey(newColor))
                 {
                     colors.Add(newColor, null);
@@ -139,17 +139,20 @@ namespace PdfExporter83.Util
                 bmpWriter.Write((int)0x00FFFFFF);  // Black
                 bmpWriter.Write((int)0);                      // White
 
-                // Rows are not padded to 4 bytes here. Example: width 10 gives 2 bytes per row.
+                // Rows are padded to 4 bytes here. Example: width 10 gives 2 bytes per row plus 2 padding bytes.
                 int bytesPerScanline = (m_width + 7) / 8;
+                int monoPadding = (4 - bytesPerScanline % 4) % 4;
                 
                 for (int bitmapRow = m_height - 1; bitmapRow >= 0; bitmapRow--)
                 {
                     int bitmapStart = bitmapRow * bytesPerScanline;
                     bmpWriter.Write(m_pixelData, bitmapStart, bytesPerScanline);
+                    bmpWriter.Write(new byte[monoPadding]);
                 }
             }
             else
             {
+                int rgbPadding = (4 - (m_width * 3) % 4) % 4;
                 for (int rowCounter = m_height - 1; rowCounter >= 0; rowCounter--)
                 {
                     for (int colCounter = 0; colCounter < m_width; colCounter++)
@@ -160,6 +163,7 @@ namespace PdfExporter83.Util
                         bmpWriter.Write(m_pixelData[3 * byteCounter + 1]);
                         bmpWriter.Write(m_pixelData[3 * byteCounter]);
                     }
+                    bmpWriter.Write(new byte[rgbPadding]);
                 }
             }
         }
