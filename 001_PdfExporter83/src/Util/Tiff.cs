@@ -61,8 +61,8 @@ namespace PdfExporter83.Util
             outWriter.Write((short)TAG_PHOTOMETRICINTERP);
             outWriter.Write((short)TYPE_LONG);
             outWriter.Write((int)1);
-            // Photometric 0 means white-is-zero.
-            outWriter.Write((int)0);
+            // Photometric 6 means YCbCr, the colour space of JPEG data; 1 (black is zero) for gray.
+            outWriter.Write(PdfName.DEVICEGRAY.Equals(PdfReader.GetPdfObject(decodeParams.Get(PdfName.COLORSPACE))) ? 1 : 6);
 
             outWriter.Write((short)TAG_STRIPOFFSETS);
             outWriter.Write((short)TYPE_LONG);
