@@ -105,7 +105,7 @@ namespace Obnevio.TextProviderClient.Net35
                     else
                     {
                         key = keyRead;
-                        value = valueRead + readBuffer;
+                        value = valueRead + Encoding.Unicode.GetString(readBuffer, 0, bytesRead).Split('\0')[0];
                     }
 
                     WriteLog(false, key, value);
@@ -120,12 +120,12 @@ namespace Obnevio.TextProviderClient.Net35
                     if (isReadingKey)
                     {
                          isReadingKey = false;
-                         keyRead = Encoding.Unicode.GetString(readBuffer);
-                         valueRead = Encoding.Unicode.GetString(readBuffer) + MaxLengthOfKey + 1;
+                         keyRead = Encoding.Unicode.GetString(readBuffer).Split('\0')[0];
+                         valueRead = Encoding.Unicode.GetString(readBuffer).Substring(MaxLengthOfKey + 1);
                     }
                     else
                     {
-                        valueRead += readBuffer;
+                        valueRead += Encoding.Unicode.GetString(readBuffer);
                     }
                 }
                 if (!InitiateOverlappedRead()) return false;
