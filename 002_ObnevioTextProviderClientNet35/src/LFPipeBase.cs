@@ -75,7 +75,18 @@ namespace Obnevio.TextProviderClient.Net35
                     pipeServer = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 100, mode, PipeOptions.Asynchronous);
                     // connectEvent is signalled from the callback once a client connects; callers
                     // wait on it through GetConectHandle.
-                    pipeServer.BeginWaitForConnection(ar => { pipeServer.EndWaitForConnection(ar); connectEvent.Set(); }, null);
+                    NamedPipeServerStream server = pipeServer;
+                    server.BeginWaitForConnection(ar =>
+                    {
+                        try
+                        {
+                            server.EndWaitForConnection(ar);
+                            connectEvent.Set();
+                        }
+                        catch
+                        {
+                        }
+                    }, null);
                 }
                 catch
                 {
@@ -99,6 +110,7 @@ namespace Obnevio.TextProviderClient.Net35
                     if (pipeServer.IsConnected) pipeServer.Disconnect();
                     pipeServer.Dispose();
                 }
+                if (null != connectEvent) connectEvent.Reset();
                 isServer = false;
                 areWaiting = false;
             }
@@ -139,7 +151,7 @@ namespace Obnevio.TextProviderClient.Net35
 
                     try
                     {
-                        logFile = new FileStream(tempFileName, FileMode.Append, FileAccess.ReadWrite, FileShare.Read);
+                        logFile = new FileStream(tempFileName, FileMode.Append, FileAccess.Write, FileShare.Read);
                         externalLog = false;
                     }
                     catch (Exception)
