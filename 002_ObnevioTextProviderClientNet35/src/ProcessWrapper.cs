@@ -25,7 +25,7 @@ namespace Obnevio.TextProviderClient.Net35
         {
             if (null != process)
             {
-                if (IsRunning())
+                if (null != ExitHandle && IsRunning())
                 {
                     process.Kill();
                 }
@@ -77,7 +77,7 @@ namespace Obnevio.TextProviderClient.Net35
 
         public bool IsRunning()
         {
-            return null != process && !process.HasExited;
+            return null != process && null != ExitHandle && !process.HasExited;
         }
 
         public void TerminateProcess()
