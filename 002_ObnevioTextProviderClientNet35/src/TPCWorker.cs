@@ -311,7 +311,10 @@ namespace Obnevio.TextProviderClient.Net35
                         EDocInfo.EDocSupportedType supportType = QueryExtension(task.Ext, controller);
                         //a task with a null Request means we just need to update the cache
                         if (task.Request == null)
+                        {
+                            UpdateCache(controller, false);
                             continue;
+                        }
                         else if (supportType == EDocInfo.EDocSupportedType.BothNotSupported)
                         {
                             exception = new TPCFileTypeNotSupportedException();
@@ -334,9 +337,9 @@ namespace Obnevio.TextProviderClient.Net35
                             if (adapter == null)
                             {
                                 exception = new TPCCreatFailedException(TPCCreatFailedException.ErrorType.Failed);
-                                // Leaves the loop and ends this thread after the finally block
-                                // reports the failure.
-                                break;
+                                // Skips to the next task after the finally block reports the
+                                // failure.
+                                continue;
                             }
                             if (task.Result.ReturnValue != null) //if the task is cancelled, no need to do the task
                                 continue;
@@ -395,6 +398,10 @@ namespace Obnevio.TextProviderClient.Net35
                 }
                 else
                 {
+                    if (controller != null)
+                    {
+                        controller.Dispose();
+                    }
                     return;//cancel
                 }
             }
