@@ -92,6 +92,7 @@ namespace Obnevio.TextProviderClient.Net35
                 return false;
             }
 
+            Stop();
             reader = new LFPipe(readerName);
             writer = new LFPipe(writerName);
 
@@ -273,9 +274,10 @@ namespace Obnevio.TextProviderClient.Net35
         /// <returns>true or false means read successfully or not</returns>
         private bool Read(ref string key, ref string value, int timeout)
         {
-            // The case numbers in the switch below are positions in this array after null handles
-            // are dropped.
-            var watingHandles = new WaitHandle[] { this.canceled, process.ExitHandle, this.terminate }.Where(item => item != null).ToArray();
+            // The case numbers in the switch below are positions in allHandles. Null handles are
+            // dropped before waiting.
+            var allHandles = new WaitHandle[] { this.canceled, process.ExitHandle, this.terminate };
+            var watingHandles = allHandles.Where(item => item != null).ToArray();
 
             int watingSpan = writingTimeout;
             // A timeout of -1 polls with no limit. Any other timeout below 5000 gives zero slices
@@ -312,7 +314,8 @@ namespace Obnevio.TextProviderClient.Net35
 
                 // A zero wait only polls. When no handle is set, WaitAny returns
                 // WaitHandle.WaitTimeout, which no case matches, so the loop goes on.
-                switch (EventWaitHandle.WaitAny(watingHandles, 0))
+                int signaled = EventWaitHandle.WaitAny(watingHandles, 0);
+                switch (signaled == WaitHandle.WaitTimeout ? signaled : Array.IndexOf(allHandles, watingHandles[signaled]))
                 {
                     case 0:
                         {
