@@ -37,13 +37,15 @@ namespace Obnevio.TextProviderClient.Net35
         {
             Clear();
             string public_folder = System.IO.Path.Combine(root, prefix);
-            // Keeps trying new GUID names until a file is created, so if the folder can never be
-            // written, this loop never ends.
+            // Keeps trying new GUID names until an unused one is found, then creates the file;
+            // throws if the file cannot be created.
             do
             {
                 FileName = string.Format("{0}\\{1}.{2}", public_folder, Guid.NewGuid().ToString("N"), extension);
             }
-            while (File.Exists(FileName) || !CreateFile(FileName));
+            while (File.Exists(FileName));
+            if (!CreateFile(FileName))
+                throw new IOException("Could not create temporary file " + FileName);
         }
 
         private void Clear()
