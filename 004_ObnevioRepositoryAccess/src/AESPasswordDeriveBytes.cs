@@ -83,7 +83,7 @@ namespace Obnevio.RepositoryAccess
                         0, 
                         result, 
                         currentArray.Length, 
-                        Math.Min(result.Length - currentArray.Length, currentArray2.Length - currentArray.Length));
+                        Math.Min(result.Length - currentArray.Length, currentArray2.Length));
                 }
 
                 return result;
