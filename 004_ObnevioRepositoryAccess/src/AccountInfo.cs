@@ -52,6 +52,7 @@ namespace Obnevio.RepositoryAccess
       FeatureRights = source.FeatureRights;
       SuccessAuditMask = source.SuccessAuditMask;
       FailureAuditMask = source.FailureAuditMask;
+      AuditMaskAssigned = source.AuditMaskAssigned;
       Privileges = source.Privileges;
 
       // Memberships and links are replayed as pending joins and links, so saving the copy
@@ -475,8 +476,8 @@ namespace Obnevio.RepositoryAccess
       || reader.ReadToFollowing("trustee", RECORDS_NAMESPACE))
       {
         // The id and name attributes are read from the start tag. After MoveToNextAttribute
-        // returns false, the reader is still on an attribute, which is why the IsEmptyElement
-        // check below is reached that way.
+        // returns false, the reader is still on an attribute, so it is moved back to the element
+        // before the IsEmptyElement check below.
         do
         {
           if (reader.LocalName == "id")
@@ -485,6 +486,7 @@ namespace Obnevio.RepositoryAccess
             newName = reader.Value;
           //else unknown namespaced attribute or has xsi ns
         } while (reader.MoveToNextAttribute());
+        reader.MoveToElement();
 
         if (reader.IsEmptyElement)
         {
@@ -1033,8 +1035,11 @@ namespace Obnevio.RepositoryAccess
       if (acctsToUnlink != null)
       {
         if (acctsToUnlink.Remove(newsid))
+        {
           // Was about to be unlinked, and now it won't; restores the original link, so we are finished
+          linkedAccounts.Add(newsid);
           return;
+        }
       }
 
       linkedAccounts.Add(newsid); // optimistically assume save will work so we don't have to refresh
@@ -1121,13 +1126,15 @@ namespace Obnevio.RepositoryAccess
       else if (groups.Contains(groupName))
         return; // Already in the group list
 
-      // Re-joining a group pending removal only cancels the leave. The name is not added back to
-      // groups here.
+      // Re-joining a group pending removal cancels the leave and adds the name back to groups.
       if (groupsToLeave != null)
       {
         if (groupsToLeave.Remove(groupName))
+        {
           // Was about to be removed from the original list, and now it won't
+          groups.Add(groupName);
           return;
+        }
       }
 
       groups.Add(groupName); // optimistically assume save will work so we don't have to refresh
