@@ -67,7 +67,8 @@ namespace Obnevio.RepositoryAccess.Activity
 			if (m_sslconn != null)
 				m_sslconn.Close();
 
-			m_client.Close();
+			if (m_client != null)
+				m_client.Close();
 		}
 
 		public bool WaitForData(int iMilliSeconds)
@@ -80,13 +81,14 @@ namespace Obnevio.RepositoryAccess.Activity
 			uint iCount = (uint)iMilliSeconds / 100U;
 			iCount += (uint)(((uint)iMilliSeconds % 100U) > 0 ? 1 : 0);
 			uint iLast = (uint)iMilliSeconds % 100U;
+			if (iLast == 0 && iCount > 0)
+				iLast = 100U;
 			if (iCount == 0)
 				iCount = 1;
 			bool bData = false;
 			for (; iCount > 0 && !bData; iCount--)
 			{
-				// When the wait is an exact multiple of 100, the remainder is 0, so the last slice
-				// does not sleep.
+				// When the wait is an exact multiple of 100, the last slice is a full 100 ms.
 				if (iCount == 1) Thread.Sleep((int)iLast);
 				else Thread.Sleep(100);
 				if (m_sslconn != null)
