@@ -315,6 +315,7 @@ namespace Obnevio.RepositoryAccess.Activity
 					{
 						ErrorCode = ParseErrorCode(frameRead);
 						ErrorMessage = ParseErrorMessage(frameRead);
+						if(frameRead.ChannelNumber == channelNo) return frameRead;
 						continue;
 					}
 					if(channelNo == -1 || frameRead.ChannelNumber == channelNo) return frameRead;
