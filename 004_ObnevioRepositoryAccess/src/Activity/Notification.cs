@@ -429,9 +429,9 @@ namespace Obnevio.RepositoryAccess.Activity
 
         internal static string ParseEntryPath(string unescapedEntryPath)
         {
-            // The raw path is escaped first and then turned into the user-facing form by
+            // The raw path is unescaped first and then turned into the user-facing form by
             // ToUserPath.
-            return ProtocolUtil.ToUserPath(HttpUrl.EscapeUrl(unescapedEntryPath));
+            return ProtocolUtil.ToUserPath(ProtocolUtil.UnescapeDataString(unescapedEntryPath));
         }
     }
 }
