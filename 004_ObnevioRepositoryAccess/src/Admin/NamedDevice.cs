@@ -107,6 +107,6 @@ namespace Obnevio.RepositoryAccess.Admin
         /// Match a string of the form "xx-xx-xx-xx-xx-xx", for example "00-40-D0-77-D8-49".
         /// Case insensitive.
         /// </summary>
-        private static readonly Regex regex = new Regex("[a-f|A-F|0-9]{2}([-:][a-f|A-F|0-9]{2}){5}");
+        private static readonly Regex regex = new Regex("^[a-fA-F0-9]{2}([-:][a-fA-F0-9]{2}){5}\\z");
     }
 }
