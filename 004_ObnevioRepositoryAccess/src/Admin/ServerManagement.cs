@@ -436,7 +436,7 @@ namespace Obnevio.RepositoryAccess.Admin
               }
             }
 
-            using (ManagementBaseObject result = managementClass.InvokeMethod("Create", methodParams, null))
+            using (ManagementBaseObject result = managementClass.InvokeMethod(methodName, methodParams, null))
             {
             }
           }
