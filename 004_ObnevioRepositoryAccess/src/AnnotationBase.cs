@@ -333,6 +333,8 @@ namespace Obnevio.RepositoryAccess
 
 			PageId = targetPage.PageId;
 			EntryId = targetPage.EntryId;
+			pg = null;
+			pagenumber_ = 0;
 			// The old token belongs to the source entry; clearing it makes the next read fetch the
 			// target's token.
 			lockToken = null;
