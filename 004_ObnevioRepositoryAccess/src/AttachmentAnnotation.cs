@@ -207,14 +207,15 @@ namespace Obnevio.RepositoryAccess {
 				throw new ArgumentOutOfRangeException("size");
 			}
 			this.AttachmentLength = size;
+			this.MimeType = mimeType;
 
 			HttpUrl path = this.GetUri();
 			path.InsertQuery("ann", this.ItemId);
 			path.InsertQuery("l", 1);
 			path.InsertQuery("pgid", this.PageId);
 
-			// The annotation's current MimeType and lock token are used for the request, not the
-			// mimeType argument.
+			// The annotation's MimeType, set from the mimeType argument, and its lock token are
+			// used for the request.
 			return new AttachmentWriteStream(this, path, size);
 		}
 
@@ -324,8 +325,8 @@ namespace Obnevio.RepositoryAccess {
 					this.position.Y = System.Xml.XmlConvert.ToInt32(reader.Value);
 				}
 				else if (reader.LocalName == "size") {
-					// Parsed as Int32, so a size attribute above Int32.MaxValue fails to parse.
-					this.AttachmentLength = System.Xml.XmlConvert.ToInt32(reader.Value);
+					// Parsed as Int64 to match AttachmentLength.
+					this.AttachmentLength = System.Xml.XmlConvert.ToInt64(reader.Value);
 				}
 				else if (reader.LocalName == "bitmap") {
 					this.icon = Convert.FromBase64String(reader.Value);
