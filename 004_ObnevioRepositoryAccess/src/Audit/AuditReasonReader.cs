@@ -78,11 +78,11 @@ namespace Obnevio.RepositoryAccess.Audit
                 // Clearing current first means Item holds no stale reason once the reader is
                 // closed.
                 current = null;
-                reader.Close();
+                if (reader != null) reader.Close();
                 reader = null;
-                response.Close();
+                if (response != null) response.Close();
                 response = null;
-                request.Close();
+                if (request != null) request.Close();
                 request = null;
                 // Session is cleared last because IsClosed depends on it; a second call to Close
                 // then does nothing.
