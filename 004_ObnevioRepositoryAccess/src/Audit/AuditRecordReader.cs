@@ -45,6 +45,12 @@ namespace Obnevio.RepositoryAccess.Audit
         /// zero.
         /// </summary>
         private int markersFound;
+        /// <summary>
+        /// True while ReadNextValidAuditEvent is scanning. A failure inside that scan stores its
+        /// restart position in recoveryRestart instead of starting a nested scan.
+        /// </summary>
+        private bool recovering;
+        private long recoveryRestart = -1;
         private BinaryReader logReader;
         /// <summary>
         /// Set only for compressed logs. Close and a failed Open delete this file if it still
@@ -421,30 +427,54 @@ namespace Obnevio.RepositoryAccess.Audit
         private byte[] ReadNextValidAuditEvent(long pos, out AuditRecordHeader recordHeader)
         {
             recordHeader = null;
-            CurrentPosition = logReader.BaseStream.Position = pos;
-
-            // look for next valid audit event
-            Decoder decode = Encoding.UTF8.GetDecoder();
-
-            while (CurrentPosition + RECOVERY_MARK.Length <= AuditLogLength)
+            if (recovering)
             {
-                byte[] seqBytes = logReader.ReadBytes(RECOVERY_MARK.Length);
-                char[] seqChars = new char[decode.GetCharCount(seqBytes, 0, RECOVERY_MARK.Length)];
-                decode.GetChars(seqBytes, 0, RECOVERY_MARK.Length, seqChars, 0);
-                if (IsRecoveryMark(seqChars))
-                {
-                    // This recurses through ReadAuditEvent. Each nested failure scans again from
-                    // the new record start, so long runs of damage deepen the call stack.
-                    return ReadAuditEvent(out recordHeader);
-                }
-                else
-                {
-                    // Steps forward one byte from the last scan start, not from the position after
-                    // the bytes just read.
-                    CurrentPosition = logReader.BaseStream.Position = CurrentPosition + 1;
-                }
+                // A failure inside the outer scan hands its restart position back to it.
+                recoveryRestart = pos;
+                return null;
             }
-            return null;
+
+            recovering = true;
+            try
+            {
+                recoveryRestart = pos;
+                while (recoveryRestart >= 0)
+                {
+                    CurrentPosition = logReader.BaseStream.Position = recoveryRestart;
+                    recoveryRestart = -1;
+
+                    // look for next valid audit event
+                    Decoder decode = Encoding.UTF8.GetDecoder();
+
+                    while (CurrentPosition + RECOVERY_MARK.Length <= AuditLogLength)
+                    {
+                        byte[] seqBytes = logReader.ReadBytes(RECOVERY_MARK.Length);
+                        char[] seqChars = new char[decode.GetCharCount(seqBytes, 0, RECOVERY_MARK.Length)];
+                        decode.GetChars(seqBytes, 0, RECOVERY_MARK.Length, seqChars, 0);
+                        if (IsRecoveryMark(seqChars))
+                        {
+                            // A failure while parsing this record sets recoveryRestart, and the
+                            // scan starts again from the new record start in this loop.
+                            byte[] result = ReadAuditEvent(out recordHeader);
+                            if (recoveryRestart < 0)
+                                return result;
+                            break;
+                        }
+                        else
+                        {
+                            // Steps forward one byte from the last scan start, not from the position after
+                            // the bytes just read.
+                            CurrentPosition = logReader.BaseStream.Position = CurrentPosition + 1;
+                        }
+                    }
+                }
+                return null;
+            }
+            finally
+            {
+                recovering = false;
+                recoveryRestart = -1;
+            }
         }
 
         /// <summary>
@@ -526,25 +556,37 @@ namespace Obnevio.RepositoryAccess.Audit
             // Skips the fixed fields of a record without decoding them. Each check refuses a skip
             // that would reach or pass the end, so a record ending exactly at the end makes this
             // return false.
-            int checkAmount = 22;
+            int checkAmount = 28;
             if ((logReader.BaseStream.Position + checkAmount) >= logReader.BaseStream.Length)
                 return false;
 
             // These offsets and widths must match the record layout that ReadAuditEvent parses.
             // Changing one without the other makes the two walk the log differently.
-            logReader.BaseStream.Position += 20;
+            logReader.BaseStream.Position += 26;
             int clientLen = logReader.ReadUInt16();
-            checkAmount = clientLen + 1;
+            checkAmount = clientLen + 2;
             if ((logReader.BaseStream.Position + checkAmount) >= logReader.BaseStream.Length)
                 return false;
 
             logReader.BaseStream.Position += clientLen;
-            int accountLen = logReader.ReadByte();
-            checkAmount = accountLen + 2;
+            int applicationLen = logReader.ReadUInt16();
+            checkAmount = applicationLen + 2;
+            if ((logReader.BaseStream.Position + checkAmount) >= logReader.BaseStream.Length)
+                return false;
+
+            logReader.BaseStream.Position += applicationLen;
+            int accountLen = logReader.ReadUInt16();
+            checkAmount = accountLen + 1;
             if ((logReader.BaseStream.Position + checkAmount) >= logReader.BaseStream.Length)
                 return false;
 
             logReader.BaseStream.Position += accountLen;
+            int sidLen = logReader.ReadByte();
+            checkAmount = sidLen + 2;
+            if ((logReader.BaseStream.Position + checkAmount) >= logReader.BaseStream.Length)
+                return false;
+
+            logReader.BaseStream.Position += sidLen;
             int eventLen = logReader.ReadUInt16();
             checkAmount = eventLen + 2;
             if ((logReader.BaseStream.Position + checkAmount) >= logReader.BaseStream.Length)
