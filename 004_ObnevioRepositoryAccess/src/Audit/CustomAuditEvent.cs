@@ -669,7 +669,7 @@ namespace Obnevio.RepositoryAccess.Audit
                 foreach (KeyValuePair<string, object> pair in propsDict)
                 {
                     short cchKey = (short)pair.Key.Length;
-                    writer.Write(cchKey * 2);
+                    writer.Write((short)(cchKey * 2));
                     // BinaryWriter.Write(string) adds its own 7-bit-encoded length prefix and
                     // writes UTF-8. That prefix follows the count written just before it.
                     writer.Write(pair.Key);
@@ -849,7 +849,7 @@ namespace Obnevio.RepositoryAccess.Audit
                 foreach (decimal elem in (IEnumerable<decimal>)collectionValue)
                 {
                     string str = elem.ToString(CultureInfo.InvariantCulture);
-                    writer.Write((short)str.Length * 2);
+                    writer.Write((short)(str.Length * 2));
                     writer.Write(str);
                 }
             }
@@ -866,7 +866,7 @@ namespace Obnevio.RepositoryAccess.Audit
                 writer.Write((short)8200);
                 foreach (string elem in (IEnumerable<string>)collectionValue)
                 {
-                    writer.Write((short)elem.Length * 2);
+                    writer.Write((short)(elem.Length * 2));
                     writer.Write(elem);
                 }
             }
@@ -908,8 +908,8 @@ namespace Obnevio.RepositoryAccess.Audit
                 foreach (char elem in (IEnumerable<char>)collectionValue)
                 {
                     string str = new string(elem, 1);
-                    writer.Write((short)str.Length * 2); // two-byte Unicode
-                    writer.Write(elem);
+                    writer.Write((short)(str.Length * 2)); // two-byte Unicode
+                    writer.Write(str);
                 }
             }
             else if (elemType == typeof(ushort))
