@@ -161,7 +161,7 @@ namespace Obnevio.RepositoryAccess
                 throw new BriefcaseException(Properties.Resources.EIC_TOO_MUCH_BRIEFCASE_DATA);
             }
             // Copy supplied data to the output buffer
-            Array.Copy(this.bfdata, 0, data, index, count);
+            Array.Copy(this.bfdata, 0, data, index, this.dataSupplied);
             // Returns the count the subsystem supplied, which can be less than count.
             return this.dataSupplied;
         }
@@ -695,6 +695,7 @@ namespace Obnevio.RepositoryAccess
                 return 0;
             }
             // Release an engine thread blocked on commandComplEvent.
+            this.isCancel = true;
             commandComplEvent.Set();
             // according to protocol, return errorCode from cancel after briefcasing engine exits.
             if (this.nextCommandType == BriefcaseRequestType.Finished ||
@@ -1860,12 +1861,12 @@ namespace Obnevio.RepositoryAccess
                                     {
                                         Top = 0;
                                     }
-                                    // The second pair is never less than the first, so a reversed
+                                    // The extents are never negative, so a reversed
                                     // edge gives a zero-size extent instead of a negative one.
                                     LfRectangle rectToAdd = new LfRectangle(Left,
                                                                             Top,
-                                                                            (Right > Left) ? Right : Left,
-                                                                            (Bottom > Top) ? Bottom : Top);
+                                                                            (Right > Left) ? Right - Left : 0,
+                                                                            (Bottom > Top) ? Bottom - Top : 0);
                                     if (newAnno.AnnotationType == AnnotationType.Highlight)
                                     {
                                         ((HighlightAnnotation)newAnno).ImageRectangles.Add(rectToAdd);
