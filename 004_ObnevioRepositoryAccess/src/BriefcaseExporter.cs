@@ -43,10 +43,10 @@ namespace Obnevio.RepositoryAccess
         HttpResponse response;
         LongOperation longOperation;
         /// <summary>
-        /// Set once the server has answered and longOperation exists; CancelExport and
+        /// Cleared while an export request awaits the server's answer; CancelExport and
         /// GetPercentComplete block on it until then.
         /// </summary>
-        ManualResetEvent gotResponseEvent = new ManualResetEvent(false);
+        ManualResetEvent gotResponseEvent = new ManualResetEvent(true);
 
         BriefcaseExporter.AsyncExporter exporter;
         Exception exportException;
@@ -289,8 +289,7 @@ namespace Obnevio.RepositoryAccess
         /// </summary>
         public bool CancelExport()
         {
-            // Blocks until the server answers the export request; if the request fails before that
-            // point, the event is never set and this waits forever.
+            // Blocks until the server answers the export request or the request fails.
             gotResponseEvent.WaitOne();
             if (longOperation != null)
             {
@@ -382,6 +381,8 @@ namespace Obnevio.RepositoryAccess
         /// <returns>the stream holding the briefcase data</returns>
         Stream GetStreamFromServer()
         {
+            try
+            {
             request = Session.CreateRequest(new HttpUrl("/+LF/briefcase"));
             request.Host = Session.Repository.GetIdnName();
             request.Method = "XLFBEXPORT";
@@ -533,6 +534,12 @@ namespace Obnevio.RepositoryAccess
             longOperation = new LongOperation(new Guid(longId), Session);
             gotResponseEvent.Set();
             return response.GetResponseStream();
+            }
+            finally
+            {
+                // Also set when the request fails, so waiters are released.
+                gotResponseEvent.Set();
+            }
         }
     
         void ExportWriter(Stream destStream)
