@@ -365,8 +365,8 @@ namespace Obnevio.RepositoryAccess
                     return;
                 }
                 // else copy the elec stream
-                string sExtension = Encoding.UTF8.GetString(extension);
-                string sMimeType = Encoding.UTF8.GetString(mimeType);
+                string sExtension = Encoding.UTF8.GetString(extension).TrimEnd('\0');
+                string sMimeType = Encoding.UTF8.GetString(mimeType).TrimEnd('\0');
                 iBrOperations.OpenElectFile(entryId, sExtension, sMimeType, imSize);
                 if (imSize != 0)
                 {
@@ -572,7 +572,7 @@ namespace Obnevio.RepositoryAccess
                     }
                 }
             }
-            while (nextOffset != 0);
+            while (nextBriefcaseOffset != 0);
         }
         private void SetupTemplateInfo()
         {
@@ -594,11 +594,12 @@ namespace Obnevio.RepositoryAccess
                 nextOffset = nextBrOffset;
                 if (nextOffset != 0)
                 {
-                    GoToNextBriefcase(nextOffset, ref nextBrOffset, ref currVer);
+                    GoToNextBriefcase(nextOffset, ref nextBrOffset, ref version);
                 }
             }
             while (nextBrOffset != 0);
             
+            version = currVer;
             this.iTempMatcher.MatchTemplates();
             this.iBrOperations.AddTemplates();
             BrSeek(currOffset, SeekOrigin.Begin);
@@ -690,12 +691,12 @@ namespace Obnevio.RepositoryAccess
             {
                 BrObject obj;
                 int origLFB;
-                foreach (KeyValuePair<int,BrObject> element in this.objects)
+                foreach (KeyValuePair<int,BrObject> element in new List<KeyValuePair<int,BrObject>>(this.objects))
                 {
                     if (element.Value.LFB != element.Value.Link)
                     {
                         obj = element.Value;
-                        origLFB = element.Value.LFB;
+                        origLFB = element.Value.Link;
                         if (objects.ContainsKey(origLFB))
                         {
                             obj.DB = this.iBrOperations.CreateShortcut(
@@ -1061,7 +1062,7 @@ namespace Obnevio.RepositoryAccess
                         inputStream.Read(doneBuff, 0, 4);
                         doneStr = Encoding.UTF8.GetString(doneBuff);
                         BrSeek(-8, SeekOrigin.Current);
-                        if (doneStr == LOCATIONS_MARK
+                        if (doneStr.StartsWith(LOCATIONS_MARK, StringComparison.Ordinal)
                             || doneStr == DONE_MARK)
                         {
                             break;
@@ -1077,6 +1078,10 @@ namespace Obnevio.RepositoryAccess
                     if (temp == 0)
                     {
                         ignoreLocFile = true;
+                    }
+                    else
+                    {
+                        ignoreLocFile = (entryId == -1);
                     }
                     if (temp != 0
                         || !this.iBrOperations.IsTextEmpty(stampAnnIndex + 1))
