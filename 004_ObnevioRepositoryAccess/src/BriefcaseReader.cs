@@ -323,7 +323,7 @@ namespace Obnevio.RepositoryAccess
             if (!IsValidForSigning())
                 return;
 
-            if ((bParsedTrailer) && (bParsedSignatures || !parseSigOnly)) // already parsed
+            if (parseSigOnly ? bParsedSignatures : bParsedTrailer) // already parsed
                 return;
 
             bfReader.BaseStream.Seek(0, SeekOrigin.End);
@@ -380,10 +380,12 @@ namespace Obnevio.RepositoryAccess
                     ParseBriefcaseSignature(trailerLen);
                 }
             }
-            bParsedTrailer = true;
-            bParsedSignatures = parseSigOnly;
+            if (parseSigOnly)
+                bParsedSignatures = true;
+            else
+                bParsedTrailer = true;
             // now the the briefcase hash is parsed, pass it to each signature object
-            if (bParsedSignatures)
+            if (parseSigOnly)
             {
                 byte[] hash = CalculatedHash;
                 foreach (BriefcaseSignature sig in trailerSigs)
