@@ -80,8 +80,10 @@ public class CalloutAnnotation : AnnotationBase
         {
             // Transparent is stored as given. Any other color is reduced to its BaseColor first,
             // so two colors with the same base do not count as a change.
-            if (value == LfColor.TRANSPARENT && fillColor != value)
+            if (value == LfColor.TRANSPARENT)
             {
+                if (fillColor == value)
+                    return;
                 fillColor = value;
             }
             else if (value.BaseColor != fillColor)
