@@ -76,12 +76,12 @@ namespace Obnevio.RepositoryAccess
             StringBuilder stringBuilder = new StringBuilder(certHash.Length * 2);
             for (int i = 0; i < certHash.Length; i++)
             {
-                // The low nibble is written before the high nibble, and hex digits a-f are
-                // lowercase (87 + 10 is 'a'), e.g. byte 0x1F gives "f1".
-                int num = certHash[i] & 0xF;
-                stringBuilder.Append((char)((num >= 10) ? (87 + num) : (48 + num)));
+                // The high nibble is written before the low nibble, and hex digits A-F are
+                // uppercase (55 + 10 is 'A'), e.g. byte 0x1F gives "1F".
                 int num2 = certHash[i] >> 4;
-                stringBuilder.Append((char)((num2 >= 10) ? (87 + num2) : (48 + num2)));
+                stringBuilder.Append((char)((num2 >= 10) ? (55 + num2) : (48 + num2)));
+                int num = certHash[i] & 0xF;
+                stringBuilder.Append((char)((num >= 10) ? (55 + num) : (48 + num)));
             }
 
             Thumbprint = stringBuilder.ToString();
