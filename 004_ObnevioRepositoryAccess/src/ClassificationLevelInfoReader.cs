@@ -56,9 +56,9 @@ namespace Obnevio.RepositoryAccess
             if (!IsClosed)
             {
                 current = null;
-                reader.Close();
+                reader?.Close();
                 reader = null;
-                response.Close();
+                response?.Close();
                 response = null;
                 request.Close();
                 request = null;
@@ -108,8 +108,10 @@ namespace Obnevio.RepositoryAccess
             response = session.SendRequest(request);
             if ((int)response.StatusCode != 200)
             {
+                var error = ProtocolUtil.DecodeError(response);
                 response.Close();
-                throw ProtocolUtil.DecodeError(response);
+                response = null;
+                throw error;
             }
 
             reader = XmlUtil.GetStdReader(response.GetResponseStream());
