@@ -321,10 +321,10 @@ namespace Obnevio.RepositoryAccess
             if ((Object)other == null)
                 return false;
 
-            // The kind of column is taken from this instance only. Field names use ordinal,
+            // Both instances must be the same kind of column. Field names use ordinal,
             // case-sensitive string equality, matching the string hash used in GetHashCode.
             if (!this.IsFieldColumn)
-                return this.columnType == other.columnType;
+                return other.IsSystemColumn && this.columnType == other.columnType;
             else
                 return this.fieldName == other.fieldName;
         }
