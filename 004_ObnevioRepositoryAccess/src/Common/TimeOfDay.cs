@@ -484,11 +484,12 @@ namespace Obnevio.RepositoryAccess.Common
 
             // The fraction is read as a whole number of milliseconds, not as a decimal fraction.
             // For example, "1:02:03.5" gives 5 ms and "1:02:03.500" gives 500 ms.
+            try
+            {
             if (c[4].Success)
             {
                 // Two-digit groups can exceed the valid ranges, as in "25:00:00". In that case the
-                // constructor throws ArgumentOutOfRangeException instead of TryParse returning
-                // false.
+                // constructor throws ArgumentOutOfRangeException, and TryParse returns false.
                 tod = new TimeOfDay(
                     int.Parse(c[1].Value, CultureInfo.InvariantCulture),
                     int.Parse(c[2].Value, CultureInfo.InvariantCulture),
@@ -501,6 +502,12 @@ namespace Obnevio.RepositoryAccess.Common
                     int.Parse(c[1].Value, CultureInfo.InvariantCulture),
                     int.Parse(c[2].Value, CultureInfo.InvariantCulture),
                     int.Parse(c[3].Value, CultureInfo.InvariantCulture));
+            }
+            }
+            catch (ArgumentOutOfRangeException)
+            {
+                tod = MinValue;
+                return false;
             }
             return true;
         }
