@@ -508,9 +508,9 @@ namespace Obnevio.RepositoryAccess.Data
                     // caller sees the stored exception.
                     opID = Guid.Empty;
                 }
-                // The operation counts as complete only when the server was asked to wait.
-                // Otherwise the id is stored and completion comes from polling.
-                if (waitUntilCompleted) {
+                // The operation counts as complete when the server was asked to wait or the
+                // request failed. Otherwise the id is stored and completion comes from polling.
+                if (waitUntilCompleted || this.Exception != null) {
                     lock (this) {
                         OperationUuid = opID;
                         isCompleted = true;
