@@ -462,6 +462,7 @@ namespace Obnevio.RepositoryAccess.Data
                 {
                     this.session.LogOut();
                     this.session = null;
+                    this.isSessionOwner = false;
                 }
 
                 // The base class is disposed only on the transition out of an open or broken
