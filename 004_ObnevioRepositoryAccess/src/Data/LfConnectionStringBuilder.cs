@@ -126,12 +126,15 @@ namespace Obnevio.RepositoryAccess.Data
 				if (canon == null)
 					continue;
                 // Stored values must have the types the indexer setter checks for, so text from
-                // the parsed string is converted here; bool.Parse accepts only "true" or "false"
-                // in any case, so "yes" throws FormatException.
+                // the parsed string is converted here; "SSPI" and "yes" read as true, "no" as false,
+                // and any other text goes to bool.Parse.
                 if (canon == "Integrated Security")
                 {
                     string value = (string)dbcsb[key];
-                    this.Add(canon, bool.Parse(value));
+                    bool flag = String.Equals(value, "SSPI", StringComparison.OrdinalIgnoreCase)
+                        || String.Equals(value, "yes", StringComparison.OrdinalIgnoreCase)
+                        || (!String.Equals(value, "no", StringComparison.OrdinalIgnoreCase) && bool.Parse(value));
+                    this.Add(canon, flag);
                 }
                 else if (canon == "Connect Timeout")
                 {
