@@ -392,7 +392,7 @@ namespace Obnevio.Stubs.RepositoryServer
         }
 
         /// <summary>
-        /// The next num rows; X-LF-LFQLResultDone is "0" once no rows are left.
+        /// The next num rows; X-LF-LFQLResultDone is "1" once no rows are left.
         /// </summary>
         private static Response QueryRows(Request request, QueryRun run)
         {
@@ -419,7 +419,7 @@ namespace Obnevio.Stubs.RepositoryServer
                 }
                 rows.Add(row);
             }
-            return Xml(200, rows).With("X-LF-LFQLResultDone", run.Next < result.Rows.Count ? "1" : "0");
+            return Xml(200, rows).With("X-LF-LFQLResultDone", run.Next < result.Rows.Count ? "0" : "1");
         }
 
         private static XElement ColumnValue(QueryColumnType type, object value)

@@ -392,9 +392,9 @@ namespace Obnevio.RepositoryAccess.Data
             if (stream == null)
                 return 0;
 
-            // The requested range must lie entirely within the blob. For example, a 100-byte blob
-            // with dataOffset 90 and length 20 throws, because 110 > 100.
-            if (dataOffset + length > stream.Length)
+            // The requested range must start within the blob. For example, a 100-byte blob
+            // with dataOffset 90 and length 20 reads at most the remaining 10 bytes.
+            if (dataOffset > stream.Length)
                 throw new ArgumentOutOfRangeException("dataOffset");
 
             stream.Position = dataOffset;
@@ -428,9 +428,9 @@ namespace Obnevio.RepositoryAccess.Data
             using (Stream stream = new ObnevioReadStream(url, mysession))
             {
                 // Offsets and lengths are in characters, and the content is read as UTF-16 at two
-                // bytes per character. For example, dataOffset 10 and length 5 need at least 30
-                // bytes and start reading at byte 20.
-                if ((dataOffset + length) * 2 > stream.Length) //Assuming the file is encoded as UTF-16 where one character occupies 2 byte.
+                // bytes per character. For example, dataOffset 10 and length 5 start reading at
+                // byte 20 and read at most the characters left.
+                if (dataOffset * 2 > stream.Length) //Assuming the file is encoded as UTF-16 where one character occupies 2 byte.
                     throw new ArgumentOutOfRangeException("dataOffset");
 
                 stream.Position = dataOffset * 2;
@@ -970,7 +970,7 @@ namespace Obnevio.RepositoryAccess.Data
 
                 // The header is read before the body, so the last batch is still parsed when
                 // completion is flagged.
-                this.isCompleted = response.GetResponseHeader("X-LF-LFQLResultDone") == "0";
+                this.isCompleted = response.GetResponseHeader("X-LF-LFQLResultDone") != "0";
 
                 using (XmlReader reader = XmlUtil.GetStdReader(response.GetResponseStream()))
                 {
