@@ -635,9 +635,14 @@ namespace Obnevio.RepositoryAccess.Data
                         break;
                     case ParseState.PossibleComment:
                         // A '/' not followed by '*' ends comment detection and the current
-                        // character is consumed. So in "/:x" the ':' is not seen as the start of a
+                        // character is re-examined in None, so in "/:x" the ':' starts a
                         // variable. Line comments ("--") are not recognised.
-                        state = (sqlchar[i] == '*') ? ParseState.Comment : ParseState.None;
+                        if (sqlchar[i] != '*')
+                        {
+                            state = ParseState.None;
+                            continue;
+                        }
+                        state = ParseState.Comment;
                         break;
                     case ParseState.Comment:
                         if (sqlchar[i] == '*')
