@@ -288,7 +288,14 @@ namespace Obnevio.RepositoryAccess.Data
             else if (WillDelete)
             {
                 // The delete is addressed by repository table name, not by id.
-                LfExternalTable.DeleteFromServer(ObnevioName, Session);
+                string deleteName = ObnevioName;
+                if (id != 0 && IsPropertyModified(LfExternalTableProperties.Name))
+                {
+                    LfExternalTableInfo srvInfo = new LfExternalTableInfo(id, Session);
+                    LfExternalTable.GetFromServer(srvInfo, GetUri(), Session);
+                    deleteName = srvInfo.lfTable;
+                }
+                LfExternalTable.DeleteFromServer(deleteName, Session);
                 id = 0;
                 // Marking every field as changed after a delete keeps Refresh from bringing back
                 // the server values of a record that no longer exists.
