@@ -81,9 +81,11 @@ namespace Obnevio.RepositoryAccess.Data
                 // The current item is dropped before the handles close so that it cannot be read
                 // from a reader that has been shut.
                 current = null;
-                this.reader.Close();
+                if (this.reader != null)
+                    this.reader.Close();
                 this.reader = null;
-                this.response.Close();
+                if (this.response != null)
+                    this.response.Close();
                 this.response = null;
                 this.request.Close();
                 this.request = null;
