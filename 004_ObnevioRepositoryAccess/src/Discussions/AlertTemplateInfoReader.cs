@@ -71,12 +71,14 @@ namespace Obnevio.RepositoryAccess.Discussions
             if (IsClosed)
                 return;
 
-            // Close assumes that reader, response and request were all opened, which the
-            // constructor makes sure of before returning.
+            // Reader and response may be missing if a Reset failed, so each is closed only
+            // when it is open.
             current = null;
-            reader.Close();
+            if (reader != null)
+                reader.Close();
             reader = null;
-            response.Close();
+            if (response != null)
+                response.Close();
             response = null;
             request.Close();
             request = null;
