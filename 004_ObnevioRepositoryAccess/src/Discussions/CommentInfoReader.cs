@@ -60,9 +60,9 @@ namespace Obnevio.RepositoryAccess.Discussions
                 // Close is idempotent, and after it every Read or Reset throws
                 // InvalidOperationException.
                 current = null;
-                reader.Close();
+                if (reader != null) reader.Close();
                 reader = null;
-                response.Close();
+                if (response != null) response.Close();
                 response = null;
                 request.Close();
                 request = null;
@@ -124,8 +124,9 @@ namespace Obnevio.RepositoryAccess.Discussions
 
             if (response.StatusCode != HttpStatusCode.OK)
             {
+                Exception error = ProtocolUtil.DecodeError(response);
                 response.Close();
-                throw ProtocolUtil.DecodeError(response);
+                throw error;
             }
 
             reader = XmlUtil.GetStdReader(response.GetResponseStream());
