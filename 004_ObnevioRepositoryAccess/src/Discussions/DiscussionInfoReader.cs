@@ -61,9 +61,15 @@ namespace Obnevio.RepositoryAccess.Discussions
 			if (!IsClosed)
 			{
 				current = null;
-				reader.Close();
+				if (reader != null)
+				{
+					reader.Close();
+				}
 				reader = null;
-				response.Close();
+				if (response != null)
+				{
+					response.Close();
+				}
 				response = null;
 				request.Close();
 				request = null;
