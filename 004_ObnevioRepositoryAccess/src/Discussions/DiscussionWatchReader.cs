@@ -49,11 +49,13 @@ namespace Obnevio.RepositoryAccess.Discussions
             if (!IsClosed)
             {
                 current = null;
-                // Close assumes reader, response and request are all non-null, which holds after a
-                // successful Reset.
-                reader.Close();
+                // Reader and response may be null after a failed Reset; request is always set
+                // while the reader is open.
+                if (reader != null)
+                    reader.Close();
                 reader = null;
-                response.Close();
+                if (response != null)
+                    response.Close();
                 response = null;
                 request.Close();
                 request = null;
@@ -95,8 +97,10 @@ namespace Obnevio.RepositoryAccess.Discussions
             response = session.SendRequest(request);
             if (response.StatusCode != System.Net.HttpStatusCode.OK)
             {
+                var error = ProtocolUtil.DecodeError(response);
                 response.Close();
-                throw ProtocolUtil.DecodeError(response);
+                response = null;
+                throw error;
             }
             reader = XmlUtil.GetStdReader(response.GetResponseStream());
             // The reader must reach the "col" wrapper, or the response is treated as malformed.
