@@ -64,9 +64,9 @@ namespace Obnevio.RepositoryAccess.Discussions
                 // Close is idempotent, and after it every Read or Reset throws
                 // InvalidOperationException.
                 current = null;
-                reader.Close();
+                if (reader != null) reader.Close();
                 reader = null;
-                response.Close();
+                if (response != null) response.Close();
                 response = null;
                 request.Close();
                 request = null;
