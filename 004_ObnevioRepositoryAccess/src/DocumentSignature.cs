@@ -615,6 +615,9 @@ namespace Obnevio.RepositoryAccess
                          response.StatusCode != System.Net.HttpStatusCode.NoContent)
                         throw ProtocolUtil.DecodeError(response);
 
+                    if (response.StatusCode == System.Net.HttpStatusCode.NoContent)
+                        return;
+
                     System.Xml.XmlReader reader = XmlUtil.GetStdReader(response.GetResponseStream());
                     // The server reply is read back into the same object, so the caller's
                     // signature becomes the stored one.
