@@ -719,9 +719,17 @@ namespace Obnevio.RepositoryAccess
             {
                 using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider())
                 {
-                    // Uses the stored public key blob, not the certificate's key, so a verify can
-                    // succeed without the certificate present when key validity is ignored.
-                    rsa.ImportCspBlob(this.PublicKey);
+                    // Uses the certificate's key when it is loaded, else the stored public key
+                    // blob, so a verify can succeed without the certificate when key validity is
+                    // ignored.
+                    if (this.certificate != null)
+                    {
+                        rsa.ImportParameters(((RSA)this.certificate.PublicKey.Key).ExportParameters(false));
+                    }
+                    else
+                    {
+                        rsa.ImportCspBlob(this.PublicKey);
+                    }
                     RSAPKCS1SignatureDeformatter rsaDeformatter =
                         new RSAPKCS1SignatureDeformatter(rsa);
                     rsaDeformatter.SetHashAlgorithm(hashMethod);
@@ -737,7 +745,14 @@ namespace Obnevio.RepositoryAccess
             {
                 using (DSACryptoServiceProvider dsa = new DSACryptoServiceProvider())
                 {
-                    dsa.ImportCspBlob(this.PublicKey);
+                    if (this.certificate != null)
+                    {
+                        dsa.ImportParameters(((DSA)this.certificate.PublicKey.Key).ExportParameters(false));
+                    }
+                    else
+                    {
+                        dsa.ImportCspBlob(this.PublicKey);
+                    }
                     DSASignatureDeformatter dsaDeformatter =
                         new DSASignatureDeformatter(dsa);
                     dsaDeformatter.SetHashAlgorithm(hashMethod);
