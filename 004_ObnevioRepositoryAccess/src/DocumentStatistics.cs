@@ -98,8 +98,12 @@ namespace Obnevio.RepositoryAccess
                             }
                             else if (stdReader.NamespaceURI == "DAV:" && stdReader.LocalName == "getcontentlength")
                             {
-                                // XmlConvert throws on an empty or non-numeric length.
-                                ElecDocumentSize = XmlConvert.ToInt64(stdReader.ReadString());
+                                // An empty length leaves the size at zero; XmlConvert throws on a non-numeric length.
+                                string contentLength = stdReader.ReadString();
+                                if (contentLength.Length != 0)
+                                {
+                                    ElecDocumentSize = XmlConvert.ToInt64(contentLength);
+                                }
                             }
                         }
                     }
