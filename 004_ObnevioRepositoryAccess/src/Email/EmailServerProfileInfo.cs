@@ -248,6 +248,7 @@ namespace Obnevio.RepositoryAccess.Email
                     // After a delete the profile counts as new, so a later Save would create it
                     // again by name.
                     this.id = -1;
+                    this.willDelete = false;
                 }
             }
             else if (this.IsNew || this.IsModified)
@@ -499,8 +500,12 @@ namespace Obnevio.RepositoryAccess.Email
                         case "isssl":
                             // Only isssl keeps a local change during a read; the other fields are
                             // always overwritten.
+                            // The text "1" or "T" reads as true.
                             if (!this.IsPropertyModified(EmailServerProfileProperties.IsSsl))
-                                this.isssl = reader.ReadString() == "1";
+                            {
+                                string sslText = reader.ReadString();
+                                this.isssl = sslText == "1" || sslText == "T";
+                            }
                             break;
 
                         case "name":
