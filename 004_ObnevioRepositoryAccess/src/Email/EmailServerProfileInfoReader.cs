@@ -57,9 +57,9 @@ namespace Obnevio.RepositoryAccess.Email
             if (!IsClosed)
             {
                 current = null;
-                reader.Close();
+                if (reader != null) { reader.Close(); }
                 reader = null;
-                response.Close();
+                if (response != null) { response.Close(); }
                 response = null;
                 request.Close();
                 request = null;
@@ -99,8 +99,9 @@ namespace Obnevio.RepositoryAccess.Email
             // created.
             if (response.StatusCode != System.Net.HttpStatusCode.OK)
             {
+                Exception error = ProtocolUtil.DecodeError(response);
                 response.Close();
-                throw ProtocolUtil.DecodeError(response);
+                throw error;
             }
             reader = XmlUtil.GetStdReader(response.GetResponseStream());
             // A response with no "col" element is treated as malformed.
