@@ -1309,6 +1309,8 @@ namespace Obnevio.RepositoryAccess
     httpRequest.Headers.Add("X-LF-HeaderOnly", "T");
     if (!String.IsNullOrEmpty(volumeName))
      httpRequest.Headers.Add("X-LF-Volume", volumeName);
+    if (!String.IsNullOrEmpty(lockToken))
+     httpRequest.Headers.Add("If", ProtocolUtil.GetUntaggedIfToken(lockToken));
 
     using (var httpResponse = session.SendRequest(httpRequest))
     {
