@@ -687,7 +687,8 @@ namespace Obnevio.RepositoryAccess
 			recordFolderId_ = other.recordFolderId_;
 			elecSize = other.elecSize;
 			Creator = other.Creator;
-			ownerSid = other.ownerSid;
+			if (!IsPropertyModified(EntryProperties.Owner))
+				ownerSid = other.ownerSid;
 			checkedOutBy = other.checkedOutBy;
 			currentVer = other.currentVer;
 			isCheckedOut = other.isCheckedOut;
@@ -1195,9 +1196,9 @@ namespace Obnevio.RepositoryAccess
 			{
 				req.Method = "PROPFIND";
 				req.ContentType = "application/xml; charset=\"utf-8\"";
-				// Depth 1 makes the server report the shortcuts property for this entry. A 207
+				// Depth 0 makes the server report the shortcuts property for this entry only. A 207
 				// multistatus reply is expected.
-				req.Headers.Add("Depth", "1");
+				req.Headers.Add("Depth", "0");
 				XmlWriter writer = XmlWriter.Create(req.GetRequestStream());
 				writer.WriteStartElement("D", "propfind", "DAV:");
 				writer.WriteAttributeString("xmlns", "LF", null, "http://obnevio.com/namespaces/cr/");
