@@ -306,10 +306,11 @@ namespace Obnevio.RepositoryAccess
                     // without reading a description.
                     if (!reader.HasValue) continue;
                     info.description_ = reader.ReadString();
+                    if (reader.NodeType == XmlNodeType.EndElement) reader.Read();
                   }
                   else if (reader.NodeType == XmlNodeType.Element && reader.NamespaceURI == CrNs && reader.LocalName == "srcpath")
                   {
-                    info.SourcePath = ProtocolUtil.ToUserPath(reader.ReadString());
+                    info.SourcePath = ProtocolUtil.ToUserPath(reader.ReadElementContentAsString());
                   }
                   else if (reader.NodeType == XmlNodeType.Element && reader.NamespaceURI == CrNs && reader.LocalName == "tgtpath")
                   {
