@@ -233,24 +233,29 @@ namespace Obnevio.RepositoryAccess
 
             // Concatenate paths, checking for special cases of . and ..
             int i = rel.Length - 1;
-            // Walks rel from its end; a ".." skips itself and the component before it, building
-            // the result from right to left.
+            // Walks rel from its end; each ".." skips the next real component to its left,
+            // building the result from right to left.
+            int skip = 0;
             for (; i >= 0; i--)
             {
                 if (rel[i] == ".")
                     continue;
                 if (rel[i] == "..")
                 {
-                    // When ".." is at rel[0] this makes i equal -1, and rel[-1] throws
-                    // IndexOutOfRangeException.
-                    i--;
+                    // A ".." with no component left in rel is carried into folder below.
+                    skip++;
+                    continue;
+                }
+                if (skip > 0)
+                {
+                    skip--;
+                    continue;
                 }
                 absolute.Insert(0, rel[i]);
                 absolute.Insert(0, @"\");
             }
-            // Moves the leftover index into folder; after a normal pass i is -1, so this starts at
-            // the last folder component, and a ".." that ran past the start of rel takes folder
-            // components off.
+            // Moves the index into folder; after the pass i is -1, so this starts at the last
+            // folder component, and a ".." left over from rel takes folder components off.
             i += folder.Length;
             for (; i >= 0; i--)
             {
@@ -258,7 +263,13 @@ namespace Obnevio.RepositoryAccess
                     continue;
                 if (folder[i] == "..")
                 {
-                    i--;
+                    skip++;
+                    continue;
+                }
+                if (skip > 0)
+                {
+                    skip--;
+                    continue;
                 }
                 absolute.Insert(0, folder[i]);
                 absolute.Insert(0, @"\");
