@@ -1459,8 +1459,7 @@ namespace Obnevio.RepositoryAccess
             break;
           case FieldType.ShortInteger:
             // ShortInteger is parsed as ushort, so only 0 to 65535 is accepted. A value out of
-            // range raises OverflowException, which the catch below does not handle, so it reaches
-            // the caller.
+            // range raises OverflowException, which the catch below turns into a failed parse.
             v = ushort.Parse(str, CultureInfo.InvariantCulture);
             break;
           case FieldType.LongInteger:
@@ -1472,6 +1471,12 @@ namespace Obnevio.RepositoryAccess
         }
       }
       catch (FormatException)
+      {
+        v = null;
+        result = false;
+        return result;
+      }
+      catch (OverflowException)
       {
         v = null;
         result = false;
