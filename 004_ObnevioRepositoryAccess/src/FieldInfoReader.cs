@@ -88,11 +88,17 @@ namespace Obnevio.RepositoryAccess
                 // Close is idempotent because IsClosed depends only on session being null.
                 current = null;
 
-                reader.Close();
-                reader = null;
+                if (reader != null)
+                {
+                    reader.Close();
+                    reader = null;
+                }
 
-                response.Close();
-                response = null;
+                if (response != null)
+                {
+                    response.Close();
+                    response = null;
+                }
 
                 request.Close();
                 request = null;
@@ -170,8 +176,10 @@ namespace Obnevio.RepositoryAccess
             // Only 200 is accepted; any other status is decoded into a server error.
             if ((int)response.StatusCode != 200)
             {
+                Exception error = ProtocolUtil.DecodeError(response);
                 response.Close();
-                throw ProtocolUtil.DecodeError(response);
+                response = null;
+                throw error;
             }
             reader = XmlUtil.GetStdReader(response.GetResponseStream());
             // A response without a col element is treated as malformed instead of as an empty
