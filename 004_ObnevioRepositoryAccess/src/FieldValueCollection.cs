@@ -745,7 +745,12 @@ namespace Obnevio.RepositoryAccess
 
         bool ICollection<KeyValuePair<string, object>>.Remove(KeyValuePair<string, object> item)
         {
-            return ((ICollection<KeyValuePair<string, object>>)this.data).Remove(item);
+            if (((ICollection<KeyValuePair<string, object>>)this.data).Remove(item))
+            {
+                RemoveFieldInList(item.Key);
+                return true;
+            }
+            return false;
         }
 
         IEnumerator<KeyValuePair<string, object>> IEnumerable<KeyValuePair<string, object>>.GetEnumerator()
