@@ -83,6 +83,27 @@ namespace Obnevio.RepositoryAccess
             return (string.Equals(this.Extension, other.Extension) && string.Equals(this.MimeType, other.MimeType));
         }
 
+        /// <summary>
+        /// Determines whether the specified object is an equal FileType.
+        /// </summary>
+        /// <param name="obj">The object to compare with the current object.</param>
+        /// <returns>true if obj is a FileType with the same extension and MIME type.</returns>
+        public override bool Equals(object obj)
+        {
+            return obj is FileType && Equals((FileType)obj);
+        }
+
+        /// <summary>
+        /// Returns a hash code based on the extension and the MIME type.
+        /// </summary>
+        /// <returns>The hash code.</returns>
+        public override int GetHashCode()
+        {
+            int eHash = this.Extension == null ? 0 : this.Extension.GetHashCode();
+            int mHash = this.MimeType == null ? 0 : this.MimeType.GetHashCode();
+            return unchecked(eHash * 31 + mHash);
+        }
+
         #endregion
     }
 }
