@@ -464,6 +464,7 @@ namespace Obnevio.RepositoryAccess
             if (WillDelete)
             {
                 FormLogicRule.DeleteFromServer(GetUri(), Session);
+                WillDelete = false;
                 isNew = true;
                 setProps = 0;
             }
@@ -550,7 +551,10 @@ namespace Obnevio.RepositoryAccess
                     reader.Read();
                 }
             }
+            bool parsedRequired = required;
             IsSimple = (queries == null || queries.Count == 0);
+            if (isSimple)
+                required = parsedRequired;
         }
 
         /// <summary>
