@@ -270,7 +270,7 @@ namespace Obnevio.RepositoryAccess
             return numberFmt.Format(temp.Value);
         }
 
-        private static readonly Regex versionRegex = new Regex(@"^\D+(\d{1,2})\.(\d{1,2})\.(\d{1,2})\D+.*$");
+        private static readonly Regex versionRegex = new Regex(@"^\D*(\d{1,2})\.(\d{1,2})\.(\d{1,2})\D+.*$");
         private static readonly Regex reNumSuffix = new Regex(@" \([1-9]\d*\)");
 
         #region Briefcase Constants
