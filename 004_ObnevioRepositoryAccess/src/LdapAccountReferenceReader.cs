@@ -74,10 +74,10 @@ namespace Obnevio.RepositoryAccess
                 // closed.
                 this.current = null;
 
-                this.reader.Close();
+                if (this.reader != null) this.reader.Close();
                 this.reader = null;
 
-                this.response.Close();
+                if (this.response != null) this.response.Close();
                 this.response = null;
 
                 this.request.Close();
@@ -116,10 +116,11 @@ namespace Obnevio.RepositoryAccess
 
             if (response.StatusCode != System.Net.HttpStatusCode.OK)
             {
-                // The response is closed here before the error is decoded from it, and it is left
+                // The error is decoded from the response before it is closed, and it is left
                 // in the field for Close to handle.
+                var error = ProtocolUtil.DecodeError(this.response);
                 this.response.Close();
-                throw ProtocolUtil.DecodeError(this.response);
+                throw error;
             }
             this.reader = XmlUtil.GetStdReader(response.GetResponseStream());
 
