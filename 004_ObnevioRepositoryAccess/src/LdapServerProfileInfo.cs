@@ -661,9 +661,10 @@ namespace Obnevio.RepositoryAccess
                     }
                     else if (reader.LocalName == "isssl")
                     {
-                        // Only the exact text "0" reads as false; any other text, including an
+                        // The exact text "0" or "F" reads as false; any other text, including an
                         // empty element, sets TLS on.
-                        this.isTls = reader.ReadString() != "0";
+                        string tlsText = reader.ReadString();
+                        this.isTls = tlsText != "0" && tlsText != "F";
                     }
                     else if (reader.LocalName == "ldapschematype")
                     {
