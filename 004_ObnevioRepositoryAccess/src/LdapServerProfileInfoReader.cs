@@ -118,8 +118,14 @@ namespace Obnevio.RepositoryAccess
             response = session.SendRequest(request);
             if (response.StatusCode != System.Net.HttpStatusCode.OK)
             {
-                response.Close();
-                throw ProtocolUtil.DecodeError(response);
+                try
+                {
+                    throw ProtocolUtil.DecodeError(response);
+                }
+                finally
+                {
+                    response.Close();
+                }
             }
 
             reader = XmlUtil.GetStdReader(response.GetResponseStream());
