@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Xml;
 
@@ -145,9 +146,9 @@ namespace Obnevio.RepositoryAccess
         case LdapPropertyType.Date:
           if (String.IsNullOrEmpty(raw))
             return null;
-          // Parse uses the current culture, so the same text can give different dates on different
-          // machines.
-          return DateTime.Parse(raw);
+          // Parse uses the invariant culture, so the same text gives the same date on every
+          // machine.
+          return DateTime.Parse(raw, CultureInfo.InvariantCulture);
         case LdapPropertyType.Integer:
           if (String.IsNullOrEmpty(raw))
             return null;
