@@ -312,6 +312,8 @@ namespace Obnevio.RepositoryAccess
                     // The point list instance is shared with serverObj, not copied.
                     this.points = ann.points;
                     this.style_ = ann.style_;
+                    this.fillColor_ = ann.fillColor_;
+                    this.fillStyle_ = ann.fillStyle_;
                 }
             }
             base.CopyFrom(serverObj);
