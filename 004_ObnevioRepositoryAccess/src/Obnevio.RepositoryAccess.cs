@@ -86,9 +86,8 @@ namespace Obnevio.RepositoryAccess {
             byte[] extraBytes = new byte[numberOfBytes + 8];
             extraBytes[0] = 128; // 10000000 in binary
             int position = numberOfBytes;
-            // The shift is done on an int before widening to long, so the top bits of the bit
-            // count are already lost for large input.
-            long originalLength = (this.totalCountInBytes << 3);
+            // The count is widened to long before the shift, so the bit count keeps its top bits.
+            long originalLength = (((long)(this.totalCountInBytes)) << 3);
             // The bit length is written low byte first, as MD4 requires.
             extraBytes[position++] = ((byte)(originalLength));
             extraBytes[position++] = ((byte)(originalLength >> 8));
@@ -350,9 +349,13 @@ namespace Obnevio.RepositoryAccess {
         public override void Close() {
             if ((this.IsClosed == false)) {
                 this.current = null;
-                this.reader.Close();
+                if ((this.reader != null)) {
+                    this.reader.Close();
+                }
                 this.reader = null;
-                this.response.Close();
+                if ((this.response != null)) {
+                    this.response.Close();
+                }
                 this.response = null;
                 this.request.Close();
                 this.request = null;
@@ -390,9 +393,11 @@ namespace Obnevio.RepositoryAccess {
             }
             this.response = this.session.SendRequest(this.request);
             if (((int)(this.response.StatusCode) != 200)) {
-                // The response is closed before DecodeError reads it.
+                // DecodeError reads the response before it is closed.
+                System.Exception error = ProtocolUtil.DecodeError(this.response);
                 this.response.Close();
-                throw ProtocolUtil.DecodeError(this.response);
+                this.response = null;
+                throw error;
             }
             this.reader = XmlUtil.GetStdReader(this.response.GetResponseStream());
             // The reader is left on the search-plans element, so Read starts from the first plan
