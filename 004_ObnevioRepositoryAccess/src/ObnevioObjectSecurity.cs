@@ -194,17 +194,19 @@ namespace Obnevio.RepositoryAccess
         /// <param name="rule">Resource Access Rule</param>
         protected void ResetAccessRule(CommonAccessRule rule)
         {
-            // Both lists are cleared completely, not just the entries for this rule's principal,
-            // so afterwards only this rule remains in the local lists.
-            allowRules.Clear();
-            denyRules.Clear();
+            // Only the entries for this rule's principal are removed from both lists before the
+            // rule is added.
+            CommonAccessRuleComparer ruleComparer = new CommonAccessRuleComparer(rule);
+            allowRules.RemoveAll(ruleComparer.HasSamePrincipal);
+            denyRules.RemoveAll(ruleComparer.HasSamePrincipal);
+            // The base class may purge the principal through PurgeAccessRules, so it runs before
+            // the rule is added to the local lists.
+            base.ResetAccessRule(rule);
 
             if (rule.AccessControlType == AccessControlType.Allow)
                 allowRules.Add(rule);
             else
                 denyRules.Add(rule);
-
-            base.ResetAccessRule(rule);
         }
 
         /// <summary>
@@ -316,7 +318,7 @@ namespace Obnevio.RepositoryAccess
                         if (rule.AccountReference != null)
                             nonInheritedRule = (CommonAccessRule)AccessRuleFactory(rule.AccountReference, rule.RightsMask, false, rule.InheritanceFlags, rule.PropagationFlags, rule.AccessControlType);
                         else
-                            nonInheritedRule = (CommonAccessRule)AccessRuleFactory(rule.AccountReference, rule.RightsMask, false, rule.InheritanceFlags, rule.PropagationFlags, rule.AccessControlType);
+                            nonInheritedRule = (CommonAccessRule)AccessRuleFactory(rule.IdentityReference, rule.RightsMask, false, rule.InheritanceFlags, rule.PropagationFlags, rule.AccessControlType);
 
                         InternalAddAccessRule(nonInheritedRule);
                     }
@@ -421,6 +423,8 @@ namespace Obnevio.RepositoryAccess
                 string statType = null;
                 while (reader.Read())
                 {
+                    if (reader.NodeType == XmlNodeType.EndElement && reader.Name == "D:propstat")
+                        break;
                     if (reader.NodeType == XmlNodeType.Element)
                     {
                         if (reader.Name == "D:prop")
@@ -868,9 +872,11 @@ namespace Obnevio.RepositoryAccess
                         throw ProtocolUtil.DecodeError(response);
                 }
             }
-            // The read lock covers both the check of OwnerModified and the use of the owner. If a
-            // request throws, ReadUnlock is skipped.
+            // The read lock covers both the check of OwnerModified and the use of the owner. It is
+            // released even if a request throws.
             security.ReadLock();
+            try
+            {
             if (security.OwnerModified && !security.DeletedObject)
             {
                 using (Obnevio.HttpClient.HttpRequest request = session.CreateRequest(uri))
@@ -908,7 +914,11 @@ namespace Obnevio.RepositoryAccess
                     }
                 }
             }
-            security.ReadUnlock();
+            }
+            finally
+            {
+                security.ReadUnlock();
+            }
         }
 
         internal static void GetSecurityFromServer(ObnevioObjectSecurity security, HttpUrl uri, LFRightsSections includeSections, Session session)
@@ -937,7 +947,7 @@ namespace Obnevio.RepositoryAccess
                     writer.WriteElementString("acl", XmlUtil.DavNamespace, "");
                     writer.WriteElementString("D", "current-user-privilege-set", XmlUtil.DavNamespace, "");
                 }
-                else if (includeSections == LFRightsSections.CurrentUserRights)
+                else if ((includeSections & LFRightsSections.CurrentUserRights) != 0)
                 {
                     writer.WriteElementString("D", "current-user-privilege-set", XmlUtil.DavNamespace, "");
                 }
