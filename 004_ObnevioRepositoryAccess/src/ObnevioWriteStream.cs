@@ -141,20 +141,38 @@ namespace Obnevio.RepositoryAccess
         {
             if (!this.disposed)
             {
-                if (this.stream != null)
+                try
                 {
-                    stream.Close();
-                    stream = null;
+                    if (this.stream != null && this.request != null)
+                    {
+                        if (totalSize == 0)
+                        {
+                            FinishWrite();
+                        }
+                        else if (writtenSize < totalSize)
+                        {
+                            throw new IOException(String.Format(CultureInfo.InvariantCulture,
+                                "The stream was closed after {0} of {1} bytes were written.", writtenSize, totalSize));
+                        }
+                    }
                 }
-
-                if (this.request != null)
+                finally
                 {
-                    request.Close();
-                    request = null;
-                }
+                    if (this.stream != null)
+                    {
+                        stream.Close();
+                        stream = null;
+                    }
 
-                base.Close();
-                this.disposed = true;
+                    if (this.request != null)
+                    {
+                        request.Close();
+                        request = null;
+                    }
+
+                    base.Close();
+                    this.disposed = true;
+                }
             }
         }
 
