@@ -397,6 +397,8 @@ namespace Obnevio.RepositoryAccess
                             // value below is read from it after the format is disposed.
                             df.Parse(strVal, calendar, pos);
                         }
+                        if (pos.Index == 0)
+                            throw new FormatException("strVal");
                         return calendar.GetTime();
 
                     case LocaleFormat.ShortTime:
@@ -405,6 +407,8 @@ namespace Obnevio.RepositoryAccess
                         {
                             df.Parse(strVal, calendar, pos);
                         }
+                        if (pos.Index == 0)
+                            throw new FormatException("strVal");
                         return new TimeOfDay(calendar.HourOfDay, calendar.Minute, calendar.Second);
 
                     case LocaleFormat.GeneralNumber:
