@@ -174,12 +174,18 @@ namespace Obnevio.RepositoryAccess
 			// Reset resends the stored request, so a reset reads the current range again from the
 			// start.
 			response = session_.SendRequest(request);
-			// Any status other than 200 is turned into a decoded protocol exception after the
+			// Any status other than 200 is turned into a decoded protocol exception before the
 			// response is closed.
 			if ((int)response.StatusCode != 200)
 			{
-				response.Close();
-				throw ProtocolUtil.DecodeError(response);
+				try
+				{
+					throw ProtocolUtil.DecodeError(response);
+				}
+				finally
+				{
+					response.Close();
+				}
 			}
 
 			reader = XmlUtil.GetStdReader(new ReportReader(response.GetResponseStream()));
@@ -229,6 +235,7 @@ namespace Obnevio.RepositoryAccess
 			{
 				request = session_.CreateRequest(url);
 				request.Method = "XREPORT";
+				request.Headers.Add("X-LF-Protocol", "report=3,2,1;lst=6,5,4,3,2,1");
 				this.Reset();
 				ok = true;
 			}
