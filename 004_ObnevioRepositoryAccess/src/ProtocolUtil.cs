@@ -486,7 +486,7 @@ namespace Obnevio.RepositoryAccess
             {
                 String errorStrings = response.GetResponseHeader("X-LF-ErrorStrings");
                 if (!String.IsNullOrEmpty(errorStrings))
-                    exception.ErrorStrings = HttpUrl.EscapeUrl(errorStrings);
+                    exception.ErrorStrings = UnescapeDataString(errorStrings);
             }
 
             // Return null if the status and error code were OK
