@@ -34,9 +34,8 @@ namespace Obnevio.RepositoryAccess
                 if (!this.Name.StartsWith(this.Code, StringComparison.OrdinalIgnoreCase))
                     return this.Name;
                 // Skips the code plus one separator character, e.g. code "R1" and name "R1 Tax"
-                // give "Tax". A name equal to the code throws, because the start index then lies
-                // past the end.
-                return this.Name.Substring(this.Code.Length + 1);
+                // give "Tax". A name equal to the code gives an empty short name.
+                return this.Name.Substring(Math.Min(this.Code.Length + 1, this.Name.Length));
             }
         }
 
