@@ -694,7 +694,8 @@ namespace Obnevio.RepositoryAccess.Records
 
          // MoveToElement returns the reader from the attributes to the start tag. A self-closing
          // start tag has no children to read.
-         if (reader.MoveToElement() && reader.IsEmptyElement)
+         reader.MoveToElement();
+         if (reader.IsEmptyElement)
             return;
 
          #region read elements
@@ -712,6 +713,10 @@ namespace Obnevio.RepositoryAccess.Records
                   // Events are replaced, not merged, so a repeated read does not create duplicate
                   // ids.
                   eventIds.Clear();
+
+                  string anyEvent = reader.GetAttribute("triggerwithany");
+                  if (anyEvent != null)
+                     isEligibleByAnyEvent = (anyEvent == "T" || anyEvent == "1");
 
                   if (!reader.IsEmptyElement)
                   {
