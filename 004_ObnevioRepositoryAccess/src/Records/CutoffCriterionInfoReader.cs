@@ -66,9 +66,11 @@ namespace Obnevio.RepositoryAccess.Records
             if (!this.IsClosed)
             {
                 this.current = null;
-                this.reader.Close();
+                if (this.reader != null)
+                    this.reader.Close();
                 this.reader = null;
-                this.response.Close();
+                if (this.response != null)
+                    this.response.Close();
                 this.response = null;
                 this.request.Close();
                 this.request = null;
@@ -122,8 +124,9 @@ namespace Obnevio.RepositoryAccess.Records
 
             if (this.response.StatusCode != System.Net.HttpStatusCode.OK)
             {
+                var error = ProtocolUtil.DecodeError(this.response);
                 this.response.Close();
-                throw ProtocolUtil.DecodeError(this.response);
+                throw error;
             }
 
             this.reader = XmlUtil.GetStdReader(this.response.GetResponseStream());
