@@ -699,7 +699,7 @@ namespace Obnevio.RepositoryAccess.Records
             while ( reader.MoveToNextAttribute() )
             {
                 if ( reader.LocalName == "type" )
-                    this.retentionMonths = XmlConvert.ToInt32( reader.Value ?? "0" );
+                    continue; // the schedule type is not kept by this class
                 else if ( reader.LocalName == "code" )
                     this.code = reader.Value;
                 else if ( reader.LocalName == "id" )
@@ -711,7 +711,8 @@ namespace Obnevio.RepositoryAccess.Records
             }
             // MoveToElement returns the reader from the attributes to the element. A self-closing
             // dispsched has no children to read, so the method stops here.
-            if ( reader.MoveToElement() && reader.IsEmptyElement )
+            reader.MoveToElement();
+            if ( reader.IsEmptyElement )
                 return;
 
             // Read elements
