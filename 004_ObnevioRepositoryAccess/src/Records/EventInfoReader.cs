@@ -71,9 +71,11 @@ namespace Obnevio.RepositoryAccess.Records
                 this.current = null;
                 // The reader reads the response stream, so it is closed first, then the response,
                 // then the request.
-                this.reader.Close();
+                if (this.reader != null)
+                    this.reader.Close();
                 this.reader = null;
-                this.response.Close();
+                if (this.response != null)
+                    this.response.Close();
                 this.response = null;
                 this.request.Close();
                 this.request = null;
