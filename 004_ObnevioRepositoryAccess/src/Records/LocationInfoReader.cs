@@ -64,10 +64,16 @@ namespace Obnevio.RepositoryAccess.Records
                 // Order matters: the XML reader is closed before the response stream under it, and
                 // the request last.
                 current = null;
-                reader.Close();
-                reader = null;
-                response.Close();
-                response = null;
+                if (reader != null)
+                {
+                    reader.Close();
+                    reader = null;
+                }
+                if (response != null)
+                {
+                    response.Close();
+                    response = null;
+                }
                 request.Close();
                 request = null;
                 session = null;
