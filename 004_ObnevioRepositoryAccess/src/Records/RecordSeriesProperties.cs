@@ -164,9 +164,10 @@ namespace Obnevio.RepositoryAccess.Records
             if (!IsPropertyModified(RSProperties.ReviewIntervalUnit))
                 reviewIntervalUnit = tmp.reviewIntervalUnit;
 
-            // Flags are cleared whatever keepChanges is, so kept client values stay in memory but
-            // are no longer marked for the next Save.
-            setProps = 0; 
+            // Flags are cleared only when changes are not kept, so kept client values stay marked
+            // for the next Save.
+            if ( !keepChanges )
+                setProps = 0; 
             if ( setProps == 0 ) 
                 ClearPending();
 
