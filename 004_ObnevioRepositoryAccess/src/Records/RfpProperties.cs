@@ -759,6 +759,7 @@ namespace Obnevio.RepositoryAccess.Records
 			CriticalEventDate = newProps.CriticalEventDate;
 			transferredDate = newProps.transferredDate;
 			IsLastFinalDispositionActionProcessed = newProps.IsLastFinalDispositionActionProcessed;
+			DispositionConfirmationDate = newProps.DispositionConfirmationDate;
 		}
 
 		// Writes properties that WebDAV reports on
