@@ -137,7 +137,8 @@ namespace Obnevio.RepositoryAccess.Records
                 }
             }
             // A self-closing transfer element has no descrip child, so parsing stops here.
-            if (reader.MoveToElement() && reader.IsEmptyElement)
+            reader.MoveToElement();
+            if (reader.IsEmptyElement)
             {
                 return;
             }
