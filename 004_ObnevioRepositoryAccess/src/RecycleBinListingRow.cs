@@ -255,7 +255,8 @@ namespace Obnevio.RepositoryAccess
       public bool Purge()
       {
          HttpUrl url = new HttpUrl("/+LF/recyclebin");
-         url.AddPathComponent(EntryId);
+         if (EntryId > 0) url.AddPathComponent(EntryId);
+         else url.AddPathComponent(EntryUuid);
 
          // A page or electronic document is purged by naming its file id in the query; any other
          // object type purges the whole entry by id alone.
