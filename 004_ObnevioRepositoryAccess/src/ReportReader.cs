@@ -112,12 +112,16 @@ namespace Obnevio.RepositoryAccess
 
         public override void Write(byte[] buffer, int offset, int count)
         {
-            // Each Write replaces the buffer contents instead of appending, so every Flush must be
-            // consumed before the next token is written; the buffer only grows.
-            if (count > xmlBuffer.Length)
-                xmlBuffer = new byte[count];
-            xmlLength = count;
-            Array.Copy(buffer, offset, xmlBuffer, 0, count);
+            // Each Write appends after the bytes not yet read, moving them to the start of the
+            // buffer; the buffer only grows.
+            int pending = xmlLength - xmlOffset;
+            byte[] target = xmlBuffer;
+            if (pending + count > xmlBuffer.Length)
+                target = new byte[pending + count];
+            Array.Copy(xmlBuffer, xmlOffset, target, 0, pending);
+            Array.Copy(buffer, offset, target, pending, count);
+            xmlBuffer = target;
+            xmlLength = pending + count;
             xmlOffset = 0;
         }
 
