@@ -1238,7 +1238,8 @@ namespace Obnevio.RepositoryAccess
                         // Empty tags can get tricky
                         if (reader.IsEmptyElement)
                         {
-                            reader.Read();
+                            fileTypes.Add(new FileType { Description = "", Extension = "", MimeType = "" });
+                            continue;
                         }
 
                         FileType fileType = new FileType();
