@@ -80,6 +80,7 @@ namespace Obnevio.RepositoryAccess
 				// repository names are case insensitive- so we don't need to disconnect a loaded lfs
 				// if there's a change in case
 				repoName = value;
+				idnRepoName = null;
 			}
 		}
 
