@@ -128,21 +128,39 @@ namespace Obnevio.RepositoryAccess
         }
 
         /// <summary>
-        /// If the row being removed is the cursor's current one, the cursor steps past it first, so
-        /// a later GetNextMarkedRow does not return the removed row.
+        /// The cursor is rebuilt at the same position after the removal, so a later
+        /// GetNextMarkedRow does not return the removed row.
         /// </summary>
         internal bool UnmarkRow(int rowIndex)
         {
             if (markedRows.ContainsKey(rowIndex))
             {
-                if (itorMarkedRow.Current.Key == rowIndex)
-                {
-                    itorMarkedRow.MoveNext();
-                }
-                return markedRows.Remove(rowIndex);
+                int lastKey = itorMarkedRow.Current.Key;
+                bool removed = markedRows.Remove(rowIndex);
+                RepositionMarkedRowIterator(lastKey);
+                return removed;
             }
 
             return false;
+        }
+
+        private void RepositionMarkedRowIterator(int lastKey)
+        {
+            int passed = 0;
+            foreach (int key in markedRows.Keys)
+            {
+                if (key > lastKey)
+                {
+                    break;
+                }
+                ++passed;
+            }
+
+            itorMarkedRow = markedRows.GetEnumerator();
+            for (int ix = 0; ix < passed; ++ix)
+            {
+                itorMarkedRow.MoveNext();
+            }
         }
 
         internal void UnmarkAllRows()
