@@ -21,6 +21,7 @@ namespace Obnevio.RepositoryAccess
          * information.
          */
         private LongOperation operation;
+        private string parentUuid = "";
 
 
         /// <summary>
@@ -389,6 +390,7 @@ namespace Obnevio.RepositoryAccess
             // calling BeginRun on the refinement.
             Search search = new Search(this.session);
             search.IsRefined = true;
+            search.parentUuid = SearchUuid;
             // SearchUuid is empty when this search is not open, so the URL then ends at "refine/"
             // with no id.
             HttpUrl uri = new HttpUrl("/+LF/search/refine/" + SearchUuid);
@@ -1127,8 +1129,12 @@ namespace Obnevio.RepositoryAccess
             // A refined search posts to the refine path of the parent's UUID, which RefineSearch
             // captured when it built this object. A plain search posts to execute. Both expect 202
             // Accepted, not 200.
+            if (IsRefined)
+            {
+                Close();
+            }
             HttpUrl uri = new HttpUrl(IsRefined
-                                          ? "/+LF/search/refine/" + SearchUuid
+                                          ? "/+LF/search/refine/" + parentUuid
                                           : "/+LF/search/execute");
             using (HttpRequest request = session.CreateRequest(uri))
             {

@@ -1,7 +1,7 @@
 // Stand-in for the repository server's search: SEARCH /+LF/search/execute runs the query of the
 // D:searchrequest body at once and answers 202 with the operation id (LF:opinfo); POST
-// /+LF/search/refine/{id} makes a refinement of a search, and SEARCH /+LF/search/refine/{its id}
-// runs a query over the hits of the search it was made from; XREPORT /+LF/search/result/{id} lists
+// /+LF/search/refine/{id} makes a refinement of a search, and SEARCH /+LF/search/refine/{id} makes
+// one that runs a query over the hits of that search; XREPORT /+LF/search/result/{id} lists
 // the hits like a folder listing, with their hit counts and relevance; GET /+LF/search/hitcount/{id}
 // counts them; the hits in one document are read as field ids (prophit), context hits
 // (contexthits), the next or previous page holding hits (contexthitpage) and the hit words of a
@@ -99,18 +99,13 @@ namespace Obnevio.Stubs.RepositoryServer
             switch (action)
             {
                 case "refine":
-                    if (request.Method == "POST")
+                    SearchRun refinement = new SearchRun { Owner = session, Parent = run, Scope = run.Hits, Began = DateTime.UtcNow };
+                    repository.Searches[refinement.Id] = refinement;
+                    if (request.Method != "POST")
                     {
-                        SearchRun refinement = new SearchRun { Owner = session, Parent = run, Scope = run.Hits, Began = DateTime.UtcNow };
-                        repository.Searches[refinement.Id] = refinement;
-                        return OperationStarted(refinement);
+                        RunSearch(refinement, ParseBody(request), refinement.Scope);
                     }
-                    if (run.Parent == null)
-                    {
-                        throw new RepositoryError(409, ErrorCode.InvalidOperation, "Search " + run.Id + " is not a refinement.");
-                    }
-                    RunSearch(run, ParseBody(request), run.Scope);
-                    return OperationStarted(run);
+                    return OperationStarted(refinement);
                 case "result":
                     listedHitCounts = run.Hits.ToDictionary(e => e, e => HitsOf(run, e).Count);
                     try
