@@ -98,10 +98,16 @@ namespace Obnevio.RepositoryAccess
             {
                 current = null;
 
-                reader.Close();
+                if (reader != null)
+                {
+                    reader.Close();
+                }
                 reader = null;
 
-                response.Close();
+                if (response != null)
+                {
+                    response.Close();
+                }
                 response = null;
 
                 request.Close();
