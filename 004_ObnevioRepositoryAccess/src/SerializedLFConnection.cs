@@ -53,7 +53,7 @@ namespace Obnevio.RepositoryAccess
 				}
 
 				// Determine the source file size
-				filesizePtr = Marshal.AllocHGlobal(4);
+				filesizePtr = Marshal.AllocHGlobal(8);
 				readBytesPtr = Marshal.AllocHGlobal(4);
 				ifsSource.Seek(0, (int)SeekOrigin.Begin, IntPtr.Zero);
 				ifsSource.Seek(0, (int)SeekOrigin.End, filesizePtr);
