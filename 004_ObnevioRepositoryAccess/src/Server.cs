@@ -1851,12 +1851,13 @@ namespace Obnevio.RepositoryAccess
             // A later change to IsConnectionSecure does not affect a session that already exists.
             if (serverSession == null)
             {
-                serverSession = new ServerSession(this.Name, this.IsConnectionSecure ? this.SecurePort : this.Port);
-                serverSession.IsSecure = this.IsConnectionSecure;
-                serverSession.ApplicationName = "CLFServer";
-                // Connect is called before the field is returned. If it throws, the field still
-                // holds the unconnected session, and later calls reuse it.
-                serverSession.Connect();
+                ServerSession sess = new ServerSession(this.Name, this.IsConnectionSecure ? this.SecurePort : this.Port);
+                sess.IsSecure = this.IsConnectionSecure;
+                sess.ApplicationName = "CLFServer";
+                // Connect is called before the field is set. If it throws, the field stays null,
+                // and the next call tries again.
+                sess.Connect();
+                serverSession = sess;
             }
             return serverSession;
         }
@@ -2332,9 +2333,9 @@ namespace Obnevio.RepositoryAccess
                                     temp.DeviceId = reader.ReadString();
                                 else if (reader.LocalName == "readonly")
                                 {
-                                    // Unlike the list readers, the value is not lowercased, so
-                                    // "True" makes XmlConvert.ToBoolean throw.
-                                    temp.ReadOnly = XmlConvert.ToBoolean(reader.ReadString());
+                                    // As in the list readers, the value is lowercased before
+                                    // XmlConvert.ToBoolean reads it.
+                                    temp.ReadOnly = XmlConvert.ToBoolean(reader.ReadString().ToLowerInvariant());
                                 }
                             }
                         }
@@ -2400,7 +2401,7 @@ namespace Obnevio.RepositoryAccess
                                 else if (reader.LocalName == "sid")
                                     namedUser.Sid = new SecurityIdentifier(reader.ReadString());
                                 else if (reader.LocalName == "readonly")
-                                    namedUser.ReadOnly = XmlConvert.ToBoolean(reader.ReadString());
+                                    namedUser.ReadOnly = XmlConvert.ToBoolean(reader.ReadString().ToLowerInvariant());
                             }
                         }
                         reader.Close();
