@@ -211,6 +211,7 @@ namespace Obnevio.RepositoryAccess
                     if (httpConnection != null)
                         httpConnection.Close();
                     httpConnection = null;
+                    IsConnected = false;
                 }
             }
         }
@@ -252,12 +253,11 @@ namespace Obnevio.RepositoryAccess
                 // with a new token before the copy is built.
                 Disconnect();
                 Connect();
-                // The copy is made from httpConnection directly so the old Cookie header can be
-                // carried over below.
-                HttpRequest request2 = httpConnection.CreateRequest(request.RequestUri);
+                // The copy is made through CreateRequest so it carries the new session token.
+                HttpRequest request2 = CreateRequest(request.RequestUri);
                 request2.Method = request.Method;
-                // Headers already on request2 keep their value; all others, including the old
-                // Cookie, are copied from the first request.
+                // Headers already on request2, including the new Cookie, keep their value; all
+                // others are copied from the first request.
                 foreach (var pair in request.Headers)
                 {
                     if (!request2.Headers.ContainsKey(pair.Key))
