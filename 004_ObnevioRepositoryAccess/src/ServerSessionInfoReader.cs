@@ -222,10 +222,11 @@ namespace Obnevio.RepositoryAccess
                 response = connection.SendRequest(request, null, null);
                 if (response.StatusCode != System.Net.HttpStatusCode.OK)
                 {
-                    // The response is closed before DecodeError reads it, but the field still
+                    // DecodeError reads the response before it is closed, but the field still
                     // points to it; Close later closes it a second time.
+                    Exception error = ProtocolUtil.DecodeError(response);
                     response.Close();
-                    throw ProtocolUtil.DecodeError(response);
+                    throw error;
                 }
 
                 reader = XmlUtil.GetStdReader(response.GetResponseStream());
