@@ -262,8 +262,9 @@ namespace Obnevio.RepositoryAccess
             if (willDelete)
             {
                 svr.DeleteTimeStampAuthority(name);
-                // willDelete is left set, so calling Save again sends another delete rather than a
-                // create.
+                // willDelete is cleared, so calling Save again sends a create rather than another
+                // delete.
+                willDelete = false;
                 isNew = true;
                 setProps = ServerTSAProperties.All;
             }
