@@ -666,9 +666,8 @@ namespace Obnevio.RepositoryAccess
             };
             Session session = new Session();
             session.IsSecure = repo.UseTls;
-            // The TLS setting from the saved connection selects which of the registration's two
-            // ports is used.
-            HttpConnection httpConnection = new HttpConnection(repo.ServerName, session.IsSecure ? repo.SecurePort : repo.Port);
+            // The saved connection's port is used whether or not TLS is on.
+            HttpConnection httpConnection = new HttpConnection(repo.ServerName, @struct.Port);
             httpConnection.IsSecure = session.IsSecure;
             httpConnection.UserAgent = session.ApplicationName;
             session.httpConnection = httpConnection;
