@@ -79,10 +79,12 @@ namespace Obnevio.RepositoryAccess
 
             // Resources are released in reverse order of creation: reader, then response, then
             // request.
-            this.reader.Close();
+            if (this.reader != null)
+                this.reader.Close();
             this.reader = null;
 
-            this.response.Close();
+            if (this.response != null)
+                this.response.Close();
             this.response = null;
 
             this.request.Close();
@@ -146,8 +148,10 @@ namespace Obnevio.RepositoryAccess
             // Any status other than 200 is turned into an exception decoded from the response.
             if ((int)this.response.StatusCode != 200)
             {
+                Exception error = ProtocolUtil.DecodeError(this.response);
                 this.response.Close();
-                throw ProtocolUtil.DecodeError(this.response);
+                this.response = null;
+                throw error;
             }
 
 			this.reader = XmlUtil.GetStdReader(response.GetResponseStream());
