@@ -688,6 +688,8 @@ namespace Obnevio.RepositoryAccess
               // Parsing fills the shared calendar field. This depends on UpdateCalendar having
               // run, which happens in FromXml; before that the field is null.
               dFormat.Parse(strVal, calendar, tempPosition);
+              if (tempPosition.Index == 0)
+                throw new FormatException("strVal");
               // The result comes from the calendar in the GMT zone, so it holds the parsed
               // wall-clock value.
               return calendar.GetTime();
@@ -697,6 +699,8 @@ namespace Obnevio.RepositoryAccess
             {
               ICU.SimpleDateFormat dFormat = GetDateFormat(format);
               dFormat.Parse(strVal, calendar, tempPosition);
+              if (tempPosition.Index == 0)
+                throw new FormatException("strVal");
               return new TimeOfDay(calendar.HourOfDay, calendar.Minute, calendar.Second);
             }
           case LocaleFormat.GeneralNumber:
@@ -997,9 +1001,9 @@ namespace Obnevio.RepositoryAccess
     private ICU.NumberFormat GetNumberFormat(string pattern)
     {
       ICU.DecimalFormat format = new ICU.DecimalFormat(pattern, this.ObnevioLocale);
-      // Assumes currency is not null. The constructor sets an empty string when the locale has
+      // Currency may be null. The constructor sets an empty string when the locale has
       // none, but the setter and FromXml can store null.
-      if (currency.Length != 0)
+      if (!string.IsNullOrEmpty(currency))
         format.Currency = currency;
       format.RoundingMode = ICU.RoundingMode.HalfUp;
       return format;
