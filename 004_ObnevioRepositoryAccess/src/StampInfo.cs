@@ -147,6 +147,7 @@ namespace Obnevio.RepositoryAccess
 				if (value != data)
 				{
 					data = value;
+					size = new LfSize(0, 0);
 					NoteModification(StampProperties.ImageData);
 				}
 			}
@@ -346,6 +347,7 @@ namespace Obnevio.RepositoryAccess
 				name = stamp.name;
 			if (!IsPropertyModified(StampProperties.ImageData))
 				data = stamp.data;
+			size = new LfSize(0, 0);
 			// Visibility, id and owner always come from the server, even when keepChanges is set.
 			isPublic = stamp.isPublic;
 			id = stamp.id;
