@@ -101,11 +101,19 @@ namespace Obnevio.RepositoryAccess
             this.current = null;
 
             // destroy the reader
-            this.reader.Close();
+            if (this.reader != null)
+            {
+                this.reader.Close();
+            }
+
             this.reader = null;
 
             // destroy response & request
-            this.response.Close();
+            if (this.response != null)
+            {
+                this.response.Close();
+            }
+
             this.response = null;
             this.request.Close();
             this.request = null;
