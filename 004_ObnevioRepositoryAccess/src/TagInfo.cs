@@ -425,7 +425,7 @@ namespace Obnevio.RepositoryAccess
 			// The id is written for existing tags even when only some properties are sent, so the
 			// server can identify the tag.
 			if (!IsNew)
-				writer.WriteElementString("id", XmlConvert.ToString(Id));
+				writer.WriteElementString("id", XmlUtil.LfNamespace, XmlConvert.ToString(Id));
 			if (allProps || IsPropertyModified(TagProperties.Description))
 				writer.WriteElementString("descrip", XmlUtil.LfNamespace, description);
 			// Watermark settings are always sent as a whole group, and also whenever text is set,
