@@ -58,8 +58,12 @@ namespace Obnevio.RepositoryAccess {
                 current = null;
                 // Closes the reader before its response stream, and the response before the
                 // request.
-                reader.Close(); reader = null;
-                response.Close(); response = null;
+                if (reader != null)
+                    reader.Close();
+                reader = null;
+                if (response != null)
+                    response.Close();
+                response = null;
                 request.Close(); request = null;
                 session = null;
             }
@@ -101,9 +105,11 @@ namespace Obnevio.RepositoryAccess {
 			}
 			response = session.SendRequest(request);
 			if (response.StatusCode != System.Net.HttpStatusCode.OK) {
-				// The response is closed before the error is decoded and thrown.
+				// The error is decoded before the response is closed and the error thrown.
+				Exception error = ProtocolUtil.DecodeError(response);
 				response.Close();
-				throw ProtocolUtil.DecodeError(response);
+				response = null;
+				throw error;
 			}
 			reader = XmlUtil.GetStdReader(response.GetResponseStream());
 			// The reader is positioned inside the col container before records are read.
