@@ -219,7 +219,8 @@ namespace Obnevio.RepositoryAccess
             // the way; type keeps the caller's value when neither appears.
             while (reader.NodeType != XmlNodeType.Element)
             {
-                reader.Read();
+                if (!reader.Read())
+                    break;
                 if (reader.NamespaceURI == "DAV:" && reader.LocalName == "deny")
                 {
                     type = AccessControlType.Deny;
