@@ -27,6 +27,7 @@ namespace Obnevio.RepositoryAccess
         /// Location in text where a string begins and ends, and the rectangle where
         /// that location in text lies.
         /// </summary>
+        [Serializable]
         struct TextLocation
         {
             /// <summary>
