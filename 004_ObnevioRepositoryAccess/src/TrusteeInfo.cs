@@ -133,7 +133,7 @@ namespace Obnevio.RepositoryAccess
             AuditMask = 0x04,
             ReadonlyAccess = 0x20,
             AuditMaskAssigned = 0x40,
-            Tags = 0x41
+            Tags = 0x80
         }
 
 
@@ -691,10 +691,11 @@ namespace Obnevio.RepositoryAccess
                 return;
 
             // Re-assigning a tag that is pending unassignment only cancels that unassignment.
-            // Sending both requests to the server is avoided, and the tag is added back locally
-            // below only when it was not already present.
+            // Sending both requests to the server is avoided, and the tag is added back to the
+            // local list.
             if (this.tagsToUnassign != null && this.tagsToUnassign.Remove(tagReference))
             {
+                this.tags.Add(tagReference);
                 return;
             }
 
