@@ -54,8 +54,8 @@ namespace Obnevio.RepositoryAccess {
             if (!IsClosed) {
                 // Closing twice does nothing because IsClosed is checked first.
                 current = null;
-                reader.Close(); reader = null;
-                response.Close(); response = null;
+                if (reader != null) { reader.Close(); reader = null; }
+                if (response != null) { response.Close(); response = null; }
                 request.Close(); request = null;
                 session = null;
             }
