@@ -339,10 +339,9 @@ namespace Obnevio.RepositoryAccess
             // ArgumentNullException.
             Password = source.password_;
             IsDisabled = source.disabled;
-            // Reads the field mustChangePassword and not the source's TemporaryPasswordAgeLimit.
-            // The setter then maps true to 0 and false to -1, so a positive age limit on the
-            // source is not kept.
-            MustChangePassword = source.mustChangePassword;
+            // Copies the source's TemporaryPasswordAgeLimit, so a positive age limit on the
+            // source is kept and MustChangePassword follows from it.
+            TemporaryPasswordAgeLimit = source.TemporaryPasswordAgeLimit;
             PasswordNeverExpires = source.passwordNeverExpires;
             CanChangePassword = source.canChangePassword;
             CanUsePassword = source.canUsePassword;
