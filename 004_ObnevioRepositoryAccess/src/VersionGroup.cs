@@ -175,8 +175,8 @@ namespace Obnevio.RepositoryAccess
         /// </summary>
         public override Boolean IsModified
         {
-            // This counts entries that are neither marked for deletion nor flagged modified.
-            get { return versions.FindAll(rule => !rule.WillDelete && !rule.IsModified).Count != 0; }
+            // This counts entries that are marked for deletion, flagged modified or new.
+            get { return versions.FindAll(rule => rule.WillDelete || rule.IsModified || rule.IsNew).Count != 0; }
         }
 
         /// <summary>
@@ -484,7 +484,7 @@ namespace Obnevio.RepositoryAccess
                                     {
                                         break;
                                     }
-                                    else if ((reader.LocalName == "entry") && (reader.NamespaceURI == "http://obnevio.com/namespaces/cr/"))
+                                    else if ((reader.NodeType == XmlNodeType.Element) && (reader.LocalName == "entry") && (reader.NamespaceURI == "http://obnevio.com/namespaces/cr/"))
                                     {
                                         // Each tocid becomes an entry id passed to
                                         // GetItemFromServer by Refresh.
