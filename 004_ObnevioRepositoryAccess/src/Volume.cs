@@ -534,6 +534,7 @@ namespace Obnevio.RepositoryAccess
             if (!IsPropertyModified(VolumeProperties.RolloverUnit)) runit = tmp.runit;
             if (!IsPropertyModified(VolumeProperties.RolloverPeriod)) rperiod = tmp.rperiod;
             if (!IsPropertyModified(VolumeProperties.RolloverBaseDate)) rBaseDate = tmp.rBaseDate;
+            if (!IsPropertyModified(VolumeProperties.RolloverDate)) rDate = tmp.rDate;
 
             // Fields that the user cannot set always take the server value, whatever keepChanges
             // says.
@@ -543,7 +544,6 @@ namespace Obnevio.RepositoryAccess
             mounted = tmp.mounted;
             sourceVolumeId = tmp.sourceVolumeId;
             isLocked = tmp.isLocked;
-            rDate = tmp.rDate;
 
             base.Refresh(keepChanges);
 
