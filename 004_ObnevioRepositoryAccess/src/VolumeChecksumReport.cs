@@ -75,8 +75,8 @@ namespace Obnevio.RepositoryAccess
 
         /// <summary>
         /// One lazily parsed slot per report list: 0-2 attachment, 3-5 electronic and 6-8 image,
-        /// each as mismatches, missing checksums and missing data. The slots are never reset, so a
-        /// list read before Refresh completes stays empty after later refreshes.
+        /// each as mismatches, missing checksums and missing data. The slots are reset whenever a
+        /// report is parsed, so a list read before Refresh completes is parsed again afterwards.
         /// </summary>
         private Array[] results = new Array[9];
 
@@ -377,13 +377,14 @@ namespace Obnevio.RepositoryAccess
                 throw new MalformedDataException(Resources.EIC_BAD_RESPONSE);
             }
 
+            props.Clear();
+            Array.Clear(results, 0, results.Length);
             while (reader.Read())
             {
                 if (reader.NodeType == XmlNodeType.Element && reader.NamespaceURI == "http://obnevio.com/namespaces/cr/")
                 {
                     // Each child element in the namespace becomes one property. Dictionary.Add
-                    // throws on a repeated element name, including one left from an earlier
-                    // SendRequest on the same object.
+                    // throws on a repeated element name within one response.
                     props.Add(reader.LocalName, reader.IsEmptyElement ? "" : reader.ReadString());
                 }
             }
