@@ -48,8 +48,8 @@ namespace Obnevio.RepositoryAccess {
         public override void Close() {
             if (!IsClosed) {
                 current = null;
-                reader.Close(); reader = null;
-                response.Close(); response = null;
+                if (reader != null) { reader.Close(); reader = null; }
+                if (response != null) { response.Close(); response = null; }
                 request.Close(); request = null;
                 session = null;
             }
@@ -75,8 +75,9 @@ namespace Obnevio.RepositoryAccess {
             response = session.SendRequest(request);
             // Any status other than 200 is turned into an error decoded from the response body.
             if ((int)response.StatusCode != 200) {
-                response.Close();
-                throw ProtocolUtil.DecodeError(response);
+                Exception error = ProtocolUtil.DecodeError(response);
+                response.Close(); response = null;
+                throw error;
             }
             reader = XmlUtil.GetStdReader(response.GetResponseStream());
 
