@@ -59,8 +59,8 @@ namespace Obnevio.RepositoryAccess {
                 current = null;
                 // Closes the reader before the response stream it reads from, and the response
                 // before the request that produced it.
-                reader.Close(); reader = null;
-                response.Close(); response = null;
+                if (reader != null) { reader.Close(); reader = null; }
+                if (response != null) { response.Close(); response = null; }
                 request.Close(); request = null;
                 session = null;
             }
@@ -102,10 +102,12 @@ namespace Obnevio.RepositoryAccess {
 			}
 			response = session.SendRequest(request);
 			if (response.StatusCode != System.Net.HttpStatusCode.OK) {
-				// The response is closed before the error is decoded and thrown, so the caller is
+				// The error is decoded before the response is closed and the error thrown, so the caller is
 				// left with no open response.
+				Exception error = ProtocolUtil.DecodeError(response);
 				response.Close();
-				throw ProtocolUtil.DecodeError(response);
+				response = null;
+				throw error;
 			}
 			reader = XmlUtil.GetStdReader(response.GetResponseStream());
 			// The reader is positioned inside the col container, so the following Read calls find
