@@ -19,7 +19,7 @@ namespace Obnevio.RepositoryAccess
         private TextReader reader;
         private bool eof = false;
         /// <summary>
-        /// One character read past the end of the last word, or -1 if there is none. The next Read
+        /// One character, or one supplementary code point, read past the end of the last word, or -1 if there is none. The next Read
         /// takes it before reading from the stream, so it is not counted in Position a second time.
         /// </summary>
         private int reservedChar = -1;
@@ -125,6 +125,13 @@ namespace Obnevio.RepositoryAccess
                 {
                     read = reservedChar;
                     reservedChar = -1;
+                    if (read > 0xFFFF)
+                    {
+                        // a reserved supplementary CJK character is a one-character word
+                        surrogateWord = Char.ConvertFromUtf32(read);
+                        cjk = true;
+                        break;
+                    }
                 }
 
                 if (read == -1)
@@ -169,10 +176,10 @@ namespace Obnevio.RepositoryAccess
                 }
 
                 // When a pair was just rejected, read still holds a code point above 0xFFFF, so
-                // the cast keeps only its low 16 bits.
-                cjk = ProtocolUtil.IsCJKCharacter((Char)read);
+                // it is not classified as a single character.
+                cjk = read <= 0xFFFF && ProtocolUtil.IsCJKCharacter((Char)read);
             }
-            while (!cjk && !ProtocolUtil.IsWordElement((Char)read));
+            while (!cjk && (read > 0xFFFF || !ProtocolUtil.IsWordElement((Char)read)));
 
             StringBuilder word = new StringBuilder();
             Int32 startPosition;
@@ -213,12 +220,19 @@ namespace Obnevio.RepositoryAccess
                             // this is the second half of a surrogate pair
                             read = Char.ConvertToUtf32(lastHighSurrogate, (Char)read);
                             // A surrogate pair that is CJK or not a letter or digit ends the word.
-                            // A valid pair only resets the tracking state and is not appended to
-                            // word.
-                            if (ProtocolUtil.IsCJKExtensionChar(read) || !Char.IsLetterOrDigit(Char.ConvertFromUtf32(read), 0))
+                            // A valid pair is appended to word and resets the tracking state.
+                            if (ProtocolUtil.IsCJKExtensionChar(read))
+                            {
+                                reservedChar = read; // the pair starts the next word
+                                break;
+                            }
+                            else if (!Char.IsLetterOrDigit(Char.ConvertFromUtf32(read), 0))
                                 break;
                             else
+                            {
+                                word.Append(Char.ConvertFromUtf32(read));
                                 lastHighSurrogate = '\0'; // reset
+                            }
                         }
                         else
                             break; // done with this word
@@ -239,7 +253,7 @@ namespace Obnevio.RepositoryAccess
                 // When a terminator ended the loop, Position already counts it, so the last word
                 // character is at Position - 2. For example, in "ab " the terminator brings
                 // Position to 3, so the end is 1 and the start is 0.
-                endPosition = Position - 2;
+                endPosition = read == -1 ? Position - 1 : (read > 0xFFFF ? Position - 3 : Position - 2);
             }
             else
                 endPosition = Position - 1;
@@ -255,7 +269,7 @@ namespace Obnevio.RepositoryAccess
             {
                 // For a CJK word, read still holds the CJK character itself, so this breaks at
                 // once and the word gets no trailing characters.
-                if (ProtocolUtil.IsWordElement((Char)read) || ProtocolUtil.IsCJKCharacter((Char)read) || Char.IsHighSurrogate((Char)read))
+                if (read == -1 || read > 0xFFFF || ProtocolUtil.IsWordElement((Char)read) || ProtocolUtil.IsCJKCharacter((Char)read) || Char.IsHighSurrogate((Char)read))
                 {
                     // skip non wordelement chars that occur after the word
                     break;
