@@ -185,7 +185,7 @@ namespace Obnevio.ClientAutomation
 				// Any value other than "0" counts as visible.
 				m_visible = responseProp["IsVisible"] != "0";
 				if (responseProp.ContainsKey("CATVersion"))
-					m_catVersion = double.Parse(responseProp["CATVersion"]);
+					m_catVersion = double.Parse(responseProp["CATVersion"], System.Globalization.CultureInfo.InvariantCulture);
 				else
 					m_catVersion = 1;
 			}
