@@ -164,9 +164,9 @@ namespace Obnevio.ClientAutomation
                                             mainWindow.SetCurrentFolder(options.InitialFolderId);
                                         }
 
-										// Reusing a window that is already logged in returns null.
-										// Only mainWindow is set for the caller.
-										return null;
+										// Reusing a window that is already logged in returns the
+										// ClientInstance that owns it, and mainWindow is set for the caller.
+										return client;
 									}
 								}
 							}
@@ -634,6 +634,7 @@ namespace Obnevio.ClientAutomation
 					if (possibleClients != null && possibleClients.Count >= 1)
 					{
 						instanceFound = true;
+						iObjectManaged = 1;
 						// When a repository was requested, the wait continues until the client
 						// reports a login, not just until it appears.
 						if (options == null || string.IsNullOrEmpty(options.RepositoryName) || possibleClients[0].IsLoggedIn())
@@ -652,8 +653,8 @@ namespace Obnevio.ClientAutomation
 				}
 				finally
 				{
-					// Starts at 1 when the first instance is returned, so only the unreturned
-					// extras are disposed. These extras close the client.
+					// Starts at 1 once an instance is found, so the first instance is never
+					// disposed here and only the extras are. These extras close the client.
 					for (; iObjectManaged < possibleClients.Count; ++iObjectManaged)
 					{
 						possibleClients[iObjectManaged].Dispose();
