@@ -152,6 +152,7 @@ namespace Obnevio.ClientAutomation
           // before being written. Invalid Base64 throws FormatException.
           byte[] data = Convert.FromBase64String(connectionString);
           stream.Write(data, data.Length, IntPtr.Zero);
+          stream.Seek(0, 0, IntPtr.Zero);
           return stream;
         }
       }
