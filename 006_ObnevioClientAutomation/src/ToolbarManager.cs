@@ -17,6 +17,7 @@ namespace Obnevio.ClientAutomation
     private ClientInstance m_hiddenclient;
     private List<string> m_toolbars;
     private List<ToolbarButtonInfo> m_toolbarbuttons;
+    private string m_toolbarbuttonsname;
     private bool m_blockOtherClientToolbarChanges;
 
     /// <summary>
@@ -483,6 +484,7 @@ namespace Obnevio.ClientAutomation
       hashtable["Position"] = ((int)position).ToString();
       this.InitHiddenClient();
       Util.ExecuteCommand(this.m_hiddenclient.m_client, "AddToolbar", hashtable);
+      this.m_toolbars = null;
 
       // This makes Dispose broadcast ToolbarsChanged to the other running clients.
       this.m_blockOtherClientToolbarChanges = true;
@@ -496,6 +498,7 @@ namespace Obnevio.ClientAutomation
       hashtable["ToolbarName"] = name;
       this.InitHiddenClient();
       Util.ExecuteCommand(this.m_hiddenclient.m_client, "DeleteToolbar", hashtable);
+      this.m_toolbars = null;
 
       this.m_blockOtherClientToolbarChanges = true;
     }
@@ -516,12 +519,12 @@ namespace Obnevio.ClientAutomation
     }
 
     /// <summary>
-    /// The cache does not record which toolbar it holds. Once loaded, a call naming another toolbar
-    /// returns the cached buttons until AddButton or RemoveButton clears them.
+    /// The cache records which toolbar it holds, and a call naming another toolbar reloads it.
+    /// AddButton and RemoveButton clear it.
     /// </summary>
     private void GetToolbarButtons(ClientWindowType windowtype, string toolbar)
     {
-      if (m_toolbarbuttons != null)
+      if (m_toolbarbuttons != null && m_toolbarbuttonsname == toolbar)
       {
         // already initialized
         return;
@@ -536,6 +539,7 @@ namespace Obnevio.ClientAutomation
       var props = Util.ExecuteCommand(this.m_hiddenclient.m_client, "GetToolbarButtons", hashtable);
 
       m_toolbarbuttons = new List<ToolbarButtonInfo>(props.Count);
+      m_toolbarbuttonsname = toolbar;
       for (int i = 0; i < props.Count; ++i)
       {
         Dictionary<string, string> tempdb = props[i];
