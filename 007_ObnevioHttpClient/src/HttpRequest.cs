@@ -591,7 +591,7 @@ namespace Obnevio.HttpClient
 			// DateTime.MinValue means unset; the "r" format gives the RFC 1123 form.
 			if (this.IfModifiedSince != DateTime.MinValue)
 			{
-				DateTime dateTime = this.IfModifiedSince;
+				DateTime dateTime = this.IfModifiedSince.Kind == DateTimeKind.Local ? this.IfModifiedSince.ToUniversalTime() : this.IfModifiedSince;
 				stringBuilder.Append("If-Modified-Since: " + dateTime.ToString("r", CultureInfo.InvariantCulture) + "\r\n");
 			}
 			if (this.SendChunked)
@@ -601,7 +601,7 @@ namespace Obnevio.HttpClient
 				{
 					// "chunked" is always placed last, and the TransferEncoding setter refuses
 					// values containing it, so it never appears twice.
-					value = "Transfer-Encoding: " + this.TransferEncoding + "; chunked\r\n";
+					value = "Transfer-Encoding: " + this.TransferEncoding + ", chunked\r\n";
 				}
 				else
 				{
