@@ -361,7 +361,7 @@ namespace Obnevio.DocumentServices
                 Brush brushAnnotColor = new SolidColorBrush(Color.FromRgb(rectAnn.BorderColor.R, rectAnn.BorderColor.G, rectAnn.BorderColor.B));
                 Brush brushFillColor = new SolidColorBrush(Color.FromRgb(rectAnn.FillColor.R, rectAnn.FillColor.G, rectAnn.FillColor.B));
  
-                Pen penAnnotColor = new Pen(brushAnnotColor, (int)DSUtil.PixelsToDiu(thickness, image.DpiX));
+                Pen penAnnotColor = new Pen(brushAnnotColor, DSUtil.PixelsToDiu(thickness, image.DpiX));
                 penAnnotColor.StartLineCap = PenLineCap.Round;
                 penAnnotColor.EndLineCap = PenLineCap.Round;
                 penAnnotColor.DashCap = PenLineCap.Round;
@@ -737,7 +737,7 @@ namespace Obnevio.DocumentServices
                 borderBrush = new SolidColorBrush(Color.FromRgb(textboxAnn.BorderColor.R, textboxAnn.BorderColor.G, textboxAnn.BorderColor.B));
                 fillBrush = new SolidColorBrush(Color.FromRgb(textboxAnn.FillColor.R, textboxAnn.FillColor.G, textboxAnn.FillColor.B));
 
-                borderPen = new Pen(borderBrush, (int)DSUtil.PixelsToDiu(thickness, image.DpiX));
+                borderPen = new Pen(borderBrush, DSUtil.PixelsToDiu(thickness, image.DpiX));
                 borderPen.StartLineCap = PenLineCap.Round;
                 borderPen.EndLineCap = PenLineCap.Round;
                 borderPen.DashCap = PenLineCap.Round;
@@ -758,7 +758,7 @@ namespace Obnevio.DocumentServices
                 borderBrush = new SolidColorBrush(Color.FromRgb(calloutAnn.BorderColor.R, calloutAnn.BorderColor.G, calloutAnn.BorderColor.B));
                 fillBrush = new SolidColorBrush(Color.FromRgb(calloutAnn.FillColor.R, calloutAnn.FillColor.G, calloutAnn.FillColor.B));
 
-                borderPen = new Pen(borderBrush, (int)DSUtil.PixelsToDiu(thickness, image.DpiX));
+                borderPen = new Pen(borderBrush, DSUtil.PixelsToDiu(thickness, image.DpiX));
                 borderPen.StartLineCap = PenLineCap.Round;
                 borderPen.EndLineCap = PenLineCap.Round;
                 borderPen.DashCap = PenLineCap.Round;
@@ -1426,7 +1426,7 @@ namespace Obnevio.DocumentServices
                 return;
 
             System.Windows.Media.PixelFormat pixelFormat = image.Format;
-            if (pixelFormat.BitsPerPixel < 8)
+            if (pixelFormat.BitsPerPixel < 24)
                 return;
             int cropWidth = right - left;
             int cropHeight = bottom - top;
