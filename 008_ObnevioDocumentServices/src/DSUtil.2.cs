@@ -377,7 +377,7 @@ namespace Obnevio.DocumentServices
         /// <exception cref="System.IO.FileNotFoundException">Thrown when the file doesn't exist</exception>
         public static void ConvertToUnicodeEncoding(string srcPath, string destPath, Encoding preferred)
         {
-            using (FileStream s = new FileStream(srcPath, FileMode.Open))
+            using (FileStream s = new FileStream(srcPath, FileMode.Open, FileAccess.Read))
             {
                 ConvertToUnicodeEncoding(s, destPath, preferred);
             }
