@@ -562,11 +562,12 @@ namespace Obnevio.DocumentServices
                 }
 
                 string rawImage = DSUtil.GetTempFile();
+                FileStream rawImageStream = null;
                 try
                 {
                     // The temp file stays open for reading while the converter writes to it. The
                     // length read after conversion is the size of the page part.
-                    FileStream rawImageStream = new FileStream(rawImage, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read, 1, FileOptions.None);
+                    rawImageStream = new FileStream(rawImage, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read, 1, FileOptions.None);
 
                     // Frames the server cannot store are re-encoded: bi-tonal frames as TIFF and
                     // all others as JPEG, using the plain file container.
@@ -604,6 +605,10 @@ namespace Obnevio.DocumentServices
                 {
                     // The delete runs before the imported event. In the path-based version the
                     // event fires inside the try block instead, so the delete happens after it.
+                    if (rawImageStream != null)
+                    {
+                        rawImageStream.Close();
+                    }
                     File.Delete(rawImage);
                 }
 
