@@ -233,10 +233,12 @@ namespace Obnevio.DocumentServices
                         // Create node for this shortcut
                         XmlElement shortcutRoot = CreateElement("shortcut");
                         AddAttribute(shortcutRoot, "name", shortcutName);
-                        // Shortcuts always get a fresh Guid, even when they carry an id. Their own
-                        // id stays in the mapping, so links to a shortcut resolve to a Guid no
-                        // element carries.
-                        AddEntryAttribute(shortcutRoot, itShortcut.Attributes, Guid.NewGuid());
+                        // Shortcuts that carry an id reuse the Guid assigned in Load, so links to a
+                        // shortcut resolve to this element. Others get a fresh Guid.
+                        Guid shortcutId = Guid.NewGuid();
+                        if (itShortcut.Attributes["id"] != null && this.entryMapping.ContainsKey(itShortcut.Attributes["id"].Value))
+                            shortcutId = this.entryMapping[itShortcut.Attributes["id"].Value];
+                        AddEntryAttribute(shortcutRoot, itShortcut.Attributes, shortcutId);
                         AddEntryCreationAttributes(shortcutRoot);
                         // linkto is rewritten to the target's new Guid, so the output never holds
                         // legacy ids.
@@ -678,7 +680,6 @@ namespace Obnevio.DocumentServices
                                     catch (Exception e)
                                     {
                                         IssueWarning(imgpart, Properties.Resources.ERR_IMPENG_CONVERT_ENCODING, e);
-                                        continue;
                                     }
                                 }
                             }
