@@ -41,6 +41,7 @@ namespace Obnevio.DocumentServices
                 throw new InvalidOperationException("The selected image format is not multi-page capable.");
             }
 
+            bool frameWritten = false;
             for (int pageNumber = 0; pageNumber < this.Pages.Length; pageNumber++)
             {
                 IImageSource page = this.Pages[pageNumber];
@@ -117,7 +118,7 @@ namespace Obnevio.DocumentServices
 
                             // for multipage image formats: set the append flag for all
                             // frames except for the first one
-                            if (this.Pages.Length > 1)
+                            if (this.Pages.Length > 1 && frameWritten)
                             {
                                 // Each page is saved by its own encoder into the same stream, so
                                 // Append makes the pages after the first one join the existing
@@ -130,6 +131,7 @@ namespace Obnevio.DocumentServices
                             newFrame.Codec = format.Codec;
                             encoder.Frames.Add(newFrame);
                             encoder.Save(outputStream);
+                            frameWritten = true;
                         }
                         else
                         {
