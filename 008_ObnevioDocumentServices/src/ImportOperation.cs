@@ -181,13 +181,21 @@ namespace Obnevio.DocumentServices
         {
             // The manifest is read once just to count its references; reading it consumes the
             // stream, so the stream is rewound before the import starts.
+            if (!str.CanSeek)
+            {
+                MemoryStream buffer = new MemoryStream();
+                str.CopyTo(buffer);
+                buffer.Position = 0;
+                str = buffer;
+            }
+
             using (XmlReader xmlReader = XmlReader.Create(str))
             {
                 this.CalulateEfforts(xmlReader);
             }
 
-            // A stream that cannot seek stays at its end, and the background import then receives
-            // data it has already read.
+            // A stream that cannot seek was copied into memory above, so the background import
+            // receives the data from its start.
             if (str.CanSeek)
             {
                 str.Seek(0, SeekOrigin.Begin);
