@@ -234,7 +234,7 @@ namespace Obnevio.DocumentServices
                 // The invariant culture keeps the decimal separators as dots. A comma decimal
                 // would make the appearance string invalid PDF syntax.
                 ann.Put(PdfName.Da, new PdfString(string.Format(CultureInfo.InvariantCulture, "{0} {1} {2} rg /Helv {3} Tf",
-                    colorComponents.ArrayList[0], colorComponents.ArrayList[1], colorComponents.ArrayList[2], calloutAnn.TextSize)));
+                    calloutAnn.BorderColor.R / 255f, calloutAnn.BorderColor.G / 255f, calloutAnn.BorderColor.B / 255f, calloutAnn.TextSize)));
                 ann.Put(PdfName.Ds, new PdfString(string.Format(CultureInfo.InvariantCulture, "font:Helvetica sans-serif, {0}pt; text-align:left; color:#000000",
                     calloutAnn.TextSize)));
             }
@@ -495,7 +495,7 @@ namespace Obnevio.DocumentServices
         public void WriteAnnotation(RectangleAnnotation rectAnn)
         {
             Rectangle pdfRect = this.coords.TransformToPdf(rectAnn.Coordinates);
-            PdfAnnotation annot = PdfAnnotation.CreateSquareCircle(pdfWriter, pdfRect, rectAnn.Comment, rectAnn.Style != BoxStyle.Rectangle);
+            PdfAnnotation annot = PdfAnnotation.CreateSquareCircle(pdfWriter, pdfRect, rectAnn.Comment, rectAnn.Style == BoxStyle.Rectangle);
             annot.Flags = PdfAnnotation.FLAGS_PRINT;
             annot.Put(PdfName.Bs, GetDashDictionary(rectAnn.BorderStyle, rectAnn.BorderThickness));
             if (rectAnn.BorderStyle == LineStyle.Cloud1 || rectAnn.BorderStyle == LineStyle.Cloud2)
@@ -707,7 +707,7 @@ namespace Obnevio.DocumentServices
             else
             {
                 ann.Put(PdfName.Da, new PdfString(string.Format(CultureInfo.InvariantCulture, "{0} {1} {2} rg /Helv {3} Tf",
-                    borderColor.ArrayList[0], borderColor.ArrayList[1], borderColor.ArrayList[2], textboxAnn.TextSize)));
+                    textboxAnn.BorderColor.R / 255f, textboxAnn.BorderColor.G / 255f, textboxAnn.BorderColor.B / 255f, textboxAnn.TextSize)));
                 ann.Put(PdfName.Ds, new PdfString(string.Format(CultureInfo.InvariantCulture, "font: Helvetica, sans-serif {0}pt; text-align:left; color:#000000",
                     textboxAnn.TextSize)));
             }
