@@ -179,12 +179,13 @@ namespace Obnevio.DocumentServices
         {
             string filePath = Path.Combine(RootDirectoryPath, "prop.xml");
 
-            // Only the section bit recorded by AddField counts here. An open writer of any kind
-            // also blocks this call.
+            // Fails if another section is open or if prop.xml has already been started once.
             if (writer != null || (flag & WriterState.Prop) != 0)
             {
                 throw new InvalidOperationException("VolumeMaker is not in a valid state for the requested operation.");
             }
+
+            flag |= WriterState.Prop;
 
             writer = new InternalXmlWriter(filePath);
             writer.CurrentState = WriterState.Prop;
@@ -209,7 +210,7 @@ namespace Obnevio.DocumentServices
             if (writer == null || writer.CurrentState != WriterState.Prop)
                 throw new InvalidOperationException("VolumeMaker is not in a valid state for the requested operation.");
 
-            // The Prop bit is set here rather than in StartTemplatesAndFields.
+            // The Prop bit is also set in StartTemplatesAndFields.
             flag |= WriterState.Prop;
 
             writer.WriteStartElement("prop", "http://obnevio.com/namespaces/cr/");
@@ -1186,7 +1187,7 @@ namespace Obnevio.DocumentServices
                     writer.WriteAttributeString("color1", calloueBuf.FillColor == Obnevio.RepositoryAccess.Common.LfColor.TRANSPARENT ? "-1" : XmlConvert.ToString(calloueBuf.FillColor.ToBgr()));
                     writer.WriteAttributeString("color2", XmlConvert.ToString(calloueBuf.BorderColor.ToBgr()));
                     // Text is written as a child element, after all attributes of the ann element.
-                    writer.WriteElementString("text", calloueBuf.Text ?? "");
+                    writer.WriteElementString("text", "http://obnevio.com/namespaces/cr/", calloueBuf.Text ?? "");
                     break;
 
                 case AnnotationType.Highlight:
