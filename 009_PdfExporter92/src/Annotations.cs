@@ -19,7 +19,7 @@ namespace PdfExporter92
 	/// </summary>
 	internal class Annotations
 	{
-		private const float HIGHLIGHT_OPACITY = 0.5F;
+		private const float HIGHLIGHT_OPACITY = 50F;
 
 		private ILFPage m_page;
 		private PdfWriter writer;
@@ -1196,7 +1196,7 @@ namespace PdfExporter92
                                           , ToQuadPoints(rect)
                                           );
             a.Flags = PdfAnnotation.FLAGS_PRINT;
-            // Highlights use a fixed 0.5 opacity, read as a percentage, so they come out at 0.005
+            // Highlights use a fixed opacity, read as a percentage, so they come out at 0.5
             // outside PDF/A.
             SetOpacity(a, GetOpacity(HIGHLIGHT_OPACITY, pdfa));
 
@@ -1318,18 +1318,17 @@ namespace PdfExporter92
 
         static public IEnumerable<Rectangle> FromQuadPoints(PdfArray qp)
         {
-            // Quad points come in groups of 8 numbers (4 x,y pairs). Only vertices 0, 1 and the y
-            // of vertex 2 are read. A length that is not a multiple of 8 throws on the last group.
+            // Quad points come in groups of 8 numbers (4 x,y pairs). Only vertices 0 and 3, which
+            // are opposite corners, are read. A length that is not a multiple of 8 throws on the last group.
             for (int i = 0; i < qp.ArrayList.Count; i += 8)
             {
-                float left =(float)((PdfNumber)qp.ArrayList[i+0]).FloatValue;
-                float bottom =(float)((PdfNumber)qp.ArrayList[i+1]).FloatValue;
-                float right =(float)((PdfNumber)qp.ArrayList[i+2]).FloatValue;
-                float top =(float)((PdfNumber)qp.ArrayList[i+5]).FloatValue;
+                float x0 =(float)((PdfNumber)qp.ArrayList[i+0]).FloatValue;
+                float y0 =(float)((PdfNumber)qp.ArrayList[i+1]).FloatValue;
+                float x3 =(float)((PdfNumber)qp.ArrayList[i+6]).FloatValue;
+                float y3 =(float)((PdfNumber)qp.ArrayList[i+7]).FloatValue;
 
-                // The Rectangle is built as (left, bottom, top, right), so the third and fourth
-                // arguments are swapped from their names.
-                yield return new Rectangle(left, bottom, top, right);
+                // The Rectangle is built as (left, bottom, right, top) from the two corners.
+                yield return new Rectangle(Math.Min(x0, x3), Math.Min(y0, y3), Math.Max(x0, x3), Math.Max(y0, y3));
             }
         }
         
