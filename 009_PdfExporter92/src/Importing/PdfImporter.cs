@@ -51,7 +51,7 @@ namespace PdfExporter92.Importing
                 var kidArray = (PdfArray)pagesDict.Get(PdfName.Kids);
                 for (int howManyPages = 0; howManyPages < reader.NumberOfPages; howManyPages++)
                 {
-                    var pageDict = (PdfDictionary)PdfReader.GetPdfObject((PdfObject)kidArray.ArrayList[howManyPages]);
+                    var pageDict = reader.GetPageN(howManyPages + 1);
                     var streams = ContentParser.ExtractBitmapStreams(pageDict);
                     if (streams.Count != 1)
                     {
@@ -108,7 +108,7 @@ namespace PdfExporter92.Importing
                 LFSO92Lib.LFRectangle rect = new LFSO92Lib.LFRectangleClass();
                 rect.Bottom = Math.Max((int)pageImg.Height - (int)(word.Y * xres / 72), 0);
                 rect.Left = Math.Max((int)(word.X * xres / 72), 0);
-                rect.Top = Math.Max(rect.Bottom - (int)word.FontSize, 0);
+                rect.Top = Math.Max(rect.Bottom - (int)(word.FontSize * xres / 72), 0);
                 rect.Right = Math.Max(rect.Left, 0);
                 locations.AppendLocation(rect);
             }
