@@ -308,8 +308,8 @@ namespace PdfExporter92
             {
                 // Image has non-square pixels, but to keep things simple.
                 // always scale to square to avoid oblong letters.
-                loc.Rect.Top = loc.Rect.Top * image.YDotsPerInch / image.XDotsPerInch;
-                loc.Rect.Bottom = loc.Rect.Bottom * image.YDotsPerInch / image.XDotsPerInch;
+                loc.Rect.Top = loc.Rect.Top * image.XDotsPerInch / image.YDotsPerInch;
+                loc.Rect.Bottom = loc.Rect.Bottom * image.XDotsPerInch / image.YDotsPerInch;
             }
 
             Rectangle returnRect = new Rectangle(loc.Rect);
