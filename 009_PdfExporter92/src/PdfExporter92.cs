@@ -465,8 +465,19 @@ namespace PdfExporter92
 			X509Store store = new X509Store();
 			store.Open(OpenFlags.ReadOnly);
 
-			//For now, just use the first certificate that shows up in the store.
-			X509Certificate2 x509cert = store.Certificates[0];
+			//For now, just use the first certificate in the store that has a private key.
+			X509Certificate2 x509cert = null;
+			foreach (X509Certificate2 candidate in store.Certificates)
+			{
+				if (candidate.HasPrivateKey)
+				{
+					x509cert = candidate;
+					break;
+				}
+			}
+
+			if (x509cert == null)
+				throw new Exception("Unable to find appropriate certificate in certificate store");
 
 			AsymmetricAlgorithm privateKey = x509cert.PrivateKey;
 
@@ -745,8 +756,8 @@ namespace PdfExporter92
 		public void AdvanceCharPosition(int charCount)
 		{
 			m_charPosition += charCount;
-			// A redaction is dropped once its End is no longer greater than the new position. At
-			// that point the character at End has already been passed over.
+			// A redaction is dropped once its End is less than the new position. At that point
+			// the character at End has already been passed over.
 			AdvanceRedactionIfBeyond(m_charPosition);
 		}
 
@@ -764,9 +775,9 @@ namespace PdfExporter92
 		{
 			while(CurrentRedaction != null)
 			{
-				// End must stay ahead of the position. When End equals the position the entry is
-				// removed, which drops it just as the character at End becomes current.
-				if(CurrentRedaction.End > charPosition)
+				// End must not be behind the position. When End equals the position the entry is
+				// kept, because the character at End is current and still redacted.
+				if(CurrentRedaction.End >= charPosition)
 					break;
 
 				m_redactions.RemoveAt(0);
