@@ -73,10 +73,10 @@ namespace PdfExporter92.Util
 			{
 				// next we read through all the data, 
 				int blue, green, red;
-				blue = mem.ReadByte();
-				green = mem.ReadByte();
 				red = mem.ReadByte();
-				if (red == -1)
+				green = mem.ReadByte();
+				blue = mem.ReadByte();
+				if (blue == -1)
 					break;
  
 				BaseColor draw = new BaseColor(red, green, blue);
@@ -146,6 +146,8 @@ namespace PdfExporter92.Util
 				{
 					int offset = y*byteWidth;
 					wtr.Write(m_pixelData,offset, byteWidth);
+					for (int p = byteWidth; p % 4 != 0; p++)
+						wtr.Write((byte)0);
 				}
 				return;
 			}
@@ -161,6 +163,8 @@ namespace PdfExporter92.Util
 					wtr.Write(m_pixelData[offset * 3 + 1]);
 					wtr.Write(m_pixelData[offset * 3 + 0]);
 				}
+				for (int p = m_width * 3; p % 4 != 0; p++)
+					wtr.Write((byte)0);
 			}
 		}
 	}
