@@ -111,9 +111,12 @@ namespace PdfExporter92.Util
  
 		public int Compare(CMapEndPoints x, CMapEndPoints y)
 		{
-			// Only Begin decides order and equality. End is ignored, so two keys with the same
-			// Begin compare equal.
+			// Begin decides order. Two keys with the same Begin compare equal, and so does a
+			// single code that lies inside the other key's range.
 			int ret = x.Begin - y.Begin;
+			if ((x.Begin == x.End && x.Begin >= y.Begin && x.Begin <= y.End) ||
+				(y.Begin == y.End && y.Begin >= x.Begin && y.Begin <= x.End))
+				ret = 0;
 			if (ret == 0 && FoundMatch != null)
 			{
 				//Some entries in the cmap provide ranges for the actual
