@@ -235,10 +235,10 @@ namespace PdfExporter92.Util
                     m_annotDict.Put(PdfName.C, ColorToFloat(fillColor));
 
                     // Apparently this is required to get x-change to display the text
-                    PdfArray ca = ColorToFloat(m_wrapper.LineColor);
+                    PdfArray ca = ColorToFloat(m_wrapper.LineColor == 0xFFFFFFFF ? 0u : m_wrapper.LineColor);
                     // The three color components are written one by one into the DA operator
                     // string, so ColorToFloat must give three entries here; a "no color" LineColor
-                    // gives an empty array and indexing fails.
+                    // is written as black.
                     PdfString da = new PdfString(String.Format("{0} {1} {2} rg /helv {3} Tf",
                         ca.ArrayList[0], ca.ArrayList[1], ca.ArrayList[2],
                         m_wrapper.TextSize));
@@ -464,6 +464,24 @@ namespace PdfExporter92.Util
                 else if (bs.ArrayList.Count <= 3)
                 {
                     ls = Line_Style.LFSO_LSTYLE_SOLID;
+                    PdfDictionary bsDict = m_annotDict.Get(PdfName.Bs) as PdfDictionary;
+                    PdfArray dash = bsDict != null ? bsDict.Get(PdfName.D) as PdfArray : null;
+                    if (dash != null && PdfName.D.Equals(bsDict.Get(PdfName.S)))
+                    {
+                        if (dash.ArrayList.Count == 2)
+                        {
+                            ls = ((PdfNumber)dash.ArrayList[0]).FloatValue > ((PdfNumber)dash.ArrayList[1]).FloatValue
+                                ? Line_Style.LFSO_LSTYLE_DASHED : Line_Style.LFSO_LSTYLE_DOTTED;
+                        }
+                        else if (dash.ArrayList.Count == 4)
+                        {
+                            ls = Line_Style.LFSO_LSTYLE_DASH_DOT;
+                        }
+                        else if (dash.ArrayList.Count == 6)
+                        {
+                            ls = Line_Style.LFSO_LSTYLE_DASH_DOT_DOT;
+                        }
+                    }
                 }
                 else
                 {
@@ -563,13 +581,13 @@ namespace PdfExporter92.Util
             if (annotType == MyType.CALLOUT)
             {
                 PdfArray callout = (PdfArray)m_annotDict.Get(new PdfName("CL"));
-                // Only entries 2 and 3 (the box end) are read back; with fewer than four numbers
+                // Only entries 0 and 1 (the focus point) are read back; with fewer than four numbers
                 // the focus position is left unchanged.
                 if (callout != null && callout.ArrayList.Count > 3)
                 {
                     coords.TransformFromPdf(m_wrapper.FocusPosition,
-                        ((PdfNumber)callout.ArrayList[2]).FloatValue,
-                        ((PdfNumber)callout.ArrayList[3]).FloatValue);
+                        ((PdfNumber)callout.ArrayList[0]).FloatValue,
+                        ((PdfNumber)callout.ArrayList[1]).FloatValue);
                 }
             }
 
