@@ -42,7 +42,7 @@ namespace PdfExporter92.Util
 			bw.Write(TAG_WIDTH); bw.Write(TYPE_LONG); bw.Write((int)1); bw.Write(width);
 			bw.Write(TAG_HEIGHT); bw.Write(TYPE_LONG); bw.Write((int)1); bw.Write(height);
 			bw.Write(TAG_COMPRESSION); bw.Write(TYPE_LONG); bw.Write((int)1); bw.Write((int)6); // compression = 6 -> jpeg
-			bw.Write(TAG_PHOTOMETRICINTERP); bw.Write(TYPE_LONG); bw.Write((int)1); bw.Write((int)0); // black is zero
+			bw.Write(TAG_PHOTOMETRICINTERP); bw.Write(TYPE_LONG); bw.Write((int)1); bw.Write(PdfName.Devicegray.Equals(PdfReader.GetPdfObject(decodeParams.Get(PdfName.Colorspace))) ? 1 : 6); // black is zero; YCbCr for colour
 			// 152 is 8 for the header, 2 for the entry count, 120 for ten 12-byte entries, 4 for
 			// the next-IFD link, 16 for two rationals, and 2 bytes of padding.
 			bw.Write(TAG_STRIPOFFSETS); bw.Write(TYPE_LONG); bw.Write((int)1); bw.Write((int)152); // jpeg data strip offset = 152
