@@ -15,7 +15,7 @@ namespace PdfExporter91.Importing
  {
      /// <summary>
      /// Maps each PDF annotation on a page to a repository annotation. Any subtype not handled
-     /// below throws and stops processing of the remaining annotations.
+     /// below is skipped.
      /// </summary>
      public void AddAnnotationsToPage(ArrayList pageAnnotations, ILFPage page, PdfDictionary pageDict, Image pageImage)
      {
@@ -175,7 +175,7 @@ namespace PdfExporter91.Importing
                      lfCord.TransformFromPdf((ILFRectangle)_annot.AddRectangle(), new PdfRectangle(quad));
              }
              else
-                 throw new Exception("Unknown annotation type: " + subtype);
+                 continue; // subtype not handled
 
              try
              {
