@@ -22,8 +22,8 @@ namespace PdfExporter82.Importing
 
         /// <summary>
         /// Every PDF annotation is turned into a repository annotation on the page, with PDF
-        /// coordinates mapped through the page image. An unknown subtype throws midway, leaving the
-        /// earlier annotations already added.
+        /// coordinates mapped through the page image. An annotation of an unknown subtype is
+        /// skipped.
         /// </summary>
         public void AddAnnotationsToPage(ArrayList pageAnnotations, ILFPage page,
             PdfDictionary pageDict, Image pageImage)
@@ -244,7 +244,7 @@ namespace PdfExporter82.Importing
                 }
                 else
                 {
-                    throw new Exception("Unknown annotation type: " + subtype);
+                    continue;
                 }
 
                 // The exception is swallowed so annotations without a settable position still get
