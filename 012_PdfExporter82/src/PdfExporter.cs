@@ -205,11 +205,11 @@ namespace PdfExporter82
                     // Images at 72 dpi or below keep 100 percent.
                     if (img.DpiX > 72)
                     {
-                        prevScale = 72 / img.DpiX * 100;
+                        prevScale = 72.0 / img.DpiX * 100;
                     }
                     if (img.DpiY > 72)
                     {
-                        newScale = 72 / img.DpiY * 100;
+                        newScale = 72.0 / img.DpiY * 100;
                     }
                     img.ScalePercent((float)prevScale, (float)newScale);
 
@@ -225,9 +225,9 @@ namespace PdfExporter82
                         document.NewPage();
                     }
 
-                    // Annotations and redaction boxes are written only when the page has at least
-                    // one redaction annotation.
-                    if (page.get_AnnotationCount(Annotation_Type.Redaction) > 0)
+                    // Annotations are written in PDF annotation mode; redaction boxes are written
+                    // only when the page has at least one redaction annotation.
+                    if (page.get_AnnotationCount(Annotation_Type.Redaction) > 0 || (hasAnnotationLayer == true && m_options.AnnotationOption == AnnotationOptions.PDFAnnotation))
                     {
                         // add links to the documents
                         if (hasAnnotationLayer == true && m_options.AnnotationOption == AnnotationOptions.PDFAnnotation)
@@ -239,7 +239,7 @@ namespace PdfExporter82
                             ann.WriteAnnotations(new LfCoordinates(img, rotationAmount), rotationAmount);
                         }
 
-                        if (m_options.RedactionOption == RedactionOptions.Indicate)
+                        if (m_options.RedactionOption == RedactionOptions.Indicate && page.get_AnnotationCount(Annotation_Type.Redaction) > 0)
                         {
                             var ann = new Annotations(page, writer);
                             ann.IndicateRedactions(new LfCoordinates(img, rotationAmount));
