@@ -217,7 +217,8 @@ public class HttpClientTests
     }
 
     /// <summary>
-    /// A GET with a body, sent buffered with a known length, chunked, or straight to the wire
+    /// A GET with a body, sent buffered with a known length, chunked (alone or after a transfer
+    /// coding, "chunked" last), or straight to the wire
     /// with its Content-Length set both as a header and as ContentLength (as the repository
     /// client does): the body arrives whole and its length is announced once. The answer comes
     /// back chunked.
@@ -225,6 +226,7 @@ public class HttpClientTests
     [Theory]
     [InlineData("buffered")]
     [InlineData("chunked")]
+    [InlineData("gzip")]
     [InlineData("streamed")]
     public void RequestBodiesArriveWholeAndChunkedAnswersAreRead(string mode)
     {
@@ -238,9 +240,10 @@ public class HttpClientTests
             using (var connection = new HttpConnection("127.0.0.1", PortOf(listener)))
             using (HttpRequest request = connection.CreateRequest(new Uri("/+LF/sessionvariable", UriKind.Relative)))
             {
-                if (mode == "chunked")
+                if (mode == "chunked" || mode == "gzip")
                 {
                     request.SendChunked = true;
+                    request.TransferEncoding = mode == "gzip" ? "gzip" : null;
                 }
                 else
                 {
@@ -259,10 +262,10 @@ public class HttpClientTests
                     ReceivedRequest received = served.Result;
                     Assert.Equal("GET /+LF/sessionvariable HTTP/1.1", received.RequestLine);
                     Assert.Equal(body, received.Body);
-                    if (mode == "chunked")
+                    if (mode == "chunked" || mode == "gzip")
                     {
                         Assert.Empty(received.Header("Content-Length"));
-                        Assert.Equal(new[] { "chunked" }, received.Header("Transfer-Encoding"));
+                        Assert.Equal(new[] { mode == "gzip" ? "gzip, chunked" : "chunked" }, received.Header("Transfer-Encoding"));
                     }
                     else
                     {
