@@ -130,6 +130,16 @@ namespace Obnevio.DocumentServices
                 // so that Validate's count check sees only schema errors.
                 this.allExceptions.Clear();
 
+                // A stream that cannot seek is read into memory, so that it can be read again
+                // after validation.
+                if (!input.CanSeek)
+                {
+                    MemoryStream buffer = new MemoryStream();
+                    input.CopyTo(buffer);
+                    buffer.Position = 0;
+                    input = buffer;
+                }
+
                 // validate during process
                 this.Validate(input);
 
