@@ -143,6 +143,42 @@ public class DocumentServicesTests : RepositoryServerTest
         }
     }
 
+    [Fact]
+    public void VolumeMakerKeepsTemplatesAndCalloutText()
+    {
+        string root = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        try
+        {
+            // A templates section with templates but no fields is not written over at the end.
+            VolumeMaker volume = new VolumeMaker(root, "VOL1");
+            volume.StartTemplatesAndFields();
+            volume.AddTemplate(new TemplateInfo { Name = "Billing", Description = "" });
+            volume.EndTemplatesAndFields();
+            Assert.Throws<InvalidOperationException>(() => volume.StartTemplatesAndFields());
+            volume.StartEntries();
+            volume.StartDocument(new CommonEntryProperties { Name = "Bill 1" });
+            volume.StartPage();
+            volume.AddAnnotation(new CalloutAnnotation { Text = "call back" });
+            volume.EndPage();
+            volume.EndDocument();
+            volume.EndEntries();
+
+            XmlNamespaceManager ns = new XmlNamespaceManager(new NameTable());
+            ns.AddNamespace("LF", "http://obnevio.com/namespaces/cr/");
+            XmlDocument prop = new XmlDocument();
+            prop.Load(Path.Combine(root, "prop.xml"));
+            Assert.NotNull(prop.SelectSingleNode("/LF:props/LF:pset[@name='Billing']", ns));
+            // The callout's text is in the volume's namespace, as a note's and a text box's are.
+            XmlDocument toc = new XmlDocument();
+            toc.Load(Path.Combine(root, "toc.xml"));
+            Assert.Equal("call back", toc.SelectSingleNode("//LF:pg/LF:ann/LF:text", ns).InnerText);
+        }
+        finally
+        {
+            Directory.Delete(root, true);
+        }
+    }
+
     static Stream Manifest(string body)
     {
         return new MemoryStream(Encoding.UTF8.GetBytes("<import xmlns='" + ImportNs + "'>" + body + "</import>"));
@@ -219,5 +255,64 @@ public class DocumentServicesTests : RepositoryServerTest
         {
             File.Delete(text);
         }
+    }
+
+    [Fact]
+    public void ImportEngineKeepsShortcutsToShortcutsAndPagesWhoseTextCannotBeRead()
+    {
+        Start(TimeSpan.FromMinutes(15), "admin:secret");
+        session = LogIn("admin", "secret");
+        string text = Path.GetTempFileName();
+        File.WriteAllText(text, "INV-7 due", Encoding.UTF8);
+        try
+        {
+            ImportEngine engine = new ImportEngine(session) { IgnoreErrorAndContinue = true };
+            engine.Process(Manifest(
+                "<toc on_document_conflict='unique' on_folder_conflict='merge'>" +
+                "<folder name='Bills'><childentries><document name='Bill 1' id='d1'>" +
+                "<pages><page><textpart encoding='no-such-encoding'><fileref ref='" + text + "' /></textpart>" +
+                "<annotations><stickynote_annotation x_position='10' y_position='20'><text>call</text></stickynote_annotation></annotations>" +
+                "</page></pages></document>" +
+                "<shortcut name='Latest' id='s1' linkto='d1' /><shortcut name='Again' linkto='s1' />" +
+                "</childentries></folder></toc>"));
+
+            // Only the text is lost, with a warning; the page and its note stay.
+            Assert.Single(engine.GetAllLoggedExceptions());
+            Assert.Equal(1, Document.GetDocumentInfo("\\Bills\\Bill 1", session).PageCount);
+            Assert.Equal(EntryType.Shortcut, Entry.GetEntryInfo("\\Bills\\Again", session).EntryType);
+        }
+        finally
+        {
+            File.Delete(text);
+        }
+    }
+
+    /// <summary>A stream read once from start to end, as a network stream is.</summary>
+    class ForwardOnlyStream : MemoryStream
+    {
+        public ForwardOnlyStream(byte[] data) : base(data) { }
+        public override bool CanSeek { get { return false; } }
+        public override long Seek(long offset, SeekOrigin loc) { throw new NotSupportedException(); }
+    }
+
+    [Fact]
+    public void ImportEngineImportsFromAForwardOnlyStreamInTheBackground()
+    {
+        Start(TimeSpan.FromMinutes(15), "admin:secret");
+        session = LogIn("admin", "secret");
+        ImportOperation operation = new ImportEngine(session).BeginProcess(new ForwardOnlyStream(Encoding.UTF8.GetBytes(
+            "<import xmlns='" + ImportNs + "'><toc on_document_conflict='unique' on_folder_conflict='merge'>" +
+            "<folder name='Bills' /></toc></import>")));
+        DateTime end = DateTime.Now.AddMinutes(1);
+        do
+        {
+            System.Threading.Thread.Sleep(50);
+            operation.Refresh();
+        }
+        while (!operation.IsCompleted && DateTime.Now < end);
+
+        Assert.Null(operation.FailureReason);
+        Assert.False(operation.HasFailed);
+        Assert.Equal(EntryType.Folder, Entry.GetEntryInfo("\\Bills", session).EntryType);
     }
 }
