@@ -314,5 +314,11 @@ public class DocumentServicesTests : RepositoryServerTest
         Assert.Null(operation.FailureReason);
         Assert.False(operation.HasFailed);
         Assert.Equal(EntryType.Folder, Entry.GetEntryInfo("\\Bills", session).EntryType);
+
+        // The same without the background thread.
+        new ImportEngine(session).Process(new ForwardOnlyStream(Encoding.UTF8.GetBytes(
+            "<import xmlns='" + ImportNs + "'><toc on_document_conflict='unique' on_folder_conflict='merge'>" +
+            "<folder name='Notes' /></toc></import>")));
+        Assert.Equal(EntryType.Folder, Entry.GetEntryInfo("\\Notes", session).EntryType);
     }
 }
