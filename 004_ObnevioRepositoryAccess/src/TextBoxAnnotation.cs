@@ -79,7 +79,7 @@ namespace Obnevio.RepositoryAccess
 				{
 					fillColor = value;
 				}
-				else if (value.BaseColor != fillColor)
+				else if (value != Common.LfColor.TRANSPARENT && value.BaseColor != fillColor)
 				{
 					fillColor = value.BaseColor; // we dont set alpha
 				}
