@@ -47,7 +47,7 @@ namespace Obnevio.RepositoryAccess
                 // modified.
                 if (value == Common.LfColor.TRANSPARENT && value != fillColor)
                     fillColor = value;
-                else if (value.BaseColor != fillColor)
+                else if (value != Common.LfColor.TRANSPARENT && value.BaseColor != fillColor)
                     fillColor = value.BaseColor;
                 else  // no change
                     return;
