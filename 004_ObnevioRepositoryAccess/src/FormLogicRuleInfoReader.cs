@@ -75,10 +75,12 @@ namespace Obnevio.RepositoryAccess
                 // The reader is closed before the response whose stream it reads, and the request
                 // last; Close may be called repeatedly because IsClosed becomes true once the
                 // session is cleared.
-                reader.Close();
+                if (reader != null)
+                    reader.Close();
                 reader = null;
 
-                response.Close();
+                if (response != null)
+                    response.Close();
                 response = null;
 
                 request.Close();
