@@ -55,10 +55,12 @@ namespace Obnevio.RepositoryAccess
             {
                 this.current = null;
 
-                this.reader.Close();
+                if (this.reader != null)
+                    this.reader.Close();
                 this.reader = null;
 
-                this.response.Close();
+                if (this.response != null)
+                    this.response.Close();
                 this.response = null;
 
                 this.request.Close();
