@@ -54,9 +54,11 @@ namespace Obnevio.RepositoryAccess
       if (!IsClosed)
       {
         this.current = null;
-        this.reader.Close();
+        if (this.reader != null)
+          this.reader.Close();
         this.reader = null;
-        this.response.Close();
+        if (this.response != null)
+          this.response.Close();
         this.response = null;
         this.request.Close();
         this.request = null;
