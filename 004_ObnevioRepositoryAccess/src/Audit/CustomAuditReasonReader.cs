@@ -68,9 +68,11 @@ namespace Obnevio.RepositoryAccess.Audit
             {
                 // Closing is done once. IsClosed depends on session, which is cleared last.
                 current = null;
-                reader.Close();
+                if (reader != null)
+                    reader.Close();
                 reader = null;
-                response.Close();
+                if (response != null)
+                    response.Close();
                 response = null;
                 request.Close();
                 request = null;
