@@ -96,10 +96,12 @@ namespace Obnevio.RepositoryAccess
                 current = null;
                 // The XML reader is closed before the response whose stream it reads, and the
                 // response before its request.
-                reader.Close();
+                if (reader != null)
+                    reader.Close();
                 reader = null;
 
-                response.Close();
+                if (response != null)
+                    response.Close();
                 response = null;
 
                 request.Close();
