@@ -86,7 +86,8 @@ namespace Obnevio.RepositoryAccess
         public override void Close() {
             if (IsClosed == false) {
                 current = null;
-                response.Close();
+                if (response != null)
+                    response.Close();
                 response = null;
                 request.Close();
                 request = null;
