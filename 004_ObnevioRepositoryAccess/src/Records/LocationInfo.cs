@@ -452,7 +452,8 @@ namespace Obnevio.RepositoryAccess.Records
             }
             // A self-closing location element carries only its attributes, so there are no
             // children to read.
-            if (reader.MoveToElement() && reader.IsEmptyElement)
+            reader.MoveToElement();
+            if (reader.IsEmptyElement)
             {
                 return;
             }
