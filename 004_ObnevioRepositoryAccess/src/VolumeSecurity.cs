@@ -228,7 +228,8 @@ namespace Obnevio.RepositoryAccess
             // the way; type is left unchanged if neither appears.
             while (reader.NodeType != XmlNodeType.Element)
             {
-                reader.Read();
+                if (!reader.Read())
+                    break;
                 if (reader.NamespaceURI == "DAV:" &&
                     reader.LocalName == "deny")
                 {
