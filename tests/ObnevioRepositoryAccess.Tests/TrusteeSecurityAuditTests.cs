@@ -49,6 +49,9 @@ public class TrusteeSecurityAuditTests : RepositoryServerTest
         change.Password = "pw2";
         change.IsDisabled = true;
         change.LeaveGroup("Staff");
+        change.JoinGroup("Staff");
+        Assert.Equal(new[] { "Staff" }, change.Groups);
+        change.LeaveGroup("Staff");
         change.Save();
         Assert.True(((UserInfo)Account.GetInfo("kim", admin)).IsDisabled);
         Assert.Equal(new[] { "clerk" }, Account.EnumGroupMembers("Staff", admin).Select(m => m.AccountName).ToArray());
@@ -305,7 +308,26 @@ public class TrusteeSecurityAuditTests : RepositoryServerTest
             Assert.Equal(AuditEventType.CustomAudit, header.EventType);
             Assert.Equal("admin", header.UserName);
             Assert.Equal(reason.Id, BitConverter.ToInt32(data, 0));
+            // The data bag: the key's byte count in two bytes, then the key.
+            Assert.Equal(18, BitConverter.ToInt16(data, 4));
+            Assert.Equal("Inspector", Encoding.UTF8.GetString(data, 7, data[6]));
             Assert.Null(reader.ReadAuditEvent(out header));
+        }
+        // MoveNext steps over a whole record to the next one.
+        using (Stream contents = Auditing.GetCurrentLogContents(1, admin))
+        using (FileStream file = File.Create(path))
+        {
+            contents.CopyTo(file);
+        }
+        using (AuditRecordReader reader = new AuditRecordReader(path))
+        {
+            AuditRecordHeader first, second;
+            reader.ReadAuditEvent(out first);
+            reader.ReadAuditEvent(out second);
+            reader.Reset();
+            Assert.True(reader.MoveNext());
+            Assert.NotNull(reader.ReadAuditEvent(out first));
+            Assert.Equal(second.EventId, first.EventId);
         }
         File.Delete(path);
 
