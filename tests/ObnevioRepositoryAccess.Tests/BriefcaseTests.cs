@@ -150,6 +150,7 @@ public class BriefcaseTests : RepositoryServerTest
         {
             reader.Open(path);
             Assert.Equal("Checked", Assert.Single(reader.TrailerSignatures).Comments);
+            Assert.Equal(reader.CalculatedHash, reader.TrailerHash);
             Assert.True(reader.Verify(SignatureVerificationFlags.IgnoreKeyValidity));
         }
 
