@@ -151,13 +151,22 @@ public class EntryStateTests : RepositoryServerTest
         NoteAnnotation note = (NoteAnnotation)read[4];
         note.Text = "changed";
         note.Save();
+        Assert.Equal(1, note.PageNumber);
         note.MoveAnnotationTo(second);
+        Assert.Equal(2, note.PageNumber);
         NoteAnnotation moved = (NoteAnnotation)Annotation.GetForPage(docId, second.PageId, admin).Single();
         Assert.Equal("changed", moved.Text);
         Assert.Equal(2, moved.PageNumber);
         read[0].Delete();
         read[0].Save();
         Assert.Equal(added.Count - 1, Annotation.GetForDocument(docId, admin).Count);
+
+        // Setting a transparent fill again keeps it transparent.
+        CalloutAnnotation callout = new CalloutAnnotation(docId, first, admin) { FillColor = LfColor.TRANSPARENT };
+        TextBoxAnnotation textBox = new TextBoxAnnotation(docId, first, admin) { FillColor = LfColor.TRANSPARENT };
+        RectangleAnnotation rectangle = new RectangleAnnotation(docId, first, admin) { FillColor = LfColor.TRANSPARENT };
+        callout.FillColor = textBox.FillColor = rectangle.FillColor = LfColor.TRANSPARENT;
+        Assert.Equal(new[] { LfColor.TRANSPARENT, LfColor.TRANSPARENT, LfColor.TRANSPARENT }, new[] { callout.FillColor, textBox.FillColor, rectangle.FillColor });
     }
 
     [Fact]
