@@ -337,4 +337,100 @@ public class QueryTests : RepositoryServerTest
             Assert.All(versions, v => Assert.Equal(-1, v.LinkTo));
         }
     }
+
+    [Fact]
+    public void ReadsTheRowsBeyondTheFirstBatchOfAResult()
+    {
+        using (LfConnection connection = new LfConnection(session))
+        {
+            connection.Open();
+            int entries = Convert.ToInt32(new LfCommand("SELECT COUNT(*) FROM LF.entry", connection).ExecuteScalar());
+            // A reader fetches 99 rows at a time; this result has far more.
+            LfCommand command = new LfCommand("SELECT e1.entry_id FROM LF.entry e1 CROSS JOIN LF.entry e2 CROSS JOIN LF.entry e3", connection);
+            int rows = 0;
+            using (LfDataReader reader = command.ExecuteReader())
+            {
+                while (reader.Read())
+                {
+                    rows++;
+                }
+            }
+            Assert.True(entries * entries * entries > 99);
+            Assert.Equal(entries * entries * entries, rows);
+        }
+    }
+
+    [Fact]
+    public void ReadsTheTailOfBlobAndClobCellsInChunks()
+    {
+        DocumentInfo b = Document.GetDocumentInfo("\\Letters\\b", session);
+        byte[] edoc = Encoding.UTF8.GetBytes("letter b");
+        using (Stream stream = b.WriteEdoc("text/plain", edoc.Length))
+        {
+            stream.Write(edoc, 0, edoc.Length);
+        }
+
+        using (LfConnection connection = new LfConnection(session))
+        {
+            connection.Open();
+            using (LfDataReader reader = new LfCommand("SELECT edoc, text FROM LF.entry WHERE entry_name = 'b'", connection).ExecuteReader())
+            {
+                Assert.True(reader.Read());
+                // The last chunk of five bytes holds the three bytes left.
+                byte[] bytes = new byte[5];
+                Assert.Equal(3, reader.GetBytes(0, 5, bytes, 0, 5));
+                Assert.Equal("r b", Encoding.UTF8.GetString(bytes, 0, 3));
+                char[] chars = new char[10];
+                Assert.Equal(6, reader.GetChars(1, 14, chars, 0, 10));
+                Assert.Equal("page 3", new string(chars, 0, 6));
+            }
+        }
+    }
+
+    [Fact]
+    public void BindsAVariableRightAfterADivisionSign()
+    {
+        using (LfConnection connection = new LfConnection(session))
+        {
+            connection.Open();
+            LfCommand command = new LfCommand("SELECT entry_name FROM LF.entry WHERE page_count = 6/:n", connection);
+            command.Parameters["n"].Value = 2;
+            command.Prepare();
+            command.FinishParameters();
+            using (LfDataReader reader = command.ExecuteReader())
+            {
+                Assert.True(reader.Read());
+                Assert.Equal("b", reader.GetString(0));
+                Assert.False(reader.Read());
+            }
+        }
+    }
+
+    [Fact]
+    public void EndExecuteReaderThrowsTheErrorOfAFailedAsynchronousQuery()
+    {
+        using (LfConnection connection = new LfConnection(session))
+        {
+            connection.Open();
+            LfCommand command = new LfCommand("SELECT FROM LF.entry", connection);
+            IAsyncResult result = command.BeginExecuteReader();
+            Assert.True(result.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(30)));
+            Assert.Equal(9084, Assert.Throws<ObnevioRepositoryException>(() => command.EndExecuteReader(result)).ErrorCode);
+        }
+    }
+
+    [Fact]
+    public void DeletesARenamedExternalTableUnderItsSavedName()
+    {
+        LfExternalTable.Register("Docs", null, "LF", "entry", session);
+        LfExternalTableInfo docs = LfExternalTable.GetInfo("Docs", session);
+        docs.ObnevioName = "Renamed";
+        docs.Delete();
+        docs.Save();
+        Assert.Throws<ObjectNotFoundException>(() => LfExternalTable.GetInfo("Docs", session));
+        using (LfExternalTableInfoReader reader = LfExternalTable.EnumAll(session))
+        {
+            Assert.Empty(reader.ToArray());
+        }
+    }
 }
