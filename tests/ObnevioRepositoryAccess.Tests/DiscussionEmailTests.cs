@@ -132,6 +132,17 @@ public class DiscussionEmailTests : RepositoryServerTest
     }
 
     [Fact]
+    public void AnEmailServerProfileDeletedAndSavedIsCreatedAgainByTheNextSave()
+    {
+        EmailServerProfileInfo profile = EmailServerProfile.Create(new EmailServerProfileInfo(session) { Name = "Mail", ServerName = "mail.example.org", Port = 25 }, false, session);
+        profile.Delete();
+        profile.Save();
+        Assert.Empty(EmailServerProfile.EnumAll(session));
+        profile.Save();
+        Assert.Equal(new[] { "mail.example.org" }, EmailServerProfile.EnumAll(session).Select(p => p.ServerName).ToArray());
+    }
+
+    [Fact]
     public void RepositoryNotificationsAreSetAndReadBack()
     {
         EmailServerProfileInfo profile = EmailServerProfile.Create(new EmailServerProfileInfo(session) { Name = "Mail", ServerName = "mail.example.org", Port = 25 }, false, session);
