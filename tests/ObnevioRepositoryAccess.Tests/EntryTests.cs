@@ -77,6 +77,18 @@ public class EntryTests : RepositoryServerTest
     }
 
     [Fact]
+    public void MakesAPathWhoseParentFolderComponentsCancelTheComponentBefore()
+    {
+        Assert.Equal(@"\a\c", EntryPath.Make(@"\a\b", @"..\c"));
+        Assert.Equal(@"\a\y", EntryPath.Make(@"\a", @"x\..\y"));
+        Assert.Equal(@"\a\x", EntryPath.Make(@"\a\b\c", @"..\..\x"));
+        Assert.Equal(@"\a", EntryPath.Make(@"\a", @"x\y\..\.."));
+        FolderInfo cases = Folder.GetFolderInfo(Folder.Create(Folder.GetRootFolder(admin), "Cases", EntryNameOption.None, admin), admin);
+        int docId = Document.Create(cases, @"old\..\c1", EntryNameOption.None, admin);
+        Assert.Equal(@"\Cases\c1", Entry.GetEntryInfo(docId, admin).Path);
+    }
+
+    [Fact]
     public void AShortcutLeadsToItsTargetWhichListsItsShortcuts()
     {
         FolderInfo root = Folder.GetRootFolder(admin);
