@@ -137,6 +137,26 @@ public class TrusteeSecurityAuditTests : RepositoryServerTest
     }
 
     [Fact]
+    public void ResettingOnePrincipalsRuleKeepsTheRulesOfOthers()
+    {
+        int folderId = Folder.Create(Folder.GetRootFolder(admin), "Shared", EntryNameOption.None, admin);
+        AccountReference clerkRef = new AccountReference("clerk", admin);
+        AccountReference adminRef = new AccountReference("admin", admin);
+        FolderInfo folder = Folder.GetFolderInfo(folderId, admin);
+        EntrySecurity security = folder.GetAccessControl();
+        security.AddAccessRule(new EntryAccessRule(adminRef, EntryRights.Browse | EntryRights.Read, InheritanceFlags.None, PropagationFlags.None, AccessControlType.Allow));
+        security.AddAccessRule(new EntryAccessRule(clerkRef, EntryRights.Browse | EntryRights.Read, InheritanceFlags.None, PropagationFlags.None, AccessControlType.Allow));
+        security.ResetAccessRule(new EntryAccessRule(clerkRef, EntryRights.Browse, InheritanceFlags.None, PropagationFlags.None, AccessControlType.Allow));
+        folder.SetAccessControl(security);
+        folder.Save();
+
+        EntryAccessRule[] rules = Folder.GetFolderInfo(folderId, admin).GetAccessControl()
+            .GetAccessRules(true, false).Cast<EntryAccessRule>().OrderBy(r => r.AccountReference.AccountName).ToArray();
+        Assert.Equal(new[] { "admin", "clerk" }, rules.Select(r => r.AccountReference.AccountName).ToArray());
+        Assert.Equal(new[] { EntryRights.Browse | EntryRights.Read, EntryRights.Browse }, rules.Select(r => r.EntryRights).ToArray());
+    }
+
+    [Fact]
     public void SetsFieldTemplateVolumeAndTagAccessControl()
     {
         Field.Create(new FieldInfo(FieldType.String) { Name = "Vendor", Length = 40 }, false, admin);
