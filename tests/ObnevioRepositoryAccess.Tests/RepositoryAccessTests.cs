@@ -134,6 +134,25 @@ public class RepositoryAccessTests : RepositoryServerTest
     }
 
     [Fact]
+    public void UploadsAnEmptyElectronicDocumentAndReportsARefusedOrShortUpload()
+    {
+        Session s = LogIn();
+        int docId = Document.Create("\\empty", null, EntryNameOption.None, s);
+        Document.GetDocumentInfo(docId, s).WriteEdoc("text/plain", 0).Close();
+        Assert.Equal("text/plain", Document.GetDocumentInfo(docId, s).MimeType);
+
+        DocumentInfo locked = Document.GetDocumentInfo(docId, s);
+        locked.Lock(LockType.Exclusive);
+        Stream refused = Document.GetDocumentInfo(docId, LogIn()).WriteEdoc("text/plain", 0);
+        Assert.Throws<LockedObjectException>(() => refused.Close());
+        locked.Unlock();
+
+        Stream shortStream = Document.GetDocumentInfo(docId, s).WriteEdoc("text/plain", 9);
+        shortStream.Write(new byte[] { 1, 2, 3 }, 0, 3);
+        Assert.Throws<IOException>(() => shortStream.Close());
+    }
+
+    [Fact]
     public void WritesAndReadsAnElectronicDocumentAndInsertsReadsAndDeletesPagesAndParts()
     {
         Session s = LogIn();
