@@ -59,6 +59,10 @@ public class RecordsManagementTests : RepositoryServerTest
         CalendarCycleInfo readCycle = CalendarCycle.GetInfo("FY", session);
         Assert.Equal(MonthOfYear.July, readCycle.Single().Month);
         Assert.Equal(new[] { closing.Id }, CutoffCriterion.GetInfo(criterion.Id, session).EventIds);
+        CutoffCriterionInfo anyEvent = new CutoffCriterionInfo { Name = "On any event", RetentionType = RetentionType.Event, IsEligibleByAnyEvent = true };
+        anyEvent.AddEvent(closing.Id);
+        anyEvent = CutoffCriterion.Create(anyEvent, false, session);
+        Assert.True(CutoffCriterion.GetInfo(anyEvent.Id, session).IsEligibleByAnyEvent);
         DispositionScheduleInfo readSchedule = DispositionSchedule.EnumAll(session).Single();
         Assert.Equal(84, readSchedule.RetentionMonths);
         Assert.True(readSchedule.GetTransfer(1).Id > 0);
@@ -90,6 +94,12 @@ public class RecordsManagementTests : RepositoryServerTest
         Assert.Equal("Records act", folderProperties.DispositionAuthority);
         Assert.Equal(DispositionState.Open, folderProperties.DispositionState);
         Assert.False(Folder.GetRootFolder(session).IsRecordFolder);
+
+        RecordSeriesProperties kept = series.GetSeriesProperties();
+        kept.DispositionAuthority = "Revised act";
+        kept.Refresh(true);
+        kept.Save();
+        Assert.Equal("Revised act", series.GetSeriesProperties().DispositionAuthority);
     }
 
     [Fact]
