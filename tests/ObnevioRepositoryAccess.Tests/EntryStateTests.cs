@@ -261,6 +261,10 @@ public class EntryStateTests : RepositoryServerTest
         minutes.Restore();
         Assert.Equal("\\Old\\minutes", Document.GetDocumentInfo(docId, admin).Path);
         Assert.True(RecycleBin.PurgeEntry(otherId, admin));
+        int draftId = Document.Create("\\draft", null, EntryNameOption.None, admin);
+        Guid draftUuid = Entry.GetEntryInfo(draftId, admin).Uuid;
+        Entry.Delete(draftId, admin);
+        Assert.True(RecycleBinListingRow.ConstructRow(draftUuid, admin).Purge());
         Assert.Equal(0, RecycleBin.GetListing(RecycleBinColumn.Name, SortDirection.Ascending, admin).RowCount);
         Assert.Equal(folderId, Folder.GetFolderInfo("\\Old", admin).Id);
     }
