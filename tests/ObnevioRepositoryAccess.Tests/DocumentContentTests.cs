@@ -131,6 +131,23 @@ public class DocumentContentTests : RepositoryServerTest
     }
 
     [Fact]
+    public void ReadsAPagesTextAsWords()
+    {
+        DocumentInfo doc = DocumentWithPages("\\letter", "Dear reader");
+        List<PageTextWord> words = new List<PageTextWord>();
+        using (WordsReader reader = Document.ReadTextPagePartAsWords(doc.Id, 1, admin))
+        {
+            PageTextWord word;
+            while (reader.Read(out word))
+            {
+                words.Add(word);
+            }
+        }
+        // The last word ends at the end of the text, with nothing after it.
+        Assert.Equal(new[] { "Dear| |0|3", "reader||5|10" }, words.Select(w => w.Text + "|" + w.TrailingDelimiter + "|" + w.StartPosition + "|" + w.EndPosition).ToArray());
+    }
+
+    [Fact]
     public void CopiesAndMovesPagesBetweenAndWithinDocuments()
     {
         DocumentInfo source = DocumentWithPages("\\source", "a", "b", "c");
