@@ -91,6 +91,12 @@ public class EntryStateTests : RepositoryServerTest
         read.Save();
         Assert.Null(Document.TryGetVersionGroup(draft, admin));
         Assert.Equal(new[] { final }, Document.TryGetVersionGroup(final, admin).Versions.Select(v => v.EntryId).ToArray());
+
+        // Removing the group's last version takes the document out of the group too.
+        read = Document.TryGetVersionGroup(final, admin);
+        read.RemoveVersion(2);
+        read.Save();
+        Assert.Null(Document.TryGetVersionGroup(final, admin));
     }
 
     [Fact]
