@@ -136,6 +136,14 @@ public class ServerAdministrationTests : RepositoryServerTest
         Assert.Equal(9067, Assert.Throws<AccessDeniedException>(() => Folder.GetRootFolder(basic)).ErrorCode);
         Assert.DoesNotContain("admin", admin.EnumSessions(SessionInfoFields.Tasks).Select(s => s.UserName));
         Assert.Throws<ObnevioRepositoryException>(() => admin.TerminateSession(basic.Id));
+
+        // A server session ended from elsewhere signs in again and its request goes through.
+        int mine = admin.EnumSessions().Single(s => s.RepositoryName == "").SessionId;
+        using (Server other = new Server("127.0.0.1", server.Port))
+        {
+            other.TerminateSession(mine);
+        }
+        Assert.Contains(session.Id, admin.EnumSessions().Select(s => s.SessionId));
     }
 
     [Fact]
