@@ -93,6 +93,10 @@ public class TrusteeAccountTests : RepositoryServerTest
         AssignedTag tag = Trustee.GetAssignedTags(staff.Sid, admin).Single();
         Assert.Equal("Secret", tag.TagName);
         Assert.True(tag.IsSecure);
+        // A tag unassigned and assigned again before saving stays among the trustee's tags.
+        read.UnassignTag(secret);
+        read.AssignTag(secret);
+        Assert.Single(read.Tags);
 
         read.RemoveWatermark("CONFIDENTIAL");
         read.UnassignTag(secret);
