@@ -61,6 +61,11 @@ public class TrusteeSecurityAuditTests : RepositoryServerTest
         Assert.Throws<ObjectNotFoundException>(() => Account.GetInfo("kim", admin));
         Assert.Throws<DuplicateObjectException>(() => Account.Create(new GroupInfo { Name = "Staff" }, false, admin));
         Assert.Equal("Staff (2)", Account.Create(new GroupInfo { Name = "Staff" }, true, admin).Name);
+
+        // A user made as a copy of another keeps its temporary password's age limit.
+        UserInfo template = new UserInfo { Name = "template", Password = "pw", TemporaryPasswordAgeLimit = 30 };
+        Account.Create(new UserInfo(template) { Name = "lee" }, false, admin);
+        Assert.Equal(30, ((UserInfo)Account.GetInfo("lee", admin)).TemporaryPasswordAgeLimit);
     }
 
     [Fact]
