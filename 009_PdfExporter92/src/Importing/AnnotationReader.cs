@@ -218,7 +218,7 @@ namespace PdfExporter92.Importing
                 }
                 else
                 {
-                    throw new Exception("Unknown annotation type: " + subtype);
+                    continue; // subtype not handled
                 }
 
                 // Moving the annotation anchor to the lower-left corner of Rect is best effort. A
