@@ -2,7 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 
 /// <summary>
-/// The native helpers, built from native/Module1.cpp into libObnevioI18nNative.so by the project
+/// The native helpers, built from native/NativeHelpers.cpp into libObnevioI18nNative.so by the project
 /// and copied next to the assembly.
 /// </summary>
 internal partial class Module1

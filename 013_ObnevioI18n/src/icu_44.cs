@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 
 // The native ICU objects behind the wrappers. Each type is an opaque handle, public because the
 // wrappers' protected members carry it: its storage lives in the native helper library
-// (native/Module1.cpp) and is only ever reached through a pointer.
+// (native/NativeHelpers.cpp) and is only ever reached through a pointer.
 namespace icu_44
 {
   public struct Locale { }
