@@ -1,4 +1,4 @@
-// Module1: the native helpers of Obnevio.I18n, over ICU. Each one wraps one ICU C++ call behind a
+// The native helpers of Obnevio.I18n, over ICU. Each one wraps one ICU C++ call behind a
 // plain C entry point that the C# wrappers reach through DllImport (see src/Module1.2.cs).
 // Objects are created here and released only through the matching *_Delete helper. Helpers that
 // can fail report the ICU status through their last argument.

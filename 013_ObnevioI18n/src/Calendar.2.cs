@@ -26,10 +26,10 @@ namespace Obnevio.I18n
       }
 
       UErrorCode ec;
-      icu_44.Calendar* pCal = Module1.Calendar_CreateInstance(calendarType, zone.Ptr(), locale.Ref(), out ec);
+      icu_44.Calendar* pCal = NativeHelpers.Calendar_CreateInstance(calendarType, zone.Ptr(), locale.Ref(), out ec);
       if (ec > UErrorCode.U_ZERO_ERROR)
       {
-        Module1.ThrowForErrorCode(ec);
+        NativeHelpers.ThrowForErrorCode(ec);
       }
       return Wrap(pCal);
     }
@@ -47,7 +47,7 @@ namespace Obnevio.I18n
     /// </summary>
     private static unsafe Obnevio.I18n.Calendar Wrap(icu_44.Calendar* pCal)
     {
-      icu_44.GregorianCalendar* pGCal = Module1.Calendar_AsGregorian(pCal);
+      icu_44.GregorianCalendar* pGCal = NativeHelpers.Calendar_AsGregorian(pCal);
       if (pGCal != null)
       {
         return new Obnevio.I18n.GregorianCalendar(pCal, pGCal);
@@ -57,7 +57,7 @@ namespace Obnevio.I18n
 
     public unsafe System.Object Clone()
     {
-      return Wrap(Module1.Calendar_Clone(m_pCal));
+      return Wrap(NativeHelpers.Calendar_Clone(m_pCal));
     }
 
     /// <summary>
@@ -66,10 +66,10 @@ namespace Obnevio.I18n
     public unsafe void SetTime(System.DateTime dateTime)
     {
       UErrorCode ec;
-      Module1.Calendar_SetTime(m_pCal, Obnevio.I18n.TimeZone.DateTimeToUDate(dateTime), out ec);
+      NativeHelpers.Calendar_SetTime(m_pCal, Obnevio.I18n.TimeZone.DateTimeToUDate(dateTime), out ec);
       if (ec > UErrorCode.U_ZERO_ERROR)
       {
-        Module1.ThrowForErrorCode(ec);
+        NativeHelpers.ThrowForErrorCode(ec);
       }
     }
 
@@ -79,10 +79,10 @@ namespace Obnevio.I18n
     public unsafe System.DateTime GetTime()
     {
       UErrorCode ec;
-      System.Double date = Module1.Calendar_GetTime(m_pCal, out ec);
+      System.Double date = NativeHelpers.Calendar_GetTime(m_pCal, out ec);
       if (ec > UErrorCode.U_ZERO_ERROR)
       {
-        Module1.ThrowForErrorCode(ec);
+        NativeHelpers.ThrowForErrorCode(ec);
       }
       return Obnevio.I18n.TimeZone.UDateToDateTime(date);
     }
@@ -90,10 +90,10 @@ namespace Obnevio.I18n
     private unsafe System.Int32 Get(UCalendarDateFields field)
     {
       UErrorCode ec;
-      System.Int32 value = Module1.Calendar_Get(m_pCal, field, out ec);
+      System.Int32 value = NativeHelpers.Calendar_Get(m_pCal, field, out ec);
       if (ec > UErrorCode.U_ZERO_ERROR)
       {
-        Module1.ThrowForErrorCode(ec);
+        NativeHelpers.ThrowForErrorCode(ec);
       }
       return value;
     }
@@ -102,7 +102,7 @@ namespace Obnevio.I18n
     {
       if (m_pCal != null)
       {
-        Module1.Calendar_Delete(m_pCal);
+        NativeHelpers.Calendar_Delete(m_pCal);
         m_pCal = null;
       }
     }

@@ -68,7 +68,7 @@ namespace Obnevio.I18n
     /// </summary>
     public unsafe bool IsFieldSet(Obnevio.I18n.CalendarDateField field)
     {
-      return (Module1.Calendar_IsSet(m_pCal, (UCalendarDateFields)field) != 0);
+      return (NativeHelpers.Calendar_IsSet(m_pCal, (UCalendarDateFields)field) != 0);
     }
 
     /// <summary>
@@ -77,7 +77,7 @@ namespace Obnevio.I18n
     /// </summary>
     public unsafe void SetField(Obnevio.I18n.CalendarDateField field, int value)
     {
-      Module1.Calendar_Set(m_pCal, (UCalendarDateFields)field, (System.Int32)value);
+      NativeHelpers.Calendar_Set(m_pCal, (UCalendarDateFields)field, (System.Int32)value);
     }
 
     /// <summary>
@@ -86,27 +86,27 @@ namespace Obnevio.I18n
     /// </summary>
     public unsafe void Set(int year, int month, int date, int hour, int minute, int second)
     {
-      Module1.Calendar_Set(m_pCal, (System.Int32)year, (System.Int32)month, (System.Int32)date, (System.Int32)hour, (System.Int32)minute, (System.Int32)second);
+      NativeHelpers.Calendar_Set(m_pCal, (System.Int32)year, (System.Int32)month, (System.Int32)date, (System.Int32)hour, (System.Int32)minute, (System.Int32)second);
     }
 
     public unsafe void Set(int year, int month, int date, int hour, int minute)
     {
-      Module1.Calendar_Set(m_pCal, (System.Int32)year, (System.Int32)month, (System.Int32)date, (System.Int32)hour, (System.Int32)minute);
+      NativeHelpers.Calendar_Set(m_pCal, (System.Int32)year, (System.Int32)month, (System.Int32)date, (System.Int32)hour, (System.Int32)minute);
     }
 
     public unsafe void Set(int year, int month, int date)
     {
-      Module1.Calendar_Set(m_pCal, (System.Int32)year, (System.Int32)month, (System.Int32)date);
+      NativeHelpers.Calendar_Set(m_pCal, (System.Int32)year, (System.Int32)month, (System.Int32)date);
     }
 
     public unsafe void Clear()
     {
-      Module1.Calendar_Clear(m_pCal);
+      NativeHelpers.Calendar_Clear(m_pCal);
     }
 
     public unsafe void ClearField(Obnevio.I18n.CalendarDateField field)
     {
-      Module1.Calendar_Clear(m_pCal, (UCalendarDateFields)field);
+      NativeHelpers.Calendar_Clear(m_pCal, (UCalendarDateFields)field);
     }
 
     /// <summary>
@@ -128,7 +128,7 @@ namespace Obnevio.I18n
 
         // Only the native pointer is handed over, so the zone wrapper must stay alive while this
         // call runs.
-        Module1.Calendar_SetTimeZone(m_pCal, value.Ptr());
+        NativeHelpers.Calendar_SetTimeZone(m_pCal, value.Ptr());
       }
     }
 
@@ -136,12 +136,12 @@ namespace Obnevio.I18n
     {
       get
       {
-        return (Module1.Calendar_IsLenient(m_pCal) != 0);
+        return (NativeHelpers.Calendar_IsLenient(m_pCal) != 0);
       }
       set
       {
         // Booleans cross to native code as a signed byte, 1 or 0.
-        Module1.Calendar_SetLenient(m_pCal, (System.SByte)((value) ? 1 : 0));
+        NativeHelpers.Calendar_SetLenient(m_pCal, (System.SByte)((value) ? 1 : 0));
       }
     }
 
@@ -149,7 +149,7 @@ namespace Obnevio.I18n
     {
       set
       {
-        Module1.Calendar_SetFirstDayOfWeek(m_pCal, (UCalendarDaysOfWeek)value);
+        NativeHelpers.Calendar_SetFirstDayOfWeek(m_pCal, (UCalendarDaysOfWeek)value);
       }
     }
 
@@ -157,7 +157,7 @@ namespace Obnevio.I18n
     {
       get
       {
-        return (System.Int32)Module1.Calendar_GetMinimalDaysInFirstWeek(m_pCal);
+        return (System.Int32)NativeHelpers.Calendar_GetMinimalDaysInFirstWeek(m_pCal);
       }
 
       set
@@ -169,7 +169,7 @@ namespace Obnevio.I18n
           throw new System.ArgumentOutOfRangeException("value");
         }
 
-        Module1.Calendar_SetMinimalDaysInFirstWeek(m_pCal, (System.Byte)value);
+        NativeHelpers.Calendar_SetMinimalDaysInFirstWeek(m_pCal, (System.Byte)value);
       }
     }
 
@@ -177,7 +177,7 @@ namespace Obnevio.I18n
     {
       set
       {
-        Module1.Calendar_Set(m_pCal, UCalendarDateFields.UCAL_ERA, (System.Int32)value);
+        NativeHelpers.Calendar_Set(m_pCal, UCalendarDateFields.UCAL_ERA, (System.Int32)value);
       }
     }
 
@@ -185,7 +185,7 @@ namespace Obnevio.I18n
     {
       set
       {
-        Module1.Calendar_Set(m_pCal, UCalendarDateFields.UCAL_YEAR, (System.Int32)value);
+        NativeHelpers.Calendar_Set(m_pCal, UCalendarDateFields.UCAL_YEAR, (System.Int32)value);
       }
     }
 
@@ -195,7 +195,7 @@ namespace Obnevio.I18n
       {
         // The enum value goes through unchanged, so CalendarMonth must match the native month
         // numbering.
-        Module1.Calendar_Set(m_pCal, UCalendarDateFields.UCAL_MONTH, (System.Int32)value);
+        NativeHelpers.Calendar_Set(m_pCal, UCalendarDateFields.UCAL_MONTH, (System.Int32)value);
       }
     }
 
@@ -203,7 +203,7 @@ namespace Obnevio.I18n
     {
       set
       {
-        Module1.Calendar_Set(m_pCal, UCalendarDateFields.UCAL_DATE, (System.Int32)value);
+        NativeHelpers.Calendar_Set(m_pCal, UCalendarDateFields.UCAL_DATE, (System.Int32)value);
       }
     }
 
@@ -215,7 +215,7 @@ namespace Obnevio.I18n
       }
       set
       {
-        Module1.Calendar_Set(m_pCal, UCalendarDateFields.UCAL_HOUR_OF_DAY, (System.Int32)value);
+        NativeHelpers.Calendar_Set(m_pCal, UCalendarDateFields.UCAL_HOUR_OF_DAY, (System.Int32)value);
       }
     }
 
@@ -227,7 +227,7 @@ namespace Obnevio.I18n
       }
       set
       {
-        Module1.Calendar_Set(m_pCal, UCalendarDateFields.UCAL_MINUTE, (System.Int32)value);
+        NativeHelpers.Calendar_Set(m_pCal, UCalendarDateFields.UCAL_MINUTE, (System.Int32)value);
       }
     }
 
@@ -239,7 +239,7 @@ namespace Obnevio.I18n
       }
       set
       {
-        Module1.Calendar_Set(m_pCal, UCalendarDateFields.UCAL_SECOND, (System.Int32)value);
+        NativeHelpers.Calendar_Set(m_pCal, UCalendarDateFields.UCAL_SECOND, (System.Int32)value);
       }
     }
 

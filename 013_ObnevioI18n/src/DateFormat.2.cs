@@ -18,7 +18,7 @@ namespace Obnevio.I18n
 
     public unsafe System.Object Clone()
     {
-      return new Obnevio.I18n.DateFormat(Module1.DateFormat_Clone(m_pDF));
+      return new Obnevio.I18n.DateFormat(NativeHelpers.DateFormat_Clone(m_pDF));
     }
 
     /// <summary>
@@ -26,7 +26,7 @@ namespace Obnevio.I18n
     /// </summary>
     public unsafe System.String Format(Obnevio.I18n.Calendar calendar, Obnevio.I18n.FieldPosition fieldPosition)
     {
-      return Module1.TakeString(Module1.DateFormat_Format(m_pDF, calendar.Ptr(), fieldPosition.Ptr()));
+      return NativeHelpers.TakeString(NativeHelpers.DateFormat_Format(m_pDF, calendar.Ptr(), fieldPosition.Ptr()));
     }
 
     /// <summary>
@@ -35,7 +35,7 @@ namespace Obnevio.I18n
     /// </summary>
     public unsafe void Parse(System.String text, Obnevio.I18n.Calendar calendar, Obnevio.I18n.ParsePosition parsePosition)
     {
-      Module1.DateFormat_Parse(m_pDF, text, calendar.Ptr(), parsePosition.Ptr());
+      NativeHelpers.DateFormat_Parse(m_pDF, text, calendar.Ptr(), parsePosition.Ptr());
     }
 
     /// <summary>
@@ -45,7 +45,7 @@ namespace Obnevio.I18n
     {
       set
       {
-        Module1.DateFormat_SetCalendar(m_pDF, value.Ptr());
+        NativeHelpers.DateFormat_SetCalendar(m_pDF, value.Ptr());
       }
     }
 
@@ -53,7 +53,7 @@ namespace Obnevio.I18n
     {
       if (m_pDF != null)
       {
-        Module1.DateFormat_Delete(m_pDF);
+        NativeHelpers.DateFormat_Delete(m_pDF);
         m_pDF = null;
       }
     }

@@ -9,7 +9,7 @@ namespace Obnevio.I18n
     /// </summary>
     public static unsafe Obnevio.I18n.DateFormat CreateInstance()
     {
-      icu_44.DateFormat* pDF = Module1.DateFormat_CreateInstance();
+      icu_44.DateFormat* pDF = NativeHelpers.DateFormat_CreateInstance();
       if (pDF != null)
       {
         return new Obnevio.I18n.DateFormat(pDF);
@@ -28,7 +28,7 @@ namespace Obnevio.I18n
 
       // The style enum is cast straight to the native style, so both enums must keep the same
       // numbering.
-      icu_44.DateFormat* pDF = Module1.DateFormat_CreateTimeInstance((icu_44.DateFormat.EStyle)style, locale.Ref());
+      icu_44.DateFormat* pDF = NativeHelpers.DateFormat_CreateTimeInstance((icu_44.DateFormat.EStyle)style, locale.Ref());
       if(pDF != null)
       {
         return new Obnevio.I18n.DateFormat(pDF);
@@ -45,7 +45,7 @@ namespace Obnevio.I18n
         throw new System.ArgumentNullException("locale");
       }
 
-      icu_44.DateFormat* pDF = Module1.DateFormat_CreateDateInstance((icu_44.DateFormat.EStyle)style, locale.Ref());
+      icu_44.DateFormat* pDF = NativeHelpers.DateFormat_CreateDateInstance((icu_44.DateFormat.EStyle)style, locale.Ref());
       if(pDF != null)
       {
         return new Obnevio.I18n.DateFormat(pDF);
@@ -64,7 +64,7 @@ namespace Obnevio.I18n
       }
 
       // Date and time styles are set separately; both go through the same unchecked cast.
-      icu_44.DateFormat* pDF = Module1.DateFormat_CreateDateTimeInstance(
+      icu_44.DateFormat* pDF = NativeHelpers.DateFormat_CreateDateTimeInstance(
         (icu_44.DateFormat.EStyle)dateStyle, (icu_44.DateFormat.EStyle)timeStyle, locale.Ref());
       if (pDF != null)
       {

@@ -16,7 +16,7 @@ namespace Obnevio.I18n
     internal unsafe DecimalFormat(icu_44.NumberFormat* pNF)
       : base(pNF)
     {
-      m_pDF = Module1.NumberFormat_AsDecimal(pNF);
+      m_pDF = NativeHelpers.NumberFormat_AsDecimal(pNF);
     }
 
     private static unsafe icu_44.NumberFormat* Create(System.String pattern, Obnevio.I18n.Locale locale)
@@ -27,10 +27,10 @@ namespace Obnevio.I18n
       }
 
       UErrorCode ec;
-      icu_44.NumberFormat* pNF = Module1.DecimalFormat_Create(pattern, locale.Ref(), out ec);
+      icu_44.NumberFormat* pNF = NativeHelpers.DecimalFormat_Create(pattern, locale.Ref(), out ec);
       if (ec > UErrorCode.U_ZERO_ERROR)
       {
-        Module1.ThrowForErrorCode(ec);
+        NativeHelpers.ThrowForErrorCode(ec);
       }
       return pNF;
     }
@@ -39,7 +39,7 @@ namespace Obnevio.I18n
     {
       get
       {
-        return Module1.TakeString(Module1.DecimalFormat_ToPattern(m_pDF));
+        return NativeHelpers.TakeString(NativeHelpers.DecimalFormat_ToPattern(m_pDF));
       }
     }
 
@@ -51,7 +51,7 @@ namespace Obnevio.I18n
     {
       set
       {
-        Module1.DecimalFormat_SetRoundingMode(m_pDF, (System.Int32)value);
+        NativeHelpers.DecimalFormat_SetRoundingMode(m_pDF, (System.Int32)value);
       }
     }
   }

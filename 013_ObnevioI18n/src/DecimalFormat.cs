@@ -19,7 +19,7 @@ namespace Obnevio.I18n
     {
       get
       {
-        return (System.Int32)Module1.DecimalFormat_GetMultiplier(m_pDF);
+        return (System.Int32)NativeHelpers.DecimalFormat_GetMultiplier(m_pDF);
       }
     }
 
@@ -27,7 +27,7 @@ namespace Obnevio.I18n
     {
       get
       {
-        return (System.Int32)Module1.DecimalFormat_GetGroupingSize(m_pDF);
+        return (System.Int32)NativeHelpers.DecimalFormat_GetGroupingSize(m_pDF);
       }
     }
 
@@ -35,7 +35,7 @@ namespace Obnevio.I18n
     {
       get
       {
-        return (System.Int32)Module1.DecimalFormat_GetSecondaryGroupingSize(m_pDF);
+        return (System.Int32)NativeHelpers.DecimalFormat_GetSecondaryGroupingSize(m_pDF);
       }
     }
 
@@ -43,7 +43,7 @@ namespace Obnevio.I18n
     {
       get
       {
-        return (Module1.DecimalFormat_IsDecimalSeparatorAlwaysShown(m_pDF) != 0);
+        return (NativeHelpers.DecimalFormat_IsDecimalSeparatorAlwaysShown(m_pDF) != 0);
       }
     }
 
@@ -54,11 +54,11 @@ namespace Obnevio.I18n
     {
       get
       {
-        return (System.Int32)Module1.DecimalFormat_GetMaximumSignificantDigits(m_pDF);
+        return (System.Int32)NativeHelpers.DecimalFormat_GetMaximumSignificantDigits(m_pDF);
       }
       set
       {
-        Module1.DecimalFormat_SetMaximumSignificantDigits(m_pDF, (System.Int32)value);
+        NativeHelpers.DecimalFormat_SetMaximumSignificantDigits(m_pDF, (System.Int32)value);
       }
     }
 
@@ -66,11 +66,11 @@ namespace Obnevio.I18n
     {
       get
       {
-        return (System.Int32)Module1.DecimalFormat_GetMinimumSignificantDigits(m_pDF);
+        return (System.Int32)NativeHelpers.DecimalFormat_GetMinimumSignificantDigits(m_pDF);
       }
       set
       {
-        Module1.DecimalFormat_SetMinimumSignificantDigits(m_pDF, (System.Int32)value);
+        NativeHelpers.DecimalFormat_SetMinimumSignificantDigits(m_pDF, (System.Int32)value);
       }
     }
 
@@ -78,12 +78,12 @@ namespace Obnevio.I18n
     {
       get
       {
-        return (Module1.DecimalFormat_AreSignificantDigitsUsed(m_pDF) != 0);
+        return (NativeHelpers.DecimalFormat_AreSignificantDigitsUsed(m_pDF) != 0);
       }
       set
       {
         // Booleans cross to native code as a signed byte, 1 or 0.
-        Module1.DecimalFormat_SetSignificantDigitsUsed(m_pDF, (System.SByte)((value) ? 1 : 0));
+        NativeHelpers.DecimalFormat_SetSignificantDigitsUsed(m_pDF, (System.SByte)((value) ? 1 : 0));
       }
     }
 

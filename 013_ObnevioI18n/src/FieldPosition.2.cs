@@ -19,14 +19,14 @@ namespace Obnevio.I18n
 
     private unsafe void Init(System.Int32 field)
     {
-      m_fp = Module1.FieldPosition_Create(field);
+      m_fp = NativeHelpers.FieldPosition_Create(field);
     }
 
     private unsafe void Dispose(System.Boolean disposing)
     {
       if (m_fp != null)
       {
-        Module1.FieldPosition_Delete(m_fp);
+        NativeHelpers.FieldPosition_Delete(m_fp);
         m_fp = null;
       }
     }

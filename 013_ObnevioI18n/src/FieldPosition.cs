@@ -38,30 +38,30 @@ namespace Obnevio.I18n
         return false;
       }
 
-      return (Module1.FieldPosition_Equals(m_fp, rhs.m_fp) != 0);
+      return (NativeHelpers.FieldPosition_Equals(m_fp, rhs.m_fp) != 0);
     }
 
     public sealed override unsafe System.Int32 GetHashCode()
     {
       // Packs three values with 12-bit shifts. Example: field 1, begin 2, end 3 gives ((1<<12 ^
       // 2)<<12) ^ 3, which is 16785411. High bits of the field shift out.
-      System.Int32 x = (System.Int32)Module1.FieldPosition_GetField(m_fp) << 12;
-      System.Int32 y = (System.Int32)Module1.FieldPosition_GetBeginIndex(m_fp) ^ x;
+      System.Int32 x = (System.Int32)NativeHelpers.FieldPosition_GetField(m_fp) << 12;
+      System.Int32 y = (System.Int32)NativeHelpers.FieldPosition_GetBeginIndex(m_fp) ^ x;
       System.Int32 z = y << 12;
 
-      return (System.Int32)Module1.FieldPosition_GetEndIndex(m_fp) ^ z;
+      return (System.Int32)NativeHelpers.FieldPosition_GetEndIndex(m_fp) ^ z;
     }
 
     public unsafe System.Int32 Field
     {
       get
       {
-        return (System.Int32)Module1.FieldPosition_GetField(m_fp);
+        return (System.Int32)NativeHelpers.FieldPosition_GetField(m_fp);
       }
 
       set
       {
-        Module1.FieldPosition_SetField(m_fp, (System.Int32)value);
+        NativeHelpers.FieldPosition_SetField(m_fp, (System.Int32)value);
       }
     }
 
@@ -69,12 +69,12 @@ namespace Obnevio.I18n
     {
       get
       {
-        return (System.Int32)Module1.FieldPosition_GetBeginIndex(m_fp);
+        return (System.Int32)NativeHelpers.FieldPosition_GetBeginIndex(m_fp);
       }
 
       set
       {
-        Module1.FieldPosition_SetBeginIndex(m_fp, (System.Int32)value);
+        NativeHelpers.FieldPosition_SetBeginIndex(m_fp, (System.Int32)value);
       }
     }
 
@@ -82,12 +82,12 @@ namespace Obnevio.I18n
     {
       get
       {
-        return (System.Int32)Module1.FieldPosition_GetEndIndex(m_fp);
+        return (System.Int32)NativeHelpers.FieldPosition_GetEndIndex(m_fp);
       }
 
       set
       {
-        Module1.FieldPosition_SetEndIndex(m_fp, (System.Int32)value);
+        NativeHelpers.FieldPosition_SetEndIndex(m_fp, (System.Int32)value);
       }
     }
 

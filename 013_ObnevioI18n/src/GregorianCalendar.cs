@@ -10,7 +10,7 @@ namespace Obnevio.I18n
     public unsafe System.Boolean IsLeapYear(
       System.Int32 year)
     {
-      return (Module1.GregorianCalendar_IsLeapYear(m_pGCal, year) != 0);
+      return (NativeHelpers.GregorianCalendar_IsLeapYear(m_pGCal, year) != 0);
     }
 
     public unsafe System.DateTime GregorianChange
@@ -19,7 +19,7 @@ namespace Obnevio.I18n
       {
         // Native dates are milliseconds since 1970 UTC; they are converted through the shared
         // epoch helper.
-        return Obnevio.I18n.TimeZone.UDateToDateTime(Module1.GregorianCalendar_GetGregorianChange(m_pGCal));
+        return Obnevio.I18n.TimeZone.UDateToDateTime(NativeHelpers.GregorianCalendar_GetGregorianChange(m_pGCal));
       }
     }
 

@@ -10,7 +10,7 @@ namespace Obnevio.I18n
     /// shifted down; codes of other blocks keep their value.
     /// </summary>
     internal unsafe InternationalizationException(UErrorCode ec)
-      : base(new System.String(Module1.ErrorName(ec)))
+      : base(new System.String(NativeHelpers.ErrorName(ec)))
     {
       if (ec < UErrorCode.U_MESSAGE_PARSE_ERROR)
       {

@@ -9,7 +9,7 @@ namespace Obnevio.I18n
     /// </summary>
     public unsafe Locale()
     {
-      m_pLocale = Module1.Locale_CreateDefault();
+      m_pLocale = NativeHelpers.Locale_CreateDefault();
       destroy = true;
     }
 
@@ -23,7 +23,7 @@ namespace Obnevio.I18n
     /// </summary>
     public static unsafe Obnevio.I18n.Locale CreateFromName(System.String name)
     {
-      return new Obnevio.I18n.Locale(Module1.Locale_CreateFromName(name));
+      return new Obnevio.I18n.Locale(NativeHelpers.Locale_CreateFromName(name));
     }
 
     /// <summary>
@@ -31,7 +31,7 @@ namespace Obnevio.I18n
     /// </summary>
     public unsafe System.String GetKeywordValue(System.String keyword)
     {
-      return Module1.TakeString(Module1.Locale_GetKeywordValue(m_pLocale, keyword));
+      return NativeHelpers.TakeString(NativeHelpers.Locale_GetKeywordValue(m_pLocale, keyword));
     }
 
     /// <summary>
@@ -42,7 +42,7 @@ namespace Obnevio.I18n
     {
       get
       {
-        icu_44.StringEnumeration* pSE = Module1.Locale_CreateKeywords(m_pLocale);
+        icu_44.StringEnumeration* pSE = NativeHelpers.Locale_CreateKeywords(m_pLocale);
         if (pSE != null)
         {
           return new Obnevio.I18n.StringEnumerator(pSE);
@@ -53,7 +53,7 @@ namespace Obnevio.I18n
 
     private unsafe void Init(System.String language, System.String territory, System.String variant, System.String keywordsAndValues)
     {
-      m_pLocale = Module1.Locale_Create(language, territory, variant, keywordsAndValues);
+      m_pLocale = NativeHelpers.Locale_Create(language, territory, variant, keywordsAndValues);
       destroy = true;
     }
 
@@ -61,7 +61,7 @@ namespace Obnevio.I18n
     {
       if (destroy && m_pLocale != null)
       {
-        Module1.Locale_Delete(m_pLocale);
+        NativeHelpers.Locale_Delete(m_pLocale);
       }
       m_pLocale = null;
     }

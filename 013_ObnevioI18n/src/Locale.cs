@@ -49,7 +49,7 @@ namespace Obnevio.I18n
 
     public unsafe System.Object Clone()
     {
-      return new Obnevio.I18n.Locale(Module1.Locale_Clone(m_pLocale));
+      return new Obnevio.I18n.Locale(NativeHelpers.Locale_Clone(m_pLocale));
     }
 
     /// <summary>
@@ -69,7 +69,7 @@ namespace Obnevio.I18n
         return false;
       }
 
-      return (Module1.Locale_Equals(m_pLocale, rhs.m_pLocale) != 0);
+      return (NativeHelpers.Locale_Equals(m_pLocale, rhs.m_pLocale) != 0);
     }
 
     /// <summary>
@@ -77,7 +77,7 @@ namespace Obnevio.I18n
     /// </summary>
     public sealed override unsafe System.Int32 GetHashCode()
     {
-      return (System.Int32)Module1.Locale_HashCode(m_pLocale);
+      return (System.Int32)NativeHelpers.Locale_HashCode(m_pLocale);
     }
 
     public unsafe System.String Language
@@ -86,7 +86,7 @@ namespace Obnevio.I18n
       {
         // A null native string becomes String.Empty, so callers never receive null from these
         // properties.
-        System.SByte* lang = Module1.Locale_GetLanguage(m_pLocale);
+        System.SByte* lang = NativeHelpers.Locale_GetLanguage(m_pLocale);
         if (lang != null)
         {
           // The native text is read as 8-bit characters up to its terminating zero.
@@ -101,7 +101,7 @@ namespace Obnevio.I18n
     {
       get
       {
-        System.SByte* script = Module1.Locale_GetScript(m_pLocale);
+        System.SByte* script = NativeHelpers.Locale_GetScript(m_pLocale);
         if (script != null)
         {
           return new System.String(script);
@@ -115,7 +115,7 @@ namespace Obnevio.I18n
     {
       get
       {
-        System.SByte* territory = Module1.Locale_GetCountry(m_pLocale);
+        System.SByte* territory = NativeHelpers.Locale_GetCountry(m_pLocale);
         if (territory != null)
         {
           return new System.String(territory);
@@ -128,7 +128,7 @@ namespace Obnevio.I18n
     {
       get
       {
-        System.SByte* variant = Module1.Locale_GetVariant(m_pLocale);
+        System.SByte* variant = NativeHelpers.Locale_GetVariant(m_pLocale);
         if (variant != null)
         {
           return new System.String(variant);
@@ -141,7 +141,7 @@ namespace Obnevio.I18n
     {
       get
       {
-        System.SByte* name = Module1.Locale_GetName(m_pLocale);
+        System.SByte* name = NativeHelpers.Locale_GetName(m_pLocale);
         if (name != null)
         {
           return new System.String(name);
@@ -155,7 +155,7 @@ namespace Obnevio.I18n
     {
       get
       {
-        System.SByte* baseName = Module1.Locale_GetBaseName(m_pLocale);
+        System.SByte* baseName = NativeHelpers.Locale_GetBaseName(m_pLocale);
         if (baseName != null)
         {
           return new System.String(baseName);
@@ -168,7 +168,7 @@ namespace Obnevio.I18n
     {
       get
       {
-        System.SByte* iso3Language = Module1.Locale_GetISO3Language(m_pLocale);
+        System.SByte* iso3Language = NativeHelpers.Locale_GetISO3Language(m_pLocale);
         if (iso3Language != null)
         {
           return new System.String(iso3Language);
@@ -181,7 +181,7 @@ namespace Obnevio.I18n
     {
       get
       {
-        System.SByte* iso3Country = Module1.Locale_GetISO3Country(m_pLocale);
+        System.SByte* iso3Country = NativeHelpers.Locale_GetISO3Country(m_pLocale);
         if (iso3Country != null)
         {
           return new System.String(iso3Country);
@@ -194,7 +194,7 @@ namespace Obnevio.I18n
     {
       get
       {
-        return (int)Module1.Locale_GetLCID(m_pLocale);
+        return (int)NativeHelpers.Locale_GetLCID(m_pLocale);
       }
     }
 
@@ -205,7 +205,7 @@ namespace Obnevio.I18n
     {
       get
       {
-        return (Module1.Locale_IsBogus(m_pLocale) != 0);
+        return (NativeHelpers.Locale_IsBogus(m_pLocale) != 0);
       }
     }
 

@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 /// The native helpers, built from native/NativeHelpers.cpp into libObnevioI18nNative.so by the project
 /// and copied next to the assembly.
 /// </summary>
-internal partial class Module1
+internal partial class NativeHelpers
 {
   internal const string NativeLibrary = "ObnevioI18nNative";
 

@@ -1,6 +1,6 @@
 using System;
 
-internal partial class Module1
+internal partial class NativeHelpers
 {
 	/// <summary>
 	/// Maps native error codes to .NET exceptions; it always throws and never returns.

@@ -40,10 +40,10 @@ namespace Obnevio.I18n
       }
 
       UErrorCode ec;
-      icu_44.NumberFormat* pNF = Module1.NumberFormat_CreateInstance(locale.Ref(), style, out ec);
+      icu_44.NumberFormat* pNF = NativeHelpers.NumberFormat_CreateInstance(locale.Ref(), style, out ec);
       if (ec > UErrorCode.U_ZERO_ERROR)
       {
-        Module1.ThrowForErrorCode(ec);
+        NativeHelpers.ThrowForErrorCode(ec);
       }
       return Wrap(pNF);
     }
@@ -53,7 +53,7 @@ namespace Obnevio.I18n
     /// </summary>
     private static unsafe Obnevio.I18n.NumberFormat Wrap(icu_44.NumberFormat* pNF)
     {
-      if (Module1.NumberFormat_AsDecimal(pNF) != null)
+      if (NativeHelpers.NumberFormat_AsDecimal(pNF) != null)
       {
         return new Obnevio.I18n.DecimalFormat(pNF);
       }
@@ -62,22 +62,22 @@ namespace Obnevio.I18n
 
     public unsafe System.Object Clone()
     {
-      return Wrap(Module1.NumberFormat_Clone(m_pNF));
+      return Wrap(NativeHelpers.NumberFormat_Clone(m_pNF));
     }
 
     public unsafe System.String Format(System.Int32 value)
     {
-      return Module1.TakeString(Module1.NumberFormat_FormatInt32(m_pNF, value));
+      return NativeHelpers.TakeString(NativeHelpers.NumberFormat_FormatInt32(m_pNF, value));
     }
 
     public unsafe System.String Format(System.Int64 value)
     {
-      return Module1.TakeString(Module1.NumberFormat_FormatInt64(m_pNF, value));
+      return NativeHelpers.TakeString(NativeHelpers.NumberFormat_FormatInt64(m_pNF, value));
     }
 
     public unsafe System.String Format(System.Double value)
     {
-      return Module1.TakeString(Module1.NumberFormat_FormatDouble(m_pNF, value));
+      return NativeHelpers.TakeString(NativeHelpers.NumberFormat_FormatDouble(m_pNF, value));
     }
 
     /// <summary>
@@ -86,14 +86,14 @@ namespace Obnevio.I18n
     /// </summary>
     public unsafe Obnevio.I18n.Formattable Parse(System.String text, Obnevio.I18n.ParsePosition parsePosition)
     {
-      return new Obnevio.I18n.Formattable(Module1.NumberFormat_Parse(m_pNF, text, parsePosition.Ptr()));
+      return new Obnevio.I18n.Formattable(NativeHelpers.NumberFormat_Parse(m_pNF, text, parsePosition.Ptr()));
     }
 
     protected virtual unsafe void Dispose(System.Boolean disposing)
     {
       if (m_pNF != null)
       {
-        Module1.NumberFormat_Delete(m_pNF);
+        NativeHelpers.NumberFormat_Delete(m_pNF);
         m_pNF = null;
       }
     }

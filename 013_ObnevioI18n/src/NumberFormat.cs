@@ -16,7 +16,7 @@ namespace Obnevio.I18n
     {
       get
       {
-        return (Module1.NumberFormat_IsParseIntegerOnly(m_pNF) != 0);
+        return (NativeHelpers.NumberFormat_IsParseIntegerOnly(m_pNF) != 0);
       }
     }
 
@@ -24,7 +24,7 @@ namespace Obnevio.I18n
     {
       get
       {
-        return (Module1.NumberFormat_IsGroupingUsed(m_pNF) != 0);
+        return (NativeHelpers.NumberFormat_IsGroupingUsed(m_pNF) != 0);
       }
     }
 
@@ -35,7 +35,7 @@ namespace Obnevio.I18n
     {
       get
       {
-        return (Module1.NumberFormat_GetMaximumIntegerDigits(m_pNF));
+        return (NativeHelpers.NumberFormat_GetMaximumIntegerDigits(m_pNF));
       }
     }
 
@@ -43,7 +43,7 @@ namespace Obnevio.I18n
     {
       get
       {
-        return (Module1.NumberFormat_GetMinimumIntegerDigits(m_pNF));
+        return (NativeHelpers.NumberFormat_GetMinimumIntegerDigits(m_pNF));
       }
     }
 
@@ -51,11 +51,11 @@ namespace Obnevio.I18n
     {
       get
       {
-        return (Module1.NumberFormat_GetMaximumFractionDigits(m_pNF));
+        return (NativeHelpers.NumberFormat_GetMaximumFractionDigits(m_pNF));
       }
       set
       {
-        Module1.NumberFormat_SetMaximumFractionDigits(m_pNF, value);
+        NativeHelpers.NumberFormat_SetMaximumFractionDigits(m_pNF, value);
       }
     }
 
@@ -63,7 +63,7 @@ namespace Obnevio.I18n
     {
       get
       {
-        return (Module1.NumberFormat_GetMinimumFractionDigits(m_pNF));
+        return (NativeHelpers.NumberFormat_GetMinimumFractionDigits(m_pNF));
       }
     }
 
@@ -73,16 +73,16 @@ namespace Obnevio.I18n
       {
         // The currency code is converted from a native null-terminated string; unlike Locale, no
         // null check is made here.
-        return new System.String(Module1.NumberFormat_GetCurrency(m_pNF));
+        return new System.String(NativeHelpers.NumberFormat_GetCurrency(m_pNF));
       }
       set
       {
         // An ISO 4217 code such as "EUR".
         UErrorCode ec;
-        Module1.NumberFormat_SetCurrency(m_pNF, value, out ec);
+        NativeHelpers.NumberFormat_SetCurrency(m_pNF, value, out ec);
         if (ec > UErrorCode.U_ZERO_ERROR)
         {
-          Module1.ThrowForErrorCode(ec);
+          NativeHelpers.ThrowForErrorCode(ec);
         }
       }
     }

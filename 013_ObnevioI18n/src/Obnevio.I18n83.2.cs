@@ -14,7 +14,7 @@ namespace Obnevio.I18n
         {
             if (m_pF != null)
             {
-                Module1.Formattable_Delete(m_pF);
+                NativeHelpers.Formattable_Delete(m_pF);
                 m_pF = null;
             }
         }
@@ -35,13 +35,13 @@ namespace Obnevio.I18n
         /// </summary>
         public unsafe bool MoveNext()
         {
-            m_pStr = Module1.StringEnumeration_Snext(m_pSEnum);
+            m_pStr = NativeHelpers.StringEnumeration_Snext(m_pSEnum);
             return m_pStr != null;
         }
 
         public unsafe void Reset()
         {
-            Module1.StringEnumeration_Reset(m_pSEnum);
+            NativeHelpers.StringEnumeration_Reset(m_pSEnum);
             m_pStr = null;
         }
 
@@ -50,7 +50,7 @@ namespace Obnevio.I18n
             m_pStr = null;
             if (m_pSEnum != null)
             {
-                Module1.StringEnumeration_Delete(m_pSEnum);
+                NativeHelpers.StringEnumeration_Delete(m_pSEnum);
                 m_pSEnum = null;
             }
         }

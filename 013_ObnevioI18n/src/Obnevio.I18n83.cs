@@ -234,12 +234,12 @@ namespace Obnevio.I18n
             }
 
             UErrorCode ec;
-            m_pSDF = Module1.SimpleDateFormat_Create(pattern, locale.Ref(), out ec);
+            m_pSDF = NativeHelpers.SimpleDateFormat_Create(pattern, locale.Ref(), out ec);
             if (ec > UErrorCode.U_ZERO_ERROR)
             {
-                Module1.ThrowForErrorCode(ec);
+                NativeHelpers.ThrowForErrorCode(ec);
             }
-            m_pDF = Module1.SimpleDateFormat_AsDateFormat(m_pSDF);
+            m_pDF = NativeHelpers.SimpleDateFormat_AsDateFormat(m_pSDF);
         }
         unsafe icu_44.SimpleDateFormat* m_pSDF;
     }

@@ -9,7 +9,7 @@ namespace Obnevio.I18n
     /// </summary>
     public unsafe ParsePosition()
     {
-      m_pp = Module1.ParsePosition_Create(0);
+      m_pp = NativeHelpers.ParsePosition_Create(0);
     }
 
     ~ParsePosition()
@@ -21,7 +21,7 @@ namespace Obnevio.I18n
     {
       if (m_pp != null)
       {
-        Module1.ParsePosition_Delete(m_pp);
+        NativeHelpers.ParsePosition_Delete(m_pp);
         m_pp = null;
       }
     }

@@ -14,27 +14,27 @@ namespace Obnevio.I18n
         return false;
       }
 
-      return (Module1.ParsePosition_Equals(m_pp, rhs.m_pp) != 0);
+      return (NativeHelpers.ParsePosition_Equals(m_pp, rhs.m_pp) != 0);
     }
 
     public sealed override unsafe System.Int32 GetHashCode()
     {
       // Puts the index in the high 16 bits and XORs the error index in. Example: index 5, error -1
       // gives 327680 ^ -1.
-      System.Int32 x = (System.Int32)Module1.ParsePosition_GetIndex(m_pp) << 16;
-      return (System.Int32)Module1.ParsePosition_GetErrorIndex(m_pp) ^ x;
+      System.Int32 x = (System.Int32)NativeHelpers.ParsePosition_GetIndex(m_pp) << 16;
+      return (System.Int32)NativeHelpers.ParsePosition_GetErrorIndex(m_pp) ^ x;
     }
 
     public unsafe System.Int32 Index
     {
       get
       {
-        return (System.Int32)Module1.ParsePosition_GetIndex(m_pp);
+        return (System.Int32)NativeHelpers.ParsePosition_GetIndex(m_pp);
       }
 
       set
       {
-        Module1.ParsePosition_SetIndex(m_pp, (System.Int32)value);
+        NativeHelpers.ParsePosition_SetIndex(m_pp, (System.Int32)value);
       }
     }
 
@@ -45,12 +45,12 @@ namespace Obnevio.I18n
     {
       get
       {
-        return (System.Int32)Module1.ParsePosition_GetErrorIndex(m_pp);
+        return (System.Int32)NativeHelpers.ParsePosition_GetErrorIndex(m_pp);
       }
 
       set
       {
-        Module1.ParsePosition_SetErrorIndex(m_pp, (System.Int32)value);
+        NativeHelpers.ParsePosition_SetErrorIndex(m_pp, (System.Int32)value);
       }
     }
 

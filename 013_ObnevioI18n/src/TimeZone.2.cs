@@ -14,7 +14,7 @@ namespace Obnevio.I18n
     /// </summary>
     public static unsafe Obnevio.I18n.TimeZone GetGmt()
     {
-      return new Obnevio.I18n.TimeZone(Module1.TimeZone_GetGMT(), true);
+      return new Obnevio.I18n.TimeZone(NativeHelpers.TimeZone_GetGMT(), true);
     }
 
     /// <summary>
@@ -23,7 +23,7 @@ namespace Obnevio.I18n
     /// </summary>
     public static unsafe Obnevio.I18n.TimeZone CreateTimeZone(System.String id)
     {
-      icu_44.TimeZone* pTZ = Module1.TimeZone_CreateTimeZone(id);
+      icu_44.TimeZone* pTZ = NativeHelpers.TimeZone_CreateTimeZone(id);
 
       if (pTZ != null)
       {
@@ -34,14 +34,14 @@ namespace Obnevio.I18n
 
     public unsafe System.Object Clone()
     {
-      return new Obnevio.I18n.TimeZone(Module1.TimeZone_Clone(m_pTZ));
+      return new Obnevio.I18n.TimeZone(NativeHelpers.TimeZone_Clone(m_pTZ));
     }
 
     public unsafe System.String Id
     {
       get
       {
-        return Module1.TakeString(Module1.TimeZone_GetID(m_pTZ));
+        return NativeHelpers.TakeString(NativeHelpers.TimeZone_GetID(m_pTZ));
       }
     }
 
@@ -52,10 +52,10 @@ namespace Obnevio.I18n
     public unsafe void GetOffset(System.DateTime date, System.Boolean local, out System.Int32 rawOffset, out System.Int32 dstOffset)
     {
       UErrorCode ec;
-      Module1.TimeZone_GetOffset(m_pTZ, DateTimeToUDate(date), (System.SByte)((local) ? 1 : 0), out rawOffset, out dstOffset, out ec);
+      NativeHelpers.TimeZone_GetOffset(m_pTZ, DateTimeToUDate(date), (System.SByte)((local) ? 1 : 0), out rawOffset, out dstOffset, out ec);
       if (ec > UErrorCode.U_ZERO_ERROR)
       {
-        Module1.ThrowForErrorCode(ec);
+        NativeHelpers.ThrowForErrorCode(ec);
       }
     }
 
@@ -66,7 +66,7 @@ namespace Obnevio.I18n
     {
       if (!m_readonly && m_pTZ != null)
       {
-        Module1.TimeZone_Delete(m_pTZ);
+        NativeHelpers.TimeZone_Delete(m_pTZ);
       }
       m_pTZ = null;
     }

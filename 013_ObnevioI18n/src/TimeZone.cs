@@ -11,7 +11,7 @@ namespace Obnevio.I18n
     /// </summary>
     public static unsafe Obnevio.I18n.TimeZone CreateDefault()
     {
-      icu_44.TimeZone* pTZ = Module1.TimeZone_CreateDefault();
+      icu_44.TimeZone* pTZ = NativeHelpers.TimeZone_CreateDefault();
       
       if (pTZ != null)
       {
@@ -27,7 +27,7 @@ namespace Obnevio.I18n
     public static unsafe System.Collections.Generic.IEnumerator<System.String> GetTimeZoneIds(
       System.Int32 rawOffset)
     {
-      icu_44.StringEnumeration* pSE = Module1.TimeZone_GetTimeZoneIds(rawOffset);
+      icu_44.StringEnumeration* pSE = NativeHelpers.TimeZone_GetTimeZoneIds(rawOffset);
 
       if (pSE != null)
       {
@@ -38,7 +38,7 @@ namespace Obnevio.I18n
 
     public static unsafe System.Collections.Generic.IEnumerator<System.String> GetTimeZoneIds()
     {
-      icu_44.StringEnumeration* pSE = Module1.TimeZone_GetTimeZoneIds();
+      icu_44.StringEnumeration* pSE = NativeHelpers.TimeZone_GetTimeZoneIds();
 
       if (pSE != null)
       {

@@ -34,35 +34,35 @@ namespace icu_44
 
   public struct Formattable
   {
-    [DllImport(Module1.NativeLibrary, EntryPoint = "Formattable_GetType")]
+    [DllImport(NativeHelpers.NativeLibrary, EntryPoint = "Formattable_GetType")]
     internal static extern unsafe int getType(Formattable* f);
-    [DllImport(Module1.NativeLibrary, EntryPoint = "Formattable_IsNumeric")]
+    [DllImport(NativeHelpers.NativeLibrary, EntryPoint = "Formattable_IsNumeric")]
     internal static extern unsafe sbyte isNumeric(Formattable* f);
-    [DllImport(Module1.NativeLibrary, EntryPoint = "Formattable_GetDouble")]
+    [DllImport(NativeHelpers.NativeLibrary, EntryPoint = "Formattable_GetDouble")]
     internal static extern unsafe double getDouble(Formattable* f);
-    [DllImport(Module1.NativeLibrary, EntryPoint = "Formattable_SetDouble")]
+    [DllImport(NativeHelpers.NativeLibrary, EntryPoint = "Formattable_SetDouble")]
     internal static extern unsafe void setDouble(Formattable* f, double value);
-    [DllImport(Module1.NativeLibrary, EntryPoint = "Formattable_GetLong")]
+    [DllImport(NativeHelpers.NativeLibrary, EntryPoint = "Formattable_GetLong")]
     internal static extern unsafe int getLong(Formattable* f);
-    [DllImport(Module1.NativeLibrary, EntryPoint = "Formattable_SetLong")]
+    [DllImport(NativeHelpers.NativeLibrary, EntryPoint = "Formattable_SetLong")]
     internal static extern unsafe void setLong(Formattable* f, int value);
-    [DllImport(Module1.NativeLibrary, EntryPoint = "Formattable_GetInt64")]
+    [DllImport(NativeHelpers.NativeLibrary, EntryPoint = "Formattable_GetInt64")]
     internal static extern unsafe long getInt64(Formattable* f);
-    [DllImport(Module1.NativeLibrary, EntryPoint = "Formattable_SetInt64")]
+    [DllImport(NativeHelpers.NativeLibrary, EntryPoint = "Formattable_SetInt64")]
     internal static extern unsafe void setInt64(Formattable* f, long value);
-    [DllImport(Module1.NativeLibrary, EntryPoint = "Formattable_GetDate")]
+    [DllImport(NativeHelpers.NativeLibrary, EntryPoint = "Formattable_GetDate")]
     internal static extern unsafe double getDate(Formattable* f);
-    [DllImport(Module1.NativeLibrary, EntryPoint = "Formattable_SetDate")]
+    [DllImport(NativeHelpers.NativeLibrary, EntryPoint = "Formattable_SetDate")]
     internal static extern unsafe void setDate(Formattable* f, double value);
   }
 
   public struct UnicodeString
   {
-    [DllImport(Module1.NativeLibrary, EntryPoint = "UnicodeString_IsEmpty")]
+    [DllImport(NativeHelpers.NativeLibrary, EntryPoint = "UnicodeString_IsEmpty")]
     internal static extern unsafe sbyte isEmpty(UnicodeString* s);
-    [DllImport(Module1.NativeLibrary, EntryPoint = "UnicodeString_GetBuffer")]
+    [DllImport(NativeHelpers.NativeLibrary, EntryPoint = "UnicodeString_GetBuffer")]
     internal static extern unsafe char* getBuffer(UnicodeString* s);
-    [DllImport(Module1.NativeLibrary, EntryPoint = "UnicodeString_Length")]
+    [DllImport(NativeHelpers.NativeLibrary, EntryPoint = "UnicodeString_Length")]
     internal static extern unsafe int length(UnicodeString* s);
   }
 }

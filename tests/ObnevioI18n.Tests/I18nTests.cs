@@ -4,7 +4,7 @@ using Xunit;
 using TimeZone = Obnevio.I18n.TimeZone;
 
 /// <summary>
-/// Runs 013's wrappers over ICU through Module1's native helpers (libObnevioI18nNative.so).
+/// Runs 013's wrappers over ICU through the native helpers in libObnevioI18nNative.so.
 /// </summary>
 public class I18nTests
 {
