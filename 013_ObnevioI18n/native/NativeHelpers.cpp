@@ -1,5 +1,5 @@
 // The native helpers of Obnevio.I18n, over ICU. Each one wraps one ICU C++ call behind a
-// plain C entry point that the C# wrappers reach through DllImport (see src/Module1.2.cs).
+// plain C entry point that the C# wrappers reach through DllImport (see src/NativeHelpers.cs).
 // Objects are created here and released only through the matching *_Delete helper. Helpers that
 // can fail report the ICU status through their last argument.
 
