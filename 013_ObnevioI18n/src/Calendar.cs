@@ -77,7 +77,7 @@ namespace Obnevio.I18n
     /// </summary>
     public unsafe void SetField(Obnevio.I18n.CalendarDateField field, int value)
     {
-      NativeHelpers.Calendar_Set(m_pCal, (UCalendarDateFields)field, (System.Int32)value);
+      NativeHelpers.Calendar_Set(m_pCal, (UCalendarDateFields)field, value);
     }
 
     /// <summary>
@@ -86,17 +86,17 @@ namespace Obnevio.I18n
     /// </summary>
     public unsafe void Set(int year, int month, int date, int hour, int minute, int second)
     {
-      NativeHelpers.Calendar_Set(m_pCal, (System.Int32)year, (System.Int32)month, (System.Int32)date, (System.Int32)hour, (System.Int32)minute, (System.Int32)second);
+      NativeHelpers.Calendar_Set(m_pCal, year, month, date, hour, minute, second);
     }
 
     public unsafe void Set(int year, int month, int date, int hour, int minute)
     {
-      NativeHelpers.Calendar_Set(m_pCal, (System.Int32)year, (System.Int32)month, (System.Int32)date, (System.Int32)hour, (System.Int32)minute);
+      NativeHelpers.Calendar_Set(m_pCal, year, month, date, hour, minute);
     }
 
     public unsafe void Set(int year, int month, int date)
     {
-      NativeHelpers.Calendar_Set(m_pCal, (System.Int32)year, (System.Int32)month, (System.Int32)date);
+      NativeHelpers.Calendar_Set(m_pCal, year, month, date);
     }
 
     public unsafe void Clear()
@@ -157,7 +157,7 @@ namespace Obnevio.I18n
     {
       get
       {
-        return (System.Int32)NativeHelpers.Calendar_GetMinimalDaysInFirstWeek(m_pCal);
+        return NativeHelpers.Calendar_GetMinimalDaysInFirstWeek(m_pCal);
       }
 
       set
@@ -177,7 +177,7 @@ namespace Obnevio.I18n
     {
       set
       {
-        NativeHelpers.Calendar_Set(m_pCal, UCalendarDateFields.UCAL_ERA, (System.Int32)value);
+        NativeHelpers.Calendar_Set(m_pCal, UCalendarDateFields.UCAL_ERA, value);
       }
     }
 
@@ -185,7 +185,7 @@ namespace Obnevio.I18n
     {
       set
       {
-        NativeHelpers.Calendar_Set(m_pCal, UCalendarDateFields.UCAL_YEAR, (System.Int32)value);
+        NativeHelpers.Calendar_Set(m_pCal, UCalendarDateFields.UCAL_YEAR, value);
       }
     }
 
@@ -203,7 +203,7 @@ namespace Obnevio.I18n
     {
       set
       {
-        NativeHelpers.Calendar_Set(m_pCal, UCalendarDateFields.UCAL_DATE, (System.Int32)value);
+        NativeHelpers.Calendar_Set(m_pCal, UCalendarDateFields.UCAL_DATE, value);
       }
     }
 
@@ -215,7 +215,7 @@ namespace Obnevio.I18n
       }
       set
       {
-        NativeHelpers.Calendar_Set(m_pCal, UCalendarDateFields.UCAL_HOUR_OF_DAY, (System.Int32)value);
+        NativeHelpers.Calendar_Set(m_pCal, UCalendarDateFields.UCAL_HOUR_OF_DAY, value);
       }
     }
 
@@ -227,7 +227,7 @@ namespace Obnevio.I18n
       }
       set
       {
-        NativeHelpers.Calendar_Set(m_pCal, UCalendarDateFields.UCAL_MINUTE, (System.Int32)value);
+        NativeHelpers.Calendar_Set(m_pCal, UCalendarDateFields.UCAL_MINUTE, value);
       }
     }
 
@@ -239,7 +239,7 @@ namespace Obnevio.I18n
       }
       set
       {
-        NativeHelpers.Calendar_Set(m_pCal, UCalendarDateFields.UCAL_SECOND, (System.Int32)value);
+        NativeHelpers.Calendar_Set(m_pCal, UCalendarDateFields.UCAL_SECOND, value);
       }
     }
 

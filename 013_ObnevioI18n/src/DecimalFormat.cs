@@ -19,7 +19,7 @@ namespace Obnevio.I18n
     {
       get
       {
-        return (System.Int32)NativeHelpers.DecimalFormat_GetMultiplier(m_pDF);
+        return NativeHelpers.DecimalFormat_GetMultiplier(m_pDF);
       }
     }
 
@@ -27,7 +27,7 @@ namespace Obnevio.I18n
     {
       get
       {
-        return (System.Int32)NativeHelpers.DecimalFormat_GetGroupingSize(m_pDF);
+        return NativeHelpers.DecimalFormat_GetGroupingSize(m_pDF);
       }
     }
 
@@ -35,7 +35,7 @@ namespace Obnevio.I18n
     {
       get
       {
-        return (System.Int32)NativeHelpers.DecimalFormat_GetSecondaryGroupingSize(m_pDF);
+        return NativeHelpers.DecimalFormat_GetSecondaryGroupingSize(m_pDF);
       }
     }
 
@@ -54,11 +54,11 @@ namespace Obnevio.I18n
     {
       get
       {
-        return (System.Int32)NativeHelpers.DecimalFormat_GetMaximumSignificantDigits(m_pDF);
+        return NativeHelpers.DecimalFormat_GetMaximumSignificantDigits(m_pDF);
       }
       set
       {
-        NativeHelpers.DecimalFormat_SetMaximumSignificantDigits(m_pDF, (System.Int32)value);
+        NativeHelpers.DecimalFormat_SetMaximumSignificantDigits(m_pDF, value);
       }
     }
 
@@ -66,11 +66,11 @@ namespace Obnevio.I18n
     {
       get
       {
-        return (System.Int32)NativeHelpers.DecimalFormat_GetMinimumSignificantDigits(m_pDF);
+        return NativeHelpers.DecimalFormat_GetMinimumSignificantDigits(m_pDF);
       }
       set
       {
-        NativeHelpers.DecimalFormat_SetMinimumSignificantDigits(m_pDF, (System.Int32)value);
+        NativeHelpers.DecimalFormat_SetMinimumSignificantDigits(m_pDF, value);
       }
     }
 

@@ -45,23 +45,23 @@ namespace Obnevio.I18n
     {
       // Packs three values with 12-bit shifts. Example: field 1, begin 2, end 3 gives ((1<<12 ^
       // 2)<<12) ^ 3, which is 16785411. High bits of the field shift out.
-      System.Int32 x = (System.Int32)NativeHelpers.FieldPosition_GetField(m_fp) << 12;
-      System.Int32 y = (System.Int32)NativeHelpers.FieldPosition_GetBeginIndex(m_fp) ^ x;
+      System.Int32 x = NativeHelpers.FieldPosition_GetField(m_fp) << 12;
+      System.Int32 y = NativeHelpers.FieldPosition_GetBeginIndex(m_fp) ^ x;
       System.Int32 z = y << 12;
 
-      return (System.Int32)NativeHelpers.FieldPosition_GetEndIndex(m_fp) ^ z;
+      return NativeHelpers.FieldPosition_GetEndIndex(m_fp) ^ z;
     }
 
     public unsafe System.Int32 Field
     {
       get
       {
-        return (System.Int32)NativeHelpers.FieldPosition_GetField(m_fp);
+        return NativeHelpers.FieldPosition_GetField(m_fp);
       }
 
       set
       {
-        NativeHelpers.FieldPosition_SetField(m_fp, (System.Int32)value);
+        NativeHelpers.FieldPosition_SetField(m_fp, value);
       }
     }
 
@@ -69,12 +69,12 @@ namespace Obnevio.I18n
     {
       get
       {
-        return (System.Int32)NativeHelpers.FieldPosition_GetBeginIndex(m_fp);
+        return NativeHelpers.FieldPosition_GetBeginIndex(m_fp);
       }
 
       set
       {
-        NativeHelpers.FieldPosition_SetBeginIndex(m_fp, (System.Int32)value);
+        NativeHelpers.FieldPosition_SetBeginIndex(m_fp, value);
       }
     }
 
@@ -82,12 +82,12 @@ namespace Obnevio.I18n
     {
       get
       {
-        return (System.Int32)NativeHelpers.FieldPosition_GetEndIndex(m_fp);
+        return NativeHelpers.FieldPosition_GetEndIndex(m_fp);
       }
 
       set
       {
-        NativeHelpers.FieldPosition_SetEndIndex(m_fp, (System.Int32)value);
+        NativeHelpers.FieldPosition_SetEndIndex(m_fp, value);
       }
     }
 

@@ -77,7 +77,7 @@ namespace Obnevio.I18n
     /// </summary>
     public sealed override unsafe System.Int32 GetHashCode()
     {
-      return (System.Int32)NativeHelpers.Locale_HashCode(m_pLocale);
+      return NativeHelpers.Locale_HashCode(m_pLocale);
     }
 
     public unsafe System.String Language

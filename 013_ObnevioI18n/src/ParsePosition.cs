@@ -21,20 +21,20 @@ namespace Obnevio.I18n
     {
       // Puts the index in the high 16 bits and XORs the error index in. Example: index 5, error -1
       // gives 327680 ^ -1.
-      System.Int32 x = (System.Int32)NativeHelpers.ParsePosition_GetIndex(m_pp) << 16;
-      return (System.Int32)NativeHelpers.ParsePosition_GetErrorIndex(m_pp) ^ x;
+      System.Int32 x = NativeHelpers.ParsePosition_GetIndex(m_pp) << 16;
+      return NativeHelpers.ParsePosition_GetErrorIndex(m_pp) ^ x;
     }
 
     public unsafe System.Int32 Index
     {
       get
       {
-        return (System.Int32)NativeHelpers.ParsePosition_GetIndex(m_pp);
+        return NativeHelpers.ParsePosition_GetIndex(m_pp);
       }
 
       set
       {
-        NativeHelpers.ParsePosition_SetIndex(m_pp, (System.Int32)value);
+        NativeHelpers.ParsePosition_SetIndex(m_pp, value);
       }
     }
 
@@ -45,12 +45,12 @@ namespace Obnevio.I18n
     {
       get
       {
-        return (System.Int32)NativeHelpers.ParsePosition_GetErrorIndex(m_pp);
+        return NativeHelpers.ParsePosition_GetErrorIndex(m_pp);
       }
 
       set
       {
-        NativeHelpers.ParsePosition_SetErrorIndex(m_pp, (System.Int32)value);
+        NativeHelpers.ParsePosition_SetErrorIndex(m_pp, value);
       }
     }
 
