@@ -37,7 +37,7 @@ namespace Obnevio.HttpClient
 		{
 			WINHTTP_CERTIFICATE_INFO info;
 			uint num = (uint)sizeof(WINHTTP_CERTIFICATE_INFO);
-			if (Module1.WinHttpQueryOption(hRequest, 32u, &info, &num) == 0)
+			if (NativeMethods.WinHttpQueryOption(hRequest, 32u, &info, &num) == 0)
 			{
 				throw new HttpException("Reading the server certificate failed.", new Win32Exception());
 			}
@@ -51,7 +51,7 @@ namespace Obnevio.HttpClient
 			this.keySize = (int)info.dwKeySize;
 			void* ptr = null;
 			num = (uint)sizeof(void*);
-			if (Module1.WinHttpQueryOption(hRequest, 78u, &ptr, &num) != 0)
+			if (NativeMethods.WinHttpQueryOption(hRequest, 78u, &ptr, &num) != 0)
 			{
 				// The certificate is built from the context's encoded bytes: Mono does not take
 				// a CERT_CONTEXT handle (X509Certificate2(IntPtr) throws there).
@@ -62,7 +62,7 @@ namespace Obnevio.HttpClient
 				{
 					this.thumbprint = x509Certificate.Thumbprint;
 				}
-				Module1.CertFreeCertificateContext(ptr);
+				NativeMethods.CertFreeCertificateContext(ptr);
 			}
 		}
 

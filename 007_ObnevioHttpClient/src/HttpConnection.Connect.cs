@@ -46,18 +46,18 @@ namespace Obnevio.HttpClient
 		{
 			if (this.hSess == null)
 			{
-				HSessProxy* ptr = (HSessProxy*)Module1.gx((ulong)sizeof(HSessProxy));
+				HSessProxy* ptr = (HSessProxy*)NativeMethods.gx((ulong)sizeof(HSessProxy));
 				// A proxy given by name is used as is; otherwise the system's proxy settings apply.
-				ptr->hSession = Module1.WinHttpOpen(this.UserAgent, (this.Proxy != null) ? 3u : 0u, this.Proxy, null, 0u);
+				ptr->hSession = NativeMethods.WinHttpOpen(this.UserAgent, (this.Proxy != null) ? 3u : 0u, this.Proxy, null, 0u);
 				if (ptr->hSession == null)
 				{
 					Win32Exception innerException = new Win32Exception();
-					Module1.delete(ptr);
+					NativeMethods.delete(ptr);
 					throw new HttpException("HTTP connect failed.", innerException);
 				}
 				this.hSess = ptr;
 			}
-			this.hConn = Module1.WinHttpConnect(this.hSess->hSession, this.Server, (ushort)this.Port, 0u);
+			this.hConn = NativeMethods.WinHttpConnect(this.hSess->hSession, this.Server, (ushort)this.Port, 0u);
 			if (this.hConn == null)
 			{
 				throw new HttpException("HTTP connect failed.", new Win32Exception());

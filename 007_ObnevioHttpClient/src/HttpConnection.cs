@@ -182,8 +182,8 @@ namespace Obnevio.HttpClient
 				HSessProxy* ptr = this.hSess;
 				if (ptr != null)
 				{
-					Module1.dv(ptr);
-					Module1.delete(ptr);
+					NativeMethods.dv(ptr);
+					NativeMethods.delete(ptr);
 				}
 				this.hSess = null;
 			}
@@ -230,13 +230,13 @@ namespace Obnevio.HttpClient
 			void* ptr = this.hConn;
 			if (ptr != null)
 			{
-				Module1.WinHttpCloseHandle(ptr);
+				NativeMethods.WinHttpCloseHandle(ptr);
 			}
 			HSessProxy* ptr2 = this.hSess;
 			if (ptr2 != null)
 			{
-				Module1.dv(ptr2);
-				Module1.delete(ptr2);
+				NativeMethods.dv(ptr2);
+				NativeMethods.delete(ptr2);
 			}
 			this.hConn = null;
 			this.hSess = null;
@@ -249,7 +249,7 @@ namespace Obnevio.HttpClient
 			{
 				// A zero return means the close failed; the handle is kept so the caller can
 				// retry.
-				if (Module1.WinHttpCloseHandle(ptr) == 0)
+				if (NativeMethods.WinHttpCloseHandle(ptr) == 0)
 				{
 					throw new HttpException("HTTP disconnect failed.", new Win32Exception());
 				}

@@ -48,7 +48,7 @@ namespace Obnevio.HttpClient
 			string objectName = this.RequestUri.IsAbsoluteUri ? this.RequestUri.PathAndQuery : this.RequestUri.OriginalString;
 			string[] acceptTypes = (this.Accept != null) ? new string[] { this.Accept, null } : null;
 			string version = "HTTP/" + this.ProtocolVersion.ToString(2);
-			this.hRequest = Module1.WinHttpOpenRequest(connection.Connection, this.Method, objectName, version, this.Referer, acceptTypes, connection.IsSecure ? 8388608u : 0u);
+			this.hRequest = NativeMethods.WinHttpOpenRequest(connection.Connection, this.Method, objectName, version, this.Referer, acceptTypes, connection.IsSecure ? 8388608u : 0u);
 			if (this.hRequest == null)
 			{
 				throw new HttpException("HTTP request failed.", new Win32Exception());
@@ -67,7 +67,7 @@ namespace Obnevio.HttpClient
 			{
 				sendTimeout = receiveTimeout = connectTimeout;
 			}
-			Module1.WinHttpSetTimeouts(this.hRequest, 0, connectTimeout, sendTimeout, receiveTimeout);
+			NativeMethods.WinHttpSetTimeouts(this.hRequest, 0, connectTimeout, sendTimeout, receiveTimeout);
 			string text = this.BuildHeaders();
 			if (this.Connection != null)
 			{
@@ -99,7 +99,7 @@ namespace Obnevio.HttpClient
 				{
 					body = ptr;
 				}
-				if (Module1.WinHttpSendRequest(this.hRequest, text, (uint)text.Length, body, bodyLength, totalLength, 0uL) == 0)
+				if (NativeMethods.WinHttpSendRequest(this.hRequest, text, (uint)text.Length, body, bodyLength, totalLength, 0uL) == 0)
 				{
 					throw new HttpException("HTTP send failed.", new Win32Exception());
 				}
@@ -137,7 +137,7 @@ namespace Obnevio.HttpClient
 				}
 				for (;;)
 				{
-					if (Module1.WinHttpReceiveResponse(this.hRequest, null) == 0)
+					if (NativeMethods.WinHttpReceiveResponse(this.hRequest, null) == 0)
 					{
 						throw new HttpException("HTTP receive failed.", new Win32Exception());
 					}
@@ -172,7 +172,7 @@ namespace Obnevio.HttpClient
 		{
 			if (HttpRequest.secfun == null)
 			{
-				HttpRequest.secfun = Module1.InitSecurityInterfaceW();
+				HttpRequest.secfun = NativeMethods.InitSecurityInterfaceW();
 				if (HttpRequest.secfun == null)
 				{
 					throw new HttpException("Negotiate authentication failed.", new Win32Exception(-2146893051));
@@ -180,7 +180,7 @@ namespace Obnevio.HttpClient
 			}
 			if (this.ctxProxy == null)
 			{
-				this.ctxProxy = (HttpContextProxy*)Module1.gx((ulong)sizeof(HttpContextProxy));
+				this.ctxProxy = (HttpContextProxy*)NativeMethods.gx((ulong)sizeof(HttpContextProxy));
 			}
 			*this.ctxProxy = default(HttpContextProxy);
 			long expiry;

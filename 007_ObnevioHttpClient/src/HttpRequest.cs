@@ -413,7 +413,7 @@ namespace Obnevio.HttpClient
 					{
 						throw new InvalidOperationException("Content-Length must be 4 GB or less when buffering the request stream.");
 					}
-					void* ptr = Module1.gx((ulong)this.ContentLength);
+					void* ptr = NativeMethods.gx((ulong)this.ContentLength);
 					this.entityBody = (byte*)ptr;
 					this.requestStream = new UnmanagedMemoryStream((byte*)ptr, 0L, this.ContentLength, FileAccess.Write);
 				}
@@ -484,12 +484,12 @@ namespace Obnevio.HttpClient
 				char c = value[i];
 				if (c < '\u0080')
 				{
-					Module1.ei((byte)c, stringBuilder);
+					NativeMethods.ei((byte)c, stringBuilder);
 				}
 				else if (c < '\u0800')
 				{
-					Module1.ei((byte)((c >> 6) + '\u00c0'), stringBuilder);
-					Module1.ei((byte)((c & '?') + '\u0080'), stringBuilder);
+					NativeMethods.ei((byte)((c >> 6) + '\u00c0'), stringBuilder);
+					NativeMethods.ei((byte)((c & '?') + '\u0080'), stringBuilder);
 				}
 				else
 				{
@@ -511,16 +511,16 @@ namespace Obnevio.HttpClient
 					}
 					if (num < 65536)
 					{
-						Module1.ei((byte)(num >> 12 | 224), stringBuilder);
-						Module1.ei((byte)((num >> 6 & 63) + 128), stringBuilder);
-						Module1.ei((byte)((num & 63) + 128), stringBuilder);
+						NativeMethods.ei((byte)(num >> 12 | 224), stringBuilder);
+						NativeMethods.ei((byte)((num >> 6 & 63) + 128), stringBuilder);
+						NativeMethods.ei((byte)((num & 63) + 128), stringBuilder);
 					}
 					else
 					{
-						Module1.ei((byte)(num >> 18 | 240), stringBuilder);
-						Module1.ei((byte)((num >> 12 & 63) + 128), stringBuilder);
-						Module1.ei((byte)((num >> 6 & 63) + 128), stringBuilder);
-						Module1.ei((byte)((num & 63) + 128), stringBuilder);
+						NativeMethods.ei((byte)(num >> 18 | 240), stringBuilder);
+						NativeMethods.ei((byte)((num >> 12 & 63) + 128), stringBuilder);
+						NativeMethods.ei((byte)((num >> 6 & 63) + 128), stringBuilder);
+						NativeMethods.ei((byte)((num & 63) + 128), stringBuilder);
 					}
 				}
 			}
@@ -543,10 +543,10 @@ namespace Obnevio.HttpClient
 			HttpContextProxy* ptr = this.ctxProxy;
 			if (ptr != null)
 			{
-				Module1.delete(ptr);
+				NativeMethods.delete(ptr);
 			}
 			this.ctxProxy = null;
-			Module1.gw(this.entityBody);
+			NativeMethods.gw(this.entityBody);
 			this.entityBody = null;
 		}
 
@@ -557,8 +557,8 @@ namespace Obnevio.HttpClient
 			{
 				// The status callback is removed before closing so no callback fires against a
 				// handle being torn down.
-				Module1.WinHttpSetStatusCallback(ptr, null, 0u, 0uL);
-				Module1.WinHttpCloseHandle(this.hRequest);
+				NativeMethods.WinHttpSetStatusCallback(ptr, null, 0u, 0uL);
+				NativeMethods.WinHttpCloseHandle(this.hRequest);
 				this.hRequest = null;
 			}
 		}

@@ -41,11 +41,11 @@ namespace Obnevio.HttpClient
 		{
 			this.hRequest = hRequest;
 			uint num = 0u;
-			Module1.WinHttpQueryHeaders(hRequest, 22u, null, null, &num, null);
+			NativeMethods.WinHttpQueryHeaders(hRequest, 22u, null, null, &num, null);
 			char[] array = new char[num / 2u];
 			fixed (char* ptr = array)
 			{
-				if (Module1.WinHttpQueryHeaders(hRequest, 22u, null, ptr, &num, null) == 0)
+				if (NativeMethods.WinHttpQueryHeaders(hRequest, 22u, null, ptr, &num, null) == 0)
 				{
 					throw new HttpException("HTTP receive failed.", new Win32Exception());
 				}

@@ -132,7 +132,7 @@ namespace Obnevio.HttpClient
 			uint num = 0u;
 			fixed (byte* ptr = buffer)
 			{
-				if (Module1.WinHttpWriteData(this.hRequest, ptr + offset, (uint)count, &num) == 0)
+				if (NativeMethods.WinHttpWriteData(this.hRequest, ptr + offset, (uint)count, &num) == 0)
 				{
 					throw new HttpException("HTTP write failed.", new Win32Exception());
 				}

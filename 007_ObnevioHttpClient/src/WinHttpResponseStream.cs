@@ -87,7 +87,7 @@ namespace Obnevio.HttpClient
 			uint num = 0u;
 			fixed (byte* ptr = buffer)
 			{
-				if (Module1.WinHttpReadData(this.hRequest, ptr + offset, (uint)count, &num) == 0)
+				if (NativeMethods.WinHttpReadData(this.hRequest, ptr + offset, (uint)count, &num) == 0)
 				{
 					throw new HttpException("HTTP read failed.", new Win32Exception());
 				}
@@ -132,7 +132,7 @@ namespace Obnevio.HttpClient
 			}
 			byte* ptr = stackalloc byte[4096];
 			uint num;
-			while (Module1.WinHttpReadData(hRequest, ptr, 4096u, &num) != 0 && num != 0u)
+			while (NativeMethods.WinHttpReadData(hRequest, ptr, 4096u, &num) != 0 && num != 0u)
 			{
 			}
 		}

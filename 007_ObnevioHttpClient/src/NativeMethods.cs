@@ -9,7 +9,7 @@ namespace Obnevio.HttpClient
 	/// Negotiate and the small memory helpers the classes share. On Linux winhttp.dll and
 	/// secur32.dll are the stand-ins in stubs/winhttp and stubs/secur32.
 	/// </summary>
-	internal static class Module1
+	internal static class NativeMethods
 	{
 		[DllImport("winhttp.dll", CharSet = CharSet.Unicode, SetLastError = true)]
 		internal static extern unsafe void* WinHttpOpen(string pszAgentW, uint dwAccessType, string pszProxyW, string pszProxyBypassW, uint dwFlags);
@@ -61,7 +61,7 @@ namespace Obnevio.HttpClient
 			void* ptr = proxy->hSession;
 			if (ptr != null)
 			{
-				Module1.WinHttpCloseHandle(ptr);
+				NativeMethods.WinHttpCloseHandle(ptr);
 				proxy->hSession = null;
 			}
 		}
