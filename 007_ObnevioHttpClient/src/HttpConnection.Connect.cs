@@ -46,7 +46,7 @@ namespace Obnevio.HttpClient
 		{
 			if (this.hSess == null)
 			{
-				HSessProxy* ptr = (HSessProxy*)NativeMethods.gx((ulong)sizeof(HSessProxy));
+				HSessProxy* ptr = (HSessProxy*)NativeMethods.Allocate((ulong)sizeof(HSessProxy));
 				// A proxy given by name is used as is; otherwise the system's proxy settings apply.
 				ptr->hSession = NativeMethods.WinHttpOpen(this.UserAgent, (this.Proxy != null) ? 3u : 0u, this.Proxy, null, 0u);
 				if (ptr->hSession == null)

@@ -182,7 +182,7 @@ namespace Obnevio.HttpClient
 				HSessProxy* ptr = this.hSess;
 				if (ptr != null)
 				{
-					NativeMethods.dv(ptr);
+					NativeMethods.CloseSession(ptr);
 					NativeMethods.delete(ptr);
 				}
 				this.hSess = null;
@@ -235,7 +235,7 @@ namespace Obnevio.HttpClient
 			HSessProxy* ptr2 = this.hSess;
 			if (ptr2 != null)
 			{
-				NativeMethods.dv(ptr2);
+				NativeMethods.CloseSession(ptr2);
 				NativeMethods.delete(ptr2);
 			}
 			this.hConn = null;

@@ -180,7 +180,7 @@ namespace Obnevio.HttpClient
 			}
 			if (this.ctxProxy == null)
 			{
-				this.ctxProxy = (HttpContextProxy*)NativeMethods.gx((ulong)sizeof(HttpContextProxy));
+				this.ctxProxy = (HttpContextProxy*)NativeMethods.Allocate((ulong)sizeof(HttpContextProxy));
 			}
 			*this.ctxProxy = default(HttpContextProxy);
 			long expiry;

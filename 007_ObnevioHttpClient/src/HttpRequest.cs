@@ -413,7 +413,7 @@ namespace Obnevio.HttpClient
 					{
 						throw new InvalidOperationException("Content-Length must be 4 GB or less when buffering the request stream.");
 					}
-					void* ptr = NativeMethods.gx((ulong)this.ContentLength);
+					void* ptr = NativeMethods.Allocate((ulong)this.ContentLength);
 					this.entityBody = (byte*)ptr;
 					this.requestStream = new UnmanagedMemoryStream((byte*)ptr, 0L, this.ContentLength, FileAccess.Write);
 				}
@@ -484,12 +484,12 @@ namespace Obnevio.HttpClient
 				char c = value[i];
 				if (c < '\u0080')
 				{
-					NativeMethods.ei((byte)c, stringBuilder);
+					NativeMethods.AppendByte((byte)c, stringBuilder);
 				}
 				else if (c < '\u0800')
 				{
-					NativeMethods.ei((byte)((c >> 6) + '\u00c0'), stringBuilder);
-					NativeMethods.ei((byte)((c & '?') + '\u0080'), stringBuilder);
+					NativeMethods.AppendByte((byte)((c >> 6) + '\u00c0'), stringBuilder);
+					NativeMethods.AppendByte((byte)((c & '?') + '\u0080'), stringBuilder);
 				}
 				else
 				{
@@ -511,16 +511,16 @@ namespace Obnevio.HttpClient
 					}
 					if (num < 65536)
 					{
-						NativeMethods.ei((byte)(num >> 12 | 224), stringBuilder);
-						NativeMethods.ei((byte)((num >> 6 & 63) + 128), stringBuilder);
-						NativeMethods.ei((byte)((num & 63) + 128), stringBuilder);
+						NativeMethods.AppendByte((byte)(num >> 12 | 224), stringBuilder);
+						NativeMethods.AppendByte((byte)((num >> 6 & 63) + 128), stringBuilder);
+						NativeMethods.AppendByte((byte)((num & 63) + 128), stringBuilder);
 					}
 					else
 					{
-						NativeMethods.ei((byte)(num >> 18 | 240), stringBuilder);
-						NativeMethods.ei((byte)((num >> 12 & 63) + 128), stringBuilder);
-						NativeMethods.ei((byte)((num >> 6 & 63) + 128), stringBuilder);
-						NativeMethods.ei((byte)((num & 63) + 128), stringBuilder);
+						NativeMethods.AppendByte((byte)(num >> 18 | 240), stringBuilder);
+						NativeMethods.AppendByte((byte)((num >> 12 & 63) + 128), stringBuilder);
+						NativeMethods.AppendByte((byte)((num >> 6 & 63) + 128), stringBuilder);
+						NativeMethods.AppendByte((byte)((num & 63) + 128), stringBuilder);
 					}
 				}
 			}
@@ -546,7 +546,7 @@ namespace Obnevio.HttpClient
 				NativeMethods.delete(ptr);
 			}
 			this.ctxProxy = null;
-			NativeMethods.gw(this.entityBody);
+			NativeMethods.Free(this.entityBody);
 			this.entityBody = null;
 		}
 

@@ -56,7 +56,7 @@ namespace Obnevio.HttpClient
 		/// <summary>
 		/// Tears an HSessProxy down: its session handle is closed and cleared.
 		/// </summary>
-		internal static unsafe void dv(HSessProxy* proxy)
+		internal static unsafe void CloseSession(HSessProxy* proxy)
 		{
 			void* ptr = proxy->hSession;
 			if (ptr != null)
@@ -71,17 +71,17 @@ namespace Obnevio.HttpClient
 			Marshal.FreeHGlobal((IntPtr)ptr);
 		}
 
-		internal static unsafe void* gx(ulong size)
+		internal static unsafe void* Allocate(ulong size)
 		{
 			return (void*)Marshal.AllocHGlobal((IntPtr)(long)size);
 		}
 
-		internal static unsafe void gw(void* ptr)
+		internal static unsafe void Free(void* ptr)
 		{
 			Marshal.FreeHGlobal((IntPtr)ptr);
 		}
 
-		internal static void ei(byte value, StringBuilder builder)
+		internal static void AppendByte(byte value, StringBuilder builder)
 		{
 			builder.Append((char)value);
 		}
