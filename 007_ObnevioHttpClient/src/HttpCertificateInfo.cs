@@ -36,8 +36,8 @@ namespace Obnevio.HttpClient
 		internal unsafe HttpCertificateInfo(void* hRequest)
 		{
 			WINHTTP_CERTIFICATE_INFO info;
-			uint num = (uint)sizeof(WINHTTP_CERTIFICATE_INFO);
-			if (NativeMethods.WinHttpQueryOption(hRequest, 32u, &info, &num) == 0)
+			uint bufferLength = (uint)sizeof(WINHTTP_CERTIFICATE_INFO);
+			if (NativeMethods.WinHttpQueryOption(hRequest, 32u, &info, &bufferLength) == 0)
 			{
 				throw new HttpException("Reading the server certificate failed.", new Win32Exception());
 			}
@@ -50,8 +50,8 @@ namespace Obnevio.HttpClient
 			this.cryptAlgName = HttpCertificateInfo.TakeString(info.lpszEncryptionAlgName);
 			this.keySize = (int)info.dwKeySize;
 			void* ptr = null;
-			num = (uint)sizeof(void*);
-			if (NativeMethods.WinHttpQueryOption(hRequest, 78u, &ptr, &num) != 0)
+			bufferLength = (uint)sizeof(void*);
+			if (NativeMethods.WinHttpQueryOption(hRequest, 78u, &ptr, &bufferLength) != 0)
 			{
 				// The certificate is built from the context's encoded bytes: Mono does not take
 				// a CERT_CONTEXT handle (X509Certificate2(IntPtr) throws there).

@@ -46,16 +46,16 @@ namespace Obnevio.HttpClient
 		{
 			if (this.hSess == null)
 			{
-				HSessProxy* ptr = (HSessProxy*)NativeMethods.Allocate((ulong)sizeof(HSessProxy));
+				HSessProxy* session = (HSessProxy*)NativeMethods.Allocate((ulong)sizeof(HSessProxy));
 				// A proxy given by name is used as is; otherwise the system's proxy settings apply.
-				ptr->hSession = NativeMethods.WinHttpOpen(this.UserAgent, (this.Proxy != null) ? 3u : 0u, this.Proxy, null, 0u);
-				if (ptr->hSession == null)
+				session->hSession = NativeMethods.WinHttpOpen(this.UserAgent, (this.Proxy != null) ? 3u : 0u, this.Proxy, null, 0u);
+				if (session->hSession == null)
 				{
 					Win32Exception innerException = new Win32Exception();
-					NativeMethods.delete(ptr);
+					NativeMethods.delete(session);
 					throw new HttpException("HTTP connect failed.", innerException);
 				}
-				this.hSess = ptr;
+				this.hSess = session;
 			}
 			this.hConn = NativeMethods.WinHttpConnect(this.hSess->hSession, this.Server, (ushort)this.Port, 0u);
 			if (this.hConn == null)

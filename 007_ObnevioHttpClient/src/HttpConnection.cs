@@ -179,11 +179,11 @@ namespace Obnevio.HttpClient
 				{
 					this.Disconnect();
 				}
-				HSessProxy* ptr = this.hSess;
-				if (ptr != null)
+				HSessProxy* session = this.hSess;
+				if (session != null)
 				{
-					NativeMethods.CloseSession(ptr);
-					NativeMethods.delete(ptr);
+					NativeMethods.CloseSession(session);
+					NativeMethods.delete(session);
 				}
 				this.hSess = null;
 			}
@@ -227,16 +227,16 @@ namespace Obnevio.HttpClient
 		/// </summary>
 		private unsafe void ReleaseHandles()
 		{
-			void* ptr = this.hConn;
-			if (ptr != null)
+			void* connection = this.hConn;
+			if (connection != null)
 			{
-				NativeMethods.WinHttpCloseHandle(ptr);
+				NativeMethods.WinHttpCloseHandle(connection);
 			}
-			HSessProxy* ptr2 = this.hSess;
-			if (ptr2 != null)
+			HSessProxy* session = this.hSess;
+			if (session != null)
 			{
-				NativeMethods.CloseSession(ptr2);
-				NativeMethods.delete(ptr2);
+				NativeMethods.CloseSession(session);
+				NativeMethods.delete(session);
 			}
 			this.hConn = null;
 			this.hSess = null;

@@ -68,16 +68,16 @@ namespace Obnevio.HttpClient
 				sendTimeout = receiveTimeout = connectTimeout;
 			}
 			NativeMethods.WinHttpSetTimeouts(this.hRequest, 0, connectTimeout, sendTimeout, receiveTimeout);
-			string text = this.BuildHeaders();
+			string headerText = this.BuildHeaders();
 			if (this.Connection != null)
 			{
-				text = text + "Connection: " + this.Connection + "\r\n";
+				headerText = headerText + "Connection: " + this.Connection + "\r\n";
 			}
 			// A buffered body goes out with the headers; otherwise the announced length (if any)
 			// is what the stream will write.
 			void* body = this.entityBody;
 			uint bodyLength = 0u;
-			byte[] array = null;
+			byte[] bufferedBody = null;
 			MemoryStream memoryStream = this.requestStream as MemoryStream;
 			if (body != null)
 			{
@@ -85,21 +85,21 @@ namespace Obnevio.HttpClient
 			}
 			else if (memoryStream != null)
 			{
-				array = memoryStream.ToArray();
-				bodyLength = (uint)array.Length;
+				bufferedBody = memoryStream.ToArray();
+				bodyLength = (uint)bufferedBody.Length;
 			}
 			uint totalLength = bodyLength;
 			if (this.requestStream == null && !this.SendChunked && this.ContentLength > 0L && this.ContentLength <= 4294967295L)
 			{
 				totalLength = (uint)this.ContentLength;
 			}
-			fixed (byte* ptr = array)
+			fixed (byte* ptr = bufferedBody)
 			{
-				if (array != null)
+				if (bufferedBody != null)
 				{
 					body = ptr;
 				}
-				if (NativeMethods.WinHttpSendRequest(this.hRequest, text, (uint)text.Length, body, bodyLength, totalLength, 0uL) == 0)
+				if (NativeMethods.WinHttpSendRequest(this.hRequest, headerText, (uint)headerText.Length, body, bodyLength, totalLength, 0uL) == 0)
 				{
 					throw new HttpException("HTTP send failed.", new Win32Exception());
 				}
@@ -248,10 +248,10 @@ namespace Obnevio.HttpClient
 			// Repeated headers arrive joined with ", "; a Base64 token holds no comma or space.
 			foreach (string challenge in header.Split(','))
 			{
-				string text = challenge.Trim();
-				if (text.StartsWith("Negotiate ", StringComparison.OrdinalIgnoreCase) && text.Length > 10)
+				string trimmed = challenge.Trim();
+				if (trimmed.StartsWith("Negotiate ", StringComparison.OrdinalIgnoreCase) && trimmed.Length > 10)
 				{
-					serverToken = text.Substring(10).Trim();
+					serverToken = trimmed.Substring(10).Trim();
 				}
 			}
 			if (serverToken == null)

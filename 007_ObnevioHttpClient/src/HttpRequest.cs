@@ -442,8 +442,8 @@ namespace Obnevio.HttpClient
 				{
 					if (ex.InnerException != null)
 					{
-						Win32Exception ex2 = ex.InnerException as Win32Exception;
-						if (ex2 != null && (ex2.NativeErrorCode == -2146893022 || ex2.NativeErrorCode == -2146893044))
+						Win32Exception win32Error = ex.InnerException as Win32Exception;
+						if (win32Error != null && (win32Error.NativeErrorCode == -2146893022 || win32Error.NativeErrorCode == -2146893044))
 						{
 							Stream stream = this.requestStream;
 							if (stream != null)
@@ -493,7 +493,7 @@ namespace Obnevio.HttpClient
 				}
 				else
 				{
-					int num = (int)c;
+					int codePoint = (int)c;
 					if (char.IsHighSurrogate(c))
 					{
 						i++;
@@ -503,24 +503,24 @@ namespace Obnevio.HttpClient
 						{
 							throw new HttpException("Invalid HTTP header.", new Win32Exception());
 						}
-						num = char.ConvertToUtf32(c, value[i]);
+						codePoint = char.ConvertToUtf32(c, value[i]);
 					}
 					else if (char.IsLowSurrogate(c))
 					{
 						throw new HttpException("Invalid HTTP header.", new Win32Exception());
 					}
-					if (num < 65536)
+					if (codePoint < 65536)
 					{
-						NativeMethods.AppendByte((byte)(num >> 12 | 224), stringBuilder);
-						NativeMethods.AppendByte((byte)((num >> 6 & 63) + 128), stringBuilder);
-						NativeMethods.AppendByte((byte)((num & 63) + 128), stringBuilder);
+						NativeMethods.AppendByte((byte)(codePoint >> 12 | 224), stringBuilder);
+						NativeMethods.AppendByte((byte)((codePoint >> 6 & 63) + 128), stringBuilder);
+						NativeMethods.AppendByte((byte)((codePoint & 63) + 128), stringBuilder);
 					}
 					else
 					{
-						NativeMethods.AppendByte((byte)(num >> 18 | 240), stringBuilder);
-						NativeMethods.AppendByte((byte)((num >> 12 & 63) + 128), stringBuilder);
-						NativeMethods.AppendByte((byte)((num >> 6 & 63) + 128), stringBuilder);
-						NativeMethods.AppendByte((byte)((num & 63) + 128), stringBuilder);
+						NativeMethods.AppendByte((byte)(codePoint >> 18 | 240), stringBuilder);
+						NativeMethods.AppendByte((byte)((codePoint >> 12 & 63) + 128), stringBuilder);
+						NativeMethods.AppendByte((byte)((codePoint >> 6 & 63) + 128), stringBuilder);
+						NativeMethods.AppendByte((byte)((codePoint & 63) + 128), stringBuilder);
 					}
 				}
 			}
@@ -613,37 +613,37 @@ namespace Obnevio.HttpClient
 			{
 				foreach (KeyValuePair<string, object> keyValuePair in this.headers)
 				{
-					object value2 = keyValuePair.Value;
+					object headerValue = keyValuePair.Value;
 					// Header values must be strings or Uris; any other type, including null,
 					// throws.
-					string text = value2 as string;
-					string text2;
-					if (text != null)
+					string stringValue = headerValue as string;
+					string valueText;
+					if (stringValue != null)
 					{
-						text2 = HttpRequest.ToASCII(text);
+						valueText = HttpRequest.ToASCII(stringValue);
 					}
 					else
 					{
-						Uri uri = value2 as Uri;
+						Uri uri = headerValue as Uri;
 						if (uri == null)
 						{
 							throw new HttpException("Invalid HTTP header.", new Win32Exception());
 						}
-						text2 = uri.ToString();
+						valueText = uri.ToString();
 					}
-					if (text2 != null)
+					if (valueText != null)
 					{
 						stringBuilder.Append(keyValuePair.Key);
 						stringBuilder.Append(": ");
 						// A leading colon is escaped as "%3a" so the value cannot start with ':'.
-						if (text2.Length > 0 && text2[0] == ':')
+						if (valueText.Length > 0 && valueText[0] == ':')
 						{
 							stringBuilder.Append("%3a");
-							stringBuilder.Append(text2.Substring(1));
+							stringBuilder.Append(valueText.Substring(1));
 						}
 						else
 						{
-							stringBuilder.Append(text2);
+							stringBuilder.Append(valueText);
 						}
 						stringBuilder.Append("\r\n");
 					}
@@ -658,9 +658,9 @@ namespace Obnevio.HttpClient
 			{
 				// Basic credentials are "user:password" encoded as UTF-8 then Base64; "a:b" gives
 				// "YTpi".
-				string text = this.Credentials.UserName + ":" + this.Credentials.Password;
-				string text2 = Convert.ToBase64String(Encoding.UTF8.GetBytes(text));
-				return "Authorization: Basic " + text2 + "\r\n";
+				string userAndPassword = this.Credentials.UserName + ":" + this.Credentials.Password;
+				string encoded = Convert.ToBase64String(Encoding.UTF8.GetBytes(userAndPassword));
+				return "Authorization: Basic " + encoded + "\r\n";
 			}
 			if (this.Credentials.Scheme == HttpAuthenticationScheme.Negotiate)
 			{

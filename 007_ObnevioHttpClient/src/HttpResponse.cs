@@ -40,42 +40,42 @@ namespace Obnevio.HttpClient
 		internal unsafe HttpResponse(void* hRequest)
 		{
 			this.hRequest = hRequest;
-			uint num = 0u;
-			NativeMethods.WinHttpQueryHeaders(hRequest, 22u, null, null, &num, null);
-			char[] array = new char[num / 2u];
-			fixed (char* ptr = array)
+			uint bufferLength = 0u;
+			NativeMethods.WinHttpQueryHeaders(hRequest, 22u, null, null, &bufferLength, null);
+			char[] buffer = new char[bufferLength / 2u];
+			fixed (char* ptr = buffer)
 			{
-				if (NativeMethods.WinHttpQueryHeaders(hRequest, 22u, null, ptr, &num, null) == 0)
+				if (NativeMethods.WinHttpQueryHeaders(hRequest, 22u, null, ptr, &bufferLength, null) == 0)
 				{
 					throw new HttpException("HTTP receive failed.", new Win32Exception());
 				}
 			}
-			string[] array2 = new string(array, 0, (int)(num / 2u)).Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+			string[] lines = new string(buffer, 0, (int)(bufferLength / 2u)).Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
 			// The status line: "HTTP/1.1 200 OK".
-			string[] array3 = array2[0].Split(new char[] { ' ' }, 3);
-			this.statusCode = (HttpStatusCode)int.Parse(array3[1], CultureInfo.InvariantCulture);
-			this.statusDescription = (array3.Length > 2) ? array3[2] : string.Empty;
+			string[] statusParts = lines[0].Split(new char[] { ' ' }, 3);
+			this.statusCode = (HttpStatusCode)int.Parse(statusParts[1], CultureInfo.InvariantCulture);
+			this.statusDescription = (statusParts.Length > 2) ? statusParts[2] : string.Empty;
 			this.headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-			for (int i = 1; i < array2.Length; i++)
+			for (int i = 1; i < lines.Length; i++)
 			{
-				int num2 = array2[i].IndexOf(':');
-				if (num2 <= 0)
+				int colon = lines[i].IndexOf(':');
+				if (colon <= 0)
 				{
 					continue;
 				}
-				string text = array2[i].Substring(0, num2).Trim();
-				string text2 = array2[i].Substring(num2 + 1).Trim();
-				string text3;
-				this.headers[text] = this.headers.TryGetValue(text, out text3) ? (text3 + ", " + text2) : text2;
-				if (string.Compare(text, "WWW-Authenticate", true) == 0)
+				string name = lines[i].Substring(0, colon).Trim();
+				string value = lines[i].Substring(colon + 1).Trim();
+				string earlier;
+				this.headers[name] = this.headers.TryGetValue(name, out earlier) ? (earlier + ", " + value) : value;
+				if (string.Compare(name, "WWW-Authenticate", true) == 0)
 				{
 					// The first scheme the server offers is the preferred one.
 					HttpAuthenticationScheme scheme = HttpAuthenticationScheme.None;
-					if (text2.StartsWith("Basic", StringComparison.OrdinalIgnoreCase))
+					if (value.StartsWith("Basic", StringComparison.OrdinalIgnoreCase))
 					{
 						scheme = HttpAuthenticationScheme.Basic;
 					}
-					else if (text2.StartsWith("Negotiate", StringComparison.OrdinalIgnoreCase))
+					else if (value.StartsWith("Negotiate", StringComparison.OrdinalIgnoreCase))
 					{
 						scheme = HttpAuthenticationScheme.Negotiate;
 					}

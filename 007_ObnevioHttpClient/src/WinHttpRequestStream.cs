@@ -129,10 +129,10 @@ namespace Obnevio.HttpClient
 
 		private unsafe void WriteData(byte[] buffer, int offset, int count)
 		{
-			uint num = 0u;
+			uint bytesWritten = 0u;
 			fixed (byte* ptr = buffer)
 			{
-				if (NativeMethods.WinHttpWriteData(this.hRequest, ptr + offset, (uint)count, &num) == 0)
+				if (NativeMethods.WinHttpWriteData(this.hRequest, ptr + offset, (uint)count, &bytesWritten) == 0)
 				{
 					throw new HttpException("HTTP write failed.", new Win32Exception());
 				}

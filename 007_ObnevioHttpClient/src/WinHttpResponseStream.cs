@@ -84,15 +84,15 @@ namespace Obnevio.HttpClient
 			{
 				return 0;
 			}
-			uint num = 0u;
+			uint bytesRead = 0u;
 			fixed (byte* ptr = buffer)
 			{
-				if (NativeMethods.WinHttpReadData(this.hRequest, ptr + offset, (uint)count, &num) == 0)
+				if (NativeMethods.WinHttpReadData(this.hRequest, ptr + offset, (uint)count, &bytesRead) == 0)
 				{
 					throw new HttpException("HTTP read failed.", new Win32Exception());
 				}
 			}
-			return (int)num;
+			return (int)bytesRead;
 		}
 
 		public override long Seek(long offset, SeekOrigin origin)
@@ -130,9 +130,9 @@ namespace Obnevio.HttpClient
 			{
 				return;
 			}
-			byte* ptr = stackalloc byte[4096];
-			uint num;
-			while (NativeMethods.WinHttpReadData(hRequest, ptr, 4096u, &num) != 0 && num != 0u)
+			byte* buffer = stackalloc byte[4096];
+			uint bytesRead;
+			while (NativeMethods.WinHttpReadData(hRequest, buffer, 4096u, &bytesRead) != 0 && bytesRead != 0u)
 			{
 			}
 		}
