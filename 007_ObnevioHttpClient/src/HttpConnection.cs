@@ -109,21 +109,18 @@ namespace Obnevio.HttpClient
 		{
 			get
 			{
-				int num = this.port;
-				if (num != -1)
+				if (this.port != -1)
 				{
-					return num;
+					return this.port;
 				}
-				int result;
 				if (!this.IsSecure)
 				{
-					result = 80;
+					return 80;
 				}
 				else
 				{
-					result = 443;
+					return 443;
 				}
-				return result;
 			}
 			set
 			{
@@ -244,12 +241,11 @@ namespace Obnevio.HttpClient
 
 		private unsafe void Disconnect()
 		{
-			void* ptr = this.hConn;
-			if (ptr != null)
+			if (this.hConn != null)
 			{
 				// A zero return means the close failed; the handle is kept so the caller can
 				// retry.
-				if (NativeMethods.WinHttpCloseHandle(ptr) == 0)
+				if (NativeMethods.WinHttpCloseHandle(this.hConn) == 0)
 				{
 					throw new HttpException("HTTP disconnect failed.", new Win32Exception());
 				}

@@ -413,9 +413,8 @@ namespace Obnevio.HttpClient
 					{
 						throw new InvalidOperationException("Content-Length must be 4 GB or less when buffering the request stream.");
 					}
-					void* ptr = NativeMethods.Allocate((ulong)this.ContentLength);
-					this.entityBody = (byte*)ptr;
-					this.requestStream = new UnmanagedMemoryStream((byte*)ptr, 0L, this.ContentLength, FileAccess.Write);
+					this.entityBody = (byte*)NativeMethods.Allocate((ulong)this.ContentLength);
+					this.requestStream = new UnmanagedMemoryStream(this.entityBody, 0L, this.ContentLength, FileAccess.Write);
 				}
 				else
 				{
@@ -428,15 +427,13 @@ namespace Obnevio.HttpClient
 
 		public HttpResponse SendRequest()
 		{
-			HttpResponse result;
 			// Negotiate is tried first; on one of the two listed security errors the stream and
 			// handle are dropped and the request is sent once more with the first flag false.
 			if (this.Credentials != null && this.Credentials.Scheme == HttpAuthenticationScheme.Negotiate)
 			{
 				try
 				{
-					result = this.InternalSendRequest(true, true);
-					return result;
+					return this.InternalSendRequest(true, true);
 				}
 				catch (HttpException ex)
 				{
@@ -452,16 +449,14 @@ namespace Obnevio.HttpClient
 								this.requestStream = null;
 							}
 							this.CloseHandles();
-							result = this.InternalSendRequest(false, true);
-							return result;
+							return this.InternalSendRequest(false, true);
 						}
 					}
 					// Any other failure keeps its original stack trace.
 					throw;
 				}
 			}
-			result = this.InternalSendRequest(true, false);
-			return result;
+			return this.InternalSendRequest(true, false);
 		}
 
 		public void Close()
@@ -540,10 +535,9 @@ namespace Obnevio.HttpClient
 				this.requestStream = null;
 			}
 			this.CloseHandles();
-			HttpContextProxy* ptr = this.ctxProxy;
-			if (ptr != null)
+			if (this.ctxProxy != null)
 			{
-				NativeMethods.delete(ptr);
+				NativeMethods.delete(this.ctxProxy);
 			}
 			this.ctxProxy = null;
 			NativeMethods.Free(this.entityBody);
@@ -552,12 +546,11 @@ namespace Obnevio.HttpClient
 
 		private unsafe void CloseHandles()
 		{
-			void* ptr = this.hRequest;
-			if (ptr != null)
+			if (this.hRequest != null)
 			{
 				// The status callback is removed before closing so no callback fires against a
 				// handle being torn down.
-				NativeMethods.WinHttpSetStatusCallback(ptr, null, 0u, 0uL);
+				NativeMethods.WinHttpSetStatusCallback(this.hRequest, null, 0u, 0uL);
 				NativeMethods.WinHttpCloseHandle(this.hRequest);
 				this.hRequest = null;
 			}
@@ -577,8 +570,7 @@ namespace Obnevio.HttpClient
 			// Only lengths above 4294967295 are written here as a header.
 			if (!this.SendChunked && this.ContentLength > 4294967295L)
 			{
-				long num = this.ContentLength;
-				stringBuilder.Append("Content-Length: " + num.ToString(CultureInfo.InvariantCulture) + "\r\n");
+				stringBuilder.Append("Content-Length: " + this.ContentLength.ToString(CultureInfo.InvariantCulture) + "\r\n");
 			}
 			if (this.ContentType != null)
 			{

@@ -220,24 +220,21 @@ namespace Obnevio.HttpClient
 			{
 				throw new ArgumentNullException("headerName");
 			}
-			string result2;
 			// Returns null both for a missing header and when no header dictionary was filled in,
 			// as TryGetValue is then never reached only if headers exist.
 			if (this.headers.TryGetValue(headerName, out result))
 			{
-				result2 = result;
+				return result;
 			}
 			else
 			{
-				result2 = null;
+				return null;
 			}
-			return result2;
 		}
 
 		public unsafe Stream GetResponseStream()
 		{
-			void* ptr = this.hRequest;
-			if (ptr == null)
+			if (this.hRequest == null)
 			{
 				throw new ObjectDisposedException("HttpResponse");
 			}
@@ -246,7 +243,7 @@ namespace Obnevio.HttpClient
 			{
 				return stream;
 			}
-			WinHttpResponseStream winHttpResponseStream = new WinHttpResponseStream(ptr, this.contentLength);
+			WinHttpResponseStream winHttpResponseStream = new WinHttpResponseStream(this.hRequest, this.contentLength);
 			if (this.IsCompressed)
 			{
 				// The two leading bytes are skipped because DeflateStream reads raw deflate data,
