@@ -488,7 +488,7 @@ namespace Obnevio.HttpClient
 				}
 				else
 				{
-					int codePoint = (int)c;
+					int codePoint = c;
 					if (char.IsHighSurrogate(c))
 					{
 						i++;
