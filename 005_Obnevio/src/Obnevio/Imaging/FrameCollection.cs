@@ -123,7 +123,6 @@ namespace Obnevio.Imaging
             if (arr.Rank != 1)
                 throw new ArgumentException();
 
-            LfiBitmapFrame[] m_frames = this.m_frames;
             int frameCount = m_frames.Length;
             // Example: 3 frames at arrIndex 2 need arr.Length of at least 5, or this throws.
             if (frameCount + arrIndex > arr.Length)
@@ -134,9 +133,9 @@ namespace Obnevio.Imaging
             for (int i = 0; i < frameCount; i++)
             {
                 if (m_frames[i] == null)
-                    this.m_frames[i] = m_decoder.GetFrame(i);
+                    m_frames[i] = m_decoder.GetFrame(i);
 
-                arr[i + arrIndex] = this.m_frames[i];
+                arr[i + arrIndex] = m_frames[i];
             }
         }
 

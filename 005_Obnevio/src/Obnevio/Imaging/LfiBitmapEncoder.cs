@@ -372,8 +372,7 @@ namespace Obnevio.Imaging
             {
                 case LfiContainerFormat.Tiff:
                     {
-                        LfiBitmapCodec codec = frame.m_codec;
-                        switch (codec)
+                        switch (frame.m_codec)
                         {
                             // Group 3 and Group 4 both map to the Fax4 format, so a request for
                             // Group 3 is written as Group 4.
@@ -391,8 +390,7 @@ namespace Obnevio.Imaging
                             // With no recognized codec the choice follows the bit depth: 1-bit
                             // frames get the Fax4 format and every other depth gets LZW.
                             default:
-                                PixelFormat format = frame.m_format;
-                                return (1 != format.BitsPerPixel) ? LfWicFileFormat.WicLfwicTiffLzwCompression
+                                return (1 != frame.m_format.BitsPerPixel) ? LfWicFileFormat.WicLfwicTiffLzwCompression
                                     : LfWicFileFormat.WicLfwicTiffFax4Compression;
                         }
                     }

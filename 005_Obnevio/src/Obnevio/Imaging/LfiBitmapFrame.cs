@@ -101,11 +101,10 @@ namespace Obnevio.Imaging
                 if (m_format.BitsPerPixel > 8)
                     return null;
 
-                LfiBitmapSource bitmap = m_bitmap;
                 // The palette of a decoded bitmap is returned as is and is not cached in
                 // m_palette.
-                if (bitmap != null)
-                    return bitmap.Palette;
+                if (m_bitmap != null)
+                    return m_bitmap.Palette;
 
                 // Only the palette fetched from the decoder is cached, so later reads skip the
                 // decoder.
@@ -157,9 +156,7 @@ namespace Obnevio.Imaging
 
         private void GetPropertiesFromBitmap()
         {
-            PixelFormat format = m_bitmap.Format;
-
-            m_format = format;
+            m_format = m_bitmap.Format;
             m_dpiX = m_bitmap.DpiX;
             m_dpiY = m_bitmap.DpiY;
             m_width = m_bitmap.PixelWidth;
