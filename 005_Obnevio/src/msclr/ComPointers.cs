@@ -45,13 +45,13 @@ namespace msclr._detail
         {
             this.ptr = other.ptr;
             if (this.ptr != null)
-                Marshal.AddRef(new IntPtr((void*)this.ptr));
+                Marshal.AddRef(new IntPtr(this.ptr));
         }
         protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
             if (this.ptr != null)
             {
-                Marshal.Release(new IntPtr((void*)this.ptr));
+                Marshal.Release(new IntPtr(this.ptr));
                 this.ptr = null;
             }
         }
@@ -63,13 +63,13 @@ namespace msclr._detail
         {
             this.ptr = other.ptr;
             if (this.ptr != null)
-                Marshal.AddRef(new IntPtr((void*)this.ptr));
+                Marshal.AddRef(new IntPtr(this.ptr));
         }
         protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
             if (this.ptr != null)
             {
-                Marshal.Release(new IntPtr((void*)this.ptr));
+                Marshal.Release(new IntPtr(this.ptr));
                 this.ptr = null;
             }
         }
@@ -81,13 +81,13 @@ namespace msclr._detail
         {
             this.ptr = other.ptr;
             if (this.ptr != null)
-                Marshal.AddRef(new IntPtr((void*)this.ptr));
+                Marshal.AddRef(new IntPtr(this.ptr));
         }
         protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
             if (this.ptr != null)
             {
-                Marshal.Release(new IntPtr((void*)this.ptr));
+                Marshal.Release(new IntPtr(this.ptr));
                 this.ptr = null;
             }
         }

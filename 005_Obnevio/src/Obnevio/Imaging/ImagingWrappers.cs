@@ -461,7 +461,7 @@ namespace msclr.com
             obj_rcw = null;
             if (p != null)
             {
-                System.IntPtr ip = new System.IntPtr((void*)p);
+                System.IntPtr ip = new System.IntPtr(p);
                 obj_rcw = System.Runtime.InteropServices.Marshal.GetUniqueObjectForIUnknown(ip);
             }
         }
@@ -492,7 +492,7 @@ namespace msclr.com
         {
             if (p != null)
             {
-                System.IntPtr ip = new System.IntPtr((void*)p);
+                System.IntPtr ip = new System.IntPtr(p);
                 this.obj_rcw = System.Runtime.InteropServices.Marshal.GetUniqueObjectForIUnknown(ip);
             }
         }

@@ -27,7 +27,7 @@ namespace msclr.com
 
             // A null pointer is skipped, so the wrapper stays empty.
             if (_right != null)
-                obj_rcw = Marshal.GetUniqueObjectForIUnknown(new IntPtr((void*)_right));
+                obj_rcw = Marshal.GetUniqueObjectForIUnknown(new IntPtr(_right));
         }
 
         public void Release()
@@ -79,7 +79,7 @@ namespace msclr.com
         private unsafe void assign(IWICBitmap* p)
         {
             if (p != null)
-                obj_rcw = Marshal.GetUniqueObjectForIUnknown(new IntPtr((void*)p));
+                obj_rcw = Marshal.GetUniqueObjectForIUnknown(new IntPtr(p));
         }
     }
 }

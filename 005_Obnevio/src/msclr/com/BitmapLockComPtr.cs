@@ -26,7 +26,7 @@ namespace msclr.com
 
             // A null lock pointer is ignored and the wrapper stays empty.
             if (_right != null)
-                obj_rcw = Marshal.GetUniqueObjectForIUnknown(new IntPtr((void*)_right));
+                obj_rcw = Marshal.GetUniqueObjectForIUnknown(new IntPtr(_right));
         }
 
         public void Release()
@@ -78,7 +78,7 @@ namespace msclr.com
         private unsafe void assign(IWICBitmapLock* p)
         {
             if (p != null)
-                obj_rcw = Marshal.GetUniqueObjectForIUnknown(new IntPtr((void*)p));
+                obj_rcw = Marshal.GetUniqueObjectForIUnknown(new IntPtr(p));
         }
     }
 }

@@ -27,7 +27,7 @@ namespace msclr.com
 
             // A null pointer is ignored and leaves the wrapper empty without throwing.
             if (_right != null)
-                obj_rcw = Marshal.GetUniqueObjectForIUnknown(new IntPtr((void*)_right));
+                obj_rcw = Marshal.GetUniqueObjectForIUnknown(new IntPtr(_right));
         }
 
         public void Release()
@@ -91,7 +91,7 @@ namespace msclr.com
         private unsafe void assign(IWICBitmapSource* p)
         {
             if (p != null)
-                obj_rcw = Marshal.GetUniqueObjectForIUnknown(new IntPtr((void*)p));
+                obj_rcw = Marshal.GetUniqueObjectForIUnknown(new IntPtr(p));
         }
     }
 }
