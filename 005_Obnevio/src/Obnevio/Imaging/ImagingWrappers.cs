@@ -461,8 +461,7 @@ namespace msclr.com
             obj_rcw = null;
             if (p != null)
             {
-                System.IntPtr ip = new System.IntPtr(p);
-                obj_rcw = System.Runtime.InteropServices.Marshal.GetUniqueObjectForIUnknown(ip);
+                obj_rcw = System.Runtime.InteropServices.Marshal.GetUniqueObjectForIUnknown(new System.IntPtr(p));
             }
         }
         private void ReleaseObject()
@@ -492,8 +491,7 @@ namespace msclr.com
         {
             if (p != null)
             {
-                System.IntPtr ip = new System.IntPtr(p);
-                this.obj_rcw = System.Runtime.InteropServices.Marshal.GetUniqueObjectForIUnknown(ip);
+                this.obj_rcw = System.Runtime.InteropServices.Marshal.GetUniqueObjectForIUnknown(new System.IntPtr(p));
             }
         }
         protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
