@@ -581,9 +581,9 @@ namespace msclr
     internal class WebResponseHolder : IDisposable
     {
         private WebResponse m_handle;
-        public WebResponseHolder(WebResponse _ptr)
+        public WebResponseHolder(WebResponse response)
         {
-            this.m_handle = _ptr;
+            this.m_handle = response;
         }
         [System.Runtime.CompilerServices.SpecialName]
         public WebResponse op_MemberSelection()
@@ -625,9 +625,9 @@ namespace msclr
     internal class StreamHolder : IDisposable
     {
         private Stream m_handle;
-        public StreamHolder(Stream _ptr)
+        public StreamHolder(Stream stream)
         {
-            this.m_handle = _ptr;
+            this.m_handle = stream;
         }
         [System.Runtime.CompilerServices.SpecialName]
         public Stream op_MemberSelection()
