@@ -280,7 +280,7 @@ namespace Obnevio.TextProviderClient.Net35
                 int index = WaitHandle.WaitAny(waitHandles, timeout);
                 // After 15 idle minutes the controller's helpers are released; the timeout then
                 // goes back to infinite until the next task.
-                if (index == 258)//258 is WaitHandle.WaitTimeout
+                if (index == WaitHandle.WaitTimeout)
                 {
                     if (controller != null)
                     {
@@ -454,8 +454,8 @@ namespace Obnevio.TextProviderClient.Net35
                         using (task.Result.AsyncWaitHandle)
                         {
                             // Waits for the task to finish or the cache to be updated, whichever
-                            // comes first; with no timeout the 258 check never fires.
-                            if (258 == WaitHandle.WaitAny(new WaitHandle[]
+                            // comes first; with no timeout the WaitTimeout check never fires.
+                            if (WaitHandle.WaitTimeout == WaitHandle.WaitAny(new WaitHandle[]
                             {
                                 task.Result.AsyncWaitHandle,
                                 this.cacheUpdated
