@@ -481,11 +481,11 @@ namespace Obnevio.ClientAutomation
     }
     IEnumerator<PageRange> IEnumerable<PageRange>.GetEnumerator()
     {
-      return (IEnumerator<PageRange>)GetEnumerator();
+      return GetEnumerator();
     }
     System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
     {
-      return (System.Collections.IEnumerator)GetEnumerator();
+      return GetEnumerator();
     }
 
     [Serializable]
