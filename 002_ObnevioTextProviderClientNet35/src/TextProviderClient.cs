@@ -40,8 +40,7 @@ namespace Obnevio.TextProviderClient.Net35
 
         public IEnumerable<EDocInfo> ExtractList()
         {
-            var result = tpcImpl.CanExtractList();
-            return result;
+            return tpcImpl.CanExtractList();
         }
 
         public bool CanExtractText(String extension)
