@@ -216,7 +216,7 @@ namespace Obnevio.Imaging
         /// <summary>
         /// Releases the lock and the bitmap and clears the buffer.
         /// </summary>
-        private void gp()
+        private void ReleaseLockAndBitmap()
         {
             // The lock is released before the bitmap it was taken on; Buffer and BufferSize read
             // as zero afterwards.
@@ -242,7 +242,7 @@ namespace Obnevio.Imaging
             {
                 try
                 {
-                    this.gp();
+                    this.ReleaseLockAndBitmap();
                 }
                 finally
                 {
