@@ -28,7 +28,7 @@ namespace Obnevio.RepositoryAccess
         {
             // Stays false until Reset succeeds, so the finally block releases partly opened
             // resources only when construction throws.
-            bool flag = false;
+            bool succeeded = false;
             session_ = session;
             entryId_ = entryId;
             version_ = version;
@@ -50,11 +50,11 @@ namespace Obnevio.RepositoryAccess
                 }
 
                 Reset();
-                flag = true;
+                succeeded = true;
             }
             finally
             {
-                if (!flag)
+                if (!succeeded)
                 {
                     if (reader != null)
                     {

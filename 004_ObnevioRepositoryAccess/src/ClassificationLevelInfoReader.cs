@@ -22,16 +22,16 @@ namespace Obnevio.RepositoryAccess
             this.session = session;
             // Stays false until Reset succeeds, so the finally block releases partly opened
             // resources only when construction throws.
-            bool flag = false;
+            bool succeeded = false;
             try
             {
                 request = session.CreateRequest(uri);
                 Reset();
-                flag = true;
+                succeeded = true;
             }
             finally
             {
-                if (!flag)
+                if (!succeeded)
                 {
                     if (reader != null)
                     {
