@@ -78,10 +78,10 @@ namespace Obnevio.RepositoryAccess
             {
                 // The high nibble is written before the low nibble, and hex digits A-F are
                 // uppercase (55 + 10 is 'A'), e.g. byte 0x1F gives "1F".
-                int num2 = certHash[i] >> 4;
-                stringBuilder.Append((char)((num2 >= 10) ? (55 + num2) : (48 + num2)));
-                int num = certHash[i] & 0xF;
-                stringBuilder.Append((char)((num >= 10) ? (55 + num) : (48 + num)));
+                int highNibble = certHash[i] >> 4;
+                stringBuilder.Append((char)((highNibble >= 10) ? (55 + highNibble) : (48 + highNibble)));
+                int lowNibble = certHash[i] & 0xF;
+                stringBuilder.Append((char)((lowNibble >= 10) ? (55 + lowNibble) : (48 + lowNibble)));
             }
 
             Thumbprint = stringBuilder.ToString();
