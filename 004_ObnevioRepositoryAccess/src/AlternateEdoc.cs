@@ -59,8 +59,8 @@ namespace Obnevio.RepositoryAccess
 
             // Reads into a temporary copy so that locally modified values are not overwritten
             // before the modified flags are checked.
-            AlternateEdoc temp = new AlternateEdoc(entryId, name, version, Session);
-            Document.GetAlternateEdocFromServer(GetUri(), temp, Session);
+            AlternateEdoc serverCopy = new AlternateEdoc(entryId, name, version, Session);
+            Document.GetAlternateEdocFromServer(GetUri(), serverCopy, Session);
             exist = true;
 
             // discard client-side changes
@@ -73,12 +73,12 @@ namespace Obnevio.RepositoryAccess
             // A locally modified MIME type survives a refresh with keepChanges; name, size and
             // path are always taken from the server.
             if (!IsPropertyModified(AltEdocProperties.MimeType))
-                mimeType = temp.mimeType;
+                mimeType = serverCopy.mimeType;
 
             // refresh readonly properties
-            name = temp.name;
-            fileSize = temp.fileSize;
-            filepath = temp.filepath;
+            name = serverCopy.name;
+            fileSize = serverCopy.fileSize;
+            filepath = serverCopy.filepath;
 
             // clear
             if (!WillDelete && setProps == 0)

@@ -242,8 +242,8 @@ namespace Obnevio.RepositoryAccess {
 
 			base.Refresh(keepChanges);
 
-			AnnotationBase temp = Annotation.GetInfo(EntryId, PageId, ItemId, Session);
-			if (temp.AnnotationType != AnnotationType.Attachment)
+			AnnotationBase serverCopy = Annotation.GetInfo(EntryId, PageId, ItemId, Session);
+			if (serverCopy.AnnotationType != AnnotationType.Attachment)
 			{
 				throw new MalformedDataException(Properties.Resources.EIC_BAD_RESPONSE);
 			}
@@ -255,7 +255,7 @@ namespace Obnevio.RepositoryAccess {
 				this.isModified = this.WillDelete = false;
 			}
 
-			CopyFrom(temp);
+			CopyFrom(serverCopy);
 
 			if (!WillDelete && !IsModified)
 			{

@@ -356,9 +356,9 @@ public sealed class Catalog : ObnevioObject
 
         // The server state is read into a scratch object so that properties changed locally can be
         // kept field by field.
-        var tmp = new Catalog();
+        var serverCopy = new Catalog();
 
-        GetFromServer(tmp);
+        GetFromServer(serverCopy);
 
         // With keepChanges false the flags are cleared first, so the copy below overwrites every
         // field with the server value.
@@ -368,20 +368,20 @@ public sealed class Catalog : ObnevioObject
             setProps = CatalogProperties.None;
         }
 
-        Id = tmp.Id;
+        Id = serverCopy.Id;
         if (!IsPropertyModified(CatalogProperties.Name))
-            name = tmp.name;
+            name = serverCopy.name;
         if (!IsPropertyModified(CatalogProperties.Path))
-            path = tmp.path;
+            path = serverCopy.path;
         if (!IsPropertyModified(CatalogProperties.Port))
-            port = tmp.port;
+            port = serverCopy.port;
         if (!IsPropertyModified(CatalogProperties.Server))
-            serverName = tmp.serverName;
+            serverName = serverCopy.serverName;
         if (!IsPropertyModified(CatalogProperties.Language))
-            language = tmp.language;
+            language = serverCopy.language;
 
         // Attachment state always comes from the server, even when local edits are kept.
-        attached = tmp.attached;
+        attached = serverCopy.attached;
 
         // Leaves the pending state in place while unsaved edits or a pending deletion remain.
         if (!WillDelete && setProps == CatalogProperties.None)
