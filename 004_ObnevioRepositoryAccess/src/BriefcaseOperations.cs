@@ -611,7 +611,7 @@ namespace Obnevio.RepositoryAccess
 
             BrObjName brObjName;
             brObjName = default(BrObjName);
-            byte[] temp = new byte[32];
+            byte[] nameBuffer = new byte[32];
 
             string currDocName = null;
             string currVersionName = null;
@@ -628,22 +628,22 @@ namespace Obnevio.RepositoryAccess
                 brObj.LFB = BrReadInt32();
                 if (version >= 3)
                 {
-                    if (BrRead(temp, 0, SIZE_OBJECT_NAME + 1) != SIZE_OBJECT_NAME + 1)
+                    if (BrRead(nameBuffer, 0, SIZE_OBJECT_NAME + 1) != SIZE_OBJECT_NAME + 1)
                     {
                         throw new MalformedDataException(Resources.EIC_BAD_RESPONSE);
                     }
 
                     // assuming the string is in null terminated
-                    int validLen = GetValidValueLen(temp);
-                    currDocName = Encoding.UTF8.GetString(temp, 0, validLen);
+                    int validLen = GetValidValueLen(nameBuffer);
+                    currDocName = Encoding.UTF8.GetString(nameBuffer, 0, validLen);
                 }
                 else
                 {
-                    if (ReadString(temp))
+                    if (ReadString(nameBuffer))
                     {
                         throw new MalformedDataException(Resources.EIC_BAD_RESPONSE);
                     }
-                    currDocName = Encoding.UTF8.GetString(temp, 0, GetValidValueLen(temp));
+                    currDocName = Encoding.UTF8.GetString(nameBuffer, 0, GetValidValueLen(nameBuffer));
                 }
                 currDocName = BriefcaseOperations.ValidateDocName(currDocName);
                 currVersionName = currDocName;
@@ -966,7 +966,7 @@ namespace Obnevio.RepositoryAccess
         private void ReadBrLocations()
         {
             BrObject bObj;
-            BrObject temp = default(BrObject);
+            BrObject brObj = default(BrObject);
             ushort pageCount = 0;
             bool done = false;
             byte[] donebuff = new byte[4];
@@ -990,20 +990,20 @@ namespace Obnevio.RepositoryAccess
                 {
                     throw new MalformedDataException(Resources.EIC_BAD_RESPONSE);
                 }
-                temp.LFB = BrReadInt32();
+                brObj.LFB = BrReadInt32();
                 pageCount = BrReadUInt16();
-                if (!objects.ContainsKey(temp.LFB))
+                if (!objects.ContainsKey(brObj.LFB))
                 {
                     throw new MalformedDataException(Resources.EIC_BAD_RESPONSE);
                 }
-                if (!treatedObjects.ContainsKey(temp.LFB))
+                if (!treatedObjects.ContainsKey(brObj.LFB))
                 {
                     // adding it to the list of treated objects
-                    treatedObjects.Add(temp.LFB, null);
+                    treatedObjects.Add(brObj.LFB, null);
                 }
                 // even the document doesn't exist correct 
                 // needs to read through the location block
-                bObj = objects[temp.LFB];
+                bObj = objects[brObj.LFB];
                 ReadLocations(bObj.DB, pageCount);
                 
                 int bytesHashed, hashValue;
@@ -1038,7 +1038,7 @@ namespace Obnevio.RepositoryAccess
         {
             short stampAnnIndex = 0;
             short numOfLocRec = 0;
-            int temp = 0;
+            int locationBytes = 0;
             bool ignoreLocFile = false;
             byte[] doneBuff = new byte[4];
             string doneStr = "";
@@ -1074,8 +1074,8 @@ namespace Obnevio.RepositoryAccess
                     }
                     stampAnnIndex = BrReadInt16();
                     numOfLocRec = BrReadInt16();
-                    temp = numOfLocRec * 8;
-                    if (temp == 0)
+                    locationBytes = numOfLocRec * 8;
+                    if (locationBytes == 0)
                     {
                         ignoreLocFile = true;
                     }
@@ -1083,14 +1083,14 @@ namespace Obnevio.RepositoryAccess
                     {
                         ignoreLocFile = (entryId == -1);
                     }
-                    if (temp != 0
+                    if (locationBytes != 0
                         || !this.iBrOperations.IsTextEmpty(stampAnnIndex + 1))
                     {
                         // read the loc file from Briefcase
                         if (!ignoreLocFile)
                         {
-                            List<LfRectangle> locs = new List<LfRectangle>(temp / 8);
-                            for (int i = 0; i < temp / 8; ++i)
+                            List<LfRectangle> locs = new List<LfRectangle>(locationBytes / 8);
+                            for (int i = 0; i < locationBytes / 8; ++i)
                             {
                                 short x1 = BrReadInt16();
                                 short y1 = BrReadInt16();
@@ -1103,7 +1103,7 @@ namespace Obnevio.RepositoryAccess
                         }
                         else // otherwise just copy them from the stream
                         {
-                            CopyImageFromStream(false, temp);
+                            CopyImageFromStream(false, locationBytes);
                         }
                     }
                     if (stampAnnIndex + 1 == numPages)
@@ -1235,21 +1235,21 @@ namespace Obnevio.RepositoryAccess
         }
         private static void CrcInit()
         {
-            int a;
-            int b;
-            int c;
+            int crc;
+            int index;
+            int bit;
 
-            for (b = 0; b < 128; b++)
+            for (index = 0; index < 128; index++)
             {
-                a = 0;
-                for (c = 6; c >= 0; c--)
+                crc = 0;
+                for (bit = 6; bit >= 0; bit--)
                 {
-                    if ((b & (1 << c)) != 0)
+                    if ((index & (1 << bit)) != 0)
                     {
-                        a ^= (POLY >> c);
+                        crc ^= (POLY >> bit);
                     }
                 }
-                CrcTable[b] = a;
+                CrcTable[index] = crc;
             }
         }
         private int Hash(byte[] name, int size)
