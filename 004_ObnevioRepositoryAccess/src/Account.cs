@@ -529,8 +529,8 @@ namespace Obnevio.RepositoryAccess
 			// The names are translated to SIDs up front; passing true forces the translation to
 			// throw IdentityNotMappedException if any name cannot be mapped, rather than returning
 			// partial results.
-			IdentityReferenceCollection idrefs2 = idrefs.Translate(typeof(SecurityIdentifier), true);
-			LinkWindowsAccounts(lfAcctRef, (IEnumerable<IdentityReference>)idrefs2, session);
+			IdentityReferenceCollection sids = idrefs.Translate(typeof(SecurityIdentifier), true);
+			LinkWindowsAccounts(lfAcctRef, (IEnumerable<IdentityReference>)sids, session);
 		}
 
 		/// <summary>Adds the specified windows principal to the list of linked accounts.</summary>
@@ -779,8 +779,8 @@ namespace Obnevio.RepositoryAccess
 				throw new ArgumentNullException("session");
 
 			// Translation happens before the request, so one unknown name aborts the whole unlink.
-			IdentityReferenceCollection idrefs2 = idrefs.Translate(typeof(SecurityIdentifier), true);
-			UnlinkWindowsAccounts(lfAcctRef, (IEnumerable<IdentityReference>)idrefs2, session);
+			IdentityReferenceCollection sids = idrefs.Translate(typeof(SecurityIdentifier), true);
+			UnlinkWindowsAccounts(lfAcctRef, (IEnumerable<IdentityReference>)sids, session);
 		}
 
 		/// <summary>Unlinks the specified windows principal from the specified Obnevio account.</summary>

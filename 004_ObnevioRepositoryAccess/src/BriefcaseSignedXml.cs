@@ -271,8 +271,8 @@ namespace Obnevio.RepositoryAccess
                         break;
                     }
 
-                    AsymmetricSignatureDeformatter sd2 = sd.CreateDeformatter(key);
-                    if (sd2.VerifySignature(hasher, sigValue))
+                    AsymmetricSignatureDeformatter deformatter = sd.CreateDeformatter(key);
+                    if (deformatter.VerifySignature(hasher, sigValue))
                     {
                         SignatureVerificationOptions options = new SignatureVerificationOptions();
                         options.VerificationFlags = flags;

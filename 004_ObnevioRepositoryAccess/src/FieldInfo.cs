@@ -323,9 +323,9 @@ namespace Obnevio.RepositoryAccess
             || valueType == typeof(Int16)
             || valueType == typeof(byte[]))
           {
-            string v2 = Field.ValueToString(value);
+            string valueText = Field.ValueToString(value);
             object result;
-            if (FieldInfo.TryParseValue(v2, this.type, out result))
+            if (FieldInfo.TryParseValue(valueText, this.type, out result))
             {
               if (this.defaultValue != result)
               {
@@ -1403,22 +1403,22 @@ namespace Obnevio.RepositoryAccess
     /// <summary>
     /// Attempts to convert a string to a value of the specified type.
     /// </summary>
-    /// <param name="str2">The string to convert.</param>
+    /// <param name="escapedText">The string to convert.</param>
     /// <param name="type">The data type to convert it to.</param>
     /// <param name="v">Parameter to store the resulting value.</param>
     /// <returns>True if the conversion succeeded.</returns>
-    internal static bool TryParseValue(string str2, FieldType type, out object v)
+    internal static bool TryParseValue(string escapedText, FieldType type, out object v)
     {
       // Null or empty input counts as a successful parse to null, so a cleared default round-trips
       // as "no default".
-      if (string.IsNullOrEmpty(str2))
+      if (string.IsNullOrEmpty(escapedText))
       {
         v = null;
         return true;
       }
       // Server values arrive XML-escaped, so they are unescaped before the token check and the
       // parse.
-      string str = XmlUtil.UnEscapeXML(str2);
+      string str = XmlUtil.UnEscapeXML(escapedText);
       // A value containing '%' or '$' is kept as the unescaped string whatever the field type, and
       // the type-specific parsing is skipped.
       if (MayContainToken(str))

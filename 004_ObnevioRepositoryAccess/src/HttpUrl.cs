@@ -37,15 +37,15 @@ namespace Obnevio.RepositoryAccess
 			String s = component.ToString();
 			s = EntryPath.Normalize(s);
 			// Subcomponents are "\"-delimited
-			String[] array = s.Split(new char[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
-			if (array.Length == 0)
+			String[] segments = s.Split(new char[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
+			if (segments.Length == 0)
 			{
 				urlBuilder.Append("/");
 			}
-			foreach (String arr in array)
+			foreach (String segment in segments)
 			{
 				// Escape "/" and "." for URI translations
-				this.AddPathComponent(arr.Replace('/', '\\'));
+				this.AddPathComponent(segment.Replace('/', '\\'));
 			}
 		}
 

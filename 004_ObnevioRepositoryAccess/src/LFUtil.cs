@@ -225,7 +225,7 @@ namespace Obnevio.RepositoryAccess
         internal static string Format(NumberFormat numberFmt, LocaleFormat format, object value)
         {
             Type type = value.GetType();
-            double? temp = null;
+            double? percentValue = null;
 
             if (type == typeof(int) || type == typeof(uint) || type == typeof(short) ||
                 type == typeof(ushort) || type == typeof(sbyte) || type == typeof(byte))
@@ -238,7 +238,7 @@ namespace Obnevio.RepositoryAccess
 
                 // For percent format the value is divided by 100 first. For example, 42 is
                 // formatted as 0.42.
-                temp = currentValue / 100d;
+                percentValue = currentValue / 100d;
             }
             else if (type == typeof(double) || type == typeof(decimal) || type == typeof(float))
             {
@@ -248,7 +248,7 @@ namespace Obnevio.RepositoryAccess
                     return numberFmt.Format(currentValue);
                 }
 
-                temp = currentValue / 100d;
+                percentValue = currentValue / 100d;
             }
             else if (type == typeof(long) || type == typeof(ulong))
             {
@@ -258,7 +258,7 @@ namespace Obnevio.RepositoryAccess
                     return numberFmt.Format(currentValue);
                 }
 
-                temp = currentValue / 100d;
+                percentValue = currentValue / 100d;
             }
             else
             {
@@ -267,7 +267,7 @@ namespace Obnevio.RepositoryAccess
                 throw new NotSupportedException("value");
             }
 
-            return numberFmt.Format(temp.Value);
+            return numberFmt.Format(percentValue.Value);
         }
 
         private static readonly Regex versionRegex = new Regex(@"^\D*(\d{1,2})\.(\d{1,2})\.(\d{1,2})\D+.*$");
