@@ -24,7 +24,7 @@ namespace Obnevio.RepositoryAccess
         private byte[] image;
         private string imageMime;
         private string comments;
-        private DateTime dt = DateTime.Now;
+        private DateTime timestamp = DateTime.Now;
         private SecurityIdentifier signer;
         private X509Certificate2Collection certs;
 
@@ -76,8 +76,8 @@ namespace Obnevio.RepositoryAccess
         /// </summary>
         public DateTime Timestamp
         {
-            get { return this.dt; }
-            internal set { this.dt = value; }
+            get { return this.timestamp; }
+            internal set { this.timestamp = value; }
         }
         /// <summary>
         /// Gets or sets the <see cref="SecurityIdentifier" /> of the signer of this signature. 
