@@ -46,7 +46,7 @@ namespace Obnevio.RepositoryAccess
                 else
                 {
                     request.Method = "XREPORT";
-                    request.Headers.Add("X-LF-Protocol", (object)"report=3,2,1;lst=6,5,4,3,2,1");
+                    request.Headers.Add("X-LF-Protocol", "report=3,2,1;lst=6,5,4,3,2,1");
                 }
 
                 Reset();

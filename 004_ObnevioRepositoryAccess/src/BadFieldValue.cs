@@ -30,7 +30,7 @@ namespace Obnevio.RepositoryAccess
         public FieldInfo GetObject()
         {
             // ObjectName holds the field name, which is used to look the field up on the server.
-            return Field.GetInfo((string)ObjectName, mySession);
+            return Field.GetInfo(ObjectName, mySession);
         }
     }
 }

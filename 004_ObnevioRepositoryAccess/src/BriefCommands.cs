@@ -2029,10 +2029,10 @@ namespace Obnevio.RepositoryAccess
                                     // rewound to copy them into bigBlockData.
                                     Byte[] bigBlockData = new Byte[binWrite.BaseStream.Position];
                                     binWrite.BaseStream.Position = 0;
-                                    binWrite.BaseStream.Read(bigBlockData, 0, (int)bigBlockData.Length);
-                                    Stream writeStream = this.annotationPage.WritePagePart(PagePart.Image, (int)bigBlockData.Length);
+                                    binWrite.BaseStream.Read(bigBlockData, 0, bigBlockData.Length);
+                                    Stream writeStream = this.annotationPage.WritePagePart(PagePart.Image, bigBlockData.Length);
 
-                                    writeStream.Write(bigBlockData, 0, (int)bigBlockData.Length);
+                                    writeStream.Write(bigBlockData, 0, bigBlockData.Length);
                                     writeStream.Close();
                                 }
                             }

@@ -31,12 +31,12 @@ namespace Obnevio.RepositoryAccess
         private const int MAX_FIELDNAMELENGTH = 64;
         private const int ANNOTATION_BUFFER = 0x2710;
         private const int BUFFER_SIZE = 0x7d0;
-        public const byte FOLDER = (byte)65;
-        public const byte DOCUMENT = (byte)66;
-        public const byte BATCH = (byte)69;
-        public const byte LOC = (byte)76;
-        public const byte SEARCH = (byte)83;
-        public const byte REF = (byte)82;
+        public const byte FOLDER = 65;
+        public const byte DOCUMENT = 66;
+        public const byte BATCH = 69;
+        public const byte LOC = 76;
+        public const byte SEARCH = 83;
+        public const byte REF = 82;
         
         private const int POLY = 1207959552;
         private int Sum;
@@ -409,7 +409,7 @@ namespace Obnevio.RepositoryAccess
 
                 brField = default(BrField);
                 brField.ListItems = new List<string>();
-                byte[] fieldName = new byte[(int)MAX_FIELDNAMELENGTH];
+                byte[] fieldName = new byte[MAX_FIELDNAMELENGTH];
                 if (version >= 3)
                 {
                     if (BrRead(fieldName, 0, MAX_FIELDNAMELENGTH) != MAX_FIELDNAMELENGTH)
@@ -433,7 +433,7 @@ namespace Obnevio.RepositoryAccess
                     string defaultValue = null;
                     short listSize = BrReadInt16();
                     byte[] cList = new byte[listSize];
-                    if (BrRead(cList, 0, (int)listSize) != (int)listSize)
+                    if (BrRead(cList, 0, listSize) != listSize)
                     {
                         throw new MalformedDataException(Resources.EIC_BAD_RESPONSE);
                     }
@@ -823,8 +823,8 @@ namespace Obnevio.RepositoryAccess
                     ignoreDoc = true;
                 }
                 // set the new doc in Briefcase if we need to
-                if ((version >= 3 && bObj.Type != (int)FOLDER) 
-                    || (version <= 2 && bObj.Type == (int)DOCUMENT))
+                if ((version >= 3 && bObj.Type != FOLDER) 
+                    || (version <= 2 && bObj.Type == DOCUMENT))
                 {
                     newTemp.Id = BrReadInt16();                
                     if (newTemp.Id != 0) 
@@ -927,13 +927,13 @@ namespace Obnevio.RepositoryAccess
                     }
                     // read the Electronic page if the pageCount = WID EP otherwise
                     // read it normal.
-                    if ((ushort)pageCount == 0xFFFF && !isAppendEdocPages)
+                    if (pageCount == 0xFFFF && !isAppendEdocPages)
                     {
                         ReadElectDoc(bObj.DB, ignoreDoc);
                     }
                     else
                     {
-                        ReadPages(bObj.DB, ignoreDoc, (int)pageCount);
+                        ReadPages(bObj.DB, ignoreDoc, pageCount);
                     }
                     // read the object again if it is of version >= 3
                     if (version >= 3)

@@ -30,7 +30,7 @@ namespace Obnevio.RepositoryAccess
             {
                 httpRequest.Method = "PROPFIND";
                 httpRequest.ContentType = "application/xml; charset=\"utf-8\"";
-                httpRequest.Headers.Add("Depth", (object)"0");
+                httpRequest.Headers.Add("Depth", "0");
                 // The body asks for only the file path, the content length and doc-stats, with
                 // Depth 0 so that only the target itself is described.
                 XmlWriter xmlWriter = XmlWriter.Create(httpRequest.GetRequestStream());

@@ -60,7 +60,7 @@ namespace Obnevio.RepositoryAccess
             }
 
             // Read the file version
-            this.version = (int)this.ReadUInt16();
+            this.version = this.ReadUInt16();
             if (this.version < 1 || this.version > 6)
             {
                 throw new MalformedDataException(Resources.EIC_BAD_RESPONSE);
@@ -70,7 +70,7 @@ namespace Obnevio.RepositoryAccess
             // UTF-8 (65001).
             if (this.version >= 2)
             {
-                this.codePage = (int)this.ReadUInt16();
+                this.codePage = this.ReadUInt16();
                 if (codePage != Encoding.Unicode.CodePage && codePage != Encoding.UTF8.CodePage)
                 {
                     throw new MalformedDataException(Resources.EIC_BAD_RESPONSE);
@@ -82,7 +82,7 @@ namespace Obnevio.RepositoryAccess
             if (reservedLength > 0)
             {
                 // Skip the reserved bytes
-                this.ReadBytes((int)reservedLength);
+                this.ReadBytes(reservedLength);
             }
 
             // Column Count
@@ -354,7 +354,7 @@ namespace Obnevio.RepositoryAccess
                         }
                         else if (ColumnDataType.Blob == type)   //binary
                         {
-                            int length = (int)this.ReadInt32();
+                            int length = this.ReadInt32();
                             byte[] blob = this.ReadBlock(length);
 
                             colValue.value = blob;
@@ -371,7 +371,7 @@ namespace Obnevio.RepositoryAccess
                         else
                         {
                             //discard
-                            int length = (int)this.ReadInt32();
+                            int length = this.ReadInt32();
                             this.ReadBlock(length);
 
                             // Unknown types are skipped by their length prefix and left out of the
