@@ -114,7 +114,7 @@ namespace Obnevio.RepositoryAccess
             
             try
             {
-                byte[] data = new byte[10000];
+                byte[] data = new byte[ANNOTATION_BUFFER];
                 this.iBrOperations.OpenAnnotationStream(pageNum);
                 
                 if (this.version < 3)
@@ -307,7 +307,7 @@ namespace Obnevio.RepositoryAccess
         private void CopyImageFromStream(bool isCopyToDb, int size)
         {
             // call iBrOperation accordingly
-            byte[] buffer = new byte[2000];
+            byte[] buffer = new byte[BUFFER_SIZE];
             for (; size >= BUFFER_SIZE; size -= BUFFER_SIZE)
             {
                 if (BrRead(buffer, 0, BUFFER_SIZE) != BUFFER_SIZE)
@@ -337,8 +337,8 @@ namespace Obnevio.RepositoryAccess
         {
             if (version >= 3) // don't even read it in the old version
             {
-                byte[] extension = new byte[16];
-                byte[] mimeType = new byte[64];
+                byte[] extension = new byte[MAX_EXTENSION];
+                byte[] mimeType = new byte[MAX_MIMETYPE];
                 int imSize = BrReadInt32();
                 if (imSize < 0 || imSize > extension.Length)
                 {
@@ -382,7 +382,7 @@ namespace Obnevio.RepositoryAccess
             bTemplate = default(BrTemplate);
             bTemplate.Fields = new List<BrField>();
             bTemplate.Id = BrReadInt16();
-            byte[] name = new byte[31];
+            byte[] name = new byte[SIZE_TEMPLATE_NAME];
             if (version >= 3)
             {
                 if (BrRead(name, 0, SIZE_TEMPLATE_NAME) != SIZE_TEMPLATE_NAME)
