@@ -263,7 +263,7 @@ namespace Obnevio.RepositoryAccess
 
             // No matching item, including on an empty page, ends in ObjectNotFoundException.
             if (anno == null)
-                throw new ObjectNotFoundException(9060);
+                throw new ObjectNotFoundException(ErrorCodes.AnnotationNotFound);
 
             return anno;
         }

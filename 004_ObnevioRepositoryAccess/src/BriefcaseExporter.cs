@@ -280,7 +280,7 @@ namespace Obnevio.RepositoryAccess
             {
                 // Errors on the worker thread are captured and rethrown here wrapped with code
                 // 9129, with the original as inner exception.
-                throw new ObnevioRepositoryException(9129, exportException);
+                throw new ObnevioRepositoryException(ErrorCodes.BriefcaseExportError, exportException);
             }
         }
 

@@ -221,7 +221,7 @@ namespace Obnevio.RepositoryAccess
 
             if (importException != null)
             {
-                throw new ObnevioRepositoryException(9128, importException);
+                throw new ObnevioRepositoryException(ErrorCodes.BriefcaseImportError, importException);
             }
         }
 
@@ -1077,7 +1077,7 @@ namespace Obnevio.RepositoryAccess
                             if (request.RequestType == BriefcaseRequestType.Password && this.bcState == BriefcaseState.CheckingPassword)
                             {
                                 // bad password
-                                throw new ObnevioRepositoryException(9231);
+                                throw new ObnevioRepositoryException(ObnevioResource.LFCR_E_INVALID_PASSWORD);
                             }
                             break;
                         default:

@@ -385,7 +385,7 @@ namespace Obnevio.RepositoryAccess {
          if (page == null) {
             // This is reached when the server returned no info for the requested page number. If
             // Read or Item throws, Close is skipped.
-            throw new ObnevioRepositoryException(9021);
+            throw new ObnevioRepositoryException(ErrorCodes.PageNotFound);
          }
 
          return page;

@@ -876,7 +876,7 @@ namespace Obnevio.RepositoryAccess
             // A persistent lock blocks a temporary one. Call Unlock with the persistent token
             // first.
             if (IsPersistentlyLocked)
-                throw new LockedObjectException(9167);
+                throw new LockedObjectException(ObnevioResource.LFCR_E_ENTRY_PLOCKED);
 
             base.Lock(type);
         }
@@ -1691,7 +1691,7 @@ namespace Obnevio.RepositoryAccess
             // An empty read means the server returned no info for a page the local count says
             // exists.
             if (result == null)
-                throw new ObnevioRepositoryException(9021);
+                throw new ObnevioRepositoryException(ErrorCodes.PageNotFound);
 
             return result;
         }

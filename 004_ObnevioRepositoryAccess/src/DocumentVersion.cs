@@ -806,7 +806,7 @@ namespace Obnevio.RepositoryAccess
             reader.Close();
 
             if (info == null)
-                throw new ObnevioRepositoryException(9021);
+                throw new ObnevioRepositoryException(ErrorCodes.PageNotFound);
 
             return info;
         }

@@ -598,7 +598,7 @@ namespace Obnevio.RepositoryAccess
       // A status other than NoContent is an error unless the server code is 9240.
       var obnevioErrorCode = ProtocolUtil.DecodeErrorCode(result.GetResponseHeader("X-LF-ErrorCode"));
       // This is no error. It simply means the entry has already been unlocked.
-      if (obnevioErrorCode != 9240)
+      if (obnevioErrorCode != ObnevioResource.LFCR_E_LOCK_NOT_FOUND)
        throw ProtocolUtil.DecodeError(result);
      }
     }

@@ -37,7 +37,7 @@ namespace Obnevio.RepositoryAccess
                 // 9013.
                 if (!this.IsConnected ||
                     (this.Session.Privileges & Privileges.FilterExpressions) != Privileges.FilterExpressions)
-                    throw new ObnevioRepositoryException(9013);
+                    throw new ObnevioRepositoryException(ErrorCodes.AccessDenied);
 
                 // Assigning the current value again is a no-op and leaves the pending-save flags
                 // untouched.
@@ -66,7 +66,7 @@ namespace Obnevio.RepositoryAccess
                 // just like editing the expression.
                 if (!this.IsConnected ||
                     (this.Session.Privileges & Privileges.FilterExpressions) != Privileges.FilterExpressions)
-                    throw new ObnevioRepositoryException(9013);
+                    throw new ObnevioRepositoryException(ErrorCodes.AccessDenied);
 
                 if (value != inheritfilter_)
                 {
