@@ -56,34 +56,34 @@ namespace Obnevio.RepositoryAccess
                 hBytes = helper.HashStream(totalBytes);
 
                 byte[] result = new byte[keySize];
-                byte[] buffer1 = GetArrayWithValue(0x36, 64);
-                byte[] buffer2 = GetArrayWithValue(0x5c, 64);
+                byte[] innerPad = GetArrayWithValue(0x36, 64);
+                byte[] outerPad = GetArrayWithValue(0x5c, 64);
                 int i;
 
                 for (i = 0; i < hBytes.Length; i++)
                 {
-                    buffer1[i] = (byte)(buffer1[i] ^ hBytes[i]);
-                    buffer2[i] = (byte)(buffer2[i] ^ hBytes[i]);
+                    innerPad[i] = (byte)(innerPad[i] ^ hBytes[i]);
+                    outerPad[i] = (byte)(outerPad[i] ^ hBytes[i]);
                 }
 
                 helper.Initialize(alghashId);
-                totalBytes = new MemoryStream(buffer1);
-                byte[] currentArray = helper.HashStream(totalBytes);
+                totalBytes = new MemoryStream(innerPad);
+                byte[] innerHash = helper.HashStream(totalBytes);
 
                 helper.Initialize(alghashId);
-                totalBytes = new MemoryStream(buffer2);
-                byte[] currentArray2 = helper.HashStream(totalBytes);
+                totalBytes = new MemoryStream(outerPad);
+                byte[] outerHash = helper.HashStream(totalBytes);
 
-                Array.Copy(currentArray, result, Math.Min(currentArray.Length, result.Length));
+                Array.Copy(innerHash, result, Math.Min(innerHash.Length, result.Length));
 
-                if (currentArray.Length < result.Length)
+                if (innerHash.Length < result.Length)
                 {
                     Array.Copy(
-                        currentArray2, 
+                        outerHash, 
                         0, 
                         result, 
-                        currentArray.Length, 
-                        Math.Min(result.Length - currentArray.Length, currentArray2.Length));
+                        innerHash.Length, 
+                        Math.Min(result.Length - innerHash.Length, outerHash.Length));
                 }
 
                 return result;
