@@ -340,8 +340,7 @@ namespace Obnevio.RepositoryAccess
                 reader.Skip();
               }
             }
-            var collection = new EntryLinkCollection(coll);
-            return collection;
+            return new EntryLinkCollection(coll);
           }
           else
           {

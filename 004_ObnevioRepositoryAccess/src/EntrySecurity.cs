@@ -314,8 +314,7 @@ namespace Obnevio.RepositoryAccess
           sb.Append("---");
         }
       }
-      var rightsString = sb.ToString();
-      return rightsString;
+      return sb.ToString();
     }
 
     internal override CommonAccessRule AccessRuleFactory(CommonAccessRuleBuilder builder)
