@@ -1079,10 +1079,10 @@ namespace Obnevio.RepositoryAccess
 
 			// A null byteRange asks for the whole edoc. The content type is read from the opened
 			// stream, so it reflects what the server sent.
-			var v = new ObnevioReadStream(GetUri(), byteRange, Session);
+			var stream = new ObnevioReadStream(GetUri(), byteRange, Session);
 
-			contentType = v.ContentType;
-			return v;
+			contentType = stream.ContentType;
+			return stream;
 		}
 
         /// <summary>
@@ -1862,10 +1862,10 @@ namespace Obnevio.RepositoryAccess
                 throw new NoConnectionException();
 
             // This overload always asks for the whole edoc.
-            var v = new ObnevioReadStream(this.GetUri(), Session);
+            var stream = new ObnevioReadStream(this.GetUri(), Session);
 
-            contentType = v.ContentType;
-            return v;
+            contentType = stream.ContentType;
+            return stream;
 
         }
 

@@ -1010,8 +1010,8 @@ namespace Obnevio.RepositoryAccess
     {
      // The tagged If form names the destination entry by id so the server applies the token to
      // that resource and not to the copy source.
-     var h = "</+LF/entry/" + destInfo.Id.ToString(CultureInfo.InvariantCulture) + "> " + ProtocolUtil.GetUntaggedIfToken(destInfo.LockToken);
-     httpRequest.Headers.Add("If", h);
+     var ifHeader = "</+LF/entry/" + destInfo.Id.ToString(CultureInfo.InvariantCulture) + "> " + ProtocolUtil.GetUntaggedIfToken(destInfo.LockToken);
+     httpRequest.Headers.Add("If", ifHeader);
     }
 
     using (var httpResponse = session.SendRequest(httpRequest))
