@@ -150,10 +150,10 @@ namespace Obnevio.RepositoryAccess
                 {
                     for (int i = 0; i < value.Length; i++)
                     {
-                        int num = value[i];
+                        int charCode = value[i];
                         // Character codes 31 through 126 are accepted. Any other code throws and
                         // leaves the previous name unchanged.
-                        if (num < 31 || num > 126)
+                        if (charCode < 31 || charCode > 126)
                         {
                             throw new ArgumentException("Application names can only contain printable ASCII characters.");
                         }
@@ -1077,11 +1077,11 @@ namespace Obnevio.RepositoryAccess
             {
                 // The list is walked backwards while locks owned by this session are released. The
                 // whole list is then cleared, including locks this session does not own.
-                for (int num = entryLocks.Count - 1; num >= 0; num--)
+                for (int i = entryLocks.Count - 1; i >= 0; i--)
                 {
-                    if (entryLocks[num].OwnedByMe)
+                    if (entryLocks[i].OwnedByMe)
                     {
-                        entryLocks[num].Unlock();
+                        entryLocks[i].Unlock();
                     }
                 }
                 entryLocks.Clear();
@@ -1464,7 +1464,7 @@ namespace Obnevio.RepositoryAccess
             }
             // If setting Host throws, the finally block closes the half-built request before the
             // exception propagates.
-            bool flag = false;
+            bool hostSet = false;
             try
             {
                 if (!IsFromCD)
@@ -1477,11 +1477,11 @@ namespace Obnevio.RepositoryAccess
                     // the repository's name.
                     httpRequest.Host = "localhost";
                 }
-                flag = true;
+                hostSet = true;
             }
             finally
             {
-                if (!flag)
+                if (!hostSet)
                 {
                     httpRequest.Close();
                 }
@@ -1499,8 +1499,8 @@ namespace Obnevio.RepositoryAccess
             // other 401 is handed back to the caller.
             if (IsAuthenticated && httpResponse.StatusCode == HttpStatusCode.Unauthorized)
             {
-                uint num = ProtocolUtil.DecodeErrorCode(httpResponse.GetResponseHeader("X-LF-ErrorCode"));
-                if (num == 9010)
+                uint errorCode = ProtocolUtil.DecodeErrorCode(httpResponse.GetResponseHeader("X-LF-ErrorCode"));
+                if (errorCode == 9010)
                 {
                     // LogOut also discards pending objects and releases locks owned by this
                     // session before the new login.
@@ -1634,36 +1634,36 @@ namespace Obnevio.RepositoryAccess
                     {
                         supportedFeature.AddRange(responseHeader.Split(','));
                     }
-                    string text = null;
+                    string cookie = null;
                     // A new Set-Cookie from the server wins. Otherwise a cookie already on the
                     // request is reused, and if neither exists SessionToken keeps its previous
                     // value.
                     if (httpResponse.Headers.ContainsKey("Set-Cookie"))
                     {
-                        text = httpResponse.Headers["Set-Cookie"];
+                        cookie = httpResponse.Headers["Set-Cookie"];
                     }
                     else if (httpRequest.Headers.ContainsKey("Cookie"))
                     {
-                        text = (string)httpRequest.Headers["Cookie"];
+                        cookie = (string)httpRequest.Headers["Cookie"];
                     }
-                    if (text != null)
+                    if (cookie != null)
                     {
                         // This extracts the token value that follows "sesstoken=", whose ten
                         // characters are skipped by the +10. The value ends at the next ';' or at
                         // the end of the string. For example, "sesstoken=abc; Path=/" yields
                         // "abc".
-                        int num = text.IndexOf("sesstoken=", StringComparison.Ordinal);
-                        if (num != -1)
+                        int tokenStart = cookie.IndexOf("sesstoken=", StringComparison.Ordinal);
+                        if (tokenStart != -1)
                         {
-                            num += 10;
-                            int num2 = text.IndexOf(';', num);
-                            if (num2 != -1)
+                            tokenStart += 10;
+                            int tokenEnd = cookie.IndexOf(';', tokenStart);
+                            if (tokenEnd != -1)
                             {
-                                SessionToken = text.Substring(num, num2 - num);
+                                SessionToken = cookie.Substring(tokenStart, tokenEnd - tokenStart);
                             }
                             else
                             {
-                                SessionToken = text.Substring(num);
+                                SessionToken = cookie.Substring(tokenStart);
                             }
                         }
                     }
@@ -1729,13 +1729,13 @@ namespace Obnevio.RepositoryAccess
                     }
                     else if (reader.LocalName == "auditmask")
                     {
-                        uint num = XmlUtil.ToUInt32(reader.ReadString());
+                        uint auditMask = XmlUtil.ToUInt32(reader.ReadString());
                         // The audit mask interleaves two masks: even bits are success flags and
                         // odd bits are failure flags. The failure half is shifted down one place
                         // so both masks use the same bit positions. For example, 0x3 gives success
                         // 0x1 and failure 0x1, and 0x2 gives success 0 and failure 0x1.
-                        SuccessAuditMask = (AuditClasses)(num & 0x55555555);
-                        FailureAuditMask = (AuditClasses)((num >> 1) & 0x55555555);
+                        SuccessAuditMask = (AuditClasses)(auditMask & 0x55555555);
+                        FailureAuditMask = (AuditClasses)((auditMask >> 1) & 0x55555555);
                     }
                     else if (reader.LocalName == "logintime" && !reader.IsEmptyElement)
                     {

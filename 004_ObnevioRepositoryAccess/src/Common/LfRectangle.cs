@@ -424,9 +424,9 @@ namespace Obnevio.RepositoryAccess.Common
 
             // Inflation applies to both sides, so the size grows by twice the amount: width 10
             // inflated by 3 becomes 16.
-            int num = this.width + 2 * width;
+            int newWidth = this.width + 2 * width;
             // A negative amount may shrink the rectangle, but only down to zero width.
-            if (num < 0)
+            if (newWidth < 0)
             {
                 throw new ArgumentOutOfRangeException("width", "The resulting rectangle would have a negative width.");
             }
@@ -436,8 +436,8 @@ namespace Obnevio.RepositoryAccess.Common
                 throw new ArgumentOutOfRangeException("height", "The value would under or overflow.");
             }
 
-            int num2 = this.height + 2 * height;
-            if (num2 < 0)
+            int newHeight = this.height + 2 * height;
+            if (newHeight < 0)
             {
                 throw new ArgumentOutOfRangeException("height", "The resulting rectangle would have a negative height.");
             }
@@ -446,8 +446,8 @@ namespace Obnevio.RepositoryAccess.Common
             // unchanged.
             x -= width;
             y -= height;
-            this.width = num;
-            this.height = num2;
+            this.width = newWidth;
+            this.height = newHeight;
         }
 
         //
@@ -481,8 +481,8 @@ namespace Obnevio.RepositoryAccess.Common
                 throw new ArgumentOutOfRangeException("x", "The value would under or overflow.");
             }
 
-            int num = rect.Width + 2 * x;
-            if (num < 0)
+            int newWidth = rect.Width + 2 * x;
+            if (newWidth < 0)
             {
                 throw new ArgumentOutOfRangeException("x", "The resulting rectangle would have a negative width.");
             }
@@ -492,15 +492,15 @@ namespace Obnevio.RepositoryAccess.Common
                 throw new ArgumentOutOfRangeException("y", "The value would under or overflow.");
             }
 
-            int num2 = rect.Height + 2 * y;
-            if (num2 < 0)
+            int newHeight = rect.Height + 2 * y;
+            if (newHeight < 0)
             {
                 throw new ArgumentOutOfRangeException("y", "The resulting rectangle would have a negative height.");
             }
 
             // Location moves back by the amount on each axis so the growth is centered, e.g. X 5
             // inflated by 3 gives X 2.
-            return new LfRectangle(rect.X - x, rect.Y - y, num, num2);
+            return new LfRectangle(rect.X - x, rect.Y - y, newWidth, newHeight);
         }
 
         //

@@ -131,10 +131,10 @@ namespace Obnevio.RepositoryAccess.Data
                 if (canon == "Integrated Security")
                 {
                     string value = (string)dbcsb[key];
-                    bool flag = String.Equals(value, "SSPI", StringComparison.OrdinalIgnoreCase)
+                    bool integratedSecurity = String.Equals(value, "SSPI", StringComparison.OrdinalIgnoreCase)
                         || String.Equals(value, "yes", StringComparison.OrdinalIgnoreCase)
                         || (!String.Equals(value, "no", StringComparison.OrdinalIgnoreCase) && bool.Parse(value));
-                    this.Add(canon, flag);
+                    this.Add(canon, integratedSecurity);
                 }
                 else if (canon == "Connect Timeout")
                 {

@@ -45,18 +45,18 @@ namespace Obnevio.RepositoryAccess.Data
 
             // The flag is set only after Reset succeeds, so the finally block releases partly
             // built resources only when construction throws.
-            bool flag = false;
+            bool constructed = false;
             try
             {
                 this.request = session.CreateRequest(uri);
                 // Reset sends the request and positions the reader inside the outer list element,
                 // so the constructor leaves the cursor ready for the first Read.
                 Reset();
-                flag = true;
+                constructed = true;
             }
             finally
             {
-                if (!flag)
+                if (!constructed)
                 {
                     // Each handle is checked because the failure may come before the request, the
                     // response or the reader has been created.

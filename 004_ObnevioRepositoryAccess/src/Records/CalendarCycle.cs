@@ -765,16 +765,16 @@ namespace Obnevio.RepositoryAccess.Records
                            // A calperiod without an ord attribute makes ToInt32 throw on the null
                            // value.
                            var ord = XmlConvert.ToInt32(reader.GetAttribute("ord"));
-                           var text = "";
+                           var description = "";
                            if (reader.ReadToFollowing("descrip", XmlUtil.LfNamespace)) //descrip
-                              text = reader.ReadString();
+                              description = reader.ReadString();
                            
                            // The cycle type must already be known from the attributes so each ord
                            // is read as a day or a month.
                            if (this.CalendarCycleType == CalendarCycleType.Weekly)
-                              items.Add(new PeriodAndDescription { DayOfWeek = (DayOfWeek)ord, Description = text }); //append, as they should be sorted already
+                              items.Add(new PeriodAndDescription { DayOfWeek = (DayOfWeek)ord, Description = description }); //append, as they should be sorted already
                            else
-                              items.Add(new PeriodAndDescription { Month = (MonthOfYear)ord, Description = text });
+                              items.Add(new PeriodAndDescription { Month = (MonthOfYear)ord, Description = description });
                         }
                      }
                   }

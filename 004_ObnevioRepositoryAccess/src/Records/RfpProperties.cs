@@ -896,14 +896,14 @@ namespace Obnevio.RepositoryAccess.Records
 						{
 							if(reader.NodeType == XmlNodeType.Element && Object.ReferenceEquals(reader.NamespaceURI, http_cr_ns) && reader.LocalName == "transfer")
 							{
-								TransferDate obj = new TransferDate();
+								TransferDate transfer = new TransferDate();
 								if(reader.MoveToFirstAttribute())
 								{
 									do
 									{
 										if(reader.LocalName == "id")
 										{
-											obj.TransferId = XmlConvert.ToInt32(reader.Value);
+											transfer.TransferId = XmlConvert.ToInt32(reader.Value);
 										}
 										else if(reader.LocalName == "transferdate")
 										{
@@ -912,21 +912,21 @@ namespace Obnevio.RepositoryAccess.Records
 											// cannot be parsed becomes DateTime.MinValue instead
 											// of throwing.
 											DateTime.TryParse(reader.Value, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out date);
-											obj.Date = date;
+											transfer.Date = date;
 										}
 										else if(reader.LocalName == "transferelig")
 										{
 											DateTime date;
 											DateTime.TryParse(reader.Value, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out date);
-											obj.EligibleDate = date;
+											transfer.EligibleDate = date;
 										}
 										else if(reader.LocalName == "transfered")
 										{
-											obj.Transferred = reader.Value == "T" || reader.Value == "1";
+											transfer.Transferred = reader.Value == "T" || reader.Value == "1";
 										}
 									} while(reader.MoveToNextAttribute());
 								}
-								transferredDate.Add(obj);
+								transferredDate.Add(transfer);
 								
 							}
 							else if (reader.NodeType == XmlNodeType.EndElement && Object.ReferenceEquals(reader.NamespaceURI, http_cr_ns) && reader.LocalName == "transfers")
