@@ -486,8 +486,7 @@ namespace Obnevio.RepositoryAccess
                 NetworkInterface[] allNetworkInterfaces = NetworkInterface.GetAllNetworkInterfaces();
                 if (allNetworkInterfaces != null && allNetworkInterfaces.Length > 0)
                 {
-                    NetworkInterface[] array = allNetworkInterfaces;
-                    foreach (NetworkInterface networkInterface in array)
+                    foreach (NetworkInterface networkInterface in allNetworkInterfaces)
                     {
                         // Interfaces that are down, or that support neither IPv4 nor IPv6, are
                         // never used as the host id.
@@ -515,8 +514,7 @@ namespace Obnevio.RepositoryAccess
                         // Only the first six bytes of the hardware address are formatted, as
                         // lowercase hex pairs joined by colons. A failure here, including an
                         // address with fewer than six bytes, falls to the catch and yields null.
-                        string result = string.Format(CultureInfo.InvariantCulture, "{0:x2}:{1:x2}:{2:x2}:{3:x2}:{4:x2}:{5:x2}", addressBytes[0], addressBytes[1], addressBytes[2], addressBytes[3], addressBytes[4], addressBytes[5]);
-                        return result;
+                        return string.Format(CultureInfo.InvariantCulture, "{0:x2}:{1:x2}:{2:x2}:{3:x2}:{4:x2}:{5:x2}", addressBytes[0], addressBytes[1], addressBytes[2], addressBytes[3], addressBytes[4], addressBytes[5]);
                     }
                 }
             }
@@ -605,8 +603,7 @@ namespace Obnevio.RepositoryAccess
             }
             try
             {
-                string result = Marshal.PtrToStringUni(ppBuffer);
-                return result;
+                return Marshal.PtrToStringUni(ppBuffer);
             }
             finally
             {
@@ -695,8 +692,7 @@ namespace Obnevio.RepositoryAccess
             List<EntryLock> list = new List<EntryLock>();
             if (@struct.Locks != null)
             {
-                LFLock[] locks = @struct.Locks;
-                foreach (LFLock lockk in locks)
+                foreach (LFLock lockk in @struct.Locks)
                 {
                     list.Add(new EntryLock(lockk, session));
                 }
@@ -1935,12 +1931,11 @@ namespace Obnevio.RepositoryAccess
             string attribute2 = reader.GetAttribute("session-variable-value");
             string attribute3 = reader.GetAttribute("session-variable-name");
             object value = XmlDataToVarValue(attribute, attribute2);
-            SessionVariable result = new SessionVariable
+            return new SessionVariable
             {
                 Name = attribute3,
                 Value = value
             };
-            return result;
         }
 
         internal string GetPLockTokenForId(int entryId)
