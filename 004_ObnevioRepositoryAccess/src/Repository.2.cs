@@ -106,8 +106,8 @@ namespace Obnevio.RepositoryAccess
             if (arrayIndex < 0 || arrayIndex + count > array.Length)
                 throw new ArgumentOutOfRangeException("arrayIndex");
 
-            for (int a = 0, b = index, c = arrayIndex; a < count; a++)
-                array[c++] = Items[b++];
+            for (int i = 0, iColl = index, iArray = arrayIndex; i < count; i++)
+                array[iArray++] = Items[iColl++];
         }
     }
 }

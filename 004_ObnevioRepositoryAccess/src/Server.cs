@@ -2317,7 +2317,7 @@ namespace Obnevio.RepositoryAccess
 
                         // read the names first
                         XmlReader reader = XmlUtil.GetStdReader(rsp.GetResponseStream());
-                        Admin.NamedDevice temp = new Admin.NamedDevice();
+                        Admin.NamedDevice device = new Admin.NamedDevice();
                         if (!reader.ReadToFollowing("nameddevice", "http://obnevio.com/namespaces/cr/"))
                             throw new MalformedDataException(Resources.EIC_BAD_RESPONSE);
 
@@ -2328,19 +2328,19 @@ namespace Obnevio.RepositoryAccess
                             if (reader.NodeType == XmlNodeType.Element && reader.NamespaceURI == "http://obnevio.com/namespaces/cr/")
                             {
                                 if (reader.LocalName == "name")
-                                    temp.Name = reader.ReadString();
+                                    device.Name = reader.ReadString();
                                 else if (reader.LocalName == "hostid")
-                                    temp.DeviceId = reader.ReadString();
+                                    device.DeviceId = reader.ReadString();
                                 else if (reader.LocalName == "readonly")
                                 {
                                     // As in the list readers, the value is lowercased before
                                     // XmlConvert.ToBoolean reads it.
-                                    temp.ReadOnly = XmlConvert.ToBoolean(reader.ReadString().ToLowerInvariant());
+                                    device.ReadOnly = XmlConvert.ToBoolean(reader.ReadString().ToLowerInvariant());
                                 }
                             }
                         }
                         reader.Close();
-                        return temp;
+                        return device;
                     }
                 }
             }

@@ -652,33 +652,33 @@ namespace Obnevio.RepositoryAccess
                 throw new ArgumentNullException("serializedConn");
             }
             SerializedLFConnection serializedLFConnection = new SerializedLFConnection(serializedConn);
-            LFSerializedConnectionStruct @struct = serializedLFConnection.Struct;
+            LFSerializedConnectionStruct savedConnection = serializedLFConnection.Struct;
             RepositoryRegistration repo = new RepositoryRegistration
             {
-                Name = @struct.Repository,
-                NotificationsPort = @struct.NotificationPort,
-                Port = @struct.Port,
-                ServerName = @struct.Host,
-                UseTls = @struct.Secure
+                Name = savedConnection.Repository,
+                NotificationsPort = savedConnection.NotificationPort,
+                Port = savedConnection.Port,
+                ServerName = savedConnection.Host,
+                UseTls = savedConnection.Secure
             };
             Session session = new Session();
             session.IsSecure = repo.UseTls;
             // The saved connection's port is used whether or not TLS is on.
-            HttpConnection httpConnection = new HttpConnection(repo.ServerName, @struct.Port);
+            HttpConnection httpConnection = new HttpConnection(repo.ServerName, savedConnection.Port);
             httpConnection.IsSecure = session.IsSecure;
             httpConnection.UserAgent = session.ApplicationName;
             session.httpConnection = httpConnection;
             session.repository = repo;
             session.sessionLocale = new SessionLocale(session, true);
-            session.SessionToken = @struct.Token;
+            session.SessionToken = savedConnection.Token;
             HttpCredential httpCredential = new HttpCredential();
             httpCredential.Scheme = HttpAuthenticationScheme.InheritedCredentials;
             // A user name containing a backslash keeps the inherited credentials. Only plain names
             // are sent with Basic authentication and the stored password.
-            if (!string.IsNullOrEmpty(@struct.UserName) && !@struct.UserName.Contains("\\"))
+            if (!string.IsNullOrEmpty(savedConnection.UserName) && !savedConnection.UserName.Contains("\\"))
             {
-                httpCredential.UserName = @struct.UserName;
-                httpCredential.Password = @struct.Password;
+                httpCredential.UserName = savedConnection.UserName;
+                httpCredential.Password = savedConnection.Password;
                 httpCredential.Scheme = HttpAuthenticationScheme.Basic;
             }
             session.credentials = httpCredential;
@@ -688,13 +688,13 @@ namespace Obnevio.RepositoryAccess
             session.RefreshSession();
             // Features come from the saved bit mask and are appended after the refresh, not taken
             // from a login response.
-            session.AddFeatures(@struct.ServerFeatures);
+            session.AddFeatures(savedConnection.ServerFeatures);
             List<EntryLock> list = new List<EntryLock>();
-            if (@struct.Locks != null)
+            if (savedConnection.Locks != null)
             {
-                foreach (LFLock lockk in @struct.Locks)
+                foreach (LFLock savedLock in savedConnection.Locks)
                 {
-                    list.Add(new EntryLock(lockk, session));
+                    list.Add(new EntryLock(savedLock, session));
                 }
             }
             session.entryLocks = list;
@@ -1927,13 +1927,13 @@ namespace Obnevio.RepositoryAccess
 
         private static SessionVariable FromXml(XmlReader reader)
         {
-            string attribute = reader.GetAttribute("session-variable-type");
-            string attribute2 = reader.GetAttribute("session-variable-value");
-            string attribute3 = reader.GetAttribute("session-variable-name");
-            object value = XmlDataToVarValue(attribute, attribute2);
+            string typeName = reader.GetAttribute("session-variable-type");
+            string valueText = reader.GetAttribute("session-variable-value");
+            string variableName = reader.GetAttribute("session-variable-name");
+            object value = XmlDataToVarValue(typeName, valueText);
             return new SessionVariable
             {
-                Name = attribute3,
+                Name = variableName,
                 Value = value
             };
         }
