@@ -204,7 +204,7 @@ namespace Obnevio.RepositoryAccess
             if (IsNew)
                 throw new InvalidOperationException(Resources.EIC_NOT_IDENTIFIED);
             if (!IsActive)
-                throw new InvalidOperationException(ObnevioResource.LookupObnevioErrorMessage(7394));
+                throw new InvalidOperationException(ObnevioResource.LookupObnevioErrorMessage(ObnevioResource.ERR_NO_LOCK));
 
             WillDelete = true;
         }
@@ -268,7 +268,7 @@ namespace Obnevio.RepositoryAccess
             if (IsNew)
                 throw new InvalidOperationException(Resources.EIC_NOT_IDENTIFIED);
             if (!IsActive)
-                throw new InvalidOperationException(ObnevioResource.LookupObnevioErrorMessage(7394));
+                throw new InvalidOperationException(ObnevioResource.LookupObnevioErrorMessage(ObnevioResource.ERR_NO_LOCK));
             if (!IsConnected)
                 throw new NoConnectionException();
 

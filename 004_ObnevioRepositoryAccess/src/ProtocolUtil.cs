@@ -449,27 +449,27 @@ namespace Obnevio.RepositoryAccess
             // produces an exception.
             switch (errorCode)
             {
-                case 9001:
-                case 9006:
-                case 9015:
-                case 9016:
-                case 9021:
+                case ErrorCodes.EntryNotFound:
+                case ErrorCodes.VolumeNotFound:
+                case ErrorCodes.TemplateNotFound:
+                case ErrorCodes.FieldNotFound:
+                case ErrorCodes.PageNotFound:
                     return new ObjectNotFoundException((Int32)errorCode);
-                case 9002:
+                case ErrorCodes.AlreadyExists:
                     return new DuplicateObjectException((Int32)errorCode);
-                case 9013:
-                case 9075:
+                case ErrorCodes.AccessDenied:
+                case ErrorCodes.PasswordExpired:
                     return new AccessDeniedException((Int32)errorCode);
-                case 9014:
+                case ErrorCodes.EntryLocked:
                     return new LockedObjectException((Int32)errorCode);
                 case 2147500037:
-                    return new ObnevioRepositoryException(9036);
+                    return new ObnevioRepositoryException(ErrorCodes.UnknownError);
                 case 2147942487:
-                    return new ObnevioRepositoryException(9020);
-                case 9017:
-                case 9018:
-                case 9019:
-                case 9020:
+                    return new ObnevioRepositoryException(ErrorCodes.OutOfRange);
+                case ErrorCodes.BadFieldValue:
+                case ErrorCodes.RepositoryNotFound:
+                case ErrorCodes.InvalidName:
+                case ErrorCodes.OutOfRange:
                 default:
                     return new ObnevioRepositoryException((Int32)errorCode);
             }
@@ -513,7 +513,7 @@ namespace Obnevio.RepositoryAccess
             Int32 errorCode = (Int32)DecodeErrorCode(response.GetResponseHeader("X-LF-ErrorCode"));
 
             // 9039 is used as the summary code when the response has no overall error code.
-            MultiStatusException multiEx = new MultiStatusException(errorCode == 0 ? 9039 : errorCode);
+            MultiStatusException multiEx = new MultiStatusException(errorCode == 0 ? ErrorCodes.MultistatusResponse : errorCode);
 
             using (XmlReader reader = XmlUtil.GetStdReader(response.GetResponseStream()))
             {
@@ -632,7 +632,7 @@ namespace Obnevio.RepositoryAccess
             }
             catch (UnauthorizedAccessException)
             {
-                throw new ObnevioRepositoryException(9013);
+                throw new ObnevioRepositoryException(ErrorCodes.AccessDenied);
             }
         }
 

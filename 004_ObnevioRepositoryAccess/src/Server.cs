@@ -2383,7 +2383,7 @@ namespace Obnevio.RepositoryAccess
                             ObnevioRepositoryException e = error as ObnevioRepositoryException;
                             // Error code 9329 is the one case treated as "not a named user" and
                             // returned as false. Every other error is rethrown.
-                            if (e != null && e.ErrorCode == 9329)
+                            if (e != null && e.ErrorCode == ObnevioResource.LFCR_E_NAMED_USER_NOT_FOUND)
                                 return false;
                             throw error;
                         }

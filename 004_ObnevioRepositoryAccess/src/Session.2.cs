@@ -1304,7 +1304,7 @@ namespace Obnevio.RepositoryAccess
                                     // For error code 9067 the session is torn down locally: it is
                                     // unauthenticated, its connection closed and its repository
                                     // cleared. No log-in is attempted.
-                                    if (httpResponse.Headers.ContainsKey("X-LF-ErrorCode") && ProtocolUtil.DecodeErrorCode(httpResponse.Headers["X-LF-ErrorCode"]) == 9067)
+                                    if (httpResponse.Headers.ContainsKey("X-LF-ErrorCode") && ProtocolUtil.DecodeErrorCode(httpResponse.Headers["X-LF-ErrorCode"]) == ErrorCodes.SessionGone)
                                     {
                                         authenticated = false;
                                         this.httpConnection.Close();
@@ -1496,7 +1496,7 @@ namespace Obnevio.RepositoryAccess
             if (IsAuthenticated && httpResponse.StatusCode == HttpStatusCode.Unauthorized)
             {
                 uint errorCode = ProtocolUtil.DecodeErrorCode(httpResponse.GetResponseHeader("X-LF-ErrorCode"));
-                if (errorCode == 9010)
+                if (errorCode == ErrorCodes.BadCredentials)
                 {
                     // LogOut also discards pending objects and releases locks owned by this
                     // session before the new login.

@@ -43,7 +43,7 @@ namespace Obnevio.RepositoryAccess
         /// This overload uses error code 7002 and sets no property name.
         /// </summary>
         internal UnsupportedFeatureException(LFVersion minVer)
-            : base(7002)
+            : base(ObnevioResource.ERR_UNKNOWN_FUNCTION)
         {
             minimumVer = minVer;
         }

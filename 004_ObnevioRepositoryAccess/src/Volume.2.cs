@@ -841,7 +841,7 @@ namespace Obnevio.RepositoryAccess
             {
                 // These two server codes turn into a false result. Every other repository error is
                 // rethrown, so callers must still expect exceptions.
-                if (ex.ErrorCode == 9363 || ex.ErrorCode == 9277)
+                if (ex.ErrorCode == ObnevioResource.LFCR_E_VOLUME_ENCRYPTED || ex.ErrorCode == ObnevioResource.LFCR_E_FILE_ENCRYPTED)
                 {
                     return false;
                 }
@@ -900,14 +900,14 @@ namespace Obnevio.RepositoryAccess
                 // Either of these two server codes means the path was accepted as a volume but
                 // could not be opened with an empty password. It is reported as attachable and
                 // encrypted, not as a failure.
-                if (ex.ErrorCode == 9363 || ex.ErrorCode == 9277)
+                if (ex.ErrorCode == ObnevioResource.LFCR_E_VOLUME_ENCRYPTED || ex.ErrorCode == ObnevioResource.LFCR_E_FILE_ENCRYPTED)
                 {
                     // isEncrypted is an out parameter, so every return path assigns it before
                     // leaving, including the catch branches.
                     isEncrypted = true;
                     return true;
                 }
-                else if (ex.ErrorCode == 9006)
+                else if (ex.ErrorCode == ErrorCodes.VolumeNotFound)
                 {   // The volume is not a valid volume.
                     isEncrypted = false;
                     return false;

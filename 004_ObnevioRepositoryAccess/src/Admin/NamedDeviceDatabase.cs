@@ -115,7 +115,7 @@ namespace Obnevio.RepositoryAccess.Admin
             // Refresh is reported as missing.
             int index = FindDevice(formattedId, ref readOnlyOld);
             if (index == -1)
-                throw new ObnevioRepositoryException(9330);
+                throw new ObnevioRepositoryException(ObnevioResource.LFCR_E_NAMED_DEVICE_NOT_FOUND);
             // The WMI call is skipped when the right is unchanged.
             if (readOnly == readOnlyOld)           // Nothing to do.
                 return;
@@ -233,7 +233,7 @@ namespace Obnevio.RepositoryAccess.Admin
             // must not change in between.
             int index = FindDevice(formattedId, ref readOnly);
             if (index == -1)
-                throw new ObnevioRepositoryException(9330);
+                throw new ObnevioRepositoryException(ObnevioResource.LFCR_E_NAMED_DEVICE_NOT_FOUND);
 
             ConnectScope();
             try

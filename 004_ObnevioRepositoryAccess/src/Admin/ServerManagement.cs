@@ -271,7 +271,7 @@ namespace Obnevio.RepositoryAccess.Admin
       {
         // 9013 is the code ConnectToWmiScope raises on UnauthorizedAccessException, so a denied
         // connection counts as "no access", while any other repository error propagates.
-        if (exception.ErrorCode == 9013)
+        if (exception.ErrorCode == ErrorCodes.AccessDenied)
         {
           return false;
         }
@@ -1012,7 +1012,7 @@ namespace Obnevio.RepositoryAccess.Admin
       {
         // Access denied maps to code 9013, which CheckHasAdministratorAccess treats as "no
         // access".
-        throw new ObnevioRepositoryException(9013);
+        throw new ObnevioRepositoryException(ErrorCodes.AccessDenied);
       }
     }
 

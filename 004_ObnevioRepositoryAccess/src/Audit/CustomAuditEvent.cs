@@ -832,7 +832,7 @@ namespace Obnevio.RepositoryAccess.Audit
             // example, 65535 elements are accepted and 65536 are rejected.
             if (collectionValue.Count > 0xFFFF)
             {
-                throw new ObnevioRepositoryException(9347); // TF_E_TOOMANYVALUES
+                throw new ObnevioRepositoryException(ObnevioResource.LFCR_E_AUDIT_DATA_TOO_LARGE); // TF_E_TOOMANYVALUES
             }
             writer.Write((ushort)collectionValue.Count);
 

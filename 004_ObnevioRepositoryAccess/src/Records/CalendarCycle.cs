@@ -275,7 +275,7 @@ namespace Obnevio.RepositoryAccess.Records
 
          // The duplicate check also throws InvalidOperationException when the cycle is not yearly.
          if (IndexOf(month) != -1)
-            throw new ArgumentOutOfRangeException("month", ObnevioResource.LookupObnevioErrorMessage(9002)); //The specified value already exists in this collection
+            throw new ArgumentOutOfRangeException("month", ObnevioResource.LookupObnevioErrorMessage(ErrorCodes.AlreadyExists)); //The specified value already exists in this collection
 
          items.Insert(GetInsertPosition(month), new PeriodAndDescription { Month = month, Description = description });
          NoteModification(CalendarCycleProperties.Items);
@@ -295,7 +295,7 @@ namespace Obnevio.RepositoryAccess.Records
             throw new ArgumentNullException("description");
 
          if (IndexOf(dow) != -1)
-            throw new ArgumentException(ObnevioResource.LookupObnevioErrorMessage(9002), "dow"); //The specified value already exists in this collection
+            throw new ArgumentException(ObnevioResource.LookupObnevioErrorMessage(ErrorCodes.AlreadyExists), "dow"); //The specified value already exists in this collection
 
          items.Insert(GetInsertPosition(dow), new PeriodAndDescription { DayOfWeek = dow, Description = description });
          NoteModification(CalendarCycleProperties.Items);
@@ -322,7 +322,7 @@ namespace Obnevio.RepositoryAccess.Records
             index = IndexOf(period.DayOfWeek);
 
          if (index != -1)
-            throw new ArgumentException(ObnevioResource.LookupObnevioErrorMessage(9002), "period"); //The specified value already exists in this collection
+            throw new ArgumentException(ObnevioResource.LookupObnevioErrorMessage(ErrorCodes.AlreadyExists), "period"); //The specified value already exists in this collection
 
          if (type == CalendarCycleType.Annual)
             index = GetInsertPosition(period.Month);

@@ -47,7 +47,7 @@ namespace Obnevio.RepositoryAccess.Records
                     catch (ObnevioRepositoryException ex)
                     {
                         // WebDAV did not allow duplicate dispsched; rename and re-try.
-                        if (ex.ErrorCode == 9207)
+                        if (ex.ErrorCode == ObnevioResource.LFCR_E_DISPSCHED_DUP)
                         {
                             // Candidates are always built from the caller's original name, not the
                             // last tried name, so each trial replaces the suffix rather than

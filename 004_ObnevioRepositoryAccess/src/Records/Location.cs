@@ -43,7 +43,7 @@ namespace Obnevio.RepositoryAccess.Records
                         // Error 9198 is retried with a new candidate name, counting up from 1 and
                         // capped at 255 characters. Any other error is rethrown. The loop has no
                         // attempt limit.
-                        if (ex.ErrorCode == 9198)
+                        if (ex.ErrorCode == ObnevioResource.LFCR_E_LOCATION_DUP)
                         {
                             clone.Name = LFUtil.GetCandidateName(info.Name, ++attempt, 255);
                         }

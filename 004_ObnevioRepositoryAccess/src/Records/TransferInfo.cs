@@ -68,7 +68,7 @@ namespace Obnevio.RepositoryAccess.Records
             set
             {
                 // 0 to 12000 months, which is up to 1000 years.
-                if (value < 0 || value > 12000)
+                if (value < 0 || value > DispositionScheduleInfo.MAX_RETENTION_MONTHS)
                 {
                     throw new ArgumentOutOfRangeException("value");
                 }
