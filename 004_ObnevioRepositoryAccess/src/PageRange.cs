@@ -368,8 +368,8 @@ namespace Obnevio.RepositoryAccess
 		{
 			if ( enumerator == null )
 				throw new ArgumentNullException("enumerator");
-			foreach ( PageRange x in enumerator )
-				AddRange(x);
+			foreach ( PageRange range in enumerator )
+				AddRange(range);
 		}
 
 		/// <summary>
@@ -388,8 +388,8 @@ namespace Obnevio.RepositoryAccess
 			if ( pageNumberEnum == null )
 				throw new ArgumentNullException("pageNumberEnum");
 			// Each page is merged with its neighbours, so 1,2,3 becomes the single range 1-3.
-			foreach ( int num in pageNumberEnum )
-				AddPage(num);
+			foreach ( int pageNumber in pageNumberEnum )
+				AddPage(pageNumber);
 		}
 
 		// PRange struct: 
