@@ -80,7 +80,7 @@ namespace Obnevio.DocumentServices
                     if (image.DpiY != image.DpiX && image.DpiY > 0.0f && image.DpiX > 0.0f)
                         dpiRatio = (double)image.DpiY / (double)image.DpiX;
                     int top = bitmapAnn.Position.X;
-                    int left = (int)((double)bitmapAnn.Position.Y * dpiRatio);
+                    int left = (int)(bitmapAnn.Position.Y * dpiRatio);
                     Int32Rect rect = new Int32Rect(0, 0, resizedOverlay.PixelWidth, resizedOverlay.PixelHeight);
                     image.BlendPixels(rect, resizedOverlay, 0, 0, resizedMask, top, left);
                 }
@@ -198,10 +198,10 @@ namespace Obnevio.DocumentServices
                     {
                         List<LfPoint> pts = allpointlist[j];
                         PathSegmentCollection pSegCollection = new PathSegmentCollection();
-                        Point point1 = new Point(DSUtil.PixelsToDiu((int)(pts[0].X - topleftX + thickness / 2), overlayImage.DpiX), DSUtil.PixelsToDiu((int)(pts[0].Y - topleftY + thickness / 2), overlayImage.DpiY));
+                        Point point1 = new Point(DSUtil.PixelsToDiu(pts[0].X - topleftX + thickness / 2, overlayImage.DpiX), DSUtil.PixelsToDiu(pts[0].Y - topleftY + thickness / 2, overlayImage.DpiY));
                         for (int i = 1; i < pts.Count; i++)
                         {
-                            Point point = new Point(DSUtil.PixelsToDiu((int)(pts[i].X - topleftX + thickness / 2), overlayImage.DpiX), DSUtil.PixelsToDiu((int)(pts[i].Y - topleftY + thickness / 2), overlayImage.DpiY));
+                            Point point = new Point(DSUtil.PixelsToDiu(pts[i].X - topleftX + thickness / 2, overlayImage.DpiX), DSUtil.PixelsToDiu(pts[i].Y - topleftY + thickness / 2, overlayImage.DpiY));
                             pSegCollection.Add(new LineSegment(point, true));
                         }
 
@@ -816,7 +816,7 @@ namespace Obnevio.DocumentServices
                     for (int i = 0; i < items.Length; i++)
                     {
                         FormattedText formattedString = new FormattedText(items[i], System.Globalization.CultureInfo.CurrentCulture, flowDirection,
-                            new Typeface("Arial"), (int)textSize, Brushes.Black);
+                            new Typeface("Arial"), textSize, Brushes.Black);
                         // Explicit line break is necessary in case of MaxTextWidth less than a word width, because FormattedText is not breaking that word
                         if (formattedString.Width > rtImage.Width)
                         {
@@ -833,7 +833,7 @@ namespace Obnevio.DocumentServices
                     }
                     double pointX = DSUtil.PixelsToDiu(thickness, image.DpiX);
                     FormattedText originalTextMask = new FormattedText(text, System.Globalization.CultureInfo.CurrentCulture, flowDirection,
-                        new Typeface("Arial"), (int)textSize, Brushes.Black);
+                        new Typeface("Arial"), textSize, Brushes.Black);
                     originalTextMask.MaxTextWidth = rtImage.Width;
                     originalTextMask.MaxTextHeight = rtImage.Height;
                     overlayDrawingContext.DrawText(originalTextMask, new Point(pointX, pointX));

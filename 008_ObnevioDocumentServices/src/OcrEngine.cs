@@ -405,12 +405,12 @@ namespace Obnevio.DocumentServices
 
                 // Get the results from the OCR scanning. We only get the text
                 // file and location file names if the OCR generated them.
-                bpTextFile = (IBPTextFile)bpPageEx.Text;
+                bpTextFile = bpPageEx.Text;
                 if (bpTextFile != null)
                     outTextPath = bpTextFile.Filename;
                 else
                     outTextPath = null;
-                bpLocFile = (IBPLocFile)bpPageEx.Locations;
+                bpLocFile = bpPageEx.Locations;
                 if (bpLocFile != null)
                     outLocationsPath = bpLocFile.Filename;
                 else

@@ -310,7 +310,7 @@ namespace Obnevio.DocumentServices
                 }
 
                 // Cast to int to make "bpp" and "depth" behave the same
-                imageExporter.BitsPerPixel = (pageInfo.ImageDepth == 1) ? (int)1 : (int)0;
+                imageExporter.BitsPerPixel = (pageInfo.ImageDepth == 1) ? 1 : 0;
             }
             else
             {
