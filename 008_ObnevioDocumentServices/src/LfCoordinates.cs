@@ -28,8 +28,7 @@ namespace Obnevio.DocumentServices
         {
             // Y is stretched by the ratio before transforming, so page units that are not square
             // land in the right place.
-            Point tempP = this.trans.TransformToPdf(new Point(p.X, p.Y * this.xyratio));
-            return tempP;
+            return this.trans.TransformToPdf(new Point(p.X, p.Y * this.xyratio));
         }
 
         public iTextSharp.text.Rectangle TransformToPdf(LfRectangle r)
