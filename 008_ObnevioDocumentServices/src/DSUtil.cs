@@ -746,13 +746,13 @@ namespace Obnevio.DocumentServices
                 case AnnotationType.Polyline:
                 case AnnotationType.FreeHand:
                     { /// Polyline
-                        MultipointAnnotation obj = (MultipointAnnotation)ann;
-                        if (obj.PointCount == 0)
+                        MultipointAnnotation multipoint = (MultipointAnnotation)ann;
+                        if (multipoint.PointCount == 0)
                         {
                             return Int32.MaxValue;
                         }
                         /// Get the left and top offset of the points
-                        foreach (Obnevio.RepositoryAccess.Common.LfPoint pt in obj.Points)
+                        foreach (Obnevio.RepositoryAccess.Common.LfPoint pt in multipoint.Points)
                         {
                             left = Math.Min(pt.X, left);
                             top = Math.Min(pt.Y, top);

@@ -60,31 +60,31 @@ namespace Obnevio.DocumentServices
             // add or remove has replaced the delegate between the read and the swap.
             add
             {
-                ChecksumMismatchEventHandler handler = c;
+                ChecksumMismatchEventHandler handler = checksumMismatched;
                 ChecksumMismatchEventHandler prev;
                 do
                 {
                     prev = handler;
                     ChecksumMismatchEventHandler next = (ChecksumMismatchEventHandler)Delegate.Combine(prev, value);
-                    handler = System.Threading.Interlocked.CompareExchange(ref c, next, prev);
+                    handler = System.Threading.Interlocked.CompareExchange(ref checksumMismatched, next, prev);
                 } while (handler != prev);
             }
 
             // Removes a handler with the same lock-free retry loop as add.
             remove
             {
-                ChecksumMismatchEventHandler handler = c;
+                ChecksumMismatchEventHandler handler = checksumMismatched;
                 ChecksumMismatchEventHandler prev;
                 do
                 {
                     prev = handler;
                     ChecksumMismatchEventHandler next = (ChecksumMismatchEventHandler)Delegate.Remove(prev, value);
-                    handler = System.Threading.Interlocked.CompareExchange(ref c, next, prev);
+                    handler = System.Threading.Interlocked.CompareExchange(ref checksumMismatched, next, prev);
                 } while (handler != prev);
             }
         }
 
-        private ChecksumMismatchEventHandler c;
+        private ChecksumMismatchEventHandler checksumMismatched;
 
         /// <summary>
         /// Event when a page is exported.
@@ -94,30 +94,30 @@ namespace Obnevio.DocumentServices
             // Adds a handler with the same lock-free retry loop as ChecksumMismatched.
             add
             {
-                PageExportedEventHandler handler = d;
+                PageExportedEventHandler handler = pageExported;
                 PageExportedEventHandler prev;
                 do
                 {
                     prev = handler;
                     PageExportedEventHandler next = (PageExportedEventHandler)Delegate.Combine(prev, value);
-                    handler = System.Threading.Interlocked.CompareExchange(ref d, next, prev);
+                    handler = System.Threading.Interlocked.CompareExchange(ref pageExported, next, prev);
                 } while (handler != prev);
             }
 
             remove
             {
-                PageExportedEventHandler handler = d;
+                PageExportedEventHandler handler = pageExported;
                 PageExportedEventHandler prev;
                 do
                 {
                     prev = handler;
                     PageExportedEventHandler next = (PageExportedEventHandler)Delegate.Remove(prev, value);
-                    handler = System.Threading.Interlocked.CompareExchange(ref d, next, prev);
+                    handler = System.Threading.Interlocked.CompareExchange(ref pageExported, next, prev);
                 } while (handler != prev);
             }
         }
 
-        private PageExportedEventHandler d;
+        private PageExportedEventHandler pageExported;
 
         /// <summary>
         /// Transforms a string into a valid file name.
@@ -820,7 +820,7 @@ namespace Obnevio.DocumentServices
                 // its checksum can be checked, and the event can stop the export, before any byte
                 // reaches outputStream. Without a handler it is copied straight from the
                 // repository.
-                if (c != null)
+                if (checksumMismatched != null)
                 {
                     // read checksum on electronic document
                     path = DSUtil.GetTempFile();
@@ -1216,7 +1216,7 @@ namespace Obnevio.DocumentServices
             ObnevioReadStream lrs = sourceStream as ObnevioReadStream;
             // The checksum is only computed when a mismatch handler is attached, so no hashing is
             // done when nobody listens.
-            if (lrs != null && c != null)
+            if (lrs != null && checksumMismatched != null)
             {
                 lrs.ComputeChecksum = true;
             }
@@ -1292,10 +1292,10 @@ namespace Obnevio.DocumentServices
         /// </summary>
         private void OnChecksumMismatch(Stream buffer, ChecksumMismatchEventArgs args)
         {
-            if (c != null)
+            if (checksumMismatched != null)
             {
                 // The handler may set StopProcessing on args to end the export.
-                c(EventSender, args);
+                checksumMismatched(EventSender, args);
                 if (args.StopProcessing)
                 {
                     buffer.SetLength(0);
@@ -1306,9 +1306,9 @@ namespace Obnevio.DocumentServices
 
         internal void OnPageExported(PageExportedEventArgs args)
         {
-            if (d != null)
+            if (pageExported != null)
             {
-                d(EventSender, args);
+                pageExported(EventSender, args);
             }
         }
 
@@ -1321,7 +1321,7 @@ namespace Obnevio.DocumentServices
         /// </summary>
         private bool IsTriggerChecksumMismatch(ObnevioReadStream src)
         {
-            if (c == null)
+            if (checksumMismatched == null)
             {
                 return false;
             }
@@ -1387,13 +1387,13 @@ namespace Obnevio.DocumentServices
         /// End inclusive. For example the ranges 1–3 and 7 yield 1, 2, 3, 7.
         /// </summary>
         private System.Collections.Generic.IEnumerator<PageRange> iterator;
-        private PageRange pr;
+        private PageRange currentRange;
         private int currentPage;
 
         public PageSetEnumerator(PageSet pages)
         {
             iterator = pages.GetEnumerator();
-            pr = null;
+            currentRange = null;
             currentPage = -1;
         }
 
@@ -1428,7 +1428,7 @@ namespace Obnevio.DocumentServices
             get
             {
                 // Reading Current before the first MoveNext, or after Reset, throws.
-                if (pr == null)
+                if (currentRange == null)
                 {
                     throw new InvalidOperationException();
                 }
@@ -1462,15 +1462,15 @@ namespace Obnevio.DocumentServices
         {
             // Advances within the current range until End, then moves to the next range's Start. A
             // range with End below Start still yields its Start once.
-            if ((pr != null) && (currentPage < pr.End))
+            if ((currentRange != null) && (currentPage < currentRange.End))
             {
                 currentPage++;
                 return true;
             }
             else if (iterator.MoveNext())
             {
-                pr = iterator.Current;
-                currentPage = pr.Start;
+                currentRange = iterator.Current;
+                currentPage = currentRange.Start;
                 return true;
             }
             return false;
@@ -1479,7 +1479,7 @@ namespace Obnevio.DocumentServices
         public void Reset()
         {
             iterator.Reset();
-            pr = null;
+            currentRange = null;
             currentPage = -1;
         }
 

@@ -409,8 +409,8 @@ namespace Obnevio.DocumentServices
         { // Enumerates authorized tags to find whether this tag is among them
           bool isAuthorized = false;
           using (TagInfoReader tirRead = session.EnumAuthorizedTags())
-          { foreach (TagInfo info2 in tirRead)
-            { if (info2.Id == info.Id)
+          { foreach (TagInfo authorizedTag in tirRead)
+            { if (authorizedTag.Id == info.Id)
                 isAuthorized = true;
             }
           }

@@ -33,7 +33,7 @@ namespace Obnevio.DocumentServices
         /// </summary>
         public string VolumeName { get; private set; }
         /// <summary>
-        /// Each value is a bit, so a bitmask of finished sections can be kept in the flag field
+        /// Each value is a bit, so a bitmask of finished sections can be kept in startedSections
         /// while the writer's CurrentState holds exactly one value.
         /// </summary>
         private enum WriterState : int
@@ -91,7 +91,7 @@ namespace Obnevio.DocumentServices
         /// Records which section files have already been started, so each file is written only
         /// once. EndVolume reads it to write empty files for sections that were never started.
         /// </summary>
-        private WriterState flag = 0;
+        private WriterState startedSections = 0;
 
         /// <summary>
         /// Initializes a new instance of a volume at the location specified by <paramref name="path"/>
@@ -180,12 +180,12 @@ namespace Obnevio.DocumentServices
             string filePath = Path.Combine(RootDirectoryPath, "prop.xml");
 
             // Fails if another section is open or if prop.xml has already been started once.
-            if (writer != null || (flag & WriterState.Prop) != 0)
+            if (writer != null || (startedSections & WriterState.Prop) != 0)
             {
                 throw new InvalidOperationException("VolumeMaker is not in a valid state for the requested operation.");
             }
 
-            flag |= WriterState.Prop;
+            startedSections |= WriterState.Prop;
 
             writer = new InternalXmlWriter(filePath);
             writer.CurrentState = WriterState.Prop;
@@ -211,7 +211,7 @@ namespace Obnevio.DocumentServices
                 throw new InvalidOperationException("VolumeMaker is not in a valid state for the requested operation.");
 
             // The Prop bit is also set in StartTemplatesAndFields.
-            flag |= WriterState.Prop;
+            startedSections |= WriterState.Prop;
 
             writer.WriteStartElement("prop", "http://obnevio.com/namespaces/cr/");
             writer.WriteAttributeString("name", field.Name);
@@ -299,14 +299,14 @@ namespace Obnevio.DocumentServices
         {
             string filePath = Path.Combine(RootDirectoryPath, "link.xml");
             // Fails if another section is open or if link.xml has already been written once.
-            if (writer != null || (flag & WriterState.Link) != 0)
+            if (writer != null || (startedSections & WriterState.Link) != 0)
             {
                 throw new InvalidOperationException("VolumeMaker is not in a valid state for the requested operation.");
             }
 
             // The bit is set before the file is created, so a second StartEntryLinkTypes call
             // throws even if this one fails later.
-            flag |= WriterState.Link;
+            startedSections |= WriterState.Link;
 
             writer = new InternalXmlWriter(filePath);
             writer.CurrentState = WriterState.Link;
@@ -366,14 +366,14 @@ namespace Obnevio.DocumentServices
         public void StartTags()
         {
             string filePath = Path.Combine(RootDirectoryPath, "tag.xml");
-            if (writer != null || (flag & WriterState.Tag) != 0)
+            if (writer != null || (startedSections & WriterState.Tag) != 0)
             {
                 throw new InvalidOperationException("VolumeMaker is not in a valid state for the requested operation.");
             }
 
             // The bit is set before the file opens, so tag.xml can only be started once per
             // volume.
-            flag |= WriterState.Tag;
+            startedSections |= WriterState.Tag;
 
             writer = new InternalXmlWriter(filePath);
             writer.CurrentState = WriterState.Tag;
@@ -453,12 +453,12 @@ namespace Obnevio.DocumentServices
         public void StartStamps()
         {
             string filePath = Path.Combine(RootDirectoryPath, "stamp.xml");
-            if (writer != null || (flag & WriterState.Stamp) != 0)
+            if (writer != null || (startedSections & WriterState.Stamp) != 0)
             {
                 throw new InvalidOperationException("VolumeMaker is not in a valid state for the requested operation.");
             }
 
-            flag |= WriterState.Stamp;
+            startedSections |= WriterState.Stamp;
 
             writer = new InternalXmlWriter(filePath);
             writer.CurrentState = WriterState.Stamp;
@@ -558,12 +558,12 @@ namespace Obnevio.DocumentServices
         {
             string filePath = Path.Combine(RootDirectoryPath, "toc.xml");
             // toc.xml can be started only once, and only while no other section file is open.
-            if (writer != null || (flag & WriterState.Toc) != 0)
+            if (writer != null || (startedSections & WriterState.Toc) != 0)
             {
                 throw new InvalidOperationException("VolumeMaker is not in a valid state for the requested operation.");
             }
 
-            flag |= WriterState.Toc;
+            startedSections |= WriterState.Toc;
 
             writer = new InternalXmlWriter(filePath);
             writer.CurrentState = WriterState.Toc;
@@ -1387,12 +1387,12 @@ namespace Obnevio.DocumentServices
         private void StartVersionGroups()
         {
             string filePath = Path.Combine(RootDirectoryPath, "vergrp.xml");
-            if (writer != null || (flag & WriterState.VersionGroup) != 0)
+            if (writer != null || (startedSections & WriterState.VersionGroup) != 0)
             {
                 throw new InvalidOperationException("VolumeMaker is not in a valid state for the requested operation.");
             }
 
-            flag |= WriterState.VersionGroup;
+            startedSections |= WriterState.VersionGroup;
 
             writer = new InternalXmlWriter(filePath);
             writer.CurrentState = WriterState.VersionGroup;
@@ -1423,27 +1423,27 @@ namespace Obnevio.DocumentServices
         /// </summary>
         private void EndVolume()
         {
-            if ((flag & WriterState.Prop) == 0)
+            if ((startedSections & WriterState.Prop) == 0)
             {
                 StartTemplatesAndFields();
                 EndTemplatesAndFields();
             }
-            if ((flag & WriterState.Link) == 0)
+            if ((startedSections & WriterState.Link) == 0)
             {
                 StartEntryLinkTypes();
                 EndEntryLinkTypes();
             }
-            if ((flag & WriterState.Stamp) == 0)
+            if ((startedSections & WriterState.Stamp) == 0)
             {
                 StartStamps();
                 EndStamps();
             }
-            if ((flag & WriterState.Tag) == 0)
+            if ((startedSections & WriterState.Tag) == 0)
             {
                 StartTags();
                 EndTags();
             }
-            if ((flag & WriterState.VersionGroup) == 0)
+            if ((startedSections & WriterState.VersionGroup) == 0)
             {
                 StartVersionGroups();
                 EndVersionGroups();
