@@ -24,7 +24,8 @@ namespace Obnevio.DocumentServices
         public const String LFImportNamespace = @"http://obnevio.com/namespaces/importengine";
         public const String LFImportPrefix = "LF";
         /// <summary>
-        /// 128 KiB, used as the starting capacity of the blank TIFF stream.
+        /// 128 KiB, used as the starting capacity of the blank TIFF stream and as the exporter's
+        /// copy buffer size.
         /// </summary>
         public const int BUFFER_SIZE = 131072;
 

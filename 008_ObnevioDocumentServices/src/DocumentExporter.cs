@@ -835,7 +835,7 @@ namespace Obnevio.DocumentServices
                     string ignored;
                     stream = document.ReadEdoc(out ignored);
                 }
-                byte[] buffer = new byte[131072];
+                byte[] buffer = new byte[DSUtil.BUFFER_SIZE];
                 int read;
                 while (true)
                 {
@@ -1255,12 +1255,12 @@ namespace Obnevio.DocumentServices
             if (!String.IsNullOrEmpty(filePath))
             {
                 // write to the existing temp file instead
-                buffer = new System.IO.FileStream(filePath, FileMode.Create, FileAccess.ReadWrite, FileShare.Read, 131072, FileOptions.None);
+                buffer = new System.IO.FileStream(filePath, FileMode.Create, FileAccess.ReadWrite, FileShare.Read, DSUtil.BUFFER_SIZE, FileOptions.None);
             }
             else if (length > MEMORY_LIMIT || length <= 0)
             {
                 filePath = DSUtil.GetTempFile();
-                buffer = new System.IO.FileStream(filePath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read, 131072, FileOptions.DeleteOnClose);
+                buffer = new System.IO.FileStream(filePath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read, DSUtil.BUFFER_SIZE, FileOptions.DeleteOnClose);
             }
             else
             {
@@ -1269,7 +1269,7 @@ namespace Obnevio.DocumentServices
                 // MEMORY_LIMIT.
                 buffer = new MemoryStream((int)length);
             }
-            byte[] internalBuffer = new byte[131072];
+            byte[] internalBuffer = new byte[DSUtil.BUFFER_SIZE];
             int bytesRead = 0;
             while ((bytesRead = src.Read(internalBuffer, 0, internalBuffer.Length)) > 0)
             {
