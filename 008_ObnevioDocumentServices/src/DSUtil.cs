@@ -55,6 +55,22 @@ namespace Obnevio.DocumentServices
         }
 
         /// <summary>
+        /// Returns the stream itself if it can seek, else a copy of the rest of it in memory, so
+        /// that it can be read more than once.
+        /// </summary>
+        public static Stream GetSeekableStream(Stream stream)
+        {
+            if (stream.CanSeek)
+            {
+                return stream;
+            }
+            MemoryStream buffer = new MemoryStream();
+            stream.CopyTo(buffer);
+            buffer.Position = 0;
+            return buffer;
+        }
+
+        /// <summary>
         /// Retrieves the page attributes
         /// </summary>
         /// <returns>A new PageAttributes object filled in with page attributes if successful.

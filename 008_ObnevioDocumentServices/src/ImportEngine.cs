@@ -132,13 +132,7 @@ namespace Obnevio.DocumentServices
 
                 // A stream that cannot seek is read into memory, so that it can be read again
                 // after validation.
-                if (!input.CanSeek)
-                {
-                    MemoryStream buffer = new MemoryStream();
-                    input.CopyTo(buffer);
-                    buffer.Position = 0;
-                    input = buffer;
-                }
+                input = DSUtil.GetSeekableStream(input);
 
                 // validate during process
                 this.Validate(input);

@@ -181,13 +181,7 @@ namespace Obnevio.DocumentServices
         {
             // The manifest is read once just to count its references; reading it consumes the
             // stream, so the stream is rewound before the import starts.
-            if (!str.CanSeek)
-            {
-                MemoryStream buffer = new MemoryStream();
-                str.CopyTo(buffer);
-                buffer.Position = 0;
-                str = buffer;
-            }
+            str = DSUtil.GetSeekableStream(str);
 
             using (XmlReader xmlReader = XmlReader.Create(str))
             {
@@ -196,10 +190,7 @@ namespace Obnevio.DocumentServices
 
             // A stream that cannot seek was copied into memory above, so the background import
             // receives the data from its start.
-            if (str.CanSeek)
-            {
-                str.Seek(0, SeekOrigin.Begin);
-            }
+            str.Seek(0, SeekOrigin.Begin);
 
             AsyncProcessStreamDelegate asyncImport = new AsyncProcessStreamDelegate(AsyncImport);
             asyncImport.BeginInvoke(this, this.engine, str, null, null);
