@@ -59,7 +59,7 @@ namespace PdfExporter92.Importing
             var map = new Dictionary<PdfName, Rectangle>();
             foreach (var img in parser.FindImages(contentstream))
             {
-                map.Add(new PdfName(img.ImageName), new Rectangle(img.Width, img.Height));
+                map[new PdfName(img.ImageName)] = new Rectangle(img.Width, img.Height);
             }
 
             if (xobj != null)
@@ -128,7 +128,7 @@ namespace PdfExporter92.Importing
             var map = new Dictionary<PdfName, Rectangle>();
             foreach (var img in parser.FindImages(contentstream))
             {
-                map.Add(new PdfName(img.ImageName), new Rectangle(img.Width, img.Height));
+                map[new PdfName(img.ImageName)] = new Rectangle(img.Width, img.Height);
             }
 
             if (xobj != null)
