@@ -207,7 +207,7 @@ namespace PdfExporter92.Importing
                     {
                         for (int i = 0; i < operands.Count && i < opbuf.Length; i++)
                         {
-                            opbuf[i] = float.Parse(operands[i]);
+                            opbuf[i] = float.Parse(operands[i], CultureInfo.InvariantCulture);
                         }
                     }
                     else if (op == imageShowOp)
@@ -303,13 +303,13 @@ namespace PdfExporter92.Importing
                     else if (op == SET_TEXT_MATRIX)
                     {
                         // The operands come off the stack in reverse order
-                        y = float.Parse(stack.Pop());
-                        x = float.Parse(stack.Pop());
+                        y = float.Parse(stack.Pop(), CultureInfo.InvariantCulture);
+                        x = float.Parse(stack.Pop(), CultureInfo.InvariantCulture);
                     }
                     else if (op == SET_FONT)
                     {
                         // Get the font size    
-                        size = float.Parse(stack.Pop());
+                        size = float.Parse(stack.Pop(), CultureInfo.InvariantCulture);
 
                         // Get the font name
                         var fontNameStr = stack.Pop();   
@@ -317,7 +317,7 @@ namespace PdfExporter92.Importing
                     }
                     else if (op == SET_SCALING)
                     {
-                        float.Parse(stack.Pop());
+                        float.Parse(stack.Pop(), CultureInfo.InvariantCulture);
                     }
                     stack.Clear();
                 }
