@@ -121,7 +121,8 @@ namespace Obnevio.RepositoryAccess
         /// </returns>
         public override bool Read()
         {
-            if (IsClosed)
+            // A Reset that failed leaves no reader until a Reset succeeds.
+            if (IsClosed || reader == null)
                 throw new System.InvalidOperationException(
                     Resources.EIC_OPERATION_NOT_RUNNING);
 

@@ -134,6 +134,20 @@ public class RepositoryAccessTests : RepositoryServerTest
     }
 
     [Fact]
+    public void ATemplateReaderWhoseResetTheServerRefusesSaysItIsNotRunningOnRead()
+    {
+        Session s = LogIn();
+        Session clerk = LogIn("clerk", "s3cret");
+        TemplateInfoReader templates = Template.EnumAll(clerk);
+        Repository.TerminateSession(clerk.Id, s);
+
+        Assert.Equal(9067, Assert.Throws<AccessDeniedException>(() => templates.Reset()).ErrorCode);
+        Assert.Throws<InvalidOperationException>(() => templates.Read());
+        templates.Close();
+        Assert.True(templates.IsClosed);
+    }
+
+    [Fact]
     public void UploadsAnEmptyElectronicDocumentAndReportsARefusedOrShortUpload()
     {
         Session s = LogIn();
