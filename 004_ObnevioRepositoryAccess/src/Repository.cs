@@ -1536,10 +1536,8 @@ namespace Obnevio.RepositoryAccess
             this.ConnectScope();
             try
             {
-                // In a WMI object path, backslashes and single quotes must be escaped with a
-                // backslash. Backslashes are replaced first so the escapes added for quotes are
-                // not doubled. The key compared against UUID is the registration name.
-                System.Management.ManagementPath uuidPath = new System.Management.ManagementPath("Lfcr_Repository.UUID='" + this.repositoryReg.Name.Replace("\\", "\\\\").Replace("'", "\\'") + "'");
+                // The instance is keyed by the repository's UUID, which Refresh has read.
+                System.Management.ManagementPath uuidPath = new System.Management.ManagementPath("Lfcr_Repository.UUID='" + this.uuid.ToString() + "'");
                 using (System.Management.ManagementObject repositoryObj = new System.Management.ManagementObject(this.scope, uuidPath, null))
                 {
                     if ((setProps & ModifiedProperties.AccessLogPath) != 0)
