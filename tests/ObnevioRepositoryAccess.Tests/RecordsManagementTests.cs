@@ -148,6 +148,22 @@ public class RecordsManagementTests : RepositoryServerTest
     }
 
     [Fact]
+    public void ARecordsLocalDatesAreSavedAsTheSameInstant()
+    {
+        int seriesId = Folder.CreateRecordSeries(Folder.GetRootFolder(session), "Cases", "CAS", EntryNameOption.None, session);
+        Folder.Create(Folder.GetRecordSeriesInfo(seriesId, session), "Case 1", EntryNameOption.None, session);
+        int recordId = Document.Create("\\Cases\\Case 1\\letter", null, EntryNameOption.None, session);
+        RecordProperties record = Document.GetDocumentInfo(recordId, session).GetRecordProperties();
+        // A local time reads back as the same instant (this shows only where the local zone is not UTC).
+        DateTime reviewedOn = new DateTime(2021, 5, 3, 9, 30, 0, DateTimeKind.Local);
+        record.LastReviewDate = reviewedOn;
+        record.Save();
+
+        RecordProperties read = Document.GetDocumentInfo(recordId, session).GetRecordProperties();
+        Assert.Equal(reviewedOn.ToUniversalTime(), read.LastReviewDate.ToUniversalTime());
+    }
+
+    [Fact]
     public void ReviewTransferAndDispositionDatesAreCalculated()
     {
         CalendarCycleInfo quarterly = new CalendarCycleInfo { Code = "Q", CalendarCycleType = CalendarCycleType.Annual };

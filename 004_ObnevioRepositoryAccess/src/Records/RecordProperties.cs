@@ -408,10 +408,9 @@ namespace Obnevio.RepositoryAccess.Records
             {
                 if (lastReviewDate != DateTime.MinValue)
                 {
-                    // Written in RFC 1123 format with the invariant culture. The value is not
-                    // converted to UTC first, so the time zone suffix says GMT whatever the Kind
-                    // of the value.
-                    writer.WriteElementString("lastreviewdate", XmlUtil.LfNamespace, lastReviewDate.ToString("r", CultureInfo.InvariantCulture));
+                    // Written in RFC 1123 format with the invariant culture, converted to UTC
+                    // first, as the GMT suffix says.
+                    writer.WriteElementString("lastreviewdate", XmlUtil.LfNamespace, lastReviewDate.ToUniversalTime().ToString("r", CultureInfo.InvariantCulture));
                 }
                 else
                 {
