@@ -157,10 +157,12 @@ public class RecordsManagementTests : RepositoryServerTest
         // A local time reads back as the same instant (this shows only where the local zone is not UTC).
         DateTime reviewedOn = new DateTime(2021, 5, 3, 9, 30, 0, DateTimeKind.Local);
         record.LastReviewDate = reviewedOn;
+        record.TriggerDate = reviewedOn;
         record.Save();
 
         RecordProperties read = Document.GetDocumentInfo(recordId, session).GetRecordProperties();
         Assert.Equal(reviewedOn.ToUniversalTime(), read.LastReviewDate.ToUniversalTime());
+        Assert.Equal(reviewedOn.ToUniversalTime(), read.TriggerDate.ToUniversalTime());
     }
 
     [Fact]

@@ -704,7 +704,7 @@ namespace Obnevio.RepositoryAccess.Records
                         {
                             writer.WriteAttributeString("isset", "T");
                             writer.WriteAttributeString("triggerdate",
-                                                        triggerDate.ToString("r", CultureInfo.InvariantCulture));
+                                                        triggerDate.ToUniversalTime().ToString("r", CultureInfo.InvariantCulture));
                         }
                         else
                         {
