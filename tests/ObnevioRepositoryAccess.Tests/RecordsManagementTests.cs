@@ -166,6 +166,28 @@ public class RecordsManagementTests : RepositoryServerTest
     }
 
     [Fact]
+    public void ARecordFoldersLocalDatesAreSavedAsTheSameInstant()
+    {
+        EventInfo closing = Event.Create(new EventInfo { Name = "Closed" }, false, session);
+        int seriesId = Folder.CreateRecordSeries(Folder.GetRootFolder(session), "Cases", "CAS", EntryNameOption.None, session);
+        FolderInfo folder = Folder.GetFolderInfo(Folder.Create(Folder.GetRecordSeriesInfo(seriesId, session), "Case 1", EntryNameOption.None, session), session);
+        RecordFolderProperties properties = folder.GetRFProperties();
+        // A local time reads back as the same instant (this shows only where the local zone is not UTC).
+        DateTime filedOn = new DateTime(2021, 5, 3, 9, 30, 0, DateTimeKind.Local);
+        properties.FilingDate = filedOn;
+        properties.TriggerDate = filedOn.AddDays(1);
+        properties.SetEventDate(closing.Id, filedOn.AddDays(2));
+        properties.Save();
+
+        RecordFolderProperties read = folder.GetRFProperties();
+        DateTime closedOn;
+        Assert.True(read.GetEventDate(closing.Id, out closedOn));
+        Assert.Equal(filedOn.ToUniversalTime(), read.FilingDate.ToUniversalTime());
+        Assert.Equal(filedOn.AddDays(1).ToUniversalTime(), read.TriggerDate.ToUniversalTime());
+        Assert.Equal(filedOn.AddDays(2).ToUniversalTime(), closedOn.ToUniversalTime());
+    }
+
+    [Fact]
     public void ReviewTransferAndDispositionDatesAreCalculated()
     {
         CalendarCycleInfo quarterly = new CalendarCycleInfo { Code = "Q", CalendarCycleType = CalendarCycleType.Annual };

@@ -834,10 +834,10 @@ namespace Obnevio.RepositoryAccess.Records
 			if (IsPropertyModified(RfpProperties.IsClosed))
 				writer.WriteElementString("isclosed", XmlUtil.LfNamespace, isClosed ? "T" : "F");
 
-			// "r" writes the RFC 1123 form, which labels the value as GMT without converting it. A
-			// local time is therefore sent with a GMT label.
+			// "r" writes the RFC 1123 form, which labels the value as GMT without converting it, so
+			// the value is converted to UTC first.
 			if (IsPropertyModified(RfpProperties.FilingDate))
-				writer.WriteElementString("filingdate", XmlUtil.LfNamespace, filingDate.ToString("r", CultureInfo.InvariantCulture));
+				writer.WriteElementString("filingdate", XmlUtil.LfNamespace, filingDate.ToUniversalTime().ToString("r", CultureInfo.InvariantCulture));
 
 			writer.WriteEndElement();
 			writer.WriteEndElement();
@@ -1067,7 +1067,7 @@ namespace Obnevio.RepositoryAccess.Records
 					if (triggerDate != DateTime.MinValue)
 					{
 						writer.WriteAttributeString("isset", "T");
-						writer.WriteAttributeString("triggerdate", triggerDate.ToString("r", CultureInfo.InvariantCulture));
+						writer.WriteAttributeString("triggerdate", triggerDate.ToUniversalTime().ToString("r", CultureInfo.InvariantCulture));
 					}
 					else
 					{
@@ -1117,7 +1117,7 @@ namespace Obnevio.RepositoryAccess.Records
 					writer.WriteStartElement("LF", "setevent", "http://obnevio.com/namespaces/cr/");
 					writer.WriteAttributeString("id", entry.Key.ToString(CultureInfo.InvariantCulture));
 					writer.WriteAttributeString("isset", "T");
-					writer.WriteAttributeString("eventdate", entry.Value.ToString("r", CultureInfo.InvariantCulture));
+					writer.WriteAttributeString("eventdate", entry.Value.ToUniversalTime().ToString("r", CultureInfo.InvariantCulture));
 					writer.WriteEndElement();
 				}
 				writer.WriteEndElement();
