@@ -1907,7 +1907,7 @@ namespace Obnevio.RepositoryAccess
 				if (!string.IsNullOrEmpty(LockToken)) req.Headers.Add("If", ProtocolUtil.GetUntaggedIfToken(LockToken));
 				XmlWriter writer = XmlWriter.Create(req.GetRequestStream());
 				writer.WriteStartElement("LF", "basedate", "http://obnevio.com/namespaces/cr/");
-				writer.WriteValue(baseDate.ToString("r", CultureInfo.InvariantCulture));
+				writer.WriteValue(baseDate.ToUniversalTime().ToString("r", CultureInfo.InvariantCulture));
 				writer.WriteEndElement();
 				writer.Close();
 				using (var rsp = Session.SendRequest(req))
@@ -1936,7 +1936,7 @@ namespace Obnevio.RepositoryAccess
 				if (!string.IsNullOrEmpty(LockToken)) req.Headers.Add("If", ProtocolUtil.GetUntaggedIfToken(LockToken));
 				XmlWriter writer = XmlWriter.Create(req.GetRequestStream());
 				writer.WriteStartElement("LF", "cutoffdate", "http://obnevio.com/namespaces/cr/");
-				writer.WriteValue(cutoffDate.ToString("r", CultureInfo.InvariantCulture));
+				writer.WriteValue(cutoffDate.ToUniversalTime().ToString("r", CultureInfo.InvariantCulture));
 				writer.WriteEndElement();
 				writer.Close();
 				using (var rsp = Session.SendRequest(req))
@@ -1972,7 +1972,7 @@ namespace Obnevio.RepositoryAccess
 				{
 					writer.WriteStartElement("LF", "eventtype", "http://obnevio.com/namespaces/cr/");
 					writer.WriteAttributeString("eventtypeid", kvp.Key.ToString(CultureInfo.InvariantCulture));
-					writer.WriteAttributeString("eventdate", kvp.Value.ToString("r", CultureInfo.InvariantCulture));
+					writer.WriteAttributeString("eventdate", kvp.Value.ToUniversalTime().ToString("r", CultureInfo.InvariantCulture));
 					writer.WriteEndElement();
 					count++;
 				}
@@ -2003,7 +2003,7 @@ namespace Obnevio.RepositoryAccess
 				if (!string.IsNullOrEmpty(LockToken)) req.Headers.Add("If", ProtocolUtil.GetUntaggedIfToken(LockToken));
 				XmlWriter writer = XmlWriter.Create(req.GetRequestStream());
 				writer.WriteStartElement("LF", "cutoffdate", "http://obnevio.com/namespaces/cr/");
-				writer.WriteValue(cutoffDate.ToString("r", CultureInfo.InvariantCulture));
+				writer.WriteValue(cutoffDate.ToUniversalTime().ToString("r", CultureInfo.InvariantCulture));
 				writer.WriteEndElement();
 				writer.Close();
 				using (var rsp = Session.SendRequest(req))
@@ -2055,7 +2055,7 @@ namespace Obnevio.RepositoryAccess
 				{
 					writer.WriteStartElement("LF", "eventtype", "http://obnevio.com/namespaces/cr/");
 					writer.WriteAttributeString("eventtypeid", kvp.Key.ToString(CultureInfo.InvariantCulture));
-					writer.WriteAttributeString("eventdate", kvp.Value.ToString("r", CultureInfo.InvariantCulture));
+					writer.WriteAttributeString("eventdate", kvp.Value.ToUniversalTime().ToString("r", CultureInfo.InvariantCulture));
 					writer.WriteEndElement();
 					count++;
 				}

@@ -474,8 +474,8 @@ namespace Obnevio.RepositoryAccess
                     writer.WriteStartElement("LF", "eventtype", XmlUtil.LfNamespace);
                     writer.WriteAttributeString("eventtypeid", event_info.Key.ToString(CultureInfo.InvariantCulture));
                     // The "r" format writes RFC 1123 text such as "Tue, 05 Mar 2024 00:00:00 GMT";
-                    // the value is formatted as given, with no conversion to UTC first.
-                    writer.WriteAttributeString("eventdate", event_info.Value.ToString("r", CultureInfo.InvariantCulture));
+                    // the value is converted to UTC first, as that GMT label says.
+                    writer.WriteAttributeString("eventdate", event_info.Value.ToUniversalTime().ToString("r", CultureInfo.InvariantCulture));
                     writer.WriteEndElement();
 
                     item_count++;

@@ -154,7 +154,7 @@ public class RecordsManagementTests : RepositoryServerTest
         Folder.Create(Folder.GetRecordSeriesInfo(seriesId, session), "Case 1", EntryNameOption.None, session);
         int recordId = Document.Create("\\Cases\\Case 1\\letter", null, EntryNameOption.None, session);
         RecordProperties record = Document.GetDocumentInfo(recordId, session).GetRecordProperties();
-        // A local time reads back as the same instant (this shows only where the local zone is not UTC).
+        // A local time reads back as the same instant (LocalZone.runsettings runs the tests away from UTC).
         DateTime reviewedOn = new DateTime(2021, 5, 3, 9, 30, 0, DateTimeKind.Local);
         record.LastReviewDate = reviewedOn;
         record.TriggerDate = reviewedOn;
@@ -172,7 +172,7 @@ public class RecordsManagementTests : RepositoryServerTest
         int seriesId = Folder.CreateRecordSeries(Folder.GetRootFolder(session), "Cases", "CAS", EntryNameOption.None, session);
         FolderInfo folder = Folder.GetFolderInfo(Folder.Create(Folder.GetRecordSeriesInfo(seriesId, session), "Case 1", EntryNameOption.None, session), session);
         RecordFolderProperties properties = folder.GetRFProperties();
-        // A local time reads back as the same instant (this shows only where the local zone is not UTC).
+        // A local time reads back as the same instant (LocalZone.runsettings runs the tests away from UTC).
         DateTime filedOn = new DateTime(2021, 5, 3, 9, 30, 0, DateTimeKind.Local);
         properties.FilingDate = filedOn;
         properties.TriggerDate = filedOn.AddDays(1);
@@ -211,6 +211,8 @@ public class RecordsManagementTests : RepositoryServerTest
         Assert.Equal(new DateTime(2023, 1, 10), folder.CalculateDispositionEligibilityDate(cutoff).ToUniversalTime().Date);
         Assert.Equal(new DateTime(2021, 7, 10), folder.CalculateTransferDates(cutoff).Single().Date.ToUniversalTime().Date);
         Assert.Equal(0, folder.CalculateProjectedLocation(DateTime.UtcNow));
+        DateTime localCutoff = new DateTime(2021, 1, 10, 9, 30, 0, DateTimeKind.Local);
+        Assert.Equal(localCutoff.ToUniversalTime().AddMonths(24), folder.CalculateDispositionEligibilityDate(localCutoff).ToUniversalTime());
     }
 
     [Fact]
@@ -233,6 +235,8 @@ public class RecordsManagementTests : RepositoryServerTest
         DateTime closedOn = new DateTime(2020, 3, 1, 0, 0, 0, DateTimeKind.Utc);
 
         Assert.Equal(closedOn, folder.CalculateCutoffEligibility(new[] { new KeyValuePair<int, DateTime>(closing.Id, closedOn) }).ToUniversalTime());
+        DateTime closedLocally = new DateTime(2020, 3, 1, 9, 30, 0, DateTimeKind.Local);
+        Assert.Equal(closedLocally.ToUniversalTime(), folder.CalculateCutoffEligibility(new[] { new KeyValuePair<int, DateTime>(closing.Id, closedLocally) }).ToUniversalTime());
         Assert.Equal(9115, Assert.ThrowsAny<ObnevioRepositoryException>(() => folder.CalculateCutoffEligibility(new[] { new KeyValuePair<int, DateTime>(closing.Id + 1, closedOn) })).ErrorCode);
         Assert.Equal(9115, Assert.ThrowsAny<ObnevioRepositoryException>(() => folder.CalculateTransferEligibility(transferId)).ErrorCode);
         properties.SetEventDate(closing.Id, closedOn);
