@@ -36,9 +36,9 @@ namespace Obnevio.RepositoryAccess
 		{
 			get
 			{
-				// Every hit type other than PageContent counts as an annotation hit, including
-				// field hits.
-				return HitType != HitType.PageContent;
+				// Only note, callout and text box hits are annotation hits; page content and
+				// field hits are not.
+				return HitType == HitType.Note || HitType == HitType.Callout || HitType == HitType.TextBox;
 			}
 		}
 

@@ -20,9 +20,9 @@ namespace Obnevio.RepositoryAccess {
         /// </summary>
         /// <value><b>true</b> if the hit was found on an annotation; <b>false</b> if the hit was found on page content.</value>
         public bool IsAnnotationHit {
-            // Every hit type except page content counts as an annotation hit, including image
-            // content hits.
-            get { return (HitType != HitType.PageContent); }
+            // Only note, callout and text box hits are annotation hits; page content and image
+            // content hits are not.
+            get { return (HitType == HitType.Note || HitType == HitType.Callout || HitType == HitType.TextBox); }
         }
 
         /// <summary>
