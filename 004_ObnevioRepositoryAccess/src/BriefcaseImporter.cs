@@ -343,7 +343,11 @@ namespace Obnevio.RepositoryAccess
                 {
                     this.request.Close();
                 }
-                longOperation.Cancel();
+                // Before the upload's response there is no server operation yet to cancel.
+                if (longOperation != null)
+                {
+                    longOperation.Cancel();
+                }
                 this.isRequestOpen = false;
             }
         }

@@ -136,6 +136,27 @@ public class BriefcaseTests : RepositoryServerTest
     }
 
     [Fact]
+    public void CancelsAnImportWhoseUploadHasBegun()
+    {
+        string path = Export("bills.bfc", e => { });
+        FolderInfo target = Folder.GetFolderInfo(Folder.Create(Folder.GetRootFolder(session), "cancelled", EntryNameOption.None, session), session);
+        BriefcaseImporter importer = new BriefcaseImporter(target, Volume.GetInfo("DEFAULT", session), session);
+        using (FileStream briefcase = File.OpenRead(path))
+        {
+            // Size, rewind and header as the importer asks; the header begins the upload.
+            briefcase.Seek(importer.Import().SeekOffset, SeekOrigin.End);
+            importer.FinishedSeek();
+            briefcase.Seek(importer.TellPosition(briefcase.Position).SeekOffset, SeekOrigin.Begin);
+            byte[] header = new byte[importer.FinishedSeek().DataRequested];
+            Assert.Equal(BriefcaseRequestType.WriteData, importer.WriteData(header, briefcase.Read(header, 0, header.Length)).RequestType);
+            importer.CancelImport();
+        }
+        Assert.True(importer.Canceled);
+        importer.Close();
+        Assert.Throws<ObjectNotFoundException>(() => Document.GetDocumentInfo(target.Path + "\\Bills\\inv 1", session));
+    }
+
+    [Fact]
     public void SignsAndVerifiesABriefcaseAndImportsTheSignedBriefcase()
     {
         string path = Export("signed.bfc", e => e.PrepareForClientSignature = true);
