@@ -260,6 +260,19 @@ public class QueryTests : RepositoryServerTest
     }
 
     [Fact]
+    public void FirstOrDefaultOfNoRowsIsNullAndFirstOfNoRowsThrows()
+    {
+        using (RepositoryContext context = new RepositoryContext(session))
+        {
+            Assert.Equal("a", context.Entries.Where(e => e.ParentId == folderId).OrderBy(e => e.Name).First().Name);
+            Assert.Null(context.Entries.FirstOrDefault(e => e.Name == "none"));
+            Assert.Null(context.Entries.SingleOrDefault(e => e.Name == "none"));
+            Assert.Throws<InvalidOperationException>(() => context.Entries.First(e => e.Name == "none"));
+            Assert.Throws<InvalidOperationException>(() => context.Entries.Single(e => e.Name == "none"));
+        }
+    }
+
+    [Fact]
     public void ReadsFieldValuesThroughLinq()
     {
         using (RepositoryContext context = new RepositoryContext(session))

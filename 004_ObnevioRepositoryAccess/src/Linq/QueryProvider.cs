@@ -56,7 +56,8 @@ namespace Obnevio.RepositoryAccess.Linq
         {            
             IDisposable result = null;
             // A result type that is not a sequence is a single value, as from Count or First. The
-            // first element of the projected sequence is returned and the reader disposed. Sequence
+            // first element of the projected sequence is returned and the reader disposed; with no
+            // row, the OrDefault methods give the default value and the others throw. Sequence
             // results are returned unenumerated.
             if (TypeSystem.GetElementType(expression.Type) == expression.Type)
             {
@@ -67,6 +68,11 @@ namespace Obnevio.RepositoryAccess.Linq
                         return i;
                     }
                 }
+                if (expression is MethodCallExpression call && call.Method.Name.EndsWith("OrDefault", StringComparison.Ordinal))
+                {
+                    return default(TResult);
+                }
+                throw new InvalidOperationException("Sequence contains no elements");
             }
 
             return (TResult)Execute(expression);
