@@ -79,6 +79,17 @@ public class QueryTests : RepositoryServerTest
     }
 
     [Fact]
+    public void OpensAndClonesAConnectionMadeFromAConnectionString()
+    {
+        LfConnection connection = new LfConnection("Data Source=127.0.0.1:" + server.Port + ";Database=Repository;Integrated Security=no;User ID=admin;Password=secret");
+        connection.Open();
+        LfCommand count = connection.CreateCommand();
+        count.CommandText = "SELECT COUNT(*) FROM LF.entry WHERE type = 'D'";
+        Assert.Equal(3, count.ExecuteScalar());
+        connection.Close();
+    }
+
+    [Fact]
     public void QueriesARegisteredExternalTable()
     {
         LfExternalTable.Register("Docs", null, "LF", "entry", session);

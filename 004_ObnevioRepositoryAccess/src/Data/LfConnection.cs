@@ -314,10 +314,10 @@ namespace Obnevio.RepositoryAccess.Data
                         this.session.ApplicationName = s;
                 }
 
-                // The ports for the registration are taken from a Server built from the same
-                // DataSource.
+                // The host name and ports for the registration are taken from a Server built from
+                // the same DataSource, which splits off a port given with the host.
                 Server server = new Server(this.csb.DataSource);
-                RepositoryRegistration regInfo = new RepositoryRegistration(this.csb.DataSource, this.csb.Database, server.Port, server.SecurePort);
+                RepositoryRegistration regInfo = new RepositoryRegistration(server.Name, this.csb.Database, server.Port, server.SecurePort);
 
                 // Integrated security logs in without the user ID and password from the string.
                 if (this.csb.IntegratedSecurity)
