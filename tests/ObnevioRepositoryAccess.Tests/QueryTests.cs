@@ -87,6 +87,12 @@ public class QueryTests : RepositoryServerTest
         count.CommandText = "SELECT COUNT(*) FROM LF.entry WHERE type = 'D'";
         Assert.Equal(3, count.ExecuteScalar());
         connection.Close();
+        using (LfConnection clone = (LfConnection)connection.Clone())
+        {
+            Assert.Equal(connection.ConnectionString, clone.ConnectionString);
+            clone.Open();
+            Assert.Equal(3, new LfCommand(count.CommandText, clone).ExecuteScalar());
+        }
     }
 
     [Fact]

@@ -431,11 +431,14 @@ namespace Obnevio.RepositoryAccess.Data
         }
 
         /// <summary>
-        /// Creates a new connection sharing this connection's session, without owning it.
+        /// Creates a new connection sharing this connection's session, without owning it; without
+        /// a session, the new connection takes this one's connection string, if any.
         /// </summary>
         /// <returns>A new LfConnection object.</returns>
         public object Clone()
         {
+            if (this.session == null)
+                return this.conString == null ? new LfConnection() : new LfConnection(this.conString);
             // The clone has no connection string and does not own the session, so disposing it
             // never logs the shared session out.
             return new LfConnection(this.session) { isSessionOwner = false };
