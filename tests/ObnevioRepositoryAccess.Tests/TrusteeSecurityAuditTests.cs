@@ -5,10 +5,12 @@ using System.Linq;
 using System.Security.AccessControl;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Security.Permissions;
 using System.Security.Principal;
 using System.Text;
 using Obnevio.RepositoryAccess;
 using Obnevio.RepositoryAccess.Audit;
+using Obnevio.RepositoryAccess.Common;
 using Xunit;
 
 /// <summary>
@@ -191,6 +193,16 @@ public class TrusteeSecurityAuditTests : RepositoryServerTest
         Assert.Equal(1, Field.GetAccessControl("Vendor", admin).GetAccessRules(true, false).Count);
         Assert.Equal(FeatureRights.Print, ((TagEntryAccessRule)Tag.GetAccessControl("Secret", admin).GetAccessRules(true, false)[0]).FeatureRights);
         Assert.Throws<AccessDeniedException>(() => Field.SetAccessControl("Vendor", field, clerk));
+    }
+
+    [Fact]
+    public void AClientPermissionIntersectedWithAnUnrestrictedOneKeepsItsEntries()
+    {
+        ObnevioClientPermission restricted = new ObnevioClientPermission();
+        restricted.AddRepository(ObnevioRepositoryAccess.Retrieval, "127.0.0.1", "Repository");
+        ObnevioClientPermission unrestricted = new ObnevioClientPermission(PermissionState.Unrestricted);
+        Assert.Equal(restricted.ToXml().ToString(), unrestricted.Intersect(restricted).ToXml().ToString());
+        Assert.Equal(restricted.ToXml().ToString(), restricted.Intersect(unrestricted).ToXml().ToString());
     }
 
     [Fact]

@@ -121,8 +121,8 @@ namespace Obnevio.RepositoryAccess.Common
 				throw new ArgumentException("The target argument is not a ObnevioClientPermission instance.");
 			}
 			ObnevioClientPermission result = new ObnevioClientPermission();
-			// If only one side is unrestricted, that side has no entries, so every
-			// GetRepositoryAccess call on it returns None and the result is empty.
+			// If only one side is unrestricted, that side has no entries, but GetRepositoryAccess
+			// on it grants everything, so the result holds the other side's entries.
 			if (this.unrestricted && lfTarget.unrestricted)
 			{
 				result.unrestricted = true;
@@ -312,6 +312,8 @@ namespace Obnevio.RepositoryAccess.Common
 
 		ObnevioRepositoryAccess GetRepositoryAccess(string serverName, string repName)
 		{
+			if (this.unrestricted)
+				return ObnevioRepositoryAccess.All;
 			RepositoryPermission perm = GetRepositoryPermission(serverName, repName);
 			if (perm != null)
 				return perm.Access;
