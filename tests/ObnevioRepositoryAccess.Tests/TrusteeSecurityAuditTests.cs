@@ -206,6 +206,15 @@ public class TrusteeSecurityAuditTests : RepositoryServerTest
     }
 
     [Fact]
+    public void AClientPermissionWithNoEntriesIsReadBackFromItsXml()
+    {
+        ObnevioClientPermission none = new ObnevioClientPermission();
+        ObnevioClientPermission read = new ObnevioClientPermission();
+        read.FromXml(none.ToXml());
+        Assert.Equal(none.ToXml().ToString(), read.ToXml().ToString());
+    }
+
+    [Fact]
     public void CreatesReadsChangesAndDeletesClassificationLevels()
     {
         ClassificationLevelInfo secret = new ClassificationLevelInfo(admin) { LevelNumber = 3, Name = "Secret", Description = "Need to know" };

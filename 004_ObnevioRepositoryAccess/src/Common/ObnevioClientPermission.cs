@@ -254,6 +254,9 @@ namespace Obnevio.RepositoryAccess.Common
             }
             
             SecurityElement reposElem = elem.SearchForChildByTag("Repositories");
+            // An empty Repositories element, as ToXml writes for no entries, has no Children list.
+            if (reposElem.Children == null)
+                return;
             foreach (SecurityElement child in reposElem.Children)
             {
                 string server = child.Attribute("Server");
