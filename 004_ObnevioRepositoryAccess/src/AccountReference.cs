@@ -347,8 +347,8 @@ namespace Obnevio.RepositoryAccess
 			// Any instance sorts after null.
 			if (other == null)
 				return int.MaxValue;
-			// Compares the stored SIDs directly, without the lookup that Equals(object) performs.
-			return accountSid.CompareTo(other.accountSid);
+			// Compares the SIDs, after the lookup of a Windows account that Equals(object) performs.
+			return ToSecurityIdentifier().CompareTo(other.ToSecurityIdentifier());
 		}
 
 		#endregion
@@ -362,7 +362,7 @@ namespace Obnevio.RepositoryAccess
 		/// <returns></returns>
 		public bool Equals(AccountReference other)
 		{
-			return !ReferenceEquals(other, null) && accountSid.Equals(other.accountSid);
+			return !ReferenceEquals(other, null) && ToSecurityIdentifier().Equals(other.ToSecurityIdentifier());
 		}
 
 		#endregion
@@ -378,7 +378,7 @@ namespace Obnevio.RepositoryAccess
 		public static bool operator ==(AccountReference lhs, AccountReference rhs)
 		{
 			// Two nulls are equal. Otherwise the result comes from Equals(AccountReference), which
-			// compares the stored SIDs.
+			// compares the SIDs.
 			return ReferenceEquals(lhs, null) && ReferenceEquals(rhs, null) || !ReferenceEquals(lhs, null) && lhs.Equals(rhs);
 		}
 

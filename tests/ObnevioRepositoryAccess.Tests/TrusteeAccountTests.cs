@@ -110,6 +110,16 @@ public class TrusteeAccountTests : RepositoryServerTest
     }
 
     [Fact]
+    public void ComparingWindowsAccountNamesLooksTheAccountsUp()
+    {
+        AccountReference one = new AccountReference("NOWHERE\\nobody", admin);
+        AccountReference two = new AccountReference("NOWHERE\\nobody", admin);
+        // No such account is found here, which the look-up behind the comparison reports.
+        Assert.Throws<ObnevioRepositoryException>(() => one == two);
+        Assert.Throws<ObnevioRepositoryException>(() => one.CompareTo(two));
+    }
+
+    [Fact]
     public void DeletesTheSecurityOfAWindowsAccount()
     {
         TagInfo secret = Tag.Create(new TagInfo { Name = "Secret" }, false, admin);
