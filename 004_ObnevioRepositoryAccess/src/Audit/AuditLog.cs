@@ -178,9 +178,9 @@ namespace Obnevio.RepositoryAccess.Audit
         /// </exception>
         public Stream GetContents()
         {
-            // Asks for the format version the log reports; a Version of 0 makes this throw
-            // ArgumentOutOfRangeException.
-            return GetContents(Version);
+            // Asks for the format version the log reports, or for the highest one this SDK reads
+            // when the log reports none or a newer one.
+            return GetContents(Version >= 1 && Version <= AuditRecordReader.AUDIT_LOG_COMPRESSIBLE_VERSION ? Version : AuditRecordReader.AUDIT_LOG_COMPRESSIBLE_VERSION);
         }
 
         /// <summary>
