@@ -206,6 +206,16 @@ public class TrusteeSecurityAuditTests : RepositoryServerTest
     }
 
     [Fact]
+    public void AClientPermissionsCopyChangesApartFromIt()
+    {
+        ObnevioClientPermission original = new ObnevioClientPermission();
+        original.AddRepository(ObnevioRepositoryAccess.Retrieval, "127.0.0.1", "Repository");
+        string xml = original.ToXml().ToString();
+        ((ObnevioClientPermission)original.Copy()).AddRepository(ObnevioRepositoryAccess.Full, "127.0.0.1", "Repository");
+        Assert.Equal(xml, original.ToXml().ToString());
+    }
+
+    [Fact]
     public void AClientPermissionWithNoEntriesIsReadBackFromItsXml()
     {
         ObnevioClientPermission none = new ObnevioClientPermission();

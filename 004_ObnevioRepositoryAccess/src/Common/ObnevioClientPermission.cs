@@ -104,10 +104,10 @@ namespace Obnevio.RepositoryAccess.Common
         {
             ObnevioClientPermission result = new ObnevioClientPermission();
             // The assignment inside the condition copies the flag; entries are copied only when
-            // restricted. The list holds the same RepositoryPermission objects, so later
-            // AddRepository calls on either permission change the access of both.
+            // restricted, each into a new RepositoryPermission, so later AddRepository calls on
+            // either permission leave the other's access as it was.
             if (!(result.unrestricted = this.unrestricted))
-                result.repositories.AddRange(this.repositories);
+                result.repositories.AddRange(this.repositories.ConvertAll(p => new RepositoryPermission { Server = p.Server, Repository = p.Repository, Access = p.Access }));
             return result;
         }
 
