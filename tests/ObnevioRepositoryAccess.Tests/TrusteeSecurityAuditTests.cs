@@ -206,6 +206,26 @@ public class TrusteeSecurityAuditTests : RepositoryServerTest
     }
 
     [Fact]
+    public void AClientPermissionsUnionGrantsWhatEitherSideGrants()
+    {
+        ObnevioClientPermission readAndFull = new ObnevioClientPermission();
+        readAndFull.AddRepository(ObnevioRepositoryAccess.Retrieval | ObnevioRepositoryAccess.Full, "127.0.0.1", "Repository");
+        ObnevioClientPermission readAll = new ObnevioClientPermission();
+        readAll.AddRepository(ObnevioRepositoryAccess.Retrieval, "127.0.0.1", "*");
+        Assert.True(readAndFull.IsSubsetOf(readAndFull.Union(readAll)));
+        Assert.True(readAll.IsSubsetOf(readAndFull.Union(readAll)));
+
+        ObnevioClientPermission read = new ObnevioClientPermission();
+        read.AddRepository(ObnevioRepositoryAccess.Retrieval, "127.0.0.1", "Repository");
+        ObnevioClientPermission fullAll = new ObnevioClientPermission();
+        fullAll.AddRepository(ObnevioRepositoryAccess.Full, "127.0.0.1", "*");
+        ObnevioClientPermission full = new ObnevioClientPermission();
+        full.AddRepository(ObnevioRepositoryAccess.Full, "127.0.0.1", "Repository");
+        Assert.True(full.IsSubsetOf(fullAll));
+        Assert.True(full.IsSubsetOf(read.Union(fullAll)));
+    }
+
+    [Fact]
     public void AClientPermissionsCopyChangesApartFromIt()
     {
         ObnevioClientPermission original = new ObnevioClientPermission();

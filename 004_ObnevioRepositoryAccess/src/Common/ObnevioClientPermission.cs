@@ -189,10 +189,11 @@ namespace Obnevio.RepositoryAccess.Common
 				{
 					RepositoryPermission oneDir = one.repositories[i];
 					RepositoryPermission match = two.GetRepositoryPermission(oneDir.Server, oneDir.Repository);
-					// add entry if not in both permissions, or if it gets something from one permission
-					if (match == null || (match.Access & oneDir.Access) != match.Access)
+					// add entry if not in both permissions, or if it gets something from one permission;
+					// it keeps the access of the entry that covers it as well
+					if (match == null || (match.Access & oneDir.Access) != oneDir.Access)
 					{
-						result.AddRepository(oneDir.Access, oneDir.Server, oneDir.Repository);
+						result.AddRepository(oneDir.Access | (match != null ? match.Access : 0), oneDir.Server, oneDir.Repository);
 					}
 					// add entry whether or not match contributed something
 					if (match != null)
