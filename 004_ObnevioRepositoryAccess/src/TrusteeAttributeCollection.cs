@@ -336,8 +336,8 @@ namespace Obnevio.RepositoryAccess
                 {
                     toRemove.Add(attrib);
                 }
-                // A deleted entry is sent only as a removal. Add on a deleted entry clears
-                // IsDeleted, so no entry is in both lists.
+                // A deleted entry is sent only as a removal. Add or the indexer on a deleted entry
+                // clears IsDeleted, so no entry is in both lists.
                 if (attrib.Value.IsModified || attrib.Value.IsNew)
                 {
                     toUpdated.Add(attrib);
@@ -552,8 +552,8 @@ namespace Obnevio.RepositoryAccess
 
                 throw new KeyNotFoundException();
             }
-            // Setting a name that is deleted but not yet saved makes it modified while keeping
-            // IsDeleted. It is counted but still hidden from reads.
+            // Setting a name that is deleted but not yet saved revives it as a modification, as
+            // Add does.
             set
             {
                 if (value == null)
@@ -571,6 +571,11 @@ namespace Obnevio.RepositoryAccess
                 }
                 else
                 {
+                    if (ptrOldVal.IsDeleted)
+                    {
+                        ptrOldVal.IsDeleted = false;
+                        ++count;
+                    }
                     ptrOldVal.IsModified = true;
                 }
 

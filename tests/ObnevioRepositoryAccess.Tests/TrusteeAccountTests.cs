@@ -63,6 +63,11 @@ public class TrusteeAccountTests : RepositoryServerTest
         attributes.Remove("Employee ID");
         attributes.Save();
         Assert.Equal(1, attributes.Count);
+        attributes.Remove("Cost Code");
+        attributes["Cost Code"] = "A\\7";
+        Assert.Equal("A\\7", attributes["Cost Code"]);
+        Assert.Equal(1, attributes.Count);
+        attributes.Save();
 
         TrusteeAttributeCollection read = Trustee.GetAttributes(clerk, admin);
         Assert.Equal("A\\7", read["cost code"]);
