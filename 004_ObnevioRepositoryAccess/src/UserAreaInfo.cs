@@ -82,7 +82,8 @@ namespace Obnevio.RepositoryAccess {
         /// <param name="info">An existing User Area.</param>
 		public UserAreaInfo(UserAreaInfo info) {
 			// The copy goes through the public members, so every copied value counts as a local
-			// change and the copy becomes pending. The ID and owner are not copied.
+			// change and the copy becomes pending. The ID and owner are not copied, so the removal
+			// list is made here, where RemoveEntry would refuse it on a new area.
 			if (!string.IsNullOrEmpty(info.name))
 				Name = info.name;
 			if (info.entriesToAdd != null && info.entriesToAdd.Count > 0) {
@@ -90,6 +91,7 @@ namespace Obnevio.RepositoryAccess {
 					AddEntry(entryId);
 			}
 			if (info.entriesToRemove != null && info.entriesToRemove.Count > 0) {
+				entriesToRemove = new List<int>();
 				foreach (int entryId in info.entriesToRemove)
 					RemoveEntry(entryId);
 			}

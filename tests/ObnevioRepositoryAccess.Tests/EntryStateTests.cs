@@ -253,6 +253,10 @@ public class EntryStateTests : RepositoryServerTest
         area.RemoveEntry(otherId);
         area.Save();
         Assert.Equal(1, area.GetEntryListing(new EntryListingSettings()).RowCount);
+        UserAreaInfo emptied = UserArea.GetInfo(area.Id, admin);
+        emptied.RemoveEntry(docId);
+        UserArea.Update(area.Id, emptied, admin);
+        Assert.Equal(0, area.GetEntryListing(new EntryListingSettings()).RowCount);
         Assert.Equal(new[] { "Favourites" }, UserArea.EnumAll(admin).Select(a => a.Name).ToArray());
 
         Entry.Delete(docId, admin);
