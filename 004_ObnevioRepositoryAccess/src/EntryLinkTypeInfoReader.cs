@@ -72,7 +72,8 @@ namespace Obnevio.RepositoryAccess
     /// <returns><b>false</b> if no more objects are available to read; otherwise, <b>true</b>.</returns>
     public override bool Read()
     {
-      if (IsClosed)
+      // A Reset that failed leaves no reader until a Reset succeeds.
+      if (IsClosed || reader == null)
         throw new InvalidOperationException(Properties.Resources.EIC_OPERATION_NOT_RUNNING);
 
       // Each call skips ahead to the next linktype element; once none remain the reader stays open
@@ -103,7 +104,7 @@ namespace Obnevio.RepositoryAccess
       if (this.response != null)
       {
         this.response.Close();
-        this.reader = null;
+        this.response = null;
       }
 
       // The same request object is sent again on every Reset, so restarting reads the collection

@@ -134,17 +134,22 @@ public class RepositoryAccessTests : RepositoryServerTest
     }
 
     [Fact]
-    public void ATemplateReaderWhoseResetTheServerRefusesSaysItIsNotRunningOnRead()
+    public void ReadersWhoseResetTheServerRefusesSayTheyAreNotRunningOnReadAndClose()
     {
         Session s = LogIn();
         Session clerk = LogIn("clerk", "s3cret");
         TemplateInfoReader templates = Template.EnumAll(clerk);
+        EntryLinkTypeInfoReader linkTypes = EntryLinkType.EnumAll(clerk);
         Repository.TerminateSession(clerk.Id, s);
 
         Assert.Equal(9067, Assert.Throws<AccessDeniedException>(() => templates.Reset()).ErrorCode);
         Assert.Throws<InvalidOperationException>(() => templates.Read());
         templates.Close();
         Assert.True(templates.IsClosed);
+        Assert.Equal(9067, Assert.Throws<AccessDeniedException>(() => linkTypes.Reset()).ErrorCode);
+        Assert.Throws<InvalidOperationException>(() => linkTypes.Read());
+        linkTypes.Close();
+        Assert.True(linkTypes.IsClosed);
     }
 
     [Fact]
