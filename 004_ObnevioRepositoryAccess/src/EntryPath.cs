@@ -201,11 +201,6 @@ namespace Obnevio.RepositoryAccess
                     return "";
             }
 
-            // A relative path is returned whole, so "a\b" gives "a\b" and not "b"; only absolute
-            // paths are split.
-            if (!path.StartsWith(@"\"))
-                return path;
-
             int lastChar = path.LastIndexOf('\\');
             if (lastChar == -1)
                 return path;

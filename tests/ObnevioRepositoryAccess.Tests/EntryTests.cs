@@ -83,6 +83,7 @@ public class EntryTests : RepositoryServerTest
         Assert.Equal(@"\a\y", EntryPath.Make(@"\a", @"x\..\y"));
         Assert.Equal(@"\a\x", EntryPath.Make(@"\a\b\c", @"..\..\x"));
         Assert.Equal(@"\a", EntryPath.Make(@"\a", @"x\y\..\.."));
+        Assert.Equal("c", EntryPath.GetEntryName(@"a\b\c"));
         FolderInfo cases = Folder.GetFolderInfo(Folder.Create(Folder.GetRootFolder(admin), "Cases", EntryNameOption.None, admin), admin);
         int docId = Document.Create(cases, @"old\..\c1", EntryNameOption.None, admin);
         Assert.Equal(@"\Cases\c1", Entry.GetEntryInfo(docId, admin).Path);
