@@ -16,10 +16,10 @@ namespace Obnevio.TextProviderClient.Net35
         const int MaxLengthOfKey = 31;
         const int MaxLengthOfPath = 32767;
         /// <summary>
-        /// 32801 = 32767 (longest path) + 31 (key) + 3. The buffer holds bytes, while the message
-        /// lengths count UTF-16 characters.
+        /// 32801 = 32767 (longest path) + 31 (key) + 3 UTF-16 characters, two bytes each, so the
+        /// longest message fits in one read.
         /// </summary>
-        const int ReadBufferSize = 32801;
+        const int ReadBufferSize = 32801 * 2;
         string keyRead = null;
         string valueRead = null;
         bool isReadingKey = true;
