@@ -908,9 +908,7 @@ namespace Obnevio.DocumentServices
                         AddAttribute(newAnn, itAnn.Attributes, "y_position", "pos2", "0");
 
                         XmlNode attachfileAttach = tableManager.SelectSingleNode(itAnn, "child::LF:attach_file");
-                        if (attachfileAttach == null)
-                            continue;
-                        string attachFile = ConvertRefFiles(attachfileAttach, basePath);
+                        string attachFile = attachfileAttach == null ? null : ConvertRefFiles(attachfileAttach, basePath);
                         if (!string.IsNullOrEmpty(attachFile))
                         {
                             // The attachment takes a store id from the shared estoreid counter
@@ -940,9 +938,8 @@ namespace Obnevio.DocumentServices
 
                         XmlAttribute lineAttr = itAnn.Attributes["line_style"];
                         // The line style read for a textbox is written as style1.
-                        if (lineAttr == null || string.IsNullOrEmpty(lineAttr.Value))
-                            continue;
-                        AddAttribute(newAnn, "style1", XmlConvert.ToString((int)LineStyleFromString(lineAttr.Value)));
+                        if (lineAttr != null && !string.IsNullOrEmpty(lineAttr.Value))
+                            AddAttribute(newAnn, "style1", XmlConvert.ToString((int)LineStyleFromString(lineAttr.Value)));
 
 
                         AddAttribute(newAnn, itAnn.Attributes, "line_thickness", "thickness", "1");
@@ -987,14 +984,12 @@ namespace Obnevio.DocumentServices
                         AddAttribute(newAnn, itAnn.Attributes, "opacity", "opacity", "100");
 
                         lineAttr = itAnn.Attributes["line_style"];
-                        if (lineAttr == null || string.IsNullOrEmpty(lineAttr.Value))
-                            continue;
-                        AddAttribute(newAnn, "style1", XmlConvert.ToString((int)LineStyleFromString(lineAttr.Value)));
+                        if (lineAttr != null && !string.IsNullOrEmpty(lineAttr.Value))
+                            AddAttribute(newAnn, "style1", XmlConvert.ToString((int)LineStyleFromString(lineAttr.Value)));
 
                         XmlAttribute endAttr = itAnn.Attributes["end_style"];
-                        if (endAttr == null || string.IsNullOrEmpty(endAttr.Value))
-                            continue;
-                        AddAttribute(newAnn, "style2", XmlConvert.ToString((int)EndStyleFromString(endAttr.Value)));
+                        if (endAttr != null && !string.IsNullOrEmpty(endAttr.Value))
+                            AddAttribute(newAnn, "style2", XmlConvert.ToString((int)EndStyleFromString(endAttr.Value)));
 
                         dirAttrArrow = itAnn.Attributes["direction"];
                         if (dirAttrArrow == null || string.IsNullOrEmpty(dirAttrArrow.Value))
@@ -1022,22 +1017,19 @@ namespace Obnevio.DocumentServices
                         AddAttribute(newAnn, itAnn.Attributes, "opacity", "opacity", "100");
 
                         XmlAttribute startAttr = itAnn.Attributes["start_style"];
-                        if (startAttr == null || string.IsNullOrEmpty(startAttr.Value))
-                            continue;
                         // For lines, style1 and style2 hold the start and end cap styles and
                         // style3 holds the line style, unlike callouts, where style1 is the line
                         // style.
-                        AddAttribute(newAnn, "style1", XmlConvert.ToString((int)EndStyleFromString(startAttr.Value)));
+                        if (startAttr != null && !string.IsNullOrEmpty(startAttr.Value))
+                            AddAttribute(newAnn, "style1", XmlConvert.ToString((int)EndStyleFromString(startAttr.Value)));
 
                         endAttr = itAnn.Attributes["end_style"];
-                        if (endAttr == null || string.IsNullOrEmpty(endAttr.Value))
-                            continue;
-                        AddAttribute(newAnn, "style2", XmlConvert.ToString((int)EndStyleFromString(endAttr.Value)));
+                        if (endAttr != null && !string.IsNullOrEmpty(endAttr.Value))
+                            AddAttribute(newAnn, "style2", XmlConvert.ToString((int)EndStyleFromString(endAttr.Value)));
 
                         lineAttr = itAnn.Attributes["line_style"];
-                        if (lineAttr == null || string.IsNullOrEmpty(lineAttr.Value))
-                            continue;
-                        AddAttribute(newAnn, "style3", XmlConvert.ToString((int)LineStyleFromString(lineAttr.Value)));
+                        if (lineAttr != null && !string.IsNullOrEmpty(lineAttr.Value))
+                            AddAttribute(newAnn, "style3", XmlConvert.ToString((int)LineStyleFromString(lineAttr.Value)));
                         break;
                     case "rectangle_annotation":
                         AddAttribute(newAnn, "type", "rectangle");
@@ -1051,14 +1043,12 @@ namespace Obnevio.DocumentServices
                         AddAttribute(newAnn, itAnn.Attributes, "opacity", "opacity", "100");
 
                         lineAttr = itAnn.Attributes["line_style"];
-                        if (lineAttr == null || string.IsNullOrEmpty(lineAttr.Value))
-                            continue;
-                        AddAttribute(newAnn, "style1", XmlConvert.ToString((int)LineStyleFromString(lineAttr.Value)));
+                        if (lineAttr != null && !string.IsNullOrEmpty(lineAttr.Value))
+                            AddAttribute(newAnn, "style1", XmlConvert.ToString((int)LineStyleFromString(lineAttr.Value)));
 
                         XmlAttribute rectAttr = itAnn.Attributes["rectangle_style"];
-                        if (rectAttr == null || string.IsNullOrEmpty(rectAttr.Value))
-                            continue;
-                        AddAttribute(newAnn, "style2", XmlConvert.ToString((int)RectangleStyleFromString(rectAttr.Value)));
+                        if (rectAttr != null && !string.IsNullOrEmpty(rectAttr.Value))
+                            AddAttribute(newAnn, "style2", XmlConvert.ToString((int)RectangleStyleFromString(rectAttr.Value)));
                         break;
                     case "polyline_annotation":
                         AddAttribute(newAnn, "type", "polyline");
@@ -1067,9 +1057,8 @@ namespace Obnevio.DocumentServices
                         AddAttribute(newAnn, itAnn.Attributes, "opacity", "opacity", "100");
 
                         lineAttr = itAnn.Attributes["style"];
-                        if (lineAttr == null || string.IsNullOrEmpty(lineAttr.Value))
-                            continue;
-                        AddAttribute(newAnn, "style1", XmlConvert.ToString((int)LineStyleFromString(lineAttr.Value)));
+                        if (lineAttr != null && !string.IsNullOrEmpty(lineAttr.Value))
+                            AddAttribute(newAnn, "style1", XmlConvert.ToString((int)LineStyleFromString(lineAttr.Value)));
 
                         this.ConvertLfPoints(itAnn, newAnn);
                         break;

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Xml;
 using Obnevio.DocumentServices;
@@ -285,6 +287,30 @@ public class DocumentServicesTests : RepositoryServerTest
         {
             File.Delete(text);
         }
+    }
+
+    [Fact]
+    public void ImportEngineKeepsAnnotationsWithoutTheirOptionalStylesOrFile()
+    {
+        Start(TimeSpan.FromMinutes(15), "admin:secret");
+        session = LogIn("admin", "secret");
+        XmlDocument manifest = new XmlDocument();
+        manifest.Load(Manifest("<toc on_document_conflict='unique' on_folder_conflict='merge'><document name='Bill 1'><pages><page>" +
+            "<annotations><textbox_annotation><text>paid</text></textbox_annotation><callout_annotation><text>see</text></callout_annotation>" +
+            "<line_annotation /><rectangle_annotation /><polyline_annotation /><attachment_annotation /></annotations>" +
+            "</page></pages></document></toc>"));
+
+        // The stand-in server cannot read back a briefcase's annotations, so the entries are
+        // converted as the engine converts them, through the internal TableManager and EntryTable.
+        Assembly services = typeof(ImportEngine).Assembly;
+        object tables = Activator.CreateInstance(services.GetType("Obnevio.DocumentServices.TableManager", true), manifest, session);
+        object entries = Activator.CreateInstance(services.GetType("Obnevio.DocumentServices.EntryTable", true), tables, "toc.xml");
+        entries.GetType().GetMethod("Load").Invoke(entries, null);
+        XmlNodeList anns = ((XmlDocument)entries.GetType().GetMethod("GetDocument").Invoke(entries, null)).GetElementsByTagName("ann", "http://obnevio.com/namespaces/cr/");
+
+        Assert.Equal(new[] { "textbox", "callout", "line", "rectangle", "polyline", "attachment" }, anns.Cast<XmlElement>().Select(a => a.GetAttribute("type")));
+        Assert.Equal("paid", anns[0].InnerText);
+        Assert.Equal("see", anns[1].InnerText);
     }
 
     /// <summary>A stream read once from start to end, as a network stream is.</summary>
