@@ -233,7 +233,7 @@ namespace PdfExporter92.Importing
         private static Dictionary<PdfName, LfPdfFont> GetFonts(PdfDictionary kid, PdfReader reader)
         {
             var map = new Dictionary<PdfName, LfPdfFont>();
-            var resources = (PdfDictionary)kid.Get(PdfName.Resources);
+            var resources = (PdfDictionary)PdfReader.GetPdfObject(kid.Get(PdfName.Resources));
             var fonts = (PdfDictionary)PdfReader.GetPdfObject(resources.Get(PdfName.Font));
             if (fonts != null)
             {
