@@ -33,9 +33,9 @@ namespace PdfExporter92.Importing
 
         public static List<ShownText> ExtractText(PdfReader reader, PdfDictionary pageDict)
         {
-            var contents = (PdfIndirectReference)pageDict.Get(PdfName.Contents);
-            var stream = (PrStream)reader.GetPdfObject(contents.Number);
-            byte[] streamBytes = PdfReader.GetStreamBytes(stream);
+            var contents = PdfReader.GetPdfObject(pageDict.Get(PdfName.Contents));
+            var streams = contents.IsArray() ? ((PdfArray)contents).ArrayList : new[] { contents };
+            byte[] streamBytes = streams.SelectMany(s => PdfReader.GetStreamBytes((PrStream)PdfReader.GetPdfObject(s)).Concat(new[] { (byte)'\n' })).ToArray();
             ContentParser parser = new ContentParser();
             
             return parser.FindWords(streamBytes, GetFonts(pageDict, reader));
@@ -43,8 +43,9 @@ namespace PdfExporter92.Importing
 
         public static List<MemoryStream> ExtractBitmapStreams(PdfDictionary pageDict)
         {
-            var prstream = (PrStream)PdfReader.GetPdfObject(pageDict.Get(PdfName.Contents));
-            byte[] streamBytes = PdfReader.GetStreamBytes(prstream);
+            var contents = PdfReader.GetPdfObject(pageDict.Get(PdfName.Contents));
+            var streams = contents.IsArray() ? ((PdfArray)contents).ArrayList : new[] { contents };
+            byte[] streamBytes = streams.SelectMany(s => PdfReader.GetStreamBytes((PrStream)PdfReader.GetPdfObject(s)).Concat(new[] { (byte)'\n' })).ToArray();
             var resources = (PdfDictionary)PdfReader.GetPdfObject(pageDict.Get(PdfName.Resources));
             var xobj = (PdfDictionary)PdfReader.GetPdfObject(resources.Get(PdfName.Xobject));
             return ExtractBitmapStreams(xobj, streamBytes);
