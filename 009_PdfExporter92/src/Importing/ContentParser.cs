@@ -246,7 +246,8 @@ namespace PdfExporter92.Importing
                         var fontobj = (PdfIndirectReference)fontEntry.Value;
                         var fontDict = (PdfDictionary)reader.GetPdfObject(fontobj.Number);
 
-                        var encoding = (PdfName)fontDict.Get(PdfName.Encoding);
+                        // An encoding dictionary is read as its base encoding; its differences are not applied.
+                        var encoding = fontDict.GetAsName(PdfName.Encoding) ?? fontDict.GetAsDict(PdfName.Encoding)?.GetAsName(PdfName.Baseencoding);
                         var toUnicode = (PdfIndirectReference)fontDict.Get(PdfName.Tounicode);
 
                         CMap map2 = null;
