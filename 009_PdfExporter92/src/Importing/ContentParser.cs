@@ -108,6 +108,9 @@ namespace PdfExporter92.Importing
                                 byte[] bytes = PdfReader.GetStreamBytes((PrStream)dict);
                                 int depth = Int32.Parse(dict.Get(PdfName.Bitspercomponent).ToString());
                                 type = depth * 3;
+                                // A grey image holds one byte a pixel, which stands for its red, green and blue alike.
+                                if (depth == 8 && PdfName.Devicegray.Equals(PdfReader.GetPdfObject(dict.Get(PdfName.Colorspace))))
+                                    bytes = bytes.SelectMany(b => new[] { b, b, b }).ToArray();
 
                                 new Bitmap(width, height, type, bytes).WriteBitmap(r, stream);
                             }
@@ -165,6 +168,8 @@ namespace PdfExporter92.Importing
                                 byte[] bytes = PdfReader.GetStreamBytes((PrStream)dict);
                                 int depth = Int32.Parse(dict.Get(PdfName.Bitspercomponent).ToString());
                                 type = depth * 3;   // three color components per pixel
+                                if (depth == 8 && PdfName.Devicegray.Equals(PdfReader.GetPdfObject(dict.Get(PdfName.Colorspace))))
+                                    bytes = bytes.SelectMany(b => new[] { b, b, b }).ToArray();
                                 
                                 bitmaps.Add(new Bitmap(width, height, type, bytes));
                             }
