@@ -163,6 +163,18 @@ namespace PdfExporter92.Importing
 
                                 bitmaps.Add(new Bitmap(width, height, type, bytes));
                             }
+                            else if (PdfName.Dctdecode.Equals(filter))
+                            {
+                                // DCTDecode is a filter for JPEG, which the pdf library does not decode,
+                                // so the JPEG itself gives the red, green and blue of each pixel.
+                                using (var jpeg = new System.Drawing.Bitmap(new MemoryStream(PdfReader.GetStreamBytesRaw((PrStream)dict))))
+                                {
+                                    byte[] bytes = Enumerable.Range(0, width * height).Select(i => jpeg.GetPixel(i % width, i / width)).SelectMany(c => new[] { c.R, c.G, c.B }).ToArray();
+                                    type = 24;
+
+                                    bitmaps.Add(new Bitmap(width, height, type, bytes));
+                                }
+                            }
                             else
                             {
                                 byte[] bytes = PdfReader.GetStreamBytes((PrStream)dict);
