@@ -26,10 +26,9 @@ namespace PdfExporter92.Util
 
 		public static void MakeTiffJpeg(PdfDictionary decodeParams, byte[] jpegdata, Stream outStream)
 		{
-			// Rows and Columns must be present in decodeParams; a missing entry makes Get return
-			// null and ToString throw.
-			int height = int.Parse(decodeParams.Get(PdfName.Rows).ToString());
-			int width = int.Parse(decodeParams.Get(PdfName.Columns).ToString());
+			// decodeParams is the image's own dictionary, which holds its Height and Width.
+			int height = int.Parse(decodeParams.Get(PdfName.Height).ToString());
+			int width = int.Parse(decodeParams.Get(PdfName.Width).ToString());
 
 			BinaryWriter bw = new BinaryWriter(outStream);
 			// Little-endian header: byte order "II", magic 42, then the offset 8 of the only IFD,
