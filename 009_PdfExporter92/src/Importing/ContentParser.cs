@@ -33,19 +33,23 @@ namespace PdfExporter92.Importing
 
         public static List<ShownText> ExtractText(PdfReader reader, PdfDictionary pageDict)
         {
-            var contents = PdfReader.GetPdfObject(pageDict.Get(PdfName.Contents));
-            var streams = contents.IsArray() ? ((PdfArray)contents).ArrayList : new[] { contents };
-            byte[] streamBytes = streams.SelectMany(s => PdfReader.GetStreamBytes((PrStream)PdfReader.GetPdfObject(s)).Concat(new[] { (byte)'\n' })).ToArray();
+            byte[] streamBytes = GetContentBytes(pageDict);
             ContentParser parser = new ContentParser();
             
             return parser.FindWords(streamBytes, GetFonts(pageDict, reader));
         }
 
-        public static List<MemoryStream> ExtractBitmapStreams(PdfDictionary pageDict)
+        // A page's contents are one stream or an array of streams, which are read as one.
+        private static byte[] GetContentBytes(PdfDictionary pageDict)
         {
             var contents = PdfReader.GetPdfObject(pageDict.Get(PdfName.Contents));
             var streams = contents.IsArray() ? ((PdfArray)contents).ArrayList : new[] { contents };
-            byte[] streamBytes = streams.SelectMany(s => PdfReader.GetStreamBytes((PrStream)PdfReader.GetPdfObject(s)).Concat(new[] { (byte)'\n' })).ToArray();
+            return streams.SelectMany(s => PdfReader.GetStreamBytes((PrStream)PdfReader.GetPdfObject(s)).Concat(new[] { (byte)'\n' })).ToArray();
+        }
+
+        public static List<MemoryStream> ExtractBitmapStreams(PdfDictionary pageDict)
+        {
+            byte[] streamBytes = GetContentBytes(pageDict);
             var resources = (PdfDictionary)PdfReader.GetPdfObject(pageDict.Get(PdfName.Resources));
             var xobj = (PdfDictionary)PdfReader.GetPdfObject(resources.Get(PdfName.Xobject));
             return ExtractBitmapStreams(xobj, streamBytes);
